@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using Framework;
+using Imaging;
+using ViewModels;
+
+namespace App.Errors
+{
+	public class VolumeReader
+	{
+		public static bool HasSignature(DiskReader reader)
+		{
+			byte[] buffer = new byte[reader.f()];
+			reader.B(0L);
+			reader.A(buffer, 0, reader.f());
+			// Requires f() of at least 391 bytes, or this indexing throws; all seven bytes at
+			// 384..390 must match.
+			return buffer[384] == 120 && buffer[385] == 101 && buffer[386] == 110 && buffer[387] == 105 && buffer[388] == 120 && buffer[389] == 98 && buffer[390] == 100;
+		}
+
+		public static List<VolumeBase> ReadVolumes(DiskReader reader)
+		{
+			List<VolumeBase> volumes = new List<VolumeBase>();
+			byte[] buffer = new byte[reader.f()];
+			reader.B(0L);
+			reader.A(buffer, 0, buffer.Length);
+			try
+			{
+				int blockSize = BitConverter.ToUInt16(buffer, 412);
+				// Both bounds keep the products below int overflow: 65535 * 32768 still fits.
+				if (blockSize % 512 != 0 || blockSize > 32768)
+				{
+					return volumes;
+				}
+				// Header word at 462 counts blocks, e.g. 8 * 4096 gives byte offset 32768.
+				int offset = BitConverter.ToUInt16(buffer, 462) * blockSize;
+				EndianConverter.D(Messages.BW() + offset);
+				volumes.Add(new VolumeSection(reader, offset, blockSize, ap.GM, EndianConverter.aql.YL));
+				// The second region is always at block 13329, e.g. 13329 * 512 = 6824448.
+				offset = 13329 * blockSize;
+				EndianConverter.D(Messages.BW() + offset);
+				volumes.Add(new VolumeSection(reader, offset, blockSize, ap.GM, EndianConverter.aql.YL));
+			}
+			catch (Exception ex)
+			{
+				// Entries added before the failure remain in the returned list.
+				EndianConverter.D(Messages.Bn() + ex.Message);
+			}
+			return volumes;
+		}
+	}
+
+	public static class AppSettings
+	{
+		public static string BasePath = Messages.B();
+
+		public static ConfigStore Store = new ConfigStore();
+
+		public static ServiceRegistry Registry = new ServiceRegistry();
+
+		public static bool UseCache = false;
+
+		public static string Locale = Messages.aC();
+
+		public static long MaxSize = 50000000L;
+
+		public static bool Verbose = false;
+
+		public static bool Enabled = true;
+
+		public static bool Debug = false;
+
+		public static bool ReadOnly = false;
+
+		public static bool Strict = false;
+
+		public static bool Compressed = false;
+
+		public static bool Encrypted = false;
+
+		public static bool Logging = false;
+
+		public static bool Trace = false;
+	}
+}

@@ -1,0 +1,24 @@
+using System;
+using Imaging;
+
+namespace App.Headers
+{
+    public struct SlotRecord
+    {
+        public static SlotRecord Parse(byte[] data, int offset)
+        {
+            return new SlotRecord
+            {
+                Tag = data[offset],
+                Offset = EndianConverter.Convert(BitConverter.ToUInt32(data, offset + 1)),
+                Count = EndianConverter.Convert(BitConverter.ToUInt32(data, offset + 5))
+            };
+        }
+
+        public byte Tag;
+
+        public uint Offset;
+
+        public uint Count;
+    }
+}

@@ -1,0 +1,8 @@
+namespace DiskDigger
+{
+    public enum NtfsMftFileFlags
+    {
+        InUse = 0x0001,
+        Directory = 0x0002
+    }
+}

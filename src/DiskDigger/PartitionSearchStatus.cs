@@ -1,0 +1,9 @@
+namespace DiskDigger
+{
+    public enum PartitionSearchStatus
+    {
+        Begin,
+        Searching,
+        End
+    }
+}

@@ -1,0 +1,11 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace FileFormats
+{
+    /// <summary>
+    /// Shared base that gives each view model ObservableObject change notification.
+    /// </summary>
+    public class ViewModelBase : ObservableObject
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using FileFormats;
+
+namespace ViewModels;
+
+public class PlaceholderViewModel : ViewModelBase
+{
+    public PlaceholderViewModel()
+    {
+    }
+}
