@@ -34,7 +34,7 @@ namespace Compression
                 {
                     return Framework.Messages.aC();
                 }
-                return Imaging.EndianConverter.A(Disk.G());
+                return Imaging.EndianConverter.A(Disk.GetLength());
             }
         }
 
@@ -107,7 +107,7 @@ namespace Compression
                     }
                 }
 
-                return DiskDigger.App.A(i);
+                return DiskDigger.App.LoadBitmap(i);
             }
         }
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using App.Errors;
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using Framework;
 using Imaging;
 using ViewModels;
@@ -22,9 +23,9 @@ namespace Compression
             if (Avalonia.Controls.Design.IsDesignMode)
                 return;
 
-            firstMenuItem.Header = Localizer.A(Messages.Mw());
-            secondMenuItem.Header = Localizer.A(Messages.MX());
-            thirdMenuItem.Header = Localizer.A(Messages.Mx());
+            firstMenuItem.Header = Localizer.Translate(Messages.Mw());
+            secondMenuItem.Header = Localizer.Translate(Messages.MX());
+            thirdMenuItem.Header = Localizer.Translate(Messages.Mx());
             detailsBorder.IsVisible = false;
         }
 
@@ -37,7 +38,7 @@ namespace Compression
 
             // Rows are compared by DisplayName() rather than the bound cell text, so sorting
             // follows the name each item reports.
-            resultsGrid.Columns[0].CustomSortComparer = Comparer<DiskItem>.Create((x, y) => x.DisplayName().CompareTo(y.DisplayName()));
+            resultsGrid.Columns[0].CustomSortComparer = Comparer<DiskItem>.Create((x, y) => x.DisplayName.CompareTo(y.DisplayName));
 
             // Rows with no Disk sort after every row that has one in ascending order, and compare
             // equal to each other.
@@ -49,10 +50,10 @@ namespace Compression
                     return 1;
                 if (y.Disk == null)
                     return -1;
-                return x.Disk.G().CompareTo(y.Disk.G());
+                return x.Disk.GetLength().CompareTo(y.Disk.GetLength());
             });
 
-            resultsGrid.Columns[2].CustomSortComparer = Comparer<DiskItem>.Create((x, y) => x.Details().CompareTo(y.Details()));
+            resultsGrid.Columns[2].CustomSortComparer = Comparer<DiskItem>.Create((x, y) => x.Details.CompareTo(y.Details));
 
             StartStartupFlow();
         }
@@ -74,13 +75,13 @@ namespace Compression
             // The notice appears when no disks were listed, or when both flags are set even though
             // disks exist. On Windows it is always the same message; elsewhere cw chooses the
             // permission dialog.
-            if ((viewModel.Disks().Count == 0 || (EndianConverter.cw && ScanOptions.bx)) && (!Avalonia.Controls.Design.IsDesignMode))
+            if ((viewModel.Disks.Count == 0 || (EndianConverter.cw && ScanOptions.bx)) && (!Avalonia.Controls.Design.IsDesignMode))
             {
                 if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(
                 System.Runtime.InteropServices.OSPlatform.Windows))
                 {
                     await new MessageDialog(Messages.aGv(), AppSettings.BasePath,
-                        MessageDialog.DialogIconKind.aht, MessageDialog.DialogButtons.ahx).ShowDialog(MainWindow());
+                        MessageDialog.DialogIconKind.Warning, MessageDialog.DialogButtons.Ok).ShowDialog(MainWindow());
                 }
                 else if (EndianConverter.cw)
                 {
@@ -89,7 +90,7 @@ namespace Compression
                 else
                 {
                     await new MessageDialog(Messages.aGW(), AppSettings.BasePath,
-                        MessageDialog.DialogIconKind.aht, MessageDialog.DialogButtons.ahx).ShowDialog(MainWindow());
+                        MessageDialog.DialogIconKind.Warning, MessageDialog.DialogButtons.Ok).ShowDialog(MainWindow());
                 }
             }
         }
@@ -108,7 +109,7 @@ namespace Compression
                 return;
 
             var installResult = DiskDigger.HelperInstaller.Install();
-            EndianConverter.D(Messages.aGd() + installResult.Status.ToString());
+            EndianConverter.Log(Messages.aGd() + installResult.Status.ToString());
 
             // These first-attempt outcomes end the method; any other status falls through to one
             // retry via InstallDefault.
@@ -124,7 +125,7 @@ namespace Compression
             switch (retryResult.Status)
             {
                 case DiskDigger.HelperInstallStatus.Enabled:
-                    EndianConverter.D(Messages.aGE());
+                    EndianConverter.Log(Messages.aGE());
                     return;
                 case DiskDigger.HelperInstallStatus.RequiresApproval:
                     return;
@@ -134,7 +135,7 @@ namespace Compression
             // fallback text.
             string detail = string.IsNullOrEmpty(retryResult.StdErr) ? Messages.aGe() : retryResult.StdErr;
             await new MessageDialog(Messages.aGF() + detail, AppSettings.BasePath,
-                MessageDialog.DialogIconKind.ahU, MessageDialog.DialogButtons.ahx).ShowDialog(window);
+                MessageDialog.DialogIconKind.Error, MessageDialog.DialogButtons.Ok).ShowDialog(window);
         }
 
         /// <summary>
@@ -195,7 +196,7 @@ namespace Compression
         public async System.Threading.Tasks.Task<DiskReader?> ScanAsync()
         {
             var win = MainWindow();
-            string sectorsToReadText = viewModel.StatusText();
+            string sectorsToReadText = viewModel.StatusText;
             DiskReader? recoveryOptionFile = null;
 
             try
@@ -225,18 +226,18 @@ namespace Compression
                 {
                     var itemsource = resultsGrid.SelectedItem as DiskItem;
 
-                    if (itemsource?.IsWmiEntry() == true)
+                    if (itemsource?.IsWmiEntry == true)
                     {
-                        await new MessageDialog(Localizer.A(Messages.aGg()), AppSettings.BasePath,
-                            MessageDialog.DialogIconKind.aht, MessageDialog.DialogButtons.ahx).ShowDialog(win);
+                        await new MessageDialog(Localizer.Translate(Messages.aGg()), AppSettings.BasePath,
+                            MessageDialog.DialogIconKind.Warning, MessageDialog.DialogButtons.Ok).ShowDialog(win);
                         return null;
                     }
 
                     recoveryOptionFile = itemsource?.Disk;
                     if (recoveryOptionFile == null)
                     {
-                        await new MessageDialog(Localizer.A(Messages.aGH()), AppSettings.BasePath,
-                            MessageDialog.DialogIconKind.aht, MessageDialog.DialogButtons.ahx).ShowDialog(win);
+                        await new MessageDialog(Localizer.Translate(Messages.aGH()), AppSettings.BasePath,
+                            MessageDialog.DialogIconKind.Warning, MessageDialog.DialogButtons.Ok).ShowDialog(win);
                         return null;
                     }
                 }
@@ -247,7 +248,7 @@ namespace Compression
             catch (System.Exception ex)
             {
                 await new MessageDialog(ex.Message, AppSettings.BasePath,
-                    MessageDialog.DialogIconKind.ahU, MessageDialog.DialogButtons.ahx).ShowDialog(win);
+                    MessageDialog.DialogIconKind.Error, MessageDialog.DialogButtons.Ok).ShowDialog(win);
                 return null;
             }
 
@@ -256,20 +257,20 @@ namespace Compression
 
         private async void ShowFirstNotice(object sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
-            await new MessageDialog(Localizer.A(Messages.aGh()), AppSettings.BasePath,
-                MessageDialog.DialogIconKind.ahT, MessageDialog.DialogButtons.ahx).ShowDialog(MainWindow());
+            await new MessageDialog(Localizer.Translate(Messages.aGh()), AppSettings.BasePath,
+                MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(MainWindow());
         }
 
         private async void ShowSecondNotice(object sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
-            await new MessageDialog(Localizer.A(Messages.aGI()), AppSettings.BasePath,
-                MessageDialog.DialogIconKind.ahT, MessageDialog.DialogButtons.ahx).ShowDialog(MainWindow());
+            await new MessageDialog(Localizer.Translate(Messages.aGI()), AppSettings.BasePath,
+                MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(MainWindow());
         }
 
         private async void ShowThirdNotice(object sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
-            await new MessageDialog(Localizer.A(Messages.aGi()), AppSettings.BasePath,
-                MessageDialog.DialogIconKind.ahT, MessageDialog.DialogButtons.ahx).ShowDialog(MainWindow());
+            await new MessageDialog(Localizer.Translate(Messages.aGi()), AppSettings.BasePath,
+                MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(MainWindow());
         }
 
         private async void OpenFile(object sender, Avalonia.Interactivity.RoutedEventArgs e)
@@ -289,8 +290,8 @@ namespace Compression
                 };
                 var options = new Avalonia.Platform.Storage.FilePickerOpenOptions
                 {
-                    Title = Localizer.A(Messages.aGV()),
-                    FileTypeFilter = EndianConverter.cW ? [cdFileType, isoFileType] : null,
+                    Title = Localizer.Translate(Messages.aGV()),
+                    FileTypeFilter = EndianConverter.IsWindows ? [cdFileType, isoFileType] : null,
                     AllowMultiple = false,
                 };
 
@@ -305,7 +306,7 @@ namespace Compression
             }
             catch (System.Exception exc)
             {
-                EndianConverter.A(exc);
+                EndianConverter.LogException(exc);
                 // After any picker error the path is cleared so no stale image proceeds.
                 selectedImagePath = null;
             }

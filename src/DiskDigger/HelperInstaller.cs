@@ -139,7 +139,7 @@ namespace DiskDigger
             }
 
             // Only runs that got an exit code are logged; the early returns above skip this.
-            global::Imaging.EndianConverter.D(Framework.Messages.CZ() + mode + Framework.Messages.Cz() + result.Status.ToString() + Framework.Messages.cA() + result.ExitCode.ToString()
+            global::Imaging.EndianConverter.Log(Framework.Messages.CZ() + mode + Framework.Messages.Cz() + result.Status.ToString() + Framework.Messages.cA() + result.ExitCode.ToString()
                   + (string.IsNullOrEmpty(result.StdErr) ? Framework.Messages.R() : Framework.Messages.ca() + result.StdErr + Framework.Messages.R()));
 
             return result;

@@ -65,7 +65,7 @@ namespace FileFormats
             }
             catch (System.Exception e)
             {
-                global::Imaging.EndianConverter.D(Framework.Messages.nN() + e.Message);
+                global::Imaging.EndianConverter.Log(Framework.Messages.nN() + e.Message);
                 return new List<ItemInfo>();
             }
             finally
@@ -86,7 +86,7 @@ namespace FileFormats
             int status = reader.C();
             if (status != 0)
             {
-                global::Imaging.EndianConverter.D(Framework.Messages.nn() + status.ToString());
+                global::Imaging.EndianConverter.Log(Framework.Messages.nn() + status.ToString());
                 return new List<ItemInfo>();
             }
 
@@ -121,7 +121,7 @@ namespace FileFormats
 
         public bool IsConnected
         {
-            // A socket with no open handle does not count, so ReadRange still refuses to read.
+            // A socket with no open handle does not count, so Read still refuses to read.
             get { return handle != 0 && socket != null; }
         }
 
@@ -151,7 +151,7 @@ namespace FileFormats
             {
                 if (!connectFailureLogged)
                 {
-                    global::Imaging.EndianConverter.D(Framework.Messages.nO() + this.SocketPath + Framework.Messages.BQ() + e.Message + Framework.Messages.no());
+                    global::Imaging.EndianConverter.Log(Framework.Messages.nO() + this.SocketPath + Framework.Messages.BQ() + e.Message + Framework.Messages.no());
                     connectFailureLogged = true;
                 }
                 return false;
@@ -160,7 +160,7 @@ namespace FileFormats
 
         // Opens a device to read its description, then closes the handle again.
         // Throws on failure, with the daemon's reason in the message.
-        public DiskInfo Stat(string path, int defaultBlockSize)
+        public DiskInfo GetDiskInfo(string path, int defaultBlockSize)
         {
             if (!this.Connect())
             {
@@ -192,22 +192,22 @@ namespace FileFormats
             int block = blockSize == 0 ? defaultBlockSize : (int)blockSize;
             return new DiskInfo
             {
-                cD = (long)size,
-                cE = block,
-                cd = block > 0 ? (long)(size / (ulong)block) : 0,
-                cF = flag != 0 ? Framework.Messages.Cf() : Framework.Messages.Cg(),
-                ce = first,
-                cf = second,
-                cG = Framework.Messages.aC(),
-                cg = false,
-                cH = false
+                TotalSize = (long)size,
+                SectorSize = block,
+                SectorCount = block > 0 ? (long)(size / (ulong)block) : 0,
+                MediaType = flag != 0 ? Framework.Messages.Cf() : Framework.Messages.Cg(),
+                Description = first,
+                SerialNumber = second,
+                BusType = Framework.Messages.aC(),
+                SeekPenalty = false,
+                TrimEnabled = false
             };
         }
 
-        public bool OpenSession(string path)
+        public bool Open(string path)
         {
             // Only one handle is held at a time.
-            this.CloseSession(); // close any previous handle
+            this.Close(); // close any previous handle
 
             if (!this.Connect())
             {
@@ -231,7 +231,7 @@ namespace FileFormats
             return true;
         }
 
-        public void CloseSession()
+        public void Close()
         {
             if (handle != 0 && socket != null)
             {
@@ -241,19 +241,19 @@ namespace FileFormats
                 }
                 catch (System.Exception e)
                 {
-                    global::Imaging.EndianConverter.D(Framework.Messages.nQ() + e.Message);
+                    global::Imaging.EndianConverter.Log(Framework.Messages.nQ() + e.Message);
                 }
                 // Cleared even when the close request failed.
                 handle = 0;
             }
-            // Always cleared, so ReadRange will not reopen a session that was closed on purpose.
+            // Always cleared, so Read will not reopen a session that was closed on purpose.
             openPath = null;
         }
 
         // Read count bytes at offset into buffer, repeating short reads. Returns 0 on
         // success, with anything past the end of the medium filled with zeroes,
         // otherwise the error code.
-        public int ReadRange(long offset, byte[] buffer, int count)
+        public int Read(long offset, byte[] buffer, int count)
         {
             // Disconnect keeps openPath, so a dropped connection can be reopened here.
             if (!this.IsConnected && openPath != null)
@@ -261,12 +261,12 @@ namespace FileFormats
                 // connection dropped between reads, try to get it back transparently
                 string path = openPath;
                 bool reopened = false;
-                try { reopened = this.OpenSession(path); }
+                try { reopened = this.Open(path); }
                 catch (System.Exception e)
                 {
-                    global::Imaging.EndianConverter.D(Framework.Messages.nq() + path + Framework.Messages.nR() + e.Message);
+                    global::Imaging.EndianConverter.Log(Framework.Messages.nq() + path + Framework.Messages.nR() + e.Message);
                 }
-                // OpenSession cleared openPath through CloseSession, so it must be restored after
+                // Open cleared openPath through Close, so it must be restored after
                 // a failed reopen.
                 if (!reopened)
                 {
@@ -326,8 +326,8 @@ namespace FileFormats
             }
             catch (System.Exception e)
             {
-                global::Imaging.EndianConverter.D(Framework.Messages.nr() + e.Message + Framework.Messages.nS());
-                // openPath survives, so the next ReadRange reopens the session.
+                global::Imaging.EndianConverter.Log(Framework.Messages.nr() + e.Message + Framework.Messages.nS());
+                // openPath survives, so the next Read reopens the session.
                 this.Disconnect();
                 this.LastStatus = 5; // EIO
                 return this.LastStatus;
@@ -349,7 +349,7 @@ namespace FileFormats
         public void Dispose()
         {
             // The close request needs the socket, so it runs before Disconnect.
-            try { this.CloseSession(); } catch { }
+            try { this.Close(); } catch { }
             this.Disconnect();
         }
 

@@ -18,11 +18,11 @@ namespace FileFormats
         private readonly DiskReader overrideImage;
 
         public OverlayStream(DiskReader baseImage, long overrideStart, DiskReader overrideImage)
-            : base(new OverlayReader(baseImage, overrideStart, overrideImage), baseImage.h(), baseImage.f(), baseImage.G())
+            : base(new OverlayReader(baseImage, overrideStart, overrideImage), baseImage.h(), baseImage.SectorSize(), baseImage.GetLength())
         {
             this.baseImage = baseImage;
             this.overrideImage = overrideImage;
-            this.A(baseImage.D());
+            this.SetFormatName(baseImage.FormatName());
         }
 
         public override void Flush()
@@ -51,26 +51,26 @@ namespace FileFormats
                 overriddenImage = base_;
                 this.overrideStart = overrideStart;
                 overridingImage = overrideImage;
-                // The redirected window ends at the base source's G() if the overriding source
-                // would run past it. For example, start 100, overriding G() 50 and base G() 120
+                // The redirected window ends at the base source's GetLength() if the overriding source
+                // would run past it. For example, start 100, overriding GetLength() 50 and base GetLength() 120
                 // give an end of 120, not 150.
-                overriddenEnd = Math.Min(this.overrideStart + overridingImage.G(), overriddenImage.G());
+                overriddenEnd = Math.Min(this.overrideStart + overridingImage.GetLength(), overriddenImage.GetLength());
             }
 
-            public int Flags => 0;
+            public int LastStatus => 0;
 
-            public DiskInfo OpenEntry(string name, int index) => throw new NotSupportedException();
-            public bool Exists(string name) => true;
-            public void Reset() { }
+            public DiskInfo GetDiskInfo(string name, int index) => throw new NotSupportedException();
+            public bool Open(string name) => true;
+            public void Close() { }
             public void Dispose() { }
 
             public int Read(long offset, byte[] buffer, int length)
             {
-                // Only bytes before the base source's G() are filled, and the rest of the buffer
-                // is zeroed. For example, base G() 1000, offset 990 and length 32 give 10 filled
+                // Only bytes before the base source's GetLength() are filled, and the rest of the buffer
+                // is zeroed. For example, base GetLength() 1000, offset 990 and length 32 give 10 filled
                 // bytes and bytes 10..31 cleared. A negative difference clamps to 0, so the whole
                 // buffer is cleared.
-                int num = (int)Math.Clamp(overriddenImage.G() - offset, 0L, length);
+                int num = (int)Math.Clamp(overriddenImage.GetLength() - offset, 0L, length);
                 Array.Clear(buffer, num, length - num);
                 int i = 0;
                 while (i < num)
@@ -81,19 +81,19 @@ namespace FileFormats
                     {
                         flag = false;
                     }
-                    // num3 is the next boundary (window end, window start or base G()). Each pass
+                    // num3 is the next boundary (window end, window start or base GetLength()). Each pass
                     // therefore copies from a single source without crossing into the other.
-                    long num3 = flag ? overriddenEnd : (num2 < overrideStart ? overrideStart : overriddenImage.G());
+                    long num3 = flag ? overriddenEnd : (num2 < overrideStart ? overrideStart : overriddenImage.GetLength());
                     int num4 = (int)Math.Min(num - i, num3 - num2);
                     DiskReader obj = flag ? this.overridingImage : this.overriddenImage;
-                    // The B and A calls form a pair. Locking the source object keeps other code
+                    // The Seek and Read calls form a pair. Locking the source object keeps other code
                     // locking the same reader from running between them.
                     lock (obj)
                     {
                         // Offsets inside the window are rebased so the overriding source is
                         // addressed from 0.
-                        obj.B(flag ? num2 - this.overrideStart : num2);
-                        obj.A(buffer, i, num4);
+                        obj.Seek(flag ? num2 - this.overrideStart : num2);
+                        obj.Read(buffer, i, num4);
                     }
                     i += num4;
                 }
@@ -107,8 +107,8 @@ namespace FileFormats
         public VolumeSource(string path, int number)
             : base((DriveInfo)null, path, new int?(number))
         {
-            this.A(Framework.Messages.Ol());
-            this.C(Framework.Messages.Nm());
+            this.SetFormatName(Framework.Messages.Ol());
+            this.SetDescription(Framework.Messages.Nm());
         }
     }
 }

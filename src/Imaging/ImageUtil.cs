@@ -57,7 +57,7 @@ namespace Imaging
                 // A null typeface means the font data could not be parsed. That case is logged and
                 // img keeps its previous value, as it does on any exception below.
                 using var typeface = SkiaSharp.SKTypeface.FromData(SkiaSharp.SKData.CreateCopy(fontData));
-                if (typeface == null) { Logger.D(Framework.Messages.fK()); return; }
+                if (typeface == null) { EndianConverter.Log(Framework.Messages.fK()); return; }
                 using var paint = new SkiaSharp.SKPaint
                 {
                     Typeface = typeface,
@@ -99,7 +99,7 @@ namespace Imaging
             }
             catch (Exception e)
             {
-                Logger.D(Framework.Messages.fk() + e.Message);
+                EndianConverter.Log(Framework.Messages.fk() + e.Message);
             }
         }
 
@@ -180,7 +180,7 @@ namespace Imaging
             }
             catch (Exception e)
             {
-                Logger.D(Framework.Messages.fL() + e.Message);
+                EndianConverter.Log(Framework.Messages.fL() + e.Message);
                 return null;
             }
         }
@@ -234,7 +234,7 @@ namespace Imaging
         /// <summary>Extract an image from a native icon handle on Windows.</summary>
         public static System.Drawing.Image CaptureWindow(IntPtr iconHandle)
         {
-            if (!Logger.cW || iconHandle == IntPtr.Zero) return null;
+            if (!EndianConverter.IsWindows || iconHandle == IntPtr.Zero) return null;
             try
             {
                 if (SystemInterop.GetIconInfo(iconHandle, out var info) == false) return null;
@@ -283,7 +283,7 @@ namespace Imaging
             }
             catch (Exception e)
             {
-                Logger.D(Framework.Messages.fl() + e.Message);
+                EndianConverter.Log(Framework.Messages.fl() + e.Message);
                 return null;
             }
         }
@@ -348,7 +348,7 @@ namespace Imaging
             }
             catch (Exception e)
             {
-                Logger.D(Framework.Messages.fM() + e.Message);
+                EndianConverter.Log(Framework.Messages.fM() + e.Message);
                 return null;
             }
         }
@@ -380,7 +380,7 @@ namespace Imaging
             {
                 // In the designer a failed load returns null without logging.
                 if (Avalonia.Controls.Design.IsDesignMode) return null;
-                Logger.D(Framework.Messages.fn() + name + Framework.Messages.fO() + e.Message);
+                EndianConverter.Log(Framework.Messages.fn() + name + Framework.Messages.fO() + e.Message);
                 return null;
             }
         }

@@ -14,7 +14,7 @@ namespace ViewModels
 {
     /// <summary>
     /// Builds the disk list in three passes: entries from ScanOptions.A() always, then DriveInfo
-    /// drives and WMI entries only when EndianConverter.cW is set.
+    /// drives and WMI entries only when EndianConverter.IsWindows is set.
     /// </summary>
     public class DiskListViewModel : FileFormats.ViewModelBase
     {
@@ -145,7 +145,7 @@ namespace ViewModels
                 // an empty list.
                 var drives = new List<DriveInfo>();
 
-                if (Imaging.EndianConverter.cW)
+                if (Imaging.EndianConverter.IsWindows)
                 {
                     drives.AddRange(System.IO.DriveInfo.GetDrives());
                 }
@@ -159,7 +159,7 @@ namespace ViewModels
                     try
                     {
                         var vols = Framework.Messages.aC();
-                        var name = Imaging.Localizer.A(d.E());
+                        var name = Imaging.Localizer.Translate(d.E());
                         if (driveInfos.ContainsKey(d.e()))
                         {
                             // All volumes mapped to this entry are joined into the name. Sizes are
@@ -174,22 +174,22 @@ namespace ViewModels
                                 }
                             }
                         }
-                        if (d.D() != Framework.Messages.aC())
+                        if (d.FormatName() != Framework.Messages.aC())
                         {
-                            name += Framework.Messages.Q() + d.D();
+                            name += Framework.Messages.Q() + d.FormatName();
                         }
-                        if (!Imaging.EndianConverter.cW)
+                        if (!Imaging.EndianConverter.IsWindows)
                         {
                             name += Framework.Messages.Q() + d.h();
                         }
                         Disks.Add(new Compression.DiskItem(d, name, vols, false, false));
-                        diskIds.Add(d.D());
+                        diskIds.Add(d.FormatName());
                     }
                     catch { }
                 }
 
 
-                if (Imaging.EndianConverter.cW)
+                if (Imaging.EndianConverter.IsWindows)
                 {
                     foreach (var drive in drives)
                     {
@@ -226,12 +226,12 @@ namespace ViewModels
                             }
 
                             var d = new App.Errors.DiskReader(drive, Framework.Messages.aC(), null);
-                            if (d.G() == 0)
+                            if (d.GetLength() == 0)
                                 continue; //we'll just hide all 0 size partitions for partitions we only find via windows
 
-                            if (d.D() != Framework.Messages.aC())
+                            if (d.FormatName() != Framework.Messages.aC())
                             {
-                                name += Framework.Messages.Q() + d.D();
+                                name += Framework.Messages.Q() + d.FormatName();
                             }
                             // The true isDriveEntry flag makes DiskItem.Icon pick the drive icon
                             // for these.
@@ -240,19 +240,19 @@ namespace ViewModels
                         }
                         catch (Exception e)
                         {
-                            Imaging.EndianConverter.D(Framework.Messages.agv() + e.Message);
+                            Imaging.EndianConverter.Log(Framework.Messages.agv() + e.Message);
                         }
                     }
                 }
 
                 // Runs last, so WMI entries always end up at the bottom of the list.
-                if (Imaging.EndianConverter.cW)
+                if (Imaging.EndianConverter.IsWindows)
                 {
                     getPhysicalDriveStatuses();
                 }
             } catch (Exception ex)
             {
-                Imaging.EndianConverter.D(Framework.Messages.agW() + ex.Message);
+                Imaging.EndianConverter.Log(Framework.Messages.agW() + ex.Message);
             }
             finally
             {
@@ -305,7 +305,7 @@ namespace ViewModels
             }
             catch (Exception e)
             {
-                Imaging.EndianConverter.D(e.Message);
+                Imaging.EndianConverter.Log(e.Message);
             }
         }
     }

@@ -27,7 +27,7 @@ namespace ViewModels
 
         public new string IsSelected()
         {
-            return Filter.owner.A(this);
+            return Filter.owner.GetOutputName(this);
         }
 
         public new string SizeText()
@@ -37,7 +37,7 @@ namespace ViewModels
                 return Framework.Messages.aC();
             }
 
-            return Imaging.EndianConverter.b(Size);
+            return Imaging.EndianConverter.A(Size);
         }
 
         public new string ModifiedDateText()

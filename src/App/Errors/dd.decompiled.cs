@@ -49,37 +49,4 @@ namespace App.Errors
 			return volumes;
 		}
 	}
-
-	public static class AppSettings
-	{
-		public static string BasePath = Messages.B();
-
-		public static ConfigStore Store = new ConfigStore();
-
-		public static ServiceRegistry Registry = new ServiceRegistry();
-
-		public static bool UseCache = false;
-
-		public static string Locale = Messages.aC();
-
-		public static long MaxSize = 50000000L;
-
-		public static bool Verbose = false;
-
-		public static bool Enabled = true;
-
-		public static bool Debug = false;
-
-		public static bool ReadOnly = false;
-
-		public static bool Strict = false;
-
-		public static bool Compressed = false;
-
-		public static bool Encrypted = false;
-
-		public static bool Logging = false;
-
-		public static bool Trace = false;
-	}
 }

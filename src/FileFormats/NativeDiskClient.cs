@@ -9,11 +9,11 @@ using Framework;
 
 namespace FileFormats
 {
-	public sealed class DiskReader : ClientBase, IDisposable
+	public sealed class NativeDiskClient : ClientBase, IDisposable
 	{
-		public int GetLastError()
+		public int LastStatus
 		{
-			return lastError;
+			get { return lastError; }
 		}
 
 		private void SetLastError(int error)
@@ -669,7 +669,7 @@ namespace FileFormats
 			if (notOpen)
 			{
 				this.SetLastError(38);
-				result = this.GetLastError();
+				result = this.LastStatus;
 			}
 			else
 			{
@@ -775,7 +775,7 @@ namespace FileFormats
 								// An error code of 0 is replaced so that a failure is never
 								// reported as 0, which means success.
 								this.SetLastError((lastWin32Error3 != 0) ? lastWin32Error3 : 5);
-								return this.GetLastError();
+								return this.LastStatus;
 							}
 						}
 						else

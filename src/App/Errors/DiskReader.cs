@@ -1,0 +1,247 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using FileFormats;
+using Framework;
+using Imaging;
+
+namespace App.Errors
+{
+    /// <summary>
+    /// A disk or disk image that volumes and formats read through: a position, a sector-aligned
+    /// read buffer, and the back end (ClientBase) that fills it. Image readers derive from it and
+    /// fill the buffer themselves.
+    /// </summary>
+    public class DiskReader
+    {
+        /// <summary>Hidden disks are listed too (page 1 option).</summary>
+        public static bool Co;
+
+        /// <summary>The read position.</summary>
+        protected long Cd;
+
+        /// <summary>The disk offset of the buffer's first byte; past any offset while empty.</summary>
+        protected long Ce = long.MaxValue;
+
+        /// <summary>The buffer's size.</summary>
+        protected int CF = 65536;
+
+        /// <summary>The buffer.</summary>
+        protected byte[] CH;
+
+        private readonly ClientBase client;
+        private readonly string path;
+        private int sectorSize;
+        private long length;
+        private long sectorCount;
+        private string formatName = Messages.Empty();
+        private string description = Messages.Empty();
+        private string mediaType = Messages.Empty();
+        private bool seekPenalty;
+        private bool trimEnabled;
+
+        /// <summary>
+        /// A device or a raw file read through the native reader. A drive opens its volume; with no
+        /// sector size it is taken from the device.
+        /// </summary>
+        public DiskReader(DriveInfo drive, string path, int? sectorSize)
+            : this(new NativeDiskClient(), drive != null && EndianConverter.IsWindows ? @"\\.\" + drive.Name.TrimEnd('\\') : (drive != null ? drive.Name : path), sectorSize ?? 512, 0)
+        {
+            DiskInfo info = client.GetDiskInfo(this.path, sectorSize ?? 512);
+            this.sectorSize = sectorSize ?? info.SectorSize;
+            length = info.TotalSize;
+            sectorCount = this.sectorSize > 0 ? length / this.sectorSize : 0;
+            formatName = info.Description;
+            mediaType = info.MediaType;
+            seekPenalty = info.SeekPenalty;
+            trimEnabled = info.TrimEnabled;
+        }
+
+        /// <summary>A file read by a derived class, which sets the length and fills the buffer.</summary>
+        public DiskReader(string path, int sectorSize)
+            : this(null, path, sectorSize, 0)
+        {
+        }
+
+        public DiskReader(ClientBase client, string path, int sectorSize, long length)
+        {
+            this.client = client;
+            this.path = path;
+            this.sectorSize = sectorSize;
+            this.length = length;
+            this.sectorCount = sectorSize > 0 ? length / sectorSize : 0;
+            CH = new byte[CF];
+        }
+
+        /// <summary>
+        /// Opens an image file. The sector size is the one typed, or inferred from the name.
+        /// </summary>
+        public static DiskReader A(string path, int sectorSize, bool fromUser, bool sectorSizeTyped)
+        {
+            return new VolumeSource(path, sectorSize);
+        }
+
+        /// <summary>Opens the disk for reading; throws with the system's reason when it can't.</summary>
+        public void N()
+        {
+            if (!OpenFile())
+            {
+                int error = client?.LastStatus ?? 0;
+                throw new IOException(Messages.CannotOpenDevice() + path + Messages.ErrorSeparator() + SystemInterop.GetLocalizedText(error));
+            }
+            Flush();
+        }
+
+        protected virtual bool OpenFile()
+        {
+            return client == null || client.Open(path);
+        }
+
+        public virtual void CloseStream()
+        {
+        }
+
+        /// <summary>Drops what is buffered, so the next read goes to the disk.</summary>
+        public virtual void Flush()
+        {
+            Ce = long.MaxValue;
+        }
+
+        public virtual void Close()
+        {
+            client?.Close();
+            CloseStream();
+            Flush();
+        }
+
+        public void Seek(long position)
+        {
+            Cd = position;
+        }
+
+        public long GetPosition()
+        {
+            return Cd;
+        }
+
+        /// <summary>
+        /// Reads count bytes at the position and moves past them. Bytes past the end of the disk
+        /// read as zeroes.
+        /// </summary>
+        public int Read(byte[] buffer, int offset, int count)
+        {
+            int done = 0;
+            int step = Math.Max(1, CF - Math.Max(1, sectorSize));
+            while (done < count)
+            {
+                int chunk = Math.Min(count - done, step);
+                ReadBlock(chunk);
+                Array.Copy(CH, Cd - Ce, buffer, offset + done, chunk);
+                Cd += chunk;
+                done += chunk;
+            }
+            return done;
+        }
+
+        /// <summary>
+        /// Makes sure the count bytes at the position are in the buffer, filling it from the
+        /// sector that holds the position.
+        /// </summary>
+        protected virtual void ReadBlock(int count)
+        {
+            if (Cd >= Ce && Cd + count <= Ce + CF)
+            {
+                return;
+            }
+            long start = sectorSize > 0 ? Cd / sectorSize * sectorSize : Cd;
+            Ce = long.MaxValue;
+            int error = client == null ? 0 : client.Read(start, CH, CF);
+            if (error != 0)
+            {
+                EndianConverter.Log(Messages.CannotOpenDevice() + path + Messages.ErrorSeparator() + SystemInterop.GetLocalizedText(error));
+                Array.Clear(CH, 0, CF);
+            }
+            Ce = start;
+        }
+
+        public int SectorSize()
+        {
+            return sectorSize;
+        }
+
+        public void SetSectorSize(int size)
+        {
+            sectorSize = size;
+        }
+
+        public long GetLength()
+        {
+            return length;
+        }
+
+        public void SetLength(long size)
+        {
+            length = size;
+        }
+
+        public long SectorCount()
+        {
+            return sectorCount;
+        }
+
+        public void SetSectorCount(long count)
+        {
+            sectorCount = count;
+        }
+
+        /// <summary>The kind of image, or a device's maker and model.</summary>
+        public string FormatName()
+        {
+            return formatName;
+        }
+
+        public void SetFormatName(string name)
+        {
+            formatName = name;
+        }
+
+        public string GetDescription()
+        {
+            return description;
+        }
+
+        public void SetDescription(string text)
+        {
+            description = text;
+        }
+
+        /// <summary>The kind of medium (fixed, removable, ...), a key for the localizer.</summary>
+        public string E()
+        {
+            return mediaType;
+        }
+
+        /// <summary>The system's name for the device, which matches it to its volumes.</summary>
+        public string e()
+        {
+            return path;
+        }
+
+        public string h()
+        {
+            return path;
+        }
+
+        /// <summary>The device discards deleted blocks (TRIM).</summary>
+        public bool M()
+        {
+            return trimEnabled;
+        }
+
+        /// <summary>The device has a seek penalty, so it is not a solid-state disk.</summary>
+        public bool l()
+        {
+            return seekPenalty;
+        }
+    }
+}

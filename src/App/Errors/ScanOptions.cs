@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Management;
+using Framework;
+using Imaging;
+
+namespace App.Errors
+{
+    /// <summary>
+    /// Finds the machine's disks, and on Windows which drive letters each one holds.
+    /// </summary>
+    public static class ScanOptions
+    {
+        /// <summary>A disk was found that this user may not read.</summary>
+        public static bool bx;
+
+        /// <summary>The machine's disks that can be opened; the others are skipped.</summary>
+        public static List<DiskReader> A()
+        {
+            List<DiskReader> disks = new List<DiskReader>();
+            bx = false;
+            List<string> paths = new List<string>();
+            if (EndianConverter.IsWindows)
+            {
+                for (int i = 0; i < 64; i++)
+                {
+                    paths.Add(@"\\.\PhysicalDrive" + i);
+                }
+            }
+            else if (Directory.Exists("/sys/block"))
+            {
+                foreach (string entry in Directory.GetDirectories("/sys/block"))
+                {
+                    // A block device with no medium (an unused loop device, say) has size 0.
+                    string device = "/dev/" + Path.GetFileName(entry);
+                    if (File.Exists(device) && File.ReadAllText(Path.Combine(entry, "size")).Trim() != "0")
+                    {
+                        paths.Add(device);
+                    }
+                }
+            }
+            paths.Sort(StringComparer.Ordinal);
+            foreach (string path in paths)
+            {
+                try
+                {
+                    DiskReader disk = new DiskReader(null, path, null);
+                    if (disk.GetLength() > 0)
+                    {
+                        disks.Add(disk);
+                    }
+                }
+                catch (Exception e)
+                {
+                    if (e is UnauthorizedAccessException || e.Message.Contains(SystemInterop.GetLocalizedText(13)))
+                    {
+                        bx = true;
+                    }
+                    EndianConverter.Log(path + Messages.ErrorSeparator() + e.Message);
+                }
+            }
+            return disks;
+        }
+
+        /// <summary>For each physical disk (by its device name), the drives on it (Windows).</summary>
+        public static Dictionary<string, List<string>> A(List<DriveInfo> drives)
+        {
+            Dictionary<string, List<string>> result = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+            foreach (DriveInfo drive in drives)
+            {
+                string letter = drive.Name.Replace(Messages.bL(), Messages.aC());
+                try
+                {
+                    foreach (string disk in DisksOf(drive.Name.TrimEnd('\\')))
+                    {
+                        if (!result.ContainsKey(disk))
+                        {
+                            result[disk] = new List<string>();
+                        }
+                        result[disk].Add(letter);
+                    }
+                }
+                catch (Exception e)
+                {
+                    EndianConverter.Log(letter + Messages.ErrorSeparator() + e.Message);
+                }
+            }
+            return result;
+        }
+
+        /// <summary>The size of each drive that is ready, by drive name.</summary>
+        public static Dictionary<string, long> a(List<DriveInfo> drives)
+        {
+            Dictionary<string, long> result = new Dictionary<string, long>();
+            foreach (DriveInfo drive in drives)
+            {
+                try
+                {
+                    if (drive.IsReady)
+                    {
+                        result[drive.Name.Replace(Messages.bL(), Messages.aC())] = drive.TotalSize;
+                    }
+                }
+                catch (Exception e)
+                {
+                    EndianConverter.Log(drive.Name + Messages.ErrorSeparator() + e.Message);
+                }
+            }
+            return result;
+        }
+
+        private static IEnumerable<string> DisksOf(string letter)
+        {
+            using var partitions = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_LogicalDisk.DeviceID='" + letter + "'} WHERE AssocClass=Win32_LogicalDiskToPartition");
+            foreach (ManagementBaseObject partition in partitions.Get())
+            {
+                using var disks = new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + partition["DeviceID"] + "'} WHERE AssocClass=Win32_DiskDriveToDiskPartition");
+                foreach (ManagementBaseObject disk in disks.Get())
+                {
+                    yield return (string)disk["DeviceID"];
+                }
+            }
+        }
+    }
+}
