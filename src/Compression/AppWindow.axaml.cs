@@ -1,6 +1,7 @@
 using App.Errors;
 using Avalonia.Controls;
 using Imaging;
+using ViewModels;
 
 namespace Compression
 {
@@ -15,7 +16,7 @@ namespace Compression
         public AppWindow()
         {
             InitializeComponent();
-            Title = AppSettings.BasePath;
+            UpdateLicenseState();
             pageHost.Content = diskPage;
         }
 
@@ -40,6 +41,27 @@ namespace Compression
         /// <summary>About.</summary>
         public void e()
         {
+            new MainWindow().ShowDialog(this);
+        }
+
+        /// <summary>
+        /// Shows the licence state in the title: the registered name where About shows it, the
+        /// unregistered text when there is no licence.
+        /// </summary>
+        public void UpdateLicenseState()
+        {
+            if (!LicenseViewModel.IsLicensed)
+            {
+                Title = AppSettings.BasePath + " - " + Localizer.Translate(Framework.Messages.UnregisteredText());
+            }
+            else if (EndianConverter.ShowRegistrationInfo && LicenseViewModel.LicenseId.Length > 0)
+            {
+                Title = AppSettings.BasePath + " - " + string.Format(Localizer.Translate(Framework.Messages.RegisteredToFormat()), LicenseViewModel.LicenseId, LicenseViewModel.LicenseHolder);
+            }
+            else
+            {
+                Title = AppSettings.BasePath;
+            }
         }
     }
 }

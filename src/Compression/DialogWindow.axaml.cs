@@ -43,19 +43,19 @@ public partial class DialogWindow : Window
     private void OnOkTapped(object e, TappedEventArgs f)
     {
         EnteredText = AnswerBox.Text;
-        Close(MessageDialog.DialogResult.ahv);
+        Close(MessageDialog.DialogResult.Yes);
     }
 
     private void OnContinueTapped(object e, TappedEventArgs f) => 
-        Close(MessageDialog.DialogResult.ahV);
+        Close(MessageDialog.DialogResult.None);
 
     private void OnCloseTapped(object e, TappedEventArgs f) => 
-        Close(MessageDialog.DialogResult.ahW);
+        Close(MessageDialog.DialogResult.Cancel);
 
     private void OnLinkTapped(
         object sender,
         TappedEventArgs e)
     {
-        EndianConverter.b(((TextBlock)sender).Tag as string);
+        EndianConverter.OpenUrl(((TextBlock)sender).Tag as string);
     }
 }

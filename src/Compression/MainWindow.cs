@@ -60,7 +60,7 @@ namespace Compression
 
       var logo = new Image
       {
-        Source = new Bitmap(AssetLoader.Open(new Uri(Framework.Messages.LogoPath(), UriKind.RelativeOrAbsolute), new Uri(Framework.Messages.LayoutBaseUri()))),
+        Source = DiskDigger.App.LoadBitmap(Framework.Messages.LogoPath()),
         Width = 120,
         Height = 120,
         Margin = new Thickness(16, 16, 16, 16),
@@ -73,12 +73,12 @@ namespace Compression
       header.Children.Add(info);
 
       var nameText = new TextBlock { FontSize = 24, FontWeight = FontWeight.Bold };
-      nameText.Bind(TextBlock.TextProperty, new Binding("ProductName"));
+      nameText.Text = viewModel.GetProductName();
       nameText.Bind(TextBlock.ForegroundProperty, nameText.GetResourceObservable(Framework.Messages.AccentBrushKey()));
       info.Children.Add(nameText);
 
       var productVersionText = new TextBlock { FontSize = 14, Margin = new Thickness(0, 8, 0, 0) };
-      productVersionText.Bind(TextBlock.TextProperty, new Binding("Version"));
+      productVersionText.Text = viewModel.GetVersion();
       info.Children.Add(productVersionText);
 
       var descriptionText = new TextBlock
@@ -91,7 +91,7 @@ namespace Compression
       info.Children.Add(descriptionText);
 
       var copyrightText = new TextBlock { FontSize = 14, Margin = new Thickness(0, 8, 0, 0), TextWrapping = TextWrapping.Wrap };
-      copyrightText.Bind(TextBlock.TextProperty, new Binding("Copyright"));
+      copyrightText.Text = viewModel.GetCopyright();
       info.Children.Add(copyrightText);
 
       checkUpdateButton = new Button
@@ -224,7 +224,9 @@ namespace Compression
       Cursor = new Cursor(StandardCursorType.Wait);
       try
       {
-        var res = await new HttpClient().GetAsync(Framework.Messages.LatestVersionUrl());
+        // SECURITY_LATEST_VERSION_URL, when set, replaces the hidden address (tests point it at a
+        // loopback server).
+        var res = await new HttpClient().GetAsync(Environment.GetEnvironmentVariable("SECURITY_LATEST_VERSION_URL") ?? Framework.Messages.LatestVersionUrl());
         // A non-200 status throws, so the catch below shows the reason phrase in an error dialog.
         if(res.StatusCode!=HttpStatusCode.OK)throw new Exception(Framework.Messages.UpdateCheckFailed()+res.ReasonPhrase);
         var txt=await res.Content.ReadAsStringAsync();

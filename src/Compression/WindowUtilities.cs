@@ -12,12 +12,12 @@ namespace Compression
 
         /// <summary>
         /// Clears only the minimize and maximize bits of the window style. It returns without
-        /// change when no handle is given or EndianConverter.cW is false, and it ignores any error
-        /// from the style calls.
+        /// change when no handle is given or EndianConverter.IsWindows is false, and it ignores any
+        /// error from the style calls.
         /// </summary>
         public static void RemoveMinMaxBoxes(nint? handle)
         {
-            if (!handle.HasValue || !EndianConverter.cW)
+            if (!handle.HasValue || !EndianConverter.IsWindows)
             {
                 return;
             }

@@ -6,6 +6,8 @@ namespace Framework
 {
     public static class Messages
     {
+        public static string AboutTitle() => nameof(AboutTitle);
+        public static string AccentBrushKey() => nameof(AccentBrushKey);
         public static string B() => nameof(B);
         public static string BQ() => nameof(BQ);
         public static string CT() => nameof(CT);
@@ -15,8 +17,11 @@ namespace Framework
         public static string CY() => nameof(CY);
         public static string CZ() => nameof(CZ);
         public static string CannotOpenDevice() => nameof(CannotOpenDevice);
+        public static string Ce() => nameof(Ce);
         public static string Cf() => nameof(Cf);
         public static string Cg() => nameof(Cg);
+        public static string CheckForUpdatesText() => nameof(CheckForUpdatesText);
+        public static string CloseText() => nameof(CloseText);
         public static string CommandLineModeArgument() => nameof(CommandLineModeArgument);
         public static string Cs() => nameof(Cs);
         public static string Ct() => nameof(Ct);
@@ -34,6 +39,10 @@ namespace Framework
         public static string DebugArgument() => nameof(DebugArgument);
         public static string DefaultCaption() => nameof(DefaultCaption);
         public static string DefaultSectorCount() => nameof(DefaultSectorCount);
+        public static string DeregisterBrushKey() => nameof(DeregisterBrushKey);
+        public static string DeregisterButtonText() => nameof(DeregisterButtonText);
+        public static string DeregisterConfirmMessage() => nameof(DeregisterConfirmMessage);
+        public static string DescriptionText() => nameof(DescriptionText);
         public static string DetectingDiskSize() => nameof(DetectingDiskSize);
         public static string DeviceModelLog() => nameof(DeviceModelLog);
         public static string DeviceSubPath() => nameof(DeviceSubPath);
@@ -47,8 +56,11 @@ namespace Framework
         public static string HelperPlistName() => nameof(HelperPlistName);
         public static string HiddenStatusText() => nameof(HiddenStatusText);
         public static string InvalidSectorSize() => nameof(InvalidSectorSize);
+        public static string LatestVersionUrl() => nameof(LatestVersionUrl);
+        public static string LicenseButtonText() => nameof(LicenseButtonText);
         public static string LocaleArgument() => nameof(LocaleArgument);
         public static string LogSuffix() => nameof(LogSuffix);
+        public static string LogoPath() => nameof(LogoPath);
         public static string MX() => nameof(MX);
         public static string ModelFile() => nameof(ModelFile);
         public static string Mw() => nameof(Mw);
@@ -57,6 +69,7 @@ namespace Framework
         public static string NX() => nameof(NX);
         public static string NY() => nameof(NY);
         public static string NZ() => nameof(NZ);
+        public static string NewVersionMessage() => nameof(NewVersionMessage);
         public static string Nm() => nameof(Nm);
         public static string Nw() => nameof(Nw);
         public static string Nx() => nameof(Nx);
@@ -74,6 +87,7 @@ namespace Framework
         public static string R() => nameof(R);
         public static string ReadTimeoutPrefix() => nameof(ReadTimeoutPrefix);
         public static string ReadTimeoutSuffix() => nameof(ReadTimeoutSuffix);
+        public static string RegisteredToFormat() => nameof(RegisteredToFormat);
         public static string RemovableMedia() => nameof(RemovableMedia);
         public static string SectorSizeFound() => nameof(SectorSizeFound);
         public static string SeekFallback() => nameof(SeekFallback);
@@ -81,13 +95,18 @@ namespace Framework
         public static string SerialFile() => nameof(SerialFile);
         public static string SerialLog() => nameof(SerialLog);
         public static string Space() => " ";
+        public static string SupportUrl() => nameof(SupportUrl);
         public static string SysBlockPath() => nameof(SysBlockPath);
         public static string SysfsError() => nameof(SysfsError);
         public static string UnhandledExceptionLogPrefix() => nameof(UnhandledExceptionLogPrefix);
         public static string UnknownMedia() => nameof(UnknownMedia);
+        public static string UnregisteredText() => nameof(UnregisteredText);
+        public static string UpToDateMessage() => nameof(UpToDateMessage);
+        public static string UpdateCheckFailed() => nameof(UpdateCheckFailed);
         public static string VendorFile() => nameof(VendorFile);
         public static string VersionArgument() => nameof(VersionArgument);
         public static string VisibleStatusText() => nameof(VisibleStatusText);
+        public static string WebsiteUrl() => nameof(WebsiteUrl);
         public static string WwidFile() => nameof(WwidFile);
         public static string aAR() => nameof(aAR);
         public static string aC() => nameof(aC);
@@ -131,16 +150,28 @@ namespace Framework
         public static string aGt() => nameof(aGt);
         public static string aGu() => nameof(aGu);
         public static string aGv() => nameof(aGv);
+        public static string aL() => nameof(aL);
+        public static string aND() => nameof(aND);
         public static string ae() => nameof(ae);
         public static string af() => nameof(af);
         public static string ag() => nameof(ag);
+        public static string agP() => nameof(agP);
+        public static string agQ() => nameof(agQ);
+        public static string agR() => nameof(agR);
+        public static string agS() => nameof(agS);
+        public static string agU() => nameof(agU);
         public static string agV() => nameof(agV);
         public static string agW() => nameof(agW);
         public static string agX() => nameof(agX);
+        public static string agp() => nameof(agp);
+        public static string agq() => nameof(agq);
+        public static string agr() => nameof(agr);
+        public static string agt() => nameof(agt);
         public static string agu() => nameof(agu);
         public static string agv() => nameof(agv);
         public static string agw() => nameof(agw);
         public static string agx() => nameof(agx);
+        public static string anl() => nameof(anl);
         public static string bE() => nameof(bE);
         public static string bL() => nameof(bL);
         public static string bN() => nameof(bN);
@@ -165,6 +196,7 @@ namespace Framework
         public static string fr() => nameof(fr);
         public static string fs() => nameof(fs);
         public static string hq() => nameof(hq);
+        public static string lV() => nameof(lV);
         public static string nN() => nameof(nN);
         public static string nO() => nameof(nO);
         public static string nP() => nameof(nP);

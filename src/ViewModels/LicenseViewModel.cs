@@ -51,7 +51,7 @@ public class LicenseViewModel : ViewModelBase
     private void StartCountdown()
     {
         m_countdownValue = 5;
-        StatusText = Localizer.A(Messages.agQ()) + Messages.q() + m_countdownValue + Messages.R();
+        StatusText = Localizer.Translate(Messages.agQ()) + Messages.q() + m_countdownValue + Messages.R();
         IsExpired = false;
 
         m_timer = new DispatcherTimer
@@ -68,12 +68,12 @@ public class LicenseViewModel : ViewModelBase
 
         if (m_countdownValue > 0)
         {
-            StatusText = Localizer.A(Messages.agQ()) + Messages.q() + m_countdownValue + Messages.R();
+            StatusText = Localizer.Translate(Messages.agQ()) + Messages.q() + m_countdownValue + Messages.R();
         }
         else
         {
             m_timer?.Stop();
-            StatusText = Localizer.A(Messages.agQ());
+            StatusText = Localizer.Translate(Messages.agQ());
             IsExpired = true;
         }
     }
@@ -104,14 +104,14 @@ public class LicenseViewModel : ViewModelBase
                 {
                     if (Dispatcher.UIThread.CheckAccess())
                     {
-                        var w = new MessageDialog(Localizer.A(Messages.aND()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok);
+                        var w = new MessageDialog(Localizer.Translate(Messages.aND()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok);
                         await w.ShowDialog(e);
                     }
                     else
                     {
                         Dispatcher.UIThread.Invoke<Task>(async () =>
                         {
-                            var w = new MessageDialog(Localizer.A(Messages.aND()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok);
+                            var w = new MessageDialog(Localizer.Translate(Messages.aND()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok);
                             await w.ShowDialog(e);
                         }).Wait();
                     }
@@ -166,7 +166,7 @@ public class LicenseViewModel : ViewModelBase
 
     public static void ResetRegistration()
     {
-        if (!EndianConverter.cW) return;
+        if (!EndianConverter.IsWindows) return;
 
         try
         {
@@ -214,10 +214,10 @@ public class LicenseViewModel : ViewModelBase
                     if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop
                         && desktop.MainWindow is AppWindow mainWindow)
                     {
-                        mainWindow.d();
-                        var result = await new MessageDialog(Localizer.A(Messages.anl()), AppSettings.BasePath, MessageDialog.DialogIconKind.Error, MessageDialog.DialogButtons.OkCancel).ShowDialog<MessageDialog.DialogResult>(mainWindow);
+                        mainWindow.UpdateLicenseState();
+                        var result = await new MessageDialog(Localizer.Translate(Messages.anl()), AppSettings.BasePath, MessageDialog.DialogIconKind.Error, MessageDialog.DialogButtons.OkCancel).ShowDialog<MessageDialog.DialogResult>(mainWindow);
                         if (result != MessageDialog.DialogResult.None)
-                            EndianConverter.b(Messages.lV());
+                            EndianConverter.OpenUrl(Messages.lV());
                     }
                 }).Wait();
             }
@@ -234,7 +234,7 @@ public class LicenseViewModel : ViewModelBase
 
     private static bool LoadSerial()
     {
-        if (!EndianConverter.cW)
+        if (!EndianConverter.IsWindows)
         {
             IsLicensed = true;
             return true;
