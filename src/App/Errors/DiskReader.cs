@@ -12,7 +12,7 @@ namespace App.Errors
     /// read buffer, and the back end (ClientBase) that fills it. Image readers derive from it and
     /// fill the buffer themselves.
     /// </summary>
-    public class DiskReader
+    public partial class DiskReader
     {
         /// <summary>Hidden disks are listed too (page 1 option).</summary>
         public static bool Co;
