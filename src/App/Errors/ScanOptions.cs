@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Management;
+using FileFormats;
 using Framework;
 using Imaging;
 
@@ -15,11 +16,45 @@ namespace App.Errors
         /// <summary>A disk was found that this user may not read.</summary>
         public static bool bx;
 
-        /// <summary>The machine's disks that can be opened; the others are skipped.</summary>
+        /// <summary>
+        /// The machine's disks that can be opened; the others are skipped. On macOS they are the
+        /// helper daemon's, each read through its own DaemonClient.
+        /// </summary>
         public static List<DiskReader> A()
         {
             List<DiskReader> disks = new List<DiskReader>();
             bx = false;
+            if (EndianConverter.cw)
+            {
+                // On macOS the disks are read through the helper daemon, which lists them.
+                foreach (ItemInfo item in DaemonClient.FetchItems())
+                {
+                    DaemonClient client = new DaemonClient();
+                    try
+                    {
+                        DiskInfo info = client.GetDiskInfo(item.CV, item.CW > 0 ? item.CW : 512);
+                        DiskReader disk = new DiskReader(client, item.CV, info.SectorSize, item.Cv);
+                        disk.SetFormatName(item.CX);
+                        if (disk.GetLength() > 0)
+                        {
+                            disks.Add(disk);
+                            continue;
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        // The daemon lists a disk it may not open (EPERM, EACCES).
+                        if (e is ProtocolException refused && (refused.Status == 1 || refused.Status == 13))
+                        {
+                            bx = true;
+                        }
+                        EndianConverter.Log(item.CV + Messages.ErrorSeparator() + e.Message);
+                    }
+                    client.Dispose();
+                }
+                return disks;
+            }
+
             List<string> paths = new List<string>();
             if (EndianConverter.IsWindows)
             {
