@@ -22,7 +22,7 @@ namespace FileFormats {
 		}
 		~BufferedFileReader() { this.CloseStream(); }
 
-		public override void CloseStream() { EndianConverter.A(DataStream); }
+		public override void CloseStream() { EndianConverter.DisposeQuietly(DataStream); }
 
 		protected override bool OpenFile() {
 			this.CloseStream();
@@ -39,17 +39,17 @@ namespace FileFormats {
 				if(errorCount!=lastResetErrorCount) {
 					this.OnBufferReset(); lastResetErrorCount=errorCount;
 				}
-				long start=this.B(CF);
+				long start=this.BufferStartFor(CF);
 				//the last read is likely a partial one
-				if(start+CF>G()) start=G()-CF;
+				if(start+CF>GetLength()) start=GetLength()-CF;
 				// Rounds down: with 512-byte sectors, start 1300 becomes 1024.
 				start=start/sectorSize*sectorSize;	//align to sector
-				// Start can be negative when G() is smaller than CF.
+				// Start can be negative when GetLength() is smaller than CF.
 				if(start<0)		start=0;
 				Ce=0x0FFFFFFFFFFFFFFF;
 				long sector=start/sectorSize;
 				//bytes left to read
-				int remaining=(int)System.Math.Min((long)CF, G()-start);
+				int remaining=(int)System.Math.Min((long)CF, GetLength()-start);
 				//bytes read
 				int position=0;
 				while(remaining>0) {
@@ -81,7 +81,7 @@ namespace FileFormats {
 		protected virtual void OnBufferReset() { }
 		protected void LogWarning(string p) {
 			// Every warning is counted; only the first 100 are logged.
-			if(warningCount++<100) EndianConverter.D(this.GetType().Name+Framework.Messages.BQ()+p);
+			if(warningCount++<100) EndianConverter.Log(this.GetType().Name+Framework.Messages.BQ()+p);
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using App.Views;
 using FileFormats;
 using Framework;
 using Imaging;
@@ -74,11 +75,45 @@ namespace App.Errors
         }
 
         /// <summary>
-        /// Opens an image file. The sector size is the one typed, or inferred from the name.
+        /// Opens an image file. The sector size is the one typed, or inferred from the name. The
+        /// name's extension chooses the reader, whose own header check then accepts the file or
+        /// throws; any other file is a raw image. A VHD that its reader rejects is a fixed one:
+        /// raw sectors followed by a footer.
         /// </summary>
         public static DiskReader A(string path, int sectorSize, bool fromUser, bool sectorSizeTyped)
         {
-            return new VolumeSource(path, sectorSize);
+            string extension = Path.GetExtension(path).ToLowerInvariant();
+            // Evidence segments are numbered: .E01, .E02, ... (.L01 for logical evidence).
+            if (extension.Length == 4 && (extension[1] == 'e' || extension[1] == 'l') && char.IsAsciiDigit(extension[2]) && char.IsAsciiDigit(extension[3]))
+            {
+                return new BlockCache(path, sectorSize);
+            }
+            switch (extension)
+            {
+                case ".vhd":
+                    try
+                    {
+                        return new ClusterMappedStream(path, sectorSize);
+                    }
+                    catch (ApplicationException e)
+                    {
+                        EndianConverter.Log(path + Messages.ErrorSeparator() + e.Message);
+                        return new VolumeSource(path, sectorSize);
+                    }
+                case ".vhdx":
+                    return new GuidImageStream(path, sectorSize, sectorSizeTyped);
+                case ".vmdk":
+                    return new DeflateImageStream(path, sectorSize);
+                case ".vdi":
+                    return new PackedReader(path, sectorSize);
+                case ".qcow2":
+                case ".qcow":
+                    return new PackedArchive(path, sectorSize);
+                case ".tap":
+                    return new ArchiveReader(path, sectorSize);
+                default:
+                    return new VolumeSource(path, sectorSize);
+            }
         }
 
         /// <summary>Opens the disk for reading; throws with the system's reason when it can't.</summary>
@@ -136,11 +171,31 @@ namespace App.Errors
             {
                 int chunk = Math.Min(count - done, step);
                 ReadBlock(chunk);
-                Array.Copy(CH, Cd - Ce, buffer, offset + done, chunk);
+                long at = Cd - Ce;
+                if (at < 0 || at >= CF)
+                {
+                    // An image reader's buffer stops at the end of its disk.
+                    Array.Clear(buffer, offset + done, chunk);
+                }
+                else
+                {
+                    // A reader that aligns the buffer to its own, larger sectors may hold fewer.
+                    chunk = (int)Math.Min(chunk, CF - at);
+                    Array.Copy(CH, at, buffer, offset + done, chunk);
+                }
                 Cd += chunk;
                 done += chunk;
             }
             return done;
+        }
+
+        /// <summary>
+        /// Where a buffer of size bytes that is to hold the position starts, before it is aligned
+        /// to a sector: at the position, so that the bytes read next are buffered too.
+        /// </summary>
+        protected long BufferStartFor(int size)
+        {
+            return Cd;
         }
 
         /// <summary>
@@ -153,7 +208,8 @@ namespace App.Errors
             {
                 return;
             }
-            long start = sectorSize > 0 ? Cd / sectorSize * sectorSize : Cd;
+            long start = BufferStartFor(CF);
+            start = sectorSize > 0 ? start / sectorSize * sectorSize : start;
             Ce = long.MaxValue;
             int error = client == null ? 0 : client.Read(start, CH, CF);
             if (error != 0)

@@ -57,10 +57,10 @@ namespace App.Views
 			var lastRun = runs[runs.Length - 1];
 			// Virtual size is the end of the last run, because runs are placed contiguously
 			// starting at zero.
-			base.a(lastRun.start + lastRun.GetSpan());
-			base.A(G() / f());
-			((DiskReader)this).A(Messages.alk());
-			C(Messages.alL() + GetBlockCount() + Messages.all() + RecordError() + Messages.alM() + EndianConverter.A(G()) + Messages.alm());
+			base.SetLength(lastRun.start + lastRun.GetSpan());
+			base.SetSectorCount(GetLength() / SectorSize());
+			((DiskReader)this).SetFormatName(Messages.alk());
+			SetDescription(Messages.alL() + GetBlockCount() + Messages.all() + RecordError() + Messages.alM() + EndianConverter.A(GetLength()) + Messages.alm());
 		}
 
 		private readonly byte[] cache;
@@ -221,7 +221,7 @@ namespace App.Views
 				}
 				if (status == ScanResult.Invalid)
 				{
-					EndianConverter.D(Messages.alN() + pos + Messages.aLH());
+					EndianConverter.Log(Messages.alN() + pos + Messages.aLH());
 					break;
 				}
 				if (status == ScanResult.Zero)
@@ -276,7 +276,7 @@ namespace App.Views
 
 			if (result.Count >= 4194304)
 			{
-				EndianConverter.D(Messages.aln() + 4194304 + Messages.alO());
+				EndianConverter.Log(Messages.aln() + 4194304 + Messages.alO());
 			}
 
 			// The last run is still open when the loop ends and must be flushed here.
@@ -308,26 +308,26 @@ namespace App.Views
 					return false;
 				}
 			}
-			value = EndianConverter.a(BitConverter.ToUInt32(cache, (int)(offset - cacheOffset)));
+			value = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(cache, (int)(offset - cacheOffset)));
 			return true;
 		}
 
-		protected override void A(int count)
+		protected override void ReadBlock(int count)
 		{
 			if (Cd < Ce || Cd + count > Ce + CF)
 			{
-				// The window start is rounded down to a multiple of f(), then kept between zero
-				// and G() - CF. When G() is below CF, the final clamp to zero wins.
-				Ce = B(CF);
-				Ce /= f();
-				Ce *= f();
+				// The window start is rounded down to a multiple of SectorSize(), then kept between zero
+				// and GetLength() - CF. When GetLength() is below CF, the final clamp to zero wins.
+				Ce = BufferStartFor(CF);
+				Ce /= SectorSize();
+				Ce *= SectorSize();
 				if (Ce < 0)
 				{
 					Ce = 0;
 				}
-				else if (Ce + CF > G())
+				else if (Ce + CF > GetLength())
 				{
-					Ce = G() - CF;
+					Ce = GetLength() - CF;
 				}
 				if (Ce < 0)
 				{

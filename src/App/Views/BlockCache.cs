@@ -62,6 +62,52 @@ public class BlockCache : BufferedFileReader
   }
 
   /// <summary>
+  /// Opens the segment set the file belongs to: the segments are found by name (the file's own
+  /// name for its number, the others labelled from its extension's letter), and the first
+  /// segment that describes the media gives the chunk and sector sizes.
+  /// </summary>
+  public BlockCache(string path, int sectorSize) : base(path, sectorSize)
+  {
+    cacheIndex = new();
+    recentEntries = new();
+    failedChunks = new();
+    sections = new();
+    var segmentNumber = SectionReader.DetectFormat(DataStream);
+    if (segmentNumber == 0) throw new ApplicationException(Messages.QV());
+    var record = new NameRecord { Value = path };
+    var rule = new NameRule
+    {
+      Id = segmentNumber,
+      Letter = ResolveLetter(Path.GetExtension(path).TrimStart('.'), segmentNumber),
+      Prefix = Path.Combine(Path.GetDirectoryName(path) ?? Messages.Empty(), Path.GetFileNameWithoutExtension(path))
+    };
+    var firstChunk = 0;
+    for (var number = 1; ; number++)
+    {
+      var name = FormatName(number, ref record, ref rule);
+      if (name == null) break;
+      var section = OpenSection(name, number, firstChunk);
+      // Segments before the opened one may be absent; the first gap after it ends the set.
+      if (section == null)
+      {
+        if (number < segmentNumber) continue;
+        break;
+      }
+      sections.Add(section);
+      firstChunk = section.StartIndex() + 1;
+    }
+    var media = sections.Find(section => section.ThirdCount() > 0 && section.FourthCount() > 0);
+    if (media == null || firstChunk == 0) throw new ApplicationException(Messages.QV());
+    SetSectorSize(media.FourthCount());
+    sectorsPerChunk = media.ThirdCount();
+    chunkCount = firstChunk;
+    SetLength(media.Offset() > 0 ? media.Offset() * SectorSize() : (long)chunkCount * sectorsPerChunk * SectorSize());
+    SetSectorCount(GetLength() / SectorSize());
+    // Enough chunks to fill the read buffer twice over.
+    capacity = Math.Max(2, 2 * CF / (sectorsPerChunk * SectorSize()) + 1);
+  }
+
+  /// <summary>
   /// A missing file or any failure in the constructor yields null, so callers must skip null
   /// sections.
   /// </summary>
@@ -71,12 +117,12 @@ public class BlockCache : BufferedFileReader
     try { return new(path, segmentNumber, firstChunk); }
     catch (Exception ex)
     {
-      EndianConverter.D(Messages.alE() + path + Messages.ale() + segmentNumber.ToString() + Messages.BQ() + ex.Message);
+      EndianConverter.Log(Messages.alE() + path + Messages.ale() + segmentNumber.ToString() + Messages.BQ() + ex.Message);
       return null;
     }
   }
 
-  protected override void ReadBlock(int block) => FillBuffer(block, f(), CopyBlock);
+  protected override void ReadBlock(int block) => FillBuffer(block, SectorSize(), CopyBlock);
 
   protected override void OnBufferReset()
   {
@@ -95,7 +141,7 @@ public class BlockCache : BufferedFileReader
     var chunk = (int)(sector / sectorsPerChunk);
     if (chunk >= chunkCount) throw new ApplicationException(Messages.alF());
     var data = GetBlock(chunk);
-    var start = (int)(sector % sectorsPerChunk) * f();
+    var start = (int)(sector % sectorsPerChunk) * SectorSize();
     Array.Copy(data, start, target, targetOffset, count);
   }
 
@@ -122,7 +168,7 @@ public class BlockCache : BufferedFileReader
       data = oldest.Value.GetData();
       Array.Clear(data);
     }
-    else data = new byte[sectorsPerChunk * f()];
+    else data = new byte[sectorsPerChunk * SectorSize()];
     // TotalCount() holds a section's first chunk and StartIndex() its last, so this tests an
     // inclusive range. If no section matches, data stays all zeros.
     foreach (var section in sections)
@@ -254,13 +300,13 @@ public class BlockCache : BufferedFileReader
       try { ReadSections(segmentNumber); }
       catch
       {
-        EndianConverter.A(stream);
+        EndianConverter.DisposeQuietly(stream);
         throw;
       }
       SetStartIndex(firstChunk + EntryCount() - 1);
     }
 
-    ~SectionReader() => EndianConverter.A(stream);
+    ~SectionReader() => EndianConverter.DisposeQuietly(stream);
 
     public static int DetectFormat(Stream source)
     {
@@ -272,7 +318,7 @@ public class BlockCache : BufferedFileReader
       // number. A segment number of 0 therefore never matches.
       return source.ReadAtLeast(head, head.Length, false) < head.Length || (head[0] != 69
         && head[0] != 76 || !head.AsSpan(1, Signature.Length).SequenceEqual(Signature)
-        || head[8] != 1 || EndianConverter.a(BitConverter.ToUInt16(head, 11)) != 0) ? 0 : EndianConverter.a(BitConverter.ToUInt16(head, 9));
+        || head[8] != 1 || EndianConverter.FromLittleEndian(BitConverter.ToUInt16(head, 11)) != 0) ? 0 : EndianConverter.FromLittleEndian(BitConverter.ToUInt16(head, 9));
     }
 
     private void ReadSections(int segmentNumber)
@@ -289,14 +335,14 @@ public class BlockCache : BufferedFileReader
         stream.Seek(position, SeekOrigin.Begin);
         stream.ReadExactly(buffer, 0, 76);
         var index = 0;
-        var type = EndianConverter.d(Encoding.ASCII.GetString(buffer, index, 16));
+        var type = EndianConverter.CleanText(Encoding.ASCII.GetString(buffer, index, 16));
         index += 16;
-        var nextOffset = EndianConverter.a(BitConverter.ToUInt64(buffer, index));
+        var nextOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt64(buffer, index));
         index += 8;
-        var size = EndianConverter.a(BitConverter.ToUInt64(buffer, index));
+        var size = EndianConverter.FromLittleEndian(BitConverter.ToUInt64(buffer, index));
         index += 8;
         index += 40;
-        EndianConverter.a(BitConverter.ToUInt32(buffer, index));
+        EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, index));
         index += 4;
         if (type.Equals(Messages.Qv()) || type.Equals(Messages.aNz()) || size == 0) break;
         if (size < 76) throw new ApplicationException(Messages.QV());
@@ -330,11 +376,11 @@ public class BlockCache : BufferedFileReader
             if (read >= 20)
             {
               index = 4;
-              SetSecondCount((int)EndianConverter.a(BitConverter.ToUInt32(buffer, index)));
+              SetSecondCount((int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, index)));
               index += 4;
-              SetThirdCount((int)EndianConverter.a(BitConverter.ToUInt32(buffer, index)));
+              SetThirdCount((int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, index)));
               index += 4;
-              SetFourthCount((int)EndianConverter.a(BitConverter.ToUInt32(buffer, index)));
+              SetFourthCount((int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, index)));
               index += 4;
               SetOffset(ReadSize(buffer, index, read));
               SetRaw(!type.Equals(Messages.oy()));
@@ -351,8 +397,8 @@ public class BlockCache : BufferedFileReader
     {
       if (length < 24) return;
       stream.ReadExactly(buffer, 0, 24);
-      long count = EndianConverter.a(BitConverter.ToUInt32(buffer, 0));
-      var baseOffset = (long)EndianConverter.a(BitConverter.ToUInt64(buffer, 8));
+      long count = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, 0));
+      var baseOffset = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(buffer, 8));
       // The count is capped at what the data holds; 424 bytes leave room for (424 - 24) / 4 = 100
       // entries.
       count = Math.Min(count, (length - 24) / 4);
@@ -366,7 +412,7 @@ public class BlockCache : BufferedFileReader
         // Batches of at most 16384 entries fit the 65536-byte buffer.
         var batch = Math.Min(offsets.Length - filled, buffer.Length / 4);
         stream.ReadExactly(buffer, 0, batch * 4);
-        for (var i = 0; i < batch; i++) offsets[filled++] = EndianConverter.a(BitConverter.ToUInt32(buffer, i * 4));
+        for (var i = 0; i < batch; i++) offsets[filled++] = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, i * 4));
       }
       // When the stored base lies outside the file, offsets are taken as relative to dataStart if
       // the first entry is below 512, and as absolute otherwise.
@@ -382,8 +428,8 @@ public class BlockCache : BufferedFileReader
     private static long ReadSize(byte[] data, int index, long length)
     {
       if (length >= 1052)
-        return (long)Math.Min(EndianConverter.a(BitConverter.ToUInt64(data, index)), 9223372036854775807U);
-      return length >= index + 4 ? EndianConverter.a(BitConverter.ToUInt32(data, index)) : 0;
+        return (long)Math.Min(EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, index)), 9223372036854775807U);
+      return length >= index + 4 ? EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, index)) : 0;
     }
 
     public void ReadSection(byte[] target, int chunk)

@@ -28,11 +28,11 @@ public class ClusterMappedStream : BufferedFileReader
         {
             throw new System.ApplicationException(Framework.Messages.InvalidImageHeader());
         }
-        EndianConverter.FromBigEndian(System.BitConverter.ToUInt32(headerBuffer, offset));
+        EndianConverter.Swap(System.BitConverter.ToUInt32(headerBuffer, offset));
         offset += 4;
-        EndianConverter.FromBigEndian(System.BitConverter.ToUInt32(headerBuffer, offset));
+        EndianConverter.Swap(System.BitConverter.ToUInt32(headerBuffer, offset));
         offset += 4;
-        EndianConverter.FromBigEndian(System.BitConverter.ToUInt64(headerBuffer, offset));
+        EndianConverter.Swap(System.BitConverter.ToUInt64(headerBuffer, offset));
         offset += 8;
         offset = 512;
         string sparseSignature = System.Text.Encoding.ASCII.GetString(headerBuffer, offset, 8);
@@ -41,28 +41,28 @@ public class ClusterMappedStream : BufferedFileReader
         {
             throw new System.ApplicationException(Framework.Messages.InvalidImageHeader());
         }
-        EndianConverter.FromBigEndian(System.BitConverter.ToUInt64(headerBuffer, offset));
+        EndianConverter.Swap(System.BitConverter.ToUInt64(headerBuffer, offset));
         offset += 8;
-        long tableOffset = (long)EndianConverter.FromBigEndian(System.BitConverter.ToUInt64(headerBuffer, offset));
+        long tableOffset = (long)EndianConverter.Swap(System.BitConverter.ToUInt64(headerBuffer, offset));
         offset += 8;
-        EndianConverter.FromBigEndian(System.BitConverter.ToUInt32(headerBuffer, offset));
+        EndianConverter.Swap(System.BitConverter.ToUInt32(headerBuffer, offset));
         offset += 4;
-        blockCount = EndianConverter.FromBigEndian(System.BitConverter.ToUInt32(headerBuffer, offset));
+        blockCount = EndianConverter.Swap(System.BitConverter.ToUInt32(headerBuffer, offset));
         offset += 4;
-        sectorsPerBlock = (long)(ulong)EndianConverter.FromBigEndian(System.BitConverter.ToUInt32(headerBuffer, offset)) / sectorSize;
+        sectorsPerBlock = (long)(ulong)EndianConverter.Swap(System.BitConverter.ToUInt32(headerBuffer, offset)) / sectorSize;
         offset += 4;
         if (sectorsPerBlock <= 0 || sectorsPerBlock * sectorSize > System.Array.MaxLength - (sectorsPerBlock / 8 + sectorSize))
         {
             throw new System.ApplicationException(Framework.Messages.InvalidImageHeader());
         }
         SetLength(blockCount * sectorsPerBlock * sectorSize);
-        SetSectorCount(GetLength() / GetSectorSize());
+        SetSectorCount(GetLength() / SectorSize());
         long availableEntries = tableOffset >= 0 && tableOffset < DataStream.Length ? (DataStream.Length - tableOffset) / 4 : 0;
         blockTable = new uint[System.Math.Min(System.Math.Min(blockCount, availableEntries), System.Array.MaxLength / 4)];
         byte[] tableBytes = new byte[blockTable.Length * 4];
         int bytesRead = tableBytes.Length > 0 ? ReadAtPadded(tableOffset, tableBytes, 0, tableBytes.Length, Framework.Messages.ReadingBlockTable()) : 0;
         for (int index = 0; index < blockTable.Length; index++)
-            blockTable[index] = (uint)(index * 4 < bytesRead ? (int)EndianConverter.FromBigEndian(System.BitConverter.ToUInt32(tableBytes, index * 4)) : -1);
+            blockTable[index] = (uint)(index * 4 < bytesRead ? (int)EndianConverter.Swap(System.BitConverter.ToUInt32(tableBytes, index * 4)) : -1);
         bitmapSize = (int)(sectorsPerBlock / 8);
         if (bitmapSize % sectorSize > 0) bitmapSize += sectorSize - bitmapSize % sectorSize;
         blockBuffer = new byte[bitmapSize + sectorsPerBlock * sectorSize];

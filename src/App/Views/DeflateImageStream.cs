@@ -40,7 +40,7 @@ public class DeflateImageStream : BufferedFileReader
         long capacity = (long)EndianConverter.FromLittleEndian(System.BitConverter.ToUInt64(headerBuffer, offset));
         offset += 8;
         SetLength(capacity * sectorSize);
-        SetSectorCount(GetLength() / GetSectorSize());
+        SetSectorCount(GetLength() / SectorSize());
         sectorsPerGrain = (long)EndianConverter.FromLittleEndian(System.BitConverter.ToUInt64(headerBuffer, offset));
         offset += 8;
         long grainBytes = sectorsPerGrain * sectorSize;

@@ -744,28 +744,28 @@ namespace App.Views
 			return stringBuilder.ToString();
 		}
 
-		protected override void EnsureBuffered(int count)
+		protected override void ReadBlock(int count)
 		{
-			if (CurrentPosition < BufferStart || CurrentPosition + count > BufferStart + BufferSize)
+			if (Cd < Ce || Cd + count > Ce + CF)
 			{
 				// The buffer start is aligned down to a sector and clamped so the buffer fits in
 				// the image. For images shorter than the buffer, the start stays at 0.
-				BufferStart = this.BufferStartFor(BufferSize);
-				BufferStart /= SectorSize();
-				BufferStart *= SectorSize();
-				if (BufferStart < 0)
+				Ce = this.BufferStartFor(CF);
+				Ce /= SectorSize();
+				Ce *= SectorSize();
+				if (Ce < 0)
 				{
-					BufferStart = 0L;
+					Ce = 0L;
 				}
-				else if (BufferStart + BufferSize > Length())
+				else if (Ce + CF > GetLength())
 				{
-					BufferStart = Length() - BufferSize;
+					Ce = GetLength() - CF;
 				}
-				if (BufferStart < 0)
+				if (Ce < 0)
 				{
-					BufferStart = 0L;
+					Ce = 0L;
 				}
-				ReadData(BufferStart, Buffer, 0, BufferSize);
+				ReadData(Ce, CH, 0, CF);
 			}
 		}
 
@@ -774,14 +774,14 @@ namespace App.Views
 			while (count > 0)
 			{
 				// Reads past the image end yield zeros.
-				if (position >= Length())
+				if (position >= GetLength())
 				{
 					Array.Clear(buffer, offset, count);
 					break;
 				}
 				long chunk = position / chunkSize;
 				int chunkOffset = (int)(position % chunkSize);
-				int length = (int)Math.Min(Math.Min(count, chunkSize - chunkOffset), Length() - position);
+				int length = (int)Math.Min(Math.Min(count, chunkSize - chunkOffset), GetLength() - position);
 				// The returned array may be reused by the next GetChunk call, so it is copied at
 				// once.
 				Array.Copy(GetChunk(chunk), chunkOffset, buffer, offset, length);
@@ -853,7 +853,7 @@ namespace App.Views
 					filled = DecompressData(compressedBuffer, compressedSize, data, data.Length, out var corrupt);
 					// The final chunk may be short, so only the bytes inside the image must be
 					// produced.
-					if (corrupt || filled < Math.Min(data.Length, Length() - chunk * chunkSize))
+					if (corrupt || filled < Math.Min(data.Length, GetLength() - chunk * chunkSize))
 					{
 						LogRateLimited(Messages.ChunkPrefix() + chunk + Messages.InSegmentPrefix() + segment.Path + Messages.CorruptChunkSuffix());
 					}

@@ -41,7 +41,7 @@ public class GuidImageStream : BufferedFileReader
         {
             throw new System.ApplicationException(Framework.Messages.InvalidImageHeader());
         }
-        string creator = EndianConverter.TrimNulls(
+        string creator = EndianConverter.CleanText(
             System.Text.Encoding.Unicode.GetString(buffer, offset, 512));
         offset += 512;
         Reader.Read(buffer, 0, 0x10000);
@@ -125,7 +125,7 @@ public class GuidImageStream : BufferedFileReader
         if (blockSize == 0 || diskSize == 0) throw new System.ApplicationException(Framework.Messages.MissingMetadataItems());
         SetLength(diskSize);
         if (!keepSectorSize) SetSectorSize(sectorSize);
-        SetSectorCount(GetLength() / GetSectorSize());
+        SetSectorCount(GetLength() / SectorSize());
         blockCount = (diskSize + blockSize - 1) / blockSize;
         sectorsPerBlock = blockSize / sectorSize;
         if (sectorsPerBlock <= 0 || sectorsPerBlock * sectorSize > System.Array.MaxLength)

@@ -42,39 +42,39 @@ public class PackedArchive : BufferedFileReader
     base.Reader.Read(this.header, 0, 512);
     if ((this.header[0] != 81 || this.header[1] != 70) || this.header[2] != 73 || this.header[3] != 251) throw new ApplicationException(Messages.QV());
     int offset = 4;
-    EndianConverter.B(BitConverter.ToUInt32(this.header, offset));
+    EndianConverter.Swap(BitConverter.ToUInt32(this.header, offset));
     offset += 4;
-    EndianConverter.B(BitConverter.ToUInt64(this.header, offset));
+    EndianConverter.Swap(BitConverter.ToUInt64(this.header, offset));
     offset += 8;
-    EndianConverter.B(BitConverter.ToUInt32(this.header, offset));
+    EndianConverter.Swap(BitConverter.ToUInt32(this.header, offset));
     offset += 4;
-    this.clusterBits = (int)EndianConverter.B(BitConverter.ToUInt32(this.header, offset));
+    this.clusterBits = (int)EndianConverter.Swap(BitConverter.ToUInt32(this.header, offset));
     offset += 4;
     // This limits clusters to between 512 bytes and 2 MiB.
     if (this.clusterBits < 9 || this.clusterBits > 21) throw new ApplicationException(Messages.QV());
     this.clusterSize = 1 << this.clusterBits;
-    base.a((long)EndianConverter.B(BitConverter.ToUInt64(this.header, offset)));
+    base.SetLength((long)EndianConverter.Swap(BitConverter.ToUInt64(this.header, offset)));
     offset += 8;
-    EndianConverter.B(BitConverter.ToUInt32(this.header, offset));
+    EndianConverter.Swap(BitConverter.ToUInt32(this.header, offset));
     offset += 4;
-    int tableSize = (int)EndianConverter.B(BitConverter.ToUInt32(this.header, offset));
+    int tableSize = (int)EndianConverter.Swap(BitConverter.ToUInt32(this.header, offset));
     offset += 4;
     // A stored count of 2^31 or more becomes negative after the int cast.
     if (tableSize < 0) throw new ApplicationException(Messages.QV());
-    long tableOffset = (long)EndianConverter.B(BitConverter.ToUInt64(this.header, offset));
+    long tableOffset = (long)EndianConverter.Swap(BitConverter.ToUInt64(this.header, offset));
     offset += 8;
-    EndianConverter.B(BitConverter.ToUInt64(this.header, offset));
+    EndianConverter.Swap(BitConverter.ToUInt64(this.header, offset));
     offset += 8;
-    EndianConverter.B(BitConverter.ToUInt32(this.header, offset));
+    EndianConverter.Swap(BitConverter.ToUInt32(this.header, offset));
     offset += 4;
-    EndianConverter.B(BitConverter.ToUInt32(this.header, offset));
+    EndianConverter.Swap(BitConverter.ToUInt32(this.header, offset));
     offset += 4;
-    EndianConverter.B(BitConverter.ToUInt64(this.header, offset));
+    EndianConverter.Swap(BitConverter.ToUInt64(this.header, offset));
     offset += 8;
-    base.A(base.G() / this.f());
+    base.SetSectorCount(base.GetLength() / this.SectorSize());
     // Ceiling division, so a partial last cluster is still addressable.
-    this.clusterCount = (base.G() + this.clusterSize - 1) / this.clusterSize;
-    this.sectorsPerCluster = this.clusterSize / this.f();
+    this.clusterCount = (base.GetLength() + this.clusterSize - 1) / this.clusterSize;
+    this.sectorsPerCluster = this.clusterSize / this.SectorSize();
     if (this.sectorsPerCluster <= 0) throw new ApplicationException(Messages.QV());
     this.clusterData = new byte[this.clusterSize];
     // The top table is cut to the 8-byte entries that fit before end of file. A table at 9000 in a
@@ -85,8 +85,8 @@ public class PackedArchive : BufferedFileReader
     // A 65536-byte cluster holds 8192 lower-table entries.
     this.tableEntries = (int)(this.clusterSize / 8L);
     this.lowerTable = new ulong[this.tableEntries];
-    ((DiskReader)this).A(Messages.alH());
-    this.C(Messages.alh());
+    ((DiskReader)this).SetFormatName(Messages.alH());
+    this.SetDescription(Messages.alh());
   }
 
   private long loadedTable;
@@ -95,7 +95,7 @@ public class PackedArchive : BufferedFileReader
 
   private byte[] compressedData;
 
-  protected override void ReadBlock(int block) => FillBuffer(block, f(), CopyBlock);
+  protected override void ReadBlock(int block) => FillBuffer(block, SectorSize(), CopyBlock);
 
   protected override void OnBufferReset()
   {
@@ -115,7 +115,7 @@ public class PackedArchive : BufferedFileReader
       this.LoadCluster(cluster);
       this.loadedCluster = cluster;
     }
-    var start = (int)(sector % this.sectorsPerCluster) * f();
+    var start = (int)(sector % this.sectorsPerCluster) * SectorSize();
     Array.Copy(this.clusterData, start, target, targetOffset, count);
   }
 
@@ -182,6 +182,6 @@ public class PackedArchive : BufferedFileReader
     var raw = new byte[count * 8];
     this.ReadAtPadded(tableOffset, raw, 0, raw.Length, context);
     for (var i = 0; i < count; i++)
-      table[i] = EndianConverter.B(BitConverter.ToUInt64(raw, i * 8));
+      table[i] = EndianConverter.Swap(BitConverter.ToUInt64(raw, i * 8));
   }
 }

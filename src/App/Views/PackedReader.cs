@@ -32,58 +32,58 @@ namespace App.Views
 
 			int offset = 0;
 
-			string keyfileType = EndianConverter.d(Encoding.ASCII.GetString(header, offset, 64));
+			string keyfileType = EndianConverter.CleanText(Encoding.ASCII.GetString(header, offset, 64));
 			offset += 64;
 
 			if (!keyfileType.StartsWith(Messages.alo()) || !keyfileType.Contains(Messages.alP()))
 			{
 				throw new ApplicationException(Messages.QV());
 			}
-			EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
-			EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
-			EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
-			EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
-			EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
 			// Fields from here on: chunk_size at 360, a 64-bit value at 368, cluster_size at 376,
 			// alloc_offset at 380, cluster_count at 384.
 			offset = 340;
 
-			long clusterindexoffset = EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			long clusterindexoffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
-			data_offset = EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			data_offset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
-			EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
-			EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
-			EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
-			chunk_size = (int)EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			chunk_size = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
 			offset += 4;
 
-			a((long)EndianConverter.a(BitConverter.ToUInt64(header, offset)));
+			SetLength((long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(header, offset)));
 			offset += 8;
 
-			base.A(G() / f());
+			SetSectorCount(GetLength() / SectorSize());
 
-			cluster_size = EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			cluster_size = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
 			// bufferblock is allocated at cluster_size bytes, so that size must fit in an array
@@ -97,10 +97,10 @@ namespace App.Views
 
 			bufferblock = new byte[cluster_size];
 
-			alloc_offset = EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			alloc_offset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
-			cluster_count = EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			cluster_count = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
 			// The index is read as cluster_count * 4 bytes, so that size must fit in an array and
@@ -110,7 +110,7 @@ namespace App.Views
 				throw new ApplicationException(Messages.QV());
 			}
 
-			EndianConverter.a(BitConverter.ToUInt32(header, offset));
+			EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, offset));
 			offset += 4;
 
 			cluster_index = new uint[cluster_count];
@@ -122,17 +122,17 @@ namespace App.Views
 			{
 				// Entries the file is too short to supply become 0xFFFFFFFF and load as zeros.
 				cluster_index[j] = (j * 4 < read)
-					? EndianConverter.a(BitConverter.ToUInt32(clusterbuf, j * 4))
+					? EndianConverter.FromLittleEndian(BitConverter.ToUInt32(clusterbuf, j * 4))
 					: 0xFFFFFFFF;
 			}
 
-			((DiskReader)this).A(Messages.alQ());
-			C(Messages.alq());
+			((DiskReader)this).SetFormatName(Messages.alQ());
+			SetDescription(Messages.alq());
 		}
 
 		private long buffer_index;
 
-		protected override void A(int count)
+		protected override void ReadBlock(int count)
 		{
 			FillBuffer(count, chunk_size, ReadChunk);
 		}

@@ -439,11 +439,11 @@ public partial class SplitArchiveStream : BufferedFileReader
       }
    }
 
-   protected override void PrepareRead(int count)
+   protected override void ReadBlock(int count)
    {
       if (Cd >= Ce && Cd + count <= Ce + CF)
          return;
-      Ce = B(CF);
+      Ce = BufferStartFor(CF);
       Ce /= f();
       Ce *= f();
       Ce = Ce < 0 ? 0 : Ce + CF > G() ? G() - CF : Ce;
