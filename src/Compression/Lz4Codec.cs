@@ -77,7 +77,7 @@ public class Lz4Codec
     {
         byte[] sizeBytes = new byte[256];
         reader.Read(sizeBytes, 0, 4);
-        long compressedLength = EndianConverter.ReadUInt32(sizeBytes, 0, EndianConverter.ByteOrder.LittleEndian);
+        long compressedLength = EndianConverter.ReadUInt32(sizeBytes, 0, EndianConverter.Endianness.LittleEndian);
         return DecodeLz4Stream(reader, compressedLength, maxLength);
     }
 

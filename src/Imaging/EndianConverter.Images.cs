@@ -58,5 +58,17 @@ namespace Imaging
         {
             return first.AsSpan(firstOffset, count).SequenceEqual(second.AsSpan(secondOffset, count));
         }
+
+        /// <summary>The byte order of a value read from bytes.</summary>
+        public enum Endianness
+        {
+            LittleEndian,
+            BigEndian
+        }
+
+        public static uint ReadUInt32(byte[] data, int offset, Endianness order)
+        {
+            return order == Endianness.LittleEndian ? BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(offset)) : BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(offset));
+        }
     }
 }

@@ -1,6 +1,9 @@
 using System;
+using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Text;
 using App.Errors;
 using Framework;
 using Xunit;
@@ -158,6 +161,152 @@ namespace Security.Tests
             BitConverter.GetBytes((ulong)(76 + 1024)).CopyTo(segment, 13 + 24);
             File.WriteAllBytes(image, segment);
             Assert.Equal(Messages.QV(), Assert.Throws<ApplicationException>(() => DiskReader.A(image, 512, true, false)).Message);
+        }
+
+        /// <summary>
+        /// A version 2 evidence segment built from its layout (no Debian tool writes one): the
+        /// 32-byte header, then sections each followed by its 64-byte descriptor, the chunks
+        /// compressed by bzip2. The metadata keys are hidden strings, so the reader takes its
+        /// sizes from the chunk table (64 sectors a chunk).
+        /// </summary>
+        [Fact]
+        public void Ex01SegmentWithBzip2Chunks()
+        {
+            const int chunkSize = 64 * 512;
+            var file = new MemoryStream();
+            file.Write(new byte[] { 69, 86, 70, 50, 13, 10, 129, 0, 2, 1, 2, 0, 1, 0, 0, 0 });
+            file.Write(new byte[16]);
+            int chunks = images.Bytes.Length / chunkSize;
+            var table = new byte[32 + chunks * 16];
+            BinaryPrimitives.WriteUInt32LittleEndian(table.AsSpan(8), (uint)chunks);
+            BinaryPrimitives.WriteUInt32LittleEndian(table.AsSpan(16), Adler32(table.AsSpan(0, 16)));
+            for (int chunk = 0; chunk < chunks; chunk++)
+            {
+                byte[] packed = Bzip2(images.Bytes.AsSpan(chunk * chunkSize, chunkSize).ToArray());
+                BinaryPrimitives.WriteUInt64LittleEndian(table.AsSpan(32 + chunk * 16), (ulong)file.Position);
+                BinaryPrimitives.WriteUInt32LittleEndian(table.AsSpan(32 + chunk * 16 + 8), (uint)packed.Length);
+                BinaryPrimitives.WriteUInt32LittleEndian(table.AsSpan(32 + chunk * 16 + 12), 1);
+                file.Write(packed);
+            }
+            long previous = WriteSectionDescriptor(file, 3, 0, file.Position - 32);
+            long tableStart = file.Position;
+            file.Write(table);
+            previous = WriteSectionDescriptor(file, 4, previous, file.Position - tableStart);
+            WriteSectionDescriptor(file, 15, previous, 0);
+            string image = Path.Combine(images.Folder, "fat.Ex01");
+            File.WriteAllBytes(image, file.ToArray());
+
+            DiskReader disk = OpenAndCompare(image);
+            Assert.Equal(images.Bytes.Length, disk.GetLength());
+            Assert.StartsWith(Messages.EvfFormatName(), disk.FormatName());
+            disk.Close();
+        }
+
+        private static long WriteSectionDescriptor(MemoryStream file, uint type, long previous, long dataSize)
+        {
+            long offset = file.Position;
+            var descriptor = new byte[64];
+            BinaryPrimitives.WriteUInt32LittleEndian(descriptor, type);
+            BinaryPrimitives.WriteUInt64LittleEndian(descriptor.AsSpan(8), (ulong)previous);
+            BinaryPrimitives.WriteUInt64LittleEndian(descriptor.AsSpan(16), (ulong)dataSize);
+            BinaryPrimitives.WriteUInt32LittleEndian(descriptor.AsSpan(60), Adler32(descriptor.AsSpan(0, 60)));
+            file.Write(descriptor);
+            return offset;
+        }
+
+        private static uint Adler32(ReadOnlySpan<byte> data)
+        {
+            uint a = 1, b = 0;
+            foreach (byte value in data)
+            {
+                a = (a + value) % 65521;
+                b = (b + a) % 65521;
+            }
+            return b << 16 | a;
+        }
+
+        private static byte[] Bzip2(byte[] data)
+        {
+            var start = new ProcessStartInfo("bzip2", "-c -9") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            using Process process = Process.Start(start);
+            var output = new MemoryStream();
+            var copy = process.StandardOutput.BaseStream.CopyToAsync(output);
+            process.StandardInput.BaseStream.Write(data);
+            process.StandardInput.Close();
+            copy.Wait();
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+            return output.ToArray();
+        }
+
+        /// <summary>
+        /// affconvert makes the AFF file, but the reader compares its first bytes with a hidden
+        /// string, so it rejects the file through its error path.
+        /// </summary>
+        [Fact]
+        public void AffImageIsRejectedByItsHiddenSignature()
+        {
+            string raw = Path.Combine(images.Folder, "fat.raw");
+            File.Copy(images.Raw, raw, true);
+            var start = new ProcessStartInfo("affconvert", "-q -O" + images.Folder + " " + raw) { RedirectStandardOutput = true, RedirectStandardError = true };
+            using (Process process = Process.Start(start))
+            {
+                process.WaitForExit();
+            }
+            string image = Path.Combine(images.Folder, "fat.aff");
+            Assert.True(File.Exists(image));
+            Assert.Equal(Messages.QV(), Assert.Throws<ApplicationException>(() => DiskReader.A(image, 512, true, false)).Message);
+        }
+
+        /// <summary>
+        /// A zip container built from the reader's layout: the Turtle metadata names one chunked
+        /// image with its capacity and chunk coding, whose chunks are Snappy blocks listed in a
+        /// table of 12-byte records.
+        /// </summary>
+        [Fact]
+        public void ZipContainerWithSnappyChunks()
+        {
+            const int chunkSize = 32768;
+            string image = Path.Combine(images.Folder, "container.img");
+            using (var archive = new ZipArchive(File.Create(image), ZipArchiveMode.Create))
+            {
+                string metadata = "<urn:disk1> <urn:x#Storage.encryption.cipher> <urn:x#Storage.type> ;\n"
+                    + "  <urn:x#vmfs.Capacity> \"" + images.Bytes.Length + "\" ;\n"
+                    + "  <urn:x#workingDirType> \"incompressible\" .\n";
+                WriteEntry(archive, "ddsnap.conf", Encoding.UTF8.GetBytes(metadata));
+                WriteEntry(archive, "urn:disk1.vmfsDelta", new byte[0]);
+                var chunks = new MemoryStream();
+                var table = new MemoryStream();
+                for (int offset = 0; offset < images.Bytes.Length; offset += chunkSize)
+                {
+                    byte[] packed = Snappier.Snappy.CompressToArray(images.Bytes.AsSpan(offset, chunkSize));
+                    var record = new byte[12];
+                    BinaryPrimitives.WriteUInt64LittleEndian(record, (ulong)chunks.Position);
+                    BinaryPrimitives.WriteUInt32LittleEndian(record.AsSpan(8), (uint)packed.Length);
+                    table.Write(record);
+                    chunks.Write(packed);
+                }
+                WriteEntry(archive, "urn:disk1.vmem000000", chunks.ToArray());
+                WriteEntry(archive, "urn:disk1.vmem000000.vmm0", table.ToArray());
+            }
+
+            DiskReader disk = OpenAndCompare(image);
+            Assert.Equal(images.Bytes.Length, disk.GetLength());
+            disk.Close();
+
+            // A zip file without the metadata entry is rejected.
+            string other = Path.Combine(images.Folder, "other.img");
+            using (var archive = new ZipArchive(File.Create(other), ZipArchiveMode.Create))
+            {
+                WriteEntry(archive, "readme.txt", new byte[10]);
+            }
+            Assert.Throws<ApplicationException>(() => DiskReader.A(other, 512, true, false));
+        }
+
+        private static void WriteEntry(ZipArchive archive, string name, byte[] data)
+        {
+            using Stream stream = archive.CreateEntry(name, CompressionLevel.NoCompression).Open();
+            stream.Write(data);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using App.Views;
@@ -77,8 +78,8 @@ namespace App.Errors
         /// <summary>
         /// Opens an image file. The sector size is the one typed, or inferred from the name. The
         /// name's extension chooses the reader, whose own header check then accepts the file or
-        /// throws; any other file is a raw image. A VHD that its reader rejects is a fixed one:
-        /// raw sectors followed by a footer.
+        /// throws; any other file is a raw image, unless it is a zip container. A VHD that its
+        /// reader rejects is a fixed one: raw sectors followed by a footer.
         /// </summary>
         public static DiskReader A(string path, int sectorSize, bool fromUser, bool sectorSizeTyped)
         {
@@ -87,6 +88,13 @@ namespace App.Errors
             if (extension.Length == 4 && (extension[1] == 'e' || extension[1] == 'l') && char.IsAsciiDigit(extension[2]) && char.IsAsciiDigit(extension[3]))
             {
                 return new BlockCache(path, sectorSize);
+            }
+            // Version 2 segments are .Ex01 to .Ex99, then lettered from .ExAA (.Lx01 for logical
+            // evidence).
+            if (extension.Length == 5 && (extension[1] == 'e' || extension[1] == 'l') && extension[2] >= 'x' && extension[2] <= 'z'
+                && (extension[2] == 'x' && char.IsAsciiDigit(extension[3]) && char.IsAsciiDigit(extension[4]) || char.IsAsciiLetter(extension[3]) && char.IsAsciiLetter(extension[4])))
+            {
+                return new EvfImageStream(path, sectorSize);
             }
             switch (extension)
             {
@@ -111,8 +119,22 @@ namespace App.Errors
                     return new PackedArchive(path, sectorSize);
                 case ".tap":
                     return new ArchiveReader(path, sectorSize);
+                case ".aff":
+                case ".afm":
+                    return new SplitArchiveStream(path, sectorSize);
                 default:
-                    return new VolumeSource(path, sectorSize);
+                    // Image parts in a zip container are told by the zip header they start with.
+                    return StartsWithZipHeader(path) ? new ZipVolume(path, sectorSize) : new VolumeSource(path, sectorSize);
+            }
+        }
+
+        /// <summary>A file that begins with a zip local file header.</summary>
+        private static bool StartsWithZipHeader(string path)
+        {
+            byte[] header = new byte[4];
+            using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                return file.ReadAtLeast(header, 4, false) == 4 && BinaryPrimitives.ReadUInt32LittleEndian(header) == 0x04034B50;
             }
         }
 

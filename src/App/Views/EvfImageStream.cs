@@ -950,11 +950,11 @@ namespace App.Views
 			}
 			if (Bzip2Decoder.IsBzip2Header(source, 0, sourceLength))
 			{
-				int level = bzip2Decoder.Level();
+				int level = bzip2Decoder.Level;
 				int written = bzip2Decoder.Decompress(source, 0, sourceLength, destination, 0, destinationLength);
-				// A decode is treated as corrupt when the decoder's Level() changes across the
+				// A decode is treated as corrupt when the decoder's Level changes across the
 				// call.
-				corrupt = bzip2Decoder.Level() != level;
+				corrupt = bzip2Decoder.Level != level;
 				return written;
 			}
 			// This is the zlib header test: the compression method in the low nibble is 8 and the

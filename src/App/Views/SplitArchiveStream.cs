@@ -119,8 +119,8 @@ public partial class SplitArchiveStream : BufferedFileReader
          if (blocks.Count == 0 || !blocks[0].HasValue)
             throw new ApplicationException(Framework.Messages.QV());
          var probe = new byte[16777216];
-         blockLength = A(0L, probe);
-         EndianConverter.D(Framework.Messages.ajF() + path + Framework.Messages.ajf() + blockLength + Framework.Messages.ajG());
+         blockLength = ReadPage(0L, probe);
+         EndianConverter.Log(Framework.Messages.ajF() + path + Framework.Messages.ajf() + blockLength + Framework.Messages.ajG());
       }
 
       if (isSegmented && blockLength <= 0)
@@ -130,7 +130,7 @@ public partial class SplitArchiveStream : BufferedFileReader
       blockSize = (int)blockLength;
 
       var sector = GetEntryFlags(Framework.Messages.ajg(), 0);
-      base.a(sector is >= 512 and <= 65536 &&
+      SetSectorSize(sector is >= 512 and <= 65536 &&
                BitOperations.IsPow2(sector)
          ? (int)sector
          : sectorSize > 0
@@ -140,42 +140,42 @@ public partial class SplitArchiveStream : BufferedFileReader
       if (isSegmented)
          LoadSegments(path);
 
-      base.a(ReadEntryInt64(Framework.Messages.ajH(), -1));
-      if (G() <= 0)
+      SetLength(ReadEntryInt64(Framework.Messages.ajH(), -1));
+      if (GetLength() <= 0)
       {
          var sectorCount = ReadEntryInt64(Framework.Messages.ajh(), -1);
-         if (sectorCount > 0 && sectorCount <= long.MaxValue / f())
-            base.a(sectorCount * f());
+         if (sectorCount > 0 && sectorCount <= long.MaxValue / SectorSize())
+            SetLength(sectorCount * SectorSize());
       }
 
-      if (G() <= 0)
+      if (GetLength() <= 0)
       {
          if (isSegmented)
          {
             var end = segments.Count > 0
                ? segments[^1].Item2 + segments[^1].Item3
                : 0;
-            base.a(end);
+            SetLength(end);
          } else
          {
             var lastBlock = blocks.FindLastIndex(static entry => entry.HasValue);
             if (lastBlock >= 0)
             {
                var buffer = new byte[blockSize];
-               base.a(((long)lastBlock * blockSize) + A((long)lastBlock, buffer));
+               SetLength(((long)lastBlock * blockSize) + ReadPage((long)lastBlock, buffer));
             }
          }
 
-         EndianConverter.D(Framework.Messages.ajI() + path + Framework.Messages.ajf() + G() + Framework.Messages.aji());
+         EndianConverter.Log(Framework.Messages.ajI() + path + Framework.Messages.ajf() + GetLength() + Framework.Messages.aji());
       }
 
-      if (G() <= 0 || G() > long.MaxValue - blockSize)
+      if (GetLength() <= 0 || GetLength() > long.MaxValue - blockSize)
          throw new ApplicationException(Framework.Messages.QV());
 
-      base.A(G() / f());
+      SetSectorCount(GetLength() / SectorSize());
       if (!isSegmented)
       {
-         var blockCount = (G() + blockSize - 1) / blockSize;
+         var blockCount = (GetLength() + blockSize - 1) / blockSize;
          for (long index = 0; index < blockCount; index++)
             if (index >= blocks.Count || !blocks[(int)index].HasValue)
                missingBlockCount++;
@@ -183,8 +183,8 @@ public partial class SplitArchiveStream : BufferedFileReader
 
       maxCachedBlocks = Math.Max(64000000 / blockSize, 4);
       var label = (ReadEntryString(Framework.Messages.ajJ()) + Framework.Messages.bA() + ReadEntryString(Framework.Messages.ajj())).Trim();
-      ((DiskReader)this).A((isSegmented ? Framework.Messages.aje() : Framework.Messages.ajK()) + Framework.Messages.ajk() + (label.Length > 0 ? Framework.Messages.q() + label + Framework.Messages.R() : Framework.Messages.aC()));
-      base.C(BuildDescription());
+      SetFormatName((isSegmented ? Framework.Messages.aje() : Framework.Messages.ajK()) + Framework.Messages.ajk() + (label.Length > 0 ? Framework.Messages.q() + label + Framework.Messages.R() : Framework.Messages.aC()));
+      SetDescription(BuildDescription());
    }
 
    private static List<string> GetPartFiles(string path)
@@ -201,7 +201,7 @@ public partial class SplitArchiveStream : BufferedFileReader
          return files;
       } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
       {
-         EndianConverter.D(Framework.Messages.ajl() + directory + Framework.Messages.BQ() + ex.Message);
+         EndianConverter.Log(Framework.Messages.ajl() + directory + Framework.Messages.BQ() + ex.Message);
          return [path];
       }
    }
@@ -212,7 +212,7 @@ public partial class SplitArchiveStream : BufferedFileReader
       if (ReadPart(part, 0, headerBuffer, 0, FileMagic.Length) != FileMagic.Length ||
          !headerBuffer.AsSpan(0, FileMagic.Length).SequenceEqual(FileMagic))
       {
-         EndianConverter.D(Framework.Messages.ajM() + part.Path + Framework.Messages.ajm());
+         EndianConverter.Log(Framework.Messages.ajM() + part.Path + Framework.Messages.ajm());
          return;
       }
 
@@ -221,7 +221,7 @@ public partial class SplitArchiveStream : BufferedFileReader
          var next = ReadChunkHeader(partIndex, offset);
          if (next < 0)
          {
-            EndianConverter.D(Framework.Messages.ajN() + offset + Framework.Messages.GE() + part.Path + Framework.Messages.ajn());
+            EndianConverter.Log(Framework.Messages.ajN() + offset + Framework.Messages.GE() + part.Path + Framework.Messages.ajn());
             next = FindNextChunk(partIndex, offset + 1);
             if (next < 0)
                break;
@@ -255,7 +255,7 @@ public partial class SplitArchiveStream : BufferedFileReader
          if (name.EndsWith(Framework.Messages.ajO(), StringComparison.Ordinal))
             hasRejectedEntry = true;
          var entry = new BlockEntry(partIndex, offset + 16 + nameLength, dataLength, flags);
-         var blockIndex = a(name);
+         var blockIndex = PageNumber(name);
          if (blockIndex >= 0)
          {
             if (blockIndex < int.MaxValue)
@@ -350,7 +350,7 @@ public partial class SplitArchiveStream : BufferedFileReader
       var basePath = Path.Combine(Path.GetDirectoryName(path) ?? Framework.Messages.aC(), Path.GetFileNameWithoutExtension(path));
       var totalLength = ReadEntryInt64(Framework.Messages.ajH(), -1);
       var position = 0L;
-      for (var index = 0; index < 46656 && extension != null; extension = C(extension), index++)
+      for (var index = 0; index < 46656 && extension != null; extension = NextExtension(extension), index++)
       {
          var file = basePath + Framework.Messages.gx() + extension;
          var size = -1L;
@@ -366,7 +366,7 @@ public partial class SplitArchiveStream : BufferedFileReader
          {
             if (segmentSize == 0 || totalLength < 0 || position + segmentSize >= totalLength)
                break;
-            EndianConverter.D(Framework.Messages.ajq() + file + Framework.Messages.ajR());
+            EndianConverter.Log(Framework.Messages.ajq() + file + Framework.Messages.ajR());
             position += segmentSize;
          } else
          {
@@ -417,12 +417,12 @@ public partial class SplitArchiveStream : BufferedFileReader
       if (lines.Count > 0)
          text.Append(' ').Append(string.Join(Framework.Messages.aKF(), lines)).Append('.');
       var missing = isSegmented
-         ? G() - segments.Sum(segment => Math.Min(segment.Item3, parts[segment.Item1].Size))
+         ? GetLength() - segments.Sum(segment => Math.Min(segment.Item3, parts[segment.Item1].Size))
          : missingBlockCount * blockSize;
       if (missing > 0)
       {
-         var percent = (long)(missing * 100d / G());
-         var share = missing >= G() ? Framework.Messages.aKG() : percent == 0 ? Framework.Messages.aKf() : percent + Framework.Messages.agy();
+         var percent = (long)(missing * 100d / GetLength());
+         var share = missing >= GetLength() ? Framework.Messages.aKG() : percent == 0 ? Framework.Messages.aKf() : percent + Framework.Messages.agy();
          text.Append(Framework.Messages.aKg()).Append(share).Append(Framework.Messages.aKH()).Append(isSegmented ? Framework.Messages.aKi() : parts.Count > 1 ? Framework.Messages.aKI() : Framework.Messages.aKh())
             .Append(Framework.Messages.aKJ());
       }
@@ -444,9 +444,9 @@ public partial class SplitArchiveStream : BufferedFileReader
       if (Cd >= Ce && Cd + count <= Ce + CF)
          return;
       Ce = BufferStartFor(CF);
-      Ce /= f();
-      Ce *= f();
-      Ce = Ce < 0 ? 0 : Ce + CF > G() ? G() - CF : Ce;
+      Ce /= SectorSize();
+      Ce *= SectorSize();
+      Ce = Ce < 0 ? 0 : Ce + CF > GetLength() ? GetLength() - CF : Ce;
       Ce = Ce < 0 ? 0 : Ce;
       ReadData(Ce, CH, 0, CF);
    }
@@ -455,7 +455,7 @@ public partial class SplitArchiveStream : BufferedFileReader
    {
       while (count > 0)
       {
-         if (position >= G())
+         if (position >= GetLength())
          {
             Array.Clear(buffer, index, count);
             return;
@@ -463,12 +463,12 @@ public partial class SplitArchiveStream : BufferedFileReader
 
          int read;
          if (isSegmented)
-            read = ReadSegmented(position, buffer, index, (int)Math.Min(count, G() - position));
+            read = ReadSegmented(position, buffer, index, (int)Math.Min(count, GetLength() - position));
          else
          {
             var blockIndex = position / blockSize;
             var offsetInBlock = (int)(position % blockSize);
-            read = (int)Math.Min(Math.Min(count, blockSize - offsetInBlock), G() - position);
+            read = (int)Math.Min(Math.Min(count, blockSize - offsetInBlock), GetLength() - position);
             Array.Copy(GetBlock(blockIndex), offsetInBlock, buffer, index, read);
          }
 
@@ -516,7 +516,7 @@ public partial class SplitArchiveStream : BufferedFileReader
       } else
          data = new byte[blockSize];
 
-      var read = A(blockIndex, data);
+      var read = ReadPage(blockIndex, data);
       if (read < data.Length)
          Array.Clear(data, read, data.Length - read);
       cacheIndex[blockIndex] = cacheOrder.AddFirst(new CacheEntry(blockIndex, data));
@@ -526,7 +526,7 @@ public partial class SplitArchiveStream : BufferedFileReader
    private void LogIoError(string message)
    {
       if (ioErrorCount++ < 100)
-         EndianConverter.D(message);
+         EndianConverter.Log(message);
    }
 
    private static int Inflate(byte[] source, int length, byte[] destination, out bool corrupt)
@@ -587,7 +587,7 @@ public partial class SplitArchiveStream : BufferedFileReader
       base.CloseStream();
       foreach (var part in parts)
       {
-         EndianConverter.A(part.OpenStream);
+         EndianConverter.DisposeQuietly(part.OpenStream);
          part.OpenStream = null;
       }
    }

@@ -90,10 +90,10 @@ namespace App.Views {
 			// The value is used directly as a byte count, not as an exponent. 4096 is kept, while
 			// 12 fails the range test and falls back to defaultSectorSize or 512.
 			var sectorSize = main != null ? GetNumber(main, 0, "storage.sectorSizePower", "SectorSizePower") : 0;
-			a(sectorSize >= 512 && sectorSize <= 65536 && BitOperations.IsPow2(sectorSize) ? (int)sectorSize : defaultSectorSize > 0 ? defaultSectorSize : 512);
+			SetSectorSize(sectorSize >= 512 && sectorSize <= 65536 && BitOperations.IsPow2(sectorSize) ? (int)sectorSize : defaultSectorSize > 0 ? defaultSectorSize : 512);
 
-			a(length);
-			base.A(G() / f());
+			SetLength(length);
+			SetSectorCount(GetLength() / SectorSize());
 
 			// chunkedSources is filled while candidates resolve, so this must follow the candidate
 			// loop. A chunk of 8,388,608 bytes raises the limit to 134,217,728 bytes; otherwise
@@ -101,9 +101,9 @@ namespace App.Views {
 			var chunkSize = chunkedSources.Count > 0 ? chunkedSources.Max(x => x.ChunkSize) : 32768;
 			cacheLimit = Math.Max(64000000L, 16L * chunkSize);
 
-			A(GetLabel(main));
+			SetFormatName(GetLabel(main));
 
-			C(GetDescription(main, found));
+			SetDescription(GetDescription(main, found));
 		}
 
 		private readonly List<ZipArchiveReader> archives = new();
@@ -113,7 +113,7 @@ namespace App.Views {
 		/// Predicate and object pairs per subject, merged across archives in load order, so text
 		/// and number lookups prefer the earliest archive's value.
 		/// </summary>
-		private readonly Dictionary<string, List<(string, TurtleTerm)>> statements = new();
+		private readonly Dictionary<string, List<(string, TurtleParser.TurtleTerm)>> statements = new();
 		/// <summary>
 		/// Subjects in first-seen order; FindMainImage and GetCandidates depend on this order for
 		/// ties and ranking.
@@ -167,7 +167,7 @@ namespace App.Views {
 			// this archive's file name. It stays empty when none matches.
 			if (archive.RootPrefix.Length == 0) {
 				var fileName = Path.GetFileName(archive.ArchivePath);
-				archive.SetRootPrefix(triples.FirstOrDefault(x => HasType(x.GetSubject(), Messages.aNV(), Messages.aNv(), Messages.aNW(), Messages.Qy()) && GetValues(x.GetSubject(), "raw").Any(v => v.GetValue() == fileName))?.GetSubject() ?? "");
+				archive.SetRootPrefix(triples.Select(x => x.GetSubject()).FirstOrDefault(x => HasType(x, Messages.aNV(), Messages.aNv(), Messages.aNW(), Messages.Qy()) && GetValues(x, "raw").Any(v => v.GetValue() == fileName)) ?? "");
 			}
 
 			archives.Add(archive);
@@ -203,7 +203,7 @@ namespace App.Views {
 		/// Predicates match by local name only, so the same local name under different prefixes
 		/// counts as one property.
 		/// </summary>
-		private IEnumerable<TurtleTerm> GetValues(string subject, string predicate) {
+		private IEnumerable<TurtleParser.TurtleTerm> GetValues(string subject, string predicate) {
 			if (statements.TryGetValue(subject, out var list))
 				foreach (var (name, value) in list)
 					if (TurtleParser.GetLocalName(name) == predicate)
@@ -293,7 +293,7 @@ namespace App.Views {
 			// The empty source returned for a cycle, or for a chain deeper than 8, is not cached.
 			// The same name can still resolve later from a non-cyclic path.
 			if (depth > 8 || !resolving.Add(name)) {
-				EndianConverter.D("Compound image set referenced by itself: " + name + " (see Knowledge Center for details)");
+				EndianConverter.Log("Compound image set referenced by itself: " + name + " (see Knowledge Center for details)");
 				return CreateEmpty(name);
 			}
 
@@ -363,7 +363,7 @@ namespace App.Views {
 
 			// Load it
 			if (AddArchive(found)) {
-				EndianConverter.D("Auto-adding image part \"" + name + "\" from " + found.ArchivePath + " in the background");
+				EndianConverter.Log("Auto-adding image part \"" + name + "\" from " + found.ArchivePath + " in the background");
 				return;
 			}
 
@@ -398,7 +398,7 @@ namespace App.Views {
 					.Take(256)
 					.ToList();
 			} catch (Exception error) when (error is IOException or UnauthorizedAccessException) {
-				EndianConverter.D("Unable to scan image directory for parts: " + error.Message);
+				EndianConverter.Log("Unable to scan image directory for parts: " + error.Message);
 				return [];
 			}
 		}
@@ -435,7 +435,7 @@ namespace App.Views {
 			var map = ReadFile(name + ".vmfsSparse", 256 << 20);
 			var table = ReadFile(name + ".pmap2", 67108864);
 			if (map == null || table == null) {
-				EndianConverter.D("Failed to load vmfsSparse data \"" + name + Messages.Kd());
+				EndianConverter.Log("Failed to load vmfsSparse data \"" + name + Messages.Kd());
 				return CreateEmpty(name);
 			}
 
@@ -514,14 +514,14 @@ namespace App.Views {
 			var tableSize = GetNumber(name, 0, "workingDirStartingLBA", "trackingMap.file0.pageOffset", "trackingMap.file0.offsetInSectors");
 			var capacity = GetNumber(name, 0, "vmfs.Capacity");
 			if (blockSize <= 0 || blockSize > 67108864) {
-				EndianConverter.D($"Disk image \"{name}\" has invalid logical block size {blockSize} (see Knowledge Center for details)");
+				EndianConverter.Log($"Disk image \"{name}\" has invalid logical block size {blockSize} (see Knowledge Center for details)");
 				return CreateEmpty(name);
 			}
 
 			var methodText = GetText(name, "workingDirType", "trackingMap.file0.trackingType", "trackingMap.file0.Type");
 			var method = ParseMethod(methodText);
 			if (method == MethodKind.Unknown && methodText.Length > 0)
-				EndianConverter.D(Messages.aki() + methodText + "\" from " + name + Messages.akJ());
+				EndianConverter.Log(Messages.aki() + methodText + "\" from " + name + Messages.akJ());
 
 			// ChunkIndex is the position in chunkedSources and forms part of the chunk cache key.
 			var chunked = new ChunkedSource(this, chunkedSources.Count, name, (int)blockSize, tableSize, capacity > 0 ? capacity : long.MaxValue, method);
@@ -643,7 +643,7 @@ namespace App.Views {
 				if (dataSize > 0) {
 					// Under 1 MiB the size is shown in whole KiB with a minimum of 1: 300 bytes
 					// gives 1kb and 524,288 gives 512kb.
-					var size = dataSize < 0x100000 ? (Math.Max(1L, dataSize / 0x400) + "kb") : EndianConverter.a(dataSize);
+					var size = dataSize < 0x100000 ? (Math.Max(1L, dataSize / 0x400) + "kb") : EndianConverter.A(dataSize);
 					text.Append(" With " + size + " of data " + FormatShare(dataSize) + " logical size.");
 				}
 
@@ -658,25 +658,25 @@ namespace App.Views {
 		}
 
 		/// <summary>
-		/// The share of G() is truncated. At or above G() it reads "ALL of it", 0.5 percent reads
+		/// The share of GetLength() is truncated. At or above GetLength() it reads "ALL of it", 0.5 percent reads
 		/// "under 1 percent", and 25.9 reads 25%.
 		/// </summary>
 		private string FormatShare(long size) {
-			var percent = (long)(size * 100.0 / G());
-			return size >= G() ? "ALL of it" : percent == 0 ? "under 1 percent" : percent + "\u0025";
+			var percent = (long)(size * 100.0 / GetLength());
+			return size >= GetLength() ? "ALL of it" : percent == 0 ? "under 1 percent" : percent + "\u0025";
 		}
 
-		protected override void A(int p) {
+		protected override void ReadBlock(int p) {
 			if (Cd < Ce || Cd + p > Ce + CF) {
-				Ce = B(CF);
-				Ce /= f();
-				Ce *= f();
+				Ce = BufferStartFor(CF);
+				Ce /= SectorSize();
+				Ce *= SectorSize();
 				if (Ce < 0)
 					Ce = 0;
-				else if (Ce + CF > G())
-					Ce = G() - CF;
+				else if (Ce + CF > GetLength())
+					Ce = GetLength() - CF;
 
-				// Subtracting CF above can make Ce negative again when G() is below CF, so it is
+				// Subtracting CF above can make Ce negative again when GetLength() is below CF, so it is
 				// clamped a second time.
 				if (Ce < 0L)
 					Ce = 0L;
@@ -686,9 +686,9 @@ namespace App.Views {
 
 		// Straight, uncached byte[] access
 		private void ReadDirect(long offset, byte[] buffer, int index, int count) {
-			// Example: with G() at 1000, offset 900 and count 512 read 100 bytes and clear 412.
-			// Offsets past G() read as all zeroes.
-			var available = (int)Math.Max(0L, Math.Min(count, G() - offset));
+			// Example: with GetLength() at 1000, offset 900 and count 512 read 100 bytes and clear 412.
+			// Offsets past GetLength() read as all zeroes.
+			var available = (int)Math.Max(0L, Math.Min(count, GetLength() - offset));
 			if (available > 0)
 				source.Read(offset, buffer, index, available);
 
@@ -742,14 +742,14 @@ namespace App.Views {
 		/// </summary>
 		private void LogLimited(string message) {
 			if (logCount++ < 100)
-				EndianConverter.D(message);
+				EndianConverter.Log(message);
 		}
 
 		private int Decompress(MethodKind method, byte[] input, int inputLength, byte[] output, out bool error) {
 			switch (method) {
 				case MethodKind.BlockStream:
 				case MethodKind.BlockStreamAlt:
-					return StreamDecoder.A(input.AsSpan(0, inputLength), output, out error);
+					return StreamDecoder.Decompress(input.AsSpan(0, inputLength), output, out error);
 
 				case MethodKind.FramedBlock: // Optional 4-byte length prefix
 					// The prefix is trusted only when it equals the output length and decoding
@@ -776,13 +776,13 @@ namespace App.Views {
 
 				default: // Unknown: try every possibility
 					// Deflate is tried only with a zlib header, and BlockStream only when the
-					// one-argument StreamDecoder.A result equals the output length. The final
+					// StreamDecoder.GetUncompressedLength result equals the output length. The final
 					// Inflate runs regardless.
 					foreach (var kind in new[] { MethodKind.Deflate, MethodKind.BlockStream, MethodKind.FramedBlock }) {
 						if (kind == MethodKind.Deflate && !HasZlibHeader(input, inputLength))
 							continue;
 
-						if (kind == MethodKind.BlockStream && StreamDecoder.A(input.AsSpan(0, inputLength)) != output.Length)
+						if (kind == MethodKind.BlockStream && StreamDecoder.GetUncompressedLength(input.AsSpan(0, inputLength)) != output.Length)
 							continue;
 
 						var result = Decompress(kind, input, inputLength, output, out error);
