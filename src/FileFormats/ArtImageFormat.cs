@@ -32,7 +32,7 @@ namespace FileFormats
         public override void Decode(System.IO.Stream stream, ref Image image, ref string suggestedFileName, ref LoadStatus parseResult, PropertyWriter propertyList, bool GetImage)
         {
             image = null;
-            parseResult = LoadStatus.RecoveredFile;
+            parseResult = LoadStatus.Image;
 
             // ReadInfo and Load each expect the file at position 0, so the stream is rewound
             // before both.
@@ -54,7 +54,7 @@ namespace FileFormats
 
         public override void Recover(DiskReader stream, FileItem exactFile)
         {
-            using (SourceStream source = new SourceStream(stream, exactFile.Cluster))
+            using (SourceStream source = new SourceStream(stream, exactFile.TotalBytes))
             {
                 ArtReader.ArtInfo info = ArtReader.ReadInfo(source);
                 exactFile.Size = info.FileSize;

@@ -20,7 +20,7 @@ namespace FileFormats
 
         public BlendFileSignature()
         {
-            Descriptors.Add(new FormatDescriptor(this, FormatType.Other, true, Messages.SigExtension(), Messages.FormatBlend()));
+            Descriptors().Add(new FormatDescriptor(this, FormatType.Other, true, Messages.SigExtension(), Messages.FormatBlend()));
         }
 
         public override FormatDescriptor Identify(byte[] bytes, DiskReader dataStream, long bytesFound)
@@ -34,7 +34,7 @@ namespace FileFormats
                 if (bytes[7] == '-' || bytes[7] == '_')
                 {
                     if (bytes[8] == 'v' || bytes[8] == 'V')
-                        retFormat = Descriptors[0];
+                        retFormat = Descriptors()[0];
                 }
             }
 
@@ -44,7 +44,7 @@ namespace FileFormats
         public override void Decode(Stream stream, ref Image preview, ref string description, ref LoadStatus status, PropertyWriter propertyList, bool doPreview)
         {
             preview = null;
-            status = LoadStatus.NoPreview;
+            status = LoadStatus.Image;
         }
 
         public override void Recover(DiskReader diskStream, FileItem savedFile)
@@ -102,7 +102,7 @@ namespace FileFormats
                 string fccClean = fccType.Replace(Messages.NULL(), Messages.Space());
                 // The 4 bytes after the block code give the number of data bytes that follow the
                 // block header.
-                long value = bBig ? EndianConverter.FromBigEndian(BitConverter.ToUInt32(GetBuffer(), cur)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), cur));
+                long value = bBig ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), cur)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), cur));
                 cur += 4;
 
                 if (value > 0)

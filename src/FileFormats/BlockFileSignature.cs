@@ -1,5 +1,4 @@
 using App.Errors;
-using DiskDigger;
 using Framework;
 using Imaging;
 using ViewModels;
@@ -14,7 +13,7 @@ public class BlockFileSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Other,
+                DiskDigger.Formats.FormatType.Other,
                 true,
                 Messages.kx(),
                 Messages.QH()
@@ -52,7 +51,7 @@ public class BlockFileSignature : FormatHandler
     )
     {
         image = null;
-        status = LoadStatus.Ok;
+        status = LoadStatus.Image;
     }
 
     public override void Recover(
@@ -67,14 +66,14 @@ public class BlockFileSignature : FormatHandler
             54
         );
 
-        uint num = EndianConverter.FromBigEndian(
+        uint num = EndianConverter.Swap(
             ToUInt32(
                 GetBuffer(),
                 8
             )
         );
 
-        uint num2 = EndianConverter.FromBigEndian(
+        uint num2 = EndianConverter.Swap(
             ToUInt32(
                 GetBuffer(),
                 12

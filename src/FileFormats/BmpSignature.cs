@@ -27,14 +27,14 @@ namespace FileFormats
 
         public BmpSignature()
         {
-            Descriptors.Add(new FormatDescriptor(this, FormatType.Pictures, true, Messages.SigExtension(), Messages.FormatBMP()));
+            Descriptors().Add(new FormatDescriptor(this, FormatType.Pictures, true, Messages.SigExtension(), Messages.FormatBMP()));
         }
 
         public override FormatDescriptor Identify(byte[] bytes, DiskReader dataStream, long bytesFound)
         {
             if (!checkHeader(bytes, out _, out _, out _))
                 return null;
-            return Descriptors[0];
+            return Descriptors()[0];
         }
 
         private static ushort Read16(byte[] bytes, int offset) => BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan(offset));
@@ -123,9 +123,9 @@ namespace FileFormats
                 preview = new Bitmap(bufStream);
             }
 
-            propertyList?.Add(Localizer.GetString(Messages.PropWidth()), (long)preview.Width, true);
-            propertyList?.Add(Localizer.GetString(Messages.PropHeight()), (long)preview.Height, true);
-            propertyList?.Add(Localizer.GetString(Messages.PropColors()), preview.PixelFormat.ToString());
+            propertyList?.Add(Localizer.Translate(Messages.PropWidth()), (long)preview.Width, true);
+            propertyList?.Add(Localizer.Translate(Messages.PropHeight()), (long)preview.Height, true);
+            propertyList?.Add(Localizer.Translate(Messages.PropColors()), preview.PixelFormat.ToString());
         }
 
         public override void Recover(DiskReader diskStream, FileItem savedFile)

@@ -12,7 +12,7 @@ namespace FileFormats
     {
         public BpgSignature()
         {
-            Descriptors.Add(new FormatDescriptor(this, FormatType.Pictures, true, Messages.SigExtension(), Messages.FormatBPG()));
+            Descriptors().Add(new FormatDescriptor(this, FormatType.Pictures, true, Messages.SigExtension(), Messages.FormatBPG()));
         }
 
         public override FormatDescriptor Identify(byte[] bytes, DiskReader dataStream, long bytesFound)
@@ -21,7 +21,7 @@ namespace FileFormats
 
             // The magic is "BPG" followed by 0xFB.
             if (bytes[0] == 'B' && bytes[1] == 'P' && bytes[2] == 'G' && bytes[3] == 0xFB)
-                retFormat = Descriptors[0];
+                retFormat = Descriptors()[0];
 
             return retFormat;
         }
@@ -30,7 +30,7 @@ namespace FileFormats
         public override void Decode(Stream stream, ref Image preview, ref string description, ref LoadStatus status, PropertyWriter propertyList, bool doPreview)
         {
             preview = null;
-            status = LoadStatus.NoPreview;
+            status = LoadStatus.Image;
 
             long size = 0;
             int width = 0;
@@ -100,8 +100,8 @@ namespace FileFormats
 
             if (propertyList != null)
             {
-                propertyList.Add(Localizer.GetString(Messages.PropWidth()), width.ToString());
-                propertyList.Add(Localizer.GetString(Messages.PropHeight()), height.ToString());
+                propertyList.Add(Localizer.Translate(Messages.PropWidth()), width.ToString());
+                propertyList.Add(Localizer.Translate(Messages.PropHeight()), height.ToString());
             }
         }
     }

@@ -13,7 +13,7 @@ namespace FileFormats
     {
         public CabinetSignature()
         {
-            Descriptors.Add(new FormatDescriptor(this, FormatType.Other, true, Messages.SigExtensionOther(), Messages.FormatCabinet()));
+            Descriptors().Add(new FormatDescriptor(this, FormatType.Other, true, Messages.SigExtensionOther(), Messages.FormatCabinet()));
         }
 
         public override FormatDescriptor Identify(byte[] bytes, DiskReader dataStream, long bytesFound)
@@ -22,7 +22,7 @@ namespace FileFormats
 
             // "MSCF" plus the version bytes 3 and 1 at offsets 24 and 25.
             if (bytes[0] == 'M' && bytes[1] == 'S' && bytes[2] == 'C' && bytes[3] == 'F' && bytes[24] == 0x03 && bytes[25] == 0x01)
-                retFormat = Descriptors[0];
+                retFormat = Descriptors()[0];
 
             return retFormat;
         }
@@ -30,7 +30,7 @@ namespace FileFormats
         public override void Decode(Stream stream, ref Image preview, ref string description, ref LoadStatus status, PropertyWriter propertyList, bool doPreview)
         {
             preview = null;
-            status = LoadStatus.NoPreview;
+            status = LoadStatus.Image;
         }
 
         public override void Recover(DiskReader diskStream, FileItem savedFile)

@@ -21,7 +21,7 @@ namespace FileFormats
 
         public CaffSignature()
         {
-            Descriptors.Add(new FormatDescriptor(this, FormatType.Audio, true, Messages.CaffExtension(), Messages.FormatCaff()));
+            Descriptors().Add(new FormatDescriptor(this, FormatType.Audio, true, Messages.CaffExtension(), Messages.FormatCaff()));
         }
 
         public override FormatDescriptor Identify(byte[] bytes, DiskReader dataStream, long bytesFound)
@@ -30,7 +30,7 @@ namespace FileFormats
 
             // "caff" followed by the 16-bit big-endian file version 1.
             if (bytes[0] == 'c' && bytes[1] == 'a' && bytes[2] == 'f' && bytes[3] == 'f' && bytes[4] == 0 && bytes[5] == 0x1)
-                retFormat = Descriptors[0];
+                retFormat = Descriptors()[0];
 
             return retFormat;
         }
@@ -38,7 +38,7 @@ namespace FileFormats
         public override void Decode(Stream stream, ref Image preview, ref string description, ref LoadStatus status, PropertyWriter propertyList, bool doPreview)
         {
             preview = null;
-            status = LoadStatus.NoPreview;
+            status = LoadStatus.Image;
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace FileFormats
                 }
                 if (!found)
                     break;
-                long chunksize = EndianConverter.ToInt64(EndianConverter.FromBigEndian(BitConverter.ToUInt64(GetBuffer(), 4)));
+                long chunksize = EndianConverter.ToLong(EndianConverter.Swap(BitConverter.ToUInt64(GetBuffer(), 4)));
                 // A size of zero or below ends the scan without counting that chunk.
                 if (chunksize <= 0)
                     break;

@@ -13,7 +13,7 @@ namespace FileFormats
     {
         public ChmSignature()
         {
-            Descriptors.Add(new FormatDescriptor(this, FormatType.Other, true, Messages.SigExtensionOther(), Messages.FormatChm()));
+            Descriptors().Add(new FormatDescriptor(this, FormatType.Other, true, Messages.SigExtensionOther(), Messages.FormatChm()));
         }
 
         public override FormatDescriptor Identify(byte[] bytes, DiskReader dataStream, long bytesFound)
@@ -22,7 +22,7 @@ namespace FileFormats
 
             // Requires "ITSF", version 3, a header length of 0x60 and 1 at byte 12.
             if (bytes[0] == 'I' && bytes[1] == 'T' && bytes[2] == 'S' && bytes[3] == 'F' && bytes[4] == 0x3 && bytes[5] == 0x0 && bytes[8] == 0x60 && bytes[12] == 0x1)
-                retFormat = Descriptors[0];
+                retFormat = Descriptors()[0];
 
             return retFormat;
         }
@@ -30,7 +30,7 @@ namespace FileFormats
         public override void Decode(Stream stream, ref Image preview, ref string description, ref LoadStatus status, PropertyWriter propertyList, bool doPreview)
         {
             preview = null;
-            status = LoadStatus.NoPreview;
+            status = LoadStatus.Image;
         }
 
         public override void Recover(DiskReader diskStream, FileItem savedFile)

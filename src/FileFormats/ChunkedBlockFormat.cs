@@ -52,13 +52,13 @@ public class ChunkedBlockFormat : FormatHandler
   public override void Decode(Stream stream, ref Image image, ref string message, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
   {
     image = (Image) null;
-    status = LoadStatus.Ok;
+    status = LoadStatus.Image;
   }
 
   public override void Recover(DiskReader reader, FileItem item)
   {
-    using (SourceStream source = new SourceStream(reader, item.Offset))
-      this.ReadSize((Stream) source, ref item.Length, (PropertyWriter) null);
+    using (SourceStream source = new SourceStream(reader, item.TotalBytes))
+      this.ReadSize((Stream) source, ref item.Size, (PropertyWriter) null);
   }
 
   private void ReadSize(Stream stream, ref long size, PropertyWriter propertyList = null)
@@ -68,7 +68,7 @@ public class ChunkedBlockFormat : FormatHandler
       return;
     stream.ReadExactly(FormatHandler.GetBuffer(), 0, 512 /*0x0200*/);
     // The uint at byte 280 counts 4096-byte units from the start; e.g. 3 gives 12288.
-    size = size + (long) EndianConverter.LittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 280) * 4096U);
+    size = size + (long) EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 280) * 4096U);
     // 512 bytes have already been read, so the seek covers only the rest of the way to that point.
     stream.Seek(size - 512L, SeekOrigin.Current);
     uint blockSize = 0;
@@ -81,7 +81,7 @@ public class ChunkedBlockFormat : FormatHandler
       size = size + 32L;
       if ((int) FormatHandler.GetBuffer()[0] == 222 && (int) FormatHandler.GetBuffer()[1] == 57 && (int) FormatHandler.GetBuffer()[2] == 57 && (int) FormatHandler.GetBuffer()[3] == 121 && (int) FormatHandler.GetBuffer()[4] == 81 && (int) FormatHandler.GetBuffer()[5] == 136 && (int) FormatHandler.GetBuffer()[6] == 75 && (int) FormatHandler.GetBuffer()[7] == 108)
       {
-        blockSize = EndianConverter.LittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 24));
+        blockSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 24));
       }
       else
         blockSize = 0U;

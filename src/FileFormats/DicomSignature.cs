@@ -1,6 +1,5 @@
 using System.Text;
 using App.Errors;
-using DiskDigger;
 using DmitryBrant.ImageFormats;
 using Framework;
 using Imaging;
@@ -68,7 +67,7 @@ public class DicomSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Pictures,
+                DiskDigger.Formats.FormatType.Pictures,
                 true,
                 Messages.Lf(),
                 Messages.pI()
@@ -103,7 +102,7 @@ public class DicomSignature : FormatHandler
     )
     {
         image = null;
-        status = LoadStatus.Ok;
+        status = LoadStatus.Image;
         long length = stream.Length;
         string caption = Messages.aC();
         ParseElements(

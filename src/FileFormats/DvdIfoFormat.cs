@@ -32,7 +32,7 @@ namespace FileFormats
 		public override void Decode(Stream stream, ref Image image, ref string message, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
 		{
 			image = null;
-			status = LoadStatus.eb;
+			status = LoadStatus.Image;
 			long length = stream.Length;
 			int sortOrder = 0;
 			int iconIndex = 0;
@@ -61,30 +61,30 @@ namespace FileFormats
 				return;
 			}
 			// All header fields are read as big-endian.
-			uint lastSector = EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 12));
-			uint lastIfoSector = EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 28));
-			uint version = EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), 32));
-			uint category = EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 34));
-			uint menuStartSector = EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 192));
-			uint titleStartSector = EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 196));
+			uint lastSector = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 12));
+			uint lastIfoSector = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 28));
+			uint version = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), 32));
+			uint category = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 34));
+			uint menuStartSector = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 192));
+			uint titleStartSector = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 196));
 			length = 992L;
-			propertyList?.A(Messages.QJ(), lastSector.ToString());
-			propertyList?.A(Messages.Qj(), lastIfoSector.ToString());
-			propertyList?.A(Messages.QK(), version.ToString());
-			propertyList?.A(Messages.Qk(), category.ToString());
-			propertyList?.A(Messages.QL(), menuStartSector.ToString());
-			propertyList?.A(Messages.Ql(), titleStartSector.ToString());
+			propertyList?.Add(Messages.QJ(), lastSector.ToString());
+			propertyList?.Add(Messages.Qj(), lastIfoSector.ToString());
+			propertyList?.Add(Messages.QK(), version.ToString());
+			propertyList?.Add(Messages.Qk(), category.ToString());
+			propertyList?.Add(Messages.QL(), menuStartSector.ToString());
+			propertyList?.Add(Messages.Ql(), titleStartSector.ToString());
 		}
 
 		public FileItem CreateOverlayItem(DiskReader reader, FileItem item, byte[] header)
 		{
-			uint titleStartSector = EndianConverter.B(BitConverter.ToUInt32(header, 196));
-			uint lastSector = EndianConverter.B(BitConverter.ToUInt32(header, 12));
+			uint titleStartSector = EndianConverter.Swap(BitConverter.ToUInt32(header, 196));
+			uint lastSector = EndianConverter.Swap(BitConverter.ToUInt32(header, 12));
 			// Places a second item titleStartSector units of reader.f() past this one and sizes it
 			// up to lastSector. With f() at 2048, a start of 10 and a last sector of 1009 give an
 			// offset of 20,480 and a size of 2,045,952 bytes.
-			FileItem result = new FileItem(this.Descriptors()[1], item.TotalBytes + titleStartSector * reader.f());
-			result.Size = (lastSector - titleStartSector) * reader.f();
+			FileItem result = new FileItem(this.Descriptors()[1], item.TotalBytes + titleStartSector * reader.SectorSize());
+			result.Size = (lastSector - titleStartSector) * reader.SectorSize();
 			// A size of zero or less yields null.
 			if (result.Size > 0L)
 			{

@@ -21,12 +21,12 @@ namespace FileFormats
 			FormatDescriptor result = null;
 			// One of the two markers must occur within the first 512 bytes, or fewer if the block
 			// is shorter. The second marker is the first with its 13 bytes removed.
-			int crLfPos = EndianConverter.A(bytes, sectionMarkerCrLf, 0, Math.Min(bytes.Length, 512));
-			int lfPos = EndianConverter.A(bytes, sectionMarkerLf, 0, Math.Min(bytes.Length, 512));
+			int crLfPos = EndianConverter.IndexOf(bytes, sectionMarkerCrLf, 0, Math.Min(bytes.Length, 512));
+			int lfPos = EndianConverter.IndexOf(bytes, sectionMarkerLf, 0, Math.Min(bytes.Length, 512));
 			if (crLfPos >= 0 || lfPos >= 0)
 			{
 				// A marker alone is not enough; the second string must appear in the same range.
-				int headerPos = EndianConverter.A(bytes, Messages.QN(), 0, Math.Min(bytes.Length, 512));
+				int headerPos = EndianConverter.IndexOf(bytes, Messages.QN(), 0, Math.Min(bytes.Length, 512));
 				if (headerPos >= 0)
 				{
 					result = this.Descriptors()[0];
@@ -38,13 +38,13 @@ namespace FileFormats
 		public override void Decode(Stream stream, ref Image image, ref string message, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
 		{
 			image = null;
-			status = LoadStatus.eb;
+			status = LoadStatus.Image;
 		}
 
 		public override void Recover(DiskReader reader, FileItem item)
 		{
 			item.Size = 0L;
-			reader.B(item.TotalBytes);
+			reader.Seek(item.TotalBytes);
 			byte[] pattern = new byte[]
 			{
 				10,
@@ -53,7 +53,7 @@ namespace FileFormats
 				70
 			};
 			// The search is capped at 50,000,000 bytes.
-			item.Size = EndianConverter.A(reader, pattern, 50000000L) + 2L;
+			item.Size = EndianConverter.ByteSearch(reader, pattern, 50000000L) + 2L;
 		}
 
 		private byte[] sectionMarkerCrLf = new byte[]

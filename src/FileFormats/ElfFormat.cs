@@ -31,24 +31,24 @@ namespace FileFormats
 				// little-endian.
 				bool bigEndian = bytes[5] == 2;
 				int pos = 16;
-				ushort objectType = bigEndian ? EndianConverter.B(BitConverter.ToUInt16(bytes, pos)) : EndianConverter.a(BitConverter.ToUInt16(bytes, pos));
+				ushort objectType = bigEndian ? EndianConverter.Swap(BitConverter.ToUInt16(bytes, pos)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt16(bytes, pos));
 				pos += 2;
 				if (bigEndian)
 				{
-					ushort machine = EndianConverter.B(BitConverter.ToUInt16(bytes, pos));
+					ushort machine = EndianConverter.Swap(BitConverter.ToUInt16(bytes, pos));
 				}
 				else
 				{
-					ushort machine = EndianConverter.a(BitConverter.ToUInt16(bytes, pos));
+					ushort machine = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(bytes, pos));
 				}
 				pos += 2;
 				if (bigEndian)
 				{
-					uint version = EndianConverter.B(BitConverter.ToUInt32(bytes, pos));
+					uint version = EndianConverter.Swap(BitConverter.ToUInt32(bytes, pos));
 				}
 				else
 				{
-					uint version = EndianConverter.a(BitConverter.ToUInt32(bytes, pos));
+					uint version = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, pos));
 				}
 				pos += 4;
 				if (objectType == 3)
@@ -66,7 +66,7 @@ namespace FileFormats
 		public override void Decode(Stream stream, ref Image image, ref string message, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
 		{
 			image = null;
-			status = LoadStatus.eb;
+			status = LoadStatus.Image;
 		}
 
 		public override void Recover(DiskReader reader, FileItem item)
@@ -82,9 +82,9 @@ namespace FileFormats
 		/// </summary>
 		private void ReadElfHeader(long start, DiskReader reader, Stream stream, ref long length, PropertyWriter properties)
 		{
-			reader.B(start);
-			reader.A(GetBuffer(), 0, 256);
-			reader.C(256);
+			reader.Seek(start);
+			reader.Read(GetBuffer(), 0, 256);
+			reader.Skip(-256);
 			length = 0L;
 			// Only byte 4 equal to 2 selects 64-bit field widths; any other value uses 32-bit
 			// widths.
@@ -92,102 +92,102 @@ namespace FileFormats
 			bool bigEndian = GetBuffer()[5] == 2;
 			int pos = 16;
 			// Values other than 1 and 2 are listed under a third label rather than rejected.
-			properties.A(Messages.Qr(), (GetBuffer()[4] == 1) ? Messages.QT() : ((GetBuffer()[4] == 2) ? Messages.Qs() : Messages.QS()));
-			properties.A(Messages.op(), (GetBuffer()[5] == 1) ? Messages.QU() : ((GetBuffer()[5] == 2) ? Messages.Qt() : Messages.QS()));
+			properties.Add(Messages.Qr(), (GetBuffer()[4] == 1) ? Messages.QT() : ((GetBuffer()[4] == 2) ? Messages.Qs() : Messages.QS()));
+			properties.Add(Messages.op(), (GetBuffer()[5] == 1) ? Messages.QU() : ((GetBuffer()[5] == 2) ? Messages.Qt() : Messages.QS()));
 			ulong programHeaderOffset = 0UL;
 			ulong sectionHeaderOffset = 0UL;
 			if (bigEndian)
 			{
-				ushort objectType = EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), pos));
+				ushort objectType = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), pos));
 			}
 			else
 			{
-				ushort objectType = EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), pos));
+				ushort objectType = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), pos));
 			}
 			pos += 2;
 			if (bigEndian)
 			{
-				ushort machine = EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), pos));
+				ushort machine = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), pos));
 			}
 			else
 			{
-				ushort machine = EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), pos));
+				ushort machine = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), pos));
 			}
 			pos += 2;
 			if (bigEndian)
 			{
-				uint version = EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), pos));
+				uint version = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), pos));
 			}
 			else
 			{
-				uint version = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), pos));
+				uint version = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), pos));
 			}
 			pos += 4;
 			if (is64)
 			{
 				if (bigEndian)
 				{
-					ulong entryPoint = EndianConverter.B(BitConverter.ToUInt64(GetBuffer(), pos));
+					ulong entryPoint = EndianConverter.Swap(BitConverter.ToUInt64(GetBuffer(), pos));
 				}
 				else
 				{
-					ulong entryPoint = EndianConverter.a(BitConverter.ToUInt64(GetBuffer(), pos));
+					ulong entryPoint = EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), pos));
 				}
 				pos += 8;
-				programHeaderOffset = (bigEndian ? EndianConverter.B(BitConverter.ToUInt64(GetBuffer(), pos)) : EndianConverter.a(BitConverter.ToUInt64(GetBuffer(), pos)));
+				programHeaderOffset = (bigEndian ? EndianConverter.Swap(BitConverter.ToUInt64(GetBuffer(), pos)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), pos)));
 				pos += 8;
-				sectionHeaderOffset = (bigEndian ? EndianConverter.B(BitConverter.ToUInt64(GetBuffer(), pos)) : EndianConverter.a(BitConverter.ToUInt64(GetBuffer(), pos)));
+				sectionHeaderOffset = (bigEndian ? EndianConverter.Swap(BitConverter.ToUInt64(GetBuffer(), pos)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), pos)));
 				pos += 8;
 			}
 			else
 			{
 				if (bigEndian)
 				{
-					uint entryPoint = EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), pos));
+					uint entryPoint = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), pos));
 				}
 				else
 				{
-					uint entryPoint = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), pos));
+					uint entryPoint = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), pos));
 				}
 				pos += 4;
-				programHeaderOffset = (bigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), pos)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), pos)));
+				programHeaderOffset = (bigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), pos)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), pos)));
 				pos += 4;
-				sectionHeaderOffset = (bigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), pos)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), pos)));
+				sectionHeaderOffset = (bigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), pos)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), pos)));
 				pos += 4;
 			}
 			if (bigEndian)
 			{
-				uint flags = EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), pos));
+				uint flags = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), pos));
 			}
 			else
 			{
-				uint flags = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), pos));
+				uint flags = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), pos));
 			}
 			pos += 4;
 			if (bigEndian)
 			{
-				ushort headerSize = EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), pos));
+				ushort headerSize = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), pos));
 			}
 			else
 			{
-				ushort headerSize = EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), pos));
+				ushort headerSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), pos));
 			}
 			pos += 2;
-			ushort programHeaderEntrySize = bigEndian ? EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), pos)) : EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), pos));
+			ushort programHeaderEntrySize = bigEndian ? EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), pos)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), pos));
 			pos += 2;
-			ushort programHeaderCount = bigEndian ? EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), pos)) : EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), pos));
+			ushort programHeaderCount = bigEndian ? EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), pos)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), pos));
 			pos += 2;
-			ushort sectionHeaderEntrySize = bigEndian ? EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), pos)) : EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), pos));
+			ushort sectionHeaderEntrySize = bigEndian ? EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), pos)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), pos));
 			pos += 2;
-			ushort sectionHeaderCount = bigEndian ? EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), pos)) : EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), pos));
+			ushort sectionHeaderCount = bigEndian ? EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), pos)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), pos));
 			pos += 2;
 			if (bigEndian)
 			{
-				ushort stringTableIndex = EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), pos));
+				ushort stringTableIndex = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), pos));
 			}
 			else
 			{
-				ushort stringTableIndex = EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), pos));
+				ushort stringTableIndex = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), pos));
 			}
 			pos += 2;
 			// A table sets the length only when it starts beyond what is already counted. Program
@@ -206,23 +206,23 @@ namespace FileFormats
 			{
 				return;
 			}
-			reader.b((long)programHeaderOffset);
+			reader.Skip((long)programHeaderOffset);
 			for (int j = 0; j < (int)programHeaderCount; j++)
 			{
-				reader.A(GetBuffer(), 0, (int)programHeaderEntrySize);
+				reader.Read(GetBuffer(), 0, (int)programHeaderEntrySize);
 				ulong segmentOffset;
 				ulong segmentSize;
 				// The offset and file size sit at 4 and 16 in 32-bit entries, and at 8 and 32 in
 				// 64-bit ones.
 				if (!is64)
 				{
-					segmentOffset = (bigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 4)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), 4)));
-					segmentSize = (bigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 16)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), 16)));
+					segmentOffset = (bigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 4)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 4)));
+					segmentSize = (bigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 16)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 16)));
 				}
 				else
 				{
-					segmentOffset = (bigEndian ? EndianConverter.B(BitConverter.ToUInt64(GetBuffer(), 8)) : EndianConverter.a(BitConverter.ToUInt64(GetBuffer(), 8)));
-					segmentSize = (bigEndian ? EndianConverter.B(BitConverter.ToUInt64(GetBuffer(), 32)) : EndianConverter.a(BitConverter.ToUInt64(GetBuffer(), 32)));
+					segmentOffset = (bigEndian ? EndianConverter.Swap(BitConverter.ToUInt64(GetBuffer(), 8)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), 8)));
+					segmentSize = (bigEndian ? EndianConverter.Swap(BitConverter.ToUInt64(GetBuffer(), 32)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), 32)));
 				}
 				// Only a segment that starts past the current length moves it; a segment at 4096
 				// of 8192 bytes gives 12,288.

@@ -37,7 +37,7 @@ namespace FileFormats
 		public override void Decode(Stream stream, ref Image image, ref string message, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
 		{
 			image = null;
-			status = LoadStatus.eb;
+			status = LoadStatus.Image;
 			long length = 0L;
 			// The walk runs only for the properties it writes; the length it computes is dropped
 			// here.
@@ -64,7 +64,7 @@ namespace FileFormats
 				stream.ReadExactly(GetBuffer(), 0, 13);
 				// Byte 8 must be 1, the 16-bit field at 9 nonzero and the one at 11 zero;
 				// otherwise the throw is caught and logged below and length stays 0.
-				if (GetBuffer()[8] != 1 || EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), 9)) == 0 || EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), 11)) != 0)
+				if (GetBuffer()[8] != 1 || EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), 9)) == 0 || EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), 11)) != 0)
 				{
 					throw new ApplicationException(Messages.QV());
 				}
@@ -79,12 +79,12 @@ namespace FileFormats
 					int pos = 0;
 					string sectionType = Encoding.ASCII.GetString(GetBuffer(), pos, 16).Replace(Messages.BN(), Messages.aC());
 					pos += 16;
-					EndianConverter.a(BitConverter.ToUInt64(GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), pos));
 					pos += 8;
-					ulong sectionSize = EndianConverter.a(BitConverter.ToUInt64(GetBuffer(), pos));
+					ulong sectionSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), pos));
 					pos += 8;
 					pos += 40;
-					EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), pos));
 					pos += 4;
 					// A terminating section type or a zero size ends the walk; that header is
 					// already counted.
@@ -106,7 +106,7 @@ namespace FileFormats
 					if (sectionType.Equals(Messages.QW()) || sectionType.Equals(Messages.Qw()))
 					{
 						stream.ReadExactly(GetBuffer(), 0, 24);
-						uint count = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), 0));
+						uint count = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 0));
 						value = Messages.QX() + count.ToString();
 						stream.Seek(dataSize - 24L, SeekOrigin.Current);
 					}
@@ -141,11 +141,11 @@ namespace FileFormats
 						{
 							// The first four bytes are not read; three 32-bit counts follow them.
 							int fieldPos = 4;
-							uint chunkCount = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), fieldPos));
+							uint chunkCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), fieldPos));
 							fieldPos += 4;
-							uint sectorsPerChunk = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), fieldPos));
+							uint sectorsPerChunk = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), fieldPos));
 							fieldPos += 4;
-							uint bytesPerSector = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), fieldPos));
+							uint bytesPerSector = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), fieldPos));
 							fieldPos += 4;
 							value = string.Concat(new string[]
 							{
@@ -167,12 +167,12 @@ namespace FileFormats
 						stream.Seek(dataSize, SeekOrigin.Current);
 					}
 					// The writer may be null, in which case nothing is listed.
-					propertyList?.A(sectionType, value);
+					propertyList?.Add(sectionType, value);
 				}
 			}
 			catch (Exception ex)
 			{
-				EndianConverter.D(Messages.qB() + this.Descriptors()[0].Name() + Messages.qb() + ex.Message);
+				EndianConverter.Log(Messages.qB() + this.Descriptors()[0].Name() + Messages.qb() + ex.Message);
 			}
 		}
 	}

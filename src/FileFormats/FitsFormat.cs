@@ -49,7 +49,7 @@ namespace FileFormats
         public override void Decode(Stream stream, ref System.Drawing.Image image,
             ref string audioDataPath, ref LoadStatus img_source, PropertyWriter messages, bool canParseAudio)
         {
-            img_source = LoadStatus.Complete;
+            img_source = LoadStatus.Image;
             stream.Seek(0, SeekOrigin.Begin);
             ImageData imageData = FitsReader.Load(stream);
             // Width and height are only listed when the load succeeded.
@@ -97,7 +97,7 @@ namespace FileFormats
         )
         {
             image = null;
-            img_source = LoadStatus.Complete;
+            img_source = LoadStatus.Image;
 
             long audioFileOffset = 0;
             string title = null;
@@ -154,7 +154,7 @@ namespace FileFormats
                 idx++;
                 // Reads bytes 1-4 big-endian and shifts out byte 4, which is outside the header;
                 // this leaves the 24-bit length. For example, 00 00 22 xx gives 34.
-                int chunkLen = (int)(EndianConverter.FromBigEndian(BitConverter.ToUInt32(GetBuffer(), idx)) >> 8);
+                int chunkLen = (int)(EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), idx)) >> 8);
                 idx += 3;
                 // Counted before the body is read, so the size covers blocks that are skipped or
                 // only partly parsed.
@@ -263,9 +263,9 @@ namespace FileFormats
                     }
                     // Picture fields are big-endian: type, MIME length and text, description
                     // length and text, then five 32-bit values.
-                    int imageTypeEnum = (int)EndianConverter.FromBigEndian(BitConverter.ToUInt32(pictureBuf, idx));
+                    int imageTypeEnum = (int)EndianConverter.Swap(BitConverter.ToUInt32(pictureBuf, idx));
                     idx += 4;
-                    int strLenMimeType = (int)EndianConverter.FromBigEndian(BitConverter.ToUInt32(pictureBuf, idx));
+                    int strLenMimeType = (int)EndianConverter.Swap(BitConverter.ToUInt32(pictureBuf, idx));
                     idx += 4;
                     if (!FitsInChunk(idx, strLenMimeType, chunkLen))
                     {
@@ -277,7 +277,7 @@ namespace FileFormats
                     {
                         continue;
                     }
-                    int strLenDescription = (int)EndianConverter.FromBigEndian(BitConverter.ToUInt32(pictureBuf, idx));
+                    int strLenDescription = (int)EndianConverter.Swap(BitConverter.ToUInt32(pictureBuf, idx));
                     idx += 4;
                     if (!FitsInChunk(idx, strLenDescription, chunkLen))
                     {
@@ -292,15 +292,15 @@ namespace FileFormats
                     {
                         continue;
                     }
-                    int width = (int)EndianConverter.FromBigEndian(BitConverter.ToUInt32(pictureBuf, idx));
+                    int width = (int)EndianConverter.Swap(BitConverter.ToUInt32(pictureBuf, idx));
                     idx += 4;
-                    int height = (int)EndianConverter.FromBigEndian(BitConverter.ToUInt32(pictureBuf, idx));
+                    int height = (int)EndianConverter.Swap(BitConverter.ToUInt32(pictureBuf, idx));
                     idx += 4;
-                    int bitDepth = (int)EndianConverter.FromBigEndian(BitConverter.ToUInt32(pictureBuf, idx));
+                    int bitDepth = (int)EndianConverter.Swap(BitConverter.ToUInt32(pictureBuf, idx));
                     idx += 4;
-                    int colors = (int)EndianConverter.FromBigEndian(BitConverter.ToUInt32(pictureBuf, idx));
+                    int colors = (int)EndianConverter.Swap(BitConverter.ToUInt32(pictureBuf, idx));
                     idx += 4;
-                    int dataLen = (int)EndianConverter.FromBigEndian(BitConverter.ToUInt32(pictureBuf, idx));
+                    int dataLen = (int)EndianConverter.Swap(BitConverter.ToUInt32(pictureBuf, idx));
                     idx += 4;
 
                     if (isNeedImage)
@@ -316,7 +316,7 @@ namespace FileFormats
                         }
                         catch (Exception ex)
                         {
-                            EndianConverter.ShowMessage(Messages.RC() + ex.Message);
+                            EndianConverter.Log(Messages.RC() + ex.Message);
                         }
                     }
                 }

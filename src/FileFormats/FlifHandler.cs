@@ -50,7 +50,7 @@ namespace FileFormats
         public override void Decode(Stream stream, ref Image image, ref string text, ref Imaging.LoadStatus status, PropertyWriter properties, bool preview)
         {
             image = null;
-            status = Imaging.LoadStatus.eb;
+            status = Imaging.LoadStatus.Image;
 
             // Decode does not use the byte count, so it goes to a local that is thrown away.
             long dummyStreamPos = 0; // don't care
@@ -88,10 +88,10 @@ namespace FileFormats
 
             if (propertyList != null)
             {
-                propertyList.A(Framework.Messages.RD(), format.ToString());
-                propertyList.A(Framework.Messages.Rd(), c0.ToString());
-                propertyList.A(Imaging.Localizer.A(Framework.Messages.Oo()), width.ToString());
-                propertyList.A(Imaging.Localizer.A(Framework.Messages.OP()), height.ToString());
+                propertyList.Add(Framework.Messages.RD(), format.ToString());
+                propertyList.Add(Framework.Messages.Rd(), c0.ToString());
+                propertyList.Add(Imaging.Localizer.Translate(Framework.Messages.Oo()), width.ToString());
+                propertyList.Add(Imaging.Localizer.Translate(Framework.Messages.OP()), height.ToString());
             }
         }
 

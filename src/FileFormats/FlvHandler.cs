@@ -38,7 +38,7 @@ namespace FileFormats
         public override void Decode(Stream stream, ref Image image, ref string text, ref LoadStatus status, PropertyWriter properties, bool preview)
         {
             image = null;
-            status = LoadStatus.eb;
+            status = LoadStatus.Image;
         }
 
         public override void Recover(DiskReader reader, ViewModels.FileItem item)
@@ -56,7 +56,7 @@ namespace FileFormats
             // bytes 5-8.
             stream.ReadExactly(FormatHandler.GetBuffer(), 0, 9);
 
-            int headerLength = (int)EndianConverter.B(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 5));
+            int headerLength = (int)EndianConverter.Swap(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 5));
 
             length += headerLength;
             // The declared header size counts the 9 bytes already read. Only the remainder is
@@ -83,7 +83,7 @@ namespace FileFormats
                 int i = 0;
 
                 // previous tag length
-                uint previousTagLength = EndianConverter.B(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 0));
+                uint previousTagLength = EndianConverter.Swap(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 0));
                 i += 4;
                 // Zero is always accepted, which covers the first tag, since lastTagLength starts
                 // at 0. Any other back-pointer must equal the previous tag's size.

@@ -36,13 +36,13 @@ namespace FileFormats
         public override void Decode(Stream stream, ref Image image, ref string text, ref LoadStatus status, PropertyWriter properties, bool preview)
         {
             image = null;
-            status = LoadStatus.eb;
+            status = LoadStatus.Image;
             // image is cleared first, so a failing Bitmap constructor leaves it null.
             image = new Bitmap(stream);
             if (properties != null)
             {
-                properties.A(Localizer.A(Framework.Messages.Oo()), image.Width, true);
-                properties.A(Localizer.A(Framework.Messages.OP()), image.Height, true);
+                properties.Add(Localizer.Translate(Framework.Messages.Oo()), image.Width, true);
+                properties.Add(Localizer.Translate(Framework.Messages.OP()), image.Height, true);
             }
         }
 
@@ -55,10 +55,10 @@ namespace FileFormats
         public void RecoverWithMetadata(DiskReader reader, ViewModels.FileItem item, PropertyWriter propertyList)
         {
             item.Size = 0;
-            reader.B(item.TotalBytes); //set read seek position
+            reader.Seek(item.TotalBytes); //set read seek position
             // The first six bytes must contain the text this format also uses as its extension
             // name, or Size stays 0.
-            reader.A(FormatHandler.GetBuffer(), 0, 6);
+            reader.Read(FormatHandler.GetBuffer(), 0, 6);
             //bytes 0-5
             {
                 if (!System.Text.Encoding.ASCII.GetString(FormatHandler.GetBuffer(), 0, 6).Contains(Framework.Messages.Re()))
@@ -71,10 +71,10 @@ namespace FileFormats
 
             // The 7-byte screen descriptor holds width, height, packed flags, background index and
             // aspect. Width goes to SortOrder2 and height to IconIndex.
-            reader.A(FormatHandler.GetBuffer(), 0, 7);
+            reader.Read(FormatHandler.GetBuffer(), 0, 7);
 
-            item.SortOrder2 = EndianConverter.a(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 0)); //bytes 6-7
-            item.IconIndex = EndianConverter.a(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 2)); //bytes 8-9
+            item.SortOrder2 = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 0)); //bytes 6-7
+            item.IconIndex = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 2)); //bytes 8-9
 
             int data = FormatHandler.GetBuffer()[4];
             item.Size += 7;
@@ -83,19 +83,19 @@ namespace FileFormats
             {
                 //there is a global color table
                 int globalColorTableSize = 3*(1 << ((data & 0x7) + 1));
-                reader.A(FormatHandler.GetBuffer(), 0, globalColorTableSize);
+                reader.Read(FormatHandler.GetBuffer(), 0, globalColorTableSize);
                 item.Size += globalColorTableSize;
             }
 
             while (true)
             {
-                reader.A(FormatHandler.GetBuffer(), 0, 1);
+                reader.Read(FormatHandler.GetBuffer(), 0, 1);
                 item.Size++;
 
                 if (FormatHandler.GetBuffer()[0] == 0x21)
                 {
                     //image extension
-                    reader.A(FormatHandler.GetBuffer(), 0, 1);
+                    reader.Read(FormatHandler.GetBuffer(), 0, 1);
                     item.Size++;
 
                     int functionCode = FormatHandler.GetBuffer()[0];
@@ -104,11 +104,11 @@ namespace FileFormats
                     if (functionCode == 0xF9)
                     {
                         //graphics control extension
-                        reader.A(FormatHandler.GetBuffer(), 0, 1);
+                        reader.Read(FormatHandler.GetBuffer(), 0, 1);
                         item.Size++;
 
                         int blockSize = FormatHandler.GetBuffer()[0];
-                        reader.A(FormatHandler.GetBuffer(), 0, blockSize);
+                        reader.Read(FormatHandler.GetBuffer(), 0, blockSize);
                         item.Size += blockSize;
 
                         //read the subblocks
@@ -120,42 +120,42 @@ namespace FileFormats
                         string res = this.ReadSubBlocks(reader, ref item.Size, true);
 
                         if (propertyList != null)
-                            propertyList.A(Framework.Messages.RB(), res);
+                            propertyList.Add(Framework.Messages.RB(), res);
                     }
                     else if (functionCode == 0x01)
                     {
                         // plain text extension
-                        reader.A(FormatHandler.GetBuffer(), 0, 1);
+                        reader.Read(FormatHandler.GetBuffer(), 0, 1);
                         item.Size++;
 
                         int blockSize = FormatHandler.GetBuffer()[0];
-                        reader.A(FormatHandler.GetBuffer(), 0, blockSize);
+                        reader.Read(FormatHandler.GetBuffer(), 0, blockSize);
                         item.Size += blockSize;
 
                         string res = this.ReadSubBlocks(reader, ref item.Size, true);
 
                         if (propertyList != null)
-                            propertyList.A(Framework.Messages.RF(), res);
+                            propertyList.Add(Framework.Messages.RF(), res);
                     }
                     else if (functionCode == 0xFF)
                         //application extension block
                     {
-                        reader.A(FormatHandler.GetBuffer(), 0, 1);
+                        reader.Read(FormatHandler.GetBuffer(), 0, 1);
                         item.Size++;
                         int blockSize = FormatHandler.GetBuffer()[0];
-                        reader.A(FormatHandler.GetBuffer(), 0, blockSize);
+                        reader.Read(FormatHandler.GetBuffer(), 0, blockSize);
                         item.Size += blockSize;
 
                         //hopefully this is the "application identifier and authentication"
                         string res = Encoding.ASCII.GetString(FormatHandler.GetBuffer(), 0, 8);
 
                         if (propertyList != null)
-                            propertyList.A(Framework.Messages.Rf(), res);
+                            propertyList.Add(Framework.Messages.Rf(), res);
 
                         res = this.ReadSubBlocks(reader, ref item.Size, true);
 
                         if (propertyList != null)
-                            propertyList.A(Framework.Messages.RG(), res);
+                            propertyList.Add(Framework.Messages.RG(), res);
                     }
                     else
                     {
@@ -166,15 +166,15 @@ namespace FileFormats
                 else if (FormatHandler.GetBuffer()[0] == 0x2C)
                 {
                     //image data
-                    reader.A(FormatHandler.GetBuffer(), 0, 9);
+                    reader.Read(FormatHandler.GetBuffer(), 0, 9);
 
-                    ushort width = EndianConverter.a(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 4));
-                    ushort height = EndianConverter.a(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 6));
+                    ushort width = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 4));
+                    ushort height = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 6));
 
                     if (propertyList != null)
                     {
-                        propertyList.A(Localizer.A(Framework.Messages.Oo()), width, true);
-                        propertyList.A(Localizer.A(Framework.Messages.OP()), height, true);
+                        propertyList.Add(Localizer.Translate(Framework.Messages.Oo()), width, true);
+                        propertyList.Add(Localizer.Translate(Framework.Messages.OP()), height, true);
                     }
 
                     data = FormatHandler.GetBuffer()[8];
@@ -183,12 +183,12 @@ namespace FileFormats
                     {
                         //there is a local color table
                         int localColorTableSize = 3*(1 << ((data & 0x7) + 1));
-                        reader.A(FormatHandler.GetBuffer(), 0, localColorTableSize);
+                        reader.Read(FormatHandler.GetBuffer(), 0, localColorTableSize);
                         item.Size += localColorTableSize;
                     }
                     // This is the single code-size byte that comes before the image's data
                     // sub-blocks.
-                    reader.A(FormatHandler.GetBuffer(), 0, 1);
+                    reader.Read(FormatHandler.GetBuffer(), 0, 1);
                     item.Size++;
 
                     this.ReadSubBlocks(reader, ref item.Size, false); //don't care about the type 2 section (block chars)
@@ -201,7 +201,7 @@ namespace FileFormats
                 else
                 {
                     //unexpected byte -- something wrong with the file
-                    EndianConverter.D(Framework.Messages.Rg() + Descriptors()[0].Name() + Framework.Messages.Bc() +
+                    EndianConverter.Log(Framework.Messages.Rg() + Descriptors()[0].Name() + Framework.Messages.Bc() +
                          item.TotalBytes);
                     return;
                 }
@@ -210,7 +210,7 @@ namespace FileFormats
                 if (item.Size > 50000000)
                 {
                     //size limit of 50 megabytes
-                    EndianConverter.D(Descriptors()[0].Name() + Framework.Messages.Bc() +
+                    EndianConverter.Log(Descriptors()[0].Name() + Framework.Messages.Bc() +
                          item.TotalBytes + Framework.Messages.RH());
                     break;
                 }
@@ -228,12 +228,12 @@ namespace FileFormats
             string text = Framework.Messages.aC();
             do
             {
-                reader.A(FormatHandler.GetBuffer(), 0, 1);
+                reader.Read(FormatHandler.GetBuffer(), 0, 1);
                 length++;
                 blockSize = FormatHandler.GetBuffer()[0];
                 if (blockSize > 0)
                 {
-                    reader.A(FormatHandler.GetBuffer(), 0, blockSize);
+                    reader.Read(FormatHandler.GetBuffer(), 0, blockSize);
                     length += blockSize;
 
                     if (collect && text.Length < 1024)

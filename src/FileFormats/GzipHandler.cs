@@ -37,8 +37,8 @@ namespace FileFormats
             {
                 // A header whose first 512 bytes contain both of these markers is rejected.
                 if (
-                    EndianConverter.A(bytes, Framework.Messages.RK(), 0, 512) > 0 &&
-                    EndianConverter.A(bytes, Framework.Messages.Rk(), 0, 512) > 0
+                    EndianConverter.IndexOf(bytes, Framework.Messages.RK(), 0, 512) > 0 &&
+                    EndianConverter.IndexOf(bytes, Framework.Messages.Rk(), 0, 512) > 0
                     )
                 {
                     return null;
@@ -117,7 +117,7 @@ namespace FileFormats
             }
             catch (Exception ex)
             {
-                EndianConverter.D(Framework.Messages.px() + Descriptors()[0].Name() + Framework.Messages.qb() + ex.Message);
+                EndianConverter.Log(Framework.Messages.px() + Descriptors()[0].Name() + Framework.Messages.qb() + ex.Message);
             }
 
             //fallback to gzip
@@ -155,7 +155,7 @@ namespace FileFormats
                     {
                         bytesRead = gzip.Read(FormatHandler.GetBuffer(), 0, readBufferSize);
 
-                        hash = EndianConverter.A(hash, FormatHandler.GetBuffer(), 0, bytesRead);
+                        hash = EndianConverter.Crc32(hash, FormatHandler.GetBuffer(), 0, bytesRead);
                         totalRead += bytesRead;
 
                         // The tar name is taken only from the first block, from its 100-byte name
@@ -181,7 +181,7 @@ namespace FileFormats
                             }
                         }
                         firstBlock = false;
-                        if (item.Filter != null && item.Filter.c() == false) //this file was cancelled, exit
+                        if (item.Filter != null && item.Filter.IsEnabled == false) //this file was cancelled, exit
                         {
                             // A cancelled item keeps size 0, so it is left out of the export.
                             item.Size = 0; //if cancelled, keep no length, so the file won't appear in the export
@@ -212,7 +212,7 @@ namespace FileFormats
             catch (Exception ex)
             {
                 item.Size = 0;
-                EndianConverter.D(Framework.Messages.px() + Descriptors()[0].Name() + Framework.Messages.qb() + ex.Message);
+                EndianConverter.Log(Framework.Messages.px() + Descriptors()[0].Name() + Framework.Messages.qb() + ex.Message);
             }
         }
 
@@ -234,11 +234,11 @@ namespace FileFormats
             }
 
             byte[] trailer = new byte[2*sizeof (uint)];
-            BitConverter.GetBytes(EndianConverter.a(checksum)).CopyTo(trailer, 0);
-            BitConverter.GetBytes(EndianConverter.a(inputSize)).CopyTo(trailer, sizeof (uint));
+            BitConverter.GetBytes(EndianConverter.FromLittleEndian(checksum)).CopyTo(trailer, 0);
+            BitConverter.GetBytes(EndianConverter.FromLittleEndian(inputSize)).CopyTo(trailer, sizeof (uint));
 
             // now look for the 8 trailer bytes
-            var index = EndianConverter.A(input, trailer, 0, 0);
+            var index = EndianConverter.IndexOf(input, trailer, 0, 0);
             if (index < 0)
             {
                 return -1;
@@ -255,7 +255,7 @@ namespace FileFormats
         public override void Decode(Stream stream, ref Image image, ref string text, ref LoadStatus status, PropertyWriter properties, bool preview)
         {
             image = null;
-            status = LoadStatus.eB;
+            status = LoadStatus.Text;
 
             try
             {
@@ -275,7 +275,7 @@ namespace FileFormats
             }
             catch (Exception ex)
             {
-                EndianConverter.D(Framework.Messages.Rm() + Descriptors()[0].Name() + Framework.Messages.qb() + ex.Message);
+                EndianConverter.Log(Framework.Messages.Rm() + Descriptors()[0].Name() + Framework.Messages.qb() + ex.Message);
             }
         }
     }

@@ -43,7 +43,7 @@ namespace FileFormats
         public override void Decode(Stream stream, ref Image image, ref string text, ref Imaging.LoadStatus status, PropertyWriter properties, bool preview)
         {
             image = null;
-            status = Imaging.LoadStatus.eB;
+            status = Imaging.LoadStatus.Text;
             StreamReader sr = new StreamReader(stream);
             text = sr.ReadToEnd();
         }
@@ -71,20 +71,20 @@ namespace FileFormats
             // of the shared buffer.
             Array.Clear(Imaging.FormatHandler.GetBuffer(), 0, bufferSize);
 
-            reader.B(start);
+            reader.Seek(start);
             
             for (int i = 0; i < 10000; ++i)
             {
                 System.Array.Copy(Imaging.FormatHandler.GetBuffer(), div, Imaging.FormatHandler.GetBuffer(), 0, div);
-                reader.A(Imaging.FormatHandler.GetBuffer(), div, div);
+                reader.Read(Imaging.FormatHandler.GetBuffer(), div, div);
                                 
                 // The search starts a little before the new half, so a marker split across two
                 // reads is still found.
-                int p = Imaging.EndianConverter.A(Imaging.FormatHandler.GetBuffer(), endMarker, div - endMarker.Length - 1, bufferSize);
+                int p = Imaging.EndianConverter.IndexOf(Imaging.FormatHandler.GetBuffer(), endMarker, div - endMarker.Length - 1, bufferSize);
                 
                 if(p == -1)
                 {
-                    p = Imaging.EndianConverter.A(Imaging.FormatHandler.GetBuffer(), altEndMarker, div - altEndMarker.Length - 1, bufferSize);
+                    p = Imaging.EndianConverter.IndexOf(Imaging.FormatHandler.GetBuffer(), altEndMarker, div - altEndMarker.Length - 1, bufferSize);
                 }
                 
                 if(p >= 0)

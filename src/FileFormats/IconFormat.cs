@@ -39,13 +39,13 @@ public class IconFormat : FormatHandler
         byte height = bytes[index++];
         byte colorCount = bytes[index++];
         ++index;
-        EndianConverter.LittleEndian(BitConverter.ToUInt16(bytes, index));
+        EndianConverter.FromLittleEndian(BitConverter.ToUInt16(bytes, index));
         index += 2;
-        ushort bitCount = EndianConverter.LittleEndian(BitConverter.ToUInt16(bytes, index));
+        ushort bitCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(bytes, index));
         index += 2;
-        uint dataSize = EndianConverter.LittleEndian(BitConverter.ToUInt32(bytes, index));
+        uint dataSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, index));
         index += 4;
-        uint dataOffset = EndianConverter.LittleEndian(BitConverter.ToUInt32(bytes, index));
+        uint dataOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, index));
         index += 4;
         if (bitCount != (ushort) 32 /*0x20*/ && bitCount != (ushort) 24 && bitCount != (ushort) 16 /*0x10*/ && bitCount != (ushort) 8 && bitCount != (ushort) 4 && bitCount != (ushort) 2 && (int) bitCount != 1 && (int) bitCount != 0)
           return (FormatDescriptor) null;
@@ -62,7 +62,7 @@ public class IconFormat : FormatHandler
         // value found there must be 40.
         if ((long) dataOffset < (long) bytes.Length - 8L)
         {
-          if ((int) EndianConverter.LittleEndian(BitConverter.ToUInt32(bytes, (int) dataOffset)) != 40)
+          if ((int) EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, (int) dataOffset)) != 40)
             return (FormatDescriptor) null;
         }
       }
@@ -74,18 +74,18 @@ public class IconFormat : FormatHandler
   public override void Decode(Stream stream, ref Image image, ref string message, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
   {
     image = (Image) null;
-    status = LoadStatus.Ok;
+    status = LoadStatus.Image;
     byte[] header = new byte[32 /*0x20*/];
     stream.ReadExactly(header, 0, 6);
-    ushort count = EndianConverter.LittleEndian(BitConverter.ToUInt16(header, 4));
+    ushort count = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(header, 4));
     properties?.Add(Localizer.Translate(Messages.RP()), count.ToString());
     image = ImageFactory.ReadIcon(stream, (int) count, header);
   }
 
   public override void Recover(DiskReader reader, FileItem item)
   {
-    item.Length = 0L;
-    reader.Seek(item.Offset);
+    item.Size = 0L;
+    reader.Seek(item.TotalBytes);
     // 518 is the 6-byte header plus 32 entries of 16 bytes, the most entries Identify accepts.
     reader.Read(GetBuffer(), 0, 518);
     int entryCount = (int) GetBuffer()[4];
@@ -99,20 +99,20 @@ public class IconFormat : FormatHandler
       byte height = GetBuffer()[index++];
       byte colorCount = GetBuffer()[index++];
       ++index;
-      EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), index));
+      EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), index));
       index += 2;
-      EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), index));
+      EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), index));
       index += 2;
-      uint dataSize = EndianConverter.LittleEndian(BitConverter.ToUInt32(GetBuffer(), index));
+      uint dataSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index));
       index += 4;
-      uint dataOffset = EndianConverter.LittleEndian(BitConverter.ToUInt32(GetBuffer(), index));
+      uint dataOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index));
       index += 4;
       // Length is the end of the image that starts last, e.g. offset 406 with size 1128 gives
       // 1534. A zero or too large count leaves it at 0.
       if (dataOffset > maxOffset)
       {
         maxOffset = dataOffset;
-        item.Length = (long) maxOffset + (long) dataSize;
+        item.Size = (long) maxOffset + (long) dataSize;
       }
     }
   }

@@ -105,7 +105,7 @@ public class IffFormat : FormatHandler
 
   public override void Decode(Stream stream, ref Image image, ref string message, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
   {
-    status = LoadStatus.Ok;
+    status = LoadStatus.Image;
     long size = 0;
     int width = 0;
     int height = 0;
@@ -129,8 +129,8 @@ public class IffFormat : FormatHandler
   public override void Recover(DiskReader reader, FileItem item)
   {
     // headerOnly is true, so only item.Length is written; the other two refs keep their values.
-    using (SourceStream source = new SourceStream(reader, item.Offset))
-      this.ReadChunks((Stream) source, ref item.Length, true, ref item.SortOrder2, ref item.IconIndex, new PropertyWriter());
+    using (SourceStream source = new SourceStream(reader, item.TotalBytes))
+      this.ReadChunks((Stream) source, ref item.Size, true, ref item.SortOrder2, ref item.IconIndex, new PropertyWriter());
   }
 
   /// <summary>
@@ -147,7 +147,7 @@ public class IffFormat : FormatHandler
     ulong exponent = (ulong) (((int) data[offset] & (int) sbyte.MaxValue) << 8 | (int) data[offset + 1]);
     ulong unbiased = exponent - 16383UL;
     ulong rebiased = unbiased + 1023UL;
-    ulong mantissa = EndianConverter.BigEndian(BitConverter.ToUInt64(data, offset + 2));
+    ulong mantissa = EndianConverter.Swap(BitConverter.ToUInt64(data, offset + 2));
     ulong fraction = (mantissa << 1) >> 12;
     bits |= rebiased << 52;
     ulong result = bits | fraction;
@@ -168,7 +168,7 @@ public class IffFormat : FormatHandler
     int index = 4;
     // Total length is the form's declared length plus its 8-byte header, rounded up to even; e.g.
     // 1001 gives 1010.
-    size = EndianConverter.BigEndian(BitConverter.ToUInt32(GetBuffer(), index)) + 8U;
+    size = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), index)) + 8U;
     index += 4;
     if (size % 2L == 1L)
       size += 1L;
@@ -186,7 +186,7 @@ public class IffFormat : FormatHandler
       if (!this.knownChunks.Contains(chunkId))
         break;
       stream.ReadExactly(GetBuffer(), 0, 4);
-      chunkSize = EndianConverter.BigEndian(BitConverter.ToUInt32(GetBuffer(), 0));
+      chunkSize = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 0));
       // Chunk data is padded to an even length, so an odd size is bumped by one to land on the
       // next chunk id.
       if (chunkSize % 2U == 1U)
@@ -214,8 +214,8 @@ public class IffFormat : FormatHandler
       {
         if (chunkId == Messages.Rt())
         {
-          width = EndianConverter.BigEndian(BitConverter.ToUInt16(GetBuffer(), 0));
-          height = EndianConverter.BigEndian(BitConverter.ToUInt16(GetBuffer(), 2));
+          width = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), 0));
+          height = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), 2));
           propertyList?.Add(Localizer.Translate(Messages.Oo()), width.ToString());
           propertyList?.Add(Localizer.Translate(Messages.OP()), height.ToString());
           propertyList?.Add(Messages.rL(), GetBuffer()[8].ToString());
@@ -226,9 +226,9 @@ public class IffFormat : FormatHandler
         {
           if (chunkId == Messages.Ru())
           {
-            ushort channels = EndianConverter.BigEndian(BitConverter.ToUInt16(GetBuffer(), 0));
-            uint sampleFrames = EndianConverter.BigEndian(BitConverter.ToUInt32(GetBuffer(), 2));
-            ushort sampleSize = EndianConverter.BigEndian(BitConverter.ToUInt16(GetBuffer(), 6));
+            ushort channels = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), 0));
+            uint sampleFrames = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 2));
+            ushort sampleSize = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), 6));
             double sampleRate = 0.0;
             // If the conversion throws, the rate stays 0.
             try

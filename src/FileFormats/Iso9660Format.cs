@@ -28,7 +28,7 @@ public class Iso9660Format : FormatHandler
     CollectionsMarshal.SetCount<string>(extensions, capacity);
     CollectionsMarshal.AsSpan<string>(extensions)[0] = Messages.rn();
     // The same 32768 is the distance ReadVolumeDescriptor skips ahead.
-    descriptors.Add(new FormatDescriptor((FormatHandler) this, DiskDigger.Formats.FormatType.UnknownEncoding, true, name, extensions, 32768 /*0x8000*/));
+    descriptors.Add(new FormatDescriptor((FormatHandler) this, DiskDigger.Formats.FormatType.Other, true, name, extensions, 32768 /*0x8000*/));
   }
 
   public override FormatDescriptor Identify(byte[] bytes, DiskReader reader, long offset)
@@ -42,7 +42,7 @@ public class Iso9660Format : FormatHandler
   public override void Decode(Stream stream, ref Image image, ref string message, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
   {
     image = (Image) null;
-    status = LoadStatus.Ok;
+    status = LoadStatus.Image;
     // Only the properties are kept; the computed size is discarded.
     long size = 0;
     this.ReadVolumeDescriptor(stream, ref size, properties);
@@ -50,8 +50,8 @@ public class Iso9660Format : FormatHandler
 
   public override void Recover(DiskReader reader, FileItem item)
   {
-    using (SourceStream source = new SourceStream(reader, item.Offset))
-      this.ReadVolumeDescriptor((Stream) source, ref item.Length, new PropertyWriter());
+    using (SourceStream source = new SourceStream(reader, item.TotalBytes))
+      this.ReadVolumeDescriptor((Stream) source, ref item.Size, new PropertyWriter());
   }
 
   /// <summary>
@@ -77,16 +77,16 @@ public class Iso9660Format : FormatHandler
     offset += 8;
     // ISO 9660 stores these counts in both byte orders. The copies must agree, and size is block
     // count times block size, e.g. 1000 blocks of 2048 bytes give 2,048,000.
-    uint blockCountLittle = EndianConverter.LittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), offset));
+    uint blockCountLittle = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), offset));
     offset += 4;
-    uint blockCountBig = EndianConverter.BigEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), offset));
+    uint blockCountBig = EndianConverter.Swap(BitConverter.ToUInt32(FormatHandler.GetBuffer(), offset));
     offset += 4;
     offset += 32 /*0x20*/;
     offset += 4;
     offset += 4;
-    uint blockSizeLittle = EndianConverter.LittleEndian(BitConverter.ToUInt16(FormatHandler.GetBuffer(), offset));
+    uint blockSizeLittle = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(FormatHandler.GetBuffer(), offset));
     offset += 2;
-    uint blockSizeBig = EndianConverter.BigEndian(BitConverter.ToUInt16(FormatHandler.GetBuffer(), offset));
+    uint blockSizeBig = EndianConverter.Swap(BitConverter.ToUInt16(FormatHandler.GetBuffer(), offset));
     offset += 2;
     if ((int) blockCountLittle == (int) blockCountBig && blockSizeLittle == blockSizeBig)
       size = (long) blockCountLittle * (long) blockSizeLittle;

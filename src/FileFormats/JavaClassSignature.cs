@@ -18,16 +18,16 @@ namespace FileFormats
     {
         public JavaClassSignature()
         {
-            Descriptors.Add(new FormatDescriptor(this, FormatType.Other, true, Messages.JavaClassExtension(), Messages.FormatClassFile()));
+            Descriptors().Add(new FormatDescriptor(this, FormatType.Other, true, Messages.JavaClassExtension(), Messages.FormatClassFile()));
         }
 
         public override FormatDescriptor Identify(byte[] bytes, DiskReader dataStream, long bytesFound)
         {
             if (bytes[0] != 0xca || bytes[1] != 0xfe || bytes[2] != 0xba || bytes[3] != 0xbe) return null; // magic no.
             // The major version sits at bytes 6 and 7, big-endian.
-            ushort major = EndianConverter.FromBigEndian(BitConverter.ToUInt16(bytes, 6));
+            ushort major = EndianConverter.Swap(BitConverter.ToUInt16(bytes, 6));
             if (major < 45 || major > 80) return null; // version
-            ushort size = EndianConverter.FromBigEndian(BitConverter.ToUInt16(bytes, 8));
+            ushort size = EndianConverter.Swap(BitConverter.ToUInt16(bytes, 8));
             if (size < 3) return null; // constant pool entries
 
             // Walks only the part of the constant pool that fits in the buffer, keeping the tag
@@ -39,18 +39,18 @@ namespace FileFormats
                 if (n < 0) return null; // unknown pool tag
                 // A Utf8 entry's text length is added to its fixed 2 bytes.
                 if (bytes[offset] == 1)
-                    n += EndianConverter.FromBigEndian(BitConverter.ToUInt16(bytes, offset + 1));
+                    n += EndianConverter.Swap(BitConverter.ToUInt16(bytes, offset + 1));
                 else if (bytes[offset] == 5 || bytes[offset] == 6)
                     ++i; // long and double count double for offsets
                 offset += 1 + n;
             }
-            return Descriptors[0];
+            return Descriptors()[0];
         }
 
         public override void Decode(Stream stream, ref Image preview, ref string description, ref LoadStatus status, PropertyWriter propertyList, bool doPreview)
         {
             preview = null;
-            status = LoadStatus.NoPreview;
+            status = LoadStatus.Image;
             string extension = Messages.Space();
             ReadClassName(stream, propertyList, ref extension);
         }
@@ -153,7 +153,7 @@ namespace FileFormats
                 zipRead(6, ref jarStream); // flags, this, super
                 // Bytes 2 and 3 of the 6 just read are the this_class index. It is resolved
                 // through a Class entry to its Utf8 name.
-                var index = EndianConverter.FromBigEndian(BitConverter.ToUInt16(GetBuffer(), 2));
+                var index = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), 2));
                 int classIndex;
                 string name;
                 if (classes.TryGetValue(index, out classIndex) && names.TryGetValue(classIndex, out name))
@@ -197,7 +197,7 @@ namespace FileFormats
         private static ushort zip16(ref ParseState jarStream)
         {
             zipRead(2, ref jarStream);
-            return EndianConverter.FromBigEndian(BitConverter.ToUInt16(GetBuffer(), 0));
+            return EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), 0));
         }
 
         private static void zip32(long bytes, ref ParseState jarStream)
@@ -217,7 +217,7 @@ namespace FileFormats
             {
                 zipRead(6, ref jarStream);
                 // The attribute length is the 32-bit value after the 2-byte name index.
-                var n = EndianConverter.FromBigEndian(BitConverter.ToUInt32(GetBuffer(), 2));
+                var n = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 2));
                 if (n > 10000000) // sanity check
                     throw new InvalidDataException();
                 zip32(n, ref jarStream);

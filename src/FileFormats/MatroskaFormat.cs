@@ -25,11 +25,11 @@ namespace FileFormats
 			// the first one wins when both strings match.
 			if (bytes[0] == 26 && bytes[1] == 69 && bytes[2] == 223 && bytes[3] == 163)
 			{
-				if (EndianConverter.A(bytes, Messages.Qo(), 0, 0) > 0)
+				if (EndianConverter.IndexOf(bytes, Messages.Qo(), 0, 0) > 0)
 				{
 					result = this.Descriptors()[0];
 				}
-				else if (EndianConverter.A(bytes, Messages.QP(), 0, 64) > 0)
+				else if (EndianConverter.IndexOf(bytes, Messages.QP(), 0, 64) > 0)
 				{
 					result = this.Descriptors()[1];
 				}
@@ -45,16 +45,16 @@ namespace FileFormats
 		public override void Decode(Stream stream, ref Image image, ref string message, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
 		{
 			image = null;
-			status = LoadStatus.eb;
+			status = LoadStatus.Image;
 		}
 
 		public override void Recover(DiskReader reader, FileItem item)
 		{
-			reader.B(item.TotalBytes);
+			reader.Seek(item.TotalBytes);
 			item.Size = 0L;
 			// The ID is searched for only in the first 256 bytes; when it is absent, Size stays 0.
-			reader.A(GetBuffer(), 0, 256);
-			int segmentPos = EndianConverter.A(GetBuffer(), new byte[]
+			reader.Read(GetBuffer(), 0, 256);
+			int segmentPos = EndianConverter.IndexOf(GetBuffer(), new byte[]
 			{
 				24,
 				83,

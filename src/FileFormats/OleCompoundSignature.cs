@@ -1,6 +1,5 @@
 using System.Text;
 using App.Errors;
-using DiskDigger;
 using Framework;
 using Imaging;
 using ViewModels;
@@ -15,7 +14,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.LA(),
                 Messages.po()
@@ -25,7 +24,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.Lg(),
                 Messages.pP()
@@ -35,7 +34,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.Lc(),
                 Messages.pp()
@@ -45,7 +44,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.kx(),
                 Messages.pQ()
@@ -55,7 +54,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.kx(),
                 Messages.pq()
@@ -65,7 +64,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.Lc(),
                 Messages.pR()
@@ -75,7 +74,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.Lc(),
                 Messages.pr()
@@ -85,7 +84,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.LB(),
                 Messages.pS()
@@ -95,7 +94,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.LC(),
                 Messages.ps()
@@ -105,7 +104,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.LC(),
                 Messages.pT()
@@ -115,7 +114,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.LC(),
                 Messages.pt()
@@ -125,7 +124,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.LB(),
                 Messages.pU()
@@ -135,7 +134,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.LB(),
                 Messages.pu()
@@ -145,7 +144,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.LC(),
                 Messages.pV()
@@ -155,7 +154,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.kx(),
                 Messages.pv()
@@ -165,7 +164,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.LB(),
                 Messages.pW()
@@ -175,7 +174,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Documents,
+                DiskDigger.Formats.FormatType.Documents,
                 true,
                 Messages.kx(),
                 Messages.pw()
@@ -185,7 +184,7 @@ public class OleCompoundSignature : FormatHandler
         Descriptors().Add(
             new FormatDescriptor(
                 this,
-                Formats.FormatType.Other,
+                DiskDigger.Formats.FormatType.Other,
                 true,
                 Messages.kx(),
                 Messages.pX()
@@ -237,7 +236,7 @@ public class OleCompoundSignature : FormatHandler
     )
     {
         image = null;
-        status = LoadStatus.TextOnly;
+        status = LoadStatus.Text;
         text = EndianConverter.ExtractText(
             stream,
             (stream.Length > 65535) ? 65535 : ((int)stream.Length)

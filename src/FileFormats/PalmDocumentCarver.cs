@@ -46,7 +46,7 @@ namespace FileFormats
 		public override void Decode(Stream stream, ref Image image, ref string info, ref LoadStatus status, PropertyWriter properties, bool thumbnail)
 		{
 			image = null;
-			status = LoadStatus.NotSupported;
+			status = LoadStatus.Image;
 			long length = 0L;
 			// This default title survives only if the stream is already at its end.
 			string title = Messages.aC();

@@ -31,25 +31,25 @@ public class PeIconFormat : FormatHandler
         if (bytes[0] == (byte)'M' && bytes[1] == (byte)'Z') // PE
         {
             int index = 2;
-            ushort cblp = BitConverter.ToUInt16(bytes, index); index += 2; cblp = EndianConverter.a(cblp);
-            ushort cp = BitConverter.ToUInt16(bytes, index); index += 2; cp = EndianConverter.a(cp);
-            ushort crlc = BitConverter.ToUInt16(bytes, index); index += 2; crlc = EndianConverter.a(crlc);
-            ushort cparhdr = BitConverter.ToUInt16(bytes, index); index += 2; cparhdr = EndianConverter.a(cparhdr);
-            ushort minalloc = BitConverter.ToUInt16(bytes, index); index += 2; minalloc = EndianConverter.a(minalloc);
-            ushort maxalloc = BitConverter.ToUInt16(bytes, index); index += 2; maxalloc = EndianConverter.a(maxalloc);
-            ushort ss = BitConverter.ToUInt16(bytes, index); index += 2; ss = EndianConverter.a(ss);
-            ushort sp = BitConverter.ToUInt16(bytes, index); index += 2; sp = EndianConverter.a(sp);
-            ushort csum = BitConverter.ToUInt16(bytes, index); index += 2; csum = EndianConverter.a(csum);
-            ushort ip = BitConverter.ToUInt16(bytes, index); index += 2; ip = EndianConverter.a(ip);
-            ushort cs = BitConverter.ToUInt16(bytes, index); index += 2; cs = EndianConverter.a(cs);
-            ushort lfarlc = BitConverter.ToUInt16(bytes, index); index += 2; lfarlc = EndianConverter.a(lfarlc);
-            ushort ovno = BitConverter.ToUInt16(bytes, index); index += 2; ovno = EndianConverter.a(ovno);
+            ushort cblp = BitConverter.ToUInt16(bytes, index); index += 2; cblp = EndianConverter.FromLittleEndian(cblp);
+            ushort cp = BitConverter.ToUInt16(bytes, index); index += 2; cp = EndianConverter.FromLittleEndian(cp);
+            ushort crlc = BitConverter.ToUInt16(bytes, index); index += 2; crlc = EndianConverter.FromLittleEndian(crlc);
+            ushort cparhdr = BitConverter.ToUInt16(bytes, index); index += 2; cparhdr = EndianConverter.FromLittleEndian(cparhdr);
+            ushort minalloc = BitConverter.ToUInt16(bytes, index); index += 2; minalloc = EndianConverter.FromLittleEndian(minalloc);
+            ushort maxalloc = BitConverter.ToUInt16(bytes, index); index += 2; maxalloc = EndianConverter.FromLittleEndian(maxalloc);
+            ushort ss = BitConverter.ToUInt16(bytes, index); index += 2; ss = EndianConverter.FromLittleEndian(ss);
+            ushort sp = BitConverter.ToUInt16(bytes, index); index += 2; sp = EndianConverter.FromLittleEndian(sp);
+            ushort csum = BitConverter.ToUInt16(bytes, index); index += 2; csum = EndianConverter.FromLittleEndian(csum);
+            ushort ip = BitConverter.ToUInt16(bytes, index); index += 2; ip = EndianConverter.FromLittleEndian(ip);
+            ushort cs = BitConverter.ToUInt16(bytes, index); index += 2; cs = EndianConverter.FromLittleEndian(cs);
+            ushort lfarlc = BitConverter.ToUInt16(bytes, index); index += 2; lfarlc = EndianConverter.FromLittleEndian(lfarlc);
+            ushort ovno = BitConverter.ToUInt16(bytes, index); index += 2; ovno = EndianConverter.FromLittleEndian(ovno);
             index += 8;
-            ushort oemid = BitConverter.ToUInt16(bytes, index); index += 2; oemid = EndianConverter.a(oemid);
-            ushort oeminfo = BitConverter.ToUInt16(bytes, index); index += 2; oeminfo = EndianConverter.a(oeminfo);
+            ushort oemid = BitConverter.ToUInt16(bytes, index); index += 2; oemid = EndianConverter.FromLittleEndian(oemid);
+            ushort oeminfo = BitConverter.ToUInt16(bytes, index); index += 2; oeminfo = EndianConverter.FromLittleEndian(oeminfo);
             index += 20;
             // The PE header offset sits at byte 60: 2 + 13 fields × 2 + 8 + 4 + 20.
-            int peOffset = (int)EndianConverter.a(BitConverter.ToUInt32(bytes, index)); index += 4;
+            int peOffset = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, index)); index += 4;
 
             // A last page holds at most 512 bytes, a file has at least one page, and minimum
             // allocation cannot exceed maximum.
@@ -67,14 +67,14 @@ public class PeIconFormat : FormatHandler
             if (index < 0)
                 return null;
 
-            uint peReserved = EndianConverter.a(BitConverter.ToUInt32(bytes, index)); index += 4;
-            ushort peType = EndianConverter.a(BitConverter.ToUInt16(bytes, index)); index += 2;
-            ushort peAlign = EndianConverter.a(BitConverter.ToUInt16(bytes, index)); index += 2;
-            uint peDBGTabOffset = EndianConverter.a(BitConverter.ToUInt32(bytes, index)); index += 4;
-            uint peDBGTabSize = EndianConverter.a(BitConverter.ToUInt32(bytes, index)); index += 4;
-            uint peRVABase = EndianConverter.a(BitConverter.ToUInt32(bytes, index)); index += 4;
-            ushort peNumSections = EndianConverter.a(BitConverter.ToUInt16(bytes, index)); index += 2;
-            ushort peFlags = EndianConverter.a(BitConverter.ToUInt16(bytes, index)); index += 2;
+            uint peReserved = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, index)); index += 4;
+            ushort peType = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(bytes, index)); index += 2;
+            ushort peAlign = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(bytes, index)); index += 2;
+            uint peDBGTabOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, index)); index += 4;
+            uint peDBGTabSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, index)); index += 4;
+            uint peRVABase = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, index)); index += 4;
+            ushort peNumSections = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(bytes, index)); index += 2;
+            ushort peFlags = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(bytes, index)); index += 2;
 
             if (peReserved != 17744) // PE\0\0
                 return null;
@@ -96,7 +96,7 @@ public class PeIconFormat : FormatHandler
     public override void Decode(Stream stream, ref Image img, ref string name, ref LoadStatus returnImageQuality, PropertyWriter filters, bool extractTextOnly)
     {
         img = null;
-        returnImageQuality = LoadStatus.eb;
+        returnImageQuality = LoadStatus.Image;
         long length = stream.Length;
         string fileName = null;
 
@@ -108,8 +108,8 @@ public class PeIconFormat : FormatHandler
         Image img = null;
         // With findBestIcon false no icon is rendered; only the confirmed length and the file name
         // come back through the ref arguments.
-        using (SourceStream stream = new SourceStream(sectorSource, channel_.XT))
-            ParseExecutable(stream, ref channel_.Xt, ref img, false, true, new PropertyWriter(), ref channel_.Xs);
+        using (SourceStream stream = new SourceStream(sectorSource, channel_.TotalBytes))
+            ParseExecutable(stream, ref channel_.Size, ref img, false, true, new PropertyWriter(), ref channel_.Caption);
     }
 
     /// <summary>
@@ -125,24 +125,24 @@ public class PeIconFormat : FormatHandler
         stream.ReadExactly(GetBuffer(), 0, 64);
 
         int index = 2;
-        ushort cblp = BitConverter.ToUInt16(GetBuffer(), index); index += 2; cblp = EndianConverter.a(cblp);
-        ushort cp = BitConverter.ToUInt16(GetBuffer(), index); index += 2; cp = EndianConverter.a(cp);
-        ushort crlc = BitConverter.ToUInt16(GetBuffer(), index); index += 2; crlc = EndianConverter.a(crlc);
-        ushort cparhdr = BitConverter.ToUInt16(GetBuffer(), index); index += 2; cparhdr = EndianConverter.a(cparhdr);
-        ushort minalloc = BitConverter.ToUInt16(GetBuffer(), index); index += 2; minalloc = EndianConverter.a(minalloc);
-        ushort maxalloc = BitConverter.ToUInt16(GetBuffer(), index); index += 2; maxalloc = EndianConverter.a(maxalloc);
-        ushort ss = BitConverter.ToUInt16(GetBuffer(), index); index += 2; ss = EndianConverter.a(ss);
-        ushort sp = BitConverter.ToUInt16(GetBuffer(), index); index += 2; sp = EndianConverter.a(sp);
-        ushort csum = BitConverter.ToUInt16(GetBuffer(), index); index += 2; csum = EndianConverter.a(csum);
-        ushort ip = BitConverter.ToUInt16(GetBuffer(), index); index += 2; ip = EndianConverter.a(ip);
-        ushort cs = BitConverter.ToUInt16(GetBuffer(), index); index += 2; cs = EndianConverter.a(cs);
-        ushort lfarlc = BitConverter.ToUInt16(GetBuffer(), index); index += 2; lfarlc = EndianConverter.a(lfarlc);
-        ushort ovno = BitConverter.ToUInt16(GetBuffer(), index); index += 2; ovno = EndianConverter.a(ovno);
+        ushort cblp = BitConverter.ToUInt16(GetBuffer(), index); index += 2; cblp = EndianConverter.FromLittleEndian(cblp);
+        ushort cp = BitConverter.ToUInt16(GetBuffer(), index); index += 2; cp = EndianConverter.FromLittleEndian(cp);
+        ushort crlc = BitConverter.ToUInt16(GetBuffer(), index); index += 2; crlc = EndianConverter.FromLittleEndian(crlc);
+        ushort cparhdr = BitConverter.ToUInt16(GetBuffer(), index); index += 2; cparhdr = EndianConverter.FromLittleEndian(cparhdr);
+        ushort minalloc = BitConverter.ToUInt16(GetBuffer(), index); index += 2; minalloc = EndianConverter.FromLittleEndian(minalloc);
+        ushort maxalloc = BitConverter.ToUInt16(GetBuffer(), index); index += 2; maxalloc = EndianConverter.FromLittleEndian(maxalloc);
+        ushort ss = BitConverter.ToUInt16(GetBuffer(), index); index += 2; ss = EndianConverter.FromLittleEndian(ss);
+        ushort sp = BitConverter.ToUInt16(GetBuffer(), index); index += 2; sp = EndianConverter.FromLittleEndian(sp);
+        ushort csum = BitConverter.ToUInt16(GetBuffer(), index); index += 2; csum = EndianConverter.FromLittleEndian(csum);
+        ushort ip = BitConverter.ToUInt16(GetBuffer(), index); index += 2; ip = EndianConverter.FromLittleEndian(ip);
+        ushort cs = BitConverter.ToUInt16(GetBuffer(), index); index += 2; cs = EndianConverter.FromLittleEndian(cs);
+        ushort lfarlc = BitConverter.ToUInt16(GetBuffer(), index); index += 2; lfarlc = EndianConverter.FromLittleEndian(lfarlc);
+        ushort ovno = BitConverter.ToUInt16(GetBuffer(), index); index += 2; ovno = EndianConverter.FromLittleEndian(ovno);
         index += 8;
-        ushort oemid = BitConverter.ToUInt16(GetBuffer(), index); index += 2; oemid = EndianConverter.a(oemid);
-        ushort oeminfo = BitConverter.ToUInt16(GetBuffer(), index); index += 2; oeminfo = EndianConverter.a(oeminfo);
+        ushort oemid = BitConverter.ToUInt16(GetBuffer(), index); index += 2; oemid = EndianConverter.FromLittleEndian(oemid);
+        ushort oeminfo = BitConverter.ToUInt16(GetBuffer(), index); index += 2; oeminfo = EndianConverter.FromLittleEndian(oeminfo);
         index += 20;
-        uint peOffset = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
+        uint peOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
 
         if (cblp > 512)
             return;
@@ -159,14 +159,14 @@ public class PeIconFormat : FormatHandler
         stream.ReadExactly(GetBuffer(), 0, 24);
 
         index = 0;
-        uint peReserved = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
-        ushort peType = EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), index)); index += 2;
-        ushort sectionCount = EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), index)); index += 2;
-        uint peDBGTabOffset = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
-        uint symbolTableOffset = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
-        uint symbolCount = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
-        ushort optionalHeaderSize = EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), index)); index += 2;
-        ushort peFlags = EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), index)); index += 2;
+        uint peReserved = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
+        ushort peType = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), index)); index += 2;
+        ushort sectionCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), index)); index += 2;
+        uint peDBGTabOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
+        uint symbolTableOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
+        uint symbolCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
+        ushort optionalHeaderSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), index)); index += 2;
+        ushort peFlags = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), index)); index += 2;
 
         long certOffset = 0;  // certificate table file offset
         long certSize = 0;  // certificate table size
@@ -177,17 +177,17 @@ public class PeIconFormat : FormatHandler
         // The whole optional header is read even though only one entry is used, so the stream ends
         // up at the first section header.
         stream.ReadExactly(GetBuffer(), 0, optionalHeaderSize);
-        ushort magic = EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), 0));
+        ushort magic = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), 0));
         // Data directories start at byte 112 in a PE32+ header (magic 0x20B) and at byte 96 in a
         // PE32 header (0x10B). Any other magic skips the certificate lookup.
         int s = magic == 0x20B ? 112 : magic == 0x10B ? 96 : 0;
         // The directory count sits just before the directories at s - 4 and must exceed 4 for
         // entry 4, the certificate table, to exist. That entry spans s + 32 to s + 40, which is
         // bytes 128 to 135 for PE32.
-        if (s > 0 && s + 40 <= optionalHeaderSize && EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), s - 4)) > 4)
+        if (s > 0 && s + 40 <= optionalHeaderSize && EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), s - 4)) > 4)
         {
-            certOffset = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), s + 32));
-            certSize = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), s + 32 + 4));
+            certOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), s + 32));
+            certSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), s + 32 + 4));
         }
 
         lengthConfirmed = 0;
@@ -214,15 +214,15 @@ public class PeIconFormat : FormatHandler
             int nameEnd = name.IndexOf('\0');
             if (nameEnd >= 0)
                 name = name.Substring(0, nameEnd);
-            uint virtual_size = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
-            uint virtual_address = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
-            uint raw_data_size = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
-            uint raw_data_offset = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
-            uint relocations_offset = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
-            uint line_numbers_offset = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
-            ushort relocations_count = EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), index)); index += 2;
-            ushort line_numbers_count = EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), index)); index += 2;
-            uint characteristics = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
+            uint virtual_size = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
+            uint virtual_address = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
+            uint raw_data_size = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
+            uint raw_data_offset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
+            uint relocations_offset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
+            uint line_numbers_offset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
+            ushort relocations_count = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), index)); index += 2;
+            ushort line_numbers_count = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), index)); index += 2;
+            uint characteristics = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), index)); index += 4;
 
             if (name == Framework.Messages.qD()) //.rsrc
             {
@@ -261,9 +261,9 @@ public class PeIconFormat : FormatHandler
             // it starts at or past the end found so far and fits inside the stream.
             stream.Seek(certOffset, SeekOrigin.Begin);
             stream.ReadExactly(GetBuffer(), 0, 8);
-            uint certLength = EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), 0));
-            ushort certRevision = EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), 4));
-            ushort certType = EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), 6));
+            uint certLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 0));
+            ushort certRevision = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), 4));
+            ushort certType = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), 6));
             // The 8-byte certificate header must declare a length within the directory size,
             // revision 0x100 or 0x200, and type 1 to 4. Otherwise the table is ignored.
             if (certLength >= 8 && certLength <= certSize
@@ -300,10 +300,10 @@ public class PeIconFormat : FormatHandler
         }
         catch (Exception e)
         {
-            EndianConverter.A(e);
+            EndianConverter.LogException(e);
         }
 
-        if (EndianConverter.cW)
+        if (EndianConverter.IsWindows)
         {
             if (findBestIcon && iconGroupRES.Count > 0)
             {
@@ -313,11 +313,11 @@ public class PeIconFormat : FormatHandler
                 {
                     try
                     {
-                        int ixRes = (int)EndianConverter.a(BitConverter.ToUInt32(iconGroupRES[i3], 4));
-                        int iyRest = (int)EndianConverter.a(BitConverter.ToUInt32(iconGroupRES[i3], 8));
+                        int ixRes = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(iconGroupRES[i3], 4));
+                        int iyRest = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(iconGroupRES[i3], 8));
                         // In a bitmap icon resource, width, height and bit count sit at bytes 4, 8
                         // and 14 of its BITMAPINFOHEADER.
-                        ushort bits = EndianConverter.a(BitConverter.ToUInt16(iconGroupRES[i3], 12 + 2));
+                        ushort bits = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(iconGroupRES[i3], 12 + 2));
                         // The stored height covers the colour and mask bitmaps together, so a 32 ×
                         // 64 entry is requested as 32 × 32.
                         if (ixRes == iyRest / 2)
@@ -391,7 +391,7 @@ public class PeIconFormat : FormatHandler
                             dontContinue = true;
                         }
                     }
-                    filters?.A(description.Key, description.Value);
+                    filters?.Add(description.Key, description.Value);
                 }
 
                 if (dontContinue)
@@ -416,7 +416,7 @@ public class PeIconFormat : FormatHandler
     private void ReadVersionStrings(byte[] MEMS, int slo, List<StringTableEntry> Ss)
     {
         int start_slo = slo;
-        slo = EndianConverter.A(MEMS, Framework.Messages.qE(), slo, 0);
+        slo = EndianConverter.IndexOf(MEMS, Framework.Messages.qE(), slo, 0);
         if (slo < 0)
             return;
 
@@ -425,9 +425,9 @@ public class PeIconFormat : FormatHandler
         // stays 40.
         slo = slo + 3 & (~3); // align on 4 bytes
 
-        ushort rtcurdiffsize = EndianConverter.a(BitConverter.ToUInt16(MEMS, slo)); slo += 2;
-        ushort rtcurdiffvstampMinor = EndianConverter.a(BitConverter.ToUInt16(MEMS, slo)); slo += 2;
-        ushort rtcurdiffvstampMajor = EndianConverter.a(BitConverter.ToUInt16(MEMS, slo)); slo += 2;
+        ushort rtcurdiffsize = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(MEMS, slo)); slo += 2;
+        ushort rtcurdiffvstampMinor = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(MEMS, slo)); slo += 2;
+        ushort rtcurdiffvstampMajor = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(MEMS, slo)); slo += 2;
 
         int k = slo;
         while (k < MEMS.Length - 1)
@@ -453,9 +453,9 @@ public class PeIconFormat : FormatHandler
         {
             int start_descript = slo;
             //StringFileInfo structure
-            ushort wLength_ = EndianConverter.a(BitConverter.ToUInt16(MEMS, slo)); slo += 2;
-            ushort wValueLength = EndianConverter.a(BitConverter.ToUInt16(MEMS, slo)); slo += 2;
-            ushort wType = EndianConverter.a(BitConverter.ToUInt16(MEMS, slo)); slo += 2;
+            ushort wLength_ = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(MEMS, slo)); slo += 2;
+            ushort wValueLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(MEMS, slo)); slo += 2;
+            ushort wType = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(MEMS, slo)); slo += 2;
 
             //check for terminating nulls
             if (wLength_ == 0)
@@ -523,12 +523,12 @@ public class PeIconFormat : FormatHandler
         if (unchecked((ulong)(offset + 16)) >= (ulong)rawBytes.Length)
             return;
         int index = (int)offset;
-        EndianConverter.a(BitConverter.ToUInt32(rawBytes, index)); index += 4; // Flags
-        EndianConverter.a(BitConverter.ToUInt32(rawBytes, index)); index += 4; // DateTimeStamp
-        EndianConverter.a(BitConverter.ToUInt16(rawBytes, index)); index += 2; // MajorVersion
-        EndianConverter.a(BitConverter.ToUInt16(rawBytes, index)); index += 2; // MinorVersion
-        UInt16 NamedEntryCount = EndianConverter.a(BitConverter.ToUInt16(rawBytes, index)); index += 2;
-        UInt16 IdEntryCount = EndianConverter.a(BitConverter.ToUInt16(rawBytes, index)); index += 2;
+        EndianConverter.FromLittleEndian(BitConverter.ToUInt32(rawBytes, index)); index += 4; // Flags
+        EndianConverter.FromLittleEndian(BitConverter.ToUInt32(rawBytes, index)); index += 4; // DateTimeStamp
+        EndianConverter.FromLittleEndian(BitConverter.ToUInt16(rawBytes, index)); index += 2; // MajorVersion
+        EndianConverter.FromLittleEndian(BitConverter.ToUInt16(rawBytes, index)); index += 2; // MinorVersion
+        UInt16 NamedEntryCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(rawBytes, index)); index += 2;
+        UInt16 IdEntryCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(rawBytes, index)); index += 2;
 
         int EntryCount = NamedEntryCount + IdEntryCount;
         if (EntryCount > 256)
@@ -540,8 +540,8 @@ public class PeIconFormat : FormatHandler
         {
             if (index >= rawBytes.Length)
                 break;
-            uint Name = EndianConverter.a(BitConverter.ToUInt32(rawBytes, index)); index += 4;
-            uint OffsetToData = EndianConverter.a(BitConverter.ToUInt32(rawBytes, index)); index += 4;
+            uint Name = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(rawBytes, index)); index += 4;
+            uint OffsetToData = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(rawBytes, index)); index += 4;
 
             if ((OffsetToData & 0x7FFFFFFF) > 0x10000000)
                 break;
@@ -587,9 +587,9 @@ public class PeIconFormat : FormatHandler
                 break;
 
             index = (int)OffsetToData;
-            uint resourceDataStart = EndianConverter.a(BitConverter.ToUInt32(rawBytes, index));
+            uint resourceDataStart = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(rawBytes, index));
             index += 4;
-            uint resourceDataSize = EndianConverter.a(BitConverter.ToUInt32(rawBytes, index));
+            uint resourceDataSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(rawBytes, index));
             index += 4;
             // An oversized or out-of-range entry ends the loop, so the remaining data entries at
             // this level are not read.

@@ -34,7 +34,7 @@ namespace FileFormats
 		public override void Decode(Stream stream, ref Image image, ref string info, ref LoadStatus status, PropertyWriter properties, bool thumbnail)
 		{
 			image = null;
-			status = LoadStatus.NotSupported;
+			status = LoadStatus.Image;
 		}
 
 		public override void Recover(DiskReader reader, FileItem item)

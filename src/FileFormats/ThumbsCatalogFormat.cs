@@ -56,7 +56,7 @@ namespace FileFormats
             ref LoadStatus status, PropertyWriter properties, bool parseAudio)
         {
             image = null;
-            status = LoadStatus.Complete;
+            status = LoadStatus.Image;
             stream.Seek(0, SeekOrigin.Begin);
             Catalog catalog = ReadCatalog(stream, true);
             if (catalog == null)
@@ -107,7 +107,7 @@ namespace FileFormats
                     pixels[i + 2] = entry.Pixels[i];
                     pixels[i + 3] = entry.Pixels[i + 3];
                 }
-                image = ImageFactory.FromRawBits(pixels, entry.PixelWidth, entry.PixelHeight, PixelFormat.Bgra32);
+                image = ImageFactory.FromRawBits(pixels, entry.PixelWidth, entry.PixelHeight, PixelFormat.i);
                 return;
             }
         }

@@ -27,7 +27,7 @@ namespace FileFormats
             // in 3001..7999.
             if (bytes[0] == 0x4D && bytes[1] == 0x41 && bytes[2] == 0x43 && bytes[3] == 0x20)
             {
-                ushort version = EndianConverter.LittleEndian(BitConverter.ToUInt16(bytes, 4));
+                ushort version = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(bytes, 4));
                 if (version > 3000 && version < 8000)
                 {
                     fhe = this.Descriptors()[0];
@@ -39,18 +39,18 @@ namespace FileFormats
         public override void Decode(System.IO.Stream stream, ref Image image, ref string suggestedFileName, ref LoadStatus parseResult, PropertyWriter propertyList, bool GetImage)
         {
             image = null;
-            parseResult = LoadStatus.RecoveredFile;
+            parseResult = LoadStatus.Image;
         }
 
         public override void Recover(DiskReader stream, FileItem exactFile)
         {
             exactFile.Size = 0;
-            stream.Seek(exactFile.Cluster);
+            stream.Seek(exactFile.TotalBytes);
             stream.Read(GetBuffer(), 0, 256);
             // Size is 124 plus the 32-bit little-endian value at offset 24. A value of 5000000
             // gives 5000124.
             exactFile.Size = 124;
-            exactFile.Size += EndianConverter.LittleEndian(BitConverter.ToUInt32(GetBuffer(), 24));
+            exactFile.Size += EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 24));
         }
     }
     public class SunAudioFormat : FormatHandler
@@ -76,7 +76,7 @@ namespace FileFormats
 
         public override void Decode(System.IO.Stream stream, ref Image image, ref string suggestedFileName, ref LoadStatus parseResult, PropertyWriter propertyList, bool GetImage)
         {
-            parseResult = LoadStatus.RecoveredFile;
+            parseResult = LoadStatus.Image;
             image = null;
             long filesize = 0;
           
@@ -86,7 +86,7 @@ namespace FileFormats
 
         public override void Recover(DiskReader stream, FileItem exactFile)
         {
-            using (SourceStream source = new SourceStream(stream, exactFile.Cluster))
+            using (SourceStream source = new SourceStream(stream, exactFile.TotalBytes))
             {
                 // Size is written straight into exactFile.Size through the ref. The properties go
                 // to a writer that is then dropped.
@@ -186,15 +186,15 @@ namespace FileFormats
             int i = 4;
             // Size is the sum of the two big-endian 32-bit fields at offsets 4 and 8. For example,
             // 24 and 80000 give 80024.
-            filesize = EndianConverter.BigEndian(BitConverter.ToUInt32(GetBuffer(), i));
+            filesize = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), i));
             i += 4;
-            filesize += EndianConverter.BigEndian(BitConverter.ToUInt32(GetBuffer(), i));
+            filesize += EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), i));
             i += 4;
-            uint encoding = EndianConverter.BigEndian(BitConverter.ToUInt32(GetBuffer(), i));
+            uint encoding = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), i));
             i += 4;
-            uint sampleRate = EndianConverter.BigEndian(BitConverter.ToUInt32(GetBuffer(), i));
+            uint sampleRate = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), i));
             i += 4;
-            uint channelCount = EndianConverter.BigEndian(BitConverter.ToUInt32(GetBuffer(), i));
+            uint channelCount = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), i));
             i += 4;
 
             if (propertyList != null)
@@ -235,12 +235,12 @@ namespace FileFormats
         public override void Decode(System.IO.Stream stream, ref Image image, ref string suggestedFileName, ref LoadStatus parseResult, PropertyWriter propertyList, bool GetImage)
         {
             image = null;
-            parseResult = LoadStatus.RecoveredFile;
+            parseResult = LoadStatus.Image;
         }
 
         public override void Recover(DiskReader stream, FileItem exactFile)
         {
-            using (SourceStream source = new SourceStream(stream, exactFile.Cluster))
+            using (SourceStream source = new SourceStream(stream, exactFile.TotalBytes))
             {
                 // filesize refers to exactFile.Size, so the bytes counted so far are already
                 // recorded if a read throws at the end of the stream.
@@ -290,7 +290,7 @@ namespace FileFormats
                 // size, but its value is not used.
                 stream.ReadExactly(GetBuffer(), 0, 4);
                 filesize += 4;
-                uint channelDescription = EndianConverter.BigEndian(BitConverter.ToUInt32(GetBuffer(), 0));
+                uint channelDescription = EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 0));
             }
 
             int firstFrameType = -1;
@@ -394,7 +394,7 @@ namespace FileFormats
         public override void Decode(System.IO.Stream stream, ref Image image, ref string suggestedFileName, ref LoadStatus parseResult, PropertyWriter propertyList, bool GetImage)
         {
             image = null;
-            parseResult = LoadStatus.RecoveredFile;
+            parseResult = LoadStatus.Image;
             long filesize = 0;
             FormatDescriptor descriptor = null;
             string name = r.EmptyText();
@@ -407,12 +407,12 @@ namespace FileFormats
             FormatDescriptor descriptor = null;
             Image image = null;
             DateTime creationDate = DateTime.MinValue;
-            using (SourceStream source = new SourceStream(stream, exactFile.Cluster))
+            using (SourceStream source = new SourceStream(stream, exactFile.TotalBytes))
             {
                 // exactFile.Name is passed as the suggested name, so a title or author found here
                 // replaces it. headerOnly is false, so the size comes from the top-level object
                 // walk.
-                ReadMetadata(source, ref descriptor, ref exactFile.Size, new PropertyWriter(), ref image, false, ref exactFile.Name, ref creationDate, false);
+                ReadMetadata(source, ref descriptor, ref exactFile.Size, new PropertyWriter(), ref image, false, ref exactFile.Caption, ref creationDate, false);
             }
             // A MinValue date means no creation time was read, or it was out of range.
             if (creationDate.Ticks != DateTime.MinValue.Ticks)
@@ -427,9 +427,9 @@ namespace FileFormats
             if (!EndianConverter.BytesEqual(GetBuffer(), 0, headerObjectGuid, 0, 16))
                 return;
 
-            long headerSize = EndianConverter.ToLong(EndianConverter.LittleEndian(BitConverter.ToUInt64(GetBuffer(), 16)));
+            long headerSize = EndianConverter.ToLong(EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), 16)));
             long objectSize;
-            int objectCount = (int)EndianConverter.LittleEndian(BitConverter.ToUInt32(GetBuffer(), 24));
+            int objectCount = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 24));
             // At most 24 header objects are walked, whatever count the header claims.
             if (objectCount > 24)
                 objectCount = 24;
@@ -444,7 +444,7 @@ namespace FileFormats
 
                 stream.ReadExactly(GetBuffer(), 0, 24);
                 int i = 16;
-                objectSize = EndianConverter.ToLong(EndianConverter.LittleEndian(BitConverter.ToUInt64(GetBuffer(), i)));
+                objectSize = EndianConverter.ToLong(EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), i)));
                 i += 8;
 
                 if (EndianConverter.BytesEqual(GetBuffer(), 0, filePropertiesGuid, 0, 16))
@@ -458,13 +458,13 @@ namespace FileFormats
                     stream.ReadExactly(GetBuffer(), i, 104 - i);
                     // Skips a 16-byte field ahead of the file size.
                     i += 16;
-                    filesize = (long)EndianConverter.LittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
+                    filesize = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
                     i += 8;
-                    long creationTime = (long)EndianConverter.LittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
+                    long creationTime = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
                     i += 8;
-                    ulong packetCount = EndianConverter.LittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
+                    ulong packetCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
                     i += 8;
-                    long duration = (long)EndianConverter.LittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
+                    long duration = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
                     i += 8;
 
                     try
@@ -519,15 +519,15 @@ namespace FileFormats
 
                     stream.ReadExactly(GetBuffer(), i, 10);
                     string title, author;
-                    ushort titleLength = EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
+                    ushort titleLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
                     i += 2;
-                    ushort authorLength = EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
+                    ushort authorLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
                     i += 2;
-                    ushort copyrightLength = EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
+                    ushort copyrightLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
                     i += 2;
-                    ushort descriptionLength = EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
+                    ushort descriptionLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
                     i += 2;
-                    ushort ratingLength = EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
+                    ushort ratingLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
                     i += 2;
 
                     // Each string is read into the buffer start. i counts the bytes consumed
@@ -569,7 +569,7 @@ namespace FileFormats
                         break;
 
                     stream.ReadExactly(GetBuffer(), i, 2);
-                    ushort descriptorCount = EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
+                    ushort descriptorCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
                     i += 2;
                     // At most 64 descriptors are read.
                     if (descriptorCount > 64)
@@ -578,7 +578,7 @@ namespace FileFormats
                     for (int d = 0; d < descriptorCount; d++)
                     {
                         stream.ReadExactly(GetBuffer(), 0, 2);
-                        ushort nameLength = EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), 0));
+                        ushort nameLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), 0));
                         // Each descriptor adds 2 + name + 2 + 2 + value bytes to i, so the final
                         // skip lands at the next object.
                         i += 2;
@@ -591,9 +591,9 @@ namespace FileFormats
                             name = name.Substring(0, nullIndex);
 
                         stream.ReadExactly(GetBuffer(), 0, 4);
-                        ushort valueType = EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), 0));
+                        ushort valueType = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), 0));
                         i += 2;
-                        ushort valueLength = EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), 2));
+                        ushort valueLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), 2));
                         i += 2;
                         stream.ReadExactly(GetBuffer(), 0, valueLength);
                         i += valueLength;
@@ -666,7 +666,7 @@ namespace FileFormats
                     && !EndianConverter.BytesEqual(GetBuffer(), 0, topLevelObjectGuid5, 0, 16))
                     break;
 
-                long size = EndianConverter.ToLong(EndianConverter.LittleEndian(BitConverter.ToUInt64(GetBuffer(), 16)));
+                long size = EndianConverter.ToLong(EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), 16)));
                 // A size below 24 cannot cover its own object header and would not move the
                 // position forward.
                 if (size < 24)

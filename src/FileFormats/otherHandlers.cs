@@ -37,14 +37,14 @@ namespace FileFormats
         public override void Decode(System.IO.Stream stream, ref Image image, ref string suggestedFileName, ref LoadStatus parseResult, PropertyWriter propertyList, bool GetImage)
         {
             image = null;
-            parseResult = LoadStatus.RecoveredFile;
+            parseResult = LoadStatus.Image;
         }
 
         public override void Recover(DiskReader stream, FileItem exactFile)
         {
             long result = 0;
 
-            stream.Seek(exactFile.Cluster);
+            stream.Seek(exactFile.TotalBytes);
             // The fields used begin at offset 6, right after the signature bytes.
             stream.Read(GetBuffer(), 0, 36);
             int i = 6;
@@ -52,16 +52,16 @@ namespace FileFormats
             byte majorVersion = GetBuffer()[i++];
             byte minorVersion = GetBuffer()[i++];
 
-            UInt32 startHeaderCrc = EndianConverter.LittleEndian(BitConverter.ToUInt32(GetBuffer(), i));
+            UInt32 startHeaderCrc = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), i));
             i += 4;
 
-            UInt64 nextHeaderOffset = EndianConverter.LittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
+            UInt64 nextHeaderOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
             i += 8;
 
-            Int64 nextHeaderSize = (Int64)EndianConverter.LittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
+            Int64 nextHeaderSize = (Int64)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
             i += 8;
 
-            UInt64 nextHeaderCrc = EndianConverter.LittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
+            UInt64 nextHeaderCrc = EndianConverter.FromLittleEndian(BitConverter.ToUInt64(GetBuffer(), i));
             i += 8;
 
             // The offset counts from the end of the 32-byte start header, hence the added 12 + 20.
@@ -97,7 +97,7 @@ namespace FileFormats
         public override void Decode(System.IO.Stream stream, ref Image image, ref string suggestedFileName, ref LoadStatus parseResult, PropertyWriter propertyList, bool GetImage)
         {
             image = null;
-            parseResult = LoadStatus.RecoveredFile;
+            parseResult = LoadStatus.Image;
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace FileFormats
         /// </summary>
         public override void Recover(DiskReader stream, FileItem exactFile)
         {
-            stream.Seek(exactFile.Cluster);
+            stream.Seek(exactFile.TotalBytes);
             exactFile.Size = 0;
 
             while (true)
@@ -113,12 +113,12 @@ namespace FileFormats
                 int i = 0;
                 stream.Read(GetBuffer(), 0, 7);
 
-                UInt16 headerCrc = EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
+                UInt16 headerCrc = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
                 i += 2;
-                UInt16 size = EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
+                UInt16 size = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
                 i += 2;
                 int headerType = GetBuffer()[i++];
-                UInt16 flags = EndianConverter.LittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
+                UInt16 flags = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), i));
                 i += 2;
 
                 // A size outside 3..1024 or any other header type is taken as the end of the
@@ -146,7 +146,7 @@ namespace FileFormats
 
                     stream.Read(GetBuffer(), 0, 4);
                     toSkip -= 4;
-                    uint fsize = EndianConverter.LittleEndian(BitConverter.ToUInt32(GetBuffer(), 0));
+                    uint fsize = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 0));
                     exactFile.Size += fsize;
                     toSkip += fsize;
                 }
@@ -184,14 +184,14 @@ namespace FileFormats
                 if ((bytes[12] == 0x62 && bytes[13] == 0x31 && bytes[14] == 0x05) ||
                     (bytes[12] == 0x61 && bytes[13] == 0x15 && bytes[14] == 0x06) ||
                     (bytes[12] == 0x53 && bytes[13] == 0x22 && bytes[14] == 0x04))
-                    v = EndianConverter.LittleEndian(BitConverter.ToUInt32(bytes, 16));
+                    v = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, 16));
             }
             else if (bytes[12] == 0x00)
             {
                 if ((bytes[15] == 0x62 && bytes[14] == 0x31 && bytes[13] == 0x05) ||
                     (bytes[15] == 0x61 && bytes[14] == 0x15 && bytes[13] == 0x06) ||
                     (bytes[15] == 0x53 && bytes[14] == 0x22 && bytes[13] == 0x04))
-                    v = EndianConverter.BigEndian(BitConverter.ToUInt32(bytes, 16));
+                    v = EndianConverter.Swap(BitConverter.ToUInt32(bytes, 16));
 
             }
 
@@ -221,7 +221,7 @@ namespace FileFormats
 
         public override void Decode(System.IO.Stream stream, ref Image image, ref string suggestedFileName, ref LoadStatus parseResult, PropertyWriter propertyList, bool GetImage)
         {
-            parseResult = LoadStatus.RecoveredFile;
+            parseResult = LoadStatus.Image;
             image = null;
         }
 

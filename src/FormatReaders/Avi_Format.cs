@@ -32,7 +32,7 @@ namespace FormatReaders
 
 		public RedVideoReader()
 		{
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, masterSelected: true, Messages.LG(), Messages.uQ()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, true, Messages.LG(), Messages.uQ()));
 		}
 
 		public override FormatDescriptor Identify(byte[] bytes, DiskReader reader, long offset)
@@ -50,7 +50,7 @@ namespace FormatReaders
 		public override void Decode(Stream stream, ref System.Drawing.Image image, ref string text, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
 		{
 			image = null;
-			status = LoadStatus.eb;
+			status = LoadStatus.Image;
 			long length = 0L;
 			int width = 0;
 			int height = 0;
@@ -83,7 +83,7 @@ namespace FormatReaders
 				}
 				stream.ReadExactly(FormatHandler.GetBuffer(), 0, 8);
 				int pos = 0;
-				uint chunkSize = EndianConverter.B(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+				uint chunkSize = EndianConverter.Swap(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 				pos += 4;
 				long remaining = chunkSize;
 				string chunkId = Encoding.ASCII.GetString(FormatHandler.GetBuffer(), pos, 4);
@@ -112,22 +112,22 @@ namespace FormatReaders
 					// start. The fixed offsets below rely on this. Only chunks of 9..4095 bytes
 					// are parsed.
 					stream.ReadExactly(FormatHandler.GetBuffer(), 8, (int)chunkSize - 8);
-					ushort sampleRate = EndianConverter.B(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 14));
-					ushort frameWidth = EndianConverter.B(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 54));
-					ushort frameHeight = EndianConverter.B(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 58));
-					ushort rateNumerator = EndianConverter.B(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 62));
-					ushort rateDenominator = EndianConverter.B(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 64));
+					ushort sampleRate = EndianConverter.Swap(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 14));
+					ushort frameWidth = EndianConverter.Swap(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 54));
+					ushort frameHeight = EndianConverter.Swap(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 58));
+					ushort rateNumerator = EndianConverter.Swap(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 62));
+					ushort rateDenominator = EndianConverter.Swap(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 64));
 					// A zero denominator gives infinity or NaN in double division, not an
 					// exception.
 					double frameRate = (double)(int)rateNumerator / (double)(int)rateDenominator;
 					string text = Encoding.ASCII.GetString(FormatHandler.GetBuffer(), 67, 32);
 					text = text.Replace(Messages.BN(), Messages.aC());
 					caption = text.Replace(Messages.uq(), Messages.aC());
-					propertyList?.A(Localizer.A(Messages.Oo()), ((int)frameWidth).ToString());
-					propertyList?.A(Localizer.A(Messages.OP()), ((int)frameHeight).ToString());
-					propertyList?.A(Localizer.A(Messages.UA()), frameRate.ToString(Messages.cY()));
-					propertyList?.A(Localizer.A(Messages.oP()), ((int)sampleRate).ToString());
-					propertyList?.A(Messages.uR(), text);
+					propertyList?.Add(Localizer.Translate(Messages.Oo()), ((int)frameWidth).ToString());
+					propertyList?.Add(Localizer.Translate(Messages.OP()), ((int)frameHeight).ToString());
+					propertyList?.Add(Localizer.Translate(Messages.UA()), frameRate.ToString(Messages.cY()));
+					propertyList?.Add(Localizer.Translate(Messages.oP()), ((int)sampleRate).ToString());
+					propertyList?.Add(Messages.uR(), text);
 					// With the body already read, this plus the header subtraction brings
 					// remaining to 0, so no seek follows.
 					remaining -= chunkSize - 8;
@@ -152,13 +152,13 @@ namespace FormatReaders
 	{
 		public RiffMediaReader()
 		{
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, masterSelected: true, Messages.LG(), Messages.ur()));
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Audio, masterSelected: true, Messages.LE(), Messages.uS()));
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Pictures, masterSelected: true, Messages.Lf(), Messages.us()));
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Audio, masterSelected: true, Messages.LE(), Messages.uT()));
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, masterSelected: true, Messages.LG(), Messages.ut()));
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Pictures, masterSelected: true, Messages.Lf(), Messages.uU()));
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Pictures, masterSelected: true, Messages.Lf(), Messages.uu()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, true, Messages.LG(), Messages.ur()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Audio, true, Messages.LE(), Messages.uS()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Pictures, true, Messages.Lf(), Messages.us()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Audio, true, Messages.LE(), Messages.uT()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, true, Messages.LG(), Messages.ut()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Pictures, true, Messages.Lf(), Messages.uU()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Pictures, true, Messages.Lf(), Messages.uu()));
 		}
 
 		/// <summary>
@@ -205,11 +205,11 @@ namespace FormatReaders
 
 		public override void Recover(DiskReader reader, FileItem item)
 		{
-			reader.B(item.TotalBytes);
-			reader.A(FormatHandler.GetBuffer(), 0, 16);
+			reader.Seek(item.TotalBytes);
+			reader.Read(FormatHandler.GetBuffer(), 0, 16);
 			// The RIFF size field excludes its 8-byte header. Example: a field of 1000 gives a
 			// 1008-byte file.
-			item.Size = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 4)) + 8;
+			item.Size = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 4)) + 8;
 		}
 
 		public override void Decode(Stream stream, ref System.Drawing.Image image, ref string text, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
@@ -218,41 +218,41 @@ namespace FormatReaders
 			// Fails if fewer than 1024 bytes are available. All tag searches below look only
 			// inside these 1024 bytes.
 			stream.ReadExactly(FormatHandler.GetBuffer(), 0, 1024);
-			EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 4));
+			EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 4));
 			string formType = Encoding.ASCII.GetString(FormatHandler.GetBuffer(), 8, 4);
 			if (formType == Messages.uV())
 			{
-				status = LoadStatus.ec;
+				status = LoadStatus.Video;
 				// A result of 0 or less is treated as not found. Offset 0 always holds the RIFF
 				// id, so no tag can match there.
-				int pos = EndianConverter.A(FormatHandler.GetBuffer(), Messages.ux(), 0, 1024);
+				int pos = EndianConverter.IndexOf(FormatHandler.GetBuffer(), Messages.ux(), 0, 1024);
 				if (pos > 0)
 				{
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					uint microSecPerFrame = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					uint microSecPerFrame = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					uint totalFrames = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					uint totalFrames = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					uint width = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					uint width = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					uint height = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					uint height = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					properties?.A(Localizer.A(Messages.Oo()), width.ToString());
-					properties?.A(Localizer.A(Messages.OP()), height.ToString());
+					properties?.Add(Localizer.Translate(Messages.Oo()), width.ToString());
+					properties?.Add(Localizer.Translate(Messages.OP()), height.ToString());
 					// Converts microseconds per frame to frames per second. Example: 40000 gives
 					// 0.04 s and so 25 fps. Zero stays 0 and skips the duration.
 					double frameRate = microSecPerFrame / 1000000.0;
@@ -260,7 +260,7 @@ namespace FormatReaders
 					{
 						frameRate = 1.0 / frameRate;
 					}
-					properties?.A(Localizer.A(Messages.UA()), frameRate.ToString(Messages.cY()));
+					properties?.Add(Localizer.Translate(Messages.UA()), frameRate.ToString(Messages.cY()));
 					int seconds = 0;
 					if (frameRate > 0.0)
 					{
@@ -273,88 +273,88 @@ namespace FormatReaders
 					duration = (seconds % 60).ToString(Messages.DD()) + Messages.Bh() + duration;
 					seconds /= 60;
 					duration = seconds.ToString(Messages.DD()) + Messages.Bh() + duration;
-					properties?.A(Localizer.A(Messages.OZ()), duration);
+					properties?.Add(Localizer.Translate(Messages.OZ()), duration);
 				}
 				image = ExtractThumbnail(stream);
 				return;
 			}
 			if (formType == Messages.uv() || formType == Messages.uW())
 			{
-				status = LoadStatus.eC;
-				int pos = EndianConverter.A(FormatHandler.GetBuffer(), Messages.uY(), 0, 1024);
+				status = LoadStatus.Sound;
+				int pos = EndianConverter.IndexOf(FormatHandler.GetBuffer(), Messages.uY(), 0, 1024);
 				if (pos > 0)
 				{
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt16(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt16(FormatHandler.GetBuffer(), pos));
 					pos += 2;
-					ushort channels = EndianConverter.a(BitConverter.ToUInt16(FormatHandler.GetBuffer(), pos));
+					ushort channels = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(FormatHandler.GetBuffer(), pos));
 					pos += 2;
-					uint sampleRate = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					uint sampleRate = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt16(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt16(FormatHandler.GetBuffer(), pos));
 					pos += 2;
-					ushort bitsPerSample = EndianConverter.a(BitConverter.ToUInt16(FormatHandler.GetBuffer(), pos));
+					ushort bitsPerSample = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(FormatHandler.GetBuffer(), pos));
 					pos += 2;
-					properties?.A(Localizer.A(Messages.OQ()), channels.ToString());
-					properties?.A(Localizer.A(Messages.oP()), sampleRate.ToString());
-					properties?.A(Localizer.A(Messages.uy()), bitsPerSample.ToString());
+					properties?.Add(Localizer.Translate(Messages.OQ()), channels.ToString());
+					properties?.Add(Localizer.Translate(Messages.oP()), sampleRate.ToString());
+					properties?.Add(Localizer.Translate(Messages.uy()), bitsPerSample.ToString());
 				}
 			}
 			else if (formType == Messages.uw())
 			{
-				status = LoadStatus.ec;
-				int pos = EndianConverter.A(FormatHandler.GetBuffer(), Messages.uZ(), 0, 1024);
+				status = LoadStatus.Video;
+				int pos = EndianConverter.IndexOf(FormatHandler.GetBuffer(), Messages.uZ(), 0, 1024);
 				if (pos > 0)
 				{
 					pos += 4;
-					uint textLength = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					uint textLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
 					// Text must be 1..255 bytes and end inside the buffer.
 					if (textLength > 0 && textLength < 256 && (long)(pos + textLength) < FormatHandler.GetBuffer().Length)
 					{
-						properties?.A(Messages.hq(), Encoding.ASCII.GetString(FormatHandler.GetBuffer(), pos, (int)textLength).Replace(Messages.BN(), Messages.aC()));
+						properties?.Add(Messages.hq(), Encoding.ASCII.GetString(FormatHandler.GetBuffer(), pos, (int)textLength).Replace(Messages.BN(), Messages.aC()));
 					}
 				}
-				pos = EndianConverter.A(FormatHandler.GetBuffer(), Messages.uz(), 0, 1024);
+				pos = EndianConverter.IndexOf(FormatHandler.GetBuffer(), Messages.uz(), 0, 1024);
 				if (pos > 0)
 				{
 					pos += 4;
-					uint textLength = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					uint textLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
 					if (textLength > 0 && textLength < 256 && (long)(pos + textLength) < FormatHandler.GetBuffer().Length)
 					{
-						properties?.A(Messages.TW(), Encoding.ASCII.GetString(FormatHandler.GetBuffer(), pos, (int)textLength).Replace(Messages.BN(), Messages.aC()));
+						properties?.Add(Messages.TW(), Encoding.ASCII.GetString(FormatHandler.GetBuffer(), pos, (int)textLength).Replace(Messages.BN(), Messages.aC()));
 					}
 				}
-				pos = EndianConverter.A(FormatHandler.GetBuffer(), Messages.VA(), 0, 1024);
+				pos = EndianConverter.IndexOf(FormatHandler.GetBuffer(), Messages.VA(), 0, 1024);
 				if (pos > 0)
 				{
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					uint frameCount = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					uint frameCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					uint width = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					uint width = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					uint height = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					uint height = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					uint bitDepth = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					uint bitDepth = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					uint displayRate = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					uint displayRate = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+					EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 					pos += 4;
-					properties?.A(Localizer.A(Messages.Oo()), width.ToString());
-					properties?.A(Localizer.A(Messages.OP()), height.ToString());
-					properties?.A(Localizer.A(Messages.Op()), bitDepth.ToString());
+					properties?.Add(Localizer.Translate(Messages.Oo()), width.ToString());
+					properties?.Add(Localizer.Translate(Messages.OP()), height.ToString());
+					properties?.Add(Localizer.Translate(Messages.Op()), bitDepth.ToString());
 					double frameRate = displayRate;
 					if (frameRate > 0.0)
 					{
@@ -362,24 +362,24 @@ namespace FormatReaders
 						// 30.
 						frameRate = 60.0 / frameRate;
 					}
-					properties?.A(Localizer.A(Messages.UA()), frameRate.ToString(Messages.cY()));
+					properties?.Add(Localizer.Translate(Messages.UA()), frameRate.ToString(Messages.cY()));
 					if (frameRate > 0.0)
 					{
 						frameRate = frameCount / frameRate;
 					}
-					properties?.A(Localizer.A(Messages.OZ()), frameRate.ToString(Messages.cX()) + Messages.Va());
+					properties?.Add(Localizer.Translate(Messages.OZ()), frameRate.ToString(Messages.cX()) + Messages.Va());
 				}
 			}
 			else if (formType == Messages.uU())
 			{
 				image = null;
-				status = LoadStatus.eb;
+				status = LoadStatus.Image;
 				stream.Seek(0L, SeekOrigin.Begin);
 				// This form type is decoded whole from the start of the stream, not from the
 				// 1024-byte header.
 				image = new System.Drawing.Bitmap(stream);
-				properties?.A(Localizer.A(Messages.Oo()), (long)image.Width, true);
-				properties?.A(Localizer.A(Messages.OP()), (long)image.Height, true);
+				properties?.Add(Localizer.Translate(Messages.Oo()), (long)image.Width, true);
+				properties?.Add(Localizer.Translate(Messages.OP()), (long)image.Height, true);
 			}
 		}
 
@@ -401,7 +401,7 @@ namespace FormatReaders
 			}
 			catch (Exception ex)
 			{
-				EndianConverter.D(Messages.Vb() + ex.Message);
+				EndianConverter.Log(Messages.Vb() + ex.Message);
 			}
 			return null;
 		}
@@ -473,8 +473,8 @@ namespace FormatReaders
 	{
 		public RealMediaReader()
 		{
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, masterSelected: true, Messages.LG(), Messages.VD()));
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, masterSelected: true, Messages.LG(), Messages.Vd()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, true, Messages.LG(), Messages.VD()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, true, Messages.LG(), Messages.Vd()));
 		}
 
 		public override FormatDescriptor Identify(byte[] bytes, DiskReader reader, long offset)
@@ -483,20 +483,20 @@ namespace FormatReaders
 			if (bytes[0] == 46 && bytes[1] == 82 && bytes[2] == 77 && bytes[3] == 70 && bytes[4] == 0 && bytes[5] == 0)
 			{
 				descriptor = Descriptors()[0];
-				int pos = EndianConverter.A(bytes, Messages.VE(), 0, 0);
+				int pos = EndianConverter.IndexOf(bytes, Messages.VE(), 0, 0);
 				// The bound leaves room for the fixed fields read after the match. The second
 				// descriptor is chosen only for a version-0 header whose two bit rates differ.
 				if (pos > 0 && pos < bytes.Length - 32)
 				{
 					pos += 4;
 					pos += 4;
-					ushort version = EndianConverter.B(BitConverter.ToUInt16(bytes, pos));
+					ushort version = EndianConverter.Swap(BitConverter.ToUInt16(bytes, pos));
 					pos += 2;
 					if (version == 0)
 					{
-						uint maxBitRate = EndianConverter.B(BitConverter.ToUInt32(bytes, pos));
+						uint maxBitRate = EndianConverter.Swap(BitConverter.ToUInt32(bytes, pos));
 						pos += 4;
-						uint averageBitRate = EndianConverter.B(BitConverter.ToUInt32(bytes, pos));
+						uint averageBitRate = EndianConverter.Swap(BitConverter.ToUInt32(bytes, pos));
 						pos += 4;
 						if (averageBitRate != maxBitRate)
 						{
@@ -511,7 +511,7 @@ namespace FormatReaders
 		public override void Decode(Stream stream, ref System.Drawing.Image image, ref string text, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
 		{
 			image = null;
-			status = LoadStatus.eb;
+			status = LoadStatus.Image;
 			long length = 0L;
 			ReadMetadata(stream, ref length, properties);
 		}
@@ -566,7 +566,7 @@ namespace FormatReaders
 				{
 					break;
 				}
-				uint chunkSize = EndianConverter.B(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+				uint chunkSize = EndianConverter.Swap(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 				pos += 4;
 				length += chunkSize;
 				if (chunkId == Messages.VF())
@@ -578,7 +578,7 @@ namespace FormatReaders
 					{
 						byte[] chunk = new byte[(int)chunkSize - 8];
 						stream.ReadExactly(chunk, 0, (int)chunkSize - 8);
-						pos = EndianConverter.A(chunk, Messages.Vi(), 0, 0);
+						pos = EndianConverter.IndexOf(chunk, Messages.Vi(), 0, 0);
 						if (pos <= 0)
 						{
 							continue;
@@ -588,12 +588,12 @@ namespace FormatReaders
 							pos += 16;
 							pos += 4;
 							pos += 4;
-							if (EndianConverter.B(BitConverter.ToUInt16(chunk, pos)) != 0)
+							if (EndianConverter.Swap(BitConverter.ToUInt16(chunk, pos)) != 0)
 							{
 								continue;
 							}
 							pos += 2;
-							ushort ruleCount = EndianConverter.B(BitConverter.ToUInt16(chunk, pos));
+							ushort ruleCount = EndianConverter.Swap(BitConverter.ToUInt16(chunk, pos));
 							pos += 2;
 							// Rule entries are a fixed 6 bytes each and map entries 2 bytes each.
 							// They are skipped, not read.
@@ -601,19 +601,19 @@ namespace FormatReaders
 							{
 								pos += 6;
 							}
-							ushort mapCount = EndianConverter.B(BitConverter.ToUInt16(chunk, pos));
+							ushort mapCount = EndianConverter.Swap(BitConverter.ToUInt16(chunk, pos));
 							pos += 2;
 							for (int k = 0; k < mapCount; k++)
 							{
 								pos += 2;
 							}
-							ushort propertyCount = EndianConverter.B(BitConverter.ToUInt16(chunk, pos));
+							ushort propertyCount = EndianConverter.Swap(BitConverter.ToUInt16(chunk, pos));
 							pos += 2;
 							string value = Messages.aC();
 							for (int l = 0; l < propertyCount; l++)
 							{
 								pos += 4;
-								if (EndianConverter.B(BitConverter.ToUInt16(chunk, pos)) == 0)
+								if (EndianConverter.Swap(BitConverter.ToUInt16(chunk, pos)) == 0)
 								{
 									pos += 2;
 									// The name length is a single byte. The value length that
@@ -621,20 +621,20 @@ namespace FormatReaders
 									int fieldLength = chunk[pos++];
 									string name = EndianConverter.Ascii.GetString(chunk, pos, fieldLength);
 									pos += fieldLength;
-									uint valueType = EndianConverter.B(BitConverter.ToUInt32(chunk, pos));
+									uint valueType = EndianConverter.Swap(BitConverter.ToUInt32(chunk, pos));
 									pos += 4;
-									fieldLength = EndianConverter.B(BitConverter.ToUInt16(chunk, pos));
+									fieldLength = EndianConverter.Swap(BitConverter.ToUInt16(chunk, pos));
 									pos += 2;
 									if (valueType == 0)
 									{
-										value = EndianConverter.B(BitConverter.ToUInt32(chunk, pos)).ToString();
+										value = EndianConverter.Swap(BitConverter.ToUInt32(chunk, pos)).ToString();
 									}
 									else if (valueType == 2)
 									{
 										value = EndianConverter.Ascii.GetString(chunk, pos, fieldLength);
 									}
 									pos += fieldLength;
-									propertyList?.A(name, value);
+									propertyList?.Add(name, value);
 								}
 							}
 						}
@@ -657,10 +657,10 @@ namespace FormatReaders
 	{
 		public TextHeaderReader()
 		{
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Other, masterSelected: true, Messages.kx(), Messages.VJ()));
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Other, masterSelected: true, Messages.kx(), new List<string> { Messages.Vj(), Messages.VK() }));
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Other, masterSelected: true, Messages.kx(), Messages.Vk()));
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Other, masterSelected: true, Messages.kx(), Messages.VL()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Other, true, Messages.kx(), Messages.VJ()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Other, true, Messages.kx(), new List<string> { Messages.Vj(), Messages.VK() }));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Other, true, Messages.kx(), Messages.Vk()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Other, true, Messages.kx(), Messages.VL()));
 		}
 
 		public override FormatDescriptor Identify(byte[] bytes, DiskReader reader, long offset)
@@ -699,7 +699,7 @@ namespace FormatReaders
 		public override void Decode(Stream stream, ref System.Drawing.Image image, ref string text, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
 		{
 			image = null;
-			status = LoadStatus.eB;
+			status = LoadStatus.Text;
 			// Streams under 16 bytes get no text.
 			if (stream.Length < 16)
 			{
@@ -716,8 +716,8 @@ namespace FormatReaders
 
 		public override void Recover(DiskReader reader, FileItem item)
 		{
-			reader.B(item.TotalBytes);
-			reader.A(FormatHandler.GetBuffer(), 0, 32768);
+			reader.Seek(item.TotalBytes);
+			reader.Read(FormatHandler.GetBuffer(), 0, 32768);
 			MeasureText(FormatHandler.GetBuffer(), ref item.Size);
 		}
 
@@ -739,7 +739,7 @@ namespace FormatReaders
 	{
 		public RtfDocumentReader()
 		{
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Documents, masterSelected: true, Messages.kx(), Messages.VO()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Documents, true, Messages.kx(), Messages.VO()));
 		}
 
 		public override FormatDescriptor Identify(byte[] bytes, DiskReader reader, long offset)
@@ -754,7 +754,7 @@ namespace FormatReaders
 
 		public override void Decode(Stream stream, ref System.Drawing.Image image, ref string text, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
 		{
-			status = LoadStatus.eD;
+			status = LoadStatus.Rtf;
 			StreamReader streamReader = new StreamReader(stream);
 			text = streamReader.ReadToEnd();
 		}
@@ -765,7 +765,7 @@ namespace FormatReaders
 			// byte before is 92. Identify requires byte 0 to be 123, so depth starts at 1. The
 			// size includes the byte that brings depth to 0.
 			item.Size = 0L;
-			reader.B(item.TotalBytes);
+			reader.Seek(item.TotalBytes);
 			int depth = 0;
 			// Carried across blocks so the check one byte back still works at a block boundary.
 			byte previous = 0;
@@ -774,7 +774,7 @@ namespace FormatReaders
 			// bytes long.
 			for (int i = 0; i < 8192; i++)
 			{
-				reader.A(FormatHandler.GetBuffer(), 0, blockSize);
+				reader.Read(FormatHandler.GetBuffer(), 0, blockSize);
 				int j = 0;
 				bool done = false;
 				while (j < blockSize)
@@ -808,7 +808,7 @@ namespace FormatReaders
 	{
 		public LucamImageReader()
 		{
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, masterSelected: true, Messages.LG(), Messages.Vo()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, true, Messages.LG(), Messages.Vo()));
 		}
 
 		public override FormatDescriptor Identify(byte[] bytes, DiskReader reader, long offset)
@@ -824,7 +824,7 @@ namespace FormatReaders
 		public override void Decode(Stream stream, ref System.Drawing.Image image, ref string text, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
 		{
 			image = null;
-			status = LoadStatus.eb;
+			status = LoadStatus.Image;
 			long length = stream.Length;
 			int width = 0;
 			int height = 0;
@@ -852,29 +852,29 @@ namespace FormatReaders
 			{
 				return;
 			}
-			EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+			EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 			pos += 4;
-			uint version = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+			uint version = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 			pos += 4;
-			EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+			EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 			pos += 4;
-			width = (int)EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+			width = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 			pos += 4;
-			height = (int)EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+			height = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 			pos += 4;
-			int bitsPerPixel = (int)EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+			int bitsPerPixel = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 			pos += 4;
-			uint frameCount = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+			uint frameCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 			pos += 4;
-			string firstText = EndianConverter.d(Encoding.ASCII.GetString(FormatHandler.GetBuffer(), pos, 40));
+			string firstText = EndianConverter.CleanText(Encoding.ASCII.GetString(FormatHandler.GetBuffer(), pos, 40));
 			pos += 40;
-			string secondText = EndianConverter.d(Encoding.ASCII.GetString(FormatHandler.GetBuffer(), pos, 40));
+			string secondText = EndianConverter.CleanText(Encoding.ASCII.GetString(FormatHandler.GetBuffer(), pos, 40));
 			pos += 40;
-			string thirdText = EndianConverter.d(Encoding.ASCII.GetString(FormatHandler.GetBuffer(), pos, 40));
+			string thirdText = EndianConverter.CleanText(Encoding.ASCII.GetString(FormatHandler.GetBuffer(), pos, 40));
 			pos += 40;
-			long ticks = (long)EndianConverter.a(BitConverter.ToUInt64(FormatHandler.GetBuffer(), pos));
+			long ticks = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(FormatHandler.GetBuffer(), pos));
 			pos += 8;
-			EndianConverter.a(BitConverter.ToUInt64(FormatHandler.GetBuffer(), pos));
+			EndianConverter.FromLittleEndian(BitConverter.ToUInt64(FormatHandler.GetBuffer(), pos));
 			pos += 8;
 			// Files of version 100 or later store three samples per pixel. Example: version 100, 8
 			// bits, 640x480, 10 frames gives 178 + 10*640*480*3 = 9,216,178 bytes.
@@ -889,18 +889,18 @@ namespace FormatReaders
 				{
 					// Ticks beyond the DateTime range throw. The date property is then left out.
 					DateTime dateTime = new DateTime(ticks);
-					propertyList?.A(Messages.pK(), dateTime.ToString());
+					propertyList?.Add(Messages.pK(), dateTime.ToString());
 				}
 				catch
 				{
 				}
 			}
-			propertyList?.A(Messages.Vp(), firstText);
-			propertyList?.A(Messages.VQ(), secondText);
-			propertyList?.A(Messages.Vq(), thirdText);
-			propertyList?.A(Localizer.A(Messages.Oo()), width.ToString());
-			propertyList?.A(Localizer.A(Messages.OP()), height.ToString());
-			propertyList?.A(Messages.VR(), frameCount.ToString());
+			propertyList?.Add(Messages.Vp(), firstText);
+			propertyList?.Add(Messages.VQ(), secondText);
+			propertyList?.Add(Messages.Vq(), thirdText);
+			propertyList?.Add(Localizer.Translate(Messages.Oo()), width.ToString());
+			propertyList?.Add(Localizer.Translate(Messages.OP()), height.ToString());
+			propertyList?.Add(Messages.VR(), frameCount.ToString());
 		}
 	}
 
@@ -908,7 +908,7 @@ namespace FormatReaders
 	{
 		public StuffItReader()
 		{
-			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Other, masterSelected: true, Messages.kX(), Messages.Vr()));
+			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Other, true, Messages.kX(), Messages.Vr()));
 		}
 
 		public override FormatDescriptor Identify(byte[] bytes, DiskReader reader, long offset)
@@ -923,22 +923,22 @@ namespace FormatReaders
 
 		public override void Decode(Stream stream, ref System.Drawing.Image image, ref string text, ref LoadStatus status, PropertyWriter properties, bool fullLoad)
 		{
-			status = LoadStatus.eb;
+			status = LoadStatus.Image;
 			image = null;
 		}
 
 		public override void Recover(DiskReader reader, FileItem item)
 		{
 			item.Size = 0L;
-			reader.B(item.TotalBytes);
-			reader.A(FormatHandler.GetBuffer(), 0, 256);
+			reader.Seek(item.TotalBytes);
+			reader.Read(FormatHandler.GetBuffer(), 0, 256);
 			// The two-byte marker is searched for with limits 0 and 200. The size is read 6 bytes
 			// after the match start. If there is no match, Size stays 0.
-			int pos = EndianConverter.A(FormatHandler.GetBuffer(), new byte[2] { 13, 10 }, 0, 200);
+			int pos = EndianConverter.IndexOf(FormatHandler.GetBuffer(), new byte[2] { 13, 10 }, 0, 200);
 			if (pos != -1)
 			{
 				pos += 6;
-				item.Size = EndianConverter.B(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
+				item.Size = EndianConverter.Swap(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 			}
 		}
 	}

@@ -48,7 +48,7 @@ namespace FormatReaders
         public override void Decode(Stream stream, ref Image image, ref string fileName, ref LoadStatus errorState, PropertyWriter propertyList, bool fullRead)
 		{
 			image = null;
-			errorState = LoadStatus.eS_DefaultNoThumbMsg;
+			errorState = LoadStatus.Image;
 			
 			stream.Seek(0, SeekOrigin.Begin);
 			Header header = ReadHeader(stream, true);
@@ -57,15 +57,15 @@ namespace FormatReaders
 				return;
 			}
 
-			propertyList?.A(Messages.Hs(), header.VersionCode.ToString() + Messages.aAh() + header.BuildNumber.ToString() + Messages.gx() + header.Flags.ToString() + Messages.R());
+			propertyList?.Add(Messages.Hs(), header.VersionCode.ToString() + Messages.aAh() + header.BuildNumber.ToString() + Messages.gx() + header.Flags.ToString() + Messages.R());
 			if (!string.IsNullOrEmpty(header.Identifier))
 			{
-				propertyList?.A(Messages.aAI(), header.Identifier);
+				propertyList?.Add(Messages.aAI(), header.Identifier);
 			}
-			propertyList?.A(Messages.aAi(), header.Entries.Count.ToString());
+			propertyList?.Add(Messages.aAi(), header.Entries.Count.ToString());
 			for (int i = 0; i < header.Entries.Count; i++)
 			{
-				propertyList?.A(Messages.aAJ() + (i + 1).ToString(), DescribeEntry(header.Entries[i]));
+				propertyList?.Add(Messages.aAJ() + (i + 1).ToString(), DescribeEntry(header.Entries[i]));
 			}
 		}
 		

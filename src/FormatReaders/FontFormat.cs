@@ -53,9 +53,9 @@ namespace FormatReaders
 			{
 				// Byte 4 must be zero, so this high byte of numTables is zero and only fonts with
 				// fewer than 256 tables match.
-				ushort numTables = EndianConverter.B(BitConverter.ToUInt16(bytes, 4));
-				ushort searchRange = EndianConverter.B(BitConverter.ToUInt16(bytes, 6));
-				ushort entrySelector = EndianConverter.B(BitConverter.ToUInt16(bytes, 8));
+				ushort numTables = EndianConverter.Swap(BitConverter.ToUInt16(bytes, 4));
+				ushort searchRange = EndianConverter.Swap(BitConverter.ToUInt16(bytes, 6));
+				ushort entrySelector = EndianConverter.Swap(BitConverter.ToUInt16(bytes, 8));
 
 				// The directory must agree with itself: entrySelector is floor(log2(numTables))
 				// and searchRange is 16 * 2^entrySelector. For example, 11 tables give
@@ -71,7 +71,7 @@ namespace FormatReaders
 				bytes[3] == 'f' )
 			{
 				//check to see if it's a font collection
-				uint versionNum = EndianConverter.B(BitConverter.ToUInt32(bytes, 4));
+				uint versionNum = EndianConverter.Swap(BitConverter.ToUInt32(bytes, 4));
 				// Only collection header versions 1.0 and 2.0 are accepted.
 				if (versionNum == 0x00010000 || versionNum == 0x00020000)
 				{
@@ -86,7 +86,7 @@ namespace FormatReaders
 			         bytes.Length > 384)
 			{
 				//check to see if it has the CFF table
-				if (EndianConverter.A(bytes, "CFF\0", 0, 384) > 0)
+				if (EndianConverter.IndexOf(bytes, "CFF\0", 0, 384) > 0)
 				{
 					df = this.Descriptors()[2];
 				}
@@ -120,7 +120,7 @@ namespace FormatReaders
 		public override void Decode(Stream stream, ref Image image, ref string fileName, ref LoadStatus errorState, PropertyWriter propertyList, bool fullRead)
 		{
 			image = null;
-			errorState = LoadStatus.eS_DefaultNoThumbMsg;
+			errorState = LoadStatus.Image;
 			
 			long fileLength = 0;
 			string postScriptName = "Unnamed OTF";			
@@ -188,7 +188,7 @@ namespace FormatReaders
 			//read 12 bytes from the header
 			stream.ReadExactly(FormatHandler.GetBuffer(), 0, 12);
 						
-			ushort numTables       = EndianConverter.B(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 4));
+			ushort numTables       = EndianConverter.Swap(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 4));
 			
 			// try to filter out invalid files early.  Anything with greater than 1000 tables should be an invalid file.
 			if (numTables > 1000)
@@ -204,8 +204,8 @@ namespace FormatReaders
 				stream.ReadExactly(FormatHandler.GetBuffer(), 0, 16);
 				
 				string curTag = Encoding.ASCII.GetString(FormatHandler.GetBuffer(), 0, 4);
-				uint curOffset = EndianConverter.B(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 8));
-				uint curLength = EndianConverter.B(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 12));
+				uint curOffset = EndianConverter.Swap(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 8));
+				uint curLength = EndianConverter.Swap(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 12));
 				
 				if (maxOffset < curOffset)
 				{
@@ -233,11 +233,11 @@ namespace FormatReaders
 				stream.ReadExactly(nameTable, 0, (int) name_length);
 			
 				int curLoc = 0;
-				ushort fNFormat = EndianConverter.B(BitConverter.ToUInt16(nameTable, curLoc));
+				ushort fNFormat = EndianConverter.Swap(BitConverter.ToUInt16(nameTable, curLoc));
 				curLoc += 2;
-				ushort count = EndianConverter.B(BitConverter.ToUInt16(nameTable, curLoc));
+				ushort count = EndianConverter.Swap(BitConverter.ToUInt16(nameTable, curLoc));
 				curLoc += 2;
-				ushort stringOffset = EndianConverter.B(BitConverter.ToUInt16(nameTable, curLoc));
+				ushort stringOffset = EndianConverter.Swap(BitConverter.ToUInt16(nameTable, curLoc));
 				curLoc += 2;
 				
 				// try to filter out invalid files early
@@ -264,17 +264,17 @@ namespace FormatReaders
 					if (curLoc + 12 > name_length)
 						break;
 
-					platformId = EndianConverter.B(BitConverter.ToUInt16(nameTable, curLoc));
+					platformId = EndianConverter.Swap(BitConverter.ToUInt16(nameTable, curLoc));
 					curLoc += 2;
-					encodingId = EndianConverter.B(BitConverter.ToUInt16(nameTable, curLoc));
+					encodingId = EndianConverter.Swap(BitConverter.ToUInt16(nameTable, curLoc));
 					curLoc += 2;
-					languageId = EndianConverter.B(BitConverter.ToUInt16(nameTable, curLoc));
+					languageId = EndianConverter.Swap(BitConverter.ToUInt16(nameTable, curLoc));
 					curLoc += 2;
-					nameId = EndianConverter.B(BitConverter.ToUInt16(nameTable, curLoc));
+					nameId = EndianConverter.Swap(BitConverter.ToUInt16(nameTable, curLoc));
 					curLoc += 2;
-					length = EndianConverter.B(BitConverter.ToUInt16(nameTable, curLoc));
+					length = EndianConverter.Swap(BitConverter.ToUInt16(nameTable, curLoc));
 					curLoc += 2;
-					offset = EndianConverter.B(BitConverter.ToUInt16(nameTable, curLoc));
+					offset = EndianConverter.Swap(BitConverter.ToUInt16(nameTable, curLoc));
 					curLoc += 2;
 					
 					// skip entries with an implausible length
@@ -328,7 +328,7 @@ namespace FormatReaders
 							{
 								// Every accepted record is added, so the same label can appear
 								// several times.
-								propertyList.A(nameString, stringValue);
+								propertyList.Add(nameString, stringValue);
 							}
 						}
 					}
@@ -359,7 +359,7 @@ namespace FormatReaders
 				header[3] == 'f')
 			{
 				// font collection: offsets of each font, followed by an optional signature entry
-				uint numFonts = EndianConverter.B(BitConverter.ToUInt32(header, 8));
+				uint numFonts = EndianConverter.Swap(BitConverter.ToUInt32(header, 8));
 				// Capping the count at 256 keeps the offset table at no more than (256 + 3) * 4 =
 				// 1036 bytes.
 				if (numFonts > 256)
@@ -374,7 +374,7 @@ namespace FormatReaders
 				int curLoc = 0;
 				for (int i = 0; i < numFonts; i++)
 				{
-					uint fontOffset = EndianConverter.B(BitConverter.ToUInt32(offsetTable, curLoc));
+					uint fontOffset = EndianConverter.Swap(BitConverter.ToUInt32(offsetTable, curLoc));
 					curLoc += 4;
 					// ReadFontNames seeks to each offset itself, so the offsets must come from
 					// offsetTable. The header buffer is shared and is overwritten by this call.
@@ -390,9 +390,9 @@ namespace FormatReaders
 				curLoc += 4;
 				if (tag == Messages.aAF())
 				{
-					uint tableLength = EndianConverter.B(BitConverter.ToUInt32(offsetTable, curLoc));
+					uint tableLength = EndianConverter.Swap(BitConverter.ToUInt32(offsetTable, curLoc));
 					curLoc += 4;
-					uint tableOffset = EndianConverter.B(BitConverter.ToUInt32(offsetTable, curLoc));
+					uint tableOffset = EndianConverter.Swap(BitConverter.ToUInt32(offsetTable, curLoc));
 					curLoc += 4;
 					// The signature block can lie past every font, so it may extend the length.
 					if (tableOffset + tableLength > fileLength)
@@ -408,7 +408,7 @@ namespace FormatReaders
 			{
 				// For 'OTTO' fonts only the length is measured. No names or properties are read,
 				// so the caller's default name stays.
-				int numTables = EndianConverter.B(BitConverter.ToUInt16(header, 4));
+				int numTables = EndianConverter.Swap(BitConverter.ToUInt16(header, 4));
 				if (numTables > 100)
 					return;
 
@@ -417,8 +417,8 @@ namespace FormatReaders
 					// Reading continues after the 12-byte offset table, one 16-byte directory
 					// entry at a time.
 					stream.ReadExactly(header, 0, 16);
-					uint tableOffset = EndianConverter.B(BitConverter.ToUInt32(header, 8));
-					uint tableLength = EndianConverter.B(BitConverter.ToUInt32(header, 12));
+					uint tableOffset = EndianConverter.Swap(BitConverter.ToUInt32(header, 8));
+					uint tableLength = EndianConverter.Swap(BitConverter.ToUInt32(header, 12));
 					// Here the length is the largest table end, whichever table it belongs to.
 					if (fileLength < tableOffset + tableLength)
 					{

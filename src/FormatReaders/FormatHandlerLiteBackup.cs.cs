@@ -33,17 +33,17 @@ namespace FormatReaders
 		public override void Decode(Stream stream, ref Image previewImage, ref string previewString, ref LoadStatus previewStatus, PropertyWriter properties, bool extractPreviewString)
 		{
 			previewImage = null;
-			previewStatus = LoadStatus.NoPreview;
+			previewStatus = LoadStatus.Image;
 		}
 
 		public override void Recover(DiskReader reader, FileItem p)
 		{
-			using BufferedStream s = new BufferedStream(new SourceStream(reader, p.StartingOffset), 65536);
+			using BufferedStream s = new BufferedStream(new SourceStream(reader, p.TotalBytes), 65536);
 			s.ReadExactly(FormatHandler.GetBuffer(), 0, 14);
 
 			// the header is 14 bytes long, and the uncompressed data size is stored at offset 10
 
-			p.RecoveredFileSize = 14;
+			p.Size = 14;
 
 			// Sizes above 64 MiB are rejected as implausible and raise an exception instead.
 			if (EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 10)) > 64 * 1024 * 1024)
@@ -59,7 +59,7 @@ namespace FormatReaders
 				// A truncated stream ends the walk, keeping the size counted so far.
 				if (ctl < 0)
 					return;
-				p.RecoveredFileSize++;
+				p.Size++;
 
 				// Each control byte governs up to eight items, lowest bit first: a set bit is one
 				// literal byte, a clear bit a two-byte back-reference.
@@ -70,7 +70,7 @@ namespace FormatReaders
 						int b = s.ReadByte();
 						if (b < 0)
 							return;
-						p.RecoveredFileSize++;
+						p.Size++;
 						memPos++;
 					}
 					else
@@ -79,7 +79,7 @@ namespace FormatReaders
 						int b = s.ReadByte();
 						if (b < 0)
 							return;
-						p.RecoveredFileSize += 2;
+						p.Size += 2;
 						// The low nibble of the second byte plus 3 is the match length, so a
 						// second byte of 0x2F expands to 18 bytes.
 						memPos += (b & 0xF) + 3;

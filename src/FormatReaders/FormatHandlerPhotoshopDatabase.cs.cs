@@ -14,7 +14,7 @@ namespace FormatReaders
 	{
 		public ImageCollectionFormat() : base()
 		{
-			this.Descriptors().Add(new FormatDescriptor(this, FormatType.Image, true, Messages.ImageCollection(), new List<string> { Messages.ImageCollectionExtension(), Messages.ImageCollectionAltExtension() }));
+			this.Descriptors().Add(new FormatDescriptor(this, FormatType.Pictures, true, Messages.ImageCollection(), new List<string> { Messages.ImageCollectionExtension(), Messages.ImageCollectionAltExtension() }));
 		}
 
 		public override FormatDescriptor Identify(byte[] bytes, DiskReader dr, long blockNum)
@@ -35,7 +35,7 @@ namespace FormatReaders
 
 		public override void Decode(Stream stream, ref Image previewImage, ref string previewString, ref LoadStatus previewStatus, PropertyWriter properties, bool extractPreviewString)
 		{
-			previewStatus = LoadStatus.NoPreview;
+			previewStatus = LoadStatus.Image;
 			previewImage = null;
 
 			try
@@ -44,7 +44,7 @@ namespace FormatReaders
 				int maxChunks = 256;
 				using (ChunkedImageReader reader = new ChunkedImageReader(stream))
 				{
-					properties?.Write(Messages.ImageCount(), (long)reader.ChunkCount, true);
+					properties?.Add(Messages.ImageCount(), (long)reader.ChunkCount, true);
 					if (maxChunks > reader.ChunkCount)
 						maxChunks = reader.ChunkCount;
 					if (maxChunks <= 0)
@@ -77,16 +77,16 @@ namespace FormatReaders
 
 		public override void Recover(DiskReader reader, FileItem p)
 		{
-			p.RecoveredFileSize = 0;
+			p.Size = 0;
 
-			using (ChunkedImageReader imageReader = new ChunkedImageReader(new SourceStream(reader, p.StartingOffset)))
+			using (ChunkedImageReader imageReader = new ChunkedImageReader(new SourceStream(reader, p.TotalBytes)))
 			{
-				p.RecoveredFileSize = imageReader.DataLength;
+				p.Size = imageReader.DataLength;
 			}
 
-			if (p.RecoveredFileSize <= 0)
+			if (p.Size <= 0)
 			{
-				p.RecoveredFileSize = 0;
+				p.Size = 0;
 			}
 		}
 	}

@@ -32,7 +32,7 @@ namespace FormatReaders
         public override void Decode(Stream stream, ref Image thumbnail, ref string suggestedName, ref LoadStatus quality, PropertyWriter propertyList, bool isUpdate)
         {
             thumbnail = null;
-            quality = LoadStatus.eb;
+            quality = LoadStatus.Image;
             byte[] buffer = GetBuffer();
             stream.ReadExactly(buffer, 0, 128);
             if (!System.Text.Encoding.ASCII.GetString(buffer, 0, 16).Equals(Messages.uJ()))
@@ -41,8 +41,8 @@ namespace FormatReaders
             }
 
             // The 32-bit fields at 84 and 88 give the embedded preview's offset and size.
-            uint dataOffset = EndianConverter.B(BitConverter.ToUInt32(buffer, 84));
-            uint thumbSize = EndianConverter.B(BitConverter.ToUInt32(buffer, 88));
+            uint dataOffset = EndianConverter.Swap(BitConverter.ToUInt32(buffer, 84));
+            uint thumbSize = EndianConverter.Swap(BitConverter.ToUInt32(buffer, 88));
 
             // Previews of 5 MiB or more are skipped, which bounds the allocation below.
             if (thumbSize < 5242880) //5MB
@@ -61,7 +61,7 @@ namespace FormatReaders
         public override void Recover(DiskReader reader, FileItem item)
         {
             byte[] buffer = GetBuffer();
-            using (var dataStream = new SourceStream(reader, item.XT))
+            using (var dataStream = new SourceStream(reader, item.TotalBytes))
             {
                 dataStream.ReadExactly(buffer, 0, 128);
             }
@@ -69,13 +69,13 @@ namespace FormatReaders
             // A header mismatch sets the length to zero without calling item.c.
             if (!System.Text.Encoding.ASCII.GetString(buffer, 0, 16).Equals(Messages.uJ()))
             {
-                item.Xt = 0;
+                item.Size = 0;
                 return;
             }
 
             // The fields at 100 and 104 give the raw data offset and length.
-            uint rawDataOffset = EndianConverter.B(BitConverter.ToUInt32(buffer, 100));
-            uint rawDataLength = EndianConverter.B(BitConverter.ToUInt32(buffer, 104));
+            uint rawDataOffset = EndianConverter.Swap(BitConverter.ToUInt32(buffer, 100));
+            uint rawDataLength = EndianConverter.Swap(BitConverter.ToUInt32(buffer, 104));
 
             // Summed as long so two uint values cannot wrap: 0xFFFFFFFF + 0x10 stays large and is
             // rejected below.
@@ -83,11 +83,11 @@ namespace FormatReaders
             // Accepted range is 128 bytes, the header just read, up to 1 GiB.
             if (actualLength < 128 || actualLength > 1073741824)
             {
-                item.c(true);
+                item.SetBusy(true);
                 return;
             }
 
-            item.Xt = actualLength;
+            item.Size = actualLength;
         }
     }
 }

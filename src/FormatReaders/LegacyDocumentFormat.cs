@@ -33,16 +33,16 @@ namespace FormatReaders
 		public override void Decode(Stream stream, ref Image image, ref string fileName, ref LoadStatus errorState, PropertyWriter propertyList, bool fullRead)
 		{
 			image = null;
-			errorState = LoadStatus.eS_DefaultNoThumbMsg;
+			errorState = LoadStatus.Image;
 		}
 
 		public override void Recover(DiskReader diskReader, FileItem item)
 		{
-			diskReader.B(item.TotalBytes);
+			diskReader.Seek(item.TotalBytes);
 			// 98 bytes are read so that the 16-bit field at offset 96 fits.
-			diskReader.A(FormatHandler.GetBuffer(), 0, 98);
+			diskReader.Read(FormatHandler.GetBuffer(), 0, 98);
 			// length is stored as a count of 128-byte pages
-			int pageCount = EndianConverter.a(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 96));
+			int pageCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(FormatHandler.GetBuffer(), 96));
 			// For example, 40 pages give 5120 bytes. The maximum of 65535 * 128 = 8,388,480 can't
 			// overflow an int.
 			item.Size = pageCount * 128;

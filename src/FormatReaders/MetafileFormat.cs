@@ -47,7 +47,7 @@ namespace FormatReaders
 		public override void Decode(Stream stream, ref Image image, ref string fileName, ref LoadStatus errorState, PropertyWriter propertyList, bool fullRead)
 		{
 			image = null;
-			errorState = LoadStatus.eS_DefaultNoThumbMsg;
+			errorState = LoadStatus.Image;
 
 			// Properties are only gathered on partial reads. Either way the stream is rewound
 			// before decoding.
@@ -82,7 +82,7 @@ namespace FormatReaders
 
 			if (header[0] == 1 && header[1] == 0 && header[40] == 0x20 && header[41] == 0x45 && header[42] == 0x4D && header[43] == 0x46)
 			{
-				int headerSize = (int)EndianConverter.a(BitConverter.ToUInt32(header, 4));
+				int headerSize = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, 4));
 				if (headerSize > 65536)
 				{
 					return;
@@ -94,11 +94,11 @@ namespace FormatReaders
 
 				// The length is set before the description checks, so the early returns below
 				// still report it.
-				fileLength = EndianConverter.a(BitConverter.ToUInt32(header, 48));
-				uint descriptionLength = EndianConverter.a(BitConverter.ToUInt32(header, 60));
+				fileLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, 48));
+				uint descriptionLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, 60));
 				// The stream is already 88 bytes in. If the description offset is below 88
 				// (including 0), the subtraction wraps around and the cap rejects it.
-				uint descriptionGap = EndianConverter.a(BitConverter.ToUInt32(header, 64)) - 88u;
+				uint descriptionGap = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, 64)) - 88u;
 				if (descriptionGap > 65536u)
 				{
 					return;
@@ -128,20 +128,20 @@ namespace FormatReaders
 				description = description.Replace(Messages.BN(), Messages.bA());
 				if (propertyList != null)
 				{
-					propertyList.A(Messages.aAR(), description);
+					propertyList.Add(Messages.aAR(), description);
 				}
 			}
 			else if (header[0] == 0xD7 && header[1] == 0xCD && header[2] == 0xC6 && header[3] == 0x9A && header[22] == 1 && header[23] == 0)
 			{
 				// The size is 22 + 18 header bytes plus the word count at offset 28 doubled. For
 				// example, 1000 words give 2040 bytes.
-				fileLength = 40u + EndianConverter.a(BitConverter.ToUInt32(header, 28)) * 2u;
+				fileLength = 40u + EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, 28)) * 2u;
 			}
 			else if (header[0] == 1 && header[1] == 0 && header[2] == 9 && header[3] == 0 && header[5] > 2 && header[5] < 9 && header[16] == 0 && header[17] == 0)
 			{
 				// The size is 18 header bytes plus the word count at offset 6 doubled. For
 				// example, 500 words give 1018 bytes.
-				fileLength = 18u + EndianConverter.a(BitConverter.ToUInt32(header, 6)) * 2u;
+				fileLength = 18u + EndianConverter.FromLittleEndian(BitConverter.ToUInt32(header, 6)) * 2u;
 			}
 		}
 	}

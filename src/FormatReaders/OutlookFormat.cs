@@ -34,29 +34,29 @@ namespace FormatReaders
         public override void Decode(Stream stream, ref Image thumbnail, ref string suggestedName, ref LoadStatus quality, PropertyWriter propertyList, bool isUpdate)
         {
             thumbnail = null;
-            quality = LoadStatus.eb;
+            quality = LoadStatus.Image;
         }
 
         public override void Recover(DiskReader reader, FileItem item)
         {
             byte[] buffer = GetBuffer();
-            reader.B(item.XT);
+            reader.Seek(item.TotalBytes);
             // Reads 256 bytes once; every offset used below lies within them.
-            reader.A(buffer, 0, 256);
+            reader.Read(buffer, 0, 256);
 
             if (buffer[0] == '!' && buffer[1] == 'B' && buffer[2] == 'D' && buffer[3] == 'N')
             {
                 // The 16-bit value at 10 picks the layout. 0x17 and above keep a 64-bit length at
                 // 184, and 0xE and 0xF a 32-bit one at 168. Any other value yields zero.
-                ushort version = EndianConverter.a(BitConverter.ToUInt16(buffer, 10));
+                ushort version = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(buffer, 10));
                 long emfLength;
                 if (version >= 0x17)
                 {
-                    emfLength = (long)EndianConverter.a(BitConverter.ToUInt64(buffer, 184));
+                    emfLength = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(buffer, 184));
                 }
                 else if (version == 0xE || version == 0xF)
                 {
-                    emfLength = EndianConverter.a(BitConverter.ToUInt32(buffer, 168));
+                    emfLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, 168));
                 }
                 else
                 {
@@ -67,16 +67,16 @@ namespace FormatReaders
                 // unchanged.
                 if (emfLength < 512)
                 {
-                    item.c(true);
+                    item.SetBusy(true);
                     return;
                 }
 
-                item.Xt = emfLength;
+                item.Size = emfLength;
                 return;
             }
 
             // The second signature takes its length from the 32-bit field at 124.
-            if (buffer[0] == 0xCF && buffer[1] == 0xAD && buffer[2] == 0x12 && buffer[3] == 0xFE) item.Xt = EndianConverter.a(BitConverter.ToUInt32(buffer, 124));
+            if (buffer[0] == 0xCF && buffer[1] == 0xAD && buffer[2] == 0x12 && buffer[3] == 0xFE) item.Size = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, 124));
         }
     }
 }

@@ -121,7 +121,7 @@ namespace FormatReaders
             bool isUpdate)
         {
             thumbnail = null;
-            quality = LoadStatus.eb;
+            quality = LoadStatus.Image;
             var header = new byte[8 + 18];
             // A short or unparsable header only skips the properties; decoding below still runs.
             if (stream.ReadAtLeast(header, header.Length, false) == header.Length
@@ -140,10 +140,10 @@ namespace FormatReaders
             DiskReader reader,
             FileItem item)
         {
-            using var fileStream = new SourceStream(reader, item.XT);
+            using var fileStream = new SourceStream(reader, item.TotalBytes);
             ParseImageInfo(
                 fileStream,
-                ref item.Xt,
+                ref item.Size,
                 ref item.SortOrder2,
                 ref item.IconIndex,
                 new PropertyWriter());
@@ -178,7 +178,7 @@ namespace FormatReaders
             }
             catch (Exception exception) when (exception is IOException or InvalidDataException)
             {
-                EndianConverter.D(Messages.ue()
+                EndianConverter.Log(Messages.ue()
                     + (info.IsLargeFormat ? Messages.uE() : Messages.uD())
                     + Messages.qb() + exception.Message);
             }
@@ -186,10 +186,10 @@ namespace FormatReaders
 
         private static void ExtractPropertyInfo(PsdHeader info, PropertyWriter propertyList)
         {
-            propertyList?.A(Localizer.A(Messages.Oo()), info.Height.ToString());
-            propertyList?.A(Localizer.A(Messages.OP()), info.Width.ToString());
+            propertyList?.Add(Localizer.Translate(Messages.Oo()), info.Height.ToString());
+            propertyList?.Add(Localizer.Translate(Messages.OP()), info.Width.ToString());
             // Bits per pixel, e.g. depth 8 with 4 channels gives 32.
-            propertyList?.A(Localizer.A(Messages.Op()), (info.Depth * info.Channels).ToString());
+            propertyList?.Add(Localizer.Translate(Messages.Op()), (info.Depth * info.Channels).ToString());
         }
 
         /// <summary>

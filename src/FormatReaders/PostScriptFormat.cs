@@ -61,7 +61,7 @@ namespace FormatReaders
         {
             // No preview is produced for this format; only the status is set.
             thumbnail = null;
-            quality = LoadStatus.eb;
+            quality = LoadStatus.Image;
         }
 
         public override void Recover(
@@ -69,10 +69,10 @@ namespace FormatReaders
             FileItem item)
         {
             FindEndOfFileOffset(
-                item.XT,
+                item.TotalBytes,
                 reader,
-                ref item.Xt,
-                ref item.Xs);
+                ref item.Size,
+                ref item.Caption);
         }
 
         public void FindEndOfFileOffset(
@@ -84,11 +84,11 @@ namespace FormatReaders
             // Reset first, so a throw from the reads below leaves the size at zero.
             fileSize = 0L;
             byte[] bytes = [ 37, 37, 69, 79, 70 ];
-            reader.B(length);
+            reader.Seek(length);
 
             // The search gets the five-byte marker and a 50,000,000 limit, and one is added to its
             // result.
-            fileSize = EndianConverter.A(reader, bytes, 50000000L) + 1L;
+            fileSize = EndianConverter.ByteSearch(reader, bytes, 50000000L) + 1L;
         }
     }
 }

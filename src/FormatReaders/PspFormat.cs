@@ -48,10 +48,10 @@ namespace FormatReaders
             bool isUpdate)
         {
             thumbnail = null;
-            quality = LoadStatus.eb;
+            quality = LoadStatus.Image;
             ImageData psp = PspReader.Load(stream);
-            propertyList?.A(Localizer.A(Messages.Oo()), psp.Width.ToString());
-            propertyList?.A(Localizer.A(Messages.OP()), psp.Height.ToString());
+            propertyList?.Add(Localizer.Translate(Messages.Oo()), psp.Width.ToString());
+            propertyList?.Add(Localizer.Translate(Messages.OP()), psp.Height.ToString());
 
             thumbnail = ImageFactory.FromImageData(psp);
         }
@@ -61,14 +61,14 @@ namespace FormatReaders
             FileItem item)
         {
             byte[] buffer = GetBuffer();
-            reader.B(item.XT);
+            reader.Seek(item.TotalBytes);
             // The first 36 bytes are the header and start the counted length; version is the
             // 16-bit field at 32.
-            reader.A(buffer, 0, 36);
-            item.Xt = 36;
+            reader.Read(buffer, 0, 36);
+            item.Size = 36;
 
-            ushort version = EndianConverter.a(BitConverter.ToUInt16(buffer, 32));
-            EndianConverter.a(BitConverter.ToUInt16(buffer, 34));
+            ushort version = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(buffer, 32));
+            EndianConverter.FromLittleEndian(BitConverter.ToUInt16(buffer, 34));
 
             while (true)
             {
@@ -76,11 +76,11 @@ namespace FormatReaders
                 // versions use 14 bytes with the length at 10.
                 if (version >= 0x4)
                 {
-                    reader.A(buffer, 0, 10);
+                    reader.Read(buffer, 0, 10);
                 }
                 else
                 {
-                    reader.A(buffer, 0, 14);
+                    reader.Read(buffer, 0, 14);
                 }
 
                 // The walk ends at the first block without the marker, and that block's header
@@ -94,22 +94,22 @@ namespace FormatReaders
 
                 if (version >= 0x4)
                 {
-                    item.Xt += 10;
+                    item.Size += 10;
                 }
                 else
                 {
-                    item.Xt += 14;
+                    item.Size += 14;
                 }
 
-                ushort id = EndianConverter.a(BitConverter.ToUInt16(buffer, 4));
+                ushort id = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(buffer, 4));
                 uint blockLength;
                 if (version >= 0x4)
                 {
-                    blockLength = EndianConverter.a(BitConverter.ToUInt32(buffer, 6));
+                    blockLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, 6));
                 }
                 else
                 {
-                    blockLength = EndianConverter.a(BitConverter.ToUInt32(buffer, 10));
+                    blockLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, 10));
                 }
 
                 // Lengths over 50,000,000 end the walk with the header counted but not the body.
@@ -119,7 +119,7 @@ namespace FormatReaders
                 }
 
                 // Example: a version 4 block of 100 bytes adds 10 + 100 = 110.
-                item.Xt += blockLength;
+                item.Size += blockLength;
                 if (id == 0)
                 {
                     // Block 0 is read into the shared buffer, so lengths over 4096 end the walk
@@ -129,16 +129,16 @@ namespace FormatReaders
                         break;
                     }
 
-                    reader.A(buffer, 0, (int)blockLength);
+                    reader.Read(buffer, 0, (int)blockLength);
 
                     // The first two 32-bit fields of block 0 fill SortOrder2 and IconIndex.
-                    item.SortOrder2 = (int)EndianConverter.a(BitConverter.ToUInt32(buffer, 0));
+                    item.SortOrder2 = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, 0));
 
-                    item.IconIndex = (int)EndianConverter.a(BitConverter.ToUInt32(buffer, 4));
+                    item.IconIndex = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, 4));
                 }
                 else
                 {
-                    reader.b((long)blockLength);
+                    reader.Skip((long)blockLength);
                 }
             }
         }

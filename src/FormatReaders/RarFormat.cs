@@ -40,16 +40,16 @@ namespace FormatReaders
         public override void Decode(Stream stream, ref Image thumbnail, ref string suggestedName, ref LoadStatus quality, PropertyWriter propertyList, bool isUpdate)
         {
             thumbnail = null;
-            quality = LoadStatus.eb;
+            quality = LoadStatus.Image;
         }
 
         public override void Recover(DiskReader reader, FileItem item)
         {
-            item.Xt = 0;
+            item.Size = 0;
             byte[] buffer = GetBuffer();
 
-            reader.B(item.XT);
-            reader.A(buffer, 0, 8);
+            reader.Seek(item.TotalBytes);
+            reader.Read(buffer, 0, 8);
             if (VersionMatch(buffer))
             {
                 HandlePotentialRar5File(reader, item);
@@ -57,24 +57,24 @@ namespace FormatReaders
             }
 
             // Rewinds to the start, so the 7-byte signature is read as the first block.
-            reader.B(item.XT);
+            reader.Seek(item.TotalBytes);
             while (true)
             {
                 // Each block opens with a 2-byte CRC, 1-byte type, 2-byte flags and 2-byte header
                 // size.
-                reader.A(buffer, 0, 7);
+                reader.Read(buffer, 0, 7);
                 int current = 0;
 
-                ushort CRC = EndianConverter.a(BitConverter.ToUInt16(buffer, current));
+                ushort CRC = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(buffer, current));
                 current += 2;
 
                 byte type = buffer[current++];
 
-                ushort flags = EndianConverter.a(BitConverter.ToUInt16(buffer, current));
+                ushort flags = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(buffer, current));
                 current += 2;
 
                 long size = 0;
-                ushort headerSize = EndianConverter.a(BitConverter.ToUInt16(buffer, current));
+                ushort headerSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(buffer, current));
 
                 current += 2;
                 size += headerSize;
@@ -83,7 +83,7 @@ namespace FormatReaders
                 // 0x72 to 0x78; its 7 bytes are counted.
                 if (type == 0x7B && CRC == 0x3DC4)
                 {
-                    item.Xt += 7;
+                    item.Size += 7;
                     break;
                 } //0x7B is the type for the end block, 0x3DC4 is the end block signature
 
@@ -96,9 +96,9 @@ namespace FormatReaders
                 // already read.
                 if ((flags & 0x8000) != 0)
                 {
-                    reader.A(buffer, 0, 4);
+                    reader.Read(buffer, 0, 4);
 
-                    uint additionalSize = EndianConverter.a(BitConverter.ToUInt32(buffer, 0));
+                    uint additionalSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, 0));
                     current += 4;
 
                     size += additionalSize;
@@ -109,10 +109,10 @@ namespace FormatReaders
                     break;
                 }
 
-                item.Xt += size;
+                item.Size += size;
                 // Skips what is left of the block: header size 13 plus added size 100 gives 113,
                 // minus 11 bytes read leaves 102.
-                reader.b(size - current);
+                reader.Skip(size - current);
             }
         }
 
@@ -123,7 +123,7 @@ namespace FormatReaders
         /// </summary>
         private static void HandlePotentialRar5File(DiskReader reader, FileItem item)
         {
-            using var fileStream = new SourceStream(reader, item.XT);
+            using var fileStream = new SourceStream(reader, item.TotalBytes);
             long headerStart = 8;
 
             var preLimitReadBuffer = new byte[16];
@@ -136,7 +136,7 @@ namespace FormatReaders
                     return;
                 }
 
-                uint crc = EndianConverter.a(BitConverter.ToUInt32(preLimitReadBuffer, 0));
+                uint crc = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(preLimitReadBuffer, 0));
                 int current = 4;
 
                 long headerSize = ReadVariableLength(preLimitReadBuffer, ref current);
@@ -162,7 +162,7 @@ namespace FormatReaders
                 fileStream.ReadExactly(blockBytesRead, 0, blockBytesRead.Length);
 
                 // A CRC mismatch ends the walk with the length reached so far.
-                if (EndianConverter.A(0u, blockBytesRead, 0, blockBytesRead.Length) != crc)
+                if (EndianConverter.Crc32(0u, blockBytesRead, 0, blockBytesRead.Length) != crc)
                 {
                     return;
                 }
@@ -191,15 +191,15 @@ namespace FormatReaders
                 // Block type 4 sets the length to zero and calls item.c(true).
                 if (blockType == 4)
                 {
-                    item.Xt = 0;
-                    item.c(true);
+                    item.Size = 0;
+                    item.SetBusy(true);
                     return;
                 }
 
                 // The next header starts 4 + 11 + dataLength bytes past this one in the example
                 // above.
                 headerStart += 4 + blockBytesRead.Length + dataLength;
-                item.Xt = headerStart;
+                item.Size = headerStart;
 
                 // Type 5 ends the walk; its end is already recorded.
                 if (blockType == 5)

@@ -27,11 +27,11 @@ namespace FormatReaders
             {
                 int current = 4;
         
-                uint width = EndianConverter.B(BitConverter.ToUInt32(bytes, current));
+                uint width = EndianConverter.Swap(BitConverter.ToUInt32(bytes, current));
                 current += 4;
-                uint height = EndianConverter.B(BitConverter.ToUInt32(bytes, current));
+                uint height = EndianConverter.Swap(BitConverter.ToUInt32(bytes, current));
                 current += 4;
-                uint depth = EndianConverter.B(BitConverter.ToUInt32(bytes, current));
+                uint depth = EndianConverter.Swap(BitConverter.ToUInt32(bytes, current));
                 current += 4;
 
                 if (width > 0 && width < 20000 && height > 0 && height < 20000 && depth > 0 && depth <= 32)
@@ -46,14 +46,14 @@ namespace FormatReaders
         public override void Decode(Stream stream, ref Image thumbnail, ref string suggestedName, ref LoadStatus quality, PropertyWriter propertyList, bool isUpdate)
         {
             thumbnail = null;
-            quality = LoadStatus.eb;
+            quality = LoadStatus.Image;
             // Rewinds so the reader starts at the header.
             _ = stream.Seek(0, SeekOrigin.Begin);
             ImageData rasFile = RasReader.Load(stream);
             if (propertyList is not null)
             {
-                propertyList.A(Localizer.A(Messages.Oo()), rasFile.Width.ToString());
-                propertyList.A(Localizer.A(Messages.OP()), rasFile.Height.ToString());
+                propertyList.Add(Localizer.Translate(Messages.Oo()), rasFile.Width.ToString());
+                propertyList.Add(Localizer.Translate(Messages.OP()), rasFile.Height.ToString());
             }
 
             thumbnail = ImageFactory.FromImageData(rasFile);
@@ -62,42 +62,42 @@ namespace FormatReaders
         public override void Recover(DiskReader reader, FileItem item)
         {
             byte[] buffer = GetBuffer();
-            reader.B(item.XT);
-            reader.A(buffer, 0, 32);
+            reader.Seek(item.TotalBytes);
+            reader.Read(buffer, 0, 32);
             // The header is 32 bytes; the fields at 16 and 28 add the image data and map lengths.
-            item.Xt = 32;
+            item.Size = 32;
 
             int current = 4;
 
             // The fields at 4 and 8 fill SortOrder2 and IconIndex.
-            item.SortOrder2 = (int)EndianConverter.B(BitConverter.ToUInt32(buffer, current));
+            item.SortOrder2 = (int)EndianConverter.Swap(BitConverter.ToUInt32(buffer, current));
             current += 4;
 
-            item.IconIndex = (int)EndianConverter.B(BitConverter.ToUInt32(buffer, current));
+            item.IconIndex = (int)EndianConverter.Swap(BitConverter.ToUInt32(buffer, current));
             current += 4;
 
-            _ = EndianConverter.B(BitConverter.ToUInt32(buffer, current));
+            _ = EndianConverter.Swap(BitConverter.ToUInt32(buffer, current));
             current += 4;
 
-            uint dataLength = EndianConverter.B(BitConverter.ToUInt32(buffer, current));
+            uint dataLength = EndianConverter.Swap(BitConverter.ToUInt32(buffer, current));
             current += 4;
 
-            _ = EndianConverter.B(BitConverter.ToUInt32(buffer, current));
+            _ = EndianConverter.Swap(BitConverter.ToUInt32(buffer, current));
             current += 4;
 
-            _ = EndianConverter.B(BitConverter.ToUInt32(buffer, current));
+            _ = EndianConverter.Swap(BitConverter.ToUInt32(buffer, current));
             current += 4;
 
-            uint mapLength = EndianConverter.B(BitConverter.ToUInt32(buffer, current));
+            uint mapLength = EndianConverter.Swap(BitConverter.ToUInt32(buffer, current));
 
             // Example: map 768 and data 30,000 give 32 + 768 + 30,000 = 30,800.
-            item.Xt += mapLength;
-            item.Xt += dataLength;
+            item.Size += mapLength;
+            item.Size += dataLength;
 
             // The result never exceeds 10,000,000.
-            if (item.Xt > 10000000)
+            if (item.Size > 10000000)
             {
-        	    item.Xt = 10000000;
+        	    item.Size = 10000000;
             }
         }
     }

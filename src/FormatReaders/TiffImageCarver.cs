@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using App.Errors;
 using DiskDigger.Formats;
+using DmitryBrant.ImageFormats;
 using TalnoBex.ImageFormats;
 using FileFormats;
 using Framework;
@@ -85,7 +86,7 @@ namespace FormatReaders
                 {
                     descriptor = Descriptors()[1];
                 }
-                else if (EndianConverter.A(bytes, Messages.vB(), 0, 0) >= 0)
+                else if (EndianConverter.IndexOf(bytes, Messages.vB(), 0, 0) >= 0)
                 {
                     // Descriptor 9 is kept when no reader is given or the walk fails. A reader is
                     // needed only to look at the Exif version tag.
@@ -128,23 +129,23 @@ namespace FormatReaders
                         }
                     }
                 }
-                else if (EndianConverter.A(bytes, Messages.vb(), 0, 0) >= 0)
+                else if (EndianConverter.IndexOf(bytes, Messages.vb(), 0, 0) >= 0)
                 {
                     descriptor = Descriptors()[3];
                 }
-                else if (EndianConverter.A(bytes, Messages.vC(), 0, 0) >= 0)
+                else if (EndianConverter.IndexOf(bytes, Messages.vC(), 0, 0) >= 0)
                 {
                     descriptor = Descriptors()[4];
                 }
-                else if (EndianConverter.A(bytes, Messages.vc(), 0, 0) >= 0)
+                else if (EndianConverter.IndexOf(bytes, Messages.vc(), 0, 0) >= 0)
                 {
                     descriptor = Descriptors()[5];
                 }
-                else if (EndianConverter.A(bytes, Messages.vD(), 0, 0) >= 0)
+                else if (EndianConverter.IndexOf(bytes, Messages.vD(), 0, 0) >= 0)
                 {
                     descriptor = Descriptors()[11];
                 }
-                else if (EndianConverter.A(bytes, Messages.vd(), 0, 0) >= 0 || EndianConverter.A(bytes, Messages.vE(), 0, 0) >= 0)
+                else if (EndianConverter.IndexOf(bytes, Messages.vd(), 0, 0) >= 0 || EndianConverter.IndexOf(bytes, Messages.vE(), 0, 0) >= 0)
                 {
                     descriptor = Descriptors()[12];
                 }
@@ -181,7 +182,7 @@ namespace FormatReaders
             Bitmap jpegImage;
 
             image = null;
-            status = LoadStatus.eb;
+            status = LoadStatus.Image;
 
             long fileSize;
             fileSize = 0;
@@ -195,7 +196,7 @@ namespace FormatReaders
 
             foreach (ExifTag tag in tagList)
             {
-                properties?.A(TagName(tag.Tag, tag.ParentTag, tag.Kind), tag.Value);
+                properties?.Add(TagName(tag.Tag, tag.ParentTag, tag.Kind), tag.Value);
             }
 
             try
@@ -228,7 +229,7 @@ namespace FormatReaders
                         // The thumbnail offset is taken from the start of the stream, which is the
                         // same origin the IFD offsets use.
                         stream.Seek(thmOffset, SeekOrigin.Begin);
-                        EndianConverter.A(stream, ms, thmSize);
+                        EndianConverter.CopyBytes(stream, ms, thmSize);
                         ms.Seek(0, SeekOrigin.Begin);
 
                         jpegImage = new Bitmap(ms);
@@ -261,8 +262,8 @@ namespace FormatReaders
 
                     if (imageData != null)
                     {
-                        properties?.A(Localizer.A(Messages.Oo()), imageData.Width.ToString());
-                        properties?.A(Localizer.A(Messages.OP()), imageData.Height.ToString());
+                        properties?.Add(Localizer.Translate(Messages.Oo()), imageData.Width.ToString());
+                        properties?.Add(Localizer.Translate(Messages.OP()), imageData.Height.ToString());
                         image = ImageFactory.FromImageData(imageData);
                     }
                 }
@@ -366,7 +367,7 @@ namespace FormatReaders
 
                 // The caption is built from the raw tag text, even when the parse failed, with
                 // every colon turned into a hyphen.
-                item.Caption = Messages.vf() + EndianConverter.e(dateTimeStr.Replace(':', '-'));
+                item.Caption = Messages.vf() + EndianConverter.SafeFileName(dateTimeStr.Replace(':', '-'));
             }
         }
 
@@ -452,7 +453,7 @@ namespace FormatReaders
 
             uint offset;
 
-            offset = (isBigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), byteIndex)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), byteIndex)));
+            offset = (isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), byteIndex)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), byteIndex)));
             byteIndex += 4;
 
             // One visited set is shared by the main chain, every sub-IFD and every maker note, so
@@ -542,7 +543,7 @@ namespace FormatReaders
 
             ushort entryCount;
 
-            entryCount = (isBigEndian ? EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), 0)) : EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), 0)));
+            entryCount = (isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), 0)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), 0)));
 
             // An IFD takes 2 bytes for the count, 12 per entry and 4 for the next link. For
             // example, 10 entries at offset 8 reach 8 + 2 + 120 + 4 = 134.
@@ -568,18 +569,18 @@ namespace FormatReaders
 
                 var entry = new IfdEntry();
 
-                entry.Tag = (isBigEndian ? EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), byteIndex)) : EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), byteIndex)));
+                entry.Tag = (isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), byteIndex)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), byteIndex)));
                 byteIndex += 2;
 
-                entry.Type = (isBigEndian ? EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), byteIndex)) : EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), byteIndex)));
+                entry.Type = (isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), byteIndex)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), byteIndex)));
                 byteIndex += 2;
 
                 // A count above int.MaxValue becomes negative through the cast, and such entries
                 // are dropped below.
-                entry.Count = (int)(isBigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), byteIndex)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), byteIndex)));
+                entry.Count = (int)(isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), byteIndex)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), byteIndex)));
                 byteIndex += 4;
 
-                entry.ValueOffset = (isBigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), byteIndex)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), byteIndex)));
+                entry.ValueOffset = (isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), byteIndex)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), byteIndex)));
                 byteIndex += 4;
 
                 // skip entries with unknown data type or count out of range
@@ -620,7 +621,7 @@ namespace FormatReaders
 
             // get offset to next IFD
             stream.ReadExactly(GetBuffer(), 0, 4);
-            result = (isBigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 0)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), 0)));
+            result = (isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 0)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 0)));
 
 
 
@@ -720,7 +721,7 @@ namespace FormatReaders
                             // The note's own IFD offset sits at bytes 8 to 11 and is counted from
                             // the start of the note, which is why the note's start is also passed
                             // as baseOffset.
-                            makerIfdOffset = EndianConverter.a(BitConverter.ToUInt32(makerNoteBytes1, 8));
+                            makerIfdOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(makerNoteBytes1, 8));
 
                             // Kind Exif with parent 37500 selects the first maker-note name table
                             // in TagName.
@@ -754,7 +755,7 @@ namespace FormatReaders
 
                             // This offset is counted from the note's TIFF header, so the IFD sits
                             // at note start + 10 + offset.
-                            makerIfdOffset = (makerBigEndian ? EndianConverter.B(BitConverter.ToUInt32(makerNoteBytes1, 14)) : EndianConverter.a(BitConverter.ToUInt32(makerNoteBytes1, 14)));
+                            makerIfdOffset = (makerBigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(makerNoteBytes1, 14)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(makerNoteBytes1, 14)));
 
                             // Kind MakerNote selects the second maker-note name table in TagName.
                             ReadIfd(stream, entry.ValueOffset + 10 + makerIfdOffset, entry.Tag, entry.ValueOffset + 2 + makerIfdOffset, IfdKind.MakerNote, makerBigEndian, ref size, ref tags, depth + 1, visited);
@@ -1020,7 +1021,7 @@ namespace FormatReaders
 
             // These are the four bytes of the value field. Inline bytes and shorts are picked from
             // them by position.
-            pointerBytes = (isBigEndian ? BitConverter.GetBytes(EndianConverter.B(entry.ValueOffset)) : BitConverter.GetBytes(EndianConverter.a(entry.ValueOffset)));
+            pointerBytes = (isBigEndian ? BitConverter.GetBytes(EndianConverter.Swap(entry.ValueOffset)) : BitConverter.GetBytes(EndianConverter.FromLittleEndian(entry.ValueOffset)));
 
             // These three tests must match the inline rule in ReadIfd. Otherwise an inline value
             // would be treated as an offset, or the other way round.
@@ -1035,7 +1036,7 @@ namespace FormatReaders
             {
                 for (int i = 0; i < entry.Count; i++)
                 {
-                    result.Add(isBigEndian ? EndianConverter.B(BitConverter.ToUInt16(pointerBytes, i * 2)) : EndianConverter.a(BitConverter.ToUInt16(pointerBytes, i * 2)));
+                    result.Add(isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt16(pointerBytes, i * 2)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt16(pointerBytes, i * 2)));
                 }
             }
             else if (typeSizes[entry.Type] == 4 && entry.Count == 1)
@@ -1058,12 +1059,12 @@ namespace FormatReaders
                     else if (typeSizes[entry.Type] == 2)
                     {
                         stream.ReadExactly(GetBuffer(), 0, 2);
-                        result.Add(isBigEndian ? EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), 0)) : EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), 0)));
+                        result.Add(isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), 0)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), 0)));
                     }
                     else if (typeSizes[entry.Type] == 4)
                     {
                         stream.ReadExactly(GetBuffer(), 0, 4);
-                        result.Add(isBigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 0)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), 0)));
+                        result.Add(isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 0)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 0)));
                     }
                 }
             }
@@ -1085,7 +1086,7 @@ namespace FormatReaders
 
             byte[] pointerBytes;
 
-            pointerBytes = (isBigEndian ? BitConverter.GetBytes(EndianConverter.B(entry.ValueOffset)) : BitConverter.GetBytes(EndianConverter.a(entry.ValueOffset)));
+            pointerBytes = (isBigEndian ? BitConverter.GetBytes(EndianConverter.Swap(entry.ValueOffset)) : BitConverter.GetBytes(EndianConverter.FromLittleEndian(entry.ValueOffset)));
 
             if (typeSizes[entry.Type] == 1 && entry.Count <= 4)
             {
@@ -1100,7 +1101,7 @@ namespace FormatReaders
             {
                 for (int i = 0; i < entry.Count; i++)
                 {
-                    result.Add((short)(isBigEndian ? EndianConverter.B(BitConverter.ToUInt16(pointerBytes, i * 2)) : EndianConverter.a(BitConverter.ToUInt16(pointerBytes, i * 2))));
+                    result.Add((short)(isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt16(pointerBytes, i * 2)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt16(pointerBytes, i * 2))));
                 }
             }
             else if (typeSizes[entry.Type] == 4 && entry.Count == 1)
@@ -1121,13 +1122,13 @@ namespace FormatReaders
                     else if (typeSizes[entry.Type] == 2)
                     {
                         stream.ReadExactly(GetBuffer(), 0, 2);
-                        result.Add((short)(isBigEndian ? EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), 0)) : EndianConverter.a(BitConverter.ToUInt16(GetBuffer(), 0))));
+                        result.Add((short)(isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), 0)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt16(GetBuffer(), 0))));
                     }
                     else if (typeSizes[entry.Type] == 4)
                     {
                         stream.ReadExactly(GetBuffer(), 0, 4);
 
-                        result.Add((int)(isBigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 0)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), 0))));
+                        result.Add((int)(isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 0)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 0))));
                     }
                 }
             }
@@ -1157,7 +1158,7 @@ namespace FormatReaders
             }
             else
             {
-                stringBytes = isBigEndian ? BitConverter.GetBytes(EndianConverter.B(entry.ValueOffset)) : BitConverter.GetBytes(EndianConverter.a(entry.ValueOffset));
+                stringBytes = isBigEndian ? BitConverter.GetBytes(EndianConverter.Swap(entry.ValueOffset)) : BitConverter.GetBytes(EndianConverter.FromLittleEndian(entry.ValueOffset));
             }
 
             // The last byte is dropped as the NUL terminator. For example, count 4 with "ABC\0"
@@ -1191,7 +1192,7 @@ namespace FormatReaders
             {
                 // Notes of 4 bytes or less come back as the four bytes of the value field,
                 // whatever the count.
-                byteArray = (isBigEndian ? BitConverter.GetBytes(EndianConverter.B(entry.ValueOffset)) : BitConverter.GetBytes(EndianConverter.a(entry.ValueOffset)));
+                byteArray = (isBigEndian ? BitConverter.GetBytes(EndianConverter.Swap(entry.ValueOffset)) : BitConverter.GetBytes(EndianConverter.FromLittleEndian(entry.ValueOffset)));
             }
 
             return byteArray;
@@ -1221,8 +1222,8 @@ namespace FormatReaders
                 valueDen = 1;
 
                 stream.ReadExactly(GetBuffer(), 0, 8);
-                valueNum = (isBigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 0)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), 0)));
-                valueDen = (isBigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 4)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), 4)));
+                valueNum = (isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 0)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 0)));
+                valueDen = (isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 4)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 4)));
 
                 // A zero denominator is read as 1, so 5/0 gives 5 instead of infinity.
                 if (valueDen == 0)
@@ -1260,8 +1261,8 @@ namespace FormatReaders
                 stream.ReadExactly(GetBuffer(), 0, 8);
 
                 // The casts make both parts signed. For example, 0xFFFFFFFF/2 gives -0.5.
-                valueNum = (int)(isBigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 0)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), 0)));
-                valueDen = (int)(isBigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 4)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), 4)));
+                valueNum = (int)(isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 0)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 0)));
+                valueDen = (int)(isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 4)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 4)));
 
                 if (valueDen == 0)
                 {
@@ -1287,12 +1288,12 @@ namespace FormatReaders
 
             byte[] pointerBytes;
 
-            pointerBytes = (isBigEndian ? BitConverter.GetBytes(EndianConverter.B(entry.ValueOffset)) : BitConverter.GetBytes(EndianConverter.a(entry.ValueOffset)));
+            pointerBytes = (isBigEndian ? BitConverter.GetBytes(EndianConverter.Swap(entry.ValueOffset)) : BitConverter.GetBytes(EndianConverter.FromLittleEndian(entry.ValueOffset)));
 
             // A single float fits in the value field. More than one is read from the offset.
             if (entry.Count == 1)
             {
-                var num = isBigEndian ? EndianConverter.B(BitConverter.ToUInt32(pointerBytes, 0)) : EndianConverter.a(BitConverter.ToUInt32(pointerBytes, 0));
+                var num = isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(pointerBytes, 0)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(pointerBytes, 0));
 
                 result.Add(BitConverter.ToSingle(BitConverter.GetBytes(num), 0));
             }
@@ -1304,7 +1305,7 @@ namespace FormatReaders
                 {
                     stream.ReadExactly(GetBuffer(), 0, 4);
 
-                    uint num = isBigEndian ? EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), 0)) : EndianConverter.a(BitConverter.ToUInt32(GetBuffer(), 0));
+                    uint num = isBigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), 0)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(GetBuffer(), 0));
 
                     result.Add(BitConverter.ToSingle(BitConverter.GetBytes(num), 0));
                 }
@@ -1563,9 +1564,9 @@ namespace FormatReaders
                 case 11: tagName = Messages.XG(); break;
                 case 254: tagName = Messages.Xg(); break;
                 case 255: tagName = Messages.XH(); break;
-                case 256: tagName = Localizer.A(Messages.Oo()); break;
-                case 257: tagName = Localizer.A(Messages.OP()); break;
-                case 258: tagName = Localizer.A(Messages.uy()); break;
+                case 256: tagName = Localizer.Translate(Messages.Oo()); break;
+                case 257: tagName = Localizer.Translate(Messages.OP()); break;
+                case 258: tagName = Localizer.Translate(Messages.uy()); break;
                 case 259: tagName = Messages.qf(); break;
                 case 262: tagName = Messages.Xh(); break;
                 case 263: tagName = Messages.XI(); break;
@@ -1574,8 +1575,8 @@ namespace FormatReaders
                 case 266: tagName = Messages.Xj(); break;
                 case 269: tagName = Messages.XK(); break;
                 case 270: tagName = Messages.Xk(); break;
-                case 271: tagName = Localizer.A(Messages.XL()); break;
-                case 272: tagName = Localizer.A(Messages.Xl()); break;
+                case 271: tagName = Localizer.Translate(Messages.XL()); break;
+                case 272: tagName = Localizer.Translate(Messages.Xl()); break;
                 case 274: tagName = Messages.XM(); break;
                 case 277: tagName = Messages.Xm(); break;
                 case 278: tagName = Messages.XN(); break;
@@ -1594,8 +1595,8 @@ namespace FormatReaders
                 case 296: tagName = Messages.Xt(); break;
                 case 297: tagName = Messages.XU(); break;
                 case 301: tagName = Messages.Xu(); break;
-                case 305: tagName = Localizer.A(Messages.XV()); break;
-                case 306: tagName = Localizer.A(Messages.OY()); break;
+                case 305: tagName = Localizer.Translate(Messages.XV()); break;
+                case 306: tagName = Localizer.Translate(Messages.OY()); break;
                 case 315: tagName = Messages.TW(); break;
                 case 316: tagName = Messages.Xv(); break;
                 case 317: tagName = Messages.XW(); break;

@@ -37,7 +37,7 @@ namespace FormatReaders
 		
 		public override void Decode(Stream stream, ref Image image, ref string fileName, ref LoadStatus errorState, PropertyWriter propertyList, bool fullRead)
 		{
-			errorState = LoadStatus.eS_NoPreviewMsg;
+			errorState = LoadStatus.Text;
 		}
 	
 		public override void Recover(DiskReader diskReader, FileItem item)
@@ -88,7 +88,7 @@ namespace FormatReaders
 				
 				lastOffset += 14;
 				
-				if (!EndianConverter.A(stream, endSearch, 10000000L, ref lastOffset, 0))
+				if (!EndianConverter.SeekPattern(stream, endSearch, 10000000L, ref lastOffset, 0))
 				{
 					break;
 				}

@@ -30,16 +30,16 @@ namespace FormatReaders
 		public override void Decode(Stream stream, ref Image image, ref string fileName, ref LoadStatus errorState, PropertyWriter propertyList, bool fullRead)
 		{
 			image = null;
-			errorState = LoadStatus.eS_NoPreviewMsg;
-			fileName = EndianConverter.A(stream, 65535);
+			errorState = LoadStatus.Text;
+			fileName = EndianConverter.ExtractText(stream, 65535);
 		}
 
 		public override void Recover(DiskReader diskReader, FileItem item)
 		{
-			diskReader.B(item.TotalBytes);
-			diskReader.A(FormatHandler.GetBuffer(), 0, 32);
+			diskReader.Seek(item.TotalBytes);
+			diskReader.Read(FormatHandler.GetBuffer(), 0, 32);
 			// The size is the 32-bit field at offset 20 of the buffer.
-			item.Size = EndianConverter.a(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 20));
+			item.Size = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(FormatHandler.GetBuffer(), 20));
 			// Capping at 50,000,000 bytes keeps a corrupt field from claiming an unbounded length.
 			if (item.Size > 50000000L)
 			{

@@ -1179,6 +1179,7 @@ namespace Framework
         public static string adY() => nameof(adY);
         public static string adZ() => nameof(adZ);
         public static string adc() => nameof(adc);
+        public static string add() => nameof(add);
         public static string adk() => nameof(adk);
         public static string adl() => nameof(adl);
         public static string adm() => nameof(adm);
@@ -1296,6 +1297,7 @@ namespace Framework
         public static string anl() => nameof(anl);
         public static string aog() => nameof(aog);
         public static string ar() => nameof(ar);
+        public static string @as() => nameof(@as);
         public static string at() => nameof(at);
         public static string au() => nameof(au);
         public static string bA() => nameof(bA);

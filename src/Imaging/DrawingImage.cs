@@ -7,7 +7,7 @@ namespace System.Drawing
     /// <summary>
     /// The program's picture: a wrapper over an Avalonia bitmap.
     /// </summary>
-    public class Image
+    public class Image : IDisposable
     {
         public Avalonia.Media.Imaging.Bitmap TheImage;
 
@@ -27,6 +27,19 @@ namespace System.Drawing
         }
 
         /// <summary>
+        /// The layout of the bitmap's pixels, or null when it has none to tell.
+        /// </summary>
+        public Avalonia.Platform.PixelFormat? PixelFormat
+        {
+            get { return TheImage.Format; }
+        }
+
+        public void Dispose()
+        {
+            TheImage?.Dispose();
+        }
+
+        /// <summary>
         /// Decodes an encoded picture (PNG, JPEG, BMP, GIF, WebP, ICO) read whole from the stream.
         /// </summary>
         public static Bitmap FromStream(Stream stream)
@@ -38,6 +51,14 @@ namespace System.Drawing
     public class Bitmap : Image
     {
         public Bitmap(Avalonia.Media.Imaging.Bitmap image) : base(image)
+        {
+        }
+
+        /// <summary>
+        /// Decodes an encoded picture (PNG, JPEG, BMP, GIF, WebP, ICO) read from the stream's
+        /// position; one that can't be decoded throws.
+        /// </summary>
+        public Bitmap(Stream stream) : base(new Avalonia.Media.Imaging.Bitmap(stream))
         {
         }
 

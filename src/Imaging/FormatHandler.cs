@@ -91,6 +91,14 @@ namespace Imaging
         {
         }
 
+        /// <summary>
+        /// Same as the list constructor with the one extension ext.
+        /// </summary>
+        public FormatDescriptor(FormatHandler handler, FormatType type, bool isHeaderLengthFixed, string defaultExtension, string ext) :
+            this(handler, type, isHeaderLengthFixed, defaultExtension, new List<string> { ext }, 0)
+        {
+        }
+
         public bool IsEnabled = true;
 
         /// <summary>

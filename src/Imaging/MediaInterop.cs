@@ -20,5 +20,14 @@ namespace Imaging
             }
             return null;
         }
+
+        /// <summary>
+        /// Whether Media Foundation can make video thumbnails. It is a Windows part that is not
+        /// called here, so this is false on every system and no thumbnail is attempted.
+        /// </summary>
+        public static bool IsMediaFoundationAvailable()
+        {
+            return false;
+        }
     }
 }
