@@ -153,18 +153,18 @@ namespace Compression
                         {
                             this.alignedLengths[i] = (byte)this.ReadBits(3);
                         }
-                        if (!Ci.A(this.alignedLengths, 8, 7, this.alignedTable))
+                        if (!HuffmanTable.Build(this.alignedLengths, 8, 7, this.alignedTable))
                         {
                             break;
                         }
                     }
                     // Literal and non-literal lengths each come with their own pretree. A false
                     // result from any step ends decoding.
-                    if (!ReadLengths(mainTreeLengths, 0, 256) || !ReadLengths(mainTreeLengths, 256, mainTreeSize - 256) || !ReadLengths(lengthTreeLengths, 0, 249) || !Ci.A(mainTreeLengths, mainTreeSize, 16, mainTable))
+                    if (!ReadLengths(mainTreeLengths, 0, 256) || !ReadLengths(mainTreeLengths, 256, mainTreeSize - 256) || !ReadLengths(lengthTreeLengths, 0, 249) || !HuffmanTable.Build(mainTreeLengths, mainTreeSize, 16, mainTable))
                     {
                         break;
                     }
-                    if (!Ci.A(lengthTreeLengths, 249, 16, lengthTable))
+                    if (!HuffmanTable.Build(lengthTreeLengths, 249, 16, lengthTable))
                     {
                         break;
                     }
@@ -290,7 +290,7 @@ namespace Compression
                 this.pretreeLengths[i] = (byte)this.ReadBits(4);
             }
 
-            if (overrun || !Ci.A(this.pretreeLengths, 20, 15, this.pretreeTable))
+            if (overrun || !HuffmanTable.Build(this.pretreeLengths, 20, 15, this.pretreeTable))
             {
                 return false;
             }

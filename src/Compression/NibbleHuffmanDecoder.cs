@@ -23,7 +23,7 @@ namespace Compression
                 this.codeLengths[2 * i] = (byte)(packed & 15);
                 this.codeLengths[2 * i + 1] = (byte)(packed >> 4);
             }
-            if (!Ci.A(this.codeLengths, 512, 15, this.decodeTable))
+            if (!HuffmanTable.Build(this.codeLengths, 512, 15, this.decodeTable))
             {
                 return 0;
             }

@@ -38,11 +38,11 @@ namespace FileFormats
             public AppSegment(byte[] bytes, int offset, bool bigEndian)
             {
                 int os = offset;
-                uint chunkId = bigEndian ? EndianConverter.B(BitConverter.ToUInt32(bytes, os)) : EndianConverter.a(BitConverter.ToUInt32(bytes, os));
+                uint chunkId = bigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(bytes, os)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, os));
                 os += 4;
-                DataLength = (int)(bigEndian ? EndianConverter.B(BitConverter.ToUInt32(bytes, os)) : EndianConverter.a(BitConverter.ToUInt32(bytes, os)));
+                DataLength = (int)(bigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(bytes, os)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, os)));
                 os += 4;
-                DataOffset = (int)(bigEndian ? EndianConverter.B(BitConverter.ToUInt32(bytes, os)) : EndianConverter.a(BitConverter.ToUInt32(bytes, os)));
+                DataOffset = (int)(bigEndian ? EndianConverter.Swap(BitConverter.ToUInt32(bytes, os)) : EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, os)));
                 os += 4;
                 IsHighFlag = (chunkId & 2147483648) != 0;
                 IsMidFlag = (chunkId & 1073741824) != 0;
@@ -98,7 +98,7 @@ namespace FileFormats
                         {
                             // Parse errors are only logged. The descriptor chosen so far is still
                             // returned.
-                            EndianConverter.D(Messages.px() + Descriptors()[0].Name() + Messages.Bc() + startingSectorOffset.ToString() + Messages.BQ() + e.Message);
+                            EndianConverter.Log(Messages.px() + Descriptors()[0].Name() + Messages.Bc() + startingSectorOffset.ToString() + Messages.BQ() + e.Message);
                         }
                     }
                 }
@@ -116,7 +116,7 @@ namespace FileFormats
         public override void Decode(Stream stream, ref Image fileImage, ref string description, ref LoadStatus completeness, PropertyWriter propertyList, bool justThumbnailExtract)
         {
             fileImage = null;
-            completeness = LoadStatus.eb;
+            completeness = LoadStatus.Image;
             List<AppSegment> mpfOffsetTable = new List<AppSegment>();
             int jpegLength = 0;
             bool isMisoriented = false;
@@ -125,7 +125,7 @@ namespace FileFormats
             List<TiffImageCarver.ExifTag> props = ReadSegments(stream, ref fileImage, true, ref jpegLength, ref mpfOffsetTable, true, propertyList, ref isMisoriented, ref isProcessed, ref mozJpegAdjustment);
             foreach (TiffImageCarver.ExifTag rec in props)
             {
-                propertyList?.A(TiffImageCarver.TagName(rec.Tag, rec.ParentTag, rec.Kind), rec.Value);
+                propertyList?.Add(TiffImageCarver.TagName(rec.Tag, rec.ParentTag, rec.Kind), rec.Value);
             }
 
             // When only a preview is wanted and an embedded thumbnail was found, the full decode
@@ -200,13 +200,13 @@ namespace FileFormats
                     }
                 }
 
-                propertyList?.A(Localizer.A(Messages.Oo()), fileImage.Width.ToString());
-                propertyList?.A(Localizer.A(Messages.OP()), fileImage.Height.ToString());
+                propertyList?.Add(Localizer.Translate(Messages.Oo()), fileImage.Width.ToString());
+                propertyList?.Add(Localizer.Translate(Messages.OP()), fileImage.Height.ToString());
 
             }
             catch (Exception e)
             {
-                EndianConverter.D(Messages.rX() + e.Message);
+                EndianConverter.Log(Messages.rX() + e.Message);
             }
         }
 
@@ -250,7 +250,7 @@ namespace FileFormats
                     {
                         // Only the bytes that this call writes into memToSearch are parsed, up to
                         // the 1048576 passed to it.
-                        folderItem.Provider?.A(folderItem, memToSearch, 1048576);
+                        folderItem.Provider?.ExtractEntry(folderItem, memToSearch, 1048576);
                         memToSearch.Seek(0, SeekOrigin.Begin);
 
                         bool isMisoriented = false;
@@ -337,7 +337,7 @@ namespace FileFormats
                         if (jpegLength > 100000000)
                         {
                             // then the file is definitely corrupt
-                            EndianConverter.D(Messages.rY());
+                            EndianConverter.Log(Messages.rY());
                             return dateProperties;
                         }
 
@@ -347,7 +347,7 @@ namespace FileFormats
                         if ((isProgressive ? (unsuccessfulReadCount > 1048576 || pausedStartsCount > 65536) : unsuccessfulReadCount > 65536))
                         {
                             //We're not finding it, let's break
-                            EndianConverter.D(Messages.ry());
+                            EndianConverter.Log(Messages.ry());
                             return dateProperties;
                         }
                     }
@@ -369,14 +369,14 @@ namespace FileFormats
                             if (jpegLength > 100000000)
                             {
                                 // then the file is definitely corrupt
-                                EndianConverter.D(Messages.rY());
+                                EndianConverter.Log(Messages.rY());
                                 return dateProperties;
                             }
 
                             if (unsuccessfulReadCount > 65536)
                             {
                                 //We're not finding it, let's break
-                                EndianConverter.D(Messages.ry());
+                                EndianConverter.Log(Messages.ry());
                                 return dateProperties;
                             }
                         } while (secbyte == 0xFF);
@@ -410,7 +410,7 @@ namespace FileFormats
                         //if we encounter this and it isn't the end of the file that is a very bad sign.
                         else if (secbyte < 0xC0 || secbyte == 0xFF)
                         {
-                            EndianConverter.D(Messages.rZ());
+                            EndianConverter.Log(Messages.rZ());
                             return dateProperties;
                         }
                     }
@@ -424,7 +424,7 @@ namespace FileFormats
                     //other values < 0xC0 are not valid
                     else if (secbyte < 0xC0)
                     {
-                        EndianConverter.D(Messages.rz());
+                        EndianConverter.Log(Messages.rz());
                         return dateProperties;
                     }
 
@@ -447,7 +447,7 @@ namespace FileFormats
                     // largest accepted payload is 65533 bytes, so GetBuffer() must hold at least
                     // that many.
                     fileStream.ReadExactly(GetBuffer(), 0, 2);
-                    segment_length = EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), 0));
+                    segment_length = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), 0));
                     jpegLength += 2;
                     segment_length -= 2;   //length bytes
 
@@ -456,7 +456,7 @@ namespace FileFormats
                     {
                         if (segment_length > 65533)
                         {
-                            EndianConverter.D(Messages.SA());
+                            EndianConverter.Log(Messages.SA());
                             return dateProperties;
                         }
                         fileStream.ReadExactly(GetBuffer(), 0, segment_length);
@@ -468,23 +468,23 @@ namespace FileFormats
                             {
                                 try
                                 {
-                                    propertyList?.A(Messages.Sa(), GetBuffer()[5].ToString() + Messages.gx() + GetBuffer()[6].ToString());
+                                    propertyList?.Add(Messages.Sa(), GetBuffer()[5].ToString() + Messages.gx() + GetBuffer()[6].ToString());
 
-                                    int columns = EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), 8));
-                                    int rows = EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), 10));
+                                    int columns = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), 8));
+                                    int rows = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), 10));
 
-                                    propertyList?.A(Messages.SB(), columns.ToString() + Messages.bA() + ((GetBuffer()[7] == 0) ? Messages.aC() : ((GetBuffer()[7] == 1) ? Messages.SC() : Messages.Sb())));
-                                    propertyList?.A(Messages.Sc(), rows.ToString() + Messages.bA() + ((GetBuffer()[7] == 0) ? Messages.aC() : ((GetBuffer()[7] == 1) ? Messages.SC() : Messages.Sb())));
+                                    propertyList?.Add(Messages.SB(), columns.ToString() + Messages.bA() + ((GetBuffer()[7] == 0) ? Messages.aC() : ((GetBuffer()[7] == 1) ? Messages.SC() : Messages.Sb())));
+                                    propertyList?.Add(Messages.Sc(), rows.ToString() + Messages.bA() + ((GetBuffer()[7] == 0) ? Messages.aC() : ((GetBuffer()[7] == 1) ? Messages.SC() : Messages.Sb())));
                                     if (GetBuffer()[12] > 0)
                                     {
-                                        propertyList?.A(Messages.SD(), GetBuffer()[12].ToString() + Messages.Sd() + GetBuffer()[13].ToString());
+                                        propertyList?.Add(Messages.SD(), GetBuffer()[12].ToString() + Messages.Sd() + GetBuffer()[13].ToString());
                                     }
 
                                     continue;
                                 }
                                 catch (Exception E)
                                 {
-                                    EndianConverter.D(Messages.SE() + E.Message);
+                                    EndianConverter.Log(Messages.SE() + E.Message);
                                     continue;
                                 }
                             }
@@ -521,7 +521,7 @@ namespace FileFormats
                                         }
                                         catch (Exception)
                                         {
-                                            EndianConverter.D(Messages.Se());
+                                            EndianConverter.Log(Messages.Se());
                                         }
                                     }
 
@@ -559,7 +559,7 @@ namespace FileFormats
                                     }
                                     catch (Exception)
                                     {
-                                        EndianConverter.D(Messages.SF());
+                                        EndianConverter.Log(Messages.SF());
                                         continue;
                                     }
 
@@ -596,7 +596,7 @@ namespace FileFormats
                                     }
                                     catch (Exception)
                                     {
-                                        EndianConverter.D(Messages.Sf());
+                                        EndianConverter.Log(Messages.Sf());
                                     }
                                 }
 
@@ -611,7 +611,7 @@ namespace FileFormats
                                     }
                                     catch (Exception)
                                     {
-                                        EndianConverter.D(Messages.SG());
+                                        EndianConverter.Log(Messages.SG());
                                     }
                                 }
 
@@ -679,24 +679,24 @@ namespace FileFormats
                                 // catch.
                                 while (duckyOffset < segment_length)
                                 {
-                                    int duckyTag = EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), duckyOffset));
+                                    int duckyTag = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), duckyOffset));
                                     duckyOffset += 2;
-                                    int duckyLength = EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), duckyOffset));
+                                    int duckyLength = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), duckyOffset));
                                     duckyOffset += 2;
 
                                     if (duckyLength < 4096)
                                     {
                                         if (duckyTag == 1)
                                         {
-                                            propertyList?.A(Messages.Sg(), EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), duckyOffset)).ToString());
+                                            propertyList?.Add(Messages.Sg(), EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), duckyOffset)).ToString());
                                         }
                                         else if (duckyTag == 2)
                                         {
-                                            propertyList?.A(Messages.SH(), System.Text.Encoding.UTF8.GetString(GetBuffer(), duckyOffset, duckyLength));
+                                            propertyList?.Add(Messages.SH(), System.Text.Encoding.UTF8.GetString(GetBuffer(), duckyOffset, duckyLength));
                                         }
                                         else if (duckyTag == 3)
                                         {
-                                            propertyList?.A(Messages.Sh(), System.Text.Encoding.UTF8.GetString(GetBuffer(), duckyOffset, duckyLength));
+                                            propertyList?.Add(Messages.Sh(), System.Text.Encoding.UTF8.GetString(GetBuffer(), duckyOffset, duckyLength));
                                         }
                                     }
                                     duckyOffset += duckyLength;
@@ -705,7 +705,7 @@ namespace FileFormats
                             }
                             catch (Exception E)
                             {
-                                EndianConverter.D(Messages.SI() + E.Message);
+                                EndianConverter.Log(Messages.SI() + E.Message);
                                 continue;
                             }
                         }
@@ -730,7 +730,7 @@ namespace FileFormats
                                             break;
                                         }
                                         //read the 2 bytes that follow to define ID
-                                        int ID = EndianConverter.B(BitConverter.ToUInt16(GetBuffer(), irbOffset));
+                                        int ID = EndianConverter.Swap(BitConverter.ToUInt16(GetBuffer(), irbOffset));
                                         irbOffset += 2;
                                         //read the byte that holds the length of the name parameter
                                         int stringLength = GetBuffer()[irbOffset++];
@@ -740,7 +740,7 @@ namespace FileFormats
                                         // bytes in all, and a length of 3 takes 4.
                                         irbOffset += (stringLength + 1) % 2;
 
-                                        int dataLength = (int)EndianConverter.B(BitConverter.ToUInt32(GetBuffer(), irbOffset));
+                                        int dataLength = (int)EndianConverter.Swap(BitConverter.ToUInt32(GetBuffer(), irbOffset));
                                         irbOffset += 4;
 
                                         // A size with the top bit set becomes negative after the
@@ -751,7 +751,7 @@ namespace FileFormats
                                         }
 
                                         //data found. Record its ID under the OSType
-                                        propertyList?.A(OSType + Messages.SK(), ID.ToString());
+                                        propertyList?.Add(OSType + Messages.SK(), ID.ToString());
 
                                         irbOffset += dataLength;
                                         // The data is padded to an even length, so 5 data bytes
@@ -762,7 +762,7 @@ namespace FileFormats
                                 }
                                 catch (Exception E)
                                 {
-                                    EndianConverter.D(Messages.Sk() + E.Message);
+                                    EndianConverter.Log(Messages.Sk() + E.Message);
                                     continue;
                                 }
                             }
@@ -778,11 +778,11 @@ namespace FileFormats
                                     //Some simple ASCII formatting for a possible comment string.
                                     try
                                     {
-                                        propertyList?.A(Messages.RB(), EndianConverter.Ascii.GetString(GetBuffer(), 0, (int)segment_length));
+                                        propertyList?.Add(Messages.RB(), EndianConverter.Ascii.GetString(GetBuffer(), 0, (int)segment_length));
                                     }
                                     catch (Exception E)
                                     {
-                                        EndianConverter.D(Messages.SL() + E.Message);
+                                        EndianConverter.Log(Messages.SL() + E.Message);
                                     }
                                 }
                             }
@@ -809,7 +809,7 @@ namespace FileFormats
             }
             catch (Exception E)
             {
-                EndianConverter.D(Messages.qB() + Descriptors()[0].Name() + Messages.qb() + E.Message);
+                EndianConverter.Log(Messages.qB() + Descriptors()[0].Name() + Messages.qb() + E.Message);
             }
             return dateProperties;
         }

@@ -11,7 +11,7 @@ using Messages = Framework.Messages;
 namespace FileFormats
 {
     /// <summary>
-    /// Descriptors[j] always pairs with lista[j]. Both are appended together, and Identify and
+    /// Descriptors()[j] always pairs with lista[j]. Both are appended together, and Identify and
     /// ReadValue rely on that pairing.
     /// </summary>
     public class XmlSignatureDatabase : FormatHandler
@@ -74,7 +74,7 @@ namespace FileFormats
             }
             catch (Exception e)
             {
-                EndianConverter.Alert(Messages.SignaturesLoadError() + e.Message);
+                EndianConverter.Log(Messages.SignaturesLoadError() + e.Message);
             }
         }
 
@@ -94,7 +94,7 @@ namespace FileFormats
             }
             catch (Exception e)
             {
-                EndianConverter.Alert(Messages.SignaturesLoadError() + e.Message);
+                EndianConverter.Log(Messages.SignaturesLoadError() + e.Message);
             }
         }
 
@@ -195,22 +195,22 @@ namespace FileFormats
                     // which keeps the index pairing intact.
                     if (mcl.Pattern == null)
                     {
-                        EndianConverter.Alert(Messages.NoHeaderFound());
+                        EndianConverter.Log(Messages.NoHeaderFound());
                         continue;
                     }
                     if (mcl.Pattern.Length == 0)
                     {
-                        EndianConverter.Alert(Messages.EmptySignature());
+                        EndianConverter.Log(Messages.EmptySignature());
                         continue;
                     }
                     // Short header and footer patterns only raise a warning and are still added.
                     if (mcl.Pattern.Length < 3)
                     {
-                        EndianConverter.Alert(Messages.SignatureTooShort());
+                        EndianConverter.Log(Messages.SignatureTooShort());
                     }
                     if (mcl.SearchPattern != null && mcl.SearchPattern.Length < 3)
                     {
-                        EndianConverter.Alert(Messages.FooterTooShort());
+                        EndianConverter.Log(Messages.FooterTooShort());
                     }
                     if (mcl.Name == null)
                         mcl.Name = Messages.Space();
@@ -220,9 +220,9 @@ namespace FileFormats
                     // The third argument is true when the length can be worked out, either by a
                     // footer search or from a length field.
                     FormatDescriptor fileFormat = new FormatDescriptor(this, mcl.Format, mcl.SearchPattern != null || mcl.ValueOffset >= 0, Messages.CustomExtension(), mcl.Name);
-                    fileFormat.OutputExtension = mcl.Description;
-                    Descriptors.Add(fileFormat);
-                    if (alert == true) EndianConverter.Alert(Messages.SignatureLoaded() + mcl.Name);
+                    fileFormat.OutputExtension(mcl.Description);
+                    Descriptors().Add(fileFormat);
+                    if (alert == true) EndianConverter.Log(Messages.SignatureLoaded() + mcl.Name);
                 }
             }
         }
@@ -252,7 +252,7 @@ namespace FileFormats
             FormatDescriptor retFormat = null;
             for (int j = 0; j < this.lista.Count; j++)
             {
-                if (!Descriptors[j].IsEnabled)
+                if (!Descriptors()[j].IsEnabled)
                     continue;
                 SignatureDefinition definition = this.lista[j];
                 bool flag = true;
@@ -270,14 +270,14 @@ namespace FileFormats
                         }
                     }
                 }
-                else if (EndianConverter.ByteSearch(bytes, definition.Pattern, 0, 0) < 0)
+                else if (EndianConverter.IndexOf(bytes, definition.Pattern, 0, 0) < 0)
                 {
                     flag = false;
                 }
 
                 if (flag)
                 {
-                    retFormat = Descriptors[j];
+                    retFormat = Descriptors()[j];
                     break;
                 }
             }
@@ -288,7 +288,7 @@ namespace FileFormats
         public override void Decode(Stream stream, ref Image preview, ref string description, ref LoadStatus status, PropertyWriter propertyList, bool doPreview)
         {
             preview = null;
-            status = LoadStatus.NoPreview;
+            status = LoadStatus.Image;
         }
 
         public override void Recover(DiskReader diskStream, FileItem savedFile)
@@ -302,10 +302,10 @@ namespace FileFormats
         public void ReadValue(DiskReader inputStream, long startPos, ref long fileSize, PropertyWriter propertyList = null)
         {
             inputStream.Seek(startPos);
-            inputStream.Read(GetBuffer(), 0, inputStream.BlockSize());
+            inputStream.Read(GetBuffer(), 0, inputStream.SectorSize());
 
             // The definition is found again by re-identifying the first block at startPos.
-            SignatureDefinition definition = this.lista[Descriptors.IndexOf(this.Identify(GetBuffer(), inputStream, startPos))];
+            SignatureDefinition definition = this.lista[Descriptors().IndexOf(this.Identify(GetBuffer(), inputStream, startPos))];
             if (definition.ValueOffset >= 0)
             {
                 fileSize = 0L;

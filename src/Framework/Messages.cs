@@ -88,7 +88,7 @@ namespace Framework
         public static string CaffExtension() => nameof(CaffExtension);
         public static string CannotOpenDevice() => nameof(CannotOpenDevice);
         public static string CannotOpenSegment() => nameof(CannotOpenSegment);
-        public static string CarriageReturn() => nameof(CarriageReturn);
+        public static string CarriageReturn() => "\r";
         public static string CarveError() => nameof(CarveError);
         public static string CaseNumberLabel() => nameof(CaseNumberLabel);
         public static string Ce() => nameof(Ce);
@@ -98,7 +98,7 @@ namespace Framework
         public static string CheckForUpdatesText() => nameof(CheckForUpdatesText);
         public static string ChunkPrefix() => nameof(ChunkPrefix);
         public static string ChunkSignature() => nameof(ChunkSignature);
-        public static string CloseParenthesis() => nameof(CloseParenthesis);
+        public static string CloseParenthesis() => ")";
         public static string CloseText() => nameof(CloseText);
         public static string ClosingBracket() => nameof(ClosingBracket);
         public static string ClusterCountLabel() => nameof(ClusterCountLabel);
@@ -108,7 +108,7 @@ namespace Framework
         public static string ClusterLabel() => nameof(ClusterLabel);
         public static string ClusterSizeLabel() => nameof(ClusterSizeLabel);
         public static string ClustersLabel() => nameof(ClustersLabel);
-        public static string ColonSpace() => nameof(ColonSpace);
+        public static string ColonSpace() => ": ";
         public static string CommandLineModeArgument() => nameof(CommandLineModeArgument);
         public static string CompressedLabel() => nameof(CompressedLabel);
         public static string CompressionUnitLabel() => nameof(CompressionUnitLabel);
@@ -365,7 +365,7 @@ namespace Framework
         public static string NonResidentLabel() => nameof(NonResidentLabel);
         public static string NotValidSegmentSuffix() => nameof(NotValidSegmentSuffix);
         public static string NotesLabel() => nameof(NotesLabel);
-        public static string NullCharacter() => nameof(NullCharacter);
+        public static string NullCharacter() => "\0";
         public static string NumberOfFatsLabel() => nameof(NumberOfFatsLabel);
         public static string Nw() => nameof(Nw);
         public static string Nx() => nameof(Nx);
@@ -378,7 +378,7 @@ namespace Framework
         public static string Ol() => nameof(Ol);
         public static string Oo() => nameof(Oo);
         public static string Op() => nameof(Op);
-        public static string OpenParenthesis() => nameof(OpenParenthesis);
+        public static string OpenParenthesis() => "(";
         public static string OpeningDevice() => nameof(OpeningDevice);
         public static string OrphanDirectoryError() => nameof(OrphanDirectoryError);
         public static string OrphanDirectoryPrefix() => nameof(OrphanDirectoryPrefix);
@@ -392,7 +392,7 @@ namespace Framework
         public static string PZ() => nameof(PZ);
         public static string PartitionOffsetLabel() => nameof(PartitionOffsetLabel);
         public static string PercentInUseLabel() => nameof(PercentInUseLabel);
-        public static string PercentSign() => nameof(PercentSign);
+        public static string PercentSign() => "%";
         public static string PhysicalSectorSizeItemGuid() => nameof(PhysicalSectorSizeItemGuid);
         public static string PictureAttributeName() => nameof(PictureAttributeName);
         public static string PictureErrorPrefix() => nameof(PictureErrorPrefix);
@@ -931,7 +931,7 @@ namespace Framework
         public static string Zc() => nameof(Zc);
         public static string Zd() => nameof(Zd);
         public static string Ze() => nameof(Ze);
-        public static string Zero() => nameof(Zero);
+        public static string Zero() => "0";
         public static string ZeroClusterSize() => nameof(ZeroClusterSize);
         public static string ZeroFatCount() => nameof(ZeroFatCount);
         public static string ZeroSectorSize() => nameof(ZeroSectorSize);

@@ -1,7 +1,6 @@
 using Imaging;
 using ApfsFormat;
 using FileFormats;
-using FormatReaders;
 using App.Views;
 using Framework;
 using DiskDigger;
@@ -11,7 +10,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;
-using static FormatReaders.ZipDirectoryBase;
 using App.Errors;
 
 namespace ViewModels
@@ -61,7 +59,7 @@ namespace ViewModels
         /// Lock-free add. If another thread replaced the delegate between the read and the
         /// CompareExchange, the loop retries with the newer value, so no handler is lost.
         /// </summary>
-        public override void AddCompleted(CompletedHandler handler)
+        public override void AddCompletedHandler(CompletedHandler handler)
         {
             CompletedHandler eventHandler = this.completedHandler;
             CompletedHandler current;
@@ -75,9 +73,9 @@ namespace ViewModels
         }
 
         /// <summary>
-        /// Same lock-free retry loop as AddCompleted.
+        /// Same lock-free retry loop as AddCompletedHandler.
         /// </summary>
-        public override void AddProgress(ProgressHandler handler)
+        public override void AddProgressHandler(ProgressHandler handler)
         {
             ProgressHandler eventHandler = this.progressHandler;
             ProgressHandler current;
@@ -110,16 +108,16 @@ namespace ViewModels
                 j.Read(array, 0, array.Length);
             }
             oemName = Encoding.ASCII.GetString(array, 3, 8).Trim();
-            partitionOffset = (long)EndianConverter.ToHost(BitConverter.ToUInt64(array, 64));
-            volumeLength = (long)EndianConverter.ToHost(BitConverter.ToUInt64(array, 72));
-            fatOffset = (long)((ulong)EndianConverter.ToHost(BitConverter.ToUInt32(array, 80)));
-            fatLength = (long)((ulong)EndianConverter.ToHost(BitConverter.ToUInt32(array, 84)));
-            clusterHeapOffset = (long)((ulong)EndianConverter.ToHost(BitConverter.ToUInt32(array, 88)));
-            clusterCount = (long)((ulong)EndianConverter.ToHost(BitConverter.ToUInt32(array, 92)));
-            rootDirectoryCluster = (long)((ulong)EndianConverter.ToHost(BitConverter.ToUInt32(array, 96)));
-            volumeSerialNumber = (long)((ulong)EndianConverter.ToHost(BitConverter.ToUInt32(array, 100)));
-            fileSystemRevision = (int)EndianConverter.ToHost(BitConverter.ToUInt16(array, 104));
-            volumeFlags = (int)EndianConverter.ToHost(BitConverter.ToUInt16(array, 106));
+            partitionOffset = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(array, 64));
+            volumeLength = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(array, 72));
+            fatOffset = (long)((ulong)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, 80)));
+            fatLength = (long)((ulong)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, 84)));
+            clusterHeapOffset = (long)((ulong)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, 88)));
+            clusterCount = (long)((ulong)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, 92)));
+            rootDirectoryCluster = (long)((ulong)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, 96)));
+            volumeSerialNumber = (long)((ulong)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, 100)));
+            fileSystemRevision = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt16(array, 104));
+            volumeFlags = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt16(array, 106));
             this.bytesPerSectorShift = array[108];
             this.sectorsPerClusterShift = array[109];
             this.numberOfFats = (int)array[110];
@@ -146,15 +144,15 @@ namespace ViewModels
             // backup boot sector, the real volume starts 12 sectors earlier, and the FAT signature
             // only matches from there.
             long num2 = 12L * (long)this.bytesPerSector;
-            if (!this.IsFatSignatureAt((this.StartOffset() + num)) && this.StartOffset() >= num2 && this.IsFatSignatureAt((this.StartOffset() - num2 + num)))
+            if (!this.IsFatSignatureAt((this.GetStartOffset() + num)) && this.GetStartOffset() >= num2 && this.IsFatSignatureAt((this.GetStartOffset() - num2 + num)))
             {
-                EndianConverter.Log(string.Concat(Messages.ExFatOffsetAdjustPrefix(), StartOffset().ToString(), Messages.ExFatOffsetAdjustMiddle(), (StartOffset() - num2).ToString(), Messages.ExFatOffsetAdjustSuffix()));
-                base.SetStartOffset(this.StartOffset() - num2);
+                EndianConverter.Log(string.Concat(Messages.ExFatOffsetAdjustPrefix(), GetStartOffset().ToString(), Messages.ExFatOffsetAdjustMiddle(), (GetStartOffset() - num2).ToString(), Messages.ExFatOffsetAdjustSuffix()));
+                base.SetStartOffset(this.GetStartOffset() - num2);
             }
             // A differing partition offset field is only logged. StartOffset stays authoritative.
-            if (this.partitionOffset != 0L && this.partitionOffset != this.StartOffset() / (long)this.bytesPerSector)
+            if (this.partitionOffset != 0L && this.partitionOffset != this.GetStartOffset() / (long)this.bytesPerSector)
             {
-                EndianConverter.Log(string.Concat(Messages.ExFatPartitionOffsetPrefix(), partitionOffset.ToString(), Messages.ExFatPartitionOffsetMiddle(), (StartOffset() / (long)this.bytesPerSector).ToString(), Messages.ExFatPartitionOffsetSuffix()));
+                EndianConverter.Log(string.Concat(Messages.ExFatPartitionOffsetPrefix(), partitionOffset.ToString(), Messages.ExFatPartitionOffsetMiddle(), (GetStartOffset() / (long)this.bytesPerSector).ToString(), Messages.ExFatPartitionOffsetSuffix()));
             }
             if (this.bytesPerSector != j.SectorSize())
             {
@@ -164,8 +162,8 @@ namespace ViewModels
             this.SetClusterSize(this.sectorsPerCluster * this.bytesPerSector);
             // Cluster numbers start at 2, so clusterCount 1000 means valid clusters 2..1001.
             this.lastCluster = this.clusterCount + 1L;
-            this.fatStart = this.StartOffset() + num;
-            this.clusterHeapStart = this.StartOffset() + this.clusterHeapOffset * (long)this.bytesPerSector;
+            this.fatStart = this.GetStartOffset() + num;
+            this.clusterHeapStart = this.GetStartOffset() + this.clusterHeapOffset * (long)this.bytesPerSector;
             // Sized lastCluster + 1 so a bitmap can be indexed directly by cluster number.
             this.usedClusters = new ClusterBitmap(this.lastCluster + 1L);
             this.liveClusters = new ClusterBitmap(this.lastCluster + 1L);
@@ -199,7 +197,7 @@ namespace ViewModels
             }
             // The first two FAT entries of an exFAT volume hold fixed values. Matching both
             // identifies a FAT at this offset.
-            return EndianConverter.ToHost(BitConverter.ToUInt32(array, 0)) == 4294967288u && EndianConverter.ToHost(BitConverter.ToUInt32(array, 4)) == uint.MaxValue;
+            return EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, 0)) == 4294967288u && EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, 4)) == uint.MaxValue;
         }
 
         /// <summary>
@@ -238,8 +236,8 @@ namespace ViewModels
                         // taken.
                         if ((int)b == 129 && this.allocationBitmap == null && (int)(array[i + 1] & 1) == this.activeFat)
                         {
-                            long num2 = (long)((ulong)EndianConverter.ToHost(BitConverter.ToUInt32(array, i + 20)));
-                            long num3 = (long)EndianConverter.ToHost(BitConverter.ToUInt64(array, i + 24));
+                            long num2 = (long)((ulong)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, i + 20)));
+                            long num3 = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(array, i + 24));
                             // The bitmap needs one bit per cluster. For example, 1001 clusters
                             // need (1001 + 7) / 8 = 126 bytes. Sizes over 512 MiB are rejected.
                             if (this.IsValidCluster(num2) && num3 > 0L && num3 >= (this.clusterCount + 7L) / 8L && num3 <= 536870912L)
@@ -251,7 +249,7 @@ namespace ViewModels
                                     em.Size = num3;
                                     using (MemoryStream memoryStream = new MemoryStream())
                                     {
-                                        this.ReadEntryData(em, memoryStream, 0uL);
+                                        this.ExtractEntry(em, memoryStream, 0uL);
                                         if (memoryStream.Length >= (this.clusterCount + 7L) / 8L)
                                         {
                                             this.allocationBitmap = memoryStream.ToArray();
@@ -275,7 +273,7 @@ namespace ViewModels
             }
         }
 
-        public override long GetSize()
+        public override long GetVolumeSize()
         {
             if (this.volumeLength > 0L)
             {
@@ -283,7 +281,7 @@ namespace ViewModels
                 // GiB.
                 return (long)this.bytesPerSector * this.volumeLength;
             }
-            return this.clusterCount * this.ClusterSize();
+            return this.clusterCount * this.GetClusterSize();
         }
 
         public override void WriteProperties(PropertyWriter j)
@@ -317,9 +315,9 @@ namespace ViewModels
         /// <summary>
         /// Children of a deleted folder are flagged deleted as well.
         /// </summary>
-        public override void ExpandNode(FolderItem j)
+        public override void LoadChildren(FolderItem j)
         {
-            if (this.IsFolder(j))
+            if (this.IsDirectory(j))
             {
                 this.LoadChildren((VirtualEntry)j, false);
                 if (((DiskViewModel)j).IsExpanded() && j.Children != null)
@@ -392,7 +390,7 @@ namespace ViewModels
                     array = new uint[num3];
                     for (int i = 0; i < num3; i++)
                     {
-                        array[i] = EndianConverter.ToHost(BitConverter.ToUInt32(array2, i * 4));
+                        array[i] = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array2, i * 4));
                     }
                     this.fatCache[num] = array;
                 }
@@ -478,14 +476,14 @@ namespace ViewModels
         /// </summary>
         private long ClustersFor(long j)
         {
-            return (j + this.ClusterSize() - 1L) / this.ClusterSize();
+            return (j + this.GetClusterSize() - 1L) / this.GetClusterSize();
         }
         
         /// <summary>
         /// A length of 0 means the whole entry. The last cluster is copied only as far as the
         /// remaining size.
         /// </summary>
-        public override void ReadEntryData(FolderItem j, Stream k, ulong length)
+        public override void ExtractEntry(FolderItem j, Stream k, ulong length)
         {
             VirtualEntry em = (VirtualEntry)j;
             long num = em.Size;
@@ -502,7 +500,7 @@ namespace ViewModels
             {
                 foreach (long num2 in clusters)
                 {
-                    int num3 = (num > (long)ClusterSize()) ? ClusterSize() : ((int)num);
+                    int num3 = (num > (long)GetClusterSize()) ? GetClusterSize() : ((int)num);
                     GetReader().Seek(this.ReadDataOffset(num2));
                     GetReader().CopyTo(k, num3);
                     num -= (long)num3;
@@ -538,7 +536,7 @@ namespace ViewModels
         public override long ReadDataOffset(long j)
         {
             // Cluster 2 is the first cluster of the heap.
-            return this.clusterHeapStart + (j - 2L) * (long)this.ClusterSize();
+            return this.clusterHeapStart + (j - 2L) * (long)this.GetClusterSize();
         }
 
         public override string GetPath(FolderItem j)
@@ -558,12 +556,12 @@ namespace ViewModels
             return this.ReadDataOffset(em.Offset);
         }
 
-        public override bool IsFolder(FolderItem j)
+        public override bool IsDirectory(FolderItem j)
         {
             return ((VirtualEntry)j).Attributes == EntryAttributes.Directory;
         }
 
-        public override bool CanRecover(FolderItem j)
+        public override bool IsFolderNode(FolderItem j)
         {
             return false;
         }
@@ -582,7 +580,7 @@ namespace ViewModels
             byte[] result;
             using (MemoryStream memoryStream = new MemoryStream())
             {
-                byte[] array = new byte[this.ClusterSize()];
+                byte[] array = new byte[this.GetClusterSize()];
                 using (List<long>.Enumerator enumerator = list.GetEnumerator())
                 {
                     while (enumerator.MoveNext())
@@ -681,12 +679,12 @@ namespace ViewModels
                 // clusters give −1.
                 long OffsetOf(int position)
                 {
-                    int index = position / this.ClusterSize();
+                    int index = position / this.GetClusterSize();
                     if (index >= clusters.Count)
                     {
                         return -1L;
                     }
-                    return this.ReadDataOffset(clusters[index]) + position % this.ClusterSize();
+                    return this.ReadDataOffset(clusters[index]) + position % this.GetClusterSize();
                 }
             }
             catch (Exception ex)
@@ -728,7 +726,7 @@ namespace ViewModels
                     return 1;
                 }
             }
-            ushort num3 = EndianConverter.ToHost(BitConverter.ToUInt16(array, 2));
+            ushort num3 = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(array, 2));
             // The checksum was computed while the set was in use. On this copy, the in-use bits
             // are set again on deleted sets so the stored value can match.
             if (flag)
@@ -745,16 +743,16 @@ namespace ViewModels
             {
                 return 1;
             }
-            int num4 = (int)EndianConverter.ToHost(BitConverter.ToUInt16(array, 4));
+            int num4 = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt16(array, 4));
             int num5 = 32;
             byte b2 = array[num5 + 1];
             int num6 = (int)array[num5 + 3];
-            long num7 = (long)EndianConverter.ToHost(BitConverter.ToUInt64(array, num5 + 8));
-            long num8 = (long)((ulong)EndianConverter.ToHost(BitConverter.ToUInt32(array, num5 + 20)));
-            long num9 = (long)EndianConverter.ToHost(BitConverter.ToUInt64(array, num5 + 24));
+            long num7 = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(array, num5 + 8));
+            long num8 = (long)((ulong)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, num5 + 20)));
+            long num9 = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(array, num5 + 24));
             // Rejects an empty name, a size beyond the volume, an out-of-range first cluster, or
             // data without a cluster.
-            if (num6 == 0 || num9 < 0L || num9 > this.GetSize() || (num8 != 0L && !this.IsValidCluster(num8)) || (num8 == 0L && num9 != 0L))
+            if (num6 == 0 || num9 < 0L || num9 > this.GetVolumeSize() || (num8 != 0L && !this.IsValidCluster(num8)) || (num8 == 0L && num9 != 0L))
             {
                 return 1;
             }
@@ -812,7 +810,7 @@ namespace ViewModels
         /// </summary>
         private static DateTime ReadTimestamp(byte[] j, int k, byte l, byte m)
         {
-            uint num = EndianConverter.ToHost(BitConverter.ToUInt32(j, k));
+            uint num = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(j, k));
             DateTime result = ZipDirectoryBase.ParseDosDateTime((ushort)(num >> 16), (ushort)(num & 65535u), l);
             if (result.Ticks > 0L && (m & 128) != 0)
             {
@@ -856,8 +854,8 @@ namespace ViewModels
         /// </summary>
         public override void ScanVolume()
         {
-            this.progressHandler(Messages.Empty(), 0.0, ProgressStage.Starting);
-            ClearResults();
+            this.progressHandler(Messages.Empty(), 0.0, ProgressStage.Started);
+            ResetEntries();
             this.directoryClusters.Clear();
             this.deletedFiles.Clear();
             try
@@ -945,7 +943,7 @@ namespace ViewModels
                 em.DefaultTitle = text;
                 // Inside a system folder, a live child whose first cluster is allocated but not
                 // claimed by any live entry is marked system too, so its chain is read strictly.
-                if (j.IsSystem && !((DiskViewModel)em).IsExpanded() && this.IsValidCluster(em.Offset) && this.IsClusterAllocated(em.Offset) && !this.liveClusters.IsSet(em.Offset))
+                if (j.IsSystem && !((DiskViewModel)em).IsExpanded() && this.IsValidCluster(em.Offset) && this.IsClusterAllocated(em.Offset) && !this.liveClusters.Get(em.Offset))
                 {
                     em.IsSystem = true;
                 }
@@ -961,7 +959,7 @@ namespace ViewModels
                         this.deletedFiles.Add(em);
                     }
                     this.MarkClusters(em, null);
-                    this.AddFound(em);
+                    this.AddEntry(em);
                 }
                 else if (em.Attributes == EntryAttributes.Directory)
                 {
@@ -975,7 +973,7 @@ namespace ViewModels
                         {
                             // A false return from the progress handler stops only the remaining
                             // children of this folder. Outer levels continue.
-                            if (this.ReportsProgress() && !this.progressHandler(Messages.ScanningPrefix() + em.Caption, (double)i * 100.0 / (double)j.Children.Count, ProgressStage.Scanning))
+                            if (this.IsReportingProgress() && !this.progressHandler(Messages.ScanningPrefix() + em.Caption, (double)i * 100.0 / (double)j.Children.Count, ProgressStage.Running))
                             {
                                 return;
                             }
@@ -1005,9 +1003,9 @@ namespace ViewModels
         {
             foreach (VirtualEntry em in this.deletedFiles)
             {
-                if (this.IsValidCluster(em.Offset) ? this.liveClusters.IsSet(em.Offset) : em.Size > 0L)
+                if (this.IsValidCluster(em.Offset) ? this.liveClusters.Get(em.Offset) : em.Size > 0L)
                 {
-                    em.Kind = EntryKind.Overwritten;
+                    em.Kind = EntryKind.Missing;
                 }
             }
             // Cleared so that later lost-folder recoveries check only their own deleted files.
@@ -1018,14 +1016,14 @@ namespace ViewModels
         /// Only reads that start exactly on a cluster boundary in the heap are examined. The
         /// cluster number is (offset − heap start) / cluster size + 2.
         /// </summary>
-        public override void OnSectorRead(long j, byte[] k, int l)
+        public override void ProcessRawSector(long j, byte[] k, int l)
         {
             long num = j - this.clusterHeapStart;
-            if (num < 0L || (num % (long)this.ClusterSize()) != 0L)
+            if (num < 0L || (num % (long)this.GetClusterSize()) != 0L)
             {
                 return;
             }
-            num /= (long)this.ClusterSize();
+            num /= (long)this.GetClusterSize();
             num += 2L;
             if (!this.IsValidCluster(num))
             {
@@ -1048,7 +1046,7 @@ namespace ViewModels
                 return;
             }
             // Only clusters that no entry claims, but whose FAT entry is 2 or more, are carved.
-            if (!this.usedClusters.IsSet(num) && this.ReadLocalOffset(num) >= 2L)
+            if (!this.usedClusters.Get(num) && this.ReadLocalOffset(num) >= 2L)
             {
                 // Built once per instance. It holds every cluster that some FAT entry points to,
                 // so only the first cluster of a chain is carved.
@@ -1064,7 +1062,7 @@ namespace ViewModels
                         }
                     }
                 }
-                if (this.chainTargets.IsSet(num))
+                if (this.chainTargets.Get(num))
                 {
                     return;
                 }
@@ -1080,8 +1078,8 @@ namespace ViewModels
                             ((DiskViewModel)item).SetExpanded(true);
                             item.Filter = descriptor;
                             item.Caption = descriptor.owner.GetOutputName((DiskViewModel)item) + Messages.ExtensionSeparator() + descriptor.Name();
-                            item.Kind = EntryKind.Lost;
-                            this.AddFound(item);
+                            item.Kind = EntryKind.Orphaned;
+                            this.AddEntry(item);
                             // Claims the whole chain, so later passes see these clusters as used.
                             this.MarkClusters((VirtualEntry)item, null);
                             break;
@@ -1107,7 +1105,7 @@ namespace ViewModels
                 Offset = j,
                 Attributes = EntryAttributes.Directory,
                 IsHidden3 = true,
-                Size = (long)this.ClusterSize()
+                Size = (long)this.GetClusterSize()
             };
             ((DiskViewModel)em).SetExpanded(true);
             em.Caption = string.Concat(Messages.LostDirectoryPrefix(), j.ToString(), Messages.NameSuffix());
@@ -1118,7 +1116,7 @@ namespace ViewModels
                 EndianConverter.PathSeparator.ToString()
             });
             em.IsSystem = this.IsClusterAllocated(j);
-            em.Kind = EntryKind.Lost;
+            em.Kind = EntryKind.Orphaned;
             List<long> list = new List<long>();
             this.ParseDirectory(em, list, true);
             this.RecordDirectoryClusters(em, list);
@@ -1149,8 +1147,8 @@ namespace ViewModels
             em.Attributes = EntryAttributes.File;
             em.IsSystem = true;
             em.TotalBytes = this.ReadDataOffset(j);
-            List<long> list = this.GetClusterChain(em, 268435456L / (long)Math.Max(1, this.ClusterSize()));
-            em.Size = (long)list.Count * (long)this.ClusterSize();
+            List<long> list = this.GetClusterChain(em, 268435456L / (long)Math.Max(1, this.GetClusterSize()));
+            em.Size = (long)list.Count * (long)this.GetClusterSize();
             em.Size4 = em.Size;
             // With k set, the first cluster is probed for a file entry set to decide whether the
             // entry is a folder. Read errors leave it a file.
@@ -1158,7 +1156,7 @@ namespace ViewModels
             {
                 try
                 {
-                    byte[] array = new byte[this.ClusterSize()];
+                    byte[] array = new byte[this.GetClusterSize()];
                     lock (GetReader())
                     {
                         GetReader().Seek(this.ReadDataOffset(list[0]));

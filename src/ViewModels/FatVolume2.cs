@@ -7,7 +7,6 @@ using ApfsFormat;
 using App.Errors;
 using App.Views;
 using FileFormats;
-using FormatReaders;
 using Imaging;
 using Messages = Framework.Messages;
 
@@ -108,7 +107,7 @@ namespace ViewModels {
         /// the FAT size falls outside 1 byte to 256 MiB.
         /// </summary>
         public FatVolume2(DiskReader reader, long offset) : base(reader, offset) {
-            SetEnabled(true);
+            SetHasFileSystem(true);
             byte[] bootSector = new byte[512];
 
             lock (reader) {
@@ -132,15 +131,15 @@ namespace ViewModels {
             long totalSectors32 = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bootSector, 0x20)); // Huge number of sectors
             long sectorsPerFat32 = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bootSector, 0x24));
 
-            if (bytesPerSector != reader.GetSectorSize()) {
-                EndianConverter.Log(Messages.SectorSizeMismatch() + bytesPerSector + Messages.ReaderSectorSize() + reader.GetSectorSize());
+            if (bytesPerSector != reader.SectorSize()) {
+                EndianConverter.Log(Messages.SectorSizeMismatch() + bytesPerSector + Messages.ReaderSectorSize() + reader.SectorSize());
             }
 
             if (bytesPerSector == 0) {
-                EndianConverter.Log(Messages.ZeroSectorSize() + reader.GetSectorSize());
+                EndianConverter.Log(Messages.ZeroSectorSize() + reader.SectorSize());
                 // A zero sector size would divide by zero below, so the reader's sector size is
                 // used.
-                bytesPerSector = (ushort)reader.GetSectorSize();
+                bytesPerSector = (ushort)reader.SectorSize();
             }
 
             if (sectorsPerCluster == 0) {
@@ -390,7 +389,7 @@ namespace ViewModels {
             return true;
         }
 
-        public override long GetTotalSize() {
+        public override long GetVolumeSize() {
             return totalSectors * bytesPerSector;
         }
 
@@ -430,7 +429,7 @@ namespace ViewModels {
         /// Loads children on demand for a directory whose first cluster starts with "." and "..";
         /// children of an IsExpanded directory get IsExpanded too.
         /// </summary>
-        public override void ProcessEntry(FolderItem node) {
+        public override void LoadChildren(FolderItem node) {
             ReaderOptions entry = (ReaderOptions)node;
             if (entry.Policy == Mode.Low && entry.Offset >= 2 && IsDirectoryCluster(entry.Offset, -1, false)) {
                 LoadChildren(entry);
@@ -569,7 +568,7 @@ namespace ViewModels {
         /// Writes the content a cluster at a time along GetChain; the last cluster is cut to the
         /// bytes left. maxByteCount 0 means no limit.
         /// </summary>
-        public override void ExportContent(FolderItem node, Stream stream, ulong maxByteCount) {
+        public override void ExtractEntry(FolderItem node, Stream stream, ulong maxByteCount) {
             ReaderOptions entry = (ReaderOptions)node;
 
             long bytesLeft = entry.Size;
@@ -1537,11 +1536,11 @@ namespace ViewModels {
             return false;
         }
 
-        public override string GetNodePath(FolderItem node) {
+        public override string GetPath(FolderItem node) {
             return node.DefaultTitle;
         }
 
-        public override long GetNodeOffset(FolderItem node) {
+        public override long GetEntryOffset(FolderItem node) {
             ReaderOptions entry = (ReaderOptions)node;
             if (!IsValidCluster(entry.Offset) && entry.Limit >= 0) // use the position of the directory entry for damaged entries
                 return entry.Limit;
@@ -1555,7 +1554,7 @@ namespace ViewModels {
             return dataOffset + (cluster - 2) * GetClusterSize();
         }
 
-        public override bool IsDeletedNode(FolderItem node) {
+        public override bool IsDirectory(FolderItem node) {
             return ((ReaderOptions)node).Policy == Mode.Low;
         }
 
@@ -1568,8 +1567,8 @@ namespace ViewModels {
         /// the overwritten check. Exceptions are logged and completion is still reported with what
         /// was found.
         /// </summary>
-        public override void Scan() {
-            progressHandler(Messages.Empty(), 0, ProgressStage.Started);
+        public override void ScanVolume() {
+            progressHandler(Messages.Empty(), 0, DiskDigger.ProgressStage.Started);
 
             ResetEntries();
 
@@ -1618,7 +1617,7 @@ namespace ViewModels {
             }
 
             completedHandler(GetResults());
-            progressHandler(Messages.Empty(), 100, ProgressStage.Finished);
+            progressHandler(Messages.Empty(), 100, DiskDigger.ProgressStage.Finished);
         }
 
         /// <summary>
@@ -1699,7 +1698,7 @@ namespace ViewModels {
                     } else if (IsValidCluster(entry.Offset) && !readDirectoryClusters.Contains(entry.Offset) && IsDirectoryCluster(entry.Offset, -1, false)) {
                         // A false return from the progress handler stops this directory's
                         // remaining children; callers up the tree continue.
-                        if (IsReportingProgress() && !progressHandler(Messages.ScanningDirectory() + entry.Caption, i * 100d / directory.Children.Count, ProgressStage.Running))
+                        if (IsReportingProgress() && !progressHandler(Messages.ScanningDirectory() + entry.Caption, i * 100d / directory.Children.Count, DiskDigger.ProgressStage.Running))
                             return;
 
                         try {
@@ -1730,7 +1729,7 @@ namespace ViewModels {
         private void MarkOverwrittenEntries() {
             foreach (ReaderOptions entry in deletedEntriesInLiveDirectories) {
                 if (IsValidCluster(entry.Offset) ? deletedDirectoryClusters.Get(entry.Offset) : entry.Size > 0)
-                    entry.Kind = EntryKind.Overwritten;
+                    entry.Kind = EntryKind.Missing;
             }
         }
 

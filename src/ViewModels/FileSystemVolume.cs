@@ -34,7 +34,7 @@ namespace ViewModels
 
         /// <summary>
         /// The comparison ignores case. AddAlternateStreams gives none of these streams its own
-        /// entry. Messages.aEK() is also the stream that ExtractStream and GetFirstClusterOffset
+        /// entry. Messages.aEK() is also the stream that ExtractStream and GetEntryOffset
         /// use in place of the unnamed stream.
         /// </summary>
         private static readonly HashSet<string> ignoredStreamNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -85,7 +85,7 @@ namespace ViewModels
         /// the field still holds the value that was read, and otherwise the loop retries with the
         /// value another thread wrote.
         /// </summary>
-        public override void AddScanCompletedHandler(CompletedHandler handler)
+        public override void AddCompletedHandler(CompletedHandler handler)
         {
             CompletedHandler current = scanCompleted;
             CompletedHandler previous;
@@ -160,8 +160,8 @@ namespace ViewModels
             recordCache = new LRUCache<long, DataRecord>(1024);
             nameEntries = new Dictionary<long, CachedNameEntry>();
             mountedPaths = new Dictionary<long, string>();
-            base.A(DiskDigger.PartitionType.NTFS);
-            base.A(true);
+            SetPartitionType(DiskDigger.PartitionType.NTFS);
+            SetHasFileSystem(true);
             SetPosition(0L);
             // 读取并验证NTFS引导扇区
             byte[] boot = bootSector;
@@ -170,8 +170,8 @@ namespace ViewModels
             if (boot == null)
             {
                 boot = new byte[512];
-                reader.B(offset);
-                reader.A(boot, 0, boot.Length);
+                reader.Seek(offset);
+                reader.Read(boot, 0, boot.Length);
             }
             // This is true only on the TryLoadBackupBoot path. WriteProperties reports it.
             SetBackupBootFlag(bootSector != null);
@@ -180,36 +180,36 @@ namespace ViewModels
             // The boot sector fields are little-endian at fixed offsets: 11 bytes per sector, 13
             // cluster factor, 14 reserved sectors, 40 total sectors, 48 and 56 the two MFT
             // clusters, 64 and 68 the record and index size factors, 72 the serial.
-            bytesPerSector = EndianConverter.a(BitConverter.ToUInt16(boot, 11));
+            bytesPerSector = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(boot, 11));
             // Values up to 128 are the sector count itself. Larger values encode a power of two:
             // 244 gives 1 << (256 - 244) = 4096 sectors.
             int clusterFactor = boot[13];
-            reservedSectors = EndianConverter.a(BitConverter.ToUInt16(boot, 14));
-            if (bytesPerSector != reader.f())
+            reservedSectors = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(boot, 14));
+            if (bytesPerSector != reader.SectorSize())
             {
-                EndianConverter.D(string.Concat(Messages.aDl(), bytesPerSector.ToString(), Messages.aDM(), reader.f().ToString()));
+                EndianConverter.Log(string.Concat(Messages.aDl(), bytesPerSector.ToString(), Messages.aDM(), reader.SectorSize().ToString()));
             }
             // x & (x - 1) is 0 only for powers of two. For example 512 & 511 = 0, while 520 & 519
             // is not. A size that fails this check or lies outside 256..65536 is replaced by
-            // reader.f().
+            // reader.SectorSize().
             if (bytesPerSector < 256 || bytesPerSector > 65536 || (bytesPerSector & (bytesPerSector - 1)) != 0)
             {
-                bytesPerSector = reader.f();
+                bytesPerSector = reader.SectorSize();
             }
             // 计算每簇扇区数
             sectorsPerCluster = clusterFactor <= 128 ? clusterFactor : 1 << (256 - clusterFactor);
-            a(sectorsPerCluster * bytesPerSector);
+            SetClusterSize(sectorsPerCluster * bytesPerSector);
             // C# masks an int shift count to its low 5 bits. A factor of 129 therefore yields 1 <<
             // 127, which becomes 1 << 31, a negative number, and the <= 0 test rejects it. An
-            // overflowing product is rejected by A() <= 0.
-            if (sectorsPerCluster <= 0 || A() <= 0 || A() > 67108864)
+            // overflowing product is rejected by GetClusterSize() <= 0.
+            if (sectorsPerCluster <= 0 || GetClusterSize() <= 0 || GetClusterSize() > 67108864)
             {
                 throw new ApplicationException(Messages.aDm());
             }
             // 读取文件系统元数据
-            totalSectors = (long)EndianConverter.a(BitConverter.ToUInt64(boot, 40));
-            mftCluster = (long)EndianConverter.a(BitConverter.ToUInt64(boot, 48));
-            mftMirrorCluster = (long)EndianConverter.a(BitConverter.ToUInt64(boot, 56));
+            totalSectors = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(boot, 40));
+            mftCluster = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(boot, 48));
+            mftMirrorCluster = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(boot, 56));
             // 计算MFT记录大小
             sbyte recordFactor = (sbyte)boot[64];
             // A negative factor gives the size in bytes as 2^-n, so -10 gives 1024. A positive
@@ -218,7 +218,7 @@ namespace ViewModels
             mftRecordSize = (recordFactor < 0) ? (1 << -recordFactor) : (int)ClustersToBytes(recordFactor);
             if (mftRecordSize < 256 || mftRecordSize > 65536 || (mftRecordSize & (mftRecordSize - 1)) != 0)
             {
-                EndianConverter.D(string.Concat(Messages.aDN(), mftRecordSize.ToString(), Messages.aDn()));
+                EndianConverter.Log(string.Concat(Messages.aDN(), mftRecordSize.ToString(), Messages.aDn()));
                 mftRecordSize = 1024;
             }
             // 计算索引块大小
@@ -233,7 +233,7 @@ namespace ViewModels
             }
             // Every field above must be set before LoadMft, because LoadMft converts clusters with
             // ClusterToOffset and counts records with mftRecordSize.
-            serialNumber = (long)EndianConverter.a(BitConverter.ToUInt64(boot, 72));
+            serialNumber = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(boot, 72));
             // 加载MFT运行列表
             LoadMft();
             // Record 3 is loaded into the cache here. Any failure is swallowed so that one
@@ -249,12 +249,12 @@ namespace ViewModels
         public static FileSystemVolume TryLoadBackupBoot(DiskReader reader, long offset, long length)
         {
             // This looks for a boot sector copy in the last sector of [offset, offset + length).
-            // It tries reader.f() first and then 512. The method returns null when no candidate
+            // It tries reader.SectorSize() first and then 512. The method returns null when no candidate
             // fits, and exceptions are swallowed.
             try
             {
-                List<int> sectorSizes = new List<int> { reader.f() };
-                if (reader.f() != 512)
+                List<int> sectorSizes = new List<int> { reader.SectorSize() };
+                if (reader.SectorSize() != 512)
                 {
                     sectorSizes.Add(512);
                 }
@@ -263,15 +263,15 @@ namespace ViewModels
                     // Example: offset 0, length 1,000,448 and 512-byte sectors put the candidate
                     // at 999,936.
                     long position = offset + length - sectorSize;
-                    if (sectorSize <= 0 || position <= offset || position + 512L > reader.G())
+                    if (sectorSize <= 0 || position <= offset || position + 512L > reader.GetLength())
                     {
                         continue;
                     }
                     byte[] sector = new byte[512];
                     lock (reader)
                     {
-                        reader.B(position);
-                        reader.A(sector, 0, sector.Length);
+                        reader.Seek(position);
+                        reader.Read(sector, 0, sector.Length);
                     }
                     // The OEM text at 3 is compared untrimmed against Messages.aDO(), and bytes
                     // 510 and 511 must be 85 and 170.
@@ -279,21 +279,21 @@ namespace ViewModels
                     {
                         continue;
                     }
-                    int bytesPerSectorValue = EndianConverter.a(BitConverter.ToUInt16(sector, 11));
-                    long sectorCount = (long)EndianConverter.a(BitConverter.ToUInt64(sector, 40));
+                    int bytesPerSectorValue = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(sector, 11));
+                    long sectorCount = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(sector, 40));
                     // The sector count in the copy must end exactly where the copy sits. In the
                     // example, 1953 sectors × 512 = 999,936 = position - offset.
                     if (bytesPerSectorValue <= 0 || sectorCount * bytesPerSectorValue != position - offset)
                     {
                         continue;
                     }
-                    EndianConverter.D(Messages.aDo() + offset.ToString() + Messages.aDP() + position.ToString());
+                    EndianConverter.Log(Messages.aDo() + offset.ToString() + Messages.aDP() + position.ToString());
                     return new FileSystemVolume(reader, offset, sector);
                 }
             }
             catch (Exception ex)
             {
-                EndianConverter.D(Messages.aDp() + ex.Message);
+                EndianConverter.Log(Messages.aDp() + ex.Message);
             }
             return null;
         }
@@ -313,13 +313,13 @@ namespace ViewModels
                     // by an attribute list is located through the contiguous fallback in
                     // GetRecordOffset.
                     DataRecord mftRecord = new DataRecord(this, ClusterToOffset(cluster), 0L);
-                    LoadRecord(base.G(), mftRecord, false, 0, null);
+                    LoadRecord(GetReader(), mftRecord, false, 0, null);
                     // Runs are taken only from a readable record whose name is Messages.hY() or
                     // empty.
                     List<DataRun> runs = (mftRecord.AllowFallback && (mftRecord.Caption == Messages.hY() || mftRecord.Caption.Length == 0)) ? mftRecord.IsExpanded() : null;
-                    // A first run that is resident (Jr) or sparse (Js < 0) cannot describe the
+                    // A first run that is resident (IsResident) or sparse (Lcn < 0) cannot describe the
                     // table's own clusters, so this copy is skipped.
-                    if (runs == null || runs.Count == 0 || runs[0].Jr || runs[0].Js < 0L)
+                    if (runs == null || runs.Count == 0 || runs[0].IsResident || runs[0].Lcn < 0L)
                     {
                         continue;
                     }
@@ -330,7 +330,7 @@ namespace ViewModels
                     if (mftRecord.IsPinned)
                     {
                         DataRecord reloaded = new DataRecord(this, mftRecord.StartOffset, 0L);
-                        LoadRecord(base.G(), reloaded, false, 0, null);
+                        LoadRecord(GetReader(), reloaded, false, 0, null);
                         List<DataRun> reloadedRuns = reloaded.IsExpanded();
                         if (reloaded.AllowFallback && reloadedRuns.Count >= mftRuns.Count)
                         {
@@ -343,7 +343,7 @@ namespace ViewModels
                     SetPosition(0L);
                     foreach (DataRun run in mftRuns)
                     {
-                        SetPosition(GetPosition() + ClustersToBytes(run.JS) / mftRecordSize);
+                        SetPosition(GetPosition() + ClustersToBytes(run.Length) / mftRecordSize);
                     }
                     SetIndexed(true);
                     // This records which copy won, so WriteProperties can report reading from the
@@ -351,17 +351,17 @@ namespace ViewModels
                     SetUsesMirrorMftFlag(cluster != mftCluster);
                     if (UsesMirrorMftFlag())
                     {
-                        EndianConverter.D(Messages.aDQ());
+                        EndianConverter.Log(Messages.aDQ());
                     }
                 }
                 catch (Exception ex)
                 {
-                    EndianConverter.D(Messages.aDq() + ex.Message);
+                    EndianConverter.Log(Messages.aDq() + ex.Message);
                     continue;
                 }
                 return;
             }
-            EndianConverter.D(Messages.aDR());
+            EndianConverter.Log(Messages.aDR());
         }
 
         // 获取总大小
@@ -374,26 +374,26 @@ namespace ViewModels
         public override void WriteProperties(PropertyWriter writer)
         {
             base.WriteProperties(writer);
-            writer.A(Messages.aDr(), oemName);
-            writer.A(Messages.aDS(), (long)bytesPerSector, true);
-            writer.A(Messages.aDs(), (long)sectorsPerCluster, true);
-            writer.A(Messages.aDT(), (long)reservedSectors, true);
-            writer.A(Messages.ar(), totalSectors, true);
-            writer.A(Messages.aDt(), mftCluster, true);
-            writer.A(Messages.aDU(), mftMirrorCluster, true);
+            writer.Add(Messages.aDr(), oemName);
+            writer.Add(Messages.aDS(), (long)bytesPerSector, true);
+            writer.Add(Messages.aDs(), (long)sectorsPerCluster, true);
+            writer.Add(Messages.aDT(), (long)reservedSectors, true);
+            writer.Add(Messages.ar(), totalSectors, true);
+            writer.Add(Messages.aDt(), mftCluster, true);
+            writer.Add(Messages.aDU(), mftMirrorCluster, true);
             if (IsBackupBootFlag())
             {
-                writer.A(Messages.aDu(), Messages.aDV());
+                writer.Add(Messages.aDu(), Messages.aDV());
             }
-            writer.A(Messages.aDv(), (long)mftRuns.Count, true);
+            writer.Add(Messages.aDv(), (long)mftRuns.Count, true);
             if (UsesMirrorMftFlag())
             {
-                writer.A(Messages.aDW(), Messages.aDw());
+                writer.Add(Messages.aDW(), Messages.aDw());
             }
-            writer.A(Messages.aDX(), GetPosition(), true);
-            writer.A(Messages.aDx(), (long)mftRecordSize, true);
-            writer.A(Messages.aDY(), (long)indexBlockSize, true);
-            writer.A(Messages.abt(), serialNumber, true);
+            writer.Add(Messages.aDX(), GetPosition(), true);
+            writer.Add(Messages.aDx(), (long)mftRecordSize, true);
+            writer.Add(Messages.aDY(), (long)indexBlockSize, true);
+            writer.Add(Messages.abt(), serialNumber, true);
         }
 
         // 格式化MFT引用为可读字符串
@@ -423,11 +423,11 @@ namespace ViewModels
             long remaining = number * mftRecordSize;
             foreach (DataRun run in mftRuns)
             {
-                long runBytes = ClustersToBytes(run.JS);
+                long runBytes = ClustersToBytes(run.Length);
                 if (remaining < runBytes)
                 {
                     // A sparse run or an index past all runs gives -1, which ReadRecord rejects.
-                    return (run.Js < 0L) ? -1L : (ClusterToOffset(run.Js) + remaining);
+                    return (run.Lcn < 0L) ? -1L : (ClusterToOffset(run.Lcn) + remaining);
                 }
                 remaining -= runBytes;
             }
@@ -453,7 +453,7 @@ namespace ViewModels
             record = CreateRecord(number);
             // The disk read runs outside the cache lock, so two threads can load the same record
             // at the same time.
-            LoadRecord(base.G(), record, readIndex, depth, null);
+            LoadRecord(GetReader(), record, readIndex, depth, null);
             // An empty list marks the index as already read, so a later readIndex request for a
             // record with no index still hits the cache.
             if (readIndex && record.Children == null)
@@ -476,20 +476,20 @@ namespace ViewModels
         internal static bool ApplyUpdateSequence(byte[] data, int size, out bool damaged)
         {
             damaged = false;
-            int sequenceOffset = EndianConverter.a(BitConverter.ToUInt16(data, 4));
-            int sequenceCount = EndianConverter.a(BitConverter.ToUInt16(data, 6));
+            int sequenceOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, 4));
+            int sequenceCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, 6));
             // Example: a 1024-byte record with count 3 needs the array at an even offset of at
             // least 8, with offset + 6 <= 1024, and (3 - 1) × 512 = 1024 <= size.
             if (sequenceCount < 2 || sequenceOffset < 8 || (sequenceOffset & 1) != 0 || sequenceOffset + sequenceCount * 2 > size || (sequenceCount - 1) * 512 > size)
             {
                 return false;
             }
-            ushort sequenceNumber = EndianConverter.a(BitConverter.ToUInt16(data, sequenceOffset));
+            ushort sequenceNumber = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, sequenceOffset));
             for (int i = 0; i < sequenceCount - 1; i++)
             {
                 // The positions touched are 510, 1022, 1534 and so on, one per 512-byte stride.
                 int position = 512 * (i + 1) - 2;
-                if (EndianConverter.a(BitConverter.ToUInt16(data, position)) != sequenceNumber)
+                if (EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position)) != sequenceNumber)
                 {
                     // A mismatch marks the buffer damaged, but the bytes are still restored and
                     // true is returned. The caller decides what damaged means.
@@ -502,23 +502,23 @@ namespace ViewModels
         }
 
         /// <summary>
-        /// ReadRecord returns null when the record falls before base.f() or past the reader end,
+        /// ReadRecord returns null when the record falls before GetStartOffset() or past the reader end,
         /// when the 4-byte signature differs, or when the fixup header is unusable.
         /// </summary>
         private byte[] ReadRecord(long offset, out bool damaged)
         {
             damaged = false;
-            if (offset < base.f() || offset + mftRecordSize > base.G().G())
+            if (offset < GetStartOffset() || offset + mftRecordSize > GetReader().GetLength())
             {
                 return null;
             }
             byte[] data = new byte[mftRecordSize];
-            lock (base.G())
+            lock (GetReader())
             {
-                base.G().B(offset);
-                base.G().A(data, 0, mftRecordSize);
+                GetReader().Seek(offset);
+                GetReader().Read(data, 0, mftRecordSize);
             }
-            if (EndianConverter.a(BitConverter.ToUInt32(data, 0)) != 1162627398U)
+            if (EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 0)) != 1162627398U)
             {
                 return null;
             }
@@ -571,34 +571,34 @@ namespace ViewModels
                 record.AllowFallback = false;
                 return;
             }
-            ulong logSequence = EndianConverter.a(BitConverter.ToUInt64(data, 8));
-            int sequence = EndianConverter.a(BitConverter.ToUInt16(data, 16));
-            int linkCount = EndianConverter.a(BitConverter.ToUInt16(data, 18));
-            int attributeOffset = EndianConverter.a(BitConverter.ToUInt16(data, 20));
-            ushort flags = EndianConverter.a(BitConverter.ToUInt16(data, 22));
-            long usedSize = EndianConverter.a(BitConverter.ToUInt32(data, 24));
-            long allocatedSize = EndianConverter.a(BitConverter.ToUInt32(data, 28));
-            long baseReference = (long)EndianConverter.a(BitConverter.ToUInt64(data, 32));
-            int nextAttributeId = EndianConverter.a(BitConverter.ToUInt16(data, 40));
-            ushort updateSequenceOffset = EndianConverter.a(BitConverter.ToUInt16(data, 4));
+            ulong logSequence = EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, 8));
+            int sequence = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, 16));
+            int linkCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, 18));
+            int attributeOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, 20));
+            ushort flags = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, 22));
+            long usedSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 24));
+            long allocatedSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 28));
+            long baseReference = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, 32));
+            int nextAttributeId = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, 40));
+            ushort updateSequenceOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, 4));
             if (report != null)
             {
-                report.A(Messages.adK(), (long)logSequence, true);
-                report.A(Messages.Wd(), (long)sequence, true);
-                report.A(Messages.GJ(), (long)linkCount, true);
-                report.A(Messages.adk(), (long)attributeOffset, true);
-                report.A(Messages.hp(), (long)flags, true);
-                report.A(Messages.adL(), usedSize, true);
-                report.A(Messages.adl(), allocatedSize, true);
-                report.A(Messages.adM(), baseReference, true);
-                report.A(Messages.adm(), (long)nextAttributeId, true);
+                report.Add(Messages.adK(), (long)logSequence, true);
+                report.Add(Messages.Wd(), (long)sequence, true);
+                report.Add(Messages.GJ(), (long)linkCount, true);
+                report.Add(Messages.adk(), (long)attributeOffset, true);
+                report.Add(Messages.hp(), (long)flags, true);
+                report.Add(Messages.adL(), usedSize, true);
+                report.Add(Messages.adl(), allocatedSize, true);
+                report.Add(Messages.adM(), baseReference, true);
+                report.Add(Messages.adm(), (long)nextAttributeId, true);
                 if (updateSequenceOffset >= 48)
                 {
-                    report.A(Messages.adN(), (long)EndianConverter.a(BitConverter.ToUInt32(data, 44)), true);
+                    report.Add(Messages.adN(), (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 44)), true);
                 }
                 if (damaged)
                 {
-                    report.A(Messages.@add(), Messages.adn());
+                    report.Add(Messages.@add(), Messages.adn());
                 }
             }
             // Attributes are parsed only up to the used size stated in the record, capped by the
@@ -611,7 +611,7 @@ namespace ViewModels
                 return;
             }
             record.AllowFallback = true;
-            // IsLocked marks the record as parsed, so ExtractStream and EnsureEntryLoaded do not
+            // IsLocked marks the record as parsed, so ExtractStream and LoadChildren do not
             // read it again.
             record.IsLocked = true;
             record.PortNumber = flags;
@@ -624,7 +624,7 @@ namespace ViewModels
             record.IsEnabled = damaged;
             List<MftRecord> attributes = new List<MftRecord>();
             ParseAttributes(data, attributeOffset, limit, record.StartOffset, attributes, report);
-            MftRecord attributeList = attributes.Find(x => x.RecordType == AttributeType.JZ);
+            MftRecord attributeList = attributes.Find(x => x.RecordType == AttributeType.AttributeList);
             // IsPinned tells LoadMft that this record needed an attribute list.
             record.IsPinned = attributeList != null;
             if (attributeList != null)
@@ -646,17 +646,17 @@ namespace ViewModels
             // An entry has a 26-byte fixed part. A shorter or overrunning entry ends the list.
             while (position + 26 <= data.Length)
             {
-                AttributeType type = (AttributeType)EndianConverter.a(BitConverter.ToUInt32(data, position));
-                int entryLength = EndianConverter.a(BitConverter.ToUInt16(data, position + 4));
+                AttributeType type = (AttributeType)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
+                int entryLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position + 4));
                 if (entryLength < 26 || position + entryLength > data.Length)
                 {
                     break;
                 }
                 int nameLength = data[position + 6];
                 int nameOffset = data[position + 7];
-                long startVcn = (long)EndianConverter.a(BitConverter.ToUInt64(data, position + 8));
-                long reference = (long)EndianConverter.a(BitConverter.ToUInt64(data, position + 16));
-                int attributeId = EndianConverter.a(BitConverter.ToUInt16(data, position + 24));
+                long startVcn = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, position + 8));
+                long reference = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, position + 16));
+                int attributeId = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position + 24));
                 string name = Messages.aC();
                 // The name is used only if it fits inside its own entry. Lengths count UTF-16
                 // units, so 2 bytes each.
@@ -666,12 +666,12 @@ namespace ViewModels
                 }
                 if (report != null)
                 {
-                    report.A(Messages.adO(), type.ToString());
-                    report.A(Messages.ado(), (long)entryLength, true);
-                    report.A(Messages.adP(), name);
-                    report.A(Messages.adp(), startVcn, true);
-                    report.A(Messages.adQ(), reference & 281474976710655L, true);
-                    report.A(Messages.hQ(), (long)attributeId, true);
+                    report.Add(Messages.adO(), type.ToString());
+                    report.Add(Messages.ado(), (long)entryLength, true);
+                    report.Add(Messages.adP(), name);
+                    report.Add(Messages.adp(), startVcn, true);
+                    report.Add(Messages.adQ(), reference & 281474976710655L, true);
+                    report.Add(Messages.hQ(), (long)attributeId, true);
                 }
                 // Entries that point back at this record are skipped. Duplicates are detected by
                 // the full 64-bit reference, sequence included.
@@ -688,10 +688,10 @@ namespace ViewModels
                 byte[] extension = ReadRecord(offset, out bool damaged);
                 if (extension == null)
                 {
-                    report?.A(Messages.adq() + number.ToString(), Messages.adR());
+                    report?.Add(Messages.adq() + number.ToString(), Messages.adR());
                     continue;
                 }
-                long baseReference = (long)EndianConverter.a(BitConverter.ToUInt64(extension, 32));
+                long baseReference = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(extension, 32));
                 // A base sequence of 0 skips the sequence check, and any other value must pass
                 // SequenceMatches.
                 int baseSequence = (int)(baseReference >>> 48);
@@ -699,17 +699,17 @@ namespace ViewModels
                 // its attributes could belong to a record that reused the number.
                 if ((baseReference & 281474976710655L) != record.EndOffset || (baseSequence != 0 && !SequenceMatches(baseSequence, record.RetryCount, ((DiskViewModel)record).IsExpanded())))
                 {
-                    report?.A(Messages.adq() + number.ToString(), Messages.adr() + FormatReference(baseReference) + Messages.R());
+                    report?.Add(Messages.adq() + number.ToString(), Messages.adr() + FormatReference(baseReference) + Messages.R());
                     continue;
                 }
-                int attributeOffset = EndianConverter.a(BitConverter.ToUInt16(extension, 20));
-                int limit = (int)Math.Min((long)EndianConverter.a(BitConverter.ToUInt32(extension, 24)), (long)mftRecordSize);
+                int attributeOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(extension, 20));
+                int limit = (int)Math.Min((long)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(extension, 24)), (long)mftRecordSize);
                 // This uses the same header bounds as LoadRecord. An extension that fails them
                 // adds nothing.
                 if (attributeOffset >= 42 && attributeOffset < limit)
                 {
-                    report?.A(Messages.hn(), Messages.hn());
-                    report?.A(Messages.adS(), number, true);
+                    report?.Add(Messages.hn(), Messages.hn());
+                    report?.Add(Messages.adS(), number, true);
                     ParseAttributes(extension, attributeOffset, limit, offset, attributes, report);
                 }
             }
@@ -751,15 +751,15 @@ namespace ViewModels
             {
                 return false;
             }
-            info.ParentReference = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset));
-            info.CreationTime = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 8));
-            info.ModificationTime = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 16));
-            info.ChangeTime = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 24));
-            info.AccessTime = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 32));
-            info.AllocatedSize = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 40));
-            info.RealSize = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 48));
-            info.Flags = EndianConverter.a(BitConverter.ToUInt32(data, offset + 56));
-            info.ReparseTag = EndianConverter.a(BitConverter.ToUInt32(data, offset + 60));
+            info.ParentReference = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset));
+            info.CreationTime = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 8));
+            info.ModificationTime = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 16));
+            info.ChangeTime = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 24));
+            info.AccessTime = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 32));
+            info.AllocatedSize = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 40));
+            info.RealSize = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 48));
+            info.Flags = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 56));
+            info.ReparseTag = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 60));
             info.Namespace = data[offset + 65];
             info.Name = Encoding.Unicode.GetString(data, offset + 66, 2 * nameLength);
             // Everything from the first NUL onward is dropped.
@@ -787,18 +787,18 @@ namespace ViewModels
         // 将文件名信息添加到报告对象
         private static void WriteFileName(RecordInfo info, PropertyWriter report)
         {
-            report.A(Messages.@as(), info.Name);
-            report.A(Messages.ads(), (long)info.Namespace, true);
-            report.A(Messages.adC(), info.ParentReference & 281474976710655L, true);
-            report.A(Messages.adc(), FormatReference(info.ParentReference));
-            report.A(Messages.at(), EndianConverter.B(info.CreationTime).ToString());
-            report.A(Messages.aU(), EndianConverter.B(info.ModificationTime).ToString());
-            report.A(Messages.au(), EndianConverter.B(info.AccessTime).ToString());
-            report.A(Messages.adT(), EndianConverter.B(info.ChangeTime).ToString());
-            report.A(Messages.hu(), info.AllocatedSize, true);
-            report.A(Messages.aT(), info.RealSize, true);
-            report.A(Messages.adt(), (long)info.Flags, true);
-            report.A(Messages.adU(), (long)info.ReparseTag, true);
+            report.Add(Messages.@as(), info.Name);
+            report.Add(Messages.ads(), (long)info.Namespace, true);
+            report.Add(Messages.adC(), info.ParentReference & 281474976710655L, true);
+            report.Add(Messages.adc(), FormatReference(info.ParentReference));
+            report.Add(Messages.at(), EndianConverter.FromFileTime(info.CreationTime).ToString());
+            report.Add(Messages.aU(), EndianConverter.FromFileTime(info.ModificationTime).ToString());
+            report.Add(Messages.au(), EndianConverter.FromFileTime(info.AccessTime).ToString());
+            report.Add(Messages.adT(), EndianConverter.FromFileTime(info.ChangeTime).ToString());
+            report.Add(Messages.hu(), info.AllocatedSize, true);
+            report.Add(Messages.aT(), info.RealSize, true);
+            report.Add(Messages.adt(), (long)info.Flags, true);
+            report.Add(Messages.adU(), (long)info.ReparseTag, true);
         }
 
         /// <summary>
@@ -810,7 +810,7 @@ namespace ViewModels
         /// <param name="report">可选调试/诊断报告；为 null 时跳过额外字段输出。</param>
         private void ApplyAttributes(DataRecord record, List<MftRecord> attributes, bool readIndex, PropertyWriter report)
         {
-            // Records are reused by ExtractStream and EnsureEntryLoaded, so values from an earlier
+            // Records are reused by ExtractStream and LoadChildren, so values from an earlier
             // parse are cleared before new ones are applied.
             record.Groups = null;
             record.SingleItem = null;
@@ -830,7 +830,7 @@ namespace ViewModels
                 {
                     switch (attribute.RecordType)
                     {
-                        case AttributeType.Jy:
+                        case AttributeType.StandardInformation:
                             // 36 bytes holds the four timestamps and the 4-byte flags. Only the
                             // first such attribute is used.
                             if (standardInformation == null && attribute.Data != null && attribute.Data.Length >= 36)
@@ -838,7 +838,7 @@ namespace ViewModels
                                 standardInformation = attribute;
                             }
                             break;
-                        case AttributeType.Jz:
+                        case AttributeType.FileName:
                             if (attribute.Data != null && TryParseFileName(attribute.Data, 0, attribute.Data.Length, out RecordInfo parsed))
                             {
                                 if (report != null)
@@ -851,7 +851,7 @@ namespace ViewModels
                                 }
                             }
                             break;
-                        case AttributeType.jc:
+                        case AttributeType.Data:
                             // Stream pieces are grouped by attribute name. The unnamed stream is
                             // grouped under an empty-name key.
                             if (!dataAttributes.TryGetValue(attribute.Name, out List<MftRecord> parts))
@@ -861,7 +861,7 @@ namespace ViewModels
                             }
                             parts.Add(attribute);
                             break;
-                        case AttributeType.jg:
+                        case AttributeType.LoggedUtilityStream:
                             if (string.Equals(attribute.Name, Messages.adu(), StringComparison.OrdinalIgnoreCase))
                             {
                                 record.IsDirty = true;
@@ -869,7 +869,7 @@ namespace ViewModels
                                 record.Payload = ReadAttributeData(attribute, 262144L);
                             }
                             break;
-                        case AttributeType.jb:
+                        case AttributeType.VolumeName:
                             {
                                 // This text is read up to 64 KiB and truncated at the first NUL.
                                 // It only goes to the report.
@@ -880,10 +880,10 @@ namespace ViewModels
                                 {
                                     text = text.Substring(0, terminator);
                                 }
-                                report?.A(Messages.iG(), text);
+                                report?.Add(Messages.iG(), text);
                                 break;
                             }
-                        case AttributeType.jD:
+                        case AttributeType.IndexRoot:
                             // Only the index root named Messages.adV() is used, and its allocation
                             // must carry the same name.
                             if (attribute.Name == Messages.adV() && attribute.Data != null)
@@ -892,13 +892,13 @@ namespace ViewModels
                                 WriteIndexRoot(attribute.Data, report);
                             }
                             break;
-                        case AttributeType.jd:
+                        case AttributeType.IndexAllocation:
                             if (attribute.Name == Messages.adV() && attribute.Runs != null)
                             {
                                 indexAllocations.Add(attribute);
                             }
                             break;
-                        case AttributeType.je:
+                        case AttributeType.ReparsePoint:
                             ReadReparsePoint(record, attribute, report);
                             break;
                     }
@@ -907,7 +907,7 @@ namespace ViewModels
                 {
                     // Each attribute has its own catch, so one corrupt attribute does not drop the
                     // rest of the record.
-                    EndianConverter.D(Messages.adv() + attribute.RecordType.ToString() + Messages.adW() + record.EndOffset.ToString() + Messages.BQ() + ex.Message);
+                    EndianConverter.Log(Messages.adv() + attribute.RecordType.ToString() + Messages.adW() + record.EndOffset.ToString() + Messages.BQ() + ex.Message);
                 }
             }
 
@@ -916,16 +916,16 @@ namespace ViewModels
             if (standardInformation != null)
             {
                 byte[] data = standardInformation.Data;
-                long created = (long)EndianConverter.a(BitConverter.ToUInt64(data, 0));
-                long modified = (long)EndianConverter.a(BitConverter.ToUInt64(data, 8));
-                long changed = (long)EndianConverter.a(BitConverter.ToUInt64(data, 16));
-                long accessed = (long)EndianConverter.a(BitConverter.ToUInt64(data, 24));
-                record.CreatedOn = EndianConverter.B(created);
-                record.ModifiedOn = EndianConverter.B(modified);
-                record.AccessedOn = EndianConverter.B(accessed);
+                long created = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, 0));
+                long modified = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, 8));
+                long changed = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, 16));
+                long accessed = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, 24));
+                record.CreatedOn = EndianConverter.FromFileTime(created);
+                record.ModifiedOn = EndianConverter.FromFileTime(modified);
+                record.AccessedOn = EndianConverter.FromFileTime(accessed);
                 // CreatedAt receives the third timestamp, the one at offset 16.
-                record.CreatedAt = EndianConverter.B(changed);
-                record.Checksum = EndianConverter.a(BitConverter.ToUInt32(data, 32));
+                record.CreatedAt = EndianConverter.FromFileTime(changed);
+                record.Checksum = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 32));
                 if (report != null)
                 {
                     WriteStandardInformation(data, report);
@@ -945,10 +945,10 @@ namespace ViewModels
                 }
                 if (standardInformation == null)
                 {
-                    record.CreatedOn = EndianConverter.B(best.CreationTime);
-                    record.ModifiedOn = EndianConverter.B(best.ModificationTime);
-                    record.AccessedOn = EndianConverter.B(best.AccessTime);
-                    record.CreatedAt = EndianConverter.B(best.ChangeTime);
+                    record.CreatedOn = EndianConverter.FromFileTime(best.CreationTime);
+                    record.ModifiedOn = EndianConverter.FromFileTime(best.ModificationTime);
+                    record.AccessedOn = EndianConverter.FromFileTime(best.AccessTime);
+                    record.CreatedAt = EndianConverter.FromFileTime(best.ChangeTime);
                     record.Checksum = best.Flags;
                 }
                 // Either tag in the file name sets IsHidden2, even when the reparse attribute
@@ -1001,7 +1001,7 @@ namespace ViewModels
                 }
                 catch (Exception ex)
                 {
-                    EndianConverter.D(Messages.adw() + record.EndOffset.ToString() + Messages.BQ() + ex.Message);
+                    EndianConverter.Log(Messages.adw() + record.EndOffset.ToString() + Messages.BQ() + ex.Message);
                 }
             }
 
@@ -1031,14 +1031,14 @@ namespace ViewModels
                     // For a resident stream, the length and the initialized length are both the
                     // data length.
                     chain.TotalLength = (chain.MinimumOffset = resident.Data.Length);
-                    // In resident runs, JS is a byte count rather than clusters, and Js is an
+                    // In resident runs, Length is a byte count rather than clusters, and Lcn is an
                     // absolute disk position. GetRunsLength and WriteRuns rely on this.
                     chain.Runs.Add(new DataRun
                     {
-                        Jr = true,
-                        JS = resident.Data.Length,
-                        Js = resident.PendingBytes + resident.DataOffset,
-                        JT = resident.PendingBytes
+                        IsResident = true,
+                        Length = resident.Data.Length,
+                        Lcn = resident.PendingBytes + resident.DataOffset,
+                        RecordOffset = resident.PendingBytes
                     });
                 }
                 else
@@ -1054,21 +1054,21 @@ namespace ViewModels
                         if (part.Runs != null && part.StartVcn >= nextVcn)
                         {
                             // Gaps become sparse runs. Example: a piece covering VCN 0 to 9 and a
-                            // piece starting at VCN 14 produce a 4-cluster run with Js = -1
+                            // piece starting at VCN 14 produce a 4-cluster run with Lcn = -1
                             // between them.
                             if (part.StartVcn > nextVcn)
                             {
                                 chain.Runs.Add(new DataRun
                                 {
-                                    JS = part.StartVcn - nextVcn,
-                                    Js = -1L
+                                    Length = part.StartVcn - nextVcn,
+                                    Lcn = -1L
                                 });
                             }
                             long clusters = 0L;
                             foreach (DataRun run in part.Runs)
                             {
                                 chain.Runs.Add(run);
-                                clusters += run.JS;
+                                clusters += run.Length;
                             }
                             nextVcn = part.StartVcn + clusters;
                         }
@@ -1090,7 +1090,7 @@ namespace ViewModels
                     // RunCount becomes the unit size in clusters that DecompressRuns groups by. It
                     // is 0 when the header has no cluster flags.
                     chain.RunCount = (header.HasClusterFlags() ? header.ClusterSize : ((byte)0));
-                    chain.IsCompressed = (header.Flags & AttributeFlags.jI) != 0;
+                    chain.IsCompressed = (header.Flags & AttributeFlags.Compressed) != 0;
                     // When HasExtraRuns is true, the chain takes the WriteCompressed path, so the
                     // zero tail for uninitialized bytes is disabled.
                     if (chain.HasExtraRuns())
@@ -1098,8 +1098,8 @@ namespace ViewModels
                         chain.MinimumOffset = chain.TotalLength;
                     }
                 }
-                // If any piece has the jh flag, the whole stream and the record are marked.
-                chain.HasData = parts.Exists(x => (x.Flags & AttributeFlags.jh) != 0);
+                // If any piece has the Encrypted flag, the whole stream and the record are marked.
+                chain.HasData = parts.Exists(x => (x.Flags & AttributeFlags.Encrypted) != 0);
                 if (record.Groups == null)
                 {
                     record.Groups = new Dictionary<string, ExtentChain>();
@@ -1115,49 +1115,49 @@ namespace ViewModels
         private static void WriteStandardInformation(byte[] data, PropertyWriter report)
         {
             int position = 0;
-            long created = (long)EndianConverter.a(BitConverter.ToUInt64(data, position));
+            long created = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, position));
             position += 8;
-            long modified = (long)EndianConverter.a(BitConverter.ToUInt64(data, position));
+            long modified = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, position));
             position += 8;
-            long changed = (long)EndianConverter.a(BitConverter.ToUInt64(data, position));
+            long changed = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, position));
             position += 8;
-            long accessed = (long)EndianConverter.a(BitConverter.ToUInt64(data, position));
+            long accessed = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, position));
             position += 8;
-            uint flags = EndianConverter.a(BitConverter.ToUInt32(data, position));
+            uint flags = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
             position += 4;
-            report.A(Messages.at(), EndianConverter.B(created).ToString());
-            report.A(Messages.aU(), EndianConverter.B(modified).ToString());
-            report.A(Messages.au(), EndianConverter.B(accessed).ToString());
-            report.A(Messages.adD(), EndianConverter.B(changed).ToString());
-            report.A(Messages.adt(), (long)flags, true);
+            report.Add(Messages.at(), EndianConverter.FromFileTime(created).ToString());
+            report.Add(Messages.aU(), EndianConverter.FromFileTime(modified).ToString());
+            report.Add(Messages.au(), EndianConverter.FromFileTime(accessed).ToString());
+            report.Add(Messages.adD(), EndianConverter.FromFileTime(changed).ToString());
+            report.Add(Messages.adt(), (long)flags, true);
             // Bytes 36 to 47 are optional, so this block needs at least 48 bytes.
             if (data.Length >= position + 12)
             {
-                long maxVersions = EndianConverter.a(BitConverter.ToUInt32(data, position));
+                long maxVersions = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
                 position += 4;
-                long version = EndianConverter.a(BitConverter.ToUInt32(data, position));
+                long version = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
                 position += 4;
-                long classId = EndianConverter.a(BitConverter.ToUInt32(data, position));
+                long classId = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
                 position += 4;
-                report.A(Messages.adX(), maxVersions, true);
-                report.A(Messages.QK(), version, true);
-                report.A(Messages.adx(), classId, true);
+                report.Add(Messages.adX(), maxVersions, true);
+                report.Add(Messages.QK(), version, true);
+                report.Add(Messages.adx(), classId, true);
             }
             // Bytes 48 to 71 are optional, so this block needs 72 bytes in total.
             if (data.Length >= position + 24)
             {
-                long ownerId = EndianConverter.a(BitConverter.ToUInt32(data, position));
+                long ownerId = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
                 position += 4;
-                long securityId = EndianConverter.a(BitConverter.ToUInt32(data, position));
+                long securityId = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
                 position += 4;
-                long quotaCharged = (long)EndianConverter.a(BitConverter.ToUInt64(data, position));
+                long quotaCharged = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, position));
                 position += 8;
-                long updateSequence = (long)EndianConverter.a(BitConverter.ToUInt64(data, position));
+                long updateSequence = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, position));
                 position += 8;
-                report.A(Messages.adY(), ownerId, true);
-                report.A(Messages.ady(), securityId, true);
-                report.A(Messages.adZ(), quotaCharged, true);
-                report.A(Messages.adz(), updateSequence, true);
+                report.Add(Messages.adY(), ownerId, true);
+                report.Add(Messages.ady(), securityId, true);
+                report.Add(Messages.adZ(), quotaCharged, true);
+                report.Add(Messages.adz(), updateSequence, true);
             }
         }
 
@@ -1167,14 +1167,14 @@ namespace ViewModels
             {
                 return;
             }
-            report.A(Messages.aEA(), (long)EndianConverter.a(BitConverter.ToUInt32(data, 0)), true);
-            report.A(Messages.aEa(), (long)EndianConverter.a(BitConverter.ToUInt32(data, 4)), true);
-            report.A(Messages.aEB(), (long)EndianConverter.a(BitConverter.ToUInt32(data, 8)), true);
-            report.A(Messages.aEb(), (long)data[12], true);
-            report.A(Messages.aEC(), (long)EndianConverter.a(BitConverter.ToUInt32(data, 16)), true);
-            report.A(Messages.aEc(), (long)EndianConverter.a(BitConverter.ToUInt32(data, 20)), true);
-            report.A(Messages.aED(), (long)EndianConverter.a(BitConverter.ToUInt32(data, 24)), true);
-            report.A(Messages.aEd(), (long)data[28], true);
+            report.Add(Messages.aEA(), (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 0)), true);
+            report.Add(Messages.aEa(), (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 4)), true);
+            report.Add(Messages.aEB(), (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 8)), true);
+            report.Add(Messages.aEb(), (long)data[12], true);
+            report.Add(Messages.aEC(), (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 16)), true);
+            report.Add(Messages.aEc(), (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 20)), true);
+            report.Add(Messages.aED(), (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 24)), true);
+            report.Add(Messages.aEd(), (long)data[28], true);
         }
 
         /// <summary>
@@ -1189,40 +1189,40 @@ namespace ViewModels
                 return;
             }
             int position = 0;
-            uint tag = EndianConverter.a(BitConverter.ToUInt32(data, position));
+            uint tag = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
             position += 4;
-            int dataLength = EndianConverter.a(BitConverter.ToUInt16(data, position));
+            int dataLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position));
             position += 2;
             position += 2;
-            report?.A(Messages.aEE(), (long)tag, true);
-            report?.A(Messages.aEe(), (long)dataLength, true);
+            report?.Add(Messages.aEE(), (long)tag, true);
+            report?.Add(Messages.aEe(), (long)dataLength, true);
             // Tags with the high bit clear carry a 16-byte GUID right after the header. The early
             // return happens only when there is a report, so without one this branch has no
             // effect.
             if ((tag & 0x80000000u) == 0 && data.Length >= position + 16)
             {
-                Guid guid = EndianConverter.B(data, position);
+                Guid guid = EndianConverter.ReadGuid(data, position);
                 position += 16;
                 if (report != null)
                 {
-                    report.A(Messages.aEF(), guid.ToString());
+                    report.Add(Messages.aEF(), guid.ToString());
                     return;
                 }
             }
             else if (tag == 2684354572u && data.Length >= position + 12)
             {
                 record.IsHidden2 = true;
-                int substituteOffset = EndianConverter.a(BitConverter.ToUInt16(data, position));
+                int substituteOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position));
                 position += 2;
-                int substituteLength = EndianConverter.a(BitConverter.ToUInt16(data, position));
+                int substituteLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position));
                 position += 2;
-                int printOffset = EndianConverter.a(BitConverter.ToUInt16(data, position));
+                int printOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position));
                 position += 2;
-                int printLength = EndianConverter.a(BitConverter.ToUInt16(data, position));
+                int printLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position));
                 position += 2;
-                uint linkFlags = EndianConverter.a(BitConverter.ToUInt32(data, position));
+                uint linkFlags = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
                 position += 4;
-                report?.A(Messages.aEf(), (long)linkFlags, true);
+                report?.Add(Messages.aEf(), (long)linkFlags, true);
                 try
                 {
                     // Name offsets count from the end of the fixed fields, and lengths are in
@@ -1231,8 +1231,8 @@ namespace ViewModels
                     // unset.
                     string substituteName = Encoding.Unicode.GetString(data, substituteOffset + position, substituteLength);
                     string printName = Encoding.Unicode.GetString(data, printOffset + position, printLength);
-                    report?.A(Messages.aEG(), substituteName);
-                    report?.A(Messages.aEg(), printName);
+                    report?.Add(Messages.aEG(), substituteName);
+                    report?.Add(Messages.aEg(), printName);
                     record.Label = printName;
                 }
                 catch { }
@@ -1242,41 +1242,41 @@ namespace ViewModels
                 record.IsHidden2 = true;
                 // This tag has no 4-byte flags field, so names start 4 bytes earlier than in the
                 // branch above.
-                int substituteOffset = EndianConverter.a(BitConverter.ToUInt16(data, position));
+                int substituteOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position));
                 position += 2;
-                int substituteLength = EndianConverter.a(BitConverter.ToUInt16(data, position));
+                int substituteLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position));
                 position += 2;
-                int printOffset = EndianConverter.a(BitConverter.ToUInt16(data, position));
+                int printOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position));
                 position += 2;
-                int printLength = EndianConverter.a(BitConverter.ToUInt16(data, position));
+                int printLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position));
                 position += 2;
                 try
                 {
                     string substituteName = Encoding.Unicode.GetString(data, substituteOffset + position, substituteLength);
                     string printName = Encoding.Unicode.GetString(data, printOffset + position, printLength);
-                    report?.A(Messages.aEH(), substituteName);
-                    report?.A(Messages.aEh(), printName);
+                    report?.Add(Messages.aEH(), substituteName);
+                    report?.Add(Messages.aEh(), printName);
                     record.Label = printName;
                 }
                 catch { }
             }
             else if (tag == 2147483671u && data.Length >= position + 16)
             {
-                uint version = EndianConverter.a(BitConverter.ToUInt32(data, position));
+                uint version = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
                 position += 4;
-                uint provider = EndianConverter.a(BitConverter.ToUInt32(data, position));
+                uint provider = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
                 position += 4;
-                uint providerVersion = EndianConverter.a(BitConverter.ToUInt32(data, position));
+                uint providerVersion = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
                 position += 4;
                 // Level is later cast to BlockStreamReader.WindowSize. ExtractStream decodes the
                 // packed stream only when Level <= 3.
-                record.Level = (byte)EndianConverter.a(BitConverter.ToUInt32(data, position));
+                record.Level = (byte)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
                 position += 4;
                 record.IsVisible = true;
-                report?.A(Messages.aEI(), (long)version, true);
-                report?.A(Messages.aEi(), (long)provider, true);
-                report?.A(Messages.aEJ(), (long)providerVersion, true);
-                report?.A(Messages.aEj(), (long)record.Level, true);
+                report?.Add(Messages.aEI(), (long)version, true);
+                report?.Add(Messages.aEi(), (long)provider, true);
+                report?.Add(Messages.aEJ(), (long)providerVersion, true);
+                report?.Add(Messages.aEj(), (long)record.Level, true);
             }
         }
 
@@ -1288,11 +1288,11 @@ namespace ViewModels
                 return;
             }
             // The first uint32 of the index root must be 48, or the index is not read.
-            if (EndianConverter.a(BitConverter.ToUInt32(data, 0)) != 48U)
+            if (EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 0)) != 48U)
             {
                 return;
             }
-            int blockSize = (int)EndianConverter.a(BitConverter.ToUInt32(data, 8));
+            int blockSize = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 8));
             if (blockSize < 512 || blockSize > 65536 || (blockSize & (blockSize - 1)) != 0)
             {
                 blockSize = indexBlockSize;
@@ -1303,7 +1303,7 @@ namespace ViewModels
             {
                 Owner = owner,
                 IndexBlockSize = blockSize,
-                BlockUnit = ((A() <= blockSize) ? A() : 512)
+                BlockUnit = ((GetClusterSize() <= blockSize) ? GetClusterSize() : 512)
             };
             // Allocation pieces are stitched together in the same way BuildDataStreams joins data
             // pieces. Gaps become sparse runs, and overlapping pieces are skipped.
@@ -1317,15 +1317,15 @@ namespace ViewModels
                     {
                         context.Runs.Add(new DataRun
                         {
-                            JS = allocation.StartVcn - nextVcn,
-                            Js = -1L
+                            Length = allocation.StartVcn - nextVcn,
+                            Lcn = -1L
                         });
                     }
                     long clusters = 0L;
                     foreach (DataRun run in allocation.Runs)
                     {
                         context.Runs.Add(run);
-                        clusters += run.JS;
+                        clusters += run.Length;
                     }
                     nextVcn = allocation.StartVcn + clusters;
                 }
@@ -1343,16 +1343,16 @@ namespace ViewModels
             {
                 return;
             }
-            long entriesOffset = EndianConverter.a(BitConverter.ToUInt32(data, offset));
-            long entriesSize = EndianConverter.a(BitConverter.ToUInt32(data, offset + 4));
+            long entriesOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset));
+            long entriesSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 4));
             // Entry offset and size count from the node header, and both are clamped to limit.
             int position = (int)Math.Min(offset + entriesOffset, (long)limit);
             int end = (int)Math.Min(offset + entriesSize, (long)limit);
             while (position + 16 <= end)
             {
-                long reference = (long)EndianConverter.a(BitConverter.ToUInt64(data, position));
-                int entryLength = EndianConverter.a(BitConverter.ToUInt16(data, position + 8));
-                int keyLength = EndianConverter.a(BitConverter.ToUInt16(data, position + 10));
+                long reference = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, position));
+                int entryLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position + 8));
+                int keyLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position + 10));
                 int entryFlags = data[position + 12];
                 if (entryLength < 16 || position + entryLength > end)
                 {
@@ -1365,7 +1365,7 @@ namespace ViewModels
                 if (hasChild && entryLength >= 24 && depth < 64)
                 {
                     // The child VCN occupies the last 8 bytes of the entry.
-                    long childVcn = (long)EndianConverter.a(BitConverter.ToUInt64(data, position + entryLength - 8));
+                    long childVcn = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, position + entryLength - 8));
                     ReadIndexBlock(childVcn, context, depth + 1);
                 }
                 // The last entry carries no key, but its child is still read above first.
@@ -1463,9 +1463,9 @@ namespace ViewModels
             // The sequence from the index reference is kept. A later load of the record replaces
             // it with the one stored in the record.
             entry.RetryCount = (int)(reference >>> 48);
-            entry.CreatedOn = EndianConverter.B(info.CreationTime);
-            entry.ModifiedOn = EndianConverter.B(info.ModificationTime);
-            entry.AccessedOn = EndianConverter.B(info.AccessTime);
+            entry.CreatedOn = EndianConverter.FromFileTime(info.CreationTime);
+            entry.ModifiedOn = EndianConverter.FromFileTime(info.ModificationTime);
+            entry.AccessedOn = EndianConverter.FromFileTime(info.AccessTime);
             entry.IsActive = true;
             if (info.ReparseTag == 2684354572u || info.ReparseTag == 2684354563u)
             {
@@ -1476,16 +1476,16 @@ namespace ViewModels
         }
 
         /// <summary>
-        /// Example: cluster 10 with ClustersToBytes(1) = 4096 maps to base.f() + 40,960.
+        /// Example: cluster 10 with ClustersToBytes(1) = 4096 maps to GetStartOffset() + 40,960.
         /// </summary>
         private long ClusterToOffset(long cluster)
         {
-            return base.f() + cluster * A();
+            return GetStartOffset() + cluster * GetClusterSize();
         }
 
         private long ClustersToBytes(long clusters)
         {
-            return clusters * A();
+            return clusters * GetClusterSize();
         }
 
         /// <summary>
@@ -1502,28 +1502,28 @@ namespace ViewModels
                 {
                     break;
                 }
-                long runBytes = ClustersToBytes(run.JS);
+                long runBytes = ClustersToBytes(run.Length);
                 long wanted = offset + filled;
                 if (wanted < runStart + runBytes)
                 {
                     long inRun = wanted - runStart;
                     int count = (int)Math.Min((long)(size - filled), runBytes - inRun);
-                    if (run.Js < 0)
+                    if (run.Lcn < 0)
                     {
                         // Sparse runs produce zeros without touching the disk.
                         Array.Clear(buffer, filled, count);
                     }
                     else
                     {
-                        long position = ClusterToOffset(run.Js) + inRun;
-                        if (position + count > base.G().G())
+                        long position = ClusterToOffset(run.Lcn) + inRun;
+                        if (position + count > GetReader().GetLength())
                         {
                             return false;
                         }
-                        lock (base.G())
+                        lock (GetReader())
                         {
-                            base.G().B(position);
-                            base.G().A(buffer, filled, count);
+                            GetReader().Seek(position);
+                            GetReader().Read(buffer, filled, count);
                         }
                     }
                     filled += count;
@@ -1540,7 +1540,7 @@ namespace ViewModels
             // Records that were listed but not yet parsed are read here first.
             if (!record.IsLocked)
             {
-                LoadRecord(base.G(), record, false, 0, null);
+                LoadRecord(GetReader(), record, false, 0, null);
             }
             if (string.IsNullOrEmpty(stream))
             {
@@ -1569,7 +1569,7 @@ namespace ViewModels
                 }
                 catch (Exception ex)
                 {
-                    EndianConverter.A(ex);
+                    EndianConverter.LogException(ex);
                 }
                 output.Flush();
                 return;
@@ -1579,11 +1579,11 @@ namespace ViewModels
             {
                 return;
             }
-            // Records with the 16384 flag, the jh-flagged stream, or a payload still go through
+            // Records with the 16384 flag, the encrypted stream, or a payload still go through
             // the plain copy below. Only a message is emitted.
             if ((record.Checksum & 16384u) != 0 || record.IsReadOnly || record.IsDirty)
             {
-                EndianConverter.D(Messages.aEk());
+                EndianConverter.Log(Messages.aEk());
             }
             WriteChain(chain, output, Math.Min(chain.TotalLength, maxLength));
             output.Flush();
@@ -1629,7 +1629,7 @@ namespace ViewModels
             foreach (DataRun run in runs)
             {
                 // Resident runs already hold bytes. Non-resident runs hold clusters.
-                total += (run.Jr ? run.JS : ClustersToBytes(run.JS));
+                total += (run.IsResident ? run.Length : ClustersToBytes(run.Length));
             }
             return total;
         }
@@ -1660,17 +1660,17 @@ namespace ViewModels
                 {
                     return;
                 }
-                if (run.Jr)
+                if (run.IsResident)
                 {
-                    // JS of a resident run is a byte count, so it is used without ClustersToBytes.
-                    int size = (int)Math.Min(run.JS, maxSize - written);
+                    // Length of a resident run is a byte count, so it is used without ClustersToBytes.
+                    int size = (int)Math.Min(run.Length, maxSize - written);
                     byte[] resident = ReadResidentRun(run, size);
                     output.Write(resident, 0, resident.Length);
                     written += resident.Length;
                     continue;
                 }
-                long count = Math.Min(ClustersToBytes(run.JS), maxSize - written);
-                if (run.Js < 0)
+                long count = Math.Min(ClustersToBytes(run.Length), maxSize - written);
+                if (run.Lcn < 0)
                 {
                     WriteZeros(output, count);
                 }
@@ -1679,19 +1679,19 @@ namespace ViewModels
                     // Example: one 2-cluster run of 8,192 bytes with a validSize of 5,000 copies
                     // 5,000 bytes and writes 3,192 zeros.
                     long toCopy = Math.Max(0L, Math.Min(count, validSize - written));
-                    long position = ClusterToOffset(run.Js);
+                    long position = ClusterToOffset(run.Lcn);
                     // A run past the reader end ends the copy, so the output is shorter than
                     // maxSize.
-                    if (position + toCopy > base.G().G())
+                    if (position + toCopy > GetReader().GetLength())
                     {
                         return;
                     }
                     if (toCopy > 0)
                     {
-                        lock (base.G())
+                        lock (GetReader())
                         {
-                            base.G().B(position);
-                            base.G().A(output, toCopy);
+                            GetReader().Seek(position);
+                            GetReader().CopyTo(output, toCopy);
                         }
                     }
                     WriteZeros(output, count - toCopy);
@@ -1703,34 +1703,34 @@ namespace ViewModels
         private byte[] ReadResidentRun(DataRun run, int size)
         {
             byte[] buffer = new byte[size];
-            long recordStart = run.JT;
+            long recordStart = run.RecordOffset;
             // If the recorded record start is unusable or the run lies outside that record, the
-            // bytes are read raw from Js without fixups.
-            if (recordStart <= 0 || run.Js < recordStart || run.Js + size > recordStart + mftRecordSize)
+            // bytes are read raw from Lcn without fixups.
+            if (recordStart <= 0 || run.Lcn < recordStart || run.Lcn + size > recordStart + mftRecordSize)
             {
-                lock (base.G())
+                lock (GetReader())
                 {
-                    base.G().B(run.Js);
-                    base.G().A(buffer, 0, size);
+                    GetReader().Seek(run.Lcn);
+                    GetReader().Read(buffer, 0, size);
                 }
                 return buffer;
             }
             byte[] recordData = new byte[mftRecordSize];
-            lock (base.G())
+            lock (GetReader())
             {
-                base.G().B(recordStart);
-                base.G().A(recordData, 0, mftRecordSize);
+                GetReader().Seek(recordStart);
+                GetReader().Read(recordData, 0, mftRecordSize);
             }
             // The whole record is read so the update sequence can be restored. Otherwise bytes at
             // 510 to 511 and later stride ends inside resident data would hold the check value.
             ApplyUpdateSequence(recordData, mftRecordSize, out _);
-            Array.Copy(recordData, run.Js - recordStart, buffer, 0L, (long)size);
+            Array.Copy(recordData, run.Lcn - recordStart, buffer, 0L, (long)size);
             return buffer;
         }
 
         private void WriteCompressed(ExtentChain chain, Stream output, long maxSize)
         {
-            DecompressRuns(chain.Runs, A(), chain.RunCount, LoadClusters, output, maxSize);
+            DecompressRuns(chain.Runs, GetClusterSize(), chain.RunCount, LoadClusters, output, maxSize);
         }
 
         /// <summary>
@@ -1756,22 +1756,22 @@ namespace ViewModels
                 {
                     DataRun run = runs[runIndex];
                     // Resident runs are skipped here.
-                    if (run.Jr)
+                    if (run.IsResident)
                     {
                         runIndex++;
                         continue;
                     }
                     // A unit can span several runs, and a run can span several units. runOffset
                     // carries over the position inside the current run.
-                    long count = Math.Min(run.JS - runOffset, (long)(unitClusters - unitFilled));
-                    pieces.Add(((run.Js < 0) ? -1L : (run.Js + runOffset), count));
+                    long count = Math.Min(run.Length - runOffset, (long)(unitClusters - unitFilled));
+                    pieces.Add(((run.Lcn < 0) ? -1L : (run.Lcn + runOffset), count));
                     unitFilled += (int)count;
-                    if (run.Js >= 0)
+                    if (run.Lcn >= 0)
                     {
                         dataClusters += (int)count;
                     }
                     runOffset += count;
-                    if (runOffset >= run.JS)
+                    if (runOffset >= run.Length)
                     {
                         runIndex++;
                         runOffset = 0L;
@@ -1818,7 +1818,7 @@ namespace ViewModels
         }
 
         // 打开文件读取流
-        public override void A(FolderItem item, Stream output, ulong length)
+        public override void ExtractEntry(FolderItem item, Stream output, ulong length)
         {
             ExtractStream(item, output, length, Messages.aC());
         }
@@ -1866,7 +1866,7 @@ namespace ViewModels
                 // are trimmed before joining.
                 if (mountedPaths.TryGetValue(number, out string mountPath))
                 {
-                    names.Add(mountPath.Trim(EndianConverter.cx));
+                    names.Add(mountPath.Trim(EndianConverter.PathSeparator));
                     rooted = true;
                     break;
                 }
@@ -1874,23 +1874,23 @@ namespace ViewModels
                 parent = entry.ParentReference;
             }
             names.Reverse();
-            string path = string.Join(EndianConverter.cx.ToString(), names);
+            string path = string.Join(EndianConverter.PathSeparator.ToString(), names);
             if (names.Count > 0)
             {
-                path = path + EndianConverter.cx;
+                path = path + EndianConverter.PathSeparator;
             }
             // A path that never reached record 5 or a mount path is placed under Messages.aEL().
             if (!rooted)
             {
-                path = Messages.aEL() + EndianConverter.cx + path;
+                path = Messages.aEL() + EndianConverter.PathSeparator + path;
             }
             // Example: cached parents "b" then "a" that reach record 5 produce cx + "a" + cx + "b"
             // + cx.
-            return EndianConverter.cx + path;
+            return EndianConverter.PathSeparator + path;
         }
 
         // 获取文件起始位置
-        public override long GetFirstClusterOffset(FolderItem item)
+        public override long GetEntryOffset(FolderItem item)
         {
             DataRecord record = (DataRecord)item;
             List<DataRun> runs = null;
@@ -1906,14 +1906,14 @@ namespace ViewModels
             }
             foreach (DataRun run in runs)
             {
-                if (run.Jr)
+                if (run.IsResident)
                 {
-                    // A resident run's Js is already a disk position, so it is returned as is.
-                    return run.Js;
+                    // A resident run's Lcn is already a disk position, so it is returned as is.
+                    return run.Lcn;
                 }
-                if (run.Js >= 0)
+                if (run.Lcn >= 0)
                 {
-                    return ClusterToOffset(run.Js);
+                    return ClusterToOffset(run.Lcn);
                 }
             }
             // With no mapped run, the record's own position is returned.
@@ -1921,7 +1921,7 @@ namespace ViewModels
         }
 
         // 判断文件是否碎片化
-        public override bool HasMultipleRuns(FolderItem item)
+        public override bool IsFragmented(FolderItem item)
         {
             DataRecord record = (DataRecord)item;
             int count = 0;
@@ -1929,7 +1929,7 @@ namespace ViewModels
             {
                 // Sparse runs are not counted, so data broken only by holes still counts as one
                 // piece.
-                if (run.Jr || run.Js >= 0)
+                if (run.IsResident || run.Lcn >= 0)
                 {
                     count++;
                 }
@@ -1950,18 +1950,18 @@ namespace ViewModels
             return (record.PortNumber & 2) != 0 || (record.Checksum & 0x10000000u) != 0;
         }
 
-        public override bool HasObjectId(FolderItem item)
+        public override bool IsSymbolicLink(FolderItem item)
         {
             return ((DataRecord)item).IsHidden2;
         }
 
         // 获取重解析点的路径
-        public override string GetShortName(FolderItem item)
+        public override string GetLinkTarget(FolderItem item)
         {
             DataRecord record = (DataRecord)item;
             // Index-created entries do not read reparse data, so the full record is fetched once
             // to fill Label.
-            if (HasObjectId(record) && record.Label == null)
+            if (IsSymbolicLink(record) && record.Label == null)
             {
                 DataRecord loaded = GetEntry(record.EndOffset, 0, false);
                 record.Label = loaded.Label;
@@ -1969,19 +1969,19 @@ namespace ViewModels
             return record.Label;
         }
 
-        public override void EnsureEntryLoaded(FolderItem item)
+        public override void LoadChildren(FolderItem item)
         {
             DataRecord record = (DataRecord)item;
             if (!record.IsLocked)
             {
-                LoadRecord(base.G(), record, false, 0, null);
+                LoadRecord(GetReader(), record, false, 0, null);
             }
             // The index is read into a separate record, because ApplyAttributes resets streams and
             // flags on the record it fills. Only Children is copied over.
             if (IsDirectory(record) && (record.Children == null || record.Children.Count == 0))
             {
                 DataRecord indexed = new DataRecord(this, record.StartOffset, record.EndOffset);
-                LoadRecord(base.G(), indexed, true, 0, null);
+                LoadRecord(GetReader(), indexed, true, 0, null);
                 record.Children = indexed.Children ?? new List<FolderItem>();
             }
         }
@@ -2046,7 +2046,7 @@ namespace ViewModels
                     // The entry holds only its own stream, so ExtractStream and
                     // MarkConflictingRuns see just that stream's runs.
                     entry.Groups = new Dictionary<string, ExtentChain> { [item.Key] = item.Value };
-                    F(entry);
+                    AddEntry(entry);
                 }
             }
         }
@@ -2054,13 +2054,13 @@ namespace ViewModels
         // 对磁盘进行文件名解析
         public override void ScanVolume()
         {
-            progressChanged(Messages.aC(), 0d, ProgressStage.BO);
+            progressChanged(Messages.aC(), 0d, DiskDigger.ProgressStage.Started);
             try
             {
                 // The caches are cleared first, so a repeated scan does not mix old names and
                 // mount paths into new paths.
                 nameEntries.Clear();
-                base.I();
+                ResetEntries();
                 mountedPaths.Clear();
                 LinkResolver resolver = new LinkResolver();
                 try
@@ -2079,11 +2079,11 @@ namespace ViewModels
                     }
                     catch (Exception ex)
                     {
-                        if (base.G().i().IsCancellationRequested)
+                        if (GetReader().GetCancellationToken().IsCancellationRequested)
                         {
                             return;
                         }
-                        EndianConverter.A(ex);
+                        EndianConverter.LogException(ex);
                     }
                     // Unusable records are skipped, and so are records with a base reference. The
                     // attributes of a record with a base reference reach the scan through its base
@@ -2093,7 +2093,7 @@ namespace ViewModels
                         continue;
                     }
                     // Directories only feed the name cache and their named streams. Files with a
-                    // name go to F along with their streams.
+                    // name go to AddEntry along with their streams.
                     if (IsDirectory(record))
                     {
                         CacheName(record);
@@ -2104,7 +2104,7 @@ namespace ViewModels
                     }
                     else if (record.Caption.Length > 0)
                     {
-                        F(record);
+                        AddEntry(record);
                         AddAlternateStreams(record);
                     }
                     if (record.Caption.Length > 0)
@@ -2116,7 +2116,7 @@ namespace ViewModels
                     if (Environment.TickCount64 - tickCount > 250L)
                     {
                         tickCount = Environment.TickCount64;
-                        if (J() && !progressChanged(string.Format(Localizer.A(Messages.aEl()), number.ToString(), GetPosition().ToString()), number * 100d / GetPosition(), ProgressStage.Bo))
+                        if (IsReportingProgress() && !progressChanged(string.Format(Localizer.Translate(Messages.aEl()), number.ToString(), GetPosition().ToString()), number * 100d / GetPosition(), DiskDigger.ProgressStage.Running))
                         {
                             return;
                         }
@@ -2129,7 +2129,7 @@ namespace ViewModels
                 // which selects its candidates by IsExpanded.
                 if (mountedPaths.Count > 0)
                 {
-                    foreach (FolderItem item in i())
+                    foreach (FolderItem item in GetResults())
                     {
                         if (item is DataRecord record && !((DiskViewModel)record).IsExpanded() && IsUnderMountedPath(record))
                         {
@@ -2142,11 +2142,11 @@ namespace ViewModels
             }
             catch (Exception ex)
             {
-                EndianConverter.D(Messages.aEM() + ex.Message);
-                EndianConverter.D(ex.StackTrace);
+                EndianConverter.Log(Messages.aEM() + ex.Message);
+                EndianConverter.Log(ex.StackTrace);
             }
-            scanCompleted(i());
-            progressChanged(Messages.aC(), 100d, ProgressStage.Bp);
+            scanCompleted(GetResults());
+            progressChanged(Messages.aC(), 100d, DiskDigger.ProgressStage.Finished);
         }
 
         private bool IsUnderMountedPath(DataRecord record)
@@ -2173,7 +2173,7 @@ namespace ViewModels
         {
             // Candidates are the expanded records with flag bit 0 clear.
             List<DataRecord> candidates = new List<DataRecord>();
-            foreach (FolderItem item in i())
+            foreach (FolderItem item in GetResults())
             {
                 if (((DiskViewModel)item).IsExpanded() && item is DataRecord record && (record.PortNumber & 1) == 0)
                 {
@@ -2192,7 +2192,7 @@ namespace ViewModels
                 // directly.
                 if (record.IsSelected2)
                 {
-                    record.Kind = EntryKind.aJ;
+                    record.Kind = EntryKind.Missing;
                     record.Description3 = Messages.aEm();
                     continue;
                 }
@@ -2221,18 +2221,18 @@ namespace ViewModels
                 }
                 foreach (DataRun run in runs)
                 {
-                    if (run.Jr || run.Js < 0L)
+                    if (run.IsResident || run.Lcn < 0L)
                     {
                         continue;
                     }
                     // Each record is checked against the bitmap until one run hits an allocated
                     // cluster. Its spans are still collected for the overlap pass.
-                    if (record.Kind != EntryKind.aJ && bitmap.IsClusterAllocated(run.Js, run.JS))
+                    if (record.Kind != EntryKind.Missing && bitmap.IsClusterAllocated(run.Lcn, run.Length))
                     {
-                        record.Kind = EntryKind.aJ;
+                        record.Kind = EntryKind.Missing;
                         record.Description3 = Messages.aEN();
                     }
-                    spans.Add((run.Js, run.Js + run.JS, record));
+                    spans.Add((run.Lcn, run.Lcn + run.Length, record));
                 }
             }
             // This is a sweep by start cluster. claimed holds the spans that may still overlap the
@@ -2256,11 +2256,11 @@ namespace ViewModels
                     // 100 to 109 and B at 105 to 119 overlap, so whichever IsNewer ranks older
                     // gets Kind aJ.
                     DataRecord loser = IsNewer(other.Record, span.Record) ? span.Record : other.Record;
-                    if (loser.Kind == EntryKind.aJ)
+                    if (loser.Kind == EntryKind.Missing)
                     {
                         continue;
                     }
-                    loser.Kind = EntryKind.aJ;
+                    loser.Kind = EntryKind.Missing;
                     loser.Description3 = Messages.aEn() + ((loser == other.Record) ? span.Record : other.Record).EndOffset.ToString() + Messages.R();
                 }
                 claimed.Add(span);
@@ -2319,15 +2319,15 @@ namespace ViewModels
         {
             long position = ClusterToOffset(cluster);
             // Clusters past the reader end come back as zeros, so decompression continues.
-            if (position + length > base.G().G())
+            if (position + length > GetReader().GetLength())
             {
                 Array.Clear(buffer, bufferOffset, length);
                 return;
             }
-            lock (base.G())
+            lock (GetReader())
             {
-                base.G().B(position);
-                base.G().A(buffer, bufferOffset, length);
+                GetReader().Seek(position);
+                GetReader().Read(buffer, bufferOffset, length);
             }
         }
 
@@ -2411,7 +2411,7 @@ namespace ViewModels
                     }
                     catch (Exception ex)
                     {
-                        EndianConverter.D(Messages.aIv() + link.Caption + Messages.BQ() + ex.Message);
+                        EndianConverter.Log(Messages.aIv() + link.Caption + Messages.BQ() + ex.Message);
                     }
                     if (!string.IsNullOrEmpty(target))
                     {
@@ -2473,7 +2473,7 @@ namespace ViewModels
                 byte[] data;
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
-                    volume.A(node, memoryStream, (ulong)node.Size);
+                    volume.ExtractEntry(node, memoryStream, (ulong)node.Size);
                     data = memoryStream.ToArray();
                 }
                 if (data.Length < 28)
@@ -2482,11 +2482,11 @@ namespace ViewModels
                 }
                 int position = 0;
                 // This reads three 8-byte fields, and only the first one is used.
-                long kind = (long)EndianConverter.a(BitConverter.ToUInt64(data, position));
+                long kind = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, position));
                 position += 8;
-                EndianConverter.a(BitConverter.ToUInt64(data, position));
+                EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, position));
                 position += 8;
-                EndianConverter.a(BitConverter.ToUInt64(data, position));
+                EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, position));
                 position += 8;
                 // Kind 1 holds UTF-16 text up to the end. Kind 2 holds a 4-byte character count
                 // followed by the text.
@@ -2495,16 +2495,16 @@ namespace ViewModels
                     int length = data.Length - position;
                     if (length > 1)
                     {
-                        text = EndianConverter.d(Encoding.Unicode.GetString(data, position, length));
+                        text = EndianConverter.CleanText(Encoding.Unicode.GetString(data, position, length));
                     }
                 }
                 else if (kind == 2)
                 {
-                    int charCount = (int)EndianConverter.a(BitConverter.ToUInt32(data, position));
+                    int charCount = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, position));
                     position += 4;
                     if (charCount > 1 && position + charCount * 2 <= data.Length)
                     {
-                        text = EndianConverter.d(Encoding.Unicode.GetString(data, position, charCount * 2));
+                        text = EndianConverter.CleanText(Encoding.Unicode.GetString(data, position, charCount * 2));
                     }
                 }
                 return text;
@@ -2521,7 +2521,7 @@ namespace ViewModels
                 byte[] data;
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
-                    volume.A(node, memoryStream, (ulong)node.Size);
+                    volume.ExtractEntry(node, memoryStream, (ulong)node.Size);
                     data = memoryStream.ToArray();
                 }
                 if (data.Length < 20)
@@ -2529,15 +2529,15 @@ namespace ViewModels
                     return list;
                 }
                 // The entry size at offset 12 must be 280 to 4096. Entries start at 20.
-                int entrySize = (int)EndianConverter.a(BitConverter.ToUInt32(data, 12));
+                int entrySize = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 12));
                 if (entrySize < 280 || entrySize > 4096)
                 {
                     return list;
                 }
                 for (int i = 20; i + entrySize <= data.Length; i += entrySize)
                 {
-                    int number = (int)EndianConverter.a(BitConverter.ToUInt32(data, i + 260));
-                    int letterIndex = (int)EndianConverter.a(BitConverter.ToUInt32(data, i + 264));
+                    int number = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, i + 260));
+                    int letterIndex = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, i + 264));
                     // The number is at +260 and the letter index at +264. The letter index must be
                     // 0 to 25.
                     if (letterIndex >= 0 && letterIndex < 26 && number >= 0)
@@ -2545,10 +2545,10 @@ namespace ViewModels
                         // Entries of at least 800 bytes carry 520 bytes of UTF-16 at +280. If that
                         // text is shorter than 3 characters, 259 Latin-1 bytes from +1 are used
                         // instead, with the letter prepended.
-                        string text = ((entrySize >= 800) ? EndianConverter.d(Encoding.Unicode.GetString(data, i + 280, 520)) : Messages.aC());
+                        string text = ((entrySize >= 800) ? EndianConverter.CleanText(Encoding.Unicode.GetString(data, i + 280, 520)) : Messages.aC());
                         if (text.Length < 3)
                         {
-                            text = EndianConverter.d(Encoding.Latin1.GetString(data, i + 1, 259));
+                            text = EndianConverter.CleanText(Encoding.Latin1.GetString(data, i + 1, 259));
                             if (text.Length < 2)
                             {
                                 continue;
@@ -2595,12 +2595,12 @@ namespace ViewModels
                 try
                 {
                     DataRecord bitmapRecord = owner.CreateRecord(6L);
-                    owner.LoadRecord(owner.G(), bitmapRecord, false, 0, null);
+                    owner.LoadRecord(owner.GetReader(), bitmapRecord, false, 0, null);
                     bitmap = owner.GetStream(bitmapRecord, Messages.aC());
                 }
                 catch (Exception ex)
                 {
-                    EndianConverter.D(Messages.aIw() + ex.Message);
+                    EndianConverter.Log(Messages.aIw() + ex.Message);
                 }
             }
 

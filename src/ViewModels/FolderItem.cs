@@ -14,7 +14,7 @@ namespace ViewModels
         public string DefaultTitle = Framework.Messages.aC();
 
         /// <summary>
-        /// The 1980 default has positive ticks, so the "no date" text in IsHidden and IsCompleted
+        /// The 1980 default has positive ticks, so the "no date" text in CreatedText and ModifiedText
         /// appears only if a caller sets DateTime.MinValue.
         /// </summary>
         public DateTime CreatedOn = new DateTime(1980, 1, 1);
@@ -27,7 +27,7 @@ namespace ViewModels
         /// Kind, Anchor and Depth are volatile so that reads on another thread see the latest
         /// write.
         /// </summary>
-        public volatile App.Errors.EntryKind Kind = App.Errors.EntryKind.ah;
+        public volatile App.Errors.EntryKind Kind = App.Errors.EntryKind.Mapped;
 
         public App.Errors.VolumeBase Provider;
 
@@ -54,7 +54,7 @@ namespace ViewModels
         /// <summary>
         /// Indent is 16 per level, so depth 3 gives 48.
         /// </summary>
-        public new int IsExpanded()
+        public int Indent()
         {
             return Depth * 16;
         }
@@ -63,13 +63,13 @@ namespace ViewModels
         /// Entries with children and root entries always report true. Only a childless non-root
         /// entry asks the provider, and without a provider it reports false.
         /// </summary>
-        public new bool IsSelected()
+        public bool CanExpand()
         {
             if (Children == null || Children.Count <= 0)
             {
                 if (!IsRoot())
                 {
-                    return Provider?.a(this) ?? false;
+                    return Provider?.IsDirectory(this) ?? false;
                 }
             }
 
@@ -95,7 +95,7 @@ namespace ViewModels
             return base.IsCompleted() || base.IsFolder() || base.IsFailed() || IsRoot();
         }
 
-        public new string IsLoaded()
+        public string NameText()
         {
             if (IsDisabled())
             {
@@ -106,11 +106,11 @@ namespace ViewModels
             // detail is dropped and the plain path is returned.
             var h = BuildPath(this);
 
-            if (Provider != null && Provider.B(this))
+            if (Provider != null && Provider.IsSymbolicLink(this))
             {
                 try
                 {
-                    var i = Provider.b(this);
+                    var i = Provider.GetLinkTarget(this);
                     if (!string.IsNullOrEmpty(i))
                     {
                         h = h + Framework.Messages.Cz() + i;
@@ -125,24 +125,24 @@ namespace ViewModels
             return h;
         }
 
-        public new string IsBusy()
+        public string SizeText()
         {
             // Size is blank for disabled entries or when the provider's a(this) holds. When
             // base.CanSelect() is false, a localized label replaces the number.
-            if (IsDisabled() || Provider != null && Provider.a(this))
+            if (IsDisabled() || Provider != null && Provider.IsDirectory(this))
             {
                 return Framework.Messages.aC();
             }
 
             if (!base.CanSelect())
             {
-                return Imaging.Localizer.A(Framework.Messages.aHb());
+                return Imaging.Localizer.Translate(Framework.Messages.aHb());
             }
 
-            return Imaging.EndianConverter.b(Size);
+            return Imaging.EndianConverter.A(Size);
         }
 
-        public new string CanSelect()
+        public string StatusText()
         {
             if (IsDisabled())
             {
@@ -153,21 +153,21 @@ namespace ViewModels
             switch (Kind)
             {
                 // Only this kind uses an unlocalized label. The default label is the same one
-                // IsBusy shows.
-                case App.Errors.EntryKind.ah:
+                // SizeText shows.
+                case App.Errors.EntryKind.Mapped:
                     h = Framework.Messages.CI();
                     break;
-                case App.Errors.EntryKind.ai:
-                    h = Imaging.Localizer.A(Framework.Messages.aHC());
+                case App.Errors.EntryKind.Matched:
+                    h = Imaging.Localizer.Translate(Framework.Messages.aHC());
                     break;
-                case App.Errors.EntryKind.aJ:
-                    h = Imaging.Localizer.A(Framework.Messages.aHc());
+                case App.Errors.EntryKind.Missing:
+                    h = Imaging.Localizer.Translate(Framework.Messages.aHc());
                     break;
-                case App.Errors.EntryKind.aj:
-                    h = Imaging.Localizer.A(Framework.Messages.aHD());
+                case App.Errors.EntryKind.Orphaned:
+                    h = Imaging.Localizer.Translate(Framework.Messages.aHD());
                     break;
                 default:
-                    h = Imaging.Localizer.A(Framework.Messages.aHb());
+                    h = Imaging.Localizer.Translate(Framework.Messages.aHb());
                     break;
             }
 
@@ -184,13 +184,13 @@ namespace ViewModels
             string h;
             switch (Kind)
             {
-                case App.Errors.EntryKind.ai:
+                case App.Errors.EntryKind.Matched:
                     h = Framework.Messages.aHd();
                     break;
-                case App.Errors.EntryKind.aJ:
+                case App.Errors.EntryKind.Missing:
                     h = Framework.Messages.aHE();
                     break;
-                case App.Errors.EntryKind.aj:
+                case App.Errors.EntryKind.Orphaned:
                     h = Framework.Messages.aHe();
                     break;
                 default:
@@ -201,7 +201,7 @@ namespace ViewModels
             return h;
         }
 
-        public new string IsHidden()
+        public string CreatedText()
         {
             if (IsDisabled())
             {
@@ -216,7 +216,7 @@ namespace ViewModels
             return CreatedOn.ToString();
         }
 
-        public new string IsCompleted()
+        public string ModifiedText()
         {
             if (IsDisabled())
             {
@@ -231,14 +231,14 @@ namespace ViewModels
             return ModifiedOn.ToString();
         }
 
-        public new string IsFailed()
+        public string PathText()
         {
             if (Provider == null)
             {
                 return DefaultTitle;
             }
 
-            return Provider.A(this);
+            return Provider.GetPath(this);
         }
 
         public Bitmap Icon
@@ -272,17 +272,17 @@ namespace ViewModels
                     return BitmapLoader.Invoke(Framework.Messages.aHH());
                 }
 
-                if (Provider.d(this))
+                if (Provider.IsFolderNode(this))
                 {
                     return BitmapLoader.Invoke(Framework.Messages.aHh());
                 }
 
-                if (Provider.B(this))
+                if (Provider.IsSymbolicLink(this))
                 {
                     return BitmapLoader.Invoke(Framework.Messages.aHI());
                 }
 
-                if (IsRoot() || Provider.a(this))
+                if (IsRoot() || Provider.IsDirectory(this))
                 {
                     base.IsExpanded();
                     if (!base.IsSelected())

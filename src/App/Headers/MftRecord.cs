@@ -21,13 +21,13 @@ namespace App.Headers
                 this.IsValid = false;
                 return;
             }
-            this.RecordType = (AttributeType)(int)EndianConverter.Convert(BitConverter.ToUInt32(buffer, offset));
+            this.RecordType = (AttributeType)(int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, offset));
             if (this.RecordType == AttributeType.End || offset + 24 > end)
             {
                 this.IsValid = false;
                 return;
             }
-            this.UsedSize = EndianConverter.Convert(BitConverter.ToUInt32(buffer, offset + 4));
+            this.UsedSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, offset + 4));
             if (this.UsedSize < 24U || (long)this.UsedSize > end - offset)
             {
                 this.IsValid = false;
@@ -38,10 +38,10 @@ namespace App.Headers
             byte nonResident = buffer[offset + 8];
             this.IsNonResident = nonResident != 0;
             byte nameLength = buffer[offset + 9];
-            int nameOffset = EndianConverter.Convert(BitConverter.ToUInt16(buffer, offset + 10));
-            int flags = EndianConverter.Convert(BitConverter.ToUInt16(buffer, offset + 12));
+            int nameOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(buffer, offset + 10));
+            int flags = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(buffer, offset + 12));
             this.Flags = (AttributeFlags)flags;
-            this.SequenceNumber = EndianConverter.Convert(BitConverter.ToUInt16(buffer, offset + 14));
+            this.SequenceNumber = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(buffer, offset + 14));
             writer?.Add(Framework.Messages.LengthLabel(), (long)this.UsedSize, true);
             writer?.Add(Framework.Messages.NonResidentLabel(), (long)nonResident, true);
             writer?.Add(Framework.Messages.FlagsLabel(), (long)flags, true);
@@ -63,8 +63,8 @@ namespace App.Headers
             }
             if (!this.IsNonResident)
             {
-                uint contentLength = EndianConverter.Convert(BitConverter.ToUInt32(buffer, offset + 16));
-                int contentOffset = EndianConverter.Convert(BitConverter.ToUInt16(buffer, offset + 20));
+                uint contentLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, offset + 16));
+                int contentOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(buffer, offset + 20));
                 byte indexed = buffer[offset + 22];
                 writer?.Add(Framework.Messages.ContentLengthLabel(), (long)contentLength, true);
                 writer?.Add(Framework.Messages.ContentOffsetLabel(), (long)contentOffset, true);
@@ -86,13 +86,13 @@ namespace App.Headers
                 this.IsValid = false;
                 return;
             }
-            this.StartVcn = (long)EndianConverter.Convert(BitConverter.ToUInt64(buffer, offset + 16));
-            this.LastVcn = (long)EndianConverter.Convert(BitConverter.ToUInt64(buffer, offset + 24));
-            int runListOffset = EndianConverter.Convert(BitConverter.ToUInt16(buffer, offset + 32));
-            int compressionUnit = EndianConverter.Convert(BitConverter.ToUInt16(buffer, offset + 34));
-            this.AllocatedSize = (long)EndianConverter.Convert(BitConverter.ToUInt64(buffer, offset + 40));
-            this.RealSize = (long)EndianConverter.Convert(BitConverter.ToUInt64(buffer, offset + 48));
-            this.InitializedSize = (long)EndianConverter.Convert(BitConverter.ToUInt64(buffer, offset + 56));
+            this.StartVcn = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(buffer, offset + 16));
+            this.LastVcn = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(buffer, offset + 24));
+            int runListOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(buffer, offset + 32));
+            int compressionUnit = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(buffer, offset + 34));
+            this.AllocatedSize = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(buffer, offset + 40));
+            this.RealSize = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(buffer, offset + 48));
+            this.InitializedSize = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(buffer, offset + 56));
             this.ClusterSize = (compressionUnit > 0 && compressionUnit < 16) ? (1 << compressionUnit) : 0;
             writer?.Add(Framework.Messages.StartVcnLabel(), this.StartVcn, true);
             writer?.Add(Framework.Messages.LastVcnLabel(), this.LastVcn, true);
@@ -148,7 +148,7 @@ namespace App.Headers
                 };
                 if (offsetSize == 0)
                 {
-                    run.Offset = -1L;
+                    run.Lcn = -1L;
                 }
                 else
                 {
@@ -167,10 +167,10 @@ namespace App.Headers
                         this.RunListCorrupt = true;
                         break;
                     }
-                    run.Offset = cluster;
+                    run.Lcn = cluster;
                 }
                 runs.Add(run);
-                writer?.Add(Framework.Messages.RunOffsetLabel(), run.Offset, true);
+                writer?.Add(Framework.Messages.RunOffsetLabel(), run.Lcn, true);
                 writer?.Add(Framework.Messages.RunLengthLabel(), run.Length, true);
             }
             return runs;

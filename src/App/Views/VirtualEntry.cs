@@ -18,7 +18,7 @@ public class VirtualEntry(VolumeBase volume) : FolderItem(volume)
 
     public bool IsSystem;
 
-    public EntryAttributes Attributes = EntryAttributes.nX;
+    public EntryAttributes Attributes = EntryAttributes.None;
 
     /// <summary>
     /// Defaults to -1 rather than 0, because 0 is a valid offset.

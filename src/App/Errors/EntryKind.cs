@@ -1,0 +1,21 @@
+namespace App.Errors
+{
+    /// <summary>
+    /// What is known of a found entry's data. The default, Mapped, is an entry whose data lies
+    /// where its record says.
+    /// </summary>
+    public enum EntryKind
+    {
+        /// <summary>The data lies where the entry's record says.</summary>
+        Mapped,
+
+        /// <summary>The data was found by matching the entry with a carved file.</summary>
+        Matched,
+
+        /// <summary>The data is gone: its clusters were taken by other files, or never found.</summary>
+        Missing,
+
+        /// <summary>The entry was found outside the folder tree (a lost folder, a lost file).</summary>
+        Orphaned
+    }
+}
