@@ -11,7 +11,7 @@ namespace App.Errors
     /// or a carving pass over a range of the disk. Each volume reads through the disk it was
     /// opened on, at its start offset.
     /// </summary>
-    public abstract class VolumeBase
+    public abstract partial class VolumeBase
     {
         /// <summary>Set when the user stops a scan from the read-error dialog.</summary>
         public static volatile bool IsAborted;
