@@ -1,10 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using App.Errors;
 using DiskDigger;
 using FileFormats;
+using ViewModels;
 using Xunit;
 
 namespace Security.Tests
@@ -86,6 +89,9 @@ namespace Security.Tests
         [Fact]
         public void ListsOpensAndReadsAnImage()
         {
+            string file = Path.Combine(dir, "keep.txt");
+            File.WriteAllText(file, new string('k', 3000));
+            Run("mcopy", "-i", image, file, "::/keep.txt");
             StartDaemon();
             DiskReader disk = ListedDisk();
             byte[] expected = File.ReadAllBytes(image);
@@ -98,6 +104,15 @@ namespace Security.Tests
             disk.Read(read, 0, read.Length);
             Assert.Equal(expected, read.AsSpan(0, expected.Length).ToArray());
             Assert.Equal(new byte[100], read.AsSpan(expected.Length).ToArray());
+
+            // The FAT volume on it lists its file through the daemon.
+            VolumeBase.A(disk, false);
+            VolumeBase volume = Assert.Single(disk.Volumes);
+            List<FolderItem> found = null;
+            volume.AddCompletedHandler(items => found = items);
+            volume.AddProgressHandler((text, percent, stage) => true);
+            volume.ScanVolume();
+            Assert.Equal(3000, found.Single(i => i.Caption.Equals("keep.txt", StringComparison.OrdinalIgnoreCase)).Size);
             disk.Close();
         }
 
