@@ -12,7 +12,7 @@ namespace FormatReaders
 {
     public class CommodoreVolume : VolumeBase
     {
-        public override void AddResultHandler(VolumeBase.CompletedHandler handler)
+        public override void AddCompletedHandler(VolumeBase.CompletedHandler handler)
         {
             VolumeBase.CompletedHandler snapshot;
             do
@@ -35,11 +35,11 @@ namespace FormatReaders
         public CommodoreVolume(DiskReader reader, long offset) : base(reader, offset)
         {
             this.SetPartitionType(PartitionType.CommodoreD64);
-            this.SetBlockSize(256);
-            byte[] array = new byte[this.BlockSize()];
+            this.SetClusterSize(256);
+            byte[] array = new byte[this.GetClusterSize()];
             this.ReadSector(array, 18, 0);
             this.header = new CommodoreVolume.DiskHeader(array, 0);
-            this.Label = this.header.DiskName;
+            this.VolumeLabel = this.header.DiskName;
             int track = 18;
             int sector = 1;
             HashSet<int> visited = new HashSet<int>();
@@ -68,16 +68,16 @@ namespace FormatReaders
 
         private void ReadSector(byte[] buffer, int track, int sector)
         {
-            lock (this.Reader())
+            lock (this.GetReader())
             {
-                this.Reader().Seek(this.SectorOffset(track, sector));
-                this.Reader().Read(buffer, 0, this.BlockSize());
+                this.GetReader().Seek(this.SectorOffset(track, sector));
+                this.GetReader().Read(buffer, 0, this.GetClusterSize());
             }
         }
 
         private bool IsValidSector(int track, int sector)
         {
-            return track > 0 && track < CommodoreVolume.SectorsPerTrack.Length && sector < CommodoreVolume.SectorsPerTrack[track] && this.SectorOffset(track, sector) + (long)this.BlockSize() <= this.Reader().Length();
+            return track > 0 && track < CommodoreVolume.SectorsPerTrack.Length && sector < CommodoreVolume.SectorsPerTrack[track] && this.SectorOffset(track, sector) + (long)this.GetClusterSize() <= this.GetReader().GetLength();
         }
 
         private long SectorOffset(int track, int sector)
@@ -88,12 +88,12 @@ namespace FormatReaders
                 index += CommodoreVolume.SectorsPerTrack[i];
             }
             index += sector;
-            return this.StartOffset() + (long)this.BlockSize() * (long)index;
+            return this.GetStartOffset() + (long)this.GetClusterSize() * (long)index;
         }
 
-        public override long GetLength()
+        public override long GetVolumeSize()
         {
-            return this.Reader().Length();
+            return this.GetReader().GetLength();
         }
 
         public override void WriteProperties(PropertyWriter progressInfo)
@@ -105,7 +105,7 @@ namespace FormatReaders
             progressInfo.Add(Framework.Messages.DiskId(), this.header.DiskId);
         }
 
-        public override void WriteEntry(FolderItem file, Stream str, ulong clusterSize)
+        public override void ExtractEntry(FolderItem file, Stream str, ulong clusterSize)
         {
             CommodoreVolume.DirectoryEntry entry = (CommodoreVolume.DirectoryEntry)file;
             if (entry.Content != null && entry.Content.Length != 0)
@@ -114,12 +114,12 @@ namespace FormatReaders
             }
         }
 
-        public override string EntryName(FolderItem file)
+        public override string GetPath(FolderItem file)
         {
             return file.DefaultTitle;
         }
 
-        public override long EntryStart(FolderItem file)
+        public override long GetEntryOffset(FolderItem file)
         {
             CommodoreVolume.DirectoryEntry entry = (CommodoreVolume.DirectoryEntry)file;
             return this.SectorOffset(entry.Track, entry.Sector);
@@ -130,11 +130,11 @@ namespace FormatReaders
             return false;
         }
 
-        public override void ReleaseEntry(FolderItem file)
+        public override void LoadChildren(FolderItem file)
         {
         }
 
-        public override bool IsEntryLocked(FolderItem file)
+        public override bool IsFolderNode(FolderItem file)
         {
             return false;
         }
@@ -144,10 +144,10 @@ namespace FormatReaders
             this.progressHandler(Framework.Messages.EmptyText(), 0.0, ProgressStage.Started);
             try
             {
-                this.ClearFiles();
+                this.ResetEntries();
                 foreach (FolderItem file in this.entries)
                 {
-                    this.AddFile(file);
+                    this.AddEntry(file);
                 }
             }
             catch (Exception ex)
@@ -155,7 +155,7 @@ namespace FormatReaders
                 EndianConverter.Log(ex.Message);
                 EndianConverter.Log(ex.StackTrace);
             }
-            this.resultHandler(this.RootFolder());
+            this.resultHandler(this.GetResults());
             this.progressHandler(Framework.Messages.EmptyText(), 100.0, ProgressStage.Finished);
         }
 
@@ -168,7 +168,7 @@ namespace FormatReaders
                     data[i] = 0;
                 }
             }
-            return EndianConverter.TrimText(Encoding.ASCII.GetString(data, offset, length));
+            return EndianConverter.CleanText(Encoding.ASCII.GetString(data, offset, length));
         }
 
         private static readonly int[] SectorsPerTrack = new int[]
@@ -236,7 +236,7 @@ namespace FormatReaders
                 this.DiskName = CommodoreVolume.ReadDiskString(data, position, 16);
                 position += 16;
                 position += 2;
-                this.FreeBlocks = (int)EndianConverter.Convert(BitConverter.ToUInt16(data, position));
+                this.FreeBlocks = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position));
                 position += 2;
                 position++;
                 this.DiskId = Encoding.ASCII.GetString(data, position, 2);
@@ -275,7 +275,7 @@ namespace FormatReaders
                 this.BlockCount = (int)data[position++];
                 this.RecordIndex = (int)data[position++];
                 position += 6;
-                int sectorCount = (int)EndianConverter.Convert(BitConverter.ToUInt16(data, position));
+                int sectorCount = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, position));
                 this.Size = sectorCount * 254;
                 try
                 {
@@ -290,7 +290,7 @@ namespace FormatReaders
 
             private void LoadContent(CommodoreVolume volume)
             {
-                byte[] array = new byte[volume.BlockSize()];
+                byte[] array = new byte[volume.GetClusterSize()];
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
                     int track = this.Track;

@@ -101,15 +101,15 @@ public class HpfsVolume : VolumeBase, IPartition
     public HpfsVolume(DiskReader bufferedReader, long fileOffset)
         : base(bufferedReader, fileOffset)
     {
-        base.A(PartitionType.HPFS);
-        a(512);
-        base.A(true);
+        base.SetPartitionType(PartitionType.HPFS);
+        SetClusterSize(512);
+        SetHasFileSystem(true);
         // 18 sectors cover the boot block at 0, the super block at 8192 and the block at 8704.
         byte[] array = new byte[9216];
         lock (bufferedReader)
         {
-            bufferedReader.B(fileOffset);
-            bufferedReader.A(array, 0, array.Length);
+            bufferedReader.Seek(fileOffset);
+            bufferedReader.Read(array, 0, array.Length);
         }
         Header = new BootSector(array, 0);
         Superblock = new ChunkHeader(array, 8192);
@@ -126,7 +126,7 @@ public class HpfsVolume : VolumeBase, IPartition
             throw new ApplicationException(Messages.acb() + totalSectors + Messages.acC() + Superblock.TextOffset + Messages.gx());
         }
 
-        var maxSectorNumber = (bufferedReader.G() - fileOffset) / 512L;
+        var maxSectorNumber = (bufferedReader.GetLength() - fileOffset) / 512L;
         // Reads are clamped to what the image holds. When its size is not known (0 or less), the
         // super block value is used. Example: a 1,000,000-byte image gives 1953 sectors.
         readableSectors = maxSectorNumber > 0 ? Math.Min(totalSectors, maxSectorNumber) : totalSectors;
@@ -150,7 +150,7 @@ public class HpfsVolume : VolumeBase, IPartition
             }
             catch (Exception ex)
             {
-                EndianConverter.D(Messages.acc() + ex.Message);
+                EndianConverter.Log(Messages.acc() + ex.Message);
             }
             try
             {
@@ -158,15 +158,15 @@ public class HpfsVolume : VolumeBase, IPartition
             }
             catch (Exception ex2)
             {
-                EndianConverter.D(Messages.acD() + ex2.Message);
+                EndianConverter.Log(Messages.acD() + ex2.Message);
             }
         }
         else
         {
-            EndianConverter.D(Messages.acd());
+            EndianConverter.Log(Messages.acd());
         }
 
-        BJ = Header.Title.Length > 0 ? Header.Title : Superblock.Description;
+        VolumeLabel = Header.Title.Length > 0 ? Header.Title : Superblock.Description;
         // The root is built before its fnode is read, so a failure still leaves a root with an
         // empty child list. For directories, Length holds the first directory block.
         rootDirectory = new FileEntry(this)
@@ -193,7 +193,7 @@ public class HpfsVolume : VolumeBase, IPartition
         }
         catch (Exception ex3)
         {
-            EndianConverter.D(Messages.acF() + ex3.Message);
+            EndianConverter.Log(Messages.acF() + ex3.Message);
             rootDirectory.Children = [];
         }
     }
@@ -201,7 +201,7 @@ public class HpfsVolume : VolumeBase, IPartition
     public static bool HasVolumeSignature(byte[] dataStart)
     {
         var num = 8192;
-        return dataStart.Length >= num + 8 && EndianConverter.a(BitConverter.ToUInt32(dataStart, num)) == 4187351113u && EndianConverter.a(BitConverter.ToUInt32(dataStart, num + 4)) == 4199803333u;
+        return dataStart.Length >= num + 8 && EndianConverter.FromLittleEndian(BitConverter.ToUInt32(dataStart, num)) == 4187351113u && EndianConverter.FromLittleEndian(BitConverter.ToUInt32(dataStart, num + 4)) == 4199803333u;
     }
 
     private void LoadHotfixes()
@@ -215,7 +215,7 @@ public class HpfsVolume : VolumeBase, IPartition
 
         if (hl > 256 || hk > hl || !IsValidSector(CodePageBlock.BaseAddress, 4L))
         {
-            EndianConverter.D(Messages.acf() + hk + Messages.GE() + hl + Messages.acG() + CodePageBlock.BaseAddress);
+            EndianConverter.Log(Messages.acf() + hk + Messages.GE() + hl + Messages.acG() + CodePageBlock.BaseAddress);
             return;
         }
 
@@ -227,8 +227,8 @@ public class HpfsVolume : VolumeBase, IPartition
         // bounds.
         for (var i = 0; i < hk; i++)
         {
-            long num = EndianConverter.a(BitConverter.ToUInt32(array, i * 4));
-            long num2 = EndianConverter.a(BitConverter.ToUInt32(array, (int)(hl + i) * 4));
+            long num = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, i * 4));
+            long num2 = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, (int)(hl + i) * 4));
             // Pairs that leave the readable range are dropped. A repeated sector keeps its last
             // replacement.
             if (IsValidSector(num) && IsValidSector(num2))
@@ -247,17 +247,17 @@ public class HpfsVolume : VolumeBase, IPartition
 
         var array = new byte[512];
         ReadSectors(CodePageBlock.Limit2, array, 0, 1);
-        if (EndianConverter.a(BitConverter.ToUInt32(array, 0)) != 1229267447u)
+        if (EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, 0)) != 1229267447u)
         {
             return;
         }
 
         // Entries are 16 bytes from offset 16, so 31 of them end exactly at byte 512.
-        long num = Math.Min(EndianConverter.a(BitConverter.ToUInt32(array, 4)), 31u);
+        long num = Math.Min(EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, 4)), 31u);
         for (var i = 0; i < num; i++)
         {
-            int num2 = EndianConverter.a(BitConverter.ToUInt16(array, 16 + i * 16));
-            int num3 = EndianConverter.a(BitConverter.ToUInt16(array, 16 + i * 16 + 2));
+            int num2 = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(array, 16 + i * 16));
+            int num3 = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(array, 16 + i * 16 + 2));
             codePageDescriptions.Add(num2 + Messages.BQ() + num3);
             try
             {
@@ -265,7 +265,7 @@ public class HpfsVolume : VolumeBase, IPartition
             }
             catch
             {
-                EndianConverter.D(Messages.acg() + num3 + Messages.acH());
+                EndianConverter.Log(Messages.acg() + num3 + Messages.acH());
             }
         }
     }
@@ -277,7 +277,7 @@ public class HpfsVolume : VolumeBase, IPartition
 
     private void ReadSectors(long start, byte[] dest, int offset, int count)
     {
-        lock (G())
+        lock (GetReader())
         {
             for (var i = 0; i < count;)
             {
@@ -287,14 +287,14 @@ public class HpfsVolume : VolumeBase, IPartition
                 var num = hotfixMap.Count == 0 ? count - i : CountUnmapped(start + i, count - i);
                 if (num == 0)
                 {
-                    G().B(f() + hotfixMap[start + i] * 512L);
-                    G().A(dest, offset + i * 512, 512);
+                    GetReader().Seek(GetStartOffset() + hotfixMap[start + i] * 512L);
+                    GetReader().Read(dest, offset + i * 512, 512);
                     i++;
                 }
                 else
                 {
-                    G().B(f() + (start + i) * 512L);
-                    G().A(dest, offset + i * 512, num * 512);
+                    GetReader().Seek(GetStartOffset() + (start + i) * 512L);
+                    GetReader().Read(dest, offset + i * 512, num * 512);
                     i += num;
                 }
             }
@@ -303,7 +303,7 @@ public class HpfsVolume : VolumeBase, IPartition
 
     private void CopySectors(long start, long length, Stream dest)
     {
-        lock (G())
+        lock (GetReader())
         {
             while (length > 0)
             {
@@ -316,16 +316,16 @@ public class HpfsVolume : VolumeBase, IPartition
                 if (nreading == 0)
                 {
                     num2 = Math.Min(length, 512L);
-                    G().B(f() + hotfixMap[start] * 512L);
+                    GetReader().Seek(GetStartOffset() + hotfixMap[start] * 512L);
                     nreading = 1L;
                 }
                 else
                 {
                     num2 = Math.Min(length, nreading * 512L);
-                    G().B(f() + start * 512L);
+                    GetReader().Seek(GetStartOffset() + start * 512L);
                 }
 
-                G().A(dest, num2);
+                GetReader().CopyTo(dest, num2);
                 start += nreading;
                 length -= num2;
             }
@@ -370,10 +370,10 @@ public class HpfsVolume : VolumeBase, IPartition
 
     private static bool IsAllocSector(byte[] buffer, long number, bool checkNumber)
     {
-        var num = EndianConverter.a(BitConverter.ToUInt32(buffer, 0));
+        var num = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, 0));
         // A block whose first word is zero is accepted when it records its own sector number at
         // offset 4 and its index block parses.
-        return num == 937691822 || checkNumber && num == 0 && EndianConverter.a(BitConverter.ToUInt32(buffer, 4)) == number && IndexBlock.Matches(buffer, 12, 40, 60);
+        return num == 937691822 || checkNumber && num == 0 && EndianConverter.FromLittleEndian(BitConverter.ToUInt32(buffer, 4)) == number && IndexBlock.Matches(buffer, 12, 40, 60);
     }
 
     private string DecodeName(byte[] bytes, int codepage)
@@ -393,7 +393,7 @@ public class HpfsVolume : VolumeBase, IPartition
 
     private byte[]? GetBitmap()
     {
-        lock (G())
+        lock (GetReader())
         {
             if (!bitmapLoaded)
             {
@@ -425,7 +425,7 @@ public class HpfsVolume : VolumeBase, IPartition
             var array2 = new byte[num * 2048];
             for (var i = 0; i < num; i++)
             {
-                long num3 = EndianConverter.a(BitConverter.ToUInt32(array, i * 4));
+                long num3 = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, i * 4));
                 if (IsValidSector(num3, 4L))
                 {
                     ReadSectors(num3, array2, i * 2048, 4);
@@ -440,7 +440,7 @@ public class HpfsVolume : VolumeBase, IPartition
         }
         catch (Exception ex)
         {
-            EndianConverter.D(Messages.acI() + ex.Message);
+            EndianConverter.Log(Messages.acI() + ex.Message);
             return null;
         }
     }
@@ -500,7 +500,7 @@ public class HpfsVolume : VolumeBase, IPartition
         var fNODE = new VersionHeader(array, 0);
         if (fNODE.Magic != 2011433646)
         {
-            EndianConverter.D(Messages.aci() + dirSectorNumber + Messages.acJ() + parentDir.DefaultTitle + parentDir.Caption + Messages.R());
+            EndianConverter.Log(Messages.aci() + dirSectorNumber + Messages.acJ() + parentDir.DefaultTitle + parentDir.Caption + Messages.R());
             return;
         }
 
@@ -519,7 +519,7 @@ public class HpfsVolume : VolumeBase, IPartition
             var dirEntry = RecordHeader2.Parse(array, num2, fNODEEnd, false);
             if (dirEntry == null)
             {
-                EndianConverter.D(Messages.acj() + num2 + Messages.acK() + dirSectorNumber);
+                EndianConverter.Log(Messages.acj() + num2 + Messages.acK() + dirSectorNumber);
                 break;
             }
 
@@ -549,7 +549,7 @@ public class HpfsVolume : VolumeBase, IPartition
         {
             Caption = DecodeName(dir2.Names, dir2.Ordinal2)
         };
-        var slash = EndianConverter.cx;
+        var slash = EndianConverter.PathSeparator;
         eI.DefaultTitle = dir.DefaultTitle + dir.Caption + slash;
         eI.Parent = dir;
         eI.EndOffset = dir.StartOffset;
@@ -575,7 +575,7 @@ public class HpfsVolume : VolumeBase, IPartition
         return f.Record;
     }
 
-    public override void PrepareEntryRemoval(FolderItem dir)
+    public override void LoadChildren(FolderItem dir)
     {
         if (dir is not FileEntry eI || !eI.IsCompressed || eI.Children != null)
         {
@@ -656,7 +656,7 @@ public class HpfsVolume : VolumeBase, IPartition
             }
 
             ReadSectors(num, array, 0, 1);
-            if (EndianConverter.a(BitConverter.ToUInt32(array, 0)) != 937691822)
+            if (EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, 0)) != 937691822)
             {
                 flag = false;
                 continue;
@@ -677,9 +677,9 @@ public class HpfsVolume : VolumeBase, IPartition
         for (var i = 0; i < count && num2 < endSectorNumber; i++)
         {
             var num3 = num + i * 12;
-            long num4 = EndianConverter.a(BitConverter.ToUInt32(allocationHeader, num3));
-            long num5 = EndianConverter.a(BitConverter.ToUInt32(allocationHeader, num3 + 4));
-            long num6 = EndianConverter.a(BitConverter.ToUInt32(allocationHeader, num3 + 8));
+            long num4 = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(allocationHeader, num3));
+            long num5 = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(allocationHeader, num3 + 4));
+            long num6 = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(allocationHeader, num3 + 8));
             // Each run must start exactly where the previous one ended, be non-empty and lie on
             // the readable volume; the first run that fails ends the list. Example: runs covering
             // sectors 0-5 and then 7 stop at 6.
@@ -707,8 +707,8 @@ public class HpfsVolume : VolumeBase, IPartition
         for (var i = 0; i < countExtra && num7 < endSectorNumber; i++)
         {
             var num3 = num + i * 8;
-            long num8 = EndianConverter.a(BitConverter.ToUInt32(allocationHeader, num3));
-            long num9 = EndianConverter.a(BitConverter.ToUInt32(allocationHeader, num3 + 4));
+            long num8 = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(allocationHeader, num3));
+            long num9 = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(allocationHeader, num3 + 4));
             // Each end entry must move past the position already reached, and each child sector is
             // followed once, which stops loops.
             if (num8 <= num7 || !IsValidSector(num9) || !visited.Add(num9))
@@ -801,7 +801,7 @@ public class HpfsVolume : VolumeBase, IPartition
         }
     }
 
-    public override void CopyEntryData(FolderItem file, Stream outputStream, ulong length)
+    public override void ExtractEntry(FolderItem file, Stream outputStream, ulong length)
     {
         if (file is not FileEntry eI || eI.IsCompressed)
         {
@@ -817,7 +817,7 @@ public class HpfsVolume : VolumeBase, IPartition
         }
         catch (Exception ex)
         {
-            EndianConverter.D(Messages.ack() + eI.DefaultTitle + eI.Caption + Messages.BQ() + ex.Message);
+            EndianConverter.Log(Messages.ack() + eI.DefaultTitle + eI.Caption + Messages.BQ() + ex.Message);
         }
 
         outputStream.Flush();
@@ -825,26 +825,26 @@ public class HpfsVolume : VolumeBase, IPartition
 
     public override void ScanVolume()
     {
-        progressHandler(Messages.aC(), 0.0, ProgressStage.BO);
+        progressHandler(Messages.aC(), 0.0, ProgressStage.Started);
         try
         {
-            base.I();
+            ResetEntries();
             orphanFnodes.Clear();
             orphansReturned = false;
             RebuildIndex(true);
             // Deleted entries are searched only when this progress call returns true.
-            if (progressHandler(Messages.acL(), 100.0, ProgressStage.BP))
+            if (progressHandler(Messages.acL(), 100.0, ProgressStage.Running))
             {
                 RecoverDeleted();
             }
         }
         catch (Exception ex)
         {
-            EndianConverter.D(Messages.acl() + ex.Message);
-            EndianConverter.A(ex);
+            EndianConverter.Log(Messages.acl() + ex.Message);
+            EndianConverter.LogException(ex);
         }
-        completedHandler(i());
-        progressHandler(Messages.aC(), 100.0, ProgressStage.Bp);
+        completedHandler(GetResults());
+        progressHandler(Messages.aC(), 100.0, ProgressStage.Finished);
     }
 
     private void RecoverDeleted()
@@ -900,7 +900,7 @@ public class HpfsVolume : VolumeBase, IPartition
         foreach (var item3 in list)
         {
             item3.DefaultTitle = ResolvePath(item3.EndOffset);
-            F(item3);
+            AddEntry(item3);
         }
     }
 
@@ -958,7 +958,7 @@ public class HpfsVolume : VolumeBase, IPartition
         var list = GetRuns(f);
         if (!f.IsEnabled || (list.Count == 0 && f.Size > 0))
         {
-            return EntryKind.aJ;
+            return EntryKind.Missing;
         }
 
         // When the fnode is itself free and lies outside any live directory block, free data
@@ -975,12 +975,12 @@ public class HpfsVolume : VolumeBase, IPartition
             {
                 if (IsAllocated(num3) || (!flag && IsSectorFree(num3)))
                 {
-                    return EntryKind.aJ;
+                    return EntryKind.Missing;
                 }
             }
         }
 
-        return EntryKind.ah;
+        return EntryKind.Mapped;
     }
 
     private string DetectFileType(FileEntry f)
@@ -1017,7 +1017,7 @@ public class HpfsVolume : VolumeBase, IPartition
 
     private string ResolvePath(long fnode)
     {
-        var value = EndianConverter.cx.ToString();
+        var value = EndianConverter.PathSeparator.ToString();
         var text = value + Messages.Ib() + value;
         var list = new List<FileEntry>();
         var hashSet = new HashSet<long>();
@@ -1109,9 +1109,9 @@ public class HpfsVolume : VolumeBase, IPartition
         return value;
     }
 
-    public override void OnSectorWritten(long start, byte[] sector, int offset)
+    public override void ProcessRawSector(long start, byte[] sector, int offset)
     {
-        var lookup = start - f();
+        var lookup = start - GetStartOffset();
         // The sector position must be aligned, and offset must be at least 512.
         if (lookup < 0 || lookup % 512 != 0 || offset < 512)
         {
@@ -1162,7 +1162,7 @@ public class HpfsVolume : VolumeBase, IPartition
         }
         catch (Exception ex)
         {
-            EndianConverter.D(Messages.acm() + ex.Message);
+            EndianConverter.Log(Messages.acm() + ex.Message);
         }
     }
 
@@ -1206,7 +1206,7 @@ public class HpfsVolume : VolumeBase, IPartition
 
             // The index is marked ready only when the pass was not cancelled, so OnSectorWritten
             // rebuilds an incomplete one.
-            indexReady = !G().i().IsCancellationRequested;
+            indexReady = !GetReader().GetCancellationToken().IsCancellationRequested;
         }
     }
 
@@ -1230,7 +1230,7 @@ public class HpfsVolume : VolumeBase, IPartition
 
             if (directory.IsCompressed)
             {
-                if (depth == 0 && J() && !progressHandler(Messages.aax() + directory.Caption, i * 100.0 / list.Count, ProgressStage.Bo))
+                if (depth == 0 && IsReportingProgress() && !progressHandler(Messages.aax() + directory.Caption, i * 100.0 / list.Count, ProgressStage.Running))
                 {
                     return false;
                 }
@@ -1264,7 +1264,7 @@ public class HpfsVolume : VolumeBase, IPartition
 
                 if (fullDump)
                 {
-                    F(directory);
+                    AddEntry(directory);
                 }
             }
         }
@@ -1316,7 +1316,7 @@ public class HpfsVolume : VolumeBase, IPartition
         // The words at offsets 8 and 12 are only compared with zero, so byte order does not matter
         // for them. A file fnode whose first run starts at file sector 0 on the same disk sector
         // as a live file's first run, with the same name, is treated as a copy of that file.
-        return !dirEntry.HasExtra() && !dirEntry.Table.IsExtended() && BitConverter.ToUInt32(dirEntry.Raw, num) == 0 && BitConverter.ToUInt32(dirEntry.Raw, num + 4) != 0 && firstRunOwners.TryGetValue(EndianConverter.a(BitConverter.ToUInt32(dirEntry.Raw, num + 8)), out var value) && value.NameLength == dirEntry.NameLength && dirEntry.NameBytes.AsSpan().SequenceEqual(value.NameBytes.AsSpan());
+        return !dirEntry.HasExtra() && !dirEntry.Table.IsExtended() && BitConverter.ToUInt32(dirEntry.Raw, num) == 0 && BitConverter.ToUInt32(dirEntry.Raw, num + 4) != 0 && firstRunOwners.TryGetValue(EndianConverter.FromLittleEndian(BitConverter.ToUInt32(dirEntry.Raw, num + 8)), out var value) && value.NameLength == dirEntry.NameLength && dirEntry.NameBytes.AsSpan().SequenceEqual(value.NameBytes.AsSpan());
     }
 
     private void ScanForRemnants(byte[] sector, int start, long fnode, int noNameNameLength)
@@ -1463,7 +1463,7 @@ public class HpfsVolume : VolumeBase, IPartition
         return totalSectors * 512;
     }
 
-    public override string GetEntryName(FolderItem file)
+    public override string GetPath(FolderItem file)
     {
         return file.DefaultTitle;
     }
@@ -1487,11 +1487,11 @@ public class HpfsVolume : VolumeBase, IPartition
             {
                 // The first run in file order gives the start of the data. Directories and files
                 // without runs use the fnode position.
-                return f() + list[0].Tag * 512;
+                return GetStartOffset() + list[0].Tag * 512;
             }
         }
 
-        return f() + eI.StartOffset * 512;
+        return GetStartOffset() + eI.StartOffset * 512;
     }
 
     public override bool IsFragmented(FolderItem file)
@@ -1514,28 +1514,28 @@ public class HpfsVolume : VolumeBase, IPartition
         return false;
     }
 
-    public override void WriteInfo(PropertyWriter properties)
+    public override void WriteProperties(PropertyWriter properties)
     {
-        base.WriteInfo(properties);
-        properties.A(Messages.acN(), Header.ProductName);
-        properties.A(Messages.vw(), Header.Checksum.ToString(Messages.FC()));
-        properties.A(Messages.acn(), Header.Size, true);
-        properties.A(Messages.acO(), (long)Header.Flags, true);
+        base.WriteProperties(properties);
+        properties.Add(Messages.acN(), Header.ProductName);
+        properties.Add(Messages.vw(), Header.Checksum.ToString(Messages.FC()));
+        properties.Add(Messages.acn(), Header.Size, true);
+        properties.Add(Messages.acO(), (long)Header.Flags, true);
         Superblock.WriteTo(properties);
         if (CodePageBlock.IsRecognized())
         {
             CodePageBlock.WriteTo(properties);
-            properties.A(Messages.aco(), (codePageDescriptions.Count > 0) ? string.Join(Messages.bE(), codePageDescriptions) : Messages.bS());
+            properties.Add(Messages.aco(), (codePageDescriptions.Count > 0) ? string.Join(Messages.bE(), codePageDescriptions) : Messages.bS());
         }
         else
         {
-            properties.A(Messages.acP(), Messages.acp());
+            properties.Add(Messages.acP(), Messages.acp());
         }
 
         // Shown only when the bitmap has already been loaded; this does not load it.
         if (bitmap != null)
         {
-            properties.A(Messages.acQ(), CountSetBits(bitmap), true);
+            properties.Add(Messages.acQ(), CountSetBits(bitmap), true);
         }
     }
 }

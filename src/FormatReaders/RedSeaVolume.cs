@@ -34,19 +34,19 @@ public class RedSeaVolume : VolumeBase
 		{
 			// Each record is 64 bytes: attributes 2, name 38, sector 8, size 8, timestamp 8.
 			int pos = offset;
-			Attributes = EndianConverter.a(BitConverter.ToUInt16(data, pos));
+			Attributes = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, pos));
 			pos += 2;
-			Caption = EndianConverter.d(EndianConverter.Ascii.GetString(data, pos, 38));
+			Caption = EndianConverter.CleanText(EndianConverter.Ascii.GetString(data, pos, 38));
 			pos += 38;
 			// An empty caption leaves isValid false. That marks the end of a directory listing in
 			// LoadChildren.
 			if (Caption.Length != 0)
 			{
-				SectorOffset = (long)EndianConverter.a(BitConverter.ToUInt64(data, pos));
+				SectorOffset = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, pos));
 				pos += 8;
-				Size = (long)EndianConverter.a(BitConverter.ToUInt64(data, pos));
+				Size = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, pos));
 				pos += 8;
-				ulong timestamp = EndianConverter.a(BitConverter.ToUInt64(data, pos));
+				ulong timestamp = EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, pos));
 				try
 				{
 					long days = (long)((timestamp >> 32) & 0xFFFFFFFFu);
@@ -114,30 +114,30 @@ public class RedSeaVolume : VolumeBase
 	public RedSeaVolume(DiskReader reader, long offset)
 		: base(reader, offset)
 	{
-		base.A(PartitionType.RedSea);
-		a(512);
-		byte[] array = new byte[A()];
+		base.SetPartitionType(PartitionType.RedSea);
+		SetClusterSize(512);
+		byte[] array = new byte[GetClusterSize()];
 		int pos;
 		// Seek and read must stay paired while other readers share the device.
 		lock (reader)
 		{
-			reader.B(offset);
-			reader.A(array, 0, A());
+			reader.Seek(offset);
+			reader.Read(array, 0, GetClusterSize());
 		}
 		// Header fields start at byte 3, and the byte after the signature is skipped.
 		pos = 3;
-		signature = EndianConverter.a(BitConverter.ToUInt32(array, pos));
+		signature = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(array, pos));
 		pos += 4;
 		pos++;
-		driveOffset = (long)EndianConverter.a(BitConverter.ToUInt64(array, pos));
+		driveOffset = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(array, pos));
 		pos += 8;
-		sectorCount = (long)EndianConverter.a(BitConverter.ToUInt64(array, pos));
+		sectorCount = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(array, pos));
 		pos += 8;
-		rootSector = (long)EndianConverter.a(BitConverter.ToUInt64(array, pos));
+		rootSector = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(array, pos));
 		pos += 8;
-		bitmapSectors = (long)EndianConverter.a(BitConverter.ToUInt64(array, pos));
+		bitmapSectors = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(array, pos));
 		pos += 8;
-		uniqueId = (long)EndianConverter.a(BitConverter.ToUInt64(array, pos));
+		uniqueId = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(array, pos));
 		pos += 8;
 		rootEntry = new RedSeaEntry
 		{
@@ -149,60 +149,60 @@ public class RedSeaVolume : VolumeBase
 		LoadChildren(rootEntry, true);
 	}
 
-	public override long GetCapacity()
+	public override long GetVolumeSize()
 	{
-		return sectorCount * A();
+		return sectorCount * GetClusterSize();
 	}
 
-	public override void WriteMetadata(PropertyWriter writer)
+	public override void WriteProperties(PropertyWriter writer)
 	{
-		base.WriteMetadata(writer);
-		writer.A(Messages.HR(), signature, true);
-		writer.A(Messages.Gv(), sectorCount, true);
-		writer.A(Messages.abY(), driveOffset, true);
-		writer.A(Messages.aby(), rootSector, true);
-		writer.A(Messages.abZ(), bitmapSectors, true);
-		writer.A(Messages.abz(), uniqueId, true);
+		base.WriteProperties(writer);
+		writer.Add(Messages.HR(), signature, true);
+		writer.Add(Messages.Gv(), sectorCount, true);
+		writer.Add(Messages.abY(), driveOffset, true);
+		writer.Add(Messages.aby(), rootSector, true);
+		writer.Add(Messages.abZ(), bitmapSectors, true);
+		writer.Add(Messages.abz(), uniqueId, true);
 	}
 
 	public override void ExtractEntry(FolderItem item, Stream output, ulong length)
 	{
 		RedSeaEntry entry = (RedSeaEntry)item;
-		lock (G())
+		lock (GetReader())
 		{
 			try
 			{
 				// Only files with this name suffix are decompressed, and only when their size fits
 				// one array and lies within the volume. Otherwise, or if decompression throws, the
 				// raw bytes are copied.
-				if (entry.Caption.ToLower().EndsWith(Messages.aCa()) && entry.Size >= 0 && entry.Size <= Array.MaxLength && entry.Size <= GetCapacity() - entry.SectorOffset * A())
+				if (entry.Caption.ToLower().EndsWith(Messages.aCa()) && entry.Size >= 0 && entry.Size <= Array.MaxLength && entry.Size <= GetVolumeSize() - entry.SectorOffset * GetClusterSize())
 				{
-					G().B(entry.SectorOffset * A());
+					GetReader().Seek(entry.SectorOffset * GetClusterSize());
 					using MemoryStream memoryStream = new MemoryStream();
-					G().A(memoryStream, entry.Size);
+					GetReader().CopyTo(memoryStream, entry.Size);
 					byte[] bytes = memoryStream.ToArray();
-					new Decompressor().A(bytes, bytes.Length, output);
+					new Decompressor().Decompress(bytes, bytes.Length, output);
 					return;
 				}
 			}
 			catch (Exception ex)
 			{
-				EndianConverter.D(Messages.aCB());
-				EndianConverter.A(ex);
+				EndianConverter.Log(Messages.aCB());
+				EndianConverter.LogException(ex);
 			}
-			G().B(entry.SectorOffset * A());
-			G().A(output, entry.Size);
+			GetReader().Seek(entry.SectorOffset * GetClusterSize());
+			GetReader().CopyTo(output, entry.Size);
 		}
 	}
 
-	public override string GetEntryName(FolderItem item)
+	public override string GetPath(FolderItem item)
 	{
 		return item.DefaultTitle;
 	}
 
 	public override long GetEntryOffset(FolderItem item)
 	{
-		return ((RedSeaEntry)item).SectorOffset * A();
+		return ((RedSeaEntry)item).SectorOffset * GetClusterSize();
 	}
 
 	public override bool IsDirectory(FolderItem item)
@@ -210,7 +210,7 @@ public class RedSeaVolume : VolumeBase
 		return (((RedSeaEntry)item).Attributes & 0x10) != 0;
 	}
 
-	public override void ExpandEntry(FolderItem item)
+	public override void LoadChildren(FolderItem item)
 	{
 		RedSeaEntry entry = (RedSeaEntry)item;
 		if (IsDirectory(entry) && (entry.Children == null || entry.Children.Count <= 0))
@@ -219,7 +219,7 @@ public class RedSeaVolume : VolumeBase
 		}
 	}
 
-	public override bool HasPreview(FolderItem item)
+	public override bool IsFolderNode(FolderItem item)
 	{
 		return false;
 	}
@@ -231,22 +231,22 @@ public class RedSeaVolume : VolumeBase
 			return;
 		}
 		entry.Children = new List<FolderItem>();
-		lock (G())
+		lock (GetReader())
 		{
 			byte[] array = new byte[4096];
-			G().B(entry.SectorOffset * A());
-			int entriesPerSector = A() / 64;
+			GetReader().Seek(entry.SectorOffset * GetClusterSize());
+			int entriesPerSector = GetClusterSize() / 64;
 			bool more = true;
 			int count = 0;
 			long bytesRead = 0;
 			while (more)
 			{
 				// Stop at the end of the volume so a bad sector offset cannot read past it.
-				if (entry.SectorOffset < 0 || entry.SectorOffset * A() + bytesRead >= GetCapacity())
+				if (entry.SectorOffset < 0 || entry.SectorOffset * GetClusterSize() + bytesRead >= GetVolumeSize())
 				{
 					break;
 				}
-				G().A(array, 0, A());
+				GetReader().Read(array, 0, GetClusterSize());
 				for (int i = 0; i < entriesPerSector; i++)
 				{
 					// A size of zero means read records until the first invalid one.
@@ -277,23 +277,23 @@ public class RedSeaVolume : VolumeBase
 		}
 	}
 
-	public override void Analyze()
+	public override void ScanVolume()
 	{
-		progressHandler(Messages.aC(), 0.0, ProgressStage.BO);
+		progressHandler(Messages.aC(), 0.0, ProgressStage.Started);
 		try
 		{
-			I();
+			ResetEntries();
 			rootEntry.DefaultTitle = Messages.aC();
 			ScanDirectory(rootEntry, 0);
 		}
 		catch (Exception ex)
 		{
-			EndianConverter.D(ex.Message);
-			EndianConverter.D(ex.StackTrace);
+			EndianConverter.Log(ex.Message);
+			EndianConverter.Log(ex.StackTrace);
 		}
 		// Completion is reported even after a failed scan.
-		completedHandler(i());
-		progressHandler(Messages.aC(), 100.0, ProgressStage.Bp);
+		completedHandler(GetResults());
+		progressHandler(Messages.aC(), 100.0, ProgressStage.Finished);
 	}
 
 	private void ScanDirectory(RedSeaEntry entry, int depth)
@@ -307,11 +307,11 @@ public class RedSeaVolume : VolumeBase
 		{
 			RedSeaEntry child = (RedSeaEntry)entry.Children[index];
 			// The title accumulates the parent path, ending with a separator.
-			child.DefaultTitle = entry.DefaultTitle + entry.Caption + EndianConverter.cx;
+			child.DefaultTitle = entry.DefaultTitle + entry.Caption + EndianConverter.PathSeparator;
 			if (IsDirectory(child))
 			{
 				// A false return from the progress handler cancels the scan.
-				if (J() && !progressHandler(Messages.aax() + child.Caption, (double)index * 100.0 / (double)entry.Children.Count, ProgressStage.Bo))
+				if (IsReportingProgress() && !progressHandler(Messages.aax() + child.Caption, (double)index * 100.0 / (double)entry.Children.Count, ProgressStage.Running))
 				{
 					break;
 				}
@@ -320,7 +320,7 @@ public class RedSeaVolume : VolumeBase
 			}
 			else
 			{
-				F(child);
+				AddEntry(child);
 			}
 		}
 	}

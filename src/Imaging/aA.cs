@@ -26,7 +26,7 @@ namespace Imaging {
             pos += 3;
             ProductName = EndianConverter.Ascii.GetString(data, pos, 8).Replace(Framework.Messages.BN(), Framework.Messages.aC()).Trim();
             pos += 8;
-            Sequence = EndianConverter.a(System.BitConverter.ToUInt16(data, pos));
+            Sequence = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt16(data, pos));
             // Bytes 13 to 18 are skipped without being read.
             pos += 2;
             pos += 1;
@@ -36,21 +36,21 @@ namespace Imaging {
 
             // Byte 19 holds the 16-bit sector count, which is zero when the 32-bit count at byte
             // 32 is used instead.
-            var totalSectors16 = EndianConverter.a(System.BitConverter.ToUInt16(data, pos));
+            var totalSectors16 = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt16(data, pos));
             pos += 2;
 
             // Remove media type descriptor
             pos += 1;
             pos += 2;
 
-            Reserved = EndianConverter.a(System.BitConverter.ToUInt16(data, pos));
+            Reserved = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt16(data, pos));
             pos += 2;
-            Version = EndianConverter.a(System.BitConverter.ToUInt16(data, pos));
+            Version = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt16(data, pos));
             pos += 2;
-            Flags = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Flags = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
 
-            var totalSectors32 = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            var totalSectors32 = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
 
             // For example, 0 and 1,000,000 give 1,000,000, while 2,880 and any 32-bit value give
@@ -64,7 +64,7 @@ namespace Imaging {
             pos += 1;
             pos += 1;
 
-            Checksum = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Checksum = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
             Title = EndianConverter.Ascii.GetString(data, pos, 11).Replace(Framework.Messages.BN(), Framework.Messages.aC()).Trim();
             pos += 11;
@@ -121,9 +121,9 @@ namespace Imaging {
 
         public ChunkHeader(byte[] data, int offset) {
             int pos = offset;
-            MagicA = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            MagicA = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            MagicB = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            MagicB = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
 
             Major = data[pos++];
@@ -133,60 +133,60 @@ namespace Imaging {
             // Removed reserved
             pos += 2;
 
-            TextOffset = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            TextOffset = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
 
-            DataOffset = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            DataOffset = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
 
-            ImportOffset = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            ImportOffset = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
 
-            ExportOffset = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            ExportOffset = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
 
             // Removed reserved
             pos += 4;
-            ResourceOffset = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            ResourceOffset = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
 
             // Reserved
             pos += 4;
-            TimeStampLow = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            TimeStampLow = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            TimeStampHigh = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            TimeStampHigh = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            RelocOffset = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            RelocOffset = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            LinkerOffset = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            LinkerOffset = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            SymbolOffset = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            SymbolOffset = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            Span = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Span = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            Description = EndianConverter.d(EndianConverter.Ascii.GetString(data, pos, 32)).Trim();
+            Description = EndianConverter.CleanText(EndianConverter.Ascii.GetString(data, pos, 32)).Trim();
             pos += 32;
-            Checksum2 = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Checksum2 = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
         }
 
         public void WriteTo(App.Errors.PropertyWriter writer) {
-            writer.A(Framework.Messages.Hs(), Major.ToString() + Framework.Messages.HT() + Minor.ToString() + Framework.Messages.R());
-            writer.A(Framework.Messages.ar(), DataOffset, true);
-            writer.A(Framework.Messages.Ht(), TextOffset, true);
-            writer.A(Framework.Messages.HU(), ImportOffset, true);
-            writer.A(Framework.Messages.Hu(), ExportOffset, true);
-            writer.A(Framework.Messages.HV(), ResourceOffset, true);
-            writer.A(Framework.Messages.Hv(), LinkerOffset.ToString() + Framework.Messages.HW() + SymbolOffset.ToString() + Framework.Messages.q() + RelocOffset.ToString() + Framework.Messages.Hw());
-            writer.A(Framework.Messages.HX(), Span, true);
+            writer.Add(Framework.Messages.Hs(), Major.ToString() + Framework.Messages.HT() + Minor.ToString() + Framework.Messages.R());
+            writer.Add(Framework.Messages.ar(), DataOffset, true);
+            writer.Add(Framework.Messages.Ht(), TextOffset, true);
+            writer.Add(Framework.Messages.HU(), ImportOffset, true);
+            writer.Add(Framework.Messages.Hu(), ExportOffset, true);
+            writer.Add(Framework.Messages.HV(), ResourceOffset, true);
+            writer.Add(Framework.Messages.Hv(), LinkerOffset.ToString() + Framework.Messages.HW() + SymbolOffset.ToString() + Framework.Messages.q() + RelocOffset.ToString() + Framework.Messages.Hw());
+            writer.Add(Framework.Messages.HX(), Span, true);
             // A zero timestamp is shown as placeholder text, so an unset field is not displayed as
             // the epoch itself.
-            writer.A(Framework.Messages.Hx(), TimeStampLow == 0 ? Framework.Messages.HY() : (App.Headers.UnixTime.A(TimeStampLow).ToString()));
-            writer.A(Framework.Messages.Hy(), TimeStampHigh == 0 ? Framework.Messages.HY() : (App.Headers.UnixTime.A(TimeStampHigh).ToString()));
+            writer.Add(Framework.Messages.Hx(), TimeStampLow == 0 ? Framework.Messages.HY() : (App.Headers.UnixTime.FromSeconds(TimeStampLow).ToString()));
+            writer.Add(Framework.Messages.Hy(), TimeStampHigh == 0 ? Framework.Messages.HY() : (App.Headers.UnixTime.FromSeconds(TimeStampHigh).ToString()));
 
             // An empty description is left out of the output.
             if (this.Description.Length > 0) {
-                writer.A(Framework.Messages.HZ(), Description);
+                writer.Add(Framework.Messages.HZ(), Description);
             }
         }
     }
@@ -215,9 +215,9 @@ namespace Imaging {
 
         public AttributeBlock(byte[] data, int offset) {
             int pos = offset;
-            MagicC = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            MagicC = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            MagicD = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            MagicD = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
 
             FlagBits = data[pos++];
@@ -228,23 +228,23 @@ namespace Imaging {
             // Removed reserved
             pos += 2;
 
-            BaseAddress = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            BaseAddress = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            MinSize = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            MinSize = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            MaxStart = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            MaxStart = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            MaxEnd = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            MaxEnd = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            ByteCount = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            ByteCount = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            Limit2 = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Limit2 = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            Count = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Count = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            Id = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Id = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            Marker = EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Marker = EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
         }
 
@@ -284,11 +284,11 @@ namespace Imaging {
         }
 
         public void WriteTo(App.Errors.PropertyWriter writer) {
-            writer.A(Framework.Messages.hD(), this.DescribeFlags());
-            writer.A(Framework.Messages.hd(), BaseAddress, true);
-            writer.A(Framework.Messages.hE(), MinSize.ToString() + Framework.Messages.GE() + MaxStart.ToString());
-            writer.A(Framework.Messages.he(), MaxEnd.ToString() + Framework.Messages.GE() + ByteCount.ToString());
-            writer.A(Framework.Messages.hF(), Limit2, true);
+            writer.Add(Framework.Messages.hD(), this.DescribeFlags());
+            writer.Add(Framework.Messages.hd(), BaseAddress, true);
+            writer.Add(Framework.Messages.hE(), MinSize.ToString() + Framework.Messages.GE() + MaxStart.ToString());
+            writer.Add(Framework.Messages.he(), MaxEnd.ToString() + Framework.Messages.GE() + ByteCount.ToString());
+            writer.Add(Framework.Messages.hF(), Limit2, true);
         }
     }
 

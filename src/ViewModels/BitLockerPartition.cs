@@ -9,7 +9,7 @@ namespace ViewModels
 {
     public class BitLockerPartition : VolumeBase
     {
-        public override void AddResultHandler(VolumeBase.CompletedHandler handler)
+        public override void AddCompletedHandler(VolumeBase.CompletedHandler handler)
         {
             VolumeBase.CompletedHandler snapshot;
             do
@@ -32,7 +32,7 @@ namespace ViewModels
         public BitLockerPartition(DiskReader reader, long offset, long size = 0L) : base(reader, offset)
         {
             base.SetPartitionType(PartitionType.BitLockerContainer);
-            this.SetBlockSize(reader.SectorSize());
+            this.SetClusterSize(reader.SectorSize());
             byte[] array = new byte[512];
             lock (reader)
             {
@@ -62,12 +62,12 @@ namespace ViewModels
             this.length = size * (long)reader.SectorSize();
         }
 
-        public override long GetLength()
+        public override long GetVolumeSize()
         {
             return this.length;
         }
 
-        public override void SetLength(long size)
+        public void SetLength(long size)
         {
             this.length = size;
         }
@@ -75,20 +75,20 @@ namespace ViewModels
         public override void WriteProperties(PropertyWriter progressInfo)
         {
             base.WriteProperties(progressInfo);
-            progressInfo.Add(Framework.Messages.VolumeName(), this.Label);
+            progressInfo.Add(Framework.Messages.VolumeName(), this.VolumeLabel);
             progressInfo.Add(Framework.Messages.EncryptionType(), this.encryptionType);
         }
 
-        public override void WriteEntry(FolderItem file, Stream str, ulong clusterSize)
+        public override void ExtractEntry(FolderItem file, Stream str, ulong clusterSize)
         {
         }
 
-        public override string EntryName(FolderItem file)
+        public override string GetPath(FolderItem file)
         {
             return Framework.Messages.EmptyText();
         }
 
-        public override long EntryStart(FolderItem file)
+        public override long GetEntryOffset(FolderItem file)
         {
             return this.startOffset;
         }
@@ -98,7 +98,7 @@ namespace ViewModels
             this.progressHandler(Framework.Messages.EmptyText(), 0.0, ProgressStage.Started);
             try
             {
-                this.resultHandler(this.RootFolder());
+                this.resultHandler(this.GetResults());
             }
             catch (Exception ex)
             {

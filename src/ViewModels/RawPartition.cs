@@ -9,7 +9,7 @@ namespace ViewModels
 {
     public class RawPartition : VolumeBase
     {
-        public override void AddResultHandler(VolumeBase.CompletedHandler handler)
+        public override void AddCompletedHandler(VolumeBase.CompletedHandler handler)
         {
             VolumeBase.CompletedHandler snapshot;
             do
@@ -32,12 +32,12 @@ namespace ViewModels
         public RawPartition(DiskReader reader, long offset, long size) : base(reader, offset)
         {
             this.SetPartitionType(PartitionType.Unknown);
-            this.SetBlockSize(reader.SectorSize());
+            this.SetClusterSize(reader.SectorSize());
             this.startOffset = offset;
             this.length = size * (long)reader.SectorSize();
         }
 
-        public override long GetLength()
+        public override long GetVolumeSize()
         {
             return this.length;
         }
@@ -45,19 +45,19 @@ namespace ViewModels
         public override void WriteProperties(PropertyWriter progressInfo)
         {
             base.WriteProperties(progressInfo);
-            progressInfo.Add(Framework.Messages.VolumeName(), this.Label);
+            progressInfo.Add(Framework.Messages.VolumeName(), this.VolumeLabel);
         }
 
-        public override void WriteEntry(FolderItem file, Stream str, ulong clusterSize)
+        public override void ExtractEntry(FolderItem file, Stream str, ulong clusterSize)
         {
         }
 
-        public override string EntryName(FolderItem file)
+        public override string GetPath(FolderItem file)
         {
             return Framework.Messages.EmptyText();
         }
 
-        public override long EntryStart(FolderItem file)
+        public override long GetEntryOffset(FolderItem file)
         {
             return this.startOffset;
         }
@@ -67,7 +67,7 @@ namespace ViewModels
             this.progressHandler(Framework.Messages.EmptyText(), 0.0, ProgressStage.Started);
             try
             {
-                this.resultHandler(this.RootFolder());
+                this.resultHandler(this.GetResults());
             }
             catch (Exception ex)
             {

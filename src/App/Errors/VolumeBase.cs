@@ -68,7 +68,7 @@ namespace App.Errors
                     // others.
                     try
                     {
-                        disk.Volumes.AddRange(Detect(disk, entry.RelativeSectors * sectorSize, flag));
+                        disk.Volumes.AddRange(DetectPartition(disk, entry, sectorSize, flag));
                     }
                     catch (Exception e)
                     {
@@ -97,6 +97,12 @@ namespace App.Errors
             {
                 disk.Seek(offset);
                 disk.Read(bootSector, 0, bootSector.Length);
+            }
+
+            DetectOther(disk, offset, bootSector, volumes);
+            if (volumes.Count > 0)
+            {
+                return volumes;
             }
 
             if (FatVolume2.LooksLikeBootSector(bootSector))

@@ -26,13 +26,13 @@ namespace App.Headers {
             pos += 3;
             this.Kind = data[pos++];
             this.EntryCount = data[pos++];
-            this.Code = Imaging.EndianConverter.a(System.BitConverter.ToUInt16(data, pos));
+            this.Code = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt16(data, pos));
             pos += 2;
 
             if (this.IsExtended()) {
                 for (int count = System.Math.Min(this.EntryCount, maxPairs), index = 0; index < count; index++) {
-                    var first = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
-                    var second = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos + 4));
+                    var first = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
+                    var second = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos + 4));
                     this.Pairs.Add((first, second));
                     pos += 8;
                 }
@@ -40,11 +40,11 @@ namespace App.Headers {
             else {
                 // Read from block byte 16, the same bytes as the first extent's tag, and read even
                 // when EntryCount is 0.
-                this.Tail = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos + 0x8));
+                this.Tail = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos + 0x8));
                 for (int count = System.Math.Min(this.EntryCount, maxExtents), index = 0; index < count; index++) {
-                    var start = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
-                    var length = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos + 4));
-                    var tag = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos + 8));
+                    var start = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
+                    var length = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos + 4));
+                    var tag = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos + 8));
                     // Zero-length entries are dropped but still advance pos by 12. Later entries
                     // keep their positions, and Extents can be shorter than EntryCount.
                     if (length > 0) {
@@ -64,7 +64,7 @@ namespace App.Headers {
             bool extended = (data[offset] & 0x80) != 0;
             var first = data[offset + 4];
             var count = data[offset + 5];
-            var size = Imaging.EndianConverter.a(System.BitConverter.ToUInt16(data, offset + 6));
+            var size = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt16(data, offset + 6));
             if (first + count == (extended ? pairLimit : extentLimit)) {
                 return size == (8 + count * (extended ? 8 : 12));
             }
@@ -163,23 +163,23 @@ namespace App.Headers {
             System.Array.Copy(data, pos, NameBytes, 0, NameBytes.Length);
             pos += 0xF;
 
-            Section = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Section = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            Reserved1 = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Reserved1 = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            Reserved2Value = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Reserved2Value = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            SectionCount = Imaging.EndianConverter.a(System.BitConverter.ToUInt16(data, pos));
+            SectionCount = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt16(data, pos));
             pos += 2;
             HeaderFlags = data[pos++];
             pos++;
-            Entry = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Entry = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            Timestamp = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Timestamp = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            TableSize = Imaging.EndianConverter.a(System.BitConverter.ToUInt16(data, pos));
+            TableSize = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt16(data, pos));
             pos += 2;
-            Characteristics = Imaging.EndianConverter.a(System.BitConverter.ToUInt16(data, pos));
+            Characteristics = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt16(data, pos));
             pos += 2;
 
             // Table does not advance pos; the 104-byte copy sets the stride. Both layouts fill
@@ -188,17 +188,17 @@ namespace App.Headers {
             Raw = new byte[104];
             System.Array.Copy(data, pos, Raw, 0, Raw.Length);
             pos += Raw.Length;
-            Symbol = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Symbol = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            Pointer = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Pointer = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
             pos += 0x10;
-            Offset = Imaging.EndianConverter.a(System.BitConverter.ToUInt16(data, pos));
+            Offset = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt16(data, pos));
             pos += 2;
             pos += 2;
-            Limit1 = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Limit1 = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            Limit3 = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Limit3 = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
 
             // The payload lies at Offset + SectionCount from the header start. It is kept only if
@@ -212,7 +212,7 @@ namespace App.Headers {
         }
 
         public static bool HasSignature(byte[] data, int offset)
-            => (Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, offset))) == 0xF7E40AAE;
+            => (Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, offset))) == 0xF7E40AAE;
 
         /// <summary>
         /// Cheap raw-byte test for a header whose signature word is zero. It needs a nonzero name
@@ -224,8 +224,8 @@ namespace App.Headers {
                 return false;
             }
             var nameLength = data[offset + 0xC];
-            var flags = Imaging.EndianConverter.a(System.BitConverter.ToUInt16(data, offset + 0x36));
-            var marker = Imaging.EndianConverter.a(System.BitConverter.ToUInt16(data, offset + 0xB8));
+            var flags = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt16(data, offset + 0x36));
+            var marker = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt16(data, offset + 0xB8));
             if (nameLength == 0 || marker != 196 || (flags & (~(0x01 | 0x02 | 0x100))) != 0 || !IndexBlock.Matches(data, offset + 56, 8, 12)) {
                 return false;
             }
@@ -303,21 +303,21 @@ namespace App.Headers {
 
         public VersionHeader(byte[] data, int offset) {
             int pos = offset;
-            Magic = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Magic = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
             // Clamped to int.MaxValue so the cast cannot turn a large value negative.
-            DataSize = (int)System.Math.Min(Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos)), 2147483647u);
+            DataSize = (int)System.Math.Min(Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos)), 2147483647u);
             pos += 4;
             IsPresent = (data[pos] & 1) != 0;
             pos += 4;
-            Offset2 = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Offset2 = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
-            Checksum3 = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, pos));
+            Checksum3 = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, pos));
             pos += 4;
         }
 
         public static bool HasMagic(byte[] data, int offset)
-            => Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, offset)) == 0x77E40AAE;
+            => Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, offset)) == 0x77E40AAE;
 
         /// <summary>
         /// A matching magic is accepted with no other check. Otherwise allowEmpty must be set and
@@ -382,7 +382,7 @@ namespace App.Headers {
                 return null;
             }
 
-            var size = Imaging.EndianConverter.a(System.BitConverter.ToUInt16(data, offset));
+            var size = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt16(data, offset));
             var flags = data[offset + 2];
             var nameLength = data[offset + 30];
             // Flag bit 0x4 marks a trailer; IsSigned tests the same bit.
@@ -405,12 +405,12 @@ namespace App.Headers {
                 TotalSize = size,
                 RecordFlags = flags,
                 Mode = data[offset + 3],
-                BaseAddress2 = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, offset + 4)),
-                Rva1 = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, offset + 8)),
-                Rva2 = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, offset + 12)),
-                Rva3 = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, offset + 16)),
-                Rva4 = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, offset + 20)),
-                Extra = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, offset + 24)),
+                BaseAddress2 = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, offset + 4)),
+                Rva1 = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, offset + 8)),
+                Rva2 = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, offset + 12)),
+                Rva3 = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, offset + 16)),
+                Rva4 = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, offset + 20)),
+                Extra = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, offset + 24)),
                 Kind2 = data[offset + 28] & 0x07,
                 Ordinal2 = data[offset + 29],
                 Names = new byte[nameLength]
@@ -420,7 +420,7 @@ namespace App.Headers {
             if (hasTrailer) {
                 // The trailer is read from the last 4 bytes of the record, after any padding, not
                 // right after the name.
-                record.Trailer = Imaging.EndianConverter.a(System.BitConverter.ToUInt32(data, offset + size - 4));
+                record.Trailer = Imaging.EndianConverter.FromLittleEndian(System.BitConverter.ToUInt32(data, offset + size - 4));
             }
 
             return record;
@@ -459,5 +459,10 @@ namespace App.Headers {
         /// Created with DateTimeKind.Unspecified.
         /// </summary>
         private static readonly System.DateTime Epoch = new System.DateTime(1970, 1, 1);
+
+        /// <summary>The time a count of seconds since 1 January 1970 stands for.</summary>
+        public static System.DateTime FromSeconds(uint seconds) {
+            return Epoch.AddSeconds(seconds);
+        }
     }
 }

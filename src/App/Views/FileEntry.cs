@@ -47,9 +47,9 @@ namespace App.Views {
             Ordinal = record.Ordinal2;
             // The stored order differs from the property order: Rva4 becomes creation time, Rva1
             // modification and Rva3 access.
-            CreatedOn = (App.Headers.UnixTime.A(record.Rva4));
-            ModifiedOn = (App.Headers.UnixTime.A(record.Rva1));
-            AccessedOn = (App.Headers.UnixTime.A(record.Rva3));
+            CreatedOn = (App.Headers.UnixTime.FromSeconds(record.Rva4));
+            ModifiedOn = (App.Headers.UnixTime.FromSeconds(record.Rva1));
+            AccessedOn = (App.Headers.UnixTime.FromSeconds(record.Rva3));
         }
     }
 }
