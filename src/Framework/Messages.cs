@@ -292,6 +292,7 @@ namespace Framework
         public static string Gc() => nameof(Gc);
         public static string Gd() => nameof(Gd);
         public static string Ge() => nameof(Ge);
+        public static string Gf() => nameof(Gf);
         public static string Gk() => nameof(Gk);
         public static string Gl() => nameof(Gl);
         public static string GrainOutOfRange() => nameof(GrainOutOfRange);
@@ -480,6 +481,10 @@ namespace Framework
         public static string LE() => nameof(LE);
         public static string LF() => nameof(LF);
         public static string LG() => nameof(LG);
+        public static string LR() => nameof(LR);
+        public static string LT() => nameof(LT);
+        public static string LU() => nameof(LU);
+        public static string LV() => nameof(LV);
         public static string LabelPadding() => nameof(LabelPadding);
         public static string LabelSeparator() => nameof(LabelSeparator);
         public static string LastVcnLabel() => nameof(LastVcnLabel);
@@ -505,6 +510,11 @@ namespace Framework
         public static string LostDirectoryPrefix() => nameof(LostDirectoryPrefix);
         public static string LostFilesFolder() => nameof(LostFilesFolder);
         public static string LostFilesFolderName() => nameof(LostFilesFolderName);
+        public static string Lq() => nameof(Lq);
+        public static string Lr() => nameof(Lr);
+        public static string Ls() => nameof(Ls);
+        public static string Lt() => nameof(Lt);
+        public static string Lu() => nameof(Lu);
         public static string MM() => nameof(MM);
         public static string MN() => nameof(MN);
         public static string MO() => nameof(MO);
@@ -569,7 +579,7 @@ namespace Framework
         public static string NotValidSegmentSuffix() => nameof(NotValidSegmentSuffix);
         public static string NotesLabel() => nameof(NotesLabel);
         public static string NulCharacter() => "\0";
-        public static string NullChar() => nameof(NullChar);
+        public static string NullChar() => "\0";
         public static string NullCharacter() => "\0";
         public static string NumberOfFatsLabel() => nameof(NumberOfFatsLabel);
         public static string Nw() => nameof(Nw);
@@ -1397,6 +1407,7 @@ namespace Framework
         public static string aKn() => nameof(aKn);
         public static string aL() => nameof(aL);
         public static string aLH() => nameof(aLH);
+        public static string aM() => nameof(aM);
         public static string aNC() => nameof(aNC);
         public static string aND() => nameof(aND);
         public static string aNQ() => nameof(aNQ);
@@ -1499,8 +1510,15 @@ namespace Framework
         public static string afU() => nameof(afU);
         public static string afs() => nameof(afs);
         public static string aft() => nameof(aft);
+        public static string afy() => nameof(afy);
         public static string ag() => nameof(ag);
         public static string agD() => nameof(agD);
+        public static string agE() => nameof(agE);
+        public static string agF() => nameof(agF);
+        public static string agG() => nameof(agG);
+        public static string agH() => nameof(agH);
+        public static string agI() => nameof(agI);
+        public static string agJ() => nameof(agJ);
         public static string agP() => nameof(agP);
         public static string agQ() => nameof(agQ);
         public static string agR() => nameof(agR);
@@ -1510,6 +1528,13 @@ namespace Framework
         public static string agV() => nameof(agV);
         public static string agW() => nameof(agW);
         public static string agX() => nameof(agX);
+        public static string agd() => nameof(agd);
+        public static string age() => nameof(age);
+        public static string agf() => nameof(agf);
+        public static string agg() => nameof(agg);
+        public static string agh() => nameof(agh);
+        public static string agi() => nameof(agi);
+        public static string agj() => nameof(agj);
         public static string agp() => nameof(agp);
         public static string agq() => nameof(agq);
         public static string agr() => nameof(agr);
@@ -1603,6 +1628,7 @@ namespace Framework
         public static string alp() => nameof(alp);
         public static string alq() => nameof(alq);
         public static string alr() => nameof(alr);
+        public static string am() => nameof(am);
         public static string anl() => nameof(anl);
         public static string aoN() => nameof(aoN);
         public static string aoO() => nameof(aoO);
@@ -1631,6 +1657,7 @@ namespace Framework
         public static string cw() => nameof(cw);
         public static string ez() => nameof(ez);
         public static string fI() => nameof(fI);
+        public static string fJ() => nameof(fJ);
         public static string fK() => nameof(fK);
         public static string fL() => nameof(fL);
         public static string fM() => nameof(fM);
@@ -1639,6 +1666,7 @@ namespace Framework
         public static string fQ() => nameof(fQ);
         public static string fR() => nameof(fR);
         public static string fS() => nameof(fS);
+        public static string fi() => nameof(fi);
         public static string fj() => nameof(fj);
         public static string fk() => nameof(fk);
         public static string fl() => nameof(fl);
@@ -1722,9 +1750,14 @@ namespace Framework
         public static string iy() => nameof(iy);
         public static string iz() => nameof(iz);
         public static string kS() => nameof(kS);
+        public static string kT() => nameof(kT);
+        public static string kW() => nameof(kW);
         public static string kX() => nameof(kX);
         public static string kY() => nameof(kY);
         public static string kZ() => nameof(kZ);
+        public static string ks() => nameof(ks);
+        public static string ku() => nameof(ku);
+        public static string kv() => nameof(kv);
         public static string kw() => nameof(kw);
         public static string kx() => nameof(kx);
         public static string lV() => nameof(lV);
