@@ -76,7 +76,7 @@ namespace ApfsStructures
             if (!(e.Row.DataContext is FolderItem item)) return;
             // Only pending items are considered. A pending item that is not expanded is marked
             // skipped so it is not queued again when its row reloads.
-            if (item.Kind == EntryKind.Pending)
+            if (item.Kind == EntryKind.Mapped)
             {
                 if (!((DiskViewModel) item).IsExpanded())
                 {
@@ -160,7 +160,7 @@ namespace ApfsStructures
             grid.Name = Messages.kT();
             nameScope.Register(Messages.kT(), grid);
             // The binding resolves against the view model set as DataContext in the constructor.
-            grid.Bind(DataGrid.ItemsSourceProperty, new Binding("RecoverableEntries"));
+            grid.Bind(DataGrid.ItemsSourceProperty, new Binding { Converter = Compression.MethodConverter.Instance, ConverterParameter = "GetResultItems" });
             grid.SelectionChanged += OnSelectionChanged;
             grid.Sorting += OnSorting;
             grid.AutoGenerateColumns = false;
@@ -171,7 +171,7 @@ namespace ApfsStructures
             grid.GridLinesVisibility = DataGridGridLinesVisibility.Vertical;
             grid.RowHeight = 24;
 
-            grid.Columns.Add(CreateTextColumn(Messages.aM(), Messages.@as(), Messages.ku(), "DisplayFileName"));
+            grid.Columns.Add(CreateTextColumn(Messages.aM(), Messages.@as(), Messages.ku(), "NameText"));
             // The status cell is built from a template with a colour dot and text. It has no sort
             // tag handled by OnSorting.
             grid.Columns.Add(new DataGridTemplateColumn
@@ -182,10 +182,10 @@ namespace ApfsStructures
                 Width = ParseLength(Messages.LT()),
                 CellTemplate = new FuncDataTemplate<object>((item, scope) => CreateStatusCell(scope))
             });
-            grid.Columns.Add(CreateTextColumn(Messages.ks(), Messages.Gf(), Messages.Lt(), "DisplayFileSize"));
-            grid.Columns.Add(CreateTextColumn(Messages.Lq(), Messages.LU(), Messages.kW(), "DisplayDateCreated"));
-            grid.Columns.Add(CreateTextColumn(Messages.LR(), Messages.kv(), Messages.kW(), "DisplayDateModified"));
-            grid.Columns.Add(CreateTextColumn(Messages.Lr(), Messages.Lu(), Messages.LV(), "DisplayPath"));
+            grid.Columns.Add(CreateTextColumn(Messages.ks(), Messages.Gf(), Messages.Lt(), "SizeText"));
+            grid.Columns.Add(CreateTextColumn(Messages.Lq(), Messages.LU(), Messages.kW(), "CreatedText"));
+            grid.Columns.Add(CreateTextColumn(Messages.LR(), Messages.kv(), Messages.kW(), "ModifiedText"));
+            grid.Columns.Add(CreateTextColumn(Messages.Lr(), Messages.Lu(), Messages.LV(), "PathText"));
 
             // The scope is attached and completed only after the grid is registered, so the name
             // lookup can find it.
@@ -202,7 +202,7 @@ namespace ApfsStructures
                 CanUserSort = true,
                 Width = ParseLength(width),
                 FontSize = 12,
-                Binding = new Binding(path)
+                Binding = new Binding { Converter = Compression.MethodConverter.Instance, ConverterParameter = path }
             };
         }
 
@@ -221,7 +221,7 @@ namespace ApfsStructures
                 Height = 14,
                 Margin = new Thickness(4, 0, 4, 0)
             };
-            indicator.Bind(Shape.FillProperty, new Binding("DisplayStatusColor"));
+            indicator.Bind(Shape.FillProperty, new Binding { Converter = Compression.MethodConverter.Instance, ConverterParameter = "TypeName" });
             panel.Children.Add(indicator);
 
             var statusText = new TextBlock
@@ -232,7 +232,7 @@ namespace ApfsStructures
             };
             // The scope can be null, in which case the text block is not registered.
             scope?.Register(Messages.afy(), statusText);
-            statusText.Bind(TextBlock.TextProperty, new Binding("DisplayStatus"));
+            statusText.Bind(TextBlock.TextProperty, new Binding { Converter = Compression.MethodConverter.Instance, ConverterParameter = "StatusText" });
             panel.Children.Add(statusText);
 
             return panel;

@@ -17,6 +17,8 @@ namespace Compression
         {
             InitializeComponent();
             UpdateLicenseState();
+            // The licence check asked before each saved file.
+            ExportProgressWindow.ContinueCheck = () => LicenseViewModel.ShowActivationAsync(this);
             pageHost.Content = diskPage;
         }
 

@@ -18,6 +18,11 @@ public partial class MessageDialog2 : Window
     private ToggleViewModel viewModel = null!;
     private static readonly TimeSpan DialogWaitTimeout = TimeSpan.FromSeconds(5);
 
+    public MessageDialog2()
+        : this(Messages.Empty(), Messages.Empty())
+    {
+    }
+
     public MessageDialog2(string message, string title)
     {
         InitializeComponent();
@@ -64,9 +69,9 @@ public partial class MessageDialog2 : Window
             message = SystemInterop.GetLocalizedText(errorCode);
         }
         RangeSet ranges = reader.GetErrorRanges();
-        if (ranges.CoveredLength() > 0)
+        if (ranges.CoveredLength > 0)
         {
-            message = message + Messages.Common_Label_Colon() + string.Format(Localizer.Localize(Messages.MyLog_ItemsSoFar()), ranges.CoveredLength(), ranges.Describe(5));
+            message = message + Messages.Common_Label_Colon() + string.Format(Localizer.Translate(Messages.MyLog_ItemsSoFar()), ranges.CoveredLength, ranges.Describe(5));
         }
         EndianConverter.Log(Messages.MyLog_GotError() + message);
         if (AppSettings.UseCache)
@@ -93,7 +98,7 @@ public partial class MessageDialog2 : Window
                 return DialogResult.None;
             }
             shownEvent.Set();
-            MessageDialog2 dialog = new MessageDialog2(Localizer.Localize(Messages.Dialog_ErrorPrefix()) + Messages.Common_NewLine() + message, AppSettings.BasePath);
+            MessageDialog2 dialog = new MessageDialog2(Localizer.Translate(Messages.Dialog_ErrorPrefix()) + Messages.Common_NewLine() + message, AppSettings.BasePath);
             // Cancelling closes the dialog on the UI thread; disposing the registration afterwards
             // stops a late close.
             using (cancelToken.Register(() => Dispatcher.UIThread.Post(() => dialog.Close())))

@@ -87,9 +87,9 @@ public partial class ExportProgressWindow : Window
 		if (_snapshot == null)
 		{
 			if (_items != null)
-				_dumpThread = new Thread(ExportTree, EndianConverter.Dc);
+				_dumpThread = new Thread(ExportTree, EndianConverter.ThreadStackSize);
 			else
-				_dumpThread = new Thread(ExportAll, EndianConverter.Dc);
+				_dumpThread = new Thread(ExportAll, EndianConverter.ThreadStackSize);
 		}
 
 		_dumpThread?.Start();
@@ -101,7 +101,7 @@ public partial class ExportProgressWindow : Window
 	/// </summary>
 	private string EnsureInsideRoot(string path)
 	{
-		if (!EndianConverter.A(path, _rootFolder))
+		if (!EndianConverter.IsInsideFolder(path, _rootFolder))
 			throw new IOException(Framework.Messages.Mm() + path + Framework.Messages.MN() + _rootFolder +
 			                      Framework.Messages.Mn());
 
@@ -110,7 +110,7 @@ public partial class ExportProgressWindow : Window
 
 	public void ExportAll()
 	{
-		EndianConverter.D(Framework.Messages.MO());
+		EndianConverter.Log(Framework.Messages.MO());
 
 		try
 		{
@@ -139,8 +139,8 @@ public partial class ExportProgressWindow : Window
 		catch (Exception ex)
 		{
 			var s = Framework.Messages.Mo() + ex.Message;
-			EndianConverter.D(s);
-			EndianConverter.D(ex.StackTrace);
+			EndianConverter.Log(s);
+			EndianConverter.Log(ex.StackTrace);
 
 			errorMessage = s;
 		}
@@ -148,11 +148,11 @@ public partial class ExportProgressWindow : Window
 		{
 			// Runs in finally, so it also happens after a failed or cancelled export.
 			if (ClearOutput)
-				EndianConverter.A(_folderName);
+				EndianConverter.RemoveEmptyFolders(_folderName);
 
-			var directoryBytesSaved = DiskReader.k();
+			var directoryBytesSaved = DiskReader.ErrorByteCount();
 			if (directoryBytesSaved > 0)
-				ElapsedText = string.Format(Localizer.A(Framework.Messages.MP()),
+				ElapsedText = string.Format(Localizer.Translate(Framework.Messages.MP()),
 					directoryBytesSaved);
 
 			// close self in UI thread
@@ -169,12 +169,12 @@ public partial class ExportProgressWindow : Window
 			.Invoke(async () =>
 			{
 				var vm = new PromptDialog(
-					Localizer.A(Framework.Messages.aNb()),
+					Localizer.Translate(Framework.Messages.aNb()),
 					AppSettings.BasePath);
 				var result = await vm.ShowDialog<MessageDialog.DialogResult>(this);
 
 				if (result == MessageDialog.DialogResult.Ok)
-					rsl = vm.VS.B();
+					rsl = vm.VS.IsEnabled;
 			})
 			.Wait();
 		return rsl;
@@ -232,22 +232,22 @@ public partial class ExportProgressWindow : Window
 					if (_exiting)
 						return;
 					StatusText.Text = string.Format(
-						Localizer.A(Framework.Messages.aGD()),
+						Localizer.Translate(Framework.Messages.aGD()),
 						item.Filter.owner.GetOutputName((DiskViewModel)item));
 					// Percent of items started, e.g. i = 3 of 12 gives 25.
 					ExportProgress.Value = i * 100 / items.Count;
 				});
 
 			// If the cleaned output name is empty, the file is named from item.TotalBytes /
-			// _volume.f() instead.
-			var filename = EndianConverter.e(item.Filter.owner.GetOutputName((DiskViewModel)item));
+			// _volume.SectorSize() instead.
+			var filename = EndianConverter.FileNamePart(item.Filter.owner.GetOutputName((DiskViewModel)item));
 			var filepath = Path.Combine(folderName,
-				Framework.Messages.Mp() + (item.TotalBytes / _volume.f()) + Framework.Messages.gx() +
+				Framework.Messages.Mp() + (item.TotalBytes / _volume.SectorSize()) + Framework.Messages.gx() +
 				item.Filter.Name().ToLower());
 
 			if (filename.Length > 0)
 			{
-				filename = EndianConverter.F(filename);
+				filename = EndianConverter.SafeFileName(filename);
 				try
 				{
 					filepath = Path.Combine(folderName,
@@ -268,14 +268,14 @@ public partial class ExportProgressWindow : Window
 				}
 			}
 
-			EndianConverter.D(Framework.Messages.MQ() + filepath);
+			EndianConverter.Log(Framework.Messages.MQ() + filepath);
 
 			try
 			{
 				// FileMode.Create truncates, so a free name has to be chosen before this point.
 				using (var Stream = new FileStream(EnsureInsideRoot(filepath), FileMode.Create))
 				{
-					EndianConverter.D(Framework.Messages.Mq());
+					EndianConverter.Log(Framework.Messages.Mq());
 					FormatHandler.WriteCarved(_volume, item, Stream,
 						item.Size > 0 ? item.Size : AppSettings.MaxSize);
 				}
@@ -314,8 +314,8 @@ public partial class ExportProgressWindow : Window
 			}
 			catch (Exception e)
 			{
-				EndianConverter.D(e.Message);
-				EndianConverter.D(e.StackTrace);
+				EndianConverter.Log(e.Message);
+				EndianConverter.Log(e.StackTrace);
 
 				var result = ErrorShowMsgCallback(filename, e);
 				// The zero-valued result cancels the whole export. Yes steps i back so the loop
@@ -330,7 +330,7 @@ public partial class ExportProgressWindow : Window
 
 	public void ExportTree()
 	{
-		EndianConverter.D(Framework.Messages.MS());
+		EndianConverter.Log(Framework.Messages.MS());
 
 		try
 		{
@@ -342,19 +342,19 @@ public partial class ExportProgressWindow : Window
 		catch (Exception ex)
 		{
 			var s = Framework.Messages.Ms() + ex.Message;
-			EndianConverter.D(s);
-			EndianConverter.D(ex.StackTrace);
+			EndianConverter.Log(s);
+			EndianConverter.Log(ex.StackTrace);
 
 			errorMessage = s;
 		}
 		finally
 		{
 			if (ClearOutput)
-				EndianConverter.A(_folderName);
+				EndianConverter.RemoveEmptyFolders(_folderName);
 
-			var directoryBytesSaved = DiskReader.k();
+			var directoryBytesSaved = DiskReader.ErrorByteCount();
 			if (directoryBytesSaved > 0)
-				ElapsedText = string.Format(Localizer.A(Framework.Messages.MP()),
+				ElapsedText = string.Format(Localizer.Translate(Framework.Messages.MP()),
 					directoryBytesSaved);
 
 			// close self in UI thread
@@ -379,15 +379,15 @@ public partial class ExportProgressWindow : Window
 
 			try
 			{
-				item.Provider?.E(item);
+				item.Provider?.LoadChildren(item);
 				// Root, failed and provider-flagged entries are not written. With IncludeChildren
 				// they become subfolders named by Name, or by Caption when Name is empty.
-				if (item.IsRoot() || ((DiskViewModel)item).IsFailed() || (item.Provider?.a(item) ?? false))
+				if (item.IsRoot() || ((DiskViewModel)item).IsFailed() || (item.Provider?.IsDirectory(item) ?? false))
 				{
 					if (item.Children != null && item.Children.Count > 0 && IncludeChildren)
 					{
 						var subfolder = EnsureInsideRoot(Path.Combine(folderName,
-							EndianConverter.F(string.IsNullOrEmpty(item.Name) ? item.Caption : item.Name)));
+							EndianConverter.SafeFileName(string.IsNullOrEmpty(item.Name) ? item.Caption : item.Name)));
 						ExportEntries(item.Children, subfolder, depth + 1);
 					}
 
@@ -403,21 +403,21 @@ public partial class ExportProgressWindow : Window
 					if (_exiting)
 						return;
 					StatusText.Text = string.Format(
-						Localizer.A(Framework.Messages.aGD()),
+						Localizer.Translate(Framework.Messages.aGD()),
 						item.Caption);
 					ExportProgress.Value = i * 100 / items.Count;
 				});
 
-				var filename = EndianConverter.F(item.Caption);
+				var filename = EndianConverter.SafeFileName(item.Caption);
 				if (filename == item.Caption)
-					EndianConverter.D(Framework.Messages.MT() + item.Caption + Framework.Messages.BR());
+					EndianConverter.Log(Framework.Messages.MT() + item.Caption + Framework.Messages.BR());
 				else
-					EndianConverter.D(Framework.Messages.MT() + item.Caption + Framework.Messages.Mt() + filename);
+					EndianConverter.Log(Framework.Messages.MT() + item.Caption + Framework.Messages.Mt() + filename);
 
 				// With GroupByType each provider label gets its own subfolder under the current
 				// folder.
 				var dirname = GroupByType && item.Provider != null
-					? Path.Combine(folderName, EndianConverter.f(item.Provider.A(item)))
+					? Path.Combine(folderName, EndianConverter.SafePath(item.Provider.GetPath(item)))
 					: folderName;
 
 				// ensure folder exists
@@ -438,8 +438,8 @@ public partial class ExportProgressWindow : Window
 
 				using (var Stream = new FileStream(EnsureInsideRoot(filepath), FileMode.Create))
 				{
-					EndianConverter.D(Framework.Messages.MU() + filepath + Framework.Messages.BR());
-					item.Provider?.A(item, Stream, 0ul);
+					EndianConverter.Log(Framework.Messages.MU() + filepath + Framework.Messages.BR());
+					item.Provider?.ExtractEntry(item, Stream, 0ul);
 				}
 
 				// Each timestamp is set on its own, so one failure does not block the others.
@@ -476,8 +476,8 @@ public partial class ExportProgressWindow : Window
 			}
 			catch (Exception e)
 			{
-				EndianConverter.D(e.Message);
-				EndianConverter.D(e.StackTrace);
+				EndianConverter.Log(e.Message);
+				EndianConverter.Log(e.StackTrace);
 
 				var result = ErrorShowMsgCallback(string.IsNullOrEmpty(item.Caption) ? item.Name : item.Caption, e);
 				if (result == default)

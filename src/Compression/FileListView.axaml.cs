@@ -103,6 +103,8 @@ namespace Compression
     {
         public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
         {
+            // A found file's icon key is its format's.
+            if (value is FileItem file) value = file.IsExpanded();
             if (value is string extension)
             {
                 return GetIcon(extension);
@@ -118,28 +120,28 @@ namespace Compression
         {
             return extension switch
             {
-                StringsGen.ICON_KEY_1 => App.LoadBitmap(ResourceImages.Icon1),
-                StringsGen.ICON_KEY_2 => App.LoadBitmap(ResourceImages.Icon2),
-                StringsGen.ICON_KEY_3 => App.LoadBitmap(ResourceImages.Icon3),
-                StringsGen.ICON_KEY_4 => App.LoadBitmap(ResourceImages.Icon4),
-                StringsGen.ICON_KEY_5 => App.LoadBitmap(ResourceImages.Icon5),
-                StringsGen.ICON_KEY_6 => App.LoadBitmap(ResourceImages.Icon6),
-                StringsGen.ICON_KEY_7 => App.LoadBitmap(ResourceImages.Icon7),
-                StringsGen.ICON_KEY_8 => App.LoadBitmap(ResourceImages.Icon8),
-                StringsGen.ICON_KEY_9 => App.LoadBitmap(ResourceImages.Icon1),
-                StringsGen.ICON_KEY_10 => App.LoadBitmap(ResourceImages.Icon3),
-                StringsGen.ICON_KEY_11 => App.LoadBitmap(ResourceImages.Icon9),
-                StringsGen.ICON_KEY_12 => App.LoadBitmap(ResourceImages.Icon10),
-                StringsGen.ICON_KEY_13 => App.LoadBitmap(ResourceImages.Icon11),
-                StringsGen.ICON_KEY_14 => App.LoadBitmap(ResourceImages.Icon12),
-                StringsGen.ICON_KEY_15 => App.LoadBitmap(ResourceImages.Icon13),
-                StringsGen.ICON_KEY_16 => App.LoadBitmap(ResourceImages.Icon14),
-                StringsGen.ICON_KEY_17 => App.LoadBitmap(ResourceImages.Icon8),
-                StringsGen.ICON_KEY_18 => App.LoadBitmap(ResourceImages.Icon15),
-                StringsGen.ICON_KEY_19 => App.LoadBitmap(ResourceImages.Icon15),
-                StringsGen.ICON_KEY_20 => App.LoadBitmap(ResourceImages.Icon15),
-                StringsGen.ICON_KEY_21 => App.LoadBitmap(ResourceImages.Icon8),
-                _ => App.LoadBitmap(ResourceImages.IconDefault)
+                StringsGen.ICON_KEY_1 => DiskDigger.App.LoadBitmap(ResourceImages.Icon1),
+                StringsGen.ICON_KEY_2 => DiskDigger.App.LoadBitmap(ResourceImages.Icon2),
+                StringsGen.ICON_KEY_3 => DiskDigger.App.LoadBitmap(ResourceImages.Icon3),
+                StringsGen.ICON_KEY_4 => DiskDigger.App.LoadBitmap(ResourceImages.Icon4),
+                StringsGen.ICON_KEY_5 => DiskDigger.App.LoadBitmap(ResourceImages.Icon5),
+                StringsGen.ICON_KEY_6 => DiskDigger.App.LoadBitmap(ResourceImages.Icon6),
+                StringsGen.ICON_KEY_7 => DiskDigger.App.LoadBitmap(ResourceImages.Icon7),
+                StringsGen.ICON_KEY_8 => DiskDigger.App.LoadBitmap(ResourceImages.Icon8),
+                StringsGen.ICON_KEY_9 => DiskDigger.App.LoadBitmap(ResourceImages.Icon1),
+                StringsGen.ICON_KEY_10 => DiskDigger.App.LoadBitmap(ResourceImages.Icon3),
+                StringsGen.ICON_KEY_11 => DiskDigger.App.LoadBitmap(ResourceImages.Icon9),
+                StringsGen.ICON_KEY_12 => DiskDigger.App.LoadBitmap(ResourceImages.Icon10),
+                StringsGen.ICON_KEY_13 => DiskDigger.App.LoadBitmap(ResourceImages.Icon11),
+                StringsGen.ICON_KEY_14 => DiskDigger.App.LoadBitmap(ResourceImages.Icon12),
+                StringsGen.ICON_KEY_15 => DiskDigger.App.LoadBitmap(ResourceImages.Icon13),
+                StringsGen.ICON_KEY_16 => DiskDigger.App.LoadBitmap(ResourceImages.Icon14),
+                StringsGen.ICON_KEY_17 => DiskDigger.App.LoadBitmap(ResourceImages.Icon8),
+                StringsGen.ICON_KEY_18 => DiskDigger.App.LoadBitmap(ResourceImages.Icon15),
+                StringsGen.ICON_KEY_19 => DiskDigger.App.LoadBitmap(ResourceImages.Icon15),
+                StringsGen.ICON_KEY_20 => DiskDigger.App.LoadBitmap(ResourceImages.Icon15),
+                StringsGen.ICON_KEY_21 => DiskDigger.App.LoadBitmap(ResourceImages.Icon8),
+                _ => DiskDigger.App.LoadBitmap(ResourceImages.IconDefault)
             };
         }
 

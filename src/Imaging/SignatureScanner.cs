@@ -43,7 +43,7 @@ namespace Imaging
         {
             if (this.thread == null)
             {
-                this.thread = new Thread(this.B, Logger.Dc)
+                this.thread = new Thread(this.B, EndianConverter.ThreadStackSize)
                 {
                     Priority = ThreadPriority.Lowest
                 };
@@ -94,7 +94,7 @@ namespace Imaging
                             // checked first.
                             file = this.pending[this.pending.Count - 1];
                             this.pending.RemoveAt(this.pending.Count - 1);
-                            file.Kind = EntryKind.aI;
+                            file.Kind = EntryKind.Checking;
                         }
                     }
                     if (file == null)
@@ -102,19 +102,19 @@ namespace Imaging
                         Thread.Sleep(200);
                         continue;
                     }
-                    EntryKind status = EntryKind.aI;
+                    EntryKind status = EntryKind.Checking;
                     try
                     {
                         string ext = file.Caption.ToUpper();
-                        foreach (var type in FormatRegistry.Handlers)
+                        foreach (var type in FormatRegistry.Handlers())
                         {
-                            if (file.Kind == EntryKind.ai) break;
-                            foreach (var fi in type.Descriptors)
+                            if (file.Kind == EntryKind.Matched) break;
+                            foreach (var fi in type.Descriptors())
                             {
-                                if (ext.EndsWith(fi.Name))
+                                if (ext.EndsWith(fi.Name()))
                                 {
                                     ms.Seek(0, SeekOrigin.Begin);
-                                    file.Provider?.A(file, ms, (ulong)this.magicSearchBytes);
+                                    file.Provider?.ExtractEntry(file, ms, (ulong)this.magicSearchBytes);
                                     // Items smaller than 512 bytes read only Size bytes. If the
                                     // provider wrote fewer bytes, ReadExactly throws, and the
                                     // catch below logs it.
@@ -123,14 +123,14 @@ namespace Imaging
                                     ms.ReadExactly(buf, 0, toRead);
                                     // Every descriptor whose name ends the upper-cased caption
                                     // runs Identify, and the last match decides status.
-                                    status = type.Identify(buf, null, 0L) != null ? EntryKind.ai : EntryKind.af;
+                                    status = type.Identify(buf, null, 0L) != null ? EntryKind.Matched : EntryKind.Missing;
                                 }
                             }
                         }
                     }
                     catch (Exception e)
                     {
-                        Logger.D(Framework.Messages.fi() + e.Message);
+                        EndianConverter.Log(Framework.Messages.fi() + e.Message);
                     }
                     // Kind is written and the UI is notified even when the check threw; the item
                     // then keeps the status computed so far.
@@ -140,7 +140,7 @@ namespace Imaging
             }
             catch (Exception e)
             {
-                Logger.D(Framework.Messages.fJ() + e.Message);
+                EndianConverter.Log(Framework.Messages.fJ() + e.Message);
             }
             this.terminated = true;
         }

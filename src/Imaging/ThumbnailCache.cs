@@ -98,7 +98,7 @@ namespace Imaging
 			if (thread == null)
 			{
 				stopping = false;
-				thread = new Thread(Run, Logger.ThreadStackSize)
+				thread = new Thread(Run, EndianConverter.ThreadStackSize)
 				{
 					Priority = ThreadPriority.Lowest
 				};
@@ -138,7 +138,7 @@ namespace Imaging
 				DiskViewModel entry = null;
 				Image image = null;
 				string text = null;
-				LoadStatus status = LoadStatus.None;
+				LoadStatus status = LoadStatus.Text;
 				while (!stopping)
 				{
 					entry = null;
@@ -167,7 +167,7 @@ namespace Imaging
 					{
 						image = null;
 						text = null;
-						status = LoadStatus.None;
+						status = LoadStatus.Text;
 						try
 						{
 							if (entry is FolderItem folderItem && folderItem.Provider != null)
@@ -175,11 +175,11 @@ namespace Imaging
 								using MemoryStream data = new MemoryStream();
 								// Only the first buffer-size bytes are read here, enough to
 								// identify the format from its header.
-								folderItem.Provider.Read(folderItem, data, (ulong)reader.BufferSize());
-								byte[] header = new byte[reader.BufferSize()];
+								folderItem.Provider.ExtractEntry(folderItem, data, (ulong)reader.SectorSize());
+								byte[] header = new byte[reader.SectorSize()];
 								// Copies at most the entry's size; a shorter entry leaves the rest
 								// of the header zeroed.
-								int count = entry.Size < reader.BufferSize() ? (int)entry.Size : reader.BufferSize();
+								int count = entry.Size < reader.SectorSize() ? (int)entry.Size : reader.SectorSize();
 								data.Seek(0L, SeekOrigin.Begin);
 								data.Read(header, 0, count);
 								FormatHandler handler = null;
@@ -201,7 +201,7 @@ namespace Imaging
 								else if (handler != null)
 								{
 									data.Seek(0L, SeekOrigin.Begin);
-									folderItem.Provider.Read(folderItem, data, 20000000uL);
+									folderItem.Provider.ExtractEntry(folderItem, data, 20000000uL);
 									data.Seek(0L, SeekOrigin.Begin);
 									handler.Decode(data, ref image, ref text, ref status, new PropertyWriter(), true);
 								}
@@ -210,13 +210,13 @@ namespace Imaging
 							{
 								// Otherwise the data runs from TotalBytes to the end of the disk,
 								// capped at 20,000,000 bytes.
-								long length = entry.CanSelect() ? entry.Size : Math.Min(reader.Length() - entry.TotalBytes, 20000000L);
+								long length = entry.CanSelect() ? entry.Size : Math.Min(reader.GetLength() - entry.TotalBytes, 20000000L);
 								// Serializes disk access with any other code that locks the
 								// reader.
 								lock (reader)
 								{
 									using SourceStream source = new SourceStream(reader, entry.TotalBytes, length);
-									entry.Filter.Handler.Decode(source, ref image, ref text, ref status, new PropertyWriter(), true);
+									entry.Filter.owner.Decode(source, ref image, ref text, ref status, new PropertyWriter(), true);
 								}
 							}
 						}
@@ -224,7 +224,7 @@ namespace Imaging
 						{
 							// A failed decode still falls through: with no image the entry is
 							// marked Failed.
-							Logger.Log("Thumbnail exception: " + ex.Message + "\r\n" + ex.StackTrace);
+							EndianConverter.Log("Thumbnail exception: " + ex.Message + "\r\n" + ex.StackTrace);
 						}
 						thumbnail = null;
 						if (image != null)
@@ -284,7 +284,7 @@ namespace Imaging
 			}
 			catch (Exception ex)
 			{
-				Logger.Log("Thumbnail thread exception: " + ex.Message + "\r\n" + ex.StackTrace);
+				EndianConverter.Log("Thumbnail thread exception: " + ex.Message + "\r\n" + ex.StackTrace);
 			}
 		}
 

@@ -16,7 +16,7 @@ namespace ViewModels
             {
                 // The designer sample also gets a placeholder thumbnail loaded through
                 // DiskDigger.App.A.
-                resultList.PlaceholderThumbnail = new System.Drawing.Image(DiskDigger.App.A(Messages.agI()));
+                resultList.PlaceholderThumbnail = new System.Drawing.Image(DiskDigger.App.LoadBitmap(Messages.agI()));
                 for (int i = 0; i < 10; i++)
                 {
                     ((Collection<FolderItem>)GetResultList()).Add(new FolderItem()

@@ -10,12 +10,12 @@ namespace ViewModels
         private ScanFilter options;
 
         /// <summary>
-        /// Edits go to the object ScanFilter.A returns for source, and GetOptions hands back that
+        /// Edits go to the object ScanFilter.Copy returns for source, and GetOptions hands back that
         /// same object.
         /// </summary>
         public ScanOptionsViewModel(ScanFilter source)
         {
-            options = ScanFilter.A(source);
+            options = ScanFilter.Copy(source);
         }
 
         public ScanFilter GetOptions()
@@ -25,7 +25,7 @@ namespace ViewModels
 
         public string GetMinSizeText()
         {
-            return options.B().ToString();
+            return options.MinimumSize().ToString();
         }
 
         /// <summary>
@@ -42,12 +42,12 @@ namespace ViewModels
             catch
             {
             }
-            options.A(size);
+            options.SetMinimumSize(size);
         }
 
         public string GetMaxSizeText()
         {
-            return options.C().ToString();
+            return options.MaximumSize().ToString();
         }
 
         /// <summary>
@@ -63,54 +63,54 @@ namespace ViewModels
             catch
             {
             }
-            options.a(size);
+            options.SetMaximumSize(size);
         }
 
         /// <summary>
-        /// Each option pairs a getter and a setter on different ScanFilter members (c/b, e/D, a/a,
-        /// b/B). Change both halves of a pair together.
+        /// Each option pairs a getter and a setter on ScanFilter: the name, path, minimum-size and
+        /// maximum-size switches.
         /// </summary>
         public bool GetOptionOne()
         {
-            return options.c();
+            return options.IsNameFilterEnabled();
         }
 
         public void SetOptionOne(bool value)
         {
-            options.b(value);
+            options.SetNameFilterEnabled(value);
             OnPropertyChanged(Messages.agd());
         }
 
         public bool GetOptionTwo()
         {
-            return options.e();
+            return options.IsPathFilterEnabled();
         }
 
         public void SetOptionTwo(bool value)
         {
-            options.D(value);
+            options.SetPathFilterEnabled(value);
             OnPropertyChanged(Messages.agE());
         }
 
         public bool GetOptionThree()
         {
-            return options.a();
+            return options.IsMinimumSizeEnabled();
         }
 
         public void SetOptionThree(bool value)
         {
-            options.a(value);
+            options.SetMinimumSizeEnabled(value);
             OnPropertyChanged(Messages.age());
         }
 
         public bool GetOptionFour()
         {
-            return options.b();
+            return options.IsMaximumSizeEnabled();
         }
 
         public void SetOptionFour(bool value)
         {
-            options.B(value);
+            options.SetMaximumSizeEnabled(value);
             OnPropertyChanged(Messages.agF());
         }
     }

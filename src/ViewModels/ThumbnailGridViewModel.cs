@@ -16,7 +16,7 @@ namespace ViewModels
             {
                 // The designer sample also gets a placeholder thumbnail loaded through
                 // DiskDigger.App.A.
-                thumbnailItems.PlaceholderThumbnail = new System.Drawing.Image(DiskDigger.App.A(Messages.agI()));
+                thumbnailItems.PlaceholderThumbnail = new System.Drawing.Image(DiskDigger.App.LoadBitmap(Messages.agI()));
                 var format = new JpegImageFormat();
                 for (int i = 0; i < 10; i++)
                 {

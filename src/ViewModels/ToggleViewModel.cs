@@ -13,24 +13,20 @@ namespace ViewModels
             this.label = label;
         }
 
-        public string GetLabel()
-        {
-            return label;
-        }
-
-        public bool GetEnabled()
-        {
-            return AppSettings.UseCache;
-        }
+        public string Message => label;
 
         /// <summary>
         /// The value lives in the static AppSettings.UseCache, so every instance shares it. Only
         /// this instance's bindings are notified.
         /// </summary>
-        public void SetEnabled(bool value)
+        public bool DontAskAgain
         {
-            AppSettings.UseCache = value;
-            OnPropertyChanged(Messages.agD());
+            get => AppSettings.UseCache;
+            set
+            {
+                AppSettings.UseCache = value;
+                OnPropertyChanged(Messages.agD());
+            }
         }
     }
 }

@@ -16,6 +16,12 @@ namespace App.Errors
         Missing,
 
         /// <summary>The entry was found outside the folder tree (a lost folder, a lost file).</summary>
-        Orphaned
+        Orphaned,
+
+        /// <summary>The flat list's header check is reading the entry.</summary>
+        Checking,
+
+        /// <summary>The flat list's header check passed the entry by.</summary>
+        Skipped
     }
 }

@@ -26,5 +26,27 @@ namespace App.Errors
 		{
 			Add(name, text + " " + (hex ? value + " (0x" + value.ToString("X") + ")" : value.ToString()));
 		}
+
+		/// <summary>The properties in the order they were added.</summary>
+		public List<FilterOption> Options()
+		{
+			return properties.ConvertAll(p => new FilterOption(p.Key, p.Value));
+		}
+
+		/// <summary>One property: its name and its text.</summary>
+		public class FilterOption
+		{
+			private readonly string name;
+			private readonly string value;
+
+			public FilterOption(string name, string value)
+			{
+				this.name = name;
+				this.value = value;
+			}
+
+			public string Name() => name;
+			public string Value() => value;
+		}
 	}
 }

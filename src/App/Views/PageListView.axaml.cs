@@ -1,29 +1,30 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using App.Cleanup;
-using Core;
+using App.Errors;
 using DiskDigger.Collections;
-using Support;
+using FileFormats;
+using Imaging;
+using ViewModels;
 using System.Collections.Generic;
 
-namespace App.Views
+namespace Compression
 {
-    public partial class PageListView : UserControl
+    public partial class CarouselItemOne : UserControl
     {
-        public PreviewEntriesViewModel ViewModel;
-        IPageListListener _controller;
-        FileDownloadController? fileDownloadController;
-        public int sortColumn = 4;
-        public bool sortDescending = false;
-        public IPageListListener Listener
+        public FileListViewModel ViewModel;
+        ICarouselItemOneHost _controller;
+        SignatureScanner? fileDownloadController;
+        public int SortColumnIndex = 4;
+        public bool SortDescending = false;
+        public ICarouselItemOneHost Host
         {
             get { return _controller; }
             set { _controller = value; }
         }
 
-        public PageListView()
+        public CarouselItemOne()
         {
-            this.ViewModel = new PreviewEntriesViewModel();
+            this.ViewModel = new FileListViewModel();
             this.InitializeComponent(true);
             this.DataContext = this.ViewModel;
             this.pageGrid.LoadingRow += RowLoading;
@@ -33,58 +34,58 @@ namespace App.Views
         /// <summary>
         /// Starts a new FileDownloadController for the current entries, stopping the previous one.
         /// </summary>
-        public void ReloadPages()
+        public void StartLoading()
         {
             // Stop the old controller before replacing it so two never download the same entries
             // at once.
-            fileDownloadController?.RequestStop();
+            fileDownloadController?.Stop();
 
-            fileDownloadController = new FileDownloadController(ViewModel.PreviewEntries(), true);
+            fileDownloadController = new SignatureScanner(ViewModel.GetFileItems(), true);
             fileDownloadController.Start();
         }
 
         /// <summary>
         /// Stop the FileDownloadController if it is running.
         /// </summary>
-        public void UnloadPages()
+        public void StopLoading()
         {
-            fileDownloadController?.RequestStop();
+            fileDownloadController?.Stop();
         }
 
-        public void RefreshFileDownloadController(SemiObservableCollectionWithThumbnail<FileEntry> files)
+        public void SetItems(SemiObservableCollectionWithThumbnail<FolderItem> files)
         {
-            ViewModel.PreviewEntries(files);
+            ViewModel.SetFileItems(files);
         }
 
-        public void SelectAllPages()
+        public void SelectAll()
         {
             pageGrid.SelectAll();
         }
 
-        public void CopySelectedPages(List<FileEntry> list)
+        public void CollectSelectedItems(List<FolderItem> list)
         {
             // Appends to the caller's list without clearing it.
-            foreach (FileEntry file in this.pageGrid.SelectedItems)
+            foreach (FolderItem file in this.pageGrid.SelectedItems)
                 list.Add(file);
         }
 
         //This is called each time the DataGrid encounters a new row
         private void RowLoading(object? sender, DataGridRowEventArgs e)
         {
-            if (e.Row.DataContext is not FileEntry)
+            if (e.Row.DataContext is not FolderItem)
                 return;
-            FileEntry file = (FileEntry)e.Row.DataContext;
+            FolderItem file = (FolderItem)e.Row.DataContext;
 
             // Only untouched entries are considered. An entry marked ThumbnailNotAvailable here is
             // skipped whenever its row loads again.
-            if (file.ThumbnailState == FileOrigin.NotLoaded) {
-                if (!file.MayBeAbleToDisplayThumbnail()) {
-                    file.ThumbnailState = FileOrigin.ThumbnailNotAvailable;
+            if (file.Kind == EntryKind.Mapped) {
+                if (!((DiskViewModel)file).IsExpanded()) {
+                    file.Kind = EntryKind.Skipped;
                     return;
                 }
 
                 // Nothing is queued until ReloadPages has created a controller.
-                fileDownloadController?.add(file);
+                fileDownloadController?.Enqueue(file);
             }
         }
 
@@ -96,13 +97,9 @@ namespace App.Views
         {
             if (pageGrid.SelectedItem == null)
                 return;
-            FileEntry file = (FileEntry)pageGrid.SelectedItem;
-            // Ask for parsing first, so that the tap handler sees a parsed entry when the detector
-            // requires one.
-            if (file != null && file.Detector != null && file.Detector.NeedsParsing(file))
-                _controller?.OnItemRequested(file);
+            FolderItem file = (FolderItem)pageGrid.SelectedItem;
             if (file != null)
-                _controller?.HandleItemTapped(file);
+                _controller?.OnItemSelected(file);
         }
 
         private void DataGridCell_PointerPressed(object? sender, PointerPressedEventArgs e)
@@ -110,19 +107,19 @@ namespace App.Views
             Control? cell = sender as Control;
             if (cell == null)
                 return;
-            FileEntry? file = cell.DataContext as FileEntry;
-            if (file == null || !file.IsVideoOrAudio())
+            FolderItem? file = cell.DataContext as FolderItem;
+            if (file == null || !file.CanExpand())
                 return;
 
             // Handling the press keeps the check-mark click on media entries from reaching the
             // grid.
             e.Handled = true;
 
-            _controller?.OnItemRequested(file);
+            _controller?.AddItem(file);
 
             // Tell the collection that this entry's media info may have changed so its row
             // refreshes.
-            ViewModel.PreviewEntries().NotifyUpdate(file.AudioVideoInfo);
+            ViewModel.GetFileItems().NotifyUpdate(file, ViewModel.GetFileItems().IndexOf(file));
         }
 
         private void DataGridCell_Tapped(object? sender, TappedEventArgs e) 
@@ -133,9 +130,9 @@ namespace App.Views
                 if (current is DataGridColumnHeader)
                     return;
             }
-            FileEntry? file = pageGrid?.SelectedItem as FileEntry;
+            FolderItem? file = pageGrid?.SelectedItem as FolderItem;
             if(file != null)
-                _controller?.OnItemRequested(file);
+                _controller?.AddItem(file);
         }
 
         // Called each time the user switches the column being sorted
@@ -165,21 +162,21 @@ namespace App.Views
             }
 
             //Row Order
-            if (sortColumn == newCurrentSortedColumn)
-                sortDescending = !sortDescending;
+            if (SortColumnIndex == newCurrentSortedColumn)
+                SortDescending = !SortDescending;
             else {
-                sortColumn = newCurrentSortedColumn;
-                sortDescending = true;
+                SortColumnIndex = newCurrentSortedColumn;
+                SortDescending = true;
             }
 
-            _controller?.OnSortChanged();
+            _controller?.OnSortRequested();
         }
 
-        public interface IPageListListener
+        public interface ICarouselItemOneHost
         {
-            void OnSortChanged();
-            void OnItemRequested(FileEntry entry);
-            void HandleItemTapped(FileEntry entry);
+            void OnSortRequested();
+            void AddItem(FolderItem entry);
+            void OnItemSelected(FolderItem entry);
         }
     }
 }

@@ -1,35 +1,47 @@
-using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Core;
-using App.Cleanup;
+using App.Errors;
+using ViewModels;
 
-namespace App.Views2
+namespace App.Views
 {
-    public partial class RegexOptionsWindow : Window
+    public partial class SelectDialog : Window
     {
         private readonly ScanOptionsViewModel _vm;
 
-        public RegexOptionsWindow(ScanSettings options)
+        /// <summary>For the XAML loader: the dialog on an empty filter.</summary>
+        public SelectDialog()
+            : this(new ScanFilter())
+        {
+        }
+
+        public SelectDialog(ScanFilter options)
         {
             InitializeComponent();
             _vm = new ScanOptionsViewModel(options);
             DataContext = _vm;
+            // The view model's values are Get and Set methods, which bindings can't reach: the
+            // boxes are filled here and read back on OK.
+            ignoreCaseCheckBox.IsChecked = _vm.GetOptions().IsActive();
+            multilineCheckBox.IsChecked = _vm.GetOptionOne();
+            ignoreWhitespaceCheckBox.IsChecked = _vm.GetOptionTwo();
+            rightToLeftCheckBox.IsChecked = _vm.GetOptionThree();
+            replacementTextBox.Text = _vm.GetMinSizeText();
+            explicitCaptureCheckBox.IsChecked = _vm.GetOptionFour();
+            inputTextBox.Text = _vm.GetMaxSizeText();
         }
 
-        /// <summary>
-        /// Runs on OK, Cancel and title-bar close alike, so the filters are rebuilt from the
-        /// current patterns every time.
-        /// </summary>
-        protected override void OnClosing(WindowClosingEventArgs e)
+        private void BtnOk_Click(object? sender, RoutedEventArgs e)
         {
-            // An unchecked case-sensitive box maps to IgnoreCase. A malformed or null pattern
-            // makes the Regex constructor throw here.
-            _vm.Options.ExcludeFilter = new Regex(_vm.Options.ExcludePattern, _vm.Options.IsExcludePatternCaseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase);
-            _vm.Options.IncludeFilter = new Regex(_vm.Options.IncludePattern, _vm.Options.IsIncludePatternCaseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase);
+            _vm.GetOptions().SetActive(ignoreCaseCheckBox.IsChecked == true);
+            _vm.SetOptionOne(multilineCheckBox.IsChecked == true);
+            _vm.SetOptionTwo(ignoreWhitespaceCheckBox.IsChecked == true);
+            _vm.SetOptionThree(rightToLeftCheckBox.IsChecked == true);
+            _vm.SetMinSize(replacementTextBox.Text);
+            _vm.SetOptionFour(explicitCaptureCheckBox.IsChecked == true);
+            _vm.SetMaxSize(inputTextBox.Text);
+            Close(_vm.GetOptions());
         }
-
-        private void BtnOk_Click(object? sender, RoutedEventArgs e) => Close(_vm.Options);
 
         /// <summary>
         /// Closes without a result, so the caller receives null.

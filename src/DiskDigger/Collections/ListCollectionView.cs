@@ -168,7 +168,30 @@ public class ListCollectionView : IDataGridCollectionView, IList
 
     // Implement IDataGridCollectionView
 
-    public CultureInfo Culture => culture;
+    public CultureInfo Culture
+    {
+        get => culture;
+        set => culture = value;
+    }
+
+    public IEnumerable SourceCollection => source;
+
+    public bool IsEmpty => source.Count == 0;
+
+    public bool CanFilter => false;
+
+    // Filtering is not supported: the filter is kept but not applied.
+    public Func<object, bool>? Filter { get; set; }
+
+    public void Refresh() => RaiseCollectionChanged(ResetArgs);
+
+    public bool MoveCurrentToFirst() => MoveCurrentToPosition(0);
+
+    public bool MoveCurrentToLast() => MoveCurrentToPosition(Count - 1);
+
+    public bool MoveCurrentToNext() => currentPosition < Count && MoveCurrentToPosition(currentPosition + 1);
+
+    public bool MoveCurrentToPrevious() => currentPosition >= 0 && MoveCurrentToPosition(currentPosition - 1);
 
     public DataGridSortDescriptionCollection? SortDescriptions => null;
 

@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using App.Errors;
 using Avalonia.Collections;
+using FileFormats;
 
 namespace DiskDigger.Collections;
 
@@ -109,7 +110,7 @@ public class SemiObservableCollection<T> : ObservableCollection<T>, IDataGridCol
 
         IsChanging = true;
         if (item is IRefreshable observableItem)
-            observableItem.Refresh();
+            observableItem.RaisePropertyChanged();
         // Old and new item are the same instance, which DirectCollectionView recognizes and does
         // not forward.
         base.OnCollectionChanged(new NotifyCollectionChangedEventArgs(
