@@ -6,8 +6,11 @@ using System.Threading;
 using ApfsFormat;
 using App.Errors;
 using App.Views;
+using DiskDigger;
 using FormatReaders;
+using Extent2 = ApfsFormat.Extent2;
 using Imaging;
+using ViewModels;
 
 namespace ApfsRecovery {
 	public class Ext4FileSystem2 : FileContentReader {
@@ -25,7 +28,7 @@ namespace ApfsRecovery {
 		/// If another thread swaps the handler between the read and the exchange, the loop
 		/// recombines against the newer value, so no handler is lost.
 		/// </summary>
-		public override void AddStatusHandler(VolumeBase.CompletedHandler handler) {
+		public override void AddCompletedHandler(VolumeBase.CompletedHandler handler) {
 			VolumeBase.CompletedHandler current = completedHandler;
 			VolumeBase.CompletedHandler previous;
 			do {
@@ -53,7 +56,7 @@ namespace ApfsRecovery {
 			lock(parent) {
 				this.MainSuperblock = getBootSector(0);
 
-				VolumeName = MainSuperblock.VolumeLabel;
+				VolumeLabel = MainSuperblock.VolumeLabel;
 				SetClusterSize((int) MainSuperblock.BlockSize);
 
 				this.BlockGroups = getContainerBlockPointers();
@@ -108,7 +111,7 @@ namespace ApfsRecovery {
 			return true;
 		}
 
-		public override void LoadNode(FolderItem node) {
+		public override void LoadChildren(FolderItem node) {
 			this.PopulateChildren((FileNode) node);
 		}
 
@@ -214,14 +217,14 @@ namespace ApfsRecovery {
 		}
 
 		private Superblock getBootSector(int groupIndex) {
-			lock(Source()) {
+			lock(GetReader()) {
 				// Group 0's copy always sits at byte 1024. Backups start their own group, which
 				// needs MainSuperblock already set; with 4 KiB blocks and 32768 blocks per group,
 				// group 1 is at 32768 * 4096 = 134217728.
 				long bootSectorOffset = groupIndex == 0 ? 1024L : (MainSuperblock.FirstDataBlock + groupIndex * MainSuperblock.BlocksPerGroup) * MainSuperblock.BlockSize;
 				byte[] sectorData = new byte[1024];
-				Source().Seek(PartitionStart() + bootSectorOffset);
-				Source().Read(sectorData, 0, 1024);
+				GetReader().Seek(GetStartOffset() + bootSectorOffset);
+				GetReader().Read(sectorData, 0, 1024);
 				return new Superblock(sectorData, 0);
 			}
 		}
@@ -289,9 +292,9 @@ namespace ApfsRecovery {
 			}
 
 			byte[] data = new byte[MainSuperblock.InodeSize];
-			lock(Source()) {
-				Source().Seek(inodeOffset);
-				Source().Read(data, 0, MainSuperblock.InodeSize);
+			lock(GetReader()) {
+				GetReader().Seek(inodeOffset);
+				GetReader().Read(data, 0, MainSuperblock.InodeSize);
 			}
 
 			Inode inode = new Inode(nodeNum, data, 0, this);
@@ -318,20 +321,20 @@ namespace ApfsRecovery {
 		}
 
 		public long GetBlockOffset(long blockNum) {
-			return PartitionStart() + blockNum * this.ClusterSize();
+			return GetStartOffset() + blockNum * this.GetClusterSize();
 		}
 
 		public override string GetLinkTarget(FolderItem node) {
 			FileNode fileNode = (FileNode) node;
-			if (this.IsSymlink(fileNode) && fileNode.DisplayName == null)
+			if (this.IsSymbolicLink(fileNode) && fileNode.DisplayName == null)
 				fileNode.DisplayName = ReadLinkText(fileNode, 4096u);
 			return fileNode.DisplayName ?? Framework.Messages.aC();
 		}
 
-		public override void BuildTree() {
+		public override void ScanVolume() {
 			progressHandler(Framework.Messages.aC(), 0d, ProgressStage.Started);
 			try {
-				ClearResults();
+				ResetEntries();
 				RootNode.DefaultTitle = Framework.Messages.aC();
 
 				FileNode walkNode = RootNode;
@@ -346,7 +349,7 @@ namespace ApfsRecovery {
 			} catch (Exception e) {
 				EndianConverter.Log(Framework.Messages.aja() + e.Message);
 			}
-			completedHandler(Results());
+			completedHandler(GetResults());
 			progressHandler(Framework.Messages.aC(), 100d, ProgressStage.Finished);
 		}
 
@@ -364,22 +367,22 @@ namespace ApfsRecovery {
 				if (IsDirectory(newChild)) {
 					if (pathHashNums.Add(newChild.IsExpanded().Id)) { // if not already present in tree 
 						// A false return from the progress handler cancels the walk.
-						if (IsInteractive() && !progressHandler(Framework.Messages.aax() + newChild.Caption, i * 100d / node.Children.Count, ProgressStage.Running))
+						if (IsReportingProgress() && !progressHandler(Framework.Messages.aax() + newChild.Caption, i * 100d / node.Children.Count, ProgressStage.Running))
 							return;
 						try {
 							this.PopulateChildren(newChild);
-						} catch (Exception e) when(!Source().GetCancellation().IsCancellationRequested) {
+						} catch (Exception e) when(!GetReader().GetCancellationToken().IsCancellationRequested) {
 							EndianConverter.Log(Framework.Messages.ajB() + newChild.DefaultTitle + newChild.Caption + Framework.Messages.BQ() + e.Message);
 						}
 						this.listFilesInDir(newChild, depth + 1, pathHashNums);
 					}
 				} else {
-					AddFile(newChild);
+					AddEntry(newChild);
 				}
 			}
 		}
 
-		public override void ExtractNode(FolderItem node, Stream destinationStream,
+		public override void ExtractEntry(FolderItem node, Stream destinationStream,
 			ulong totalBytesToCopy) {
 
 			FileNode fileNode = (FileNode) node;
@@ -435,12 +438,12 @@ namespace ApfsRecovery {
 					if (extent.IsUninitialized) {
 						copyZeros(destinationStream, numBytesThisBlock);
 					} else {
-						lock(Source()) {
+						lock(GetReader()) {
 							// The delta skips the part of this extent already written when it
 							// overlaps earlier output.
-							Source().Seek(this.GetBlockOffset(extent.PhysicalStart) + (currentByte - currentBlockStart));
+							GetReader().Seek(this.GetBlockOffset(extent.PhysicalStart) + (currentByte - currentBlockStart));
 
-							Source().ReadTo(destinationStream, numBytesThisBlock);
+							GetReader().CopyTo(destinationStream, numBytesThisBlock);
 						}
 					}
 
@@ -461,7 +464,7 @@ namespace ApfsRecovery {
 			}
 		}
 
-		public override long GetNodeOffset(FolderItem node) {
+		public override long GetEntryOffset(FolderItem node) {
 			Inode inode = (Inode) ((FileNode) node).IsExpanded();
 
 			if (inode.Extents != null && inode.Extents.Count > 0) {
@@ -487,7 +490,7 @@ namespace ApfsRecovery {
 			return false;
 		}
 
-		public override string GetNodePath(FolderItem node) {
+		public override string GetPath(FolderItem node) {
 			return node.DefaultTitle;
 		}
 
@@ -495,9 +498,21 @@ namespace ApfsRecovery {
 			return MainSuperblock.BlocksCount * MainSuperblock.BlockSize;
 		}
 
-		public override void WriteMetadata(PropertyWriter attribs) {
-			base.WriteMetadata(attribs);
+		public override void WriteProperties(PropertyWriter attribs) {
+			base.WriteProperties(attribs);
 			MainSuperblock.WriteMetadata(attribs);
+		}
+
+		/// <summary>
+		/// Seconds since 1970 plus ticks of 100 ns. A value outside the DateTime range gives
+		/// 1970-01-01.
+		/// </summary>
+		public static DateTime ToDateTime(long seconds, long ticks) {
+			try {
+				return jan1st1970.AddSeconds(seconds).AddTicks(ticks);
+			} catch (ArgumentOutOfRangeException) {
+				return jan1st1970;
+			}
 		}
 
 		private static ushort getUint16(byte[] bytes, int offset) {

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using DiskDigger;
 
 namespace FormatReaders
 {
@@ -67,7 +68,7 @@ namespace FormatReaders
                 }
 
                 ExtendedAttributeLength = data[offset++];
-                if (volume.VolumeMode == EndianConverter.ByteOrder.LittleEndian)
+                if (volume.VolumeMode == EndianConverter.Endianness.LittleEndian)
                 {
                     // Each 32-bit field is stored twice in 8 bytes, little-endian then big-endian.
                     // This branch reads the first copy and steps over both. The other branch skips
@@ -80,10 +81,10 @@ namespace FormatReaders
                 else
                 {
                     offset += 4;
-                    ExtentLocation = EndianConverter.FromBigEndian(BitConverter.ToUInt32(data, offset));
+                    ExtentLocation = EndianConverter.Swap(BitConverter.ToUInt32(data, offset));
                     offset += 4;
                     offset += 4;
-                    Size = EndianConverter.FromBigEndian(BitConverter.ToUInt32(data, offset));
+                    Size = EndianConverter.Swap(BitConverter.ToUInt32(data, offset));
                     offset += 4;
                 }
 
@@ -96,7 +97,7 @@ namespace FormatReaders
                 InterleaveUnitSize = data[offset++];
                 // The 16-bit volume sequence number is stored in both byte orders in 4 bytes, so
                 // each branch advances 4 in total.
-                if (volume.VolumeMode == EndianConverter.ByteOrder.LittleEndian)
+                if (volume.VolumeMode == EndianConverter.Endianness.LittleEndian)
                 {
                     VolumeSequenceNumber = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, offset));
                     offset += 4;
@@ -104,7 +105,7 @@ namespace FormatReaders
                 else
                 {
                     offset += 2;
-                    VolumeSequenceNumber = EndianConverter.FromBigEndian(BitConverter.ToUInt16(data, offset));
+                    VolumeSequenceNumber = EndianConverter.Swap(BitConverter.ToUInt16(data, offset));
                     offset += 2;
                 }
 
@@ -250,7 +251,7 @@ namespace FormatReaders
                     // Skips 8 bytes, then reads the volume space size from its pair of byte
                     // orders.
                     offset += 8;
-                    if (volume.VolumeMode == EndianConverter.ByteOrder.LittleEndian)
+                    if (volume.VolumeMode == EndianConverter.Endianness.LittleEndian)
                     {
                         VolumeSpaceSize = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset));
                         offset += 8;
@@ -267,20 +268,20 @@ namespace FormatReaders
                     else
                     {
                         offset += 4;
-                        VolumeSpaceSize = EndianConverter.FromBigEndian(BitConverter.ToUInt32(data, offset));
+                        VolumeSpaceSize = EndianConverter.Swap(BitConverter.ToUInt32(data, offset));
                         offset += 4;
                         offset += 32;
                         offset += 2;
-                        VolumeSetSize = EndianConverter.FromBigEndian(BitConverter.ToUInt16(data, offset));
+                        VolumeSetSize = EndianConverter.Swap(BitConverter.ToUInt16(data, offset));
                         offset += 2;
                         offset += 2;
-                        VolumeSequenceNumber = EndianConverter.FromBigEndian(BitConverter.ToUInt16(data, offset));
+                        VolumeSequenceNumber = EndianConverter.Swap(BitConverter.ToUInt16(data, offset));
                         offset += 2;
                         offset += 2;
-                        LogicalBlockSize = EndianConverter.FromBigEndian(BitConverter.ToUInt16(data, offset));
+                        LogicalBlockSize = EndianConverter.Swap(BitConverter.ToUInt16(data, offset));
                         offset += 2;
                         offset += 4;
-                        PathTableSize = EndianConverter.FromBigEndian(BitConverter.ToUInt32(data, offset));
+                        PathTableSize = EndianConverter.Swap(BitConverter.ToUInt32(data, offset));
                         offset += 4;
                     }
 
@@ -291,9 +292,9 @@ namespace FormatReaders
                     offset += 4;
                     OptTypeLPathTable = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset));
                     offset += 4;
-                    TypeMPathTable = EndianConverter.FromBigEndian(BitConverter.ToUInt32(data, offset));
+                    TypeMPathTable = EndianConverter.Swap(BitConverter.ToUInt32(data, offset));
                     offset += 4;
-                    OptTypeMPathTable = EndianConverter.FromBigEndian(BitConverter.ToUInt32(data, offset));
+                    OptTypeMPathTable = EndianConverter.Swap(BitConverter.ToUInt32(data, offset));
                     offset += 4;
                     // The root directory record is embedded here and always occupies 34 bytes.
                     RootDirectory = new DirectoryRecord(volume, data, offset);
@@ -407,13 +408,13 @@ namespace FormatReaders
 
         private ProgressHandler progressHandler;
 
-        public EndianConverter.ByteOrder VolumeMode;
+        public EndianConverter.Endianness VolumeMode;
 
         private VolumeDescriptor descriptor;
 
         private readonly bool hasBootRecord;
 
-        public override void AddFinishedHandler(CompletedHandler handler)
+        public override void AddCompletedHandler(CompletedHandler handler)
         {
             finishedHandler += handler;
         }
@@ -432,21 +433,21 @@ namespace FormatReaders
         /// VolumeMode is assigned before any descriptor is parsed because VolumeDescriptor and
         /// DirectoryRecord read it while decoding.
         /// </summary>
-        public IsoVolume(DiskReader reader, long offset, bool scanDescriptors = true, EndianConverter.ByteOrder mode = EndianConverter.ByteOrder.LittleEndian)
+        public IsoVolume(DiskReader reader, long offset, bool scanDescriptors = true, EndianConverter.Endianness mode = EndianConverter.Endianness.LittleEndian)
             : base(reader, offset)
         {
             SetPartitionType(DiskDigger.PartitionType.ISO9660);
             VolumeMode = mode;
-            SetBlockSize(reader.GetSectorSize());
+            SetClusterSize(reader.SectorSize());
             // Addresses are counted in logical blocks of at least 2048 bytes, even when the device
             // reports 512-byte sectors.
-            if (GetBlockSize() < 2048)
+            if (GetClusterSize() < 2048)
             {
-                SetBlockSize(2048);
+                SetClusterSize(2048);
             }
 
-            byte[] buffer = new byte[GetBlockSize()];
-            this.ReadSectors(16L, buffer, GetBlockSize());
+            byte[] buffer = new byte[GetClusterSize()];
+            this.ReadSectors(16L, buffer, GetClusterSize());
             // The primary descriptor at block 16 is kept unless a later supplementary one replaces
             // it.
             descriptor = new VolumeDescriptor(this, buffer, 0);
@@ -460,7 +461,7 @@ namespace FormatReaders
                     // silently when a read or parse throws, keeping the descriptor found so far.
                     for (int index = 1; index < 100; index++)
                     {
-                        this.ReadSectors(16L + index, buffer, GetBlockSize());
+                        this.ReadSectors(16L + index, buffer, GetClusterSize());
                         VolumeDescriptor next = new VolumeDescriptor(this, buffer, 0);
                         // The last supplementary descriptor wins. Joliet is set here, before
                         // LoadChildren runs at the end of the constructor, so that later directory
@@ -499,12 +500,12 @@ namespace FormatReaders
             {
                 // The sector is counted in blocks from the volume start. With 2048-byte blocks,
                 // block 16 is the start plus 32768.
-                GetReader().Seek(GetStartOffset() + sector * GetBlockSize());
+                GetReader().Seek(GetStartOffset() + sector * GetClusterSize());
                 GetReader().Read(buffer, 0, length);
             }
         }
 
-        public override void LoadEntry(FolderItem entry)
+        public override void LoadChildren(FolderItem entry)
         {
             LoadChildren((DirectoryRecord)entry);
         }
@@ -531,21 +532,21 @@ namespace FormatReaders
             while (offset < buffer.Length)
             {
                 DirectoryRecord record = new DirectoryRecord(this, buffer, offset);
-                // The byte position of this record on the disk, used by GetEntryLocation for empty
+                // The byte position of this record on the disk, used by GetEntryOffset for empty
                 // files.
                 record.AbsoluteOffset = GetExtentOffset(value) + offset;
                 if (!record.IsExpanded())
                 {
                     // A padding record exactly on a block boundary ends the listing, including one
                     // at offset 0.
-                    if (offset % GetBlockSize() <= 0)
+                    if (offset % GetClusterSize() <= 0)
                     {
                         break;
                     }
 
                     // Otherwise the offset jumps to the next boundary. With 2048-byte blocks,
                     // offset 2000 becomes 2048.
-                    offset += GetBlockSize() - offset % GetBlockSize();
+                    offset += GetClusterSize() - offset % GetClusterSize();
                 }
                 else
                 {
@@ -559,17 +560,17 @@ namespace FormatReaders
             }
         }
 
-        public override long GetTotalSize()
+        public override long GetVolumeSize()
         {
             // VolumeSpaceSize counts blocks. For example, 333000 blocks of 2048 bytes is
             // 681,984,000 bytes.
-            return descriptor.VolumeSpaceSize * GetBlockSize();
+            return descriptor.VolumeSpaceSize * GetClusterSize();
         }
 
         public override void WriteProperties(PropertyWriter writer)
         {
             base.WriteProperties(writer);
-            writer.Add(Messages.ByteOrderLabel(), (VolumeMode == EndianConverter.ByteOrder.BigEndian) ? Messages.BigEndianName() : Messages.LittleEndianName());
+            writer.Add(Messages.ByteOrderLabel(), (VolumeMode == EndianConverter.Endianness.BigEndian) ? Messages.BigEndianName() : Messages.LittleEndianName());
             descriptor.WriteTo(writer);
         }
 
@@ -602,15 +603,15 @@ namespace FormatReaders
 
         private long GetExtentOffset(DirectoryRecord record)
         {
-            return GetStartOffset() + record.ExtentLocation * GetBlockSize();
+            return GetStartOffset() + record.ExtentLocation * GetClusterSize();
         }
 
-        public override string GetEntryName(FolderItem entry)
+        public override string GetPath(FolderItem entry)
         {
             return ((DirectoryRecord)entry).DefaultTitle;
         }
 
-        public override long GetEntryLocation(FolderItem entry)
+        public override long GetEntryOffset(FolderItem entry)
         {
             DirectoryRecord record = (DirectoryRecord)entry;
             // An empty file has no data to point at, so the position of its directory record is
@@ -629,12 +630,12 @@ namespace FormatReaders
             return (((DirectoryRecord)entry).Flags & 2) != 0;
         }
 
-        public override void Scan()
+        public override void ScanVolume()
         {
             progressHandler(Messages.Empty(), 0.0, ProgressStage.Started);
             try
             {
-                Reset();
+                ResetEntries();
                 // A child's path is its parent's DefaultTitle, then the parent's caption, then a
                 // separator. The walk starts from an empty root title.
                 descriptor.RootDirectory.DefaultTitle = Messages.Empty();
@@ -671,7 +672,7 @@ namespace FormatReaders
                     // The percentage is the position within the current folder only, so child 3 of
                     // 12 reports 25. A false return stops this folder's loop, but enclosing
                     // folders continue and ask again at their next subfolder.
-                    if (ReportsProgress() && !progressHandler(Messages.ScanningFolder() + child.Caption, (double)i * 100.0 / (double)folder.Children.Count, ProgressStage.Running))
+                    if (IsReportingProgress() && !progressHandler(Messages.ScanningFolder() + child.Caption, (double)i * 100.0 / (double)folder.Children.Count, ProgressStage.Running))
                     {
                         break;
                     }
@@ -692,7 +693,7 @@ namespace FormatReaders
                 else
                 {
                     // Only entries that are not directories are added as results.
-                    AddFile(child);
+                    AddEntry(child);
                 }
             }
         }
@@ -748,7 +749,7 @@ namespace FormatReaders
 
         private ProgressHandler progressHandler;
 
-        public override void AddFinishedHandler(CompletedHandler handler)
+        public override void AddCompletedHandler(CompletedHandler handler)
         {
             finishedHandler += handler;
         }
@@ -792,11 +793,11 @@ namespace FormatReaders
                 }
             }
 
-            SetBlockSize(reader.GetSectorSize());
+            SetClusterSize(reader.SectorSize());
             startOffset = offset;
             // The size comes from the caller's sector count, not from the header. For example,
             // 2097152 sectors of 512 bytes is 1 GiB.
-            totalSize = sectorCount * reader.GetSectorSize();
+            totalSize = sectorCount * reader.SectorSize();
             try
             {
                 // The fields follow a 1024-byte boot area: version, last page, bad page count, a
@@ -810,7 +811,7 @@ namespace FormatReaders
                 position += 4;
                 uuid = EndianConverter.ReadGuid(header, position);
                 position += 16;
-                string text = EndianConverter.StripNulls(Encoding.ASCII.GetString(header, position, 16)).Trim();
+                string text = EndianConverter.CleanText(Encoding.ASCII.GetString(header, position, 16)).Trim();
                 position += 16;
                 // An empty label keeps whatever VolumeLabel already held.
                 if (text.Length > 0)
@@ -824,7 +825,7 @@ namespace FormatReaders
             }
         }
 
-        public override long GetTotalSize()
+        public override long GetVolumeSize()
         {
             return totalSize;
         }
@@ -833,18 +834,18 @@ namespace FormatReaders
         {
         }
 
-        public override string GetEntryName(FolderItem entry)
+        public override string GetPath(FolderItem entry)
         {
             return Messages.Empty();
         }
 
-        public override long GetEntryLocation(FolderItem entry)
+        public override long GetEntryOffset(FolderItem entry)
         {
             // Every entry maps to the start of the partition.
             return startOffset;
         }
 
-        public override void Scan()
+        public override void ScanVolume()
         {
             progressHandler(Messages.Empty(), 0.0, ProgressStage.Started);
             try

@@ -29,33 +29,33 @@ namespace FormatReaders
         {
             InodeRecord inode = new InodeRecord();
             inode.Id = id;
-            inode.Mode = EndianConverter.Convert(BitConverter.ToUInt16(data, 0));
+            inode.Mode = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, 0));
             inode.Type = data[2];
             inode.Flags2 = data[3];
-            inode.OwnerId = EndianConverter.Convert(BitConverter.ToUInt32(data, 4));
-            inode.GroupId = EndianConverter.Convert(BitConverter.ToUInt32(data, 8));
-            inode.Flags = (int)EndianConverter.Convert(BitConverter.ToUInt32(data, 12));
-            inode.Size = (long)EndianConverter.Convert(BitConverter.ToUInt64(data, 16));
-            inode.Size2 = (long)EndianConverter.Convert(BitConverter.ToUInt64(data, 24));
-            inode.Generation = EndianConverter.Convert(BitConverter.ToUInt32(data, 68));
-            inode.Revision = EndianConverter.Convert(BitConverter.ToUInt32(data, 76));
-            inode.FeatureFlags = EndianConverter.Convert(BitConverter.ToUInt32(data, 80));
-            inode.CompatFlags = EndianConverter.Convert(BitConverter.ToUInt32(data, 84));
-            inode.AccessTime = InodeRecord.ConvertTimestamp((long)EndianConverter.Convert(BitConverter.ToUInt64(data, 32)), (int)EndianConverter.Convert(BitConverter.ToUInt32(data, 56)));
-            inode.ModifyTime = InodeRecord.ConvertTimestamp((long)EndianConverter.Convert(BitConverter.ToUInt64(data, 40)), (int)EndianConverter.Convert(BitConverter.ToUInt32(data, 60)));
-            inode.ChangeTime = InodeRecord.ConvertTimestamp((long)EndianConverter.Convert(BitConverter.ToUInt64(data, 48)), (int)EndianConverter.Convert(BitConverter.ToUInt32(data, 64)));
+            inode.OwnerId = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 4));
+            inode.GroupId = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 8));
+            inode.Flags = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 12));
+            inode.Size = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, 16));
+            inode.Size2 = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, 24));
+            inode.Generation = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 68));
+            inode.Revision = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 76));
+            inode.FeatureFlags = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 80));
+            inode.CompatFlags = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 84));
+            inode.AccessTime = InodeRecord.ConvertTimestamp((long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, 32)), (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 56)));
+            inode.ModifyTime = InodeRecord.ConvertTimestamp((long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, 40)), (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 60)));
+            inode.ChangeTime = InodeRecord.ConvertTimestamp((long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, 48)), (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 64)));
             int headerReserve = 0;
             if ((inode.Flags2 & 32) != 0)
             {
-                int extraSize = (int)EndianConverter.Convert(BitConverter.ToUInt16(data, 360));
+                int extraSize = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, 360));
                 if (extraSize % 4 == 0 && extraSize <= 3488)
                 {
                     inode.ExtraSize = extraSize;
                 }
-                headerReserve = (int)EndianConverter.Convert(BitConverter.ToUInt16(data, 362));
+                headerReserve = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, 362));
                 if (inode.ExtraSize >= 24)
                 {
-                    inode.ModifyTime = InodeRecord.ConvertTimestamp((long)EndianConverter.Convert(BitConverter.ToUInt64(data, 372)), (int)EndianConverter.Convert(BitConverter.ToUInt32(data, 380)));
+                    inode.ModifyTime = InodeRecord.ConvertTimestamp((long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, 372)), (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, 380)));
                 }
                 int shift = (int)data[393];
                 if ((inode.FeatureFlags & 4U) != 0U && (inode.Mode & 61440) == 32768 && inode.ExtraSize >= 36 && shift >= 2 && shift <= 8)
@@ -73,13 +73,13 @@ namespace FormatReaders
             inode.Blocks = new uint[blockCount];
             for (int i = 0; i < blockCount; i++)
             {
-                inode.Blocks[i] = EndianConverter.Convert(BitConverter.ToUInt32(data, blockStart + i * 4));
+                inode.Blocks[i] = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, blockStart + i * 4));
             }
             inode.Checksums = new uint[5];
             int checksumStart = 4052;
             for (int j = 0; j < 5; j++)
             {
-                inode.Checksums[j] = EndianConverter.Convert(BitConverter.ToUInt32(data, checksumStart + j * 4));
+                inode.Checksums[j] = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, checksumStart + j * 4));
             }
             if (inode.FileType() || inode.IsRegularFile())
             {

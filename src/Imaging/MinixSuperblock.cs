@@ -110,16 +110,16 @@ namespace Imaging
 
         public void WriteProperties(PropertyWriter writer)
         {
-            writer.AddProperty(Messages.InodeCountLabel(), InodeCount, true);
-            writer.AddProperty(Messages.InodeMapBlocksLabel(), InodeMapBlocks, true);
-            writer.AddProperty(Messages.ZoneMapBlocksLabel(), ZoneMapBlocks, true);
-            writer.AddProperty(Messages.FirstDataZoneLabel(), FirstDataZone, true);
-            writer.AddProperty(Messages.LogZoneSizeLabel(), LogZoneSize, true);
-            writer.AddProperty(Messages.MaxFileSizeLabel(), MaxFileSize, true);
-            writer.AddProperty(Messages.ZoneCountLabel(), ZoneCount, true);
-            writer.AddProperty(Messages.MagicLabel(), Magic, true);
-            writer.AddProperty(Messages.BlockSizeLabel(), BlockSize, true);
-            writer.AddProperty(Messages.StateLabel(), State, true);
+            writer.Add(Messages.InodeCountLabel(), InodeCount, true);
+            writer.Add(Messages.InodeMapBlocksLabel(), InodeMapBlocks, true);
+            writer.Add(Messages.ZoneMapBlocksLabel(), ZoneMapBlocks, true);
+            writer.Add(Messages.FirstDataZoneLabel(), FirstDataZone, true);
+            writer.Add(Messages.LogZoneSizeLabel(), LogZoneSize, true);
+            writer.Add(Messages.MaxFileSizeLabel(), MaxFileSize, true);
+            writer.Add(Messages.ZoneCountLabel(), ZoneCount, true);
+            writer.Add(Messages.MagicLabel(), Magic, true);
+            writer.Add(Messages.BlockSizeLabel(), BlockSize, true);
+            writer.Add(Messages.StateLabel(), State, true);
         }
     }
 }

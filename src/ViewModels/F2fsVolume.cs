@@ -5,6 +5,7 @@ using System.IO;
 using App.Errors;
 using App.Headers;
 using App.Views;
+using DiskDigger;
 using Compression;
 using FormatReaders;
 using Framework;
@@ -47,7 +48,7 @@ namespace ViewModels
             if (superBlock.BlockSize != 4096)
                 throw new Exception(Messages.UnsupportedBlockSize() + superBlock.BlockSize);
             VolumeLabel = superBlock.VolumeName;
-            SetBlockSize(superBlock.BlockSize);
+            SetClusterSize(superBlock.BlockSize);
 
             DataEntry latest = null;
             for (int copy = 0; copy < 2; ++copy)
@@ -84,7 +85,7 @@ namespace ViewModels
             natBlockCount = superBlock.SsaSegmentCount / 2 * superBlock.BlocksPerSegment;
             LoadNatJournal();
 
-            root = new FileEntry3(this, superBlock.RootInodeId){ Caption = EndianConverter.PathSeparator.ToString(), Kind = EntryKind.Directory };
+            root = new FileEntry3(this, superBlock.RootInodeId){ Caption = EndianConverter.PathSeparator.ToString(), Kind = F2fsFileType.Directory };
             LoadDirectory(root);
         }
 
@@ -118,7 +119,7 @@ namespace ViewModels
 
         public override FolderItem GetRecord(long id)
         {
-            FileEntry3 dentry = new(this, (int)id){ Caption = Messages.OrphanEntryName(), Kind = EntryKind.RegularFile };
+            FileEntry3 dentry = new(this, (int)id){ Caption = Messages.OrphanEntryName(), Kind = F2fsFileType.RegularFile };
 
             if (dentry.GetInode() != null)
                 FillEntry(dentry);
@@ -132,11 +133,11 @@ namespace ViewModels
             {
                 byte[] block = ReadBlockAt(checkpointAddress + checkpoint.ExtraOffset);
                 int dentOffset = (checkpoint.Flags & 4) != 0 ? 0 : 3584;
-                int n = Math.Min((int)EndianConverter.ToHost(BitConverter.ToUInt16(block, dentOffset)), 38);
+                int n = Math.Min((int)EndianConverter.FromLittleEndian(BitConverter.ToUInt16(block, dentOffset)), 38);
                 for (int i = 0; i < n; ++i)
                 {
                     int e = dentOffset + 2 + i * 13;
-                    natJournal[EndianConverter.ToHost(BitConverter.ToUInt32(block, e))] = SlotRecord.Parse(block, e + 4);
+                    natJournal[EndianConverter.FromLittleEndian(BitConverter.ToUInt32(block, e))] = SlotRecord.Parse(block, e + 4);
                 }
                 EndianConverter.Log($"{Messages.LogPrefix()}{natJournal.Count}{Messages.NatJournalSuffix()}");
             }
@@ -225,12 +226,12 @@ namespace ViewModels
             if (depth == 0)
             {
                 for (int i = 0; i < max; ++i)
-                    yield return data != null ? EndianConverter.ToHost(BitConverter.ToUInt32(data, i * 4)) : 0;
+                    yield return data != null ? EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, i * 4)) : 0;
                 yield break;
             }
             for (int i = 0; i < 1018; ++i)
             {
-                uint child = data != null ? EndianConverter.ToHost(BitConverter.ToUInt32(data, i * 4)) : 0;
+                uint child = data != null ? EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, i * 4)) : 0;
                 foreach (uint n in EnumerateIndirect(child, depth - 1, max))
                     yield return n;
             }
@@ -324,13 +325,13 @@ namespace ViewModels
 
         #region Exposed Methods
 
-        public override void EnsureChildrenLoaded(FolderItem dentry)
+        public override void LoadChildren(FolderItem dentry)
         {
             if (IsDirectory(dentry) && (dentry.Children == null || dentry.Children.Count == 0))
                 LoadDirectory((FileEntry3)dentry);
         }
 
-        public override void CopyEntryContent(FolderItem dentry, Stream output, ulong maxLength)
+        public override void ExtractEntry(FolderItem dentry, Stream output, ulong maxLength)
         {
             if (dentry is not FileEntry3 f || IsDirectory(f))
                 return;
@@ -419,7 +420,7 @@ namespace ViewModels
 
             if (compressed.Length >= 24)
             {
-                long csize = Math.Min((long)EndianConverter.ToHost(BitConverter.ToUInt32(compressed, 0)), (long)compressed.Length - 24);
+                long csize = Math.Min((long)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(compressed, 0)), (long)compressed.Length - 24);
                 var payload = compressed.AsSpan(24, (int)csize);
                 switch (node.ExtraShift)
                 {
@@ -440,32 +441,32 @@ namespace ViewModels
             return !clusterValid;
         }
 
-        public override string GetEntryPath(FolderItem dentry) => dentry.DefaultTitle;
+        public override string GetPath(FolderItem dentry) => dentry.DefaultTitle;
         public override long GetEntryOffset(FolderItem dentry) => dentry.TotalBytes;
 
-        public override long GetTotalSize() => superBlock.BlockCount * superBlock.BlockSize;
+        public override long GetVolumeSize() => superBlock.BlockCount * superBlock.BlockSize;
 
         public override bool IsDirectory(FolderItem dentry)
         {
             var file = (FileEntry3)dentry;
-            return file.Kind == EntryKind.Directory || (byte)file.Kind == 0 && base.IsDirectory(dentry);
+            return file.Kind == F2fsFileType.Directory || (byte)file.Kind == 0 && base.IsDirectory(dentry);
         }
 
-        public override string ReadEntryText(FolderItem dentry)
+        public override string GetLinkTarget(FolderItem dentry)
         {
             var file = (FileEntry3)dentry;
-            if (IsSymlink(file) && file.LinkTarget == null)
-                file.LinkTarget = ReadText(file, 4096);
+            if (IsSymbolicLink(file) && file.LinkTarget == null)
+                file.LinkTarget = ReadLinkText(file, 4096);
 
             return file.LinkTarget ?? Messages.EmptyText();
         }
 
         #endregion
 
-        public override void BuildTree()
+        public override void ScanVolume()
         {
-            progressHandlers(Messages.EmptyText(), 0, ProgressStage.Starting);
-            ResetTree();
+            progressHandlers(Messages.EmptyText(), 0, ProgressStage.Started);
+            ResetEntries();
 
             try
             {
@@ -497,20 +498,20 @@ namespace ViewModels
                 {
                     if (!visited.Add(dentry.InodeId))
                         continue;
-                    if (IsProgressEnabled() && !progressHandlers(Messages.ScanningPrefix() + dentry.Caption, (double)i * 100 / parent.Children.Count, ProgressStage.Scanning))
+                    if (IsReportingProgress() && !progressHandlers(Messages.ScanningPrefix() + dentry.Caption, (double)i * 100 / parent.Children.Count, ProgressStage.Running))
                         return false;
                     LoadDirectory(dentry);
                     if (!Walk(dentry, depth + 1, visited))
                         return false;
                 }
                 else
-                    RegisterFile(dentry);
+                    AddEntry(dentry);
             }
 
             return true;
         }
 
-        public override void PrefetchBlock(long offset, byte[] buffer, int count)
+        public override void ProcessRawSector(long offset, byte[] buffer, int count)
         {
         }
     }

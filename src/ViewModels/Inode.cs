@@ -4,6 +4,8 @@ using System.Text;
 using FormatReaders;
 using Imaging;
 using ApfsFormat;
+using ApfsRecovery;
+using Extent2 = ApfsFormat.Extent2;
 using Framework;
 
 namespace ViewModels {
@@ -135,7 +137,7 @@ namespace ViewModels {
         /// its upper 30 bits are divided by 100, so 1000000 becomes 10000.
         /// </summary>
         private static DateTime ToDateTime(uint t1, uint t2) {
-            return Ext4FileSystem2.FromUnixTime((int) t1 + ((long) (t2 & 3) << 32), (t2 >> 2) / 100);
+            return Ext4FileSystem2.ToDateTime((int) t1 + ((long) (t2 & 3) << 32), (t2 >> 2) / 100);
         }
 
         /// <summary>
@@ -208,7 +210,7 @@ namespace ViewModels {
         /// root.
         /// </summary>
         private static void ParseExtentTree(List<Extent2> datarun, byte[] list, int offset, int len, int level, Ext4FileSystem2 bootsector) {
-            if (len < 12 || EndianConverter.FromLittleEndian(BitConverter.ToUInt16(list, offset)) != 0xF332) {
+            if (len < 12 || EndianConverter.FromLittleEndian(BitConverter.ToUInt16(list, offset)) != 0xF30A) {
                 return;
             }
             int count = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(list, offset + 2));

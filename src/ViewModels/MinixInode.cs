@@ -18,7 +18,7 @@ namespace ViewModels
         {
             Id = number;
             byte[] buffer = new byte[volume.InodeSize];
-            volume.GetStream().Read(buffer, 0, buffer.Length);
+            volume.GetReader().Read(buffer, 0, buffer.Length);
             int pos = 0;
             Mode = EndianConverter.ReadUInt16(buffer, pos, volume.ByteOrder); pos += 2;
             if (volume.InodeSize == 64)

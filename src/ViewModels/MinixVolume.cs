@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using App.Errors;
 using App.Views;
+using DiskDigger;
 using FormatReaders;
 using Imaging;
 using Messages = Framework.Messages;
@@ -23,7 +24,7 @@ namespace ViewModels
         /// Lock-free add: if another thread swapped the delegate between the read and the exchange,
         /// retry with the newer value.
         /// </summary>
-        public override void AddItemsHandler(VolumeBase.CompletedHandler handler)
+        public override void AddCompletedHandler(VolumeBase.CompletedHandler handler)
 		{
 			VolumeBase.CompletedHandler current = completedHandler;
 			while (true)
@@ -57,18 +58,18 @@ namespace ViewModels
 		{
 			Version = MinixVersion.V3;
 			SetPartitionType(DiskDigger.PartitionType.Minix);
-			SetBlockSize(blockSize);
-			byte[] block = new byte[GetBlockSize()];
+			SetClusterSize(blockSize);
+			byte[] block = new byte[GetClusterSize()];
 			ReadBlock(1L, block);
 			superblock = new MinixSuperblock(block, this);
-			SetBlockSize(((Version == MinixVersion.V3) ? superblock.BlockSize : 1024));
+			SetClusterSize(((Version == MinixVersion.V3) ? superblock.BlockSize : 1024));
 			// ElementSize is 1, so this reads inode 1 as the root.
 			root = (FileNode)GetRecord(ElementSize());
 			if (!IsDirectory(root))
 			{
 				throw new ApplicationException(Messages.RootNotDirectory());
 			}
-			root.Caption = EndianConverter.RootSymbol.ToString();
+			root.Caption = EndianConverter.PathSeparator.ToString();
 			LoadDirectory(root, 0);
 		}
 
@@ -85,9 +86,9 @@ namespace ViewModels
 				return (MinixInode)EntryCache[number];
 			}
 			long position = InodeOffset(number);
-			lock (GetStream())
+			lock (GetReader())
 			{
-				GetStream().Seek(position);
+				GetReader().Seek(position);
 				MinixInode inode = new MinixInode(number, this);
 				EntryCache[number] = inode;
 				return inode;
@@ -137,7 +138,7 @@ namespace ViewModels
 			}
 			node.Children = new List<FolderItem>();
 			using var stream = new MemoryStream();
-			ExportItem(node, stream, 0uL);
+			ExtractEntry(node, stream, 0uL);
 			stream.Seek(0L, SeekOrigin.Begin);
 			byte[] data = stream.ToArray();
 			// A trailing partial entry is dropped by the integer division.
@@ -172,7 +173,7 @@ namespace ViewModels
 			}
 		}
 
-        public override void ExportItem(FolderItem item, Stream output, ulong length)
+        public override void ExtractEntry(FolderItem item, Stream output, ulong length)
 		{
 			MinixInode inode = (MinixInode)((FileNode)item).IsExpanded();
 			CopyFileData(inode, output, length);
@@ -192,12 +193,12 @@ namespace ViewModels
 
         public override FileEntry2 GetEntry(long number) => GetInode((int)number);
 
-		public override string GetItemPath(FolderItem item) => item.DefaultTitle;
+		public override string GetPath(FolderItem item) => item.DefaultTitle;
 
 		/// <summary>
 		/// For example, 1440 zones × 1024 bytes = 1474560.
 		/// </summary>
-		public override long GetTotalLength() => superblock.ZoneCount * GetBlockSize();
+		public override long GetVolumeSize() => superblock.ZoneCount * GetClusterSize();
 
         public override void WriteProperties(PropertyWriter writer)
 		{
@@ -208,28 +209,28 @@ namespace ViewModels
 		/// <summary>
 		/// Items with no blocks or zero size report their inode position instead of data.
 		/// </summary>
-		public override long GetItemOffset(FolderItem item)
+		public override long GetEntryOffset(FolderItem item)
 		{
 			MinixInode inode = (MinixInode)((FileNode)item).IsExpanded();
-			return inode.BlockAddresses.Count == 0 || item.Size == 0 ? InodeOffset(inode.Id) : GetStartOffset() + inode.BlockAddresses[0] * GetBlockSize();
+			return inode.BlockAddresses.Count == 0 || item.Size == 0 ? InodeOffset(inode.Id) : GetStartOffset() + inode.BlockAddresses[0] * GetClusterSize();
 		}
 
         /// <summary>
         /// Inode numbers start at 1. For example, table start 4, block size 1024, inode size 32 and
         /// inode 3 give start + 4096 + 64.
         /// </summary>
-        private long InodeOffset(long number) => GetStartOffset() + superblock.InodeTableStart * GetBlockSize() + (number - 1) * InodeSize;
+        private long InodeOffset(long number) => GetStartOffset() + superblock.InodeTableStart * GetClusterSize() + (number - 1) * InodeSize;
 
         /// <summary>
         /// The completed and Finished callbacks run even when the walk throws, because the error is
         /// only logged.
         /// </summary>
-        public override void Scan()
+        public override void ScanVolume()
 		{
             progressHandler(Messages.EmptyText(), 0.0, ProgressStage.Started);
 			try
 			{
-                ResetState();
+                ResetEntries();
                 root.DefaultTitle = Messages.EmptyText();
                 VisitChildren(root, VisitDirectory, ReportProgress, null, 0);
 			}
@@ -237,7 +238,7 @@ namespace ViewModels
 			{
                 EndianConverter.Log(Messages.ScanError() + ex.Message);
 			}
-            completedHandler(GetFoundItems());
+            completedHandler(GetResults());
             progressHandler(Messages.EmptyText(), 100.0, ProgressStage.Finished);
 		}
 

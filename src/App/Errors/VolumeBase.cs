@@ -139,6 +139,10 @@ namespace App.Errors
                     }
                 }
             }
+            if (volumes.Count == 0)
+            {
+                DetectLinux(disk, offset, volumes);
+            }
             return volumes;
         }
 

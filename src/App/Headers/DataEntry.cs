@@ -8,12 +8,12 @@ namespace App.Headers
         public static DataEntry Parse(byte[] data, int offset)
         {
             DataEntry entry = new DataEntry();
-            entry.Address = EndianConverter.Convert(BitConverter.ToUInt64(data, offset));
-            entry.Flags = EndianConverter.Convert(BitConverter.ToUInt32(data, offset + 132));
-            entry.BaseOffset = EndianConverter.Convert(BitConverter.ToUInt32(data, offset + 136));
-            entry.ExtraOffset = EndianConverter.Convert(BitConverter.ToUInt32(data, offset + 140));
-            entry.PayloadOffset = EndianConverter.Convert(BitConverter.ToUInt32(data, offset + 156));
-            entry.PayloadLength = EndianConverter.Convert(BitConverter.ToUInt32(data, offset + 160));
+            entry.Address = EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset));
+            entry.Flags = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 132));
+            entry.BaseOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 136));
+            entry.ExtraOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 140));
+            entry.PayloadOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 156));
+            entry.PayloadLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 160));
             return entry;
         }
 

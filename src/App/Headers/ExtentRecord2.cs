@@ -9,11 +9,11 @@ namespace App.Headers
         {
             return new ExtentRecord2
             {
-                Index = EndianConverter.Convert(BitConverter.ToUInt32(data, offset)),
-                Size = EndianConverter.Convert(BitConverter.ToUInt32(data, offset + 4)),
-                Count = EndianConverter.Convert(BitConverter.ToUInt32(data, offset + 8)),
-                Hash = EndianConverter.Convert(BitConverter.ToUInt64(data, offset + 12)),
-                Reserved = EndianConverter.Convert(BitConverter.ToUInt32(data, offset + 20))
+                Index = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset)),
+                Size = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 4)),
+                Count = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 8)),
+                Hash = EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 12)),
+                Reserved = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 20))
             };
         }
 

@@ -9,10 +9,10 @@ namespace App.Headers
         {
             return new NameRecord
             {
-                Hash = EndianConverter.Convert(BitConverter.ToUInt32(data, offset)),
-                Index = EndianConverter.Convert(BitConverter.ToUInt32(data, offset + 4)),
-                Length = EndianConverter.Convert(BitConverter.ToUInt16(data, offset + 8)),
-                Kind = (EntryKind)data[offset + 10]
+                Hash = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset)),
+                Index = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 4)),
+                Length = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, offset + 8)),
+                Kind = (F2fsFileType)data[offset + 10]
             };
         }
 
@@ -22,6 +22,6 @@ namespace App.Headers
 
         public ushort Length;
 
-        public EntryKind Kind;
+        public F2fsFileType Kind;
     }
 }

@@ -10,8 +10,8 @@ namespace App.Headers
             return new SlotRecord
             {
                 Tag = data[offset],
-                Offset = EndianConverter.Convert(BitConverter.ToUInt32(data, offset + 1)),
-                Count = EndianConverter.Convert(BitConverter.ToUInt32(data, offset + 5))
+                Offset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 1)),
+                Count = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 5))
             };
         }
 
