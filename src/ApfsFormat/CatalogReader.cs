@@ -30,7 +30,7 @@ namespace ApfsFormat
                 this.totalSize += range.BlockCount * disk.VolumeHeader.blockSize;
 
             var buff = new byte[512];
-            lock (disk.G())
+            lock (disk.GetReader())
                 this.ReadBytes(0, buff, buff.Length);
 
             int pos = 0;
@@ -45,7 +45,7 @@ namespace ApfsFormat
         }
 
         /// <summary>
-        /// The caller must hold the G() lock. A request reaching past totalSize throws rather than
+        /// The caller must hold the GetReader() lock. A request reaching past totalSize throws rather than
         /// reading partially, and a request may span several runs.
         /// </summary>
         private void ReadBytes(long offset, byte[] buff, int len)
@@ -65,8 +65,8 @@ namespace ApfsFormat
                     // and the rest from the next run.
                     int readChunk = (int)Math.Min(len - buffOfst, extSize - adjust);
 
-                    partition.G().B(partition.ToAbsoluteOffset(extent.StartBlock) + adjust);
-                    partition.G().A(buff, buffOfst, readChunk);
+                    partition.GetReader().Seek(partition.ToAbsoluteOffset(extent.StartBlock) + adjust);
+                    partition.GetReader().Read(buff, buffOfst, readChunk);
 
                     buffOfst += readChunk;
                     if (buffOfst == len)
@@ -99,7 +99,7 @@ namespace ApfsFormat
         {
             var retLeafBuff = new byte[this.Header.RelocationCount];
             // Node n starts at n times the node size within the file.
-            lock (partition.G())
+            lock (partition.GetReader())
                 this.ReadBytes(nodeNum * this.Header.RelocationCount, retLeafBuff, retLeafBuff.Length);
 
             return retLeafBuff;
@@ -170,7 +170,7 @@ namespace ApfsFormat
                 }
                 catch (Exception ex)
                 {
-                    EndianConverter.D(Messages.ic() + nodeNum + Messages.BQ() + ex.Message);
+                    EndianConverter.Log(Messages.ic() + nodeNum + Messages.BQ() + ex.Message);
                     break;
                 }
 
@@ -182,18 +182,18 @@ namespace ApfsFormat
                 // bound keeps that table clear of the 14-byte descriptor.
                 for (int i = 0; i < descriptor.EntryCount && (i + 1) * 2 <= this.Header.RelocationCount - 14; i++)
                 {
-                    int recordOfst = EndianConverter.B(BitConverter.ToUInt16(nodeBuff, this.Header.RelocationCount - (i + 1) * 2));
+                    int recordOfst = EndianConverter.Swap(BitConverter.ToUInt16(nodeBuff, this.Header.RelocationCount - (i + 1) * 2));
                     // Only records of this type whose 8 key bytes plus 12 extent bytes fit inside
                     // the node are indexed.
                     if (recordOfst >= 14 && recordOfst + 8 + 12 <= this.Header.RelocationCount && nodeBuff[recordOfst] == 7)
                     {
-                        (uint, byte) key = (EndianConverter.B(BitConverter.ToUInt32(nodeBuff, recordOfst + 2)), nodeBuff[recordOfst + 1]);
+                        (uint, byte) key = (EndianConverter.Swap(BitConverter.ToUInt32(nodeBuff, recordOfst + 2)), nodeBuff[recordOfst + 1]);
                         if (!index.TryGetValue(key, out var recordsByStart))
                         {
                             recordsByStart = new Dictionary<long, ExtentRun[]>();
                             index[key] = recordsByStart;
                         }
-                        recordsByStart[EndianConverter.B(BitConverter.ToUInt16(nodeBuff, recordOfst + 6))] = new ExtentRecord(nodeBuff, recordOfst + 8).Extents;
+                        recordsByStart[EndianConverter.Swap(BitConverter.ToUInt16(nodeBuff, recordOfst + 6))] = new ExtentRecord(nodeBuff, recordOfst + 8).Extents;
                     }
                 }
 

@@ -49,15 +49,15 @@ namespace ApfsFormat {
     /// elsewhere.
     /// </summary>
     public void Write(PropertyWriter writer) {
-      writer.AddProperty(Messages.LayoutTagLabel(),        Tag,              true);
-      writer.AddProperty(Messages.VirtualAddressLabel(),   VirtualAddress,   true);
-      writer.AddProperty(Messages.VirtualLengthLabel(),    VirtualLength,    true);
-      writer.AddProperty(Messages.RawAddressLabel(),       RawAddress,       true);
-      writer.AddProperty(Messages.RawLengthLabel(),        RawLength,        true);
-      writer.AddProperty(Messages.RelocationCountLabel(),  RelocationCount,  true);
-      writer.AddProperty(Messages.LineCountLabel(),        LineCount,        true);
-      writer.AddProperty(Messages.AlignmentLabel(),        Alignment,        true);
-      writer.AddProperty(Messages.CharacteristicsLabel(),  Characteristics,  true);
+      writer.Add(Messages.LayoutTagLabel(),        Tag,              true);
+      writer.Add(Messages.VirtualAddressLabel(),   VirtualAddress,   true);
+      writer.Add(Messages.VirtualLengthLabel(),    VirtualLength,    true);
+      writer.Add(Messages.RawAddressLabel(),       RawAddress,       true);
+      writer.Add(Messages.RawLengthLabel(),        RawLength,        true);
+      writer.Add(Messages.RelocationCountLabel(),  RelocationCount,  true);
+      writer.Add(Messages.LineCountLabel(),        LineCount,        true);
+      writer.Add(Messages.AlignmentLabel(),        Alignment,        true);
+      writer.Add(Messages.CharacteristicsLabel(),  Characteristics,  true);
     }
   }
 }

@@ -1,4 +1,5 @@
 using System;
+using DiskDigger;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -36,12 +37,12 @@ namespace ViewModels
             if (this.overflowReader == null && !overflowReaderFailed)
             {
                 try { this.overflowReader = new ApfsFormat.CatalogReader(this, this.VolumeHeader.catalogExtents.GetNonEmptyExtents()); }
-                catch (System.Exception ex) { overflowReaderFailed = true; EndianConverter.D(Messages.aij() + ex.Message); }
+                catch (System.Exception ex) { overflowReaderFailed = true; EndianConverter.Log(Messages.aij() + ex.Message); }
             }
             return this.overflowReader;
         }
 
-        public override void A(CompletedHandler value)
+        public override void AddCompletedHandler(CompletedHandler value)
         {
             CompletedHandler ennToExit = this.completedHandler;
             CompletedHandler ennToExit2;
@@ -54,7 +55,7 @@ namespace ViewModels
             while (ennToExit != ennToExit2);
         }
 
-        public override void A(ProgressHandler value)
+        public override void AddProgressHandler(ProgressHandler value)
         {
             ProgressHandler ndfToXyz = this.progressHandler;
             ProgressHandler ndfToXyz2;
@@ -71,17 +72,17 @@ namespace ViewModels
 
         public HfsPartition(DiskReader diskReader, long offset) : base(diskReader, offset)
         {
-            base.A(DiskDigger.PartitionType.HFS);
+            base.SetPartitionType(DiskDigger.PartitionType.HFS);
 
             // The header must be parsed before CatalogReader is created, because its constructor
             // and ToAbsoluteOffset use VolumeHeader.blockSize and headerOffset.
             var buff = new byte[512];
-            diskReader.B(this.f() + 1024);
-            diskReader.A(buff, 0, buff.Length);
+            diskReader.Seek(base.GetStartOffset() + 1024);
+            diskReader.Read(buff, 0, buff.Length);
             this.VolumeHeader = new HfsVolumeHeader(buff, 0, buff.Length);
-            this.BJ = this.VolumeHeader.VolumeName;
+            this.VolumeLabel = this.VolumeHeader.VolumeName;
 
-            this.a((int)this.VolumeHeader.blockSize);
+            this.SetClusterSize((int)this.VolumeHeader.blockSize);
 
             this.CatalogReader = new ApfsFormat.CatalogReader(this, GetCatalogRuns());
             this.CatalogReader.GetBlock(this.RootNodeId());
@@ -91,7 +92,7 @@ namespace ViewModels
             // When records exist, the first record's caption replaces the volume name from the
             // header.
             if (this.Records.Count > 0)
-                this.BJ = this.Records[0].Caption;
+                this.VolumeLabel = this.Records[0].Caption;
 
             // With a single top record the list shows its children instead. If it has none, or
             // loading them throws, the record stays as it is.
@@ -112,7 +113,7 @@ namespace ViewModels
 
         #region Overriden Methods
 
-        public long GetStartOffset()
+        public long GetEmbeddedOffset()
         {
             if (!this.VolumeHeader.IsHfsPlus())
                 return 0;
@@ -154,7 +155,7 @@ namespace ViewModels
             return lhLon;
         }
 
-        public override void E(FolderItem result)
+        public override void LoadChildren(FolderItem result)
         {
             if (result is CompactEntry)
                 this.LoadSubEntries(result as SectionRecord);
@@ -185,23 +186,23 @@ namespace ViewModels
 
         #endregion Private Functions
 
-        public override void b()
+        public override void ScanVolume()
         {
-            progressHandler.Invoke(Messages.aC(), 0d, ProgressStage.BO);
+            progressHandler.Invoke(Messages.aC(), 0d, ProgressStage.Started);
             // Errors in the walk are logged, and completion and the final progress are still
             // reported.
             try
             {
-                this.I();
+                this.ResetEntries();
                 this.WalkFolders(this.Records, Messages.aC(), 0, new HashSet<uint>());
             }
             catch (Exception ex)
             {
-                EndianConverter.D(Messages.aiE() + ex.Message);
-                EndianConverter.A(ex);
+                EndianConverter.Log(Messages.aiE() + ex.Message);
+                EndianConverter.LogException(ex);
             }
-            completedHandler.Invoke(this.i());
-            progressHandler.Invoke(Messages.aC(), 100d, ProgressStage.Bp);
+            completedHandler.Invoke(this.GetResults());
+            progressHandler.Invoke(Messages.aC(), 100d, ProgressStage.Finished);
         }
 
         /// <summary>
@@ -220,7 +221,7 @@ namespace ViewModels
                 result.DefaultTitle = filePath;
                 if (!(result is CompactEntry))
                 {
-                    this.F(result);
+                    this.AddEntry(result);
                     continue;
                 }
 
@@ -231,27 +232,27 @@ namespace ViewModels
 
                 result.Children = new List<FolderItem>();
                 this.CollectRecords(result.Id, result.Children);
-                if (this.J() && !progressHandler.Invoke(Messages.aax() + result.Caption, i * 100.0 / result.Children.Count, ProgressStage.Bo))
+                if (this.IsReportingProgress() && !progressHandler.Invoke(Messages.aax() + result.Caption, i * 100.0 / result.Children.Count, ProgressStage.Running))
                     return false;
 
                 try
                 {
                     // An exception in one subfolder is logged and the walk moves on to the next
                     // sibling.
-                    if (!this.WalkFolders(result.Children, result.DefaultTitle + result.Caption + EndianConverter.cx, depth + 1, visitedFolders))
+                    if (!this.WalkFolders(result.Children, result.DefaultTitle + result.Caption + EndianConverter.PathSeparator, depth + 1, visitedFolders))
                         return false;
                 }
                 catch (Exception ex)
                 {
-                    EndianConverter.D(Messages.aie() + ex.Message);
-                    EndianConverter.D(ex.StackTrace);
+                    EndianConverter.Log(Messages.aie() + ex.Message);
+                    EndianConverter.Log(ex.StackTrace);
                 }
             }
 
             return true;
         }
 
-        public override void A(FolderItem result, Stream output, ulong legacy)
+        public override void ExtractEntry(FolderItem result, Stream output, ulong legacy)
         {
             var extent = (ExtendedEntry)result;
             var lhLon = this.GetFileExtents(extent); // get hfsExtent list
@@ -268,17 +269,17 @@ namespace ViewModels
             if (legacy > 0 && filesize > (long)legacy)
                 filesize = (long)legacy;
 
-            lock (this.G())
+            lock (this.GetReader())
                 foreach (var lhiVal in lhLon)
                 {
                     long diskOffset = this.ToAbsoluteOffset(lhiVal.StartBlock);
-                    this.G().B(diskOffset);
+                    this.GetReader().Seek(diskOffset);
 
                     long readlen = (lhiVal.BlockCount * this.VolumeHeader.blockSize);
                     if (readlen > filesize)
                         readlen = filesize;
 
-                    this.G().A(output, readlen);
+                    this.GetReader().CopyTo(output, readlen);
                     filesize -= readlen;
 
                     if (filesize <= 0)
@@ -288,7 +289,7 @@ namespace ViewModels
             output.Flush();
         }
 
-        public override long C(FolderItem result)
+        public override long GetEntryOffset(FolderItem result)
         {
             if (!(result is ExtendedEntry))
                 return 0;
@@ -307,7 +308,7 @@ namespace ViewModels
             return loc;
         }
 
-        public override bool c(FolderItem result)
+        public override bool IsFragmented(FolderItem result)
         {
             if (!(result is ExtendedEntry))
                 return false;
@@ -315,19 +316,19 @@ namespace ViewModels
             return (result as ExtendedEntry).IsSelected().GetNonEmptyExtents().Count > 1;
         }
 
-        public override long a()
+        public override long GetVolumeSize()
         {
             return this.VolumeHeader.blockSize * this.VolumeHeader.blockCount;
         }
 
-        public override bool a(FolderItem result)
+        public override bool IsDirectory(FolderItem result)
         {
             return result is CompactEntry;
         }
 
-        public override void A(PropertyWriter progDlg)
+        public override void WriteProperties(PropertyWriter progDlg)
         {
-            base.A(progDlg);
+            base.WriteProperties(progDlg);
             this.VolumeHeader.WriteProperties(progDlg);
             this.CatalogReader?.Header.Write(progDlg);
         }
@@ -335,8 +336,8 @@ namespace ViewModels
         // Allocation block number (partition-relative) to absolute disk offset.
         public long ToAbsoluteOffset(long nBlockNum)
         {
-            // Example: headerOffset 1536 and blockSize 512 put block 10 at 6656 bytes past f().
-            return this.f() + this.VolumeHeader.headerOffset + (nBlockNum * this.VolumeHeader.blockSize);
+            // Example: headerOffset 1536 and blockSize 512 put block 10 at 6656 bytes past GetStartOffset().
+            return base.GetStartOffset() + this.VolumeHeader.headerOffset + (nBlockNum * this.VolumeHeader.blockSize);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using DiskDigger;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
@@ -37,7 +38,7 @@ namespace ViewModels
     private bool extentsTreeUnavailable;
 
     [System.Runtime.CompilerServices.SpecialName]
-    public override void AddCompleted(VolumeBase.CompletedHandler handler)
+    public override void AddCompletedHandler(VolumeBase.CompletedHandler handler)
     {
       // The loop retries until CompareExchange finds the same delegate it combined from. Without
       // it, a handler added concurrently could be dropped.
@@ -53,7 +54,7 @@ namespace ViewModels
     }
 
     [System.Runtime.CompilerServices.SpecialName]
-    public override void AddProgress(VolumeBase.ProgressHandler handler)
+    public override void AddProgressHandler(VolumeBase.ProgressHandler handler)
     {
       // Same retry pattern as AddCompleted, so concurrent subscriptions are not lost.
       VolumeBase.ProgressHandler current = this.progress;
@@ -69,15 +70,15 @@ namespace ViewModels
 
     public HfsPlusVolume(DiskReader reader, long offset) : base(reader, offset)
     {
-      this.A(DiskDigger.PartitionType.HFSPlus);
+      this.SetPartitionType(DiskDigger.PartitionType.HFSPlus);
       byte[] buffer = new byte[512];
-      // The volume header sits 1024 bytes past base.f(). Every absolute position in this class is
-      // built on base.f().
-      reader.B(base.f() + 1024);
-      reader.A(buffer, 0, 512);
+      // The volume header sits 1024 bytes past base.GetStartOffset(). Every absolute position in this class is
+      // built on base.GetStartOffset().
+      reader.Seek(base.GetStartOffset() + 1024);
+      reader.Read(buffer, 0, 512);
       this.Header = new VolumeHeader(buffer, 0);
-      this.a((int)this.Header.BlockSize);
-      this.CatalogTree = new NtfsVolume(reader, base.f(), this.Header.BlockSize, this.GetCatalogExtents());
+      this.SetClusterSize((int)this.Header.BlockSize);
+      this.CatalogTree = new NtfsVolume(reader, base.GetStartOffset(), this.Header.BlockSize, this.GetCatalogExtents());
       this.CatalogTree.GetRecord(this, this.RootNodeId());
       base.CollectRecords(1u, this.Records);
       // Must run after the root records are collected and before any children are listed.
@@ -85,7 +86,7 @@ namespace ViewModels
       this.FindPrivateFolders();
       if (this.Records.Count > 0)
       {
-        this.BJ = this.Records[0].Caption;
+        this.VolumeLabel = this.Records[0].Caption;
       }
       // When the volume has exactly one top-level entry, its children are shown instead. If that
       // fails, the top-level list is kept as it was.
@@ -149,9 +150,9 @@ namespace ViewModels
       count = (int)Math.Max(0L, Math.Min(count, length - position));
       int read = 0;
       long extentStart = 0L;
-      // Both calls on base.G() for one extent stay inside this lock, so callers sharing the lock
+      // Both calls on base.GetReader() for one extent stay inside this lock, so callers sharing the lock
       // cannot interleave between them.
-      lock (base.G())
+      lock (base.GetReader())
       {
         foreach (Extent2 extent in extents)
         {
@@ -160,8 +161,8 @@ namespace ViewModels
           if (read < count && current >= extentStart && current < extentStart + extentLength)
           {
             int chunk = (int)Math.Min(count - read, (long)(extentStart + extentLength) - (long)current);
-            base.G().B(base.f() + extent.StartBlock * this.Header.BlockSize + (current - extentStart));
-            base.G().A(buffer, read, chunk);
+            base.GetReader().Seek(base.GetStartOffset() + extent.StartBlock * this.Header.BlockSize + (current - extentStart));
+            base.GetReader().Read(buffer, read, chunk);
             read += chunk;
           }
           extentStart += extentLength;
@@ -216,7 +217,7 @@ namespace ViewModels
           // A file link is resolved to its target in the file-links folder, found by prefix plus
           // node id. The target's size and dates are copied so later calls can use file.Size
           // directly.
-          if (file.IsExpanded() && this.fileLinksFolderId != 0 && this.FindRecord(this.fileLinksFolderId, Framework.Messages.IZ() + file.Timestamps.NodeId.ToString()) is IndexAttribute target)
+          if (file.IsExpanded && this.fileLinksFolderId != 0 && this.FindRecord(this.fileLinksFolderId, Framework.Messages.IZ() + file.Timestamps.NodeId.ToString()) is IndexAttribute target)
           {
             this.LoadCompression(target);
             file.NextIndex = target;
@@ -236,7 +237,7 @@ namespace ViewModels
         catch (Exception ex)
         {
           // A failure on one item is logged, and the item stays in the list unchanged.
-          EndianConverter.D(Framework.Messages.aic() + file.Caption + Framework.Messages.BQ() + ex.Message);
+          EndianConverter.Log(Framework.Messages.aic() + file.Caption + Framework.Messages.BQ() + ex.Message);
         }
       }
     }
@@ -247,7 +248,7 @@ namespace ViewModels
     /// </summary>
     private void LoadCompression(IndexAttribute item)
     {
-      if (!item.Description() || item.Catalog != null)
+      if (!item.Description || item.Catalog != null)
       {
         return;
       }
@@ -267,7 +268,7 @@ namespace ViewModels
     {
       // Header value 188 selects exact ordinal comparison. Any other value compares lowercased
       // names.
-      bool caseSensitive = this.CatalogTree.Header.MK == 188;
+      bool caseSensitive = this.CatalogTree.Header.clustersPerRecord == 188;
       HashSet<int> visited = new HashSet<int>();
       int nodeId = this.RootNodeId();
       // At most 65 nodes are visited and a revisited node stops the search, so a cyclic or corrupt
@@ -275,7 +276,7 @@ namespace ViewModels
       while (visited.Count <= 64 && visited.Add(nodeId))
       {
         App.Views.FileRecord node = this.CatalogTree.GetRecord(this, nodeId);
-        if (node.Header.MD == NodeKind.Leaf)
+        if (node.Header.Kind == NodeKind.Leaf)
         {
           foreach (NodeEntry entry in node.Entries)
           {
@@ -287,7 +288,7 @@ namespace ViewModels
           return null;
         }
         // Only kind 0 is descended. Any node that is neither leaf nor kind 0 ends the search.
-        if (node.Header.MD != 0)
+        if (node.Header.Kind != 0)
         {
           return null;
         }
@@ -325,13 +326,13 @@ namespace ViewModels
           this.attributesTreeUnavailable = this.Header.AttributesFile.TotalBlocks == 0;
           if (!this.attributesTreeUnavailable)
           {
-            this.attributesTree = new NtfsVolume(base.G(), base.f(), this.Header.BlockSize, this.GetAllExtents(this.Header.AttributesFile, 8u));
+            this.attributesTree = new NtfsVolume(base.GetReader(), base.GetStartOffset(), this.Header.BlockSize, this.GetAllExtents(this.Header.AttributesFile, 8u));
           }
         }
         catch (Exception ex)
         {
           this.attributesTreeUnavailable = true;
-          EndianConverter.D(Framework.Messages.aiD() + ex.Message);
+          EndianConverter.Log(Framework.Messages.aiD() + ex.Message);
         }
       }
       return this.attributesTree;
@@ -362,16 +363,16 @@ namespace ViewModels
       int keyOffset = entry.Item2;
       // The key length field excludes its own 2 bytes, so the record starts 2 + keyLength after
       // the key.
-      int recordOffset = keyOffset + 2 + EndianConverter.B(BitConverter.ToUInt16(data, keyOffset));
+      int recordOffset = keyOffset + 2 + EndianConverter.Swap(BitConverter.ToUInt16(data, keyOffset));
       if (recordOffset + 16 > data.Length)
       {
         return null;
       }
-      uint recordType = EndianConverter.B(BitConverter.ToUInt32(data, recordOffset));
+      uint recordType = EndianConverter.Swap(BitConverter.ToUInt32(data, recordOffset));
       // Type 16 holds the value inline: the length is at +12 and the bytes start at +16.
       if (recordType == 16)
       {
-        long inlineLength = EndianConverter.B(BitConverter.ToUInt32(data, recordOffset + 12));
+        long inlineLength = EndianConverter.Swap(BitConverter.ToUInt32(data, recordOffset + 12));
         if (recordOffset + 16 + inlineLength > data.Length)
         {
           return null;
@@ -407,8 +408,8 @@ namespace ViewModels
           break;
         }
         int nextKeyOffset = nextEntry.Item2;
-        int nextRecordOffset = nextKeyOffset + 2 + EndianConverter.B(BitConverter.ToUInt16(nextData, nextKeyOffset));
-        if (nextRecordOffset + 8 + 64 > nextData.Length || EndianConverter.B(BitConverter.ToUInt32(nextData, nextRecordOffset)) != 48)
+        int nextRecordOffset = nextKeyOffset + 2 + EndianConverter.Swap(BitConverter.ToUInt16(nextData, nextKeyOffset));
+        if (nextRecordOffset + 8 + 64 > nextData.Length || EndianConverter.Swap(BitConverter.ToUInt32(nextData, nextRecordOffset)) != 48)
         {
           break;
         }
@@ -446,12 +447,12 @@ namespace ViewModels
     /// </summary>
     private static int CompareAttributeKey(byte[] data, int offset, uint fileId, string name, long startBlock)
     {
-      int keyLength = EndianConverter.B(BitConverter.ToUInt16(data, offset));
+      int keyLength = EndianConverter.Swap(BitConverter.ToUInt16(data, offset));
       if (keyLength < 12 || offset + 2 + keyLength > data.Length)
       {
         return -1;
       }
-      uint keyFileId = EndianConverter.B(BitConverter.ToUInt32(data, offset + 4));
+      uint keyFileId = EndianConverter.Swap(BitConverter.ToUInt32(data, offset + 4));
       if (keyFileId != fileId)
       {
         if (keyFileId >= fileId)
@@ -460,14 +461,14 @@ namespace ViewModels
         }
         return -1;
       }
-      int nameLength = EndianConverter.B(BitConverter.ToUInt16(data, offset + 12));
+      int nameLength = EndianConverter.Swap(BitConverter.ToUInt16(data, offset + 12));
       if (14 + 2 * nameLength > 2 + keyLength)
       {
         return -1;
       }
       for (int i = 0; i < nameLength && i < name.Length; i++)
       {
-        int result = EndianConverter.B(BitConverter.ToUInt16(data, offset + 14 + 2 * i)).CompareTo((ushort)name[i]);
+        int result = EndianConverter.Swap(BitConverter.ToUInt16(data, offset + 14 + 2 * i)).CompareTo((ushort)name[i]);
         if (result != 0)
         {
           return result;
@@ -477,7 +478,7 @@ namespace ViewModels
       {
         return nameLength.CompareTo(name.Length);
       }
-      return ((long)EndianConverter.B(BitConverter.ToUInt32(data, offset + 8))).CompareTo(startBlock);
+      return ((long)EndianConverter.Swap(BitConverter.ToUInt32(data, offset + 8))).CompareTo(startBlock);
     }
 
     private NtfsVolume GetExtentsTree()
@@ -487,18 +488,18 @@ namespace ViewModels
         try
         {
           // Uses only the header's eight extents. GetAllExtents would call back into this method.
-          this.extentsTree = new NtfsVolume(base.G(), base.f(), this.Header.BlockSize, this.Header.ExtentsFile.GetExtents());
+          this.extentsTree = new NtfsVolume(base.GetReader(), base.GetStartOffset(), this.Header.BlockSize, this.Header.ExtentsFile.GetExtents());
         }
         catch (Exception ex)
         {
           this.extentsTreeUnavailable = true;
-          EndianConverter.D(Framework.Messages.aid() + ex.Message);
+          EndianConverter.Log(Framework.Messages.aid() + ex.Message);
         }
       }
       return this.extentsTree;
     }
 
-    public override void ExpandEntry(FolderItem item)
+    public override void LoadChildren(FolderItem item)
     {
       if (item is StreamAttribute folder)
       {
@@ -514,7 +515,7 @@ namespace ViewModels
     [System.Runtime.CompilerServices.SpecialName]
     protected override int RootNodeId()
     {
-      return (int)this.CatalogTree.Header.MF;
+      return (int)this.CatalogTree.Header.MftStartCluster;
     }
 
     public void LoadEntryChildren(AttributeRecord record)
@@ -528,19 +529,19 @@ namespace ViewModels
     {
       // Progress starts at 0. Completion and the final 100 report are sent even when the scan
       // throws, because the exception is caught and logged.
-      this.progress(Framework.Messages.aC(), 0.0, ProgressStage.BO);
+      this.progress(Framework.Messages.aC(), 0.0, ProgressStage.Started);
       try
       {
-        this.I();
+        this.ResetEntries();
         this.ScanFolders(this.Records, Framework.Messages.aC(), 0, new HashSet<uint>(), new HashSet<uint>());
       }
       catch (Exception ex)
       {
-        EndianConverter.D(Framework.Messages.aiE() + ex.Message);
-        EndianConverter.A(ex);
+        EndianConverter.Log(Framework.Messages.aiE() + ex.Message);
+        EndianConverter.LogException(ex);
       }
-      this.completed(this.i());
-      this.progress(Framework.Messages.aC(), 100.0, ProgressStage.Bp);
+      this.completed(this.GetResults());
+      this.progress(Framework.Messages.aC(), 100.0, ProgressStage.Finished);
     }
 
     /// <summary>
@@ -582,7 +583,7 @@ namespace ViewModels
           }
           record.Children = new List<FolderItem>();
           this.CollectChildren(record.Id, record.Children);
-          if (this.J() && !this.progress(Framework.Messages.aax() + record.Caption, (double)i * 100.0 / (double)record.Children.Count, ProgressStage.Bo))
+          if (this.IsReportingProgress() && !this.progress(Framework.Messages.aax() + record.Caption, (double)i * 100.0 / (double)record.Children.Count, ProgressStage.Running))
           {
             return false;
           }
@@ -592,15 +593,15 @@ namespace ViewModels
             {
               openLinks.Add(record.Id);
             }
-            if (!this.ScanFolders(record.Children, record.DefaultTitle + record.Caption + EndianConverter.cx, depth + 1, folderVisited, openLinks))
+            if (!this.ScanFolders(record.Children, record.DefaultTitle + record.Caption + EndianConverter.PathSeparator, depth + 1, folderVisited, openLinks))
             {
               return false;
             }
           }
           catch (Exception ex)
           {
-            EndianConverter.D(Framework.Messages.aie() + ex.Message);
-            EndianConverter.D(ex.StackTrace);
+            EndianConverter.Log(Framework.Messages.aie() + ex.Message);
+            EndianConverter.Log(ex.StackTrace);
           }
           finally
           {
@@ -614,13 +615,13 @@ namespace ViewModels
         }
         else
         {
-          this.F(record);
+          this.AddEntry(record);
         }
       }
       return true;
     }
 
-    public override void CopyContent(FolderItem item, Stream output, ulong maxLength)
+    public override void ExtractEntry(FolderItem item, Stream output, ulong maxLength)
     {
       // Hard links are read through their target.
       IndexAttribute file = (IndexAttribute)item;
@@ -656,18 +657,18 @@ namespace ViewModels
       {
         remaining = (long)maxLength;
       }
-      lock (base.G())
+      lock (base.GetReader())
       {
         foreach (Extent2 extent in extents)
         {
-          long position = extent.StartBlock * this.Header.BlockSize + base.f();
-          base.G().B(position);
+          long position = extent.StartBlock * this.Header.BlockSize + base.GetStartOffset();
+          base.GetReader().Seek(position);
           long chunk = extent.BlockCount * this.Header.BlockSize;
           if (chunk > remaining)
           {
             chunk = remaining;
           }
-          base.G().A(output, chunk);
+          base.GetReader().CopyTo(output, chunk);
           remaining -= chunk;
           if (remaining <= 0)
           {
@@ -678,7 +679,7 @@ namespace ViewModels
       output.Flush();
     }
 
-    public override long GetDataOffset(FolderItem item)
+    public override long GetEntryOffset(FolderItem item)
     {
       if (!(item is IndexAttribute file))
       {
@@ -690,9 +691,9 @@ namespace ViewModels
       // tree. A negative mapping is reported as 0.
       if (fork.Extents != null && fork.Extents.Length != 0 && fork.Extents[0].BlockCount > 0)
       {
-        return base.f() + fork.Extents[0].StartBlock * this.Header.BlockSize;
+        return base.GetStartOffset() + fork.Extents[0].StartBlock * this.Header.BlockSize;
       }
-      long offset = this.CatalogTree.ToVolumeOffset((long)target.ChildCount * (long)this.CatalogTree.Header.MH + target.LinkCount);
+      long offset = this.CatalogTree.ToVolumeOffset((long)target.ChildCount * (long)this.CatalogTree.Header.RecordSize + target.LinkCount);
       if (offset >= 0)
       {
         return offset;
@@ -713,7 +714,7 @@ namespace ViewModels
       return item.AllocationRuns;
     }
 
-    public override bool HasResourceFork(FolderItem item)
+    public override bool IsFragmented(FolderItem item)
     {
       if (!(item is IndexAttribute file))
       {
@@ -743,7 +744,7 @@ namespace ViewModels
     {
       base.WriteProperties(writer);
       this.Header.WriteFields(writer);
-      this.CatalogTree.Header.A(writer);
+      this.CatalogTree.Header.WriteTo(writer);
     }
 
     private static int CompareEntry(NodeEntry entry, uint parentId, string name, bool caseSensitive)

@@ -43,7 +43,7 @@ public class PartitionScanner
                     ac.Add(ag);
                     if (ag is HfsPartition dy)
                     {
-                        long ah = dy.GetStartOffset();
+                        long ah = dy.GetEmbeddedOffset();
                         // A positive offset marks an embedded volume. It is added after its
                         // wrapper, and the wrapper stays in the list even if the embedded volume
                         // fails to open.

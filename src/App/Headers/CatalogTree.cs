@@ -74,7 +74,7 @@ namespace App.Headers
         public CatalogTree(VolumeBase volume, long partitionStart, long partitionLength)
         {
             this.volume = volume;
-            reader = volume.G();
+            reader = volume.GetReader();
             this.partitionStart = partitionStart;
             this.partitionLength = partitionLength;
         }
@@ -137,8 +137,8 @@ namespace App.Headers
                 // Seek and read on the shared reader must not interleave across threads.
                 lock (reader)
                 {
-                    reader.B(offset);
-                    reader.A(buffer, 0, length);
+                    reader.Seek(offset);
+                    reader.Read(buffer, 0, length);
                 }
 
                 int reads = NodeReadCount;
@@ -247,7 +247,7 @@ namespace App.Headers
                 }
                 else if (entry.Key != null)
                 {
-                    AddThread(entry.Depth, entry.Key.aLj, entry.Key.aLK);
+                    AddThread(entry.Depth, entry.Key.ParentId, entry.Key.KeyName);
                 }
             }
         }
@@ -352,7 +352,7 @@ namespace App.Headers
 
         public RawSegment? GetAttributeData(IndexAttribute file)
         {
-            if (!file.Description() || !attributeData.TryGetValue(file.Id, out var value))
+            if (!file.Description || !attributeData.TryGetValue(file.Id, out var value))
             {
                 return null;
             }
@@ -422,7 +422,7 @@ namespace App.Headers
 
             foreach (IndexEntryRef entry in files.Values)
             {
-                if (!entry.Target.IsSelected() || !linkFolders.TryGetValue(Messages.iA() + entry.Target.Timestamps.lv, out var folderId))
+                if (!entry.Target.IsSelected || !linkFolders.TryGetValue(Messages.iA() + entry.Target.Timestamps.NodeId, out var folderId))
                 {
                     continue;
                 }
@@ -434,7 +434,7 @@ namespace App.Headers
 
         public IndexEntryRef? GetLinkTarget(IndexAttribute file)
         {
-            if (!file.IsExpanded() || !hardLinkTargets.TryGetValue(file.Timestamps.lv, out var value))
+            if (!file.IsExpanded || !hardLinkTargets.TryGetValue(file.Timestamps.NodeId, out var value))
             {
                 return null;
             }
@@ -462,12 +462,12 @@ namespace App.Headers
             // replacement, so it can exceed the number of distinct files.
             if (files.TryGetValue(file.Id, out var existing))
             {
-                if (existing.HasData() && !entry.HasData())
+                if (existing.HasData && !entry.HasData)
                 {
                     return;
                 }
 
-                if (existing.HasData() == entry.HasData() && existing.Target.ModifiedOn >= file.ModifiedOn)
+                if (existing.HasData == entry.HasData && existing.Target.ModifiedOn >= file.ModifiedOn)
                 {
                     return;
                 }
@@ -589,7 +589,7 @@ namespace App.Headers
             {
                 // Each part, the last included, is followed by the separator. An empty chain
                 // yields an empty string.
-                stringBuilder.Append(part).Append(EndianConverter.cx);
+                stringBuilder.Append(part).Append(EndianConverter.PathSeparator);
             }
 
             return stringBuilder.ToString();
@@ -640,12 +640,12 @@ namespace App.Headers
 
         private static ushort ReadUInt16(byte[] data, int offset)
         {
-            return EndianConverter.B(BitConverter.ToUInt16(data, offset));
+            return EndianConverter.Swap(BitConverter.ToUInt16(data, offset));
         }
 
         private static uint ReadUInt32(byte[] data, int offset)
         {
-            return EndianConverter.B(BitConverter.ToUInt32(data, offset));
+            return EndianConverter.Swap(BitConverter.ToUInt32(data, offset));
         }
     }
 }

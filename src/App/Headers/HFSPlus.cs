@@ -45,35 +45,35 @@ namespace App.Headers
 
             this.signature = Encoding.ASCII.GetString(buff, offset, 2).Replace(Messages.BN(), Messages.aC());
             offset += 2;
-            this.createdDate = EndianConverter.c((ulong)EndianConverter.B(BitConverter.ToUInt32(buff, offset)));
+            this.createdDate = EndianConverter.FromHfsTime((ulong)EndianConverter.Swap(BitConverter.ToUInt32(buff, offset)));
             offset += 4;
-            this.modifiedDate = EndianConverter.c((ulong)EndianConverter.B(BitConverter.ToUInt32(buff, offset)));
+            this.modifiedDate = EndianConverter.FromHfsTime((ulong)EndianConverter.Swap(BitConverter.ToUInt32(buff, offset)));
             offset += 4;
-            this.attributes = EndianConverter.B(BitConverter.ToUInt16(buff, offset));
+            this.attributes = EndianConverter.Swap(BitConverter.ToUInt16(buff, offset));
             offset += 2;
             // Six bytes of fields that are not kept.
             offset += 6;
             // Only 16 bits wide here.
-            blockCount = EndianConverter.B(BitConverter.ToUInt16(buff, offset));
+            blockCount = EndianConverter.Swap(BitConverter.ToUInt16(buff, offset));
             offset += 2;
 
             // get allocation block size and offset
-            blockSize = EndianConverter.B(BitConverter.ToUInt32(buff, offset));
+            blockSize = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
             offset += 4;
 
-            freeBlocks = EndianConverter.B(BitConverter.ToUInt32(buff, offset));
+            freeBlocks = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
             offset += 4;
 
-            ushort allocationBlockStart = (EndianConverter.B(BitConverter.ToUInt16(buff, offset)));
+            ushort allocationBlockStart = (EndianConverter.Swap(BitConverter.ToUInt16(buff, offset)));
             offset += 2;
             // Scaled by the buffer length passed in, not by blockSize. With the 512-byte buffer
             // from HfsPartition, a start of 3 gives 1536.
             headerOffset = allocationBlockStart * size;
 
-            this.nextCatalogId = EndianConverter.B(BitConverter.ToUInt32(buff, offset));
+            this.nextCatalogId = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
             offset += 4;
 
-            this.freeBlockCount = EndianConverter.B(BitConverter.ToUInt16(buff, offset));
+            this.freeBlockCount = EndianConverter.Swap(BitConverter.ToUInt16(buff, offset));
             offset += 2;
 
             // Get drive name
@@ -86,48 +86,48 @@ namespace App.Headers
             if (len < 28)
                 this.VolumeName = this.VolumeName.Substring(0, len);
 
-            this.backupDate = EndianConverter.c((ulong)EndianConverter.B(BitConverter.ToUInt32(buff, offset)));
+            this.backupDate = EndianConverter.FromHfsTime((ulong)EndianConverter.Swap(BitConverter.ToUInt32(buff, offset)));
             offset += 4;
 
             offset += 2;
 
-            this.writeCount = EndianConverter.B(BitConverter.ToUInt32(buff, offset));
+            this.writeCount = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
             offset += 4;
 
-            this.nextAllocationBlock = EndianConverter.B(BitConverter.ToUInt32(buff, offset));
+            this.nextAllocationBlock = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
             offset += 4;
 
-            this.clumpSizeCatalog = EndianConverter.B(BitConverter.ToUInt32(buff, offset));
+            this.clumpSizeCatalog = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
             offset += 4;
 
             offset += 2;
 
-            this.fileCount = EndianConverter.B(BitConverter.ToUInt32(buff, offset));
+            this.fileCount = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
             offset += 4;
 
-            this.folderCount = EndianConverter.B(BitConverter.ToUInt32(buff, offset));
+            this.folderCount = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
             offset += 4;
 
             for (int i = 0; i < 8; i++)
             {
-                this.finderInfo[i] = EndianConverter.B(BitConverter.ToUInt32(buff, offset));
+                this.finderInfo[i] = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
                 offset += 4;
             }
 
             // Extents
-            this.embeddedSignature = EndianConverter.B(BitConverter.ToUInt16(buff, offset));
+            this.embeddedSignature = EndianConverter.Swap(BitConverter.ToUInt16(buff, offset));
             offset += 2;
             // An ExtentRun takes 4 bytes: a 16-bit start and a 16-bit count.
             this.embeddedExtent = new ExtentRun(buff, offset);
             offset += 4;
 
-            this.overflowFileSize = EndianConverter.B(BitConverter.ToUInt32(buff, offset));
+            this.overflowFileSize = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
             offset += 4;
             // An ExtentRecord takes 12 bytes: three runs of 4.
             this.catalogExtents = new ExtentRecord(buff, offset);
             offset += 12;
 
-            this.extentsFileSize = EndianConverter.B(BitConverter.ToUInt32(buff, offset));
+            this.extentsFileSize = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
             offset += 4;
             this.extentsOverflowExtents = new ExtentRecord(buff, offset);
             offset += 12;
@@ -147,20 +147,20 @@ namespace App.Headers
 
         public void WriteProperties(PropertyWriter pDlg)
         {
-            pDlg.A(Messages.IH(), this.attributes, true);
-            pDlg.A(Messages.at(), this.createdDate.ToString());
-            pDlg.A(Messages.aU(), this.modifiedDate.ToString());
-            pDlg.A(Messages.Ii(), this.backupDate.ToString());
-            pDlg.A(Messages.Ij(), this.fileCount, true);
-            pDlg.A(Messages.IK(), this.folderCount, true);
-            pDlg.A(Messages.Hr(), this.blockSize, true);
-            pDlg.A(Messages.Gv(), this.blockCount, true);
-            pDlg.A(Messages.Ik(), this.freeBlockCount, true);
-            pDlg.A(Messages.iB(), this.freeBlocks, true);
-            pDlg.A(Messages.ib(), this.nextAllocationBlock, true);
-            pDlg.A(Messages.iC(), this.clumpSizeCatalog, true);
-            pDlg.A(Messages.Im(), this.nextCatalogId, true);
-            pDlg.A(Messages.IN(), this.writeCount, true);
+            pDlg.Add(Messages.IH(), this.attributes, true);
+            pDlg.Add(Messages.at(), this.createdDate.ToString());
+            pDlg.Add(Messages.aU(), this.modifiedDate.ToString());
+            pDlg.Add(Messages.Ii(), this.backupDate.ToString());
+            pDlg.Add(Messages.Ij(), this.fileCount, true);
+            pDlg.Add(Messages.IK(), this.folderCount, true);
+            pDlg.Add(Messages.Hr(), this.blockSize, true);
+            pDlg.Add(Messages.Gv(), this.blockCount, true);
+            pDlg.Add(Messages.Ik(), this.freeBlockCount, true);
+            pDlg.Add(Messages.iB(), this.freeBlocks, true);
+            pDlg.Add(Messages.ib(), this.nextAllocationBlock, true);
+            pDlg.Add(Messages.iC(), this.clumpSizeCatalog, true);
+            pDlg.Add(Messages.Im(), this.nextCatalogId, true);
+            pDlg.Add(Messages.IN(), this.writeCount, true);
         }
     }
 
@@ -215,8 +215,8 @@ namespace App.Headers
         public ExtentRun(byte[] buff, int ofst)
         {
             // The 16-bit fields are widened to long, so products with blockSize do not overflow.
-            this.StartBlock = (EndianConverter.B(BitConverter.ToUInt16(buff, ofst)));
-            this.BlockCount = (EndianConverter.B(BitConverter.ToUInt16(buff, ofst + 2)));
+            this.StartBlock = (EndianConverter.Swap(BitConverter.ToUInt16(buff, ofst)));
+            this.BlockCount = (EndianConverter.Swap(BitConverter.ToUInt16(buff, ofst + 2)));
         }
     }
 }

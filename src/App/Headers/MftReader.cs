@@ -84,8 +84,8 @@ namespace App.Headers
                     // Seek and read are two separate calls on the shared stream, so every caller
                     // holds lock(stream) around ReadMft; without it another thread could move the
                     // position between them.
-                    this.stream.B(mftStart + run.StartBlock * this.sectorSize + offset);
-                    this.stream.A(buffer, pos, nbytes);
+                    this.stream.Seek(mftStart + run.StartBlock * this.sectorSize + offset);
+                    this.stream.Read(buffer, pos, nbytes);
                     pos += nbytes;
 
                     if (pos == count)
@@ -190,7 +190,7 @@ namespace App.Headers
                 // record.
                 for (var i = 0; i < file.EntryCount && (i + 1) * 2 <= this.Header.RecordSize - 14; i++)
                 {
-                    int offset = EndianConverter.B(BitConverter.ToUInt16(mftFile, this.Header.RecordSize - (i + 1) * 2));
+                    int offset = EndianConverter.Swap(BitConverter.ToUInt16(mftFile, this.Header.RecordSize - (i + 1) * 2));
                     // An offset inside the header, or with fewer than 2 bytes left, ends the scan
                     // of this record.
                     if (offset < 14 || offset + 2 > this.Header.RecordSize)
@@ -215,7 +215,7 @@ namespace App.Headers
 
                 // An entry starts with a 16-bit key length and the 32-bit child record number
                 // follows the key, e.g. aStart 14 with key length 10 puts it at 26.
-                int aLen = EndianConverter.B(BitConverter.ToUInt16(mftFile, aStart));
+                int aLen = EndianConverter.Swap(BitConverter.ToUInt16(mftFile, aStart));
                 int pos = aStart + 2 + aLen;
 
                 // A child pointer that would cross the record end ends the search.
@@ -223,7 +223,7 @@ namespace App.Headers
                     return null;
 
                 // get the next record to check
-                frsID = (long)EndianConverter.B(BitConverter.ToUInt32(mftFile, pos));
+                frsID = (long)EndianConverter.Swap(BitConverter.ToUInt32(mftFile, pos));
             }
 
             return null;
@@ -265,7 +265,7 @@ namespace App.Headers
                 // gathered before that record.
                 try { frs = this.ReadRecord(frsID); }
                 catch (Exception ex)
-                { EndianConverter.D(Messages.IR() + frsID + Messages.BQ() + ex.Message); break; }
+                { EndianConverter.Log(Messages.IR() + frsID + Messages.BQ() + ex.Message); break; }
 
                 var file = new RecordHeader(frs, 0);
 
@@ -275,7 +275,7 @@ namespace App.Headers
 
                 for (var i = 0; i < file.EntryCount && (i + 1) * 2 <= this.Header.RecordSize - 14; i++)
                 {
-                    var aStart = EndianConverter.B(BitConverter.ToUInt16(frs, this.Header.RecordSize - (i + 1) * 2));
+                    var aStart = EndianConverter.Swap(BitConverter.ToUInt16(frs, this.Header.RecordSize - (i + 1) * 2));
                     // An indexed entry needs 76 bytes, a 12-byte key part plus eight 8-byte run
                     // slots (12 + 8 * 8), so shorter entries are skipped rather than read past the
                     // record end.
@@ -299,12 +299,12 @@ namespace App.Headers
         public static void IndexRecord(Dictionary<(uint, byte), Dictionary<long, Extent2[]>> records, byte[] frs, int offset)
         {
             // only entries of type 10 are interesting
-            if (EndianConverter.B(BitConverter.ToUInt16(frs, offset)) != 10)
+            if (EndianConverter.Swap(BitConverter.ToUInt16(frs, offset)) != 10)
                 return;
 
             // Entry layout: 16-bit key length at +0, type byte at +2, 32-bit parent at +4, 32-bit
             // start position at +8, run slots from +12.
-            var current = (EndianConverter.B(BitConverter.ToUInt32(frs, offset + 4)), frs[offset + 2]);  // parent and type
+            var current = (EndianConverter.Swap(BitConverter.ToUInt32(frs, offset + 4)), frs[offset + 2]);  // parent and type
 
             Dictionary<long, Extent2[]> curIndex;
             if (!records.TryGetValue(current, out curIndex))
@@ -321,7 +321,7 @@ namespace App.Headers
 
             // A later entry with the same parent, type and start position replaces the earlier
             // one.
-            curIndex[EndianConverter.B(BitConverter.ToUInt32(frs, offset + 8))] =   // start position
+            curIndex[EndianConverter.Swap(BitConverter.ToUInt32(frs, offset + 8))] =   // start position
                 runs;
         }
 
@@ -400,7 +400,7 @@ namespace App.Views
             for (var i = 0; i < this.Header.EntryCount; i++)
             {
                 // entry offsets are stored backwards from the end of the record
-                var pAttrOff = EndianConverter.B(BitConverter.ToUInt16(frsHdr, ptrLimit - (i + 1) * 2));
+                var pAttrOff = EndianConverter.Swap(BitConverter.ToUInt16(frsHdr, ptrLimit - (i + 1) * 2));
                 // Offsets inside the header leave that slot null, so Entries may contain nulls.
                 if (pAttrOff < 14)
                     continue;
@@ -424,12 +424,12 @@ namespace App.Views
         public RecordAttribute(VolumeBase stripInfo, int frsID, byte[] mftFile, int offset, bool isIndexRoot)
         {
             var pos = offset;
-            var cAttrLen = EndianConverter.B(BitConverter.ToUInt16(mftFile, pos));
+            var cAttrLen = EndianConverter.Swap(BitConverter.ToUInt16(mftFile, pos));
             pos += 2;
             // A key length outside 6 to 0x204 leaves the entry with its default values.
             if (cAttrLen < 0x06 || cAttrLen > 0x204) return;
 
-            Depth = EndianConverter.B(BitConverter.ToUInt32(mftFile, pos));
+            Depth = EndianConverter.Swap(BitConverter.ToUInt32(mftFile, pos));
             pos += 4;
 
             // get entry name
@@ -442,14 +442,14 @@ namespace App.Views
             // index entries only carry the child node
             if (isIndexRoot)
             {
-                this.ChildNodeId = EndianConverter.B(BitConverter.ToUInt32(mftFile, pos));
+                this.ChildNodeId = EndianConverter.Swap(BitConverter.ToUInt32(mftFile, pos));
                 pos += 4;
                 return;
             }
 
             // 2 gives an IndexAttribute, 1 a StreamAttribute, 3 and 4 an AttributeListEntry; any
             // other value leaves only Name and Depth set.
-            var residentFlag = EndianConverter.B(BitConverter.ToUInt16(mftFile, pos));
+            var residentFlag = EndianConverter.Swap(BitConverter.ToUInt16(mftFile, pos));
             if (residentFlag == 0x02)
             {
                 var index = new IndexAttribute(stripInfo, mftFile, pos);
@@ -493,7 +493,7 @@ namespace App.Views
             var pos = offset;
 
             // get name length
-            var fileNameLength = EndianConverter.B(BitConverter.ToUInt16(buffer, pos));
+            var fileNameLength = EndianConverter.Swap(BitConverter.ToUInt16(buffer, pos));
             pos += 2;
 
             if (fileNameLength > 0)
@@ -525,17 +525,17 @@ namespace App.Headers
         {
             int pos = offset;
 
-            this.NextRecord = EndianConverter.B(BitConverter.ToUInt32(buffer, pos));
+            this.NextRecord = EndianConverter.Swap(BitConverter.ToUInt32(buffer, pos));
             pos += 4;
 
-            this.LogSequence = EndianConverter.B(BitConverter.ToUInt32(buffer, pos));
+            this.LogSequence = EndianConverter.Swap(BitConverter.ToUInt32(buffer, pos));
             pos += 4;
 
             // The kind byte is read as signed, so values 0x80 and above map to negative kinds.
             this.Kind  =  (TreeWalker.NodeKind)(sbyte)buffer[pos++];
             this.Reserved  =  buffer[pos++];
 
-            this.EntryCount = EndianConverter.B(BitConverter.ToUInt16(buffer, pos));
+            this.EntryCount = EndianConverter.Swap(BitConverter.ToUInt16(buffer, pos));
             pos += 2;
         }
     }
@@ -570,66 +570,66 @@ namespace App.Headers
             // of the first block.
             var pos = offset;
 
-            this.version = EndianConverter.B(BitConverter.ToUInt16(bootSector, pos));
+            this.version = EndianConverter.Swap(BitConverter.ToUInt16(bootSector, pos));
             pos += 2;
 
-            this.MftStartCluster = EndianConverter.B(BitConverter.ToUInt32(bootSector, pos));
+            this.MftStartCluster = EndianConverter.Swap(BitConverter.ToUInt32(bootSector, pos));
             pos += 4;
 
-            this.alternateStart = EndianConverter.B(BitConverter.ToUInt32(bootSector, pos));
+            this.alternateStart = EndianConverter.Swap(BitConverter.ToUInt32(bootSector, pos));
             pos += 4;
 
-            this.IndexStartRecord = EndianConverter.B(BitConverter.ToUInt32(bootSector, pos));
+            this.IndexStartRecord = EndianConverter.Swap(BitConverter.ToUInt32(bootSector, pos));
             pos += 4;
 
-            this.reservedStart = EndianConverter.B(BitConverter.ToUInt32(bootSector, pos));
+            this.reservedStart = EndianConverter.Swap(BitConverter.ToUInt32(bootSector, pos));
             pos += 4;
 
-            this.RecordSize = EndianConverter.B(BitConverter.ToUInt16(bootSector, pos));
+            this.RecordSize = EndianConverter.Swap(BitConverter.ToUInt16(bootSector, pos));
             pos += 2;
 
-            this.bufferSize = EndianConverter.B(BitConverter.ToUInt16(bootSector, pos));
+            this.bufferSize = EndianConverter.Swap(BitConverter.ToUInt16(bootSector, pos));
             pos += 2;
 
-            this.RecordLimit = (int)EndianConverter.B(BitConverter.ToUInt32(bootSector, pos));
+            this.RecordLimit = (int)EndianConverter.Swap(BitConverter.ToUInt32(bootSector, pos));
             pos += 4;
             // A stored limit above int.MaxValue turns negative in the cast; clamping it to 0 makes
             // every record-number check fail, so the chain walks stop at once.
             if (this.RecordLimit < 0) this.RecordLimit = 0;
 
-            this.serialNumber = EndianConverter.B(BitConverter.ToUInt32(bootSector, pos));
+            this.serialNumber = EndianConverter.Swap(BitConverter.ToUInt32(bootSector, pos));
             pos += 4;
 
             // skip padding
             pos += 2;
 
-            this.flags = EndianConverter.B(BitConverter.ToUInt32(bootSector, pos));
+            this.flags = EndianConverter.Swap(BitConverter.ToUInt32(bootSector, pos));
             pos += 4;
 
             this.sizeShift = bootSector[pos++];
             this.clustersPerRecord = bootSector[pos++];
 
-            this.checksum = EndianConverter.B(BitConverter.ToUInt32(bootSector, pos));
+            this.checksum = EndianConverter.Swap(BitConverter.ToUInt32(bootSector, pos));
             pos += 4;
         }
 
         public void WriteTo(PropertyWriter report)
         {
-            report.A(Messages.Ir(), (long)this.version, true);
-            report.A(Messages.IS(), this.MftStartCluster, true);
-            report.A(Messages.Is(), this.alternateStart, true);
-            report.A(Messages.IT(), this.IndexStartRecord, true);
-            report.A(Messages.It(), this.reservedStart, true);
+            report.Add(Messages.Ir(), (long)this.version, true);
+            report.Add(Messages.IS(), this.MftStartCluster, true);
+            report.Add(Messages.Is(), this.alternateStart, true);
+            report.Add(Messages.IT(), this.IndexStartRecord, true);
+            report.Add(Messages.It(), this.reservedStart, true);
 
-            report.A(Messages.IU(), (long)this.RecordSize, true);
-            report.A(Messages.Iu(), (long)this.bufferSize, true);
-            report.A(Messages.IV(), (long)this.RecordLimit, true);
-            report.A(Messages.Iv(), this.serialNumber, true);
+            report.Add(Messages.IU(), (long)this.RecordSize, true);
+            report.Add(Messages.Iu(), (long)this.bufferSize, true);
+            report.Add(Messages.IV(), (long)this.RecordLimit, true);
+            report.Add(Messages.Iv(), this.serialNumber, true);
 
-            report.A(Messages.IW(), this.flags, true);
-            report.A(Messages.Iw(), (long)this.sizeShift, true);
-            report.A(Messages.IX(), (long)this.clustersPerRecord, true);
-            report.A(Messages.Ix(), this.checksum, true);
+            report.Add(Messages.IW(), this.flags, true);
+            report.Add(Messages.Iw(), (long)this.sizeShift, true);
+            report.Add(Messages.IX(), (long)this.clustersPerRecord, true);
+            report.Add(Messages.Ix(), this.checksum, true);
         }
     }
 
@@ -642,27 +642,27 @@ namespace App.Headers
         public AllocationInfo(byte[] file, int offset)
         {
             var pos = offset;
-            this.Extent.Kind =  (short)EndianConverter.B(BitConverter.ToUInt16(file, pos));
+            this.Extent.Kind =  (short)EndianConverter.Swap(BitConverter.ToUInt16(file, pos));
             pos += 2;
 
-            this.Extent.Height =  (short)EndianConverter.B(BitConverter.ToUInt16(file, pos));
+            this.Extent.Height =  (short)EndianConverter.Swap(BitConverter.ToUInt16(file, pos));
             pos += 2;
 
-            this.Extent.RecordCount =  (short)EndianConverter.B(BitConverter.ToUInt16(file, pos));
+            this.Extent.RecordCount =  (short)EndianConverter.Swap(BitConverter.ToUInt16(file, pos));
             pos += 2;
 
-            this.Extent.Reserved =  (short)EndianConverter.B(BitConverter.ToUInt16(file, pos));
-            pos += 2;
-
-
-            this.ClusterIndex = EndianConverter.B(BitConverter.ToUInt16(file, pos));
+            this.Extent.Reserved =  (short)EndianConverter.Swap(BitConverter.ToUInt16(file, pos));
             pos += 2;
 
 
-            this.Bounds.Start =  (short)EndianConverter.B(BitConverter.ToUInt16(file, pos));
+            this.ClusterIndex = EndianConverter.Swap(BitConverter.ToUInt16(file, pos));
             pos += 2;
 
-            this.Bounds.Length =  (short)EndianConverter.B(BitConverter.ToUInt16(file, pos));
+
+            this.Bounds.Start =  (short)EndianConverter.Swap(BitConverter.ToUInt16(file, pos));
+            pos += 2;
+
+            this.Bounds.Length =  (short)EndianConverter.Swap(BitConverter.ToUInt16(file, pos));
             pos += 2;
         }
     }
@@ -676,20 +676,20 @@ namespace App.Headers
         public NameEntry(byte[] file, int offset)
         {
             var pos = offset;
-            this.Header.Start  =  (short)EndianConverter.B(BitConverter.ToUInt16(file, pos));
+            this.Header.Start  =  (short)EndianConverter.Swap(BitConverter.ToUInt16(file, pos));
             pos += 2;
 
-            this.Header.Length  =  (short)EndianConverter.B(BitConverter.ToUInt16(file, pos));
+            this.Header.Length  =  (short)EndianConverter.Swap(BitConverter.ToUInt16(file, pos));
             pos += 2;
 
             pos += 4;       // padding
 
-            this.AttributeIndex = EndianConverter.B(BitConverter.ToUInt16(file, pos));
+            this.AttributeIndex = EndianConverter.Swap(BitConverter.ToUInt16(file, pos));
             pos += 2;
 
             pos += 2;       // padding
 
-            this.DataSize = (int)EndianConverter.B(BitConverter.ToUInt32(file, pos));
+            this.DataSize = (int)EndianConverter.Swap(BitConverter.ToUInt32(file, pos));
             pos += 4;
         }
     }
@@ -710,28 +710,28 @@ namespace App.Views
             // Reserved is the read cursor here; derived types continue reading from where it is
             // left.
             this.Reserved = offset;
-            this.Ordinal =  EndianConverter.B(BitConverter.ToUInt16(buffer, this.Reserved));
+            this.Ordinal =  EndianConverter.Swap(BitConverter.ToUInt16(buffer, this.Reserved));
             this.Reserved += 2;
 
-            this.Offset =  EndianConverter.B(BitConverter.ToUInt16(buffer, this.Reserved));
+            this.Offset =  EndianConverter.Swap(BitConverter.ToUInt16(buffer, this.Reserved));
             this.Reserved += 2;
-            this.Size3 =  EndianConverter.B(BitConverter.ToUInt32(buffer, this.Reserved));
+            this.Size3 =  EndianConverter.Swap(BitConverter.ToUInt32(buffer, this.Reserved));
             this.Reserved += 4;
 
-            this.Id =  EndianConverter.B(BitConverter.ToUInt32(buffer, this.Reserved));
+            this.Id =  EndianConverter.Swap(BitConverter.ToUInt32(buffer, this.Reserved));
             this.Reserved += 4;
-            this.CreatedOn =  EndianConverter.c((ulong)EndianConverter.B(BitConverter.ToUInt32(buffer, this.Reserved)));
-            this.Reserved += 4;
-
-            this.ModifiedOn =  EndianConverter.c((ulong)EndianConverter.B(BitConverter.ToUInt32(buffer, this.Reserved)));
+            this.CreatedOn =  EndianConverter.FromHfsTime((ulong)EndianConverter.Swap(BitConverter.ToUInt32(buffer, this.Reserved)));
             this.Reserved += 4;
 
-            this.LinkCount2 = EndianConverter.B(BitConverter.ToUInt32(buffer, this.Reserved));
-            this.Reserved += 4;
-            this.AccessedOn =  EndianConverter.c((ulong)EndianConverter.B(BitConverter.ToUInt32(buffer, this.Reserved)));
+            this.ModifiedOn =  EndianConverter.FromHfsTime((ulong)EndianConverter.Swap(BitConverter.ToUInt32(buffer, this.Reserved)));
             this.Reserved += 4;
 
-            this.ParentId = EndianConverter.B(BitConverter.ToUInt32(buffer, this.Reserved));
+            this.LinkCount2 = EndianConverter.Swap(BitConverter.ToUInt32(buffer, this.Reserved));
+            this.Reserved += 4;
+            this.AccessedOn =  EndianConverter.FromHfsTime((ulong)EndianConverter.Swap(BitConverter.ToUInt32(buffer, this.Reserved)));
+            this.Reserved += 4;
+
+            this.ParentId = EndianConverter.Swap(BitConverter.ToUInt32(buffer, this.Reserved));
             this.Reserved += 4;
 
             this.Timestamps = new BTreeRecordHeader(buffer, this.Reserved);
@@ -742,7 +742,7 @@ namespace App.Views
             this.NameInfo = new NameEntry(buffer, this.Reserved);
             this.Reserved += 16;
 
-            this.extraFlags = EndianConverter.B(BitConverter.ToUInt32(buffer, this.Reserved));
+            this.extraFlags = EndianConverter.Swap(BitConverter.ToUInt32(buffer, this.Reserved));
             this.Reserved += 4;
 
             // Skips 4 trailing bytes, so the cursor ends at offset + 88, where IndexAttribute
@@ -816,13 +816,13 @@ namespace App.Views
         {
             int pos = offset;
 
-            EndianConverter.B(BitConverter.ToUInt16(mftFile, pos));
+            EndianConverter.Swap(BitConverter.ToUInt16(mftFile, pos));
             pos += 2;
 
             // record length
             pos += 2;
 
-            this.ParentId = EndianConverter.B(BitConverter.ToUInt32(mftFile, pos));
+            this.ParentId = EndianConverter.Swap(BitConverter.ToUInt32(mftFile, pos));
             pos += 4;
 
             this.KeyName = RecordAttribute.ReadString(mftFile, pos, true);

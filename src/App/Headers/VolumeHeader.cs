@@ -69,51 +69,51 @@ namespace App.Headers
       // The signature is two ASCII bytes. The same replacement is applied to lastMountedVersion.
       this.signature = Encoding.ASCII.GetString(data, num, 2).Replace(Framework.Messages.BN(), Framework.Messages.aC());
       num += 2;
-      this.version = EndianConverter.B(BitConverter.ToUInt16(data, num));
+      this.version = EndianConverter.Swap(BitConverter.ToUInt16(data, num));
       num += 2;
-      this.attributes = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.attributes = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
       this.lastMountedVersion = Encoding.ASCII.GetString(data, num, 4).Replace(Framework.Messages.BN(), Framework.Messages.aC());
       num += 4;
-      this.journalInfoBlock = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.journalInfoBlock = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
-      this.createDate = EndianConverter.c(EndianConverter.B(BitConverter.ToUInt32(data, num)));
+      this.createDate = EndianConverter.FromHfsTime(EndianConverter.Swap(BitConverter.ToUInt32(data, num)));
       num += 4;
-      this.modifyDate = EndianConverter.c(EndianConverter.B(BitConverter.ToUInt32(data, num)));
+      this.modifyDate = EndianConverter.FromHfsTime(EndianConverter.Swap(BitConverter.ToUInt32(data, num)));
       num += 4;
-      this.backupDate = EndianConverter.c(EndianConverter.B(BitConverter.ToUInt32(data, num)));
+      this.backupDate = EndianConverter.FromHfsTime(EndianConverter.Swap(BitConverter.ToUInt32(data, num)));
       num += 4;
-      this.checkedDate = EndianConverter.c(EndianConverter.B(BitConverter.ToUInt32(data, num)));
+      this.checkedDate = EndianConverter.FromHfsTime(EndianConverter.Swap(BitConverter.ToUInt32(data, num)));
       num += 4;
-      this.fileCount = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.fileCount = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
-      this.folderCount = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.folderCount = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
       // Block size and total blocks are widened to long so byte offsets computed from them do not
       // wrap at 32 bits.
-      this.BlockSize = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.BlockSize = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
-      this.TotalBlocks = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.TotalBlocks = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
-      this.freeBlocks = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.freeBlocks = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
-      this.nextAllocation = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.nextAllocation = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
-      this.resourceClumpSize = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.resourceClumpSize = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
-      this.dataClumpSize = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.dataClumpSize = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
-      this.nextCatalogId = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.nextCatalogId = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
-      this.writeCount = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.writeCount = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
       // Eight bytes of encodings, then eight 4-byte finder info words (32 bytes), bring the offset
       // to 112.
-      this.encodingsBitmap = EndianConverter.B(BitConverter.ToUInt64(data, num));
+      this.encodingsBitmap = EndianConverter.Swap(BitConverter.ToUInt64(data, num));
       num += 8;
       for (int i = 0; i < 8; i++)
       {
-        this.finderInfo[i] = EndianConverter.B(BitConverter.ToUInt32(data, num));
+        this.finderInfo[i] = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
         num += 4;
       }
       // Five 80-byte fork records follow, from 112 to 512, which exactly fills the buffer the
@@ -135,25 +135,25 @@ namespace App.Headers
     /// </summary>
     public void WriteFields(PropertyWriter writer)
     {
-      writer.A(Framework.Messages.Hs(), version, true);
-      writer.A(Framework.Messages.IH(), attributes, true);
-      writer.A(Framework.Messages.Ih(), lastMountedVersion);
-      writer.A(Framework.Messages.II(), journalInfoBlock, true);
-      writer.A(Framework.Messages.at(), createDate.ToString());
-      writer.A(Framework.Messages.aU(), modifyDate.ToString());
-      writer.A(Framework.Messages.Ii(), backupDate.ToString());
-      writer.A(Framework.Messages.IJ(), checkedDate.ToString());
-      writer.A(Framework.Messages.Ij(), fileCount, true);
-      writer.A(Framework.Messages.IK(), folderCount, true);
-      writer.A(Framework.Messages.Hr(), BlockSize, true);
-      writer.A(Framework.Messages.Gv(), TotalBlocks, true);
-      writer.A(Framework.Messages.Ik(), freeBlocks, true);
-      writer.A(Framework.Messages.IL(), nextAllocation, true);
-      writer.A(Framework.Messages.Il(), resourceClumpSize, true);
-      writer.A(Framework.Messages.IM(), dataClumpSize, true);
-      writer.A(Framework.Messages.Im(), nextCatalogId, true);
-      writer.A(Framework.Messages.IN(), writeCount, true);
-      writer.A(Framework.Messages.In(), (long)encodingsBitmap, true);
+      writer.Add(Framework.Messages.Hs(), version, true);
+      writer.Add(Framework.Messages.IH(), attributes, true);
+      writer.Add(Framework.Messages.Ih(), lastMountedVersion);
+      writer.Add(Framework.Messages.II(), journalInfoBlock, true);
+      writer.Add(Framework.Messages.at(), createDate.ToString());
+      writer.Add(Framework.Messages.aU(), modifyDate.ToString());
+      writer.Add(Framework.Messages.Ii(), backupDate.ToString());
+      writer.Add(Framework.Messages.IJ(), checkedDate.ToString());
+      writer.Add(Framework.Messages.Ij(), fileCount, true);
+      writer.Add(Framework.Messages.IK(), folderCount, true);
+      writer.Add(Framework.Messages.Hr(), BlockSize, true);
+      writer.Add(Framework.Messages.Gv(), TotalBlocks, true);
+      writer.Add(Framework.Messages.Ik(), freeBlocks, true);
+      writer.Add(Framework.Messages.IL(), nextAllocation, true);
+      writer.Add(Framework.Messages.Il(), resourceClumpSize, true);
+      writer.Add(Framework.Messages.IM(), dataClumpSize, true);
+      writer.Add(Framework.Messages.Im(), nextCatalogId, true);
+      writer.Add(Framework.Messages.IN(), writeCount, true);
+      writer.Add(Framework.Messages.In(), (long)encodingsBitmap, true);
     }
   }
 }

@@ -21,11 +21,11 @@ namespace App.Headers
     public ForkData(byte[] data, int offset)
     {
       int num = offset;
-      this.LogicalSize = EndianConverter.B(BitConverter.ToUInt64(data, num));
+      this.LogicalSize = EndianConverter.Swap(BitConverter.ToUInt64(data, num));
       num += 8;
-      this.clumpSize = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.clumpSize = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
-      this.TotalBlocks = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.TotalBlocks = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
       for (int i = 0; i < 8; i++)
       {
@@ -65,8 +65,8 @@ namespace App.Headers
 
     public Extent2(byte[] data, int offset)
     {
-      this.StartBlock = EndianConverter.B(BitConverter.ToUInt32(data, offset));
-      this.BlockCount = EndianConverter.B(BitConverter.ToUInt32(data, offset + 4));
+      this.StartBlock = EndianConverter.Swap(BitConverter.ToUInt32(data, offset));
+      this.BlockCount = EndianConverter.Swap(BitConverter.ToUInt32(data, offset + 4));
     }
   }
   /// <summary>
@@ -90,15 +90,15 @@ namespace App.Headers
     public BTreeRecordHeader(byte[] data, int offset)
     {
       int num = offset;
-      this.FLink = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.FLink = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
-      this.BLink = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.BLink = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
       this.NodeKind = data[num++];
       this.NodeHeight = data[num++];
-      this.RecordCount = EndianConverter.B(BitConverter.ToUInt16(data, num));
+      this.RecordCount = EndianConverter.Swap(BitConverter.ToUInt16(data, num));
       num += 2;
-      this.NodeId = EndianConverter.B(BitConverter.ToUInt32(data, num));
+      this.NodeId = EndianConverter.Swap(BitConverter.ToUInt32(data, num));
       num += 4;
     }
   }

@@ -18,9 +18,9 @@ namespace App.Views {
       Id = EndianConverter.Swap(BitConverter.ToUInt32(data, Reserved));
       Reserved += 4;
       // Dates are 32-bit big-endian values converted by EndianConverter.ToDateTime.
-      CreatedOn = EndianConverter.ToDateTime(EndianConverter.Swap(BitConverter.ToUInt32(data, Reserved)));
+      CreatedOn = EndianConverter.FromHfsTime(EndianConverter.Swap(BitConverter.ToUInt32(data, Reserved)));
       Reserved += 4;
-      ModifiedOn = EndianConverter.ToDateTime(EndianConverter.Swap(BitConverter.ToUInt32(data, Reserved)));
+      ModifiedOn = EndianConverter.FromHfsTime(EndianConverter.Swap(BitConverter.ToUInt32(data, Reserved)));
       Reserved += 4;
       ParentId = EndianConverter.Swap(BitConverter.ToUInt32(data, Reserved));
       Reserved += 4;

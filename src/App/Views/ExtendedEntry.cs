@@ -44,9 +44,9 @@ namespace App.Views {
       // 4096 gives 4096. A nonzero Size is always kept.
       if (Size == 0 && alternateSize > 0) Size = alternateSize;
 
-      CreatedOn = EndianConverter.ToDateTime(EndianConverter.Swap(BitConverter.ToUInt32(data, Reserved)));
+      CreatedOn = EndianConverter.FromHfsTime(EndianConverter.Swap(BitConverter.ToUInt32(data, Reserved)));
       Reserved += 4;
-      ModifiedOn = EndianConverter.ToDateTime(EndianConverter.Swap(BitConverter.ToUInt32(data, Reserved)));
+      ModifiedOn = EndianConverter.FromHfsTime(EndianConverter.Swap(BitConverter.ToUInt32(data, Reserved)));
       Reserved += 4;
       ParentId = EndianConverter.Swap(BitConverter.ToUInt32(data, Reserved));
       Reserved += 4;
