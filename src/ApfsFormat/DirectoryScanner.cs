@@ -1,6 +1,7 @@
 namespace ApfsFormat
 {
 	using App.Errors;
+	using ApfsRecovery;
 	using Framework;
 	using Imaging;
 	using System;
@@ -126,8 +127,8 @@ namespace ApfsFormat
 				// fall between these two.
 				lock (reader)
 				{
-					reader.B(offset);
-					reader.A(block, 0, block.Length);
+					reader.Seek(offset);
+					reader.Read(block, 0, block.Length);
 				}
 				return block;
 			}
@@ -278,7 +279,7 @@ namespace ApfsFormat
 				{
 					continue;
 				}
-				if (content == null || !content.B() || content.Extents == null)
+				if (content == null || !content.IsDirectory() || content.Extents == null)
 					continue;
 				long mapped = 0;
 				foreach (Extent2 extent in content.Extents)
@@ -361,15 +362,15 @@ namespace ApfsFormat
 				// Without a readable filesystem, no journal recovery is done.
 				return;
 			}
-			long size = fileSystem.MainSuperblock.oc;
+			long size = fileSystem.MainSuperblock.BlockSize;
 			// With size 4096 and om 256, that is 16 per block. With oe 8192, tableBlocks is
 			// ceil(8192 * 256 / 4096) = 512.
-			inodesPerBlock = size / fileSystem.MainSuperblock.om;
-			tableBlocks = (fileSystem.MainSuperblock.oe * fileSystem.MainSuperblock.om + size - 1) / size;
+			inodesPerBlock = size / fileSystem.MainSuperblock.InodeSize;
+			tableBlocks = (fileSystem.MainSuperblock.InodesPerGroup * fileSystem.MainSuperblock.InodeSize + size - 1) / size;
 			int groups = fileSystem.BlockGroups.Length;
 			List<(long PhysicalBlock, int Group)> tables = new List<(long PhysicalBlock, int Group)>(groups);
 			for (int i = 0; i < groups; i++)
-				tables.Add((fileSystem.BlockGroups[i].PB, i));
+				tables.Add((fileSystem.BlockGroups[i].InodeTableBlock, i));
 			// Sorted so that FirstInodeOfBlock can binary-search the starts.
 			tables.Sort((a, b) => a.PhysicalBlock.CompareTo(b.PhysicalBlock));
 			tableStarts = new long[groups];
@@ -455,8 +456,8 @@ namespace ApfsFormat
 							// A chunk is a contiguous run inside one extent, so it is read in one
 							// call.
 							int chunk = (int)Math.Min(extent.Length - done, total - read);
-							reader.B(fileSystem.GetBlockOffset(extent.PhysicalStart + done));
-							reader.A(data, read * (int)size, chunk * (int)size);
+							reader.Seek(fileSystem.GetBlockOffset(extent.PhysicalStart + done));
+							reader.Read(data, read * (int)size, chunk * (int)size);
 							for (int i = 0; i < chunk; i++)
 								numbers[read + i] = extent.PhysicalStart + done + i;
 							done += chunk;
@@ -535,7 +536,7 @@ namespace ApfsFormat
 			long first = FirstInodeOfBlock(target);
 			if (first < 0)
 				return;
-			int inodeSize = fileSystem.MainSuperblock.om;
+			int inodeSize = fileSystem.MainSuperblock.InodeSize;
 			for (int i = 0; i < inodesPerBlock; i++)
 			{
 				int at = pos + i * inodeSize;
@@ -560,9 +561,9 @@ namespace ApfsFormat
 				{
 					continue;
 				}
-				if (content.Extents == null || content.Extents.Count == 0 || content.eY <= 0)
+				if (content.Extents == null || content.Extents.Count == 0 || content.Size <= 0)
 					continue;
-				(uint Number, uint Type) key = (number, content.FileType);
+				(uint Number, uint Type) key = (number, content.FileType());
 				// A signed difference keeps order across wraparound: known 0xFFFFFFFF and new 1
 				// differ by 2, so the new copy wins. An equal sequence also replaces.
 				if (!recovered.TryGetValue(key, out (Inode Content, uint Sequence) known) || (int)(sequence - known.Sequence) >= 0)
@@ -596,7 +597,7 @@ namespace ApfsFormat
 			long group = tableGroups[found];
 			// Inode numbers start at 1. Group 3's table at block 1000, with oe 8192 and 16 per
 			// block, puts block 1002 at 1 + 3 * 8192 + 2 * 16 = 24609.
-			return 1 + group * fileSystem.MainSuperblock.oe + (block - tableStart) * inodesPerBlock;
+			return 1 + group * fileSystem.MainSuperblock.InodesPerGroup + (block - tableStart) * inodesPerBlock;
 		}
 		public Ext4FileSystem2 Volume { get { return fileSystem; } }
 		// Every inode recovered from the journal, with its number.
@@ -621,7 +622,7 @@ namespace ApfsFormat
 			try
 			{
 				Inode current = fileSystem.ReadInode(inode);
-				if (current != null && current.a() && current.Extents != null && current.Extents.Count > 0)
+				if (current != null && current.IsRegularFile() && current.Extents != null && current.Extents.Count > 0)
 					return fileSystem.GetBlockOffset(current.Extents[0].PhysicalStart);
 			}
 			catch
@@ -660,14 +661,14 @@ namespace ApfsFormat
 			parts.Reverse();
 			StringBuilder path = new StringBuilder();
 			foreach (string part in parts)
-				path.Append(part).Append(EndianConverter.cx);
+				path.Append(part).Append(EndianConverter.PathSeparator);
 			return path.ToString();
 		}
 		// Fixed-width fields: ext structures are little-endian, the journal is big-endian.
-		private static ushort ReadUInt16(byte[] data, int pos) { return EndianConverter.a(BitConverter.ToUInt16(data, pos)); }
-		private static uint ReadUInt32(byte[] data, int pos) { return EndianConverter.a(BitConverter.ToUInt32(data, pos)); }
-		private static ushort ReadUInt16BigEndian(byte[] data, int pos) { return EndianConverter.B(BitConverter.ToUInt16(data, pos)); }
-		private static uint ReadUInt32BigEndian(byte[] data, int pos) { return EndianConverter.B(BitConverter.ToUInt32(data, pos)); }
+		private static ushort ReadUInt16(byte[] data, int pos) { return EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, pos)); }
+		private static uint ReadUInt32(byte[] data, int pos) { return EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, pos)); }
+		private static ushort ReadUInt16BigEndian(byte[] data, int pos) { return EndianConverter.Swap(BitConverter.ToUInt16(data, pos)); }
+		private static uint ReadUInt32BigEndian(byte[] data, int pos) { return EndianConverter.Swap(BitConverter.ToUInt32(data, pos)); }
 		// A name found in a directory block, with the directory inode, the block number
 		// and whether it came from a live record rather than slack space.
 		private readonly record struct PathRecord(string Name, uint Inode, long Parent, bool IsDirectory);

@@ -86,8 +86,8 @@ namespace ApfsFormat
 
 		private static long ReadCluster(byte[] data, int offset)
 		{
-			long high = EndianConverter.a(BitConverter.ToUInt16(data, offset + 20));
-			long low = EndianConverter.a(BitConverter.ToUInt16(data, offset + 26));
+			long high = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, offset + 20));
+			long low = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, offset + 26));
 			// FAT32 cluster numbers are 28 bits, so the top four are dropped. For example, high
 			// 0x1000 and low 0x0005 give 0x10000005, which becomes 5.
 			return (high << 16 | low) & 268435455L;
@@ -207,8 +207,8 @@ namespace ApfsFormat
 			{
 				try
 				{
-					reader.B(offset);
-					reader.A(buf, 0, buf.Length);
+					reader.Seek(offset);
+					reader.Read(buf, 0, buf.Length);
 				}
 				catch
 				{
@@ -251,8 +251,8 @@ namespace ApfsFormat
 				recovered = new byte[DataStart() - start];
 				lock (reader)
 				{
-					reader.B(start);
-					reader.A(recovered, 0, recovered.Length);
+					reader.Seek(start);
+					reader.Read(recovered, 0, recovered.Length);
 				}
 			}
 
@@ -292,8 +292,8 @@ namespace ApfsFormat
 			{
 				lock (reader)
 				{
-					reader.B(pos);
-					reader.A(buf, 0, buf.Length);
+					reader.Seek(pos);
+					reader.Read(buf, 0, buf.Length);
 				}
 
 				int allZero = 1;
@@ -350,8 +350,8 @@ namespace ApfsFormat
 				{
 					lock (reader)
 					{
-						reader.B(pos);
-						reader.A(buf, 0, buf.Length);
+						reader.Seek(pos);
+						reader.Read(buf, 0, buf.Length);
 					}
 				}
 				catch
@@ -441,7 +441,7 @@ namespace ApfsFormat
 				if (end)
 				{
 					file.IsOrphan = true;
-					file.IsDirectory = true;
+					file.IsDeleted = true;
 					int count = Stride();
 					SetStride(count + 1);
 				}
@@ -461,15 +461,15 @@ namespace ApfsFormat
 			// used.
 			string s = (k != null && IsValidName(k)) ? k : j;
 			if (s.Length == 0 || !IsValidName(s)) return null;
-			ushort createTime = EndianConverter.a(BitConverter.ToUInt16(data, offset + 14));
-			ushort createDate = EndianConverter.a(BitConverter.ToUInt16(data, offset + 16));
-			ushort accessDate = EndianConverter.a(BitConverter.ToUInt16(data, offset + 18));
-			ushort writeTime = EndianConverter.a(BitConverter.ToUInt16(data, offset + 22));
-			ushort writeDate = EndianConverter.a(BitConverter.ToUInt16(data, offset + 24));
+			ushort createTime = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, offset + 14));
+			ushort createDate = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, offset + 16));
+			ushort accessDate = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, offset + 18));
+			ushort writeTime = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, offset + 22));
+			ushort writeDate = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, offset + 24));
 			return new FoundFile
 			{
-				Name = s, IsDeleted = (attributes & 16) != 0, IsDirectory = sk, FirstCluster = ReadCluster(data, offset),
-				Size = EndianConverter.a(BitConverter.ToUInt32(data, offset + 28)), ParentOffset = parent,
+				Name = s, IsDirectory = (attributes & 16) != 0, IsDeleted = sk, FirstCluster = ReadCluster(data, offset),
+				Size = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 28)), ParentOffset = parent,
 				Created = ZipDirectoryBase.ParseDosDateTime(createDate, createTime, data[offset + 13]),
 				Modified = ZipDirectoryBase.ParseDosDateTime(writeDate, writeTime, 0),
 				Accessed = ZipDirectoryBase.ParseDosDateTime(accessDate, 0, 0)
@@ -515,7 +515,7 @@ namespace ApfsFormat
 
 			foreach (var file in files)
 			{
-				if (!file.IsDeleted || file.FirstCluster < 2) continue;
+				if (!file.IsDirectory || file.FirstCluster < 2) continue;
 				var parent = GetNode(file.FirstCluster);
 				if (parent.DirName == null) parent.DirName = file.Name;
 				if (parent.Parent != null) continue;
@@ -539,7 +539,7 @@ namespace ApfsFormat
 			else if (cluster != 0) parts.Add(Messages.hX() + cluster + Messages.hx());
 
 			parts.Reverse();
-			char sep = EndianConverter.cx;
+			char sep = EndianConverter.PathSeparator;
 			return sep + string.Join(sep.ToString(), parts);
 		}
 

@@ -1417,7 +1417,7 @@ public class HpfsVolume : VolumeBase, IPartition
         return orphanFnodes.Count > 0;
     }
 
-    public void ApplyFilter(ISet<long> recoveredSectors, ISet<long> allReferencedSectors)
+    public void SetExclusions(ISet<long> recoveredSectors, ISet<long> allReferencedSectors)
     {
     }
 

@@ -24,7 +24,7 @@ namespace ViewModels
 		private ISet<long> excludedBlocks;
 		private int resultCount;
 		private int entryCount;
-		public override void AddStatusHandler(CompletedHandler handler)
+		public override void AddCompletedHandler(CompletedHandler handler)
 		{
 			// Lock-free add: if another thread changed the field between the read and the
 			// exchange, the combine is redone on the new value, so no handler is lost.
@@ -57,20 +57,20 @@ namespace ViewModels
 		}
 		public Ext4FileSystem(DiskReader reader, long offset, long size) : base(reader, offset)
 		{
-			base.A(DiskDigger.PartitionType.ext4);
-			base.A(true);
-			Bk = true;
+			SetPartitionType(DiskDigger.PartitionType.ext4);
+			SetHasFileSystem(true);
+			IsReconstructed = true;
 			this.size = size;
-			BJ = Messages.aen();
+			VolumeLabel = Messages.aen();
 			// The scanner ignores blocks outside this volume's offset and size.
 			scanner = new DirectoryScanner(reader, offset, size);
 		}
 		// Data offsets that are to be left out of the results.
-		public void SetExcludedBlocks(ISet<long> known, ISet<long> excluded)
+		public void SetExclusions(ISet<long> known, ISet<long> excluded)
 		{
 			excludedBlocks = excluded;
 		}
-		public override void A(long offset, byte[] data, int count)
+		public override void ProcessRawSector(long offset, byte[] data, int count)
 		{
 			try
 			{
@@ -97,8 +97,8 @@ namespace ViewModels
 			foreach ((uint number, Inode content) in scanner.Entries)
 			{
 				long offset = scanner.GetFirstBlock(content);
-				// Data outside f() to f() + size is not reported.
-				if (offset < f() || offset >= f() + size)
+				// Data outside GetStartOffset() to GetStartOffset() + size is not reported.
+				if (offset < GetStartOffset() || offset >= GetStartOffset() + size)
 					continue;
 				if (scanner.GetInodeBlock(number) == offset) // the inode on disk still points here
 					continue;
@@ -122,31 +122,38 @@ namespace ViewModels
 				FileNode node = new FileNode(this, content)
 				{
 					Caption = name,
-					Size = content.eY,
-					CreatedOn = content.ez,
-					ModifiedOn = content.eZ,
-					AccessedOn = content.ey
+					Size = content.Size,
+					CreatedOn = content.ModifyTime,
+					ModifiedOn = content.ChangeTime,
+					AccessedOn = content.AccessTime
 				};
 				((DiskViewModel)node).SetExpanded(true);
 				// A parent of 0 gets BuildPath's result for 0.
 				node.DefaultTitle = named ? scanner.BuildPath(parent) : Messages.aC();
-				// Holds the data offset, which GetNodeOffset returns.
+				// Holds the data offset, which GetEntryOffset returns.
 				node.TotalBytes = offset;
-				node.Kind = EntryKind.ah;
+				node.Kind = EntryKind.Mapped;
 				results.Add(node);
 			}
 			resultCount = results.Count;
 			return results;
 		}
+		// The entries are listed after the carving pass has shown the sectors (ScanDeletedFiles):
+		// the file-system pass has nothing to list.
+		public override void ScanVolume()
+		{
+			progressHandlers?.Invoke(Messages.Empty(), 100.0, ProgressStage.Finished);
+			statusHandlers?.Invoke(GetResults());
+		}
 		public override long GetVolumeSize()
 		{
 			return size;
 		}
-		public override long GetNodeOffset(FolderItem item)
+		public override long GetEntryOffset(FolderItem item)
 		{
 			return item.TotalBytes;
 		}
-		public override string GetNodePath(FolderItem item)
+		public override string GetPath(FolderItem item)
 		{
 			return item.DefaultTitle;
 		}
@@ -154,9 +161,9 @@ namespace ViewModels
 		{
 			return false;
 		}
-		public override void ExtractNode(FolderItem item, Stream output, ulong length)
+		public override void ExtractEntry(FolderItem item, Stream output, ulong length)
 		{
-			scanner.Volume?.ExtractNode(item, output, length);
+			scanner.Volume?.ExtractEntry(item, output, length);
 		}
 	}
 }

@@ -16,7 +16,7 @@ namespace ViewModels;
 /// </summary>
 public class FatVolume : VolumeBase, IPartition
 {
-    public override void AddProgressHandler(VolumeBase.CompletedHandler e)
+    public override void AddCompletedHandler(VolumeBase.CompletedHandler e)
     {
         for (;;)
         {
@@ -28,7 +28,7 @@ public class FatVolume : VolumeBase, IPartition
         }
     }
 
-    public override void AddCompletedHandler(VolumeBase.ProgressHandler e)
+    public override void AddProgressHandler(VolumeBase.ProgressHandler e)
     {
         for (;;)
         {
@@ -38,19 +38,17 @@ public class FatVolume : VolumeBase, IPartition
         }
     }
 
-    public void SetAllowedClusters(ISet<long> e, ISet<long> j) => excludedOffsets = j;
+    public void SetExclusions(ISet<long> e, ISet<long> j) => excludedOffsets = j;
 
     public FatVolume(DiskReader e, long j, long k) : base(e, j)
     {
-        A(DiskDigger.PartitionType.FAT32);
-        A(true);
-        Bk = true;
+        SetPartitionType(DiskDigger.PartitionType.Fat32);
+        SetHasFileSystem(true);
+        IsReconstructed = true;
         length = k;
-        BJ = Messages.aea();
+        VolumeLabel = Messages.aea();
         scanner = new FatScanner(e, j, k);
     }
-
-    public override int ClusterSize() => scanner.ClusterSize();
 
     public int ExactMatches() => exactMatches;
 
@@ -70,7 +68,7 @@ public class FatVolume : VolumeBase, IPartition
 
     public bool HasEntries() => scanner.EntryCount() > 0;
 
-    public override void RecordSector(long e, byte[] j, int k)
+    public override void ProcessRawSector(long e, byte[] j, int k)
     {
         try
         {
@@ -91,6 +89,7 @@ public class FatVolume : VolumeBase, IPartition
         // Layout must be detected before recovery, and recovery must finish before the tree is
         // built.
         scanner.DetectLayout();
+        SetClusterSize(scanner.ClusterSize());
         scanner.RecoverAll();
         scanner.BuildTree();
 
@@ -99,7 +98,7 @@ public class FatVolume : VolumeBase, IPartition
         {
             // Only carved items with a size and a filter that passes c() are indexed, grouped by
             // size.
-            if (item.Filter == null || !item.Filter.c() || item.Size <= 0) continue;
+            if (item.Filter == null || !item.Filter.IsStreamable() || item.Size <= 0) continue;
             if (!byJpegSize.TryGetValue(item.Size, out var list))
             {
                 list = new List<FileItem>();
@@ -114,14 +113,14 @@ public class FatVolume : VolumeBase, IPartition
 
         foreach (var f in scanner.files)
         {
-            if (f.IsDeleted) continue;
+            if (f.IsDirectory) continue;
 
             long offset = -1;
             if (scanner.IsReady() && f.FirstCluster >= 2 && f.Size > 0)
             {
                 long r = scanner.ClusterToOffset(f.FirstCluster);
                 // A computed data offset is used only if it lies inside the volume.
-                if (r >= this.f() && r < this.f() + length) offset = r;
+                if (r >= GetStartOffset() && r < GetStartOffset() + length) offset = r;
             }
 
             if (offset >= 0 && excludedOffsets != null && excludedOffsets.Contains(offset)) continue;
@@ -142,9 +141,9 @@ public class FatVolume : VolumeBase, IPartition
 
             if (offset >= 0)
             {
-                // TotalBytes carries the data offset that ReadEntry reads from.
+                // TotalBytes carries the data offset that ExtractEntry reads from.
                 t.TotalBytes = offset;
-                t.Kind = EntryKind.ah;
+                t.Kind = EntryKind.Mapped;
                 count = ExactMatches();
                 SetExactMatches(count + 1);
             }
@@ -155,7 +154,7 @@ public class FatVolume : VolumeBase, IPartition
                     used.Add(matched);
                     t.TotalBytes = matched.TotalBytes;
                     t.Filter = matched.Filter;
-                    t.Kind = EntryKind.ai;
+                    t.Kind = EntryKind.Matched;
                     count = NameMatches();
                     SetNameMatches(count + 1);
                 }
@@ -163,9 +162,9 @@ public class FatVolume : VolumeBase, IPartition
             else
             {
                 // Each entry without data gets a distinct negative value (-1, -2, …), for which
-                // ReadEntry returns nothing.
+                // ExtractEntry returns nothing.
                 t.TotalBytes = dataOffset--;
-                t.Kind = EntryKind.aJ;
+                t.Kind = EntryKind.Missing;
                 count = UnknownCount();
                 SetUnknownCount(count + 1);
             }
@@ -191,7 +190,7 @@ public class FatVolume : VolumeBase, IPartition
         {
             // Each carved file is matched to at most one entry.
             if (used.Contains(r)) continue;
-            if (!r.Filter.b().Contains(ext)) continue;
+            if (!r.Filter.Extensions().Contains(ext)) continue;
             match = r;
             return true;
         }
@@ -199,31 +198,41 @@ public class FatVolume : VolumeBase, IPartition
         return false;
     }
 
-    public override long VolumeLength() => length;
-
-    public override long GetOffset(FolderItem e) => e.TotalBytes;
-
-    public override string GetName(FolderItem e) => e.DefaultTitle;
-
-    public override bool IsFolder(FolderItem e) => false;
-
-    public override void ReadEntry(FolderItem item, Stream output, ulong maxLength)
+    /// <summary>
+    /// The entries are listed after the carving pass has shown the sectors (Recover): the
+    /// file-system pass has nothing to list.
+    /// </summary>
+    public override void ScanVolume()
     {
-        if (item.TotalBytes < 0 || item.TotalBytes >= f() + length) return;
+        progressHandlers?.Invoke(Messages.Empty(), 100.0, DiskDigger.ProgressStage.Finished);
+        completedHandlers?.Invoke(GetResults());
+    }
+
+    public override long GetVolumeSize() => length;
+
+    public override long GetEntryOffset(FolderItem e) => e.TotalBytes;
+
+    public override string GetPath(FolderItem e) => e.DefaultTitle;
+
+    public override bool IsDirectory(FolderItem e) => false;
+
+    public override void ExtractEntry(FolderItem item, Stream output, ulong maxLength)
+    {
+        if (item.TotalBytes < 0 || item.TotalBytes >= GetStartOffset() + length) return;
         var u = item.Size;
         // A maxLength of 0 means no limit.
         if (maxLength > 0 && u > (long)maxLength) u = (long)maxLength;
 
         // Clamps the read to the end of the volume. For example, a 5000-byte item at 999,000 in a
         // volume ending at 1,000,000 reads 1000 bytes.
-        var v = f() + length - item.TotalBytes;
+        var v = GetStartOffset() + length - item.TotalBytes;
         if (u > v) u = v;
         if (u <= 0) return;
         // The reader is shared, so the seek and the read must stay together.
-        lock (G())
+        lock (GetReader())
         {
-            G().B(item.TotalBytes);
-            G().A(output, u);
+            GetReader().Seek(item.TotalBytes);
+            GetReader().CopyTo(output, u);
         }
 
         output.Flush();

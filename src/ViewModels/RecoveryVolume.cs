@@ -25,7 +25,7 @@ namespace ViewModels
         /// Lock-free add. It retries if another thread replaced the delegate between the read and
         /// the swap.
         /// </summary>
-        public override void AddEntryAddedHandler(CompletedHandler handler)
+        public override void AddCompletedHandler(CompletedHandler handler)
         {
             CompletedHandler? current = entryAdded;
             CompletedHandler? previous;
@@ -49,15 +49,11 @@ namespace ViewModels
             }
             while (current != previous);
         }
-        public override int GetClusterSize()
-        {
-            return scanner.ClusterSize;
-        }
         public int KnownPositionCount { get; private set; }
         public int MatchedCount { get; private set; }
         public int UnnamedCount { get; private set; }
         public bool HasRecords => scanner.RecordCount > 0;
-        public void ApplyExclusions(ISet<long> set, ISet<long> runLengthConsumedClusters)
+        public void SetExclusions(ISet<long> set, ISet<long> runLengthConsumedClusters)
         {
             // RecoverEntries skips records whose computed data offset is in this set.
             excludedOffsets = runLengthConsumedClusters;
@@ -66,13 +62,13 @@ namespace ViewModels
             : base(reader, partitionOffset)
         {
             SetPartitionType(DiskDigger.PartitionType.exFAT);
-            SetDidInferPartitionType(true);
+            SetHasFileSystem(true);
             IsReconstructed = true;
             this.partitionSize = partitionSize;
-            DisplayName = Framework.Messages.ReconstructedExFat;
+            VolumeLabel = Framework.Messages.ReconstructedExFat;
             scanner = new RecordScanner(reader, partitionOffset, partitionSize);
         }
-        public override void FeedSectorData(long startOffset, byte[] data, int length)
+        public override void ProcessRawSector(long startOffset, byte[] data, int length)
         {
             // An exception from one buffer is dropped so the scan can go on with the next.
             try
@@ -98,13 +94,14 @@ namespace ViewModels
             }
             reconstructed = true;
             scanner.InferLayout();
+            SetClusterSize(scanner.ClusterSize);
             scanner.BuildDirectoryTree();
             Dictionary<long, List<FileItem>> bySize = new Dictionary<long, List<FileItem>>();
             foreach (FileItem carvedEntry in carvedEntries)
             {
                 // Carved entries are indexed by exact size. Only those with a valid filter and a
                 // positive size can match.
-                if (carvedEntry.Filter != null && carvedEntry.Filter.IsValid() && carvedEntry.Size > 0)
+                if (carvedEntry.Filter != null && carvedEntry.Filter.IsStreamable() && carvedEntry.Size > 0)
                 {
                     if (!bySize.TryGetValue(carvedEntry.Size, out var sameSize))
                     {
@@ -128,7 +125,7 @@ namespace ViewModels
                 {
                     long offset = scanner.ClusterToOffset(record.AllocatedSize);
                     // Data the layout places outside the partition is treated as unlocated.
-                    if (offset >= GetPartitionOffset() && offset < GetPartitionOffset() + partitionSize)
+                    if (offset >= GetStartOffset() && offset < GetStartOffset() + partitionSize)
                     {
                         dataOffset = offset;
                     }
@@ -150,7 +147,7 @@ namespace ViewModels
                 if (dataOffset >= 0)
                 {
                     folderItem.TotalBytes = dataOffset;
-                    folderItem.Kind = EntryKind.Located;
+                    folderItem.Kind = EntryKind.Mapped;
                     KnownPositionCount++;
                 }
                 else if (TryMatchCarvedEntry(record, bySize, usedCarvedEntries, out var match))
@@ -166,10 +163,10 @@ namespace ViewModels
                 }
                 else
                 {
-                    // Placeholders run -1, -2, -3 and so on. CopyEntryData copies nothing for
+                    // Placeholders run -1, -2, -3 and so on. ExtractEntry copies nothing for
                     // negative values.
                     folderItem.TotalBytes = nextPlaceholder--;
-                    folderItem.Kind = EntryKind.Unlocated;
+                    folderItem.Kind = EntryKind.Missing;
                     UnnamedCount++;
                 }
                 list.Add(folderItem);
@@ -199,7 +196,7 @@ namespace ViewModels
             }
             foreach (FileItem candidate in candidates)
             {
-                if (!usedCarvedEntries.Contains(candidate) && candidate.Filter.GetExtensions().Contains(extension))
+                if (!usedCarvedEntries.Contains(candidate) && candidate.Filter.Extensions().Contains(extension))
                 {
                     match = candidate;
                     return true;
@@ -207,20 +204,29 @@ namespace ViewModels
             }
             return false;
         }
+        /// <summary>
+        /// The entries are listed after the carving pass has shown the sectors (RecoverEntries):
+        /// the file-system pass has nothing to list.
+        /// </summary>
+        public override void ScanVolume()
+        {
+            progressChanged?.Invoke(Framework.Messages.Empty(), 100.0, DiskDigger.ProgressStage.Finished);
+            entryAdded?.Invoke(GetResults());
+        }
         public override long GetVolumeSize()
         {
             return partitionSize;
         }
-        public override long GetStartCluster(FolderItem file)
+        public override long GetEntryOffset(FolderItem file)
         {
             // Returns the byte offset or placeholder held in TotalBytes, not a cluster number.
             return file.TotalBytes;
         }
-        public override string GetRecoveredPath(FolderItem file)
+        public override string GetPath(FolderItem file)
         {
             return file.DefaultTitle;
         }
-        public override bool IsOverwritten(FolderItem file)
+        public override bool IsFolderNode(FolderItem file)
         {
             return false;
         }
@@ -229,9 +235,9 @@ namespace ViewModels
         /// partition end. With 1000 bytes left before the end and a Size of 5000, 1000 bytes are
         /// copied.
         /// </summary>
-        public override void CopyEntryData(FolderItem file, Stream stream, ulong maxLength)
+        public override void ExtractEntry(FolderItem file, Stream stream, ulong maxLength)
         {
-            if (file.TotalBytes < 0 || file.TotalBytes >= GetPartitionOffset() + partitionSize)
+            if (file.TotalBytes < 0 || file.TotalBytes >= GetStartOffset() + partitionSize)
             {
                 return;
             }
@@ -240,7 +246,7 @@ namespace ViewModels
             {
                 length = (long)maxLength;
             }
-            long available = GetPartitionOffset() + partitionSize - file.TotalBytes;
+            long available = GetStartOffset() + partitionSize - file.TotalBytes;
             if (length > available)
             {
                 length = available;

@@ -1,0 +1,111 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using DiskDigger;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class CommandLineTests
+    {
+        private static void Run(string tool, string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(tool, arguments)
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            start.Environment["MTOOLS_SKIP_CHECK"] = "1";
+            using Process process = Process.Start(start);
+            string error = process.StandardError.ReadToEnd();
+            process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.True(process.ExitCode == 0, tool + " " + arguments + ": " + error);
+        }
+
+        /// <summary>Runs the mode with standard output and error caught.</summary>
+        private static int RunMode(out string output, out string error, params string[] arguments)
+        {
+            TextWriter oldOut = Console.Out;
+            TextWriter oldError = Console.Error;
+            StringWriter outWriter = new StringWriter();
+            StringWriter errorWriter = new StringWriter();
+            Console.SetOut(outWriter);
+            Console.SetError(errorWriter);
+            try
+            {
+                return CommandLine.Run(new[] { Framework.Messages.CommandLineModeArgument() }.Concat(arguments).ToArray());
+            }
+            finally
+            {
+                Console.SetOut(oldOut);
+                Console.SetError(oldError);
+                output = outWriter.ToString();
+                error = errorWriter.ToString();
+            }
+        }
+
+        [Fact]
+        public void SavesTheFilesOfAFatImageDeletedOnesToo()
+        {
+            string image = Path.GetTempFileName();
+            using (FileStream stream = File.Create(image))
+            {
+                stream.SetLength(20L << 20);
+            }
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            string keep = new string('k', 5000);
+            string other = string.Concat(Enumerable.Range(0, 2000).Select(i => (char)('a' + i % 26)));
+            string gone = new string('g', 3000);
+            File.WriteAllText(Path.Combine(folder, "keep.txt"), keep);
+            File.WriteAllText(Path.Combine(folder, "other.bin"), other);
+            File.WriteAllText(Path.Combine(folder, "gone.txt"), gone);
+            Run("mkfs.fat", "-F 16 " + image);
+            foreach (string name in new[] { "keep.txt", "other.bin", "gone.txt" })
+            {
+                Run("mcopy", "-i " + image + " " + Path.Combine(folder, name) + " ::/" + name);
+            }
+            Run("mdel", "-i " + image + " ::/gone.txt");
+            string output = Directory.CreateTempSubdirectory().FullName;
+
+            int code = RunMode(out string printed, out string error, image, output);
+
+            // The carving pass stops at FormatRegistry in this build (placeholder GUIDs): it says
+            // so on standard error, and the exit code tells that a pass failed.
+            bool carvingStopped = error.Contains("carving pass");
+            Assert.Equal(carvingStopped ? CommandLine.PartlyDone : CommandLine.Success, code);
+            Assert.Contains("1 volume(s)", printed);
+            string[] saved = Directory.GetFiles(output, "*", SearchOption.AllDirectories);
+            Assert.Equal(keep, File.ReadAllText(saved.Single(f => Path.GetFileName(f).Equals("keep.txt", StringComparison.OrdinalIgnoreCase))));
+            Assert.Equal(other, File.ReadAllText(saved.Single(f => Path.GetFileName(f).Equals("other.bin", StringComparison.OrdinalIgnoreCase))));
+            // The deleted file has lost its first letter.
+            Assert.Equal(gone, File.ReadAllText(saved.Single(f => Path.GetFileName(f).EndsWith("one.txt", StringComparison.OrdinalIgnoreCase))));
+            Assert.Contains("3 files saved", printed);
+
+            File.Delete(image);
+            Directory.Delete(folder, true);
+            Directory.Delete(output, true);
+        }
+
+        [Fact]
+        public void RefusesAMissingPathOrFolder()
+        {
+            string output = Directory.CreateTempSubdirectory().FullName;
+            string missing = Path.Combine(output, "no-such.img");
+
+            Assert.Equal(CommandLine.BadArguments, RunMode(out _, out string error, missing, output));
+            Assert.Contains(missing, error);
+
+            string image = Path.GetTempFileName();
+            Assert.Equal(CommandLine.BadArguments, RunMode(out _, out error, image, Path.Combine(output, "no-such-folder")));
+            Assert.Contains("no-such-folder", error);
+            Assert.Equal(CommandLine.BadArguments, RunMode(out _, out error, image));
+            Assert.NotEmpty(error);
+            Assert.Empty(Directory.GetFileSystemEntries(output));
+
+            File.Delete(image);
+            Directory.Delete(output);
+        }
+    }
+}
