@@ -37,9 +37,9 @@ namespace ApfsFormat
         public static ApfsKey Read(byte[] bytes, int offset = 0)
         {
             return new ApfsKey {
-                ObjectId = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset)),
+                ObjectId = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset)),
                 KeyType = (ItemType2)bytes[offset + 8],
-                Offset = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 9))
+                Offset = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 9))
             };
         }
     }
@@ -67,20 +67,20 @@ namespace ApfsFormat
             header.Checksum = new byte[32];
             Array.Copy(bytes, position, header.Checksum, 0, 32);
             position += 32;
-            header.Uuid = EndianConverter.B(bytes, position);
+            header.Uuid = EndianConverter.ReadGuid(bytes, position);
             position += 16;
-            header.Generation = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, position));
+            header.Generation = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, position));
             position += 8;
-            header.Version = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, position));
+            header.Version = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, position));
             position += 8;
             header.Salt = new byte[16];
             Array.Copy(bytes, position, header.Salt, 0, 16);
             position += 16;
-            header.BlockAddress = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, position));
+            header.BlockAddress = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, position));
             position += 8;
-            header.Timestamp = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, position));
+            header.Timestamp = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, position));
             position += 8;
-            header.EntryCount = EndianConverter.a(BitConverter.ToUInt32(bytes, position));
+            header.EntryCount = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, position));
             position += 4;
             header.Level = bytes[position];
             return header;
@@ -101,8 +101,8 @@ namespace ApfsFormat
         {
             return new LeafEntry {
                 Key = ApfsKey.Read(bytes, offset),
-                ValueOffset = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 17)),
-                ValueLength = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 25))
+                ValueOffset = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 17)),
+                ValueLength = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 25))
             };
         }
     }
@@ -122,8 +122,8 @@ namespace ApfsFormat
         {
             return new IndexEntry {
                 Key = ApfsKey.Read(bytes, offset),
-                ValueOffset = EndianConverter.a(BitConverter.ToUInt32(bytes, offset + 17)),
-                ValueLength = EndianConverter.a(BitConverter.ToUInt32(bytes, offset + 21)),
+                ValueOffset = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, offset + 17)),
+                ValueLength = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, offset + 21)),
                 Data = null
             };
         }
@@ -183,7 +183,7 @@ namespace ApfsFormat
                             // A value that falls outside the buffer is logged and left empty
                             // instead of throwing, so one bad entry does not lose the rest of the
                             // node.
-                            EndianConverter.D(Messages.ji() + i.ToString() + Messages.jJ() + dataStart.ToString() + Messages.jj());
+                            EndianConverter.Log(Messages.ji() + i.ToString() + Messages.jJ() + dataStart.ToString() + Messages.jj());
                             record.Data = Array.Empty<byte>();
                         }
                     } else {
@@ -300,10 +300,10 @@ namespace ApfsFormat
             while (i + 17 + 48 <= validLength) {
                 ApfsKey key = ApfsKey.Read(bytes, i);
                 i += 17;
-                EndianConverter.D(Messages.jK() + key.ObjectId.ToString(Messages.Bu()) + Messages.jk() + key.KeyType + Messages.jL() + key.Offset.ToString(Messages.Bu()));
+                EndianConverter.Log(Messages.jK() + key.ObjectId.ToString(Messages.Bu()) + Messages.jk() + key.KeyType + Messages.jL() + key.Offset.ToString(Messages.Bu()));
                 // Parsing stops at the first key of another type, and records after it are not
                 // read.
-                if (key.KeyType != ItemType2.px) {
+                if (key.KeyType != ItemType2.ChunkItem) {
                     break;
                 }
                 // The count is peeked at header offset 44, where ExtentHeader keeps EntryCount, so
@@ -312,15 +312,15 @@ namespace ApfsFormat
                 // At least one entry is required because AddRange and the log line below read
                 // Entries[0]. The whole record must also fit inside validLength.
                 if (stripeCount < 1 || i + 48 + stripeCount * 32 > validLength) {
-                    EndianConverter.D(Messages.jl());
+                    EndianConverter.Log(Messages.jl());
                     break;
                 }
                 ExtentHeader header = ExtentHeader.Read(bytes, i);
                 i += 48 + stripeCount * 32;
                 AddRange(key.Offset, header);
-                EndianConverter.D(Messages.jM() + key.Offset.ToString(Messages.Bu()) + Messages.jm() + header.Entries[0].Length.ToString(Messages.Bu()) + Messages.jN() + header.Length.ToString(Messages.Bu()));
+                EndianConverter.Log(Messages.jM() + key.Offset.ToString(Messages.Bu()) + Messages.jm() + header.Entries[0].Length.ToString(Messages.Bu()) + Messages.jN() + header.Length.ToString(Messages.Bu()));
             }
-            EndianConverter.D(Messages.jn() + ranges.Count.ToString() + Messages.jO());
+            EndianConverter.Log(Messages.jn() + ranges.Count.ToString() + Messages.jO());
         }
 
         public void LoadNodeTree(BTreeNode2 node, Func<long, BTreeNode2> readNode, HashSet<long> visited = null)
@@ -335,17 +335,17 @@ namespace ApfsFormat
                     // 48 bytes is the fixed extent header. Entries past it are read as the count
                     // says and may throw on a short value, which the catch logs before moving to
                     // the next record.
-                    if (item.Key.KeyType == ItemType2.px && item.Data != null && item.Data.Length >= 48) {
+                    if (item.Key.KeyType == ItemType2.ChunkItem && item.Data != null && item.Data.Length >= 48) {
                         try {
                             ExtentHeader header = ExtentHeader.Read(item.Data);
                             // Records with no entries are skipped since AddRange reads Entries[0].
                             if (header.Entries.Length == 0) {
-                                EndianConverter.D(Messages.jo());
+                                EndianConverter.Log(Messages.jo());
                                 continue;
                             }
                             AddRange(item.Key.Offset, header);
                         } catch (Exception ex) {
-                            EndianConverter.D(Messages.jP() + ex.Message);
+                            EndianConverter.Log(Messages.jP() + ex.Message);
                         }
                     }
                 }
@@ -431,9 +431,9 @@ namespace ApfsFormat
             int offset = 0;
             DirectoryRecord record = new DirectoryRecord {
                 Key = ApfsKey.Read(data, offset),
-                ChildId = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 17)),
-                Flags = (short)EndianConverter.a(BitConverter.ToUInt16(data, offset + 25)),
-                NameLength = (short)EndianConverter.a(BitConverter.ToUInt16(data, offset + 27)),
+                ChildId = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 17)),
+                Flags = (short)EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, offset + 25)),
+                NameLength = (short)EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, offset + 27)),
                 Kind = (Level)data[offset + 29]
             };
             // The name is decoded only when it fits in data. A zero or overlong length, or a
@@ -481,24 +481,24 @@ namespace ApfsFormat
         {
             int offset = 0;
             ContainerSuperblock2 result = default(ContainerSuperblock2);
-            result.ObjectId = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset));
-            result.TransactionId = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 8));
-            result.ContainerSize = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 16));
-            result.NextObjectId = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 24));
-            result.CheckpointArea = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 32));
-            result.BlockSize = (int)EndianConverter.a(BitConverter.ToUInt32(data, offset + 40));
-            result.MaxVolumes = (int)EndianConverter.a(BitConverter.ToUInt32(data, offset + 44));
-            result.VolumeCount = (int)EndianConverter.a(BitConverter.ToUInt32(data, offset + 48));
-            result.Flags = (int)EndianConverter.a(BitConverter.ToUInt32(data, offset + 52));
-            result.SpacemanId = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 56));
-            result.OmapId = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 64));
-            result.ReaperId = (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 72));
+            result.ObjectId = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset));
+            result.TransactionId = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 8));
+            result.ContainerSize = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 16));
+            result.NextObjectId = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 24));
+            result.CheckpointArea = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 32));
+            result.BlockSize = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 40));
+            result.MaxVolumes = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 44));
+            result.VolumeCount = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 48));
+            result.Flags = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 52));
+            result.SpacemanId = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 56));
+            result.OmapId = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 64));
+            result.ReaperId = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 72));
             result.Counters = new long[4]
             {
-                (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 80)),
-                (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 88)),
-                (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 96)),
-                (long)EndianConverter.a(BitConverter.ToUInt64(data, offset + 104))
+                (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 80)),
+                (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 88)),
+                (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 96)),
+                (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 104))
             };
             result.CreatedAt = Timestamp.Read(data, offset + 112);
             result.ModifiedAt = Timestamp.Read(data, offset + 124);
@@ -519,8 +519,8 @@ namespace ApfsFormat
         public static Timestamp Read(byte[] data, int off)
         {
             return new Timestamp {
-                Seconds = (long)EndianConverter.a(BitConverter.ToUInt64(data, off)),
-                Nanoseconds = (int)EndianConverter.a(BitConverter.ToUInt32(data, off + 8))
+                Seconds = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, off)),
+                Nanoseconds = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, off + 8))
             };
         }
 
@@ -573,21 +573,21 @@ namespace ApfsFormat
         {
             int offset = 0;
             ExtendedRecord result = new ExtendedRecord {
-                ObjectId = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset)),
-                ParentId = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 8)),
+                ObjectId = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset)),
+                ParentId = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 8)),
                 Type = bytes[offset + 16],
                 Flags = bytes[offset + 17],
-                Reserved = (short)EndianConverter.a(BitConverter.ToUInt16(bytes, offset + 18)),
+                Reserved = (short)EndianConverter.FromLittleEndian(BitConverter.ToUInt16(bytes, offset + 18)),
                 Storage = bytes[offset + 20]
             };
             if (result.IsInline) {
                 result.InlineData = new byte[Math.Max(bytes.Length - (offset + 21), 0)];
                 Array.Copy(bytes, offset + 21, result.InlineData, 0, result.InlineData.Length);
             } else {
-                result.Size = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 21));
-                result.Allocated = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 29));
-                result.Created = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 37));
-                result.Modified = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 45));
+                result.Size = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 21));
+                result.Allocated = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 29));
+                result.Created = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 37));
+                result.Modified = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 45));
             }
             return result;
         }
@@ -636,13 +636,13 @@ namespace ApfsFormat
             offset += 160;
             VolumeSuperblock result = new VolumeSuperblock {
                 Container = container,
-                Features = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset)),
-                ReadOnlyFeatures = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 8)),
-                IncompatFeatures = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 16)),
-                Mounts = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 32)),
-                ReservedBlocks = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 40)),
-                Flags = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 48)),
-                RootTreeType = (int)EndianConverter.a(BitConverter.ToUInt32(bytes, offset + 56)),
+                Features = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset)),
+                ReadOnlyFeatures = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 8)),
+                IncompatFeatures = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 16)),
+                Mounts = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 32)),
+                ReservedBlocks = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 40)),
+                Flags = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 48)),
+                RootTreeType = (int)EndianConverter.FromLittleEndian(BitConverter.ToUInt32(bytes, offset + 56)),
                 RootKey = ApfsKey.Read(bytes, offset + 60),
                 Role = bytes[offset + 77],
                 Reserved = bytes[offset + 78],
@@ -655,14 +655,14 @@ namespace ApfsFormat
             if (bytes.Length < 439) {
                 return result;
             }
-            result.Encryption = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 79));
+            result.Encryption = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 79));
             Array.Copy(bytes, offset + 87, result.VolumeUuid, 0, 16);
             Array.Copy(bytes, offset + 103, result.ChangeUuid, 0, 16);
             Array.Copy(bytes, offset + 119, result.Salt, 0, 16);
-            result.FileCount = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 135));
-            result.DirectoryCount = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 143));
-            result.SymlinkCount = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 151));
-            result.OtherCount = (long)EndianConverter.a(BitConverter.ToUInt64(bytes, offset + 159));
+            result.FileCount = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 135));
+            result.DirectoryCount = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 143));
+            result.SymlinkCount = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 151));
+            result.OtherCount = (long)EndianConverter.FromLittleEndian(BitConverter.ToUInt64(bytes, offset + 159));
             result.CreatedTime = Timestamp.Read(bytes, offset + 167);
             result.ModifiedTime = Timestamp.Read(bytes, offset + 179);
             result.UnmountTime = Timestamp.Read(bytes, offset + 191);
@@ -673,7 +673,7 @@ namespace ApfsFormat
 
 }
 
-namespace App.Views
+namespace DiskDigger.FileSystem.Apfs
 {
 
     internal class FileEntry2 : ViewModels.FolderItem

@@ -78,7 +78,7 @@ public class ZfsVolume : VolumeBase
             try
             {
                 var volume = new ZfsVolume(source, offset, i);
-                volume.Description = (volume.Description == null || volume.Description == Messages.aC() ? Messages.aC() : volume.Description + Messages.BQ())
+                volume.VolumeLabel = (volume.VolumeLabel == null || volume.VolumeLabel == Messages.aC() ? Messages.aC() : volume.VolumeLabel + Messages.BQ())
                     + Messages.aBa() + volume.pool.Uberblock.timestamp.ToString() + Messages.aBB() + volume.pool.Uberblock.totalSize.ToString();
                 if (newest == null || volume.pool.Uberblock.totalSize > newest.pool.Uberblock.totalSize)
                 {
@@ -92,7 +92,7 @@ public class ZfsVolume : VolumeBase
         }
         if (newest != null)
         {
-            newest.Description += Messages.aBb();
+            newest.VolumeLabel += Messages.aBb();
         }
         return volumes;
     }
@@ -121,7 +121,7 @@ public class ZfsVolume : VolumeBase
 
         string name = label.Entries.Find(entry => entry.Name == Messages.ql())?.Value as string;
         poolName = name != null && name.Length > 0 ? name : Messages.oR();
-        Description = poolName;
+        VolumeLabel = poolName;
 
         FileHeader newestUberblock = null;
         lock (source)
@@ -135,7 +135,7 @@ public class ZfsVolume : VolumeBase
                 source.Seek(offset + 131072L + i * 1024);
                 source.Read(buffer, 0, 1024);
                 var uberblock = new FileHeader(buffer, 0);
-                if (!uberblock.IsValid())
+                if (!uberblock.IsValid)
                     continue;
 
                 uberblocks.Add(uberblock);
@@ -637,10 +637,10 @@ public class ZfsVolume : VolumeBase
         // PhysicalSize counts 512-byte sectors minus one: 0 reads 512 bytes and 255 reads 131072.
         // Only the first data address is read.
         byte[] data = new byte[(blockPointer.PhysicalSize + 1) * 512];
-        lock (GetSource())
+        lock (GetReader())
         {
-            GetSource().Seek(GetBaseOffset() + blockPointer.GetOffset(0));
-            GetSource().Read(data, 0, data.Length);
+            GetReader().Seek(GetStartOffset() + blockPointer.GetOffset(0));
+            GetReader().Read(data, 0, data.Length);
         }
         byte[] result = Decompress(data, blockPointer.Compression, blockPointer.GetByteSize());
 
@@ -700,7 +700,7 @@ public class ZfsVolume : VolumeBase
                 // The first 4 bytes give the payload length in big-endian order, and the payload
                 // starts at byte 8. The length is clamped to what the buffer holds, and inputs
                 // under 8 bytes give an empty payload.
-                long length = data.Length < 8 ? 0L : Math.Min((long)EndianConverter.ReadUInt32(data, 0, EndianConverter.Endianness.Big), data.Length - 8L);
+                long length = data.Length < 8 ? 0L : Math.Min((long)EndianConverter.ReadUInt32(data, 0, EndianConverter.Endianness.BigEndian), data.Length - 8L);
                 ChecksummedDecompressor.Decompress(data.AsSpan(Math.Min(8, data.Length), (int)length), outData, out bool failed, true);
                 if (failed)
                 {
@@ -725,7 +725,7 @@ public class ZfsVolume : VolumeBase
     {
         if (diskHeader == null || diskHeader.Length < 20480)
             return false;
-        return EndianConverter.CountOccurrences(diskHeader, LabelSignature, 16384, 20480) > 0;
+        return EndianConverter.IndexOf(diskHeader, LabelSignature, 16384, 20480) >= 0;
     }
 
     /// <summary>
@@ -744,9 +744,9 @@ public class ZfsVolume : VolumeBase
         return result;
     }
 
-    public override long GetLength()
+    public override long GetVolumeSize()
     {
-        return GetSource().GetLength();
+        return GetReader().GetLength();
     }
 
     public override void WriteProperties(PropertyWriter writer)
@@ -758,7 +758,7 @@ public class ZfsVolume : VolumeBase
         writer.Add(Messages.aBr(), (long)pool.ChildDatasets.Count, true);
     }
 
-    public override void CopyEntryContent(FolderItem item, Stream outputStream, ulong limit)
+    public override void ExtractEntry(FolderItem item, Stream outputStream, ulong limit)
     {
         var entry = (ZfsFileEntry)item;
         // A limit of 0 means no limit.
@@ -787,13 +787,13 @@ public class ZfsVolume : VolumeBase
         return (((ZfsFileEntry)item).Mode >> 12 & 10L) == 10L;
     }
 
-    public override string GetSymbolicLinkTarget(FolderItem item)
+    public override string GetLinkTarget(FolderItem item)
     {
         var entry = (ZfsFileEntry)item;
         if (IsSymbolicLink(entry) && entry.LinkTarget == null)
         {
             // The target is read once, up to 4096 bytes, and kept on the entry.
-            entry.LinkTarget = ReadText(entry, 4096u);
+            entry.LinkTarget = ReadLinkText(entry, 4096u);
         }
         return entry.LinkTarget;
     }
@@ -865,12 +865,12 @@ public class ZfsVolume : VolumeBase
     /// For entries built here, DefaultTitle is the containing directory's path; the caption is not
     /// appended.
     /// </summary>
-    public override string GetFullPath(FolderItem item)
+    public override string GetPath(FolderItem item)
     {
         return item.DefaultTitle;
     }
 
-    public override long GetStartOffset(FolderItem item)
+    public override long GetEntryOffset(FolderItem item)
     {
         var entry = (ZfsFileEntry)item;
         long offset = GetDataOffset(entry);
@@ -880,7 +880,7 @@ public class ZfsVolume : VolumeBase
         }
         // Without an on-disk data block, falls back to the dnode's cached offset, or to a fixed
         // offset when none is cached.
-        return GetBaseOffset() + (entry.Dnode.CachedOffset >= 0L ? entry.Dnode.CachedOffset : 4194304L);
+        return GetStartOffset() + (entry.Dnode.CachedOffset >= 0L ? entry.Dnode.CachedOffset : 4194304L);
     }
 
     private long GetDataOffset(ZfsFileEntry entry)
@@ -890,7 +890,7 @@ public class ZfsVolume : VolumeBase
         {
             return -1L;
         }
-        return GetBaseOffset() + blockPointer.GetOffset(0);
+        return GetStartOffset() + blockPointer.GetOffset(0);
     }
 
     /// <summary>
@@ -900,10 +900,10 @@ public class ZfsVolume : VolumeBase
     /// they are called without a null check. A false return from progressHandler stops all later
     /// phases, but the completed handler still runs.
     /// </summary>
-    public override void Recover()
+    public override void ScanVolume()
     {
-        progressHandler(Messages.aC(), 0.0, ProgressStage.Preparing);
-        ResetResults();
+        progressHandler(Messages.aC(), 0.0, ProgressStage.Started);
+        ResetEntries();
         // Track emitted (path, offset) so recursion depth across overlapping datasets doesn't re-emit the same blob.
         var emittedDeletedFiles = new HashSet<(string path, long offset)>();
         bool keepGoing = true;
@@ -983,10 +983,10 @@ public class ZfsVolume : VolumeBase
             var child = (ZfsFileEntry)dir.Children[k];
             if (!IsDirectory(child))
             {
-                AddResult(child);
+                AddEntry(child);
                 continue;
             }
-            if (ShowsProgress() && !progressHandler(currentPathReadable + child.Caption, k * 100.0 / dir.Children.Count, ProgressStage.Scanning))
+            if (IsReportingProgress() && !progressHandler(currentPathReadable + child.Caption, k * 100.0 / dir.Children.Count, ProgressStage.Running))
                 return false;
             if (visitedObjects.Add(child.GetObjectNumber()))
             {
@@ -1096,7 +1096,7 @@ public class ZfsVolume : VolumeBase
             // on-disk block all share offset -1.
             if (IsDirectory(childEntry))
             {
-                if (ShowsProgress() && !progressHandler(currentPathReadable + entry.Name, i * 100.0 / newChilds.Count, ProgressStage.Scanning))
+                if (IsReportingProgress() && !progressHandler(currentPathReadable + entry.Name, i * 100.0 / newChilds.Count, ProgressStage.Running))
                     return false;
 
                 // The live counterpart is passed only when the live entry of that name is a
@@ -1110,7 +1110,7 @@ public class ZfsVolume : VolumeBase
             else if ((oldChild == null || childIsDirectory) && deletedFiles.Add((childEntry.DefaultTitle + childEntry.Caption, this.GetDataOffset(childEntry))))
             {
                 ((DiskViewModel)childEntry).SetExpanded(true);
-                AddResult(childEntry);
+                AddEntry(childEntry);
             }
         }
 

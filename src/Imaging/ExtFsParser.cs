@@ -12,7 +12,7 @@ namespace Imaging;
 public class FileHeader
 {
     public bool IsValid { get; private set; }
-    public Logger.Endianness ByteOrder { get; private set; }
+    public EndianConverter.Endianness ByteOrder { get; private set; }
 
     public long rootOffset;
     public long blockSize;
@@ -23,33 +23,33 @@ public class FileHeader
     public FileHeader(byte[] buffer, int offset)
     {
         IsValid = false;
-        ByteOrder = Logger.Endianness.Little;
+        ByteOrder = EndianConverter.Endianness.LittleEndian;
 
         int off = offset;
 
         // Header signature 0x00BAB10C, stored in either byte order
-        if (Logger.FromLittleEndian(BitConverter.ToUInt64(buffer, off)) != 0x00BAB10CUL)
+        if (EndianConverter.FromLittleEndian(BitConverter.ToUInt64(buffer, off)) != 0x00BAB10CUL)
         {
             // Little-endian is tried first. If neither order matches, IsValid stays false and
             // every field keeps its default.
-            if (Logger.FromBigEndian(BitConverter.ToUInt64(buffer, off)) != 0x00BAB10CUL)
+            if (EndianConverter.Swap(BitConverter.ToUInt64(buffer, off)) != 0x00BAB10CUL)
                 return;
 
-            ByteOrder = Logger.Endianness.Big;
+            ByteOrder = EndianConverter.Endianness.BigEndian;
         }
 
         off += 8;
 
-        rootOffset = (long)Logger.ReadUInt64(buffer, off, ByteOrder);
+        rootOffset = (long)EndianConverter.ReadUInt64(buffer, off, ByteOrder);
         off += 8;
 
-        totalSize = (long)Logger.ReadUInt64(buffer, off, ByteOrder);
+        totalSize = (long)EndianConverter.ReadUInt64(buffer, off, ByteOrder);
         off += 8;
 
-        blockSize = (long)Logger.ReadUInt64(buffer, off, ByteOrder);
+        blockSize = (long)EndianConverter.ReadUInt64(buffer, off, ByteOrder);
         off += 8;
 
-        ulong seconds = Logger.ReadUInt64(buffer, off, ByteOrder);
+        ulong seconds = EndianConverter.ReadUInt64(buffer, off, ByteOrder);
         off += 8;
         timestamp = ZfsVolume.FromUnixTime(seconds);
 
@@ -108,9 +108,9 @@ public class RecordIndex
 
         // The block pointer's byte order wins; the node's order is used only when no pointer is
         // returned.
-        Logger.Endianness byteOrder = firstPointer != null ? firstPointer.ByteOrder : state.Source.ByteOrder;
+        EndianConverter.Endianness byteOrder = firstPointer != null ? firstPointer.ByteOrder : state.Source.ByteOrder;
 
-        ulong blockType = Logger.ReadUInt64(firstBlock, 0, byteOrder);
+        ulong blockType = EndianConverter.ReadUInt64(firstBlock, 0, byteOrder);
 
         // Compact form: fixed 64-byte entries following the header
         if (blockType == MicroBlockType)
@@ -119,7 +119,7 @@ public class RecordIndex
             // Entries with an empty name are skipped, and a partial trailing entry is never read.
             for (int offset = 64; offset + 64 <= firstBlock.Length; offset += 64)
             {
-                long value = (long)Logger.ReadUInt64(firstBlock, offset, byteOrder);
+                long value = (long)EndianConverter.ReadUInt64(firstBlock, offset, byteOrder);
                 string name = ReadString(firstBlock, offset + 14, 50);
                 if (name.Length > 0)
                     index.Entries.Add(new IndexEntry { Name = name, Value = value });
@@ -130,7 +130,7 @@ public class RecordIndex
         if (blockType != HeaderBlockType)
             throw new Exception(Framework.Messages.IndexHeaderTypeInvalid());
 
-        if (Logger.ReadUInt64(firstBlock, 8, byteOrder) != IndexMagic)
+        if (EndianConverter.ReadUInt64(firstBlock, 8, byteOrder) != IndexMagic)
             throw new Exception(Framework.Messages.IndexMagicInvalid());
 
         // Leaf layout is computed from shifts, so the size must be a power of two. The whole block
@@ -139,10 +139,10 @@ public class RecordIndex
             throw new Exception(Framework.Messages.IndexBlockSizeInvalid());
 
         int blockShift = BitOperations.Log2((uint)blockSize);
-        long tableStart = (long)Logger.ReadUInt64(firstBlock, 16, byteOrder);
-        long tableBlocks = (long)Logger.ReadUInt64(firstBlock, 24, byteOrder);
+        long tableStart = (long)EndianConverter.ReadUInt64(firstBlock, 16, byteOrder);
+        long tableBlocks = (long)EndianConverter.ReadUInt64(firstBlock, 24, byteOrder);
         // The shift is capped at 63 so later shifts and the int cast stay in range.
-        int tableShift = (int)Math.Min(Logger.ReadUInt64(firstBlock, 32, byteOrder), 63UL);
+        int tableShift = (int)Math.Min(EndianConverter.ReadUInt64(firstBlock, 32, byteOrder), 63UL);
 
         state.Pending = new List<long>();
         state.Visited = new HashSet<long>();
@@ -157,7 +157,7 @@ public class RecordIndex
                 throw new Exception(Framework.Messages.IndexEmbeddedTableTooLarge());
 
             for (int n = 0; n < 1 << tableShift; n++)
-                QueueBlock((long)Logger.ReadUInt64(firstBlock, blockSize / 2 + n * 8, byteOrder), ref state);
+                QueueBlock((long)EndianConverter.ReadUInt64(firstBlock, blockSize / 2 + n * 8, byteOrder), ref state);
         }
         else
         {
@@ -175,11 +175,11 @@ public class RecordIndex
                 byte[] tableBlock = volume.ReadNodeData(state.Source, tableStart + i, out BlockPointer tablePointer);
                 if (tableBlock != null)
                 {
-                    Logger.Endianness tableOrder = tablePointer != null ? tablePointer.ByteOrder : byteOrder;
+                    EndianConverter.Endianness tableOrder = tablePointer != null ? tablePointer.ByteOrder : byteOrder;
                     // Stops at the table's entry count, so unused slots in the last block are
                     // ignored. Also stops at a short block's end.
                     for (int n = 0; n < entriesPerBlock && i * entriesPerBlock + n < tableEntries && (n + 1) * 8 <= tableBlock.Length; n++)
-                        QueueBlock((long)Logger.ReadUInt64(tableBlock, n * 8, tableOrder), ref state);
+                        QueueBlock((long)EndianConverter.ReadUInt64(tableBlock, n * 8, tableOrder), ref state);
                 }
             }
         }
@@ -201,7 +201,7 @@ public class RecordIndex
             }
             catch (Exception x)
             {
-                Logger.Log(Framework.Messages.IndexBlockErrorPrefix() + state.Pending[n].ToString() + Framework.Messages.IndexBlockErrorSeparator() + x.Message);
+                EndianConverter.Log(Framework.Messages.IndexBlockErrorPrefix() + state.Pending[n].ToString() + Framework.Messages.IndexBlockErrorSeparator() + x.Message);
             }
         }
 
@@ -219,14 +219,14 @@ public class RecordIndex
             state.Pending.Add(blockNumber);
     }
 
-    private static long ReadLeafBlock(List<IndexEntry> entries, byte[] buffer, int blockShift, Logger.Endianness byteOrder)
+    private static long ReadLeafBlock(List<IndexEntry> entries, byte[] buffer, int blockShift, EndianConverter.Endianness byteOrder)
     {
-        if (Logger.ReadUInt64(buffer, 0, byteOrder) != LeafBlockType)
+        if (EndianConverter.ReadUInt64(buffer, 0, byteOrder) != LeafBlockType)
             throw new Exception(Framework.Messages.LeafTypeInvalid());
 
-        long nextBlockNumber = (long)Logger.ReadUInt64(buffer, 8, byteOrder);
+        long nextBlockNumber = (long)EndianConverter.ReadUInt64(buffer, 8, byteOrder);
 
-        if (Logger.ReadUInt32(buffer, 24, byteOrder) != LeafMagic)
+        if (EndianConverter.ReadUInt32(buffer, 24, byteOrder) != LeafMagic)
             throw new Exception(Framework.Messages.LeafMagicInvalid());
 
         int blockSize = 1 << blockShift;
@@ -252,7 +252,7 @@ public class RecordIndex
             // 8-byte values are always read big-endian, whatever the block's byte order. Any other
             // length stays raw bytes.
             if (value.Length == 8)
-                entry.Value = (long)Logger.ReadUInt64(value, 0, Logger.Endianness.Big);
+                entry.Value = (long)EndianConverter.ReadUInt64(value, 0, EndianConverter.Endianness.BigEndian);
             else
                 entry.Value = value;
             entries.Add(entry);
@@ -273,7 +273,7 @@ public class RecordIndex
         {
             if (index < 0 || index >= chunks.Length || chunks[index].RecordType != ArrayChunk)
             {
-                Logger.Log(Framework.Messages.LeafChunkChainInvalid());
+                EndianConverter.Log(Framework.Messages.LeafChunkChainInvalid());
                 break;
             }
 
@@ -318,7 +318,7 @@ public class BlockDescriptor
     /// A chunk is 24 bytes. An entry chunk uses its first 12 bytes. Array and free chunks hold a
     /// type byte, 21 data bytes and a 2-byte link.
     /// </summary>
-    public BlockDescriptor(byte[] buffer, int offset, Logger.Endianness byteOrder)
+    public BlockDescriptor(byte[] buffer, int offset, EndianConverter.Endianness byteOrder)
     {
         int off = offset;
         RecordType = buffer[off++];
@@ -326,15 +326,15 @@ public class BlockDescriptor
         if (RecordType == RecordIndex.EntryChunk)
         {
             ElementSize = buffer[off++];
-            NextIndex = Logger.ReadUInt16(buffer, off, byteOrder);
+            NextIndex = EndianConverter.ReadUInt16(buffer, off, byteOrder);
             off += 2;
-            NameStart = Logger.ReadUInt16(buffer, off, byteOrder);
+            NameStart = EndianConverter.ReadUInt16(buffer, off, byteOrder);
             off += 2;
-            NameLength = Logger.ReadUInt16(buffer, off, byteOrder);
+            NameLength = EndianConverter.ReadUInt16(buffer, off, byteOrder);
             off += 2;
-            ValueStart = Logger.ReadUInt16(buffer, off, byteOrder);
+            ValueStart = EndianConverter.ReadUInt16(buffer, off, byteOrder);
             off += 2;
-            ValueLength = Logger.ReadUInt16(buffer, off, byteOrder);
+            ValueLength = EndianConverter.ReadUInt16(buffer, off, byteOrder);
             off += 2;
         }
         else if (RecordType == RecordIndex.ArrayChunk || RecordType == RecordIndex.FreeChunk)
@@ -342,12 +342,12 @@ public class BlockDescriptor
             // Only the position is kept; the data is read from the leaf buffer later.
             DataOffset = off;
             off += RecordIndex.ArrayChunkBytes;
-            NextIndex = Logger.ReadUInt16(buffer, off, byteOrder);
+            NextIndex = EndianConverter.ReadUInt16(buffer, off, byteOrder);
         }
         else
         {
             // Unknown types leave all fields zero and are skipped by the leaf reader.
-            Logger.Log(Framework.Messages.LeafChunkTypeUnknown() + RecordType.ToString());
+            EndianConverter.Log(Framework.Messages.LeafChunkTypeUnknown() + RecordType.ToString());
         }
     }
 }

@@ -164,16 +164,6 @@ namespace Imaging
             return entry != null && entry.IsSymbolicLink();
         }
 
-        /// <summary>A link's target: the first maxLength bytes of its data, as UTF-8.</summary>
-        protected string ReadLinkText(FolderItem item, uint maxLength)
-        {
-            using (MemoryStream target = new MemoryStream())
-            {
-                ExtractEntry(item, target, maxLength);
-                return Encoding.UTF8.GetString(target.GetBuffer(), 0, (int)target.Length);
-            }
-        }
-
         public static DateTime FromUnixSeconds(uint seconds)
         {
             var date = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);

@@ -445,7 +445,7 @@ namespace Imaging
         public readonly int Level;
         public ulong FillCount;
         public ulong BirthTxg;
-        public readonly Logger.Endianness ByteOrder;
+        public readonly EndianConverter.Endianness ByteOrder;
         public readonly bool IsEmbedded;
         public readonly byte[] EmbeddedData;
 
@@ -469,10 +469,10 @@ namespace Imaging
         /// </summary>
         public bool IsHole()
         {
-            return !IsEmbedded && DataAddresses[0].FQ == 0;
+            return !IsEmbedded && DataAddresses[0].AllocatedSize == 0;
         }
 
-        public BlockPointer(byte[] data, int index, Logger.Endianness byteOrder)
+        public BlockPointer(byte[] data, int index, EndianConverter.Endianness byteOrder)
         {
             var position = index;
             ulong word;
@@ -480,21 +480,21 @@ namespace Imaging
             // Read the DVA
             for (var i = 0; i < 3; i++)
             {
-                word = EndianConverter.B(data, position, byteOrder);
+                word = EndianConverter.ReadUInt64(data, position, byteOrder);
                 position += 8;
                 // First DVA word: bits 32-63 to FP, bits 24-31 to Fp, low 24 bits to FQ. Second
                 // word: top bit to FR, the other 63 bits to Fq.
-                DataAddresses[i].FP = (long)((word >> 32) & 0xFFFFFFFF);
-                DataAddresses[i].Fp = (int)((word >> 24) & 0xFF);
-                DataAddresses[i].FQ = (int)(word & 0xFFFFFF);
+                DataAddresses[i].Vdev = (long)((word >> 32) & 0xFFFFFFFF);
+                DataAddresses[i].Grid = (int)((word >> 24) & 0xFF);
+                DataAddresses[i].AllocatedSize = (int)(word & 0xFFFFFF);
 
-                word = EndianConverter.B(data, position, byteOrder);
+                word = EndianConverter.ReadUInt64(data, position, byteOrder);
                 position += 8;
-                DataAddresses[i].FR = (word & 0x8000000000000000) != 0;
-                DataAddresses[i].Fq = (long)(word & 0x7FFFFFFFFFFFFFFF);
+                DataAddresses[i].IsGang = (word & 0x8000000000000000) != 0;
+                DataAddresses[i].Offset = (long)(word & 0x7FFFFFFFFFFFFFFF);
             }
 
-            word = EndianConverter.B(data, position, byteOrder);
+            word = EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
 
             // Bit 39 of the property word; it decides how the size bits below are split.
@@ -520,15 +520,15 @@ namespace Imaging
             Level = (int)((word >> 56) & 0x1F);
 
             // Endianness of the block
-            ByteOrder = (word & 0x8000000000000000) != 0 ? Logger.Endianness.LittleEndian : Logger.Endianness.BigEndian;
+            ByteOrder = (word & 0x8000000000000000) != 0 ? EndianConverter.Endianness.LittleEndian : EndianConverter.Endianness.BigEndian;
             // Skips 24 bytes, from byte 56 to 80, so FillCount is read at byte 80 and BirthTxg at
             // 88 of the 128-byte pointer.
             position += 24;
 
-            FillCount = EndianConverter.B(data, position, byteOrder);
+            FillCount = EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
 
-            BirthTxg = EndianConverter.B(data, position, byteOrder);
+            BirthTxg = EndianConverter.ReadUInt64(data, position, byteOrder);
 
             if (IsEmbedded && embeddedType == 0)
             {
@@ -537,7 +537,7 @@ namespace Imaging
                 position = index;
                 var copied = 0;
 
-                if (ByteOrder == Logger.Endianness.LittleEndian)
+                if (ByteOrder == EndianConverter.Endianness.LittleEndian)
                 {
                     // Copies bytes 0-47, 56-79 and 88-127, skipping the same two 8-byte words as
                     // the loop below.
@@ -564,7 +564,7 @@ namespace Imaging
                     }
                     else
                     {
-                        var value = EndianConverter.B(data, position, ByteOrder);
+                        var value = EndianConverter.ReadUInt64(data, position, ByteOrder);
                         position += 8;
                         BitConverter.GetBytes(value).CopyTo(EmbeddedData, copied);
                         copied += 8;
@@ -579,7 +579,7 @@ namespace Imaging
         public long GetOffset(int index = 0)
         {
             // 4 MiB plus Fq in 512-byte units. Example: Fq 100 gives 4194304 + 51200 = 4245504.
-            return 4194304 + (DataAddresses[index].Fq << 9);
+            return 4194304 + (DataAddresses[index].Offset << 9);
         }
     }
 }
@@ -610,38 +610,38 @@ namespace Imaging
             var data = dnode.BonusData;
             var byteOrder = dnode.ByteOrder;
             var position = 0;
-            Type = (long)EndianConverter.B(data, position, byteOrder);
+            Type = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Flags = (long)EndianConverter.B(data, position, byteOrder);
+            Flags = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Guid = (long)EndianConverter.B(data, position, byteOrder);
+            Guid = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            CreateTxg = (long)EndianConverter.B(data, position, byteOrder);
+            CreateTxg = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Reserved1 = (long)EndianConverter.B(data, position, byteOrder);
+            Reserved1 = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Reserved2 = (long)EndianConverter.B(data, position, byteOrder);
+            Reserved2 = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            var millis = EndianConverter.B(data, position, byteOrder);
+            var millis = EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
             CreatedAt = ZfsVolume.FromUnixTime(millis);
-            Version = (long)EndianConverter.B(data, position, byteOrder);
+            Version = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Options = (long)EndianConverter.B(data, position, byteOrder);
+            Options = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Capacity = (long)EndianConverter.B(data, position, byteOrder);
+            Capacity = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Used = (long)EndianConverter.B(data, position, byteOrder);
+            Used = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Quota = (long)EndianConverter.B(data, position, byteOrder);
+            Quota = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Reservation = (long)EndianConverter.B(data, position, byteOrder);
+            Reservation = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Compression = (long)EndianConverter.B(data, position, byteOrder);
+            Compression = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Checksum = (long)EndianConverter.B(data, position, byteOrder);
+            Checksum = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Encrypted = EndianConverter.B(data, position, byteOrder) != 0;
+            Encrypted = EndianConverter.ReadUInt64(data, position, byteOrder) != 0;
             position += 8;
             // 16 eight-byte words precede the root pointer, so the bonus data must hold 128 + 128
             // bytes.
@@ -672,28 +672,28 @@ namespace Imaging
             int position = 0;
             // Fields are read in stored order, which differs from their declaration order; the
             // record spans 88 bytes.
-            var millis = EndianConverter.B(data, position, byteOrder);
+            var millis = EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
             CreatedAt = ZfsVolume.FromUnixTime(millis);
-            Flags = (long)EndianConverter.B(data, position, byteOrder);
+            Flags = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Size = (long)EndianConverter.B(data, position, byteOrder);
+            Size = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Refs = (long)EndianConverter.B(data, position, byteOrder);
+            Refs = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Used = (long)EndianConverter.B(data, position, byteOrder);
+            Used = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Available = (long)EndianConverter.B(data, position, byteOrder);
+            Available = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Clones = (long)EndianConverter.B(data, position, byteOrder);
+            Clones = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Snapshots = (long)EndianConverter.B(data, position, byteOrder);
+            Snapshots = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            LastTxg = (long)EndianConverter.B(data, position, byteOrder);
+            LastTxg = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Guid = (long)EndianConverter.B(data, position, byteOrder);
+            Guid = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Reserved = (long)EndianConverter.B(data, position, byteOrder);
+            Reserved = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
         }
     }
@@ -711,14 +711,14 @@ namespace Imaging
         public int Flags;
         public int DataBlockSectors;
         public int ExtraSlots;
-        public Logger.Endianness ByteOrder;
+        public EndianConverter.Endianness ByteOrder;
         public byte[] BonusData;
         public int Length;
         public long CachedOffset = -1;
         public long MaxBlockId;
         public long UsedBytes;
         public List<BlockPointer> BlockPointers = new List<BlockPointer>();
-        public DnodeRecord(byte[] data, int index, Logger.Endianness byteOrder)
+        public DnodeRecord(byte[] data, int index, EndianConverter.Endianness byteOrder)
         {
             ByteOrder = byteOrder;
             int position = index;
@@ -730,15 +730,15 @@ namespace Imaging
             position += 1;
             Compression = (CompressionType)data[position++];
             Flags = data[position++];
-            DataBlockSectors = EndianConverter.A(data, position, byteOrder);
+            DataBlockSectors = EndianConverter.ReadUInt16(data, position, byteOrder);
             position += 2;
-            int bonusLength = EndianConverter.A(data, position, byteOrder);
+            int bonusLength = EndianConverter.ReadUInt16(data, position, byteOrder);
             position += 2;
             ExtraSlots = data[position++];
             position += 3;
-            MaxBlockId = (long)EndianConverter.B(data, position, byteOrder);
+            MaxBlockId = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            UsedBytes = (long)EndianConverter.B(data, position, byteOrder);
+            UsedBytes = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
             // Skips 32 bytes so the header is 64 bytes long and the first block pointer starts at
             // index + 64.
@@ -793,22 +793,22 @@ namespace Imaging
             if (hasEnvelope)
             {
                 stream.ReadExactly(header, 0, sizeof(int));
-                Version = (int)EndianConverter.B(BitConverter.ToUInt32(header, 0));
+                Version = (int)EndianConverter.Swap(BitConverter.ToUInt32(header, 0));
             }
 
             stream.ReadExactly(header, 0, sizeof(long));
 
             // Skip context word
-            EndianConverter.B(BitConverter.ToUInt64(header, 4));
+            EndianConverter.Swap(BitConverter.ToUInt64(header, 4));
 
             while (stream.Position < stream.Length)
             {
                 stream.ReadExactly(header, 0, sizeof(ulong));
 
                 // Total XDR encoded length in bytes of pair
-                var encodedSize = (int)EndianConverter.B(BitConverter.ToUInt32(header, 0));
+                var encodedSize = (int)EndianConverter.Swap(BitConverter.ToUInt32(header, 0));
 
-                var decodedSize = (int)EndianConverter.B(BitConverter.ToUInt32(header, 4));
+                var decodedSize = (int)EndianConverter.Swap(BitConverter.ToUInt32(header, 4));
                 // Both sizes must be 1 to 65536, the size of buffer. A zero or out-of-range size
                 // ends parsing without an error.
                 if (encodedSize <= 0 || decodedSize <= 0 || encodedSize > 65536 || decodedSize > 65536)
@@ -823,7 +823,7 @@ namespace Imaging
                 var position = 0;
 
                 // Name length word
-                var nameLength = (int)EndianConverter.B(BitConverter.ToUInt32(buffer, position));
+                var nameLength = (int)EndianConverter.Swap(BitConverter.ToUInt32(buffer, position));
                 position += sizeof(int);
                 if (nameLength <= 0 || nameLength > 65536)
                 {
@@ -837,11 +837,11 @@ namespace Imaging
                 position = position + (4 - (nameLength % 4)) % 4;
 
                 // Type
-                var type = (int)EndianConverter.B(BitConverter.ToUInt32(buffer, position));
+                var type = (int)EndianConverter.Swap(BitConverter.ToUInt32(buffer, position));
                 position += sizeof(int);
 
                 // Number of elements
-                EndianConverter.B(BitConverter.ToUInt32(buffer, position));
+                EndianConverter.Swap(BitConverter.ToUInt32(buffer, position));
                 position += sizeof(int);
 
                 // Value
@@ -851,18 +851,18 @@ namespace Imaging
                     case 8:
                         if (nvName.Contains(Framework.Messages.GK()))
                         {
-                            nvValue = EndianConverter.B(buffer, position);
+                            nvValue = EndianConverter.Swap(BitConverter.ToUInt64(buffer, position));
                         }
                         else
                         {
-                            nvValue = (long)EndianConverter.B(BitConverter.ToUInt64(buffer, position));
+                            nvValue = (long)EndianConverter.Swap(BitConverter.ToUInt64(buffer, position));
                         }
 
                         position += sizeof(long);
                         break;
                     case 9:
                         // Value length word
-                        var valueLength = (int)EndianConverter.B(BitConverter.ToUInt32(buffer, position));
+                        var valueLength = (int)EndianConverter.Swap(BitConverter.ToUInt32(buffer, position));
                         position += sizeof(int);
 
                         // Value
@@ -896,13 +896,13 @@ namespace Imaging
                 {
                     // A nested list is emitted between two rows carrying its name, one before its
                     // entries and one after.
-                    writer.A(entry.Name, Framework.Messages.Gk());
+                    writer.Add(entry.Name, Framework.Messages.Gk());
                     ((PropertyList)entry.Value).WriteEntries(writer);
-                    writer.A(entry.Name, Framework.Messages.GL());
+                    writer.Add(entry.Name, Framework.Messages.GL());
                 }
                 else
                 {
-                    writer.A(entry.Name, entry.Value.ToString());
+                    writer.Add(entry.Name, entry.Value.ToString());
                 }
             }
         }
@@ -942,7 +942,7 @@ namespace Imaging
             index += 512;
             reference = new ObjectSetReference(data, index, pointer.ByteOrder);
             index += 192;
-            Txg = (long)EndianConverter.B(data, index, pointer.ByteOrder);
+            Txg = (long)EndianConverter.ReadUInt64(data, index, pointer.ByteOrder);
             if (metaDnode.ObjectKind != ObjectType.DMU_OT_DNODE)
             {
                 throw new Exception(Framework.Messages.GM());
@@ -992,10 +992,10 @@ namespace Imaging
 
             if (pointer != null && pointer.EmbeddedData == null)
             {
-                // The slot offset is added only when pointer.Compression is CompressionType.FB;
+                // The slot offset is added only when pointer.Compression is CompressionType.Off;
                 // otherwise the offset is the block start. Embedded pointers leave CachedOffset at
                 // -1.
-                dnode.CachedOffset = pointer.GetOffset(0) + ((pointer.Compression == CompressionType.FB) ? offset : 0);
+                dnode.CachedOffset = pointer.GetOffset(0) + ((pointer.Compression == CompressionType.Off) ? offset : 0);
             }
 
             return dnode;
@@ -1010,12 +1010,12 @@ namespace Imaging
         public long Checksum;
         public long Fill;
         public BlockPointer Pointer;
-        public ObjectSetReference(byte[] data, int index, Logger.Endianness byteOrder)
+        public ObjectSetReference(byte[] data, int index, EndianConverter.Endianness byteOrder)
         {
             var position = index;
-            Checksum = (long)EndianConverter.B(data, position, byteOrder);
+            Checksum = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
-            Fill = (long)EndianConverter.B(data, position, byteOrder);
+            Fill = (long)EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
             // The pointer follows two 8-byte words at index + 16.
             Pointer = new BlockPointer(data, position, byteOrder);

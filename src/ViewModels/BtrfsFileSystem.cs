@@ -11,6 +11,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using BTreeNode2 = ApfsFormat.BTreeNode2;
+using ContainerSuperblock2 = ApfsFormat.ContainerSuperblock2;
+using IndexEntry = ApfsFormat.IndexEntry;
+using VolumeSuperblock = ApfsFormat.VolumeSuperblock;
 
 #nullable disable
 
@@ -20,7 +24,7 @@ namespace ViewModels
   {
     private CompletedHandler completedHandler;
     private ProgressHandler progressHandler;
-    private VolumeHeader header;
+    private BtrfsSuperblock header;
     private readonly StorageNode rootNode;
     private readonly Dictionary<long, InodeInfo> subvolumes = new Dictionary<long, InodeInfo>();
     private readonly Dictionary<long, BTreeNode2> nodeCache;
@@ -39,18 +43,18 @@ namespace ViewModels
         e.Seek(j + 65536L);
         e.Read(buffer, 0, 4096);
       }
-      this.header = new VolumeHeader(buffer, 0);
+      this.header = new BtrfsSuperblock(buffer, 0);
       if (!this.header.HasValidSignature)
         throw new Exception(Messages.InvalidSuperblock());
-      this.Label = this.header.VolumeLabel;
-      this.SetNodeSize(16384);
+      this.VolumeLabel = this.header.VolumeLabel;
+      this.SetClusterSize(16384);
       this.nodeCache = new Dictionary<long, BTreeNode2>();
       this.extentMap = new ExtentMap();
       // Must run before any node read, because ReadNode translates every logical address through
       // extentMap.
       this.LoadChunkMap();
       BTreeNode2 rootTree = this.ReadNode(this.header.CatalogSize) ?? throw new Exception(Messages.RootTreeUnreadable());
-      EndianConverter.Log(Messages.RootTreeLevel() + rootTree.Header.Level.ToString() + Messages.ItemCountLabel() + rootTree.Header.ItemCount.ToString());
+      EndianConverter.Log(Messages.RootTreeLevel() + rootTree.Header.Level.ToString() + Messages.ItemCountLabel() + rootTree.Header.EntryCount.ToString());
       this.CollectSubvolumes(rootTree, new HashSet<long>());
       this.LinkSnapshots();
       BTreeNode2 fsTree = this.GetFsTree(5L);
@@ -64,7 +68,7 @@ namespace ViewModels
       }
       if (fsTree == null)
         throw new Exception(Messages.FsTreeNotFound());
-      EndianConverter.Log(Messages.FsTreeLevel() + fsTree.Header.Level.ToString() + Messages.ItemCountLabel() + fsTree.Header.ItemCount.ToString() + Messages.ListSeparator() + this.subvolumes.Count.ToString() + Messages.SubvolumesFound());
+      EndianConverter.Log(Messages.FsTreeLevel() + fsTree.Header.Level.ToString() + Messages.ItemCountLabel() + fsTree.Header.EntryCount.ToString() + Messages.ListSeparator() + this.subvolumes.Count.ToString() + Messages.SubvolumesFound());
       this.rootNode = new StorageNode(this)
       {
         Offset = 256L,
@@ -104,33 +108,36 @@ namespace ViewModels
     public static bool IsValidSuperblock(byte[] e)
     {
       // 69632 is the 64 KiB offset plus the 4096-byte superblock.
-      return e != null && e.Length >= 69632 /*0x011000*/ && new VolumeHeader(e, 65536L /*0x010000*/).HasValidSignature;
+      return e != null && e.Length >= 69632 /*0x011000*/ && new BtrfsSuperblock(e, 65536L /*0x010000*/).HasValidSignature;
     }
 
-    public override void WriteMetadata(PropertyWriter e)
+    public override void WriteProperties(PropertyWriter e)
     {
-      base.WriteMetadata(e);
-      e.Write(Messages.UuidLabel(), this.header.VolumeGuid.ToString());
-      e.Write(Messages.FirstSectorLabel(), (long) this.header.FirstSector, true);
-      e.Write(Messages.LastSectorLabel(), (long) this.header.LastSector, true);
-      e.Write(Messages.CatalogOffsetLabel(), this.header.CatalogOffset, true);
-      e.Write(Messages.CatalogSizeLabel(), this.header.CatalogSize, true);
-      e.Write(Messages.BackupCatalogOffsetLabel(), this.header.BackupCatalogOffset, true);
-      e.Write(Messages.BackupCatalogSizeLabel(), this.header.BackupCatalogSize, true);
-      e.Write(Messages.Region1OffsetLabel(), this.header.Region1Offset, true);
-      e.Write(Messages.Region1SizeLabel(), this.header.Region1Size, true);
-      e.Write(Messages.Region2OffsetLabel(), this.header.Region2Offset, true);
-      e.Write(Messages.Region2SizeLabel(), this.header.Region2Size, true);
-      e.Write(Messages.SectorsPerBlockLabel(), (long) this.header.SectorsPerBlock, true);
-      e.Write(Messages.VersionLabel(), (long) this.header.Version, true);
-      e.Write(Messages.FlagsLabel(), (long) this.header.HeaderFlags, true);
-      e.Write(Messages.EncodingLabel(), (long) this.header.Encoding, true);
-      e.Write(Messages.AlgorithmLabel(), (long) this.header.Algorithm, true);
-      e.Write(Messages.ChunkCountLabel(), (long) this.extentMap.RangeCount(), true);
-      e.Write(Messages.SubvolumeCountLabel(), (long) this.subvolumes.Count, true);
+      base.WriteProperties(e);
+      e.Add(Messages.UuidLabel(), this.header.VolumeGuid.ToString());
+      e.Add(Messages.FirstSectorLabel(), (long) this.header.FirstSector, true);
+      e.Add(Messages.LastSectorLabel(), (long) this.header.LastSector, true);
+      e.Add(Messages.CatalogOffsetLabel(), this.header.CatalogOffset, true);
+      e.Add(Messages.CatalogSizeLabel(), this.header.CatalogSize, true);
+      e.Add(Messages.BackupCatalogOffsetLabel(), this.header.BackupCatalogOffset, true);
+      e.Add(Messages.BackupCatalogSizeLabel(), this.header.BackupCatalogSize, true);
+      e.Add(Messages.Region1OffsetLabel(), this.header.Region1Offset, true);
+      e.Add(Messages.Region1SizeLabel(), this.header.Region1Size, true);
+      e.Add(Messages.Region2OffsetLabel(), this.header.Region2Offset, true);
+      e.Add(Messages.Region2SizeLabel(), this.header.Region2Size, true);
+      e.Add(Messages.SectorsPerBlockLabel(), (long) this.header.SectorsPerBlock, true);
+      e.Add(Messages.VersionLabel(), (long) this.header.Version, true);
+      e.Add(Messages.FlagsLabel(), (long) this.header.HeaderFlags, true);
+      e.Add(Messages.EncodingLabel(), (long) this.header.Encoding, true);
+      e.Add(Messages.AlgorithmLabel(), (long) this.header.Algorithm, true);
+      e.Add(Messages.ChunkCountLabel(), (long) this.extentMap.RangeCount, true);
+      e.Add(Messages.SubvolumeCountLabel(), (long) this.subvolumes.Count, true);
     }
 
-    public override long GetRootId() => this.header.Region1Size;
+    public long GetRootId() => this.header.Region1Size;
+
+    /// <summary>The file system's size in bytes, from the superblock.</summary>
+    public override long GetVolumeSize() => this.header.LastSector;
 
     public override void LoadChildren(FolderItem e)
     {
@@ -143,14 +150,14 @@ namespace ViewModels
       this.LoadEntries(en);
     }
 
-    public override long GetDataOffset(FolderItem e) => ((StorageNode) e).TotalBytes;
+    public override long GetEntryOffset(FolderItem e) => ((StorageNode) e).TotalBytes;
 
-    public override void Scan()
+    public override void ScanVolume()
     {
       this.progressHandler(Messages.EmptyText(), 0.0, ProgressStage.Started);
       try
       {
-        this.ResetItems();
+        this.ResetEntries();
         this.rootNode.DefaultTitle = Messages.EmptyText();
         this.progressHandler(Messages.ReadingDirectories(), 10.0, ProgressStage.Running);
         Dictionary<long, StorageNode> dictionary1 = new Dictionary<long, StorageNode>()
@@ -194,7 +201,7 @@ namespace ViewModels
       }
       // The completed handler still runs after a failure and gets whatever items were gathered so
       // far.
-      this.completedHandler(this.GetItems());
+      this.completedHandler(this.GetResults());
       this.progressHandler(Messages.EmptyText(), 100.0, ProgressStage.Finished);
     }
 
@@ -232,7 +239,7 @@ namespace ViewModels
               }
               subContainerLookup[child.Priority] = child;
             }
-            if (this.ShouldReport())
+            if (this.IsReportingProgress())
             {
               double percent = (double) index * 100.0 / (double) parentEntry.Children.Count;
               if (!this.progressHandler(Messages.ScanningPrefix() + child.Caption, percent, ProgressStage.Running))
@@ -244,7 +251,7 @@ namespace ViewModels
           }
         }
         else
-          this.AddItem((FolderItem) child);
+          this.AddEntry((FolderItem) child);
       }
       return true;
     }
@@ -324,7 +331,7 @@ namespace ViewModels
                 if (deletedFiles.Add((container + en1.Caption, en1.TotalBytes)))
                 {
                   ((DiskViewModel) en1).SetExpanded(true);
-                  this.AddItem((FolderItem) en1);
+                  this.AddEntry((FolderItem) en1);
                 }
               }
             }
@@ -336,7 +343,7 @@ namespace ViewModels
         var valueTuple = valueTupleList[index];
         string name = valueTuple.Item1;
         long fileId = valueTuple.Item2;
-        if (this.ShouldReport())
+        if (this.IsReportingProgress())
         {
           double percent = (double) index * 100.0 / (double) valueTupleList.Count;
           if (!this.progressHandler(database + name, percent, ProgressStage.Running))
@@ -377,18 +384,18 @@ namespace ViewModels
       }
       try
       {
-        byte[] numArray = new byte[this.GetNodeSize()];
-        lock (this.GetSource())
+        byte[] numArray = new byte[this.GetClusterSize()];
+        lock (this.GetReader())
         {
-          this.GetSource().Seek(this.GetBaseOffset() + k);
-          this.GetSource().Read(numArray, 0, this.GetNodeSize());
+          this.GetReader().Seek(this.GetStartOffset() + k);
+          this.GetReader().Read(numArray, 0, this.GetClusterSize());
         }
         BTreeNode2 node = BTreeNode2.Parse(numArray, k);
         // A node whose stored address differs from the one asked for is rejected, because it
         // belongs elsewhere or has been overwritten.
-        if (node.Header.Address != e)
+        if (node.Header.Generation != e)
         {
-          EndianConverter.Log(Messages.NodeAddressMismatch() + e.ToString(Messages.HexFormat()) + Messages.NodeAddressFound() + node.Header.Address.ToString(Messages.HexFormat()) + Messages.Dot());
+          EndianConverter.Log(Messages.NodeAddressMismatch() + e.ToString(Messages.HexFormat()) + Messages.NodeAddressFound() + node.Header.Generation.ToString(Messages.HexFormat()) + Messages.Dot());
           return (BTreeNode2) null;
         }
         this.nodeCache[e] = node;
@@ -413,7 +420,7 @@ namespace ViewModels
       if (node != null)
       {
         this.extentMap.LoadNodeTree(node, new Func<long, BTreeNode2>(this.ReadNode), (HashSet<long>) null);
-        EndianConverter.Log(Messages.LoadedPrefix() + this.extentMap.RangeCount().ToString() + Messages.ChunksSuffix());
+        EndianConverter.Log(Messages.LoadedPrefix() + this.extentMap.RangeCount.ToString() + Messages.ChunksSuffix());
       }
       else
         EndianConverter.Log(Messages.ChunkTreeUnreadable());
@@ -423,7 +430,7 @@ namespace ViewModels
 
     private void CollectSubvolumes(BTreeNode2 parent, HashSet<long> explored)
     {
-      if (parent.IsLeaf())
+      if (parent.IsLeaf)
       {
         foreach (IndexEntry entry in parent.Records)
         {
@@ -484,7 +491,7 @@ namespace ViewModels
         InodeInfo info2;
         // Sets ParentId only for restricted subvolumes whose ChangeUuid names a different,
         // unrestricted subvolume. A ParentId of -1 means unlinked.
-        if (info1.InodeData.IsRestricted() && dictionary.TryGetValue(new Guid(info1.InodeData.ChangeUuid), out info2) && info2 != info1 && !info2.InodeData.IsRestricted())
+        if (info1.InodeData.IsRestricted && dictionary.TryGetValue(new Guid(info1.InodeData.ChangeUuid), out info2) && info2 != info1 && !info2.InodeData.IsRestricted)
           info1.ParentId = info2.ObjectId;
       }
     }
@@ -508,7 +515,7 @@ namespace ViewModels
       BTreeNode2 next;
       for (BTreeNode2 child = leaf; child != null; child = next)
       {
-        if (child.IsLeaf())
+        if (child.IsLeaf)
           return child.FindRecord(key);
         long childAddress = -1;
         // Takes the last child whose first key is at or below the search key. If none qualifies,
@@ -530,7 +537,7 @@ namespace ViewModels
     {
       if (explored == null)
         explored = new HashSet<long>();
-      if (rootNode.IsLeaf())
+      if (rootNode.IsLeaf)
       {
         EndianConverter.Log(Messages.LeafItemCount() + rootNode.Records.Count.ToString() + Messages.LeafItemCountSuffix());
         foreach (IndexEntry entry in rootNode.Records)
@@ -583,7 +590,7 @@ namespace ViewModels
 
     private bool ContainsFsItems(BTreeNode2 treeNode, HashSet<long> explored)
     {
-      if (treeNode.IsLeaf())
+      if (treeNode.IsLeaf)
       {
         foreach (IndexEntry entry in treeNode.Records)
         {
@@ -686,7 +693,7 @@ namespace ViewModels
               Offset = -1L,
               Type = 2,
               Caption = ctimeEntry.Name,
-              TotalBytes = this.GetBaseOffset(),
+              TotalBytes = this.GetStartOffset(),
               Children = new List<FolderItem>()
             };
           // The subvolume's root inode comes from ReadOnlyFeatures, with 256 used when that is
@@ -700,7 +707,7 @@ namespace ViewModels
           Offset = num,
           Type = (byte) ctimeEntry.Kind,
           Caption = ctimeEntry.Name,
-          TotalBytes = this.GetBaseOffset()
+          TotalBytes = this.GetStartOffset()
         };
         BTreeNode2 tree = this.GetFsTree(tonId);
         ApfsKey key = new ApfsKey()
@@ -720,12 +727,12 @@ namespace ViewModels
         // TotalBytes starts at the base offset, then moves to the inode item, and later to the
         // first extent's data if one maps.
         if (leaf.FileOffset >= 0L)
-          entry.TotalBytes = this.GetBaseOffset() + leaf.FileOffset;
+          entry.TotalBytes = this.GetStartOffset() + leaf.FileOffset;
         entry.Size = inode.ContainerSize;
         entry.ModifiedOn = inode.MountedAt.ToDateTime();
         entry.AccessedOn = inode.CreatedAt.ToDateTime();
         entry.CreatedOn = inode.UnmountedAt.ToDateTime();
-        if (inode.HasExtraFlag())
+        if (inode.HasExtraFlag)
           this.LoadExtents(tree, entry);
         return entry;
       }
@@ -753,10 +760,10 @@ namespace ViewModels
       List<IndexEntry> filledLeaves,
       HashSet<long> explored)
     {
-      if (node == null || explored.Contains(node.Header.Address))
+      if (node == null || explored.Contains(node.Header.Generation))
         return;
-      explored.Add(node.Header.Address);
-      if (node.IsLeaf())
+      explored.Add(node.Header.Generation);
+      if (node.IsLeaf)
       {
         foreach (IndexEntry entry in node.Records)
         {
@@ -800,22 +807,22 @@ namespace ViewModels
           {
             ExtendedRecord extent = ExtendedRecord.Read(nodeStream.Data);
             extent.Changed = nodeStream.Key.Offset;
-            if (!flag && extent.IsIndirect() && extent.Size > 0L)
+            if (!flag && extent.IsIndirect && extent.Size > 0L)
             {
               // Compressed extents are located at their start, since the file data is only
               // reachable after decompression. Only type 0 adds Created.
               long num = this.TranslateAddress(extent.Size + (extent.Type == (byte) 0 ? extent.Created : 0L));
               if (num >= 0L)
               {
-                entry.TotalBytes = this.GetBaseOffset() + num;
+                entry.TotalBytes = this.GetStartOffset() + num;
                 flag = true;
               }
             }
-            else if (!flag && extent.IsInline() && nodeStream.FileOffset >= 0L)
+            else if (!flag && extent.IsInline && nodeStream.FileOffset >= 0L)
             {
               // Inline file data follows the 21-byte extent header inside the tree item, so this
               // points at the first data byte.
-              entry.TotalBytes = this.GetBaseOffset() + nodeStream.FileOffset + 21L;
+              entry.TotalBytes = this.GetStartOffset() + nodeStream.FileOffset + 21L;
               flag = true;
             }
             entry.Children2.Add(extent);
@@ -828,11 +835,11 @@ namespace ViewModels
       }
     }
 
-    public override void WriteRawBlock(long e, byte[] j, int k)
+    public override void ProcessRawSector(long e, byte[] j, int k)
     {
     }
 
-    public override void ReadFile(FolderItem e, Stream stream2, ulong SizeLimitInBytes)
+    public override void ExtractEntry(FolderItem e, Stream stream2, ulong SizeLimitInBytes)
     {
       StorageNode virtualDir = e as StorageNode;
       if (virtualDir == null || this.IsDirectory((FolderItem) virtualDir))
@@ -861,7 +868,7 @@ namespace ViewModels
           long num4 = nPosInSum - extent.Changed;
           // Inline extents take their length from ParentId and all others from Modified. Data past
           // that length is left to the next extent or to the final zero fill.
-          long num5 = extent.IsInline() ? extent.ParentId : extent.Modified;
+          long num5 = extent.IsInline ? extent.ParentId : extent.Modified;
           if (num4 < num5)
           {
             long length = Math.Min(num5 - num4, num1 - nPosInSum);
@@ -887,9 +894,9 @@ namespace ViewModels
     {
       // Inline and compressed extents are read whole into memory, because compressed data can only
       // be used after full decompression.
-      if (storageItem.IsInline() || storageItem.Type != (byte) 0)
+      if (storageItem.IsInline || storageItem.Type != (byte) 0)
       {
-        byte[] destinationArray = storageItem.IsInline() ? storageItem.InlineData : this.ReadDiskBytes(storageItem.Size, storageItem.Allocated);
+        byte[] destinationArray = storageItem.IsInline ? storageItem.InlineData : this.ReadDiskBytes(storageItem.Size, storageItem.Allocated);
         bool flag = true;
         if (destinationArray != null && storageItem.Type != (byte) 0)
         {
@@ -898,7 +905,7 @@ namespace ViewModels
         }
         // Created is the start offset inside the decompressed extent data. Inline data always
         // starts at zero.
-        long num1 = (storageItem.IsInline() ? 0L : storageItem.Created) + relativeStart;
+        long num1 = (storageItem.IsInline ? 0L : storageItem.Created) + relativeStart;
         // Clamped so the write never passes the buffer end. Whatever the buffer cannot supply is
         // padded with zeros below.
         long length1 = destinationArray == null ? 0L : Math.Clamp((long) destinationArray.Length - num1, 0L, length);
@@ -911,7 +918,7 @@ namespace ViewModels
       }
       // An indirect extent with disk address zero is a hole, and it falls to the zero fill in the
       // else branch.
-      if (storageItem.IsIndirect() && storageItem.Size > 0L)
+      if (storageItem.IsIndirect && storageItem.Size > 0L)
       {
         // Uncompressed data maps byte for byte, so Created and the resume offset are added before
         // translating the address.
@@ -924,13 +931,13 @@ namespace ViewModels
         }
         // Seek and copy must stay under one lock on the shared source, or another reader could
         // move the position between them.
-        lock (this.GetSource())
+        lock (this.GetReader())
         {
-          this.GetSource().Seek(this.GetBaseOffset() + num2);
+          this.GetReader().Seek(this.GetStartOffset() + num2);
           for (long num3 = 0; num3 < length; num3 += 65536L /*0x010000*/)
           {
             int num4 = (int) Math.Min(65536L /*0x010000*/, length - num3);
-            this.GetSource().CopyTo(stream2, (long) num4);
+            this.GetReader().CopyTo(stream2, (long) num4);
           }
         }
       }
@@ -949,10 +956,10 @@ namespace ViewModels
       }
       // At most 128 KiB is read, which bounds the buffer whatever length the record claims.
       byte[] buffer = new byte[Math.Clamp(Length, 0L, 131072L /*0x020000*/)];
-      lock (this.GetSource())
+      lock (this.GetReader())
       {
-        this.GetSource().Seek(this.GetBaseOffset() + num);
-        this.GetSource().Read(buffer, 0, buffer.Length);
+        this.GetReader().Seek(this.GetStartOffset() + num);
+        this.GetReader().Read(buffer, 0, buffer.Length);
       }
       return buffer;
     }
@@ -994,7 +1001,7 @@ namespace ViewModels
       failed = rawPayload.Length < 4;
       // The leading 4 bytes hold the total compressed length. It is clamped to the buffer length,
       // so the bounds checks below compare against bytes that really exist.
-      long num2 = rawPayload.Length < 4 ? 0L : Math.Min((long) EndianConverter.ToLittleEndian(BitConverter.ToUInt32(rawPayload, 0)), (long) rawPayload.Length);
+      long num2 = rawPayload.Length < 4 ? 0L : Math.Min((long) EndianConverter.FromLittleEndian(BitConverter.ToUInt32(rawPayload, 0)), (long) rawPayload.Length);
       int num3 = 4;
       // Each segment fills at most one page of output, so index steps by the page size. The last
       // page may be shorter.
@@ -1007,7 +1014,7 @@ namespace ViewModels
           failed = true;
           return;
         }
-        long num4 = (long) EndianConverter.ToLittleEndian(BitConverter.ToUInt32(rawPayload, num3));
+        long num4 = (long) EndianConverter.FromLittleEndian(BitConverter.ToUInt32(rawPayload, num3));
         num3 += 4;
         // A segment length reaching past the known data stops decoding rather than reading outside
         // the payload.
@@ -1036,17 +1043,17 @@ namespace ViewModels
         stream.Write(buffer, 0, (int) Math.Min((long) buffer.Length, length - index));
     }
 
-    public override string GetName(FolderItem j) => (j as StorageNode)?.DefaultTitle ?? Messages.EmptyText();
+    public override string GetPath(FolderItem j) => (j as StorageNode)?.DefaultTitle ?? Messages.EmptyText();
 
     public override bool IsDirectory(FolderItem e) => e is StorageNode en && en.Type == 2;
 
     public override bool IsSymbolicLink(FolderItem e) => e is StorageNode en && en.Type == 7;
 
-    public override string ReadLinkTarget(FolderItem e)
+    public override string GetLinkTarget(FolderItem e)
     {
       StorageNode entry = (StorageNode) e;
       if (this.IsSymbolicLink((FolderItem) entry) && entry.Name2 == null)
-        entry.Name2 = this.ReadText((FolderItem) entry, 4096U /*0x1000*/);
+        entry.Name2 = this.ReadLinkText((FolderItem) entry, 4096U /*0x1000*/);
       return entry.Name2 ?? Messages.EmptyText();
     }
 

@@ -61,6 +61,12 @@ namespace App.Errors
                     return;
                 }
 
+                if (VolumeReader.HasSignature(disk))
+                {
+                    disk.Volumes.AddRange(VolumeReader.ReadVolumes(disk));
+                    return;
+                }
+
                 long sectorSize = Math.Max(512, disk.SectorSize());
                 foreach (PartitionTable.Entry entry in PartitionTable.ReadAll(disk))
                 {
@@ -142,6 +148,10 @@ namespace App.Errors
             if (volumes.Count == 0)
             {
                 DetectLinux(disk, offset, volumes);
+            }
+            if (volumes.Count == 0)
+            {
+                DetectUnix(disk, offset, volumes);
             }
             return volumes;
         }
