@@ -12,6 +12,9 @@ namespace Compression
     {
         private readonly MainWindow2 diskPage = new MainWindow2();
         private DiskReader disk;
+        private bool scanning;
+        private bool paused;
+        private bool stopEnabled;
 
         public AppWindow()
         {
@@ -38,6 +41,78 @@ namespace Compression
                 disk = reader;
                 statusText.Text = reader.h() + " " + EndianConverter.A(reader.GetLength());
             }
+        }
+
+        /// <summary>Back: the page ends its work, and the disk page shows again.</summary>
+        public async void HandleAction()
+        {
+            if (pageHost.Content is App.Views.MainView page)
+            {
+                await page.ShutdownAsync();
+            }
+            pageHost.Content = diskPage;
+            SetScanning(false);
+            ClearStatus();
+        }
+
+        public void SetStatus(string text)
+        {
+            statusText.Text = text;
+        }
+
+        public void ClearStatus()
+        {
+            statusText.Text = Framework.Messages.Empty();
+        }
+
+        /// <summary>Percent, 0 to 100.</summary>
+        public void SetProgress(double percent)
+        {
+            progressBar.Value = percent;
+        }
+
+        public void SetIndeterminate(bool indeterminate)
+        {
+            progressBar.IsIndeterminate = indeterminate;
+        }
+
+        /// <summary>The progress bar and the stop button show while a scan runs.</summary>
+        public void SetScanning(bool value)
+        {
+            scanning = value;
+            UpdateControls();
+        }
+
+        public void SetPaused(bool value)
+        {
+            paused = value;
+            UpdateControls();
+        }
+
+        public void SetStopEnabled(bool value)
+        {
+            stopEnabled = value;
+            UpdateControls();
+        }
+
+        /// <summary>A paused scan can't be stopped from the status bar; it is resumed first.</summary>
+        public void UpdateControls()
+        {
+            progressBar.IsVisible = scanning;
+            stopButton.IsVisible = scanning;
+            stopButton.IsEnabled = stopEnabled && !paused;
+        }
+
+        /// <summary>Ends the scan of the disk for good: its reads are cancelled.</summary>
+        public void CancelScan()
+        {
+            disk?.Cancel();
+            SetStopEnabled(false);
+        }
+
+        private void OnStopClicked(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            CancelScan();
         }
 
         /// <summary>About.</summary>

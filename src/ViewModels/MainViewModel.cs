@@ -9,13 +9,13 @@ namespace ViewModels
     public class MainViewModel : ViewModelBase
     {
         private FilterViewModel filterViewModel;
-        private Bitmap previewImage = DiskDigger.App.A(Messages.agK());
+        private Bitmap previewImage = DiskDigger.App.LoadBitmap(Messages.agK());
         /// <summary>
         /// This single placeholder instance is assigned to all three collections in the
         /// constructor.
         /// </summary>
-        public System.Drawing.Image folderIcon = new System.Drawing.Image(DiskDigger.App.A(Messages.ago()));
-        public System.Drawing.Image placeholderIcon = new System.Drawing.Image(DiskDigger.App.A(Messages.agI()));
+        public System.Drawing.Image folderIcon = new System.Drawing.Image(DiskDigger.App.LoadBitmap(Messages.ago()));
+        public System.Drawing.Image placeholderIcon = new System.Drawing.Image(DiskDigger.App.LoadBitmap(Messages.agI()));
         private SemiObservableCollectionWithThumbnail<FolderItem> deletedFiles = new SemiObservableCollectionWithThumbnail<FolderItem>();
         private SemiObservableCollectionWithThumbnail<FolderItem> recoveredFiles = new SemiObservableCollectionWithThumbnail<FolderItem>();
         private SemiObservableCollectionWithThumbnail<FileItem> folderItems = new SemiObservableCollectionWithThumbnail<FileItem>();
@@ -36,12 +36,12 @@ namespace ViewModels
         {
             // Calls App.A on every read. previewImage loaded the same resource once at
             // construction, so the two are separate bitmaps.
-            get { return DiskDigger.App.A(Messages.agK()); }
+            get { return DiskDigger.App.LoadBitmap(Messages.agK()); }
         }
 
         public Bitmap EmptyIcon
         {
-            get { return DiskDigger.App.A(Messages.agk()); }
+            get { return DiskDigger.App.LoadBitmap(Messages.agk()); }
         }
 
         public Bitmap PreviewImage

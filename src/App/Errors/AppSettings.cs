@@ -38,6 +38,8 @@ namespace App.Errors
 	/// <summary>The settings the program keeps between runs.</summary>
 	public class ConfigStore
 	{
+		/// <summary>Where the carving pass starts, in bytes from the disk's start.</summary>
+		public long ScanStartOffset;
 	}
 
 	public class ServiceRegistry

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
+using ApfsStructures;
 using App.Errors;
 using Compression;
 using Framework;
@@ -48,13 +49,13 @@ public partial class MainView : UserControl, IExportHost, CarouselItemOne.ICarou
             string D = B.TryGetLocalPath();
 
             HandleStoreChange();
-            ExportTextService.A(D, this.scanTarget, this.resultStore.By, this.resultStore.Bz);
-            await new MessageDialog(Localizer.A(Messages.anI()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(this.pageHost);
+            ExportTextService.WriteReport(D, this.scanTarget, this.resultStore.FolderItems, this.resultStore.ItemsByFormat);
+            await new MessageDialog(Localizer.Translate(Messages.anI()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(this.pageHost);
         }
         catch (Exception F)
         {
             await new MessageDialog(F.Message, AppSettings.BasePath, MessageDialog.DialogIconKind.Error, MessageDialog.DialogButtons.Ok).ShowDialog(this.pageHost);
-            EndianConverter.D(Messages.ani() + F.Message);
+            EndianConverter.Log(Messages.ani() + F.Message);
         }
     }
 
@@ -86,16 +87,16 @@ public partial class MainView : UserControl, IExportHost, CarouselItemOne.ICarou
             string C = A.TryGetLocalPath();
 
             // The image length is the smaller of the two values, e.g. 500 and 800 gives 500.
-            long F = Math.Min(this.scanner.D(), this.scanTarget.G());
+            long F = Math.Min(this.scanner.CurrentPosition(), this.scanTarget.GetLength());
             HandleStoreChange();
             // Passed by ref, so the service can replace the field itself.
-            ExportBinaryService.A(C, this.scanTarget, F, ref this.resultStore.Bz);
-            await new MessageDialog(Localizer.A(Messages.ank()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(this.pageHost);
+            ExportBinaryService.A(C, this.scanTarget, F, ref this.resultStore.ItemsByFormat);
+            await new MessageDialog(Localizer.Translate(Messages.ank()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(this.pageHost);
         }
         catch (Exception G)
         {
             await new MessageDialog(G.Message, AppSettings.BasePath, MessageDialog.DialogIconKind.Error, MessageDialog.DialogButtons.Ok).ShowDialog(this.pageHost);
-            EndianConverter.D(Messages.anL() + G.Message);
+            EndianConverter.Log(Messages.anL() + G.Message);
         }
     }
 
@@ -110,8 +111,8 @@ public partial class MainView : UserControl, IExportHost, CarouselItemOne.ICarou
         }
 
         this.refreshTimer.Stop();
-        this.scanTarget.A();
-        await this.scanner.B();
+        this.scanTarget.Cancel();
+        await this.scanner.StopAsync();
 
         // Copied to a local so the null check and the Join act on the same thread object.
         Thread C = this.scanThread;
@@ -124,7 +125,7 @@ public partial class MainView : UserControl, IExportHost, CarouselItemOne.ICarou
 
         if (this.thumbnailLoader != null)
         {
-            await this.thumbnailLoader.C();
+            await this.thumbnailLoader.StopAsync();
         }
     }
 }

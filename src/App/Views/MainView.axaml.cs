@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 
+using ApfsStructures;
 using App.Errors;
 using Compression;
 using FileFormats;
@@ -43,21 +44,21 @@ namespace App.Views
                 pageHost.SetIndeterminate(false);
                 // The cast to double avoids integer division. For example, position 250 of length
                 // 1000 gives 25.
-                pageHost.SetProgress((int)((double)scanner.Position() / scanTarget.Length() * 100));
+                pageHost.SetProgress((int)((double)scanner.CurrentPosition() / scanTarget.GetLength() * 100));
                 pageHost.SetPaused(true);
                 UpdateHeaderText(true);
             }
             else
             {
-                string message = string.Format(Localizer.Get(Messages.anA()), GetResultCount());
+                string message = string.Format(Localizer.Translate(Messages.anA()), GetResultCount());
                 // The null-conditional means a missing scanTarget simply skips the
                 // unreadable-region summary.
-                RangeSet unreadable = scanTarget?.GetUnreadableRanges();
+                RangeSet unreadable = scanTarget?.GetErrorRanges();
                 // The summary is added only when some bytes were actually unreadable. An empty set
                 // adds nothing.
-                if (unreadable != null && unreadable.CoveredLength() > 0L)
+                if (unreadable != null && unreadable.CoveredLength > 0L)
                 {
-                    message += (Messages.aMj()) + string.Format(Localizer.Get(Messages.KO()), unreadable.CoveredLength(), unreadable.Describe(10));
+                    message += (Messages.aMj()) + string.Format(Localizer.Translate(Messages.KO()), unreadable.CoveredLength, unreadable.Describe(10));
                 }
                 // The scanning state is cleared only after the user dismisses the summary dialog.
                 await new MessageDialog(message, AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(pageHost);
@@ -82,17 +83,17 @@ namespace App.Views
 
         private async void ShowFirstNotice(object sender, RoutedEventArgs e)
         {
-            await new MessageDialog(Localizer.Get(Messages.anB()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(pageHost);
+            await new MessageDialog(Localizer.Translate(Messages.anB()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(pageHost);
         }
 
         private async void ShowSecondNotice(object sender, RoutedEventArgs e)
         {
-            await new MessageDialog(Localizer.Get(Messages.anb()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(pageHost);
+            await new MessageDialog(Localizer.Translate(Messages.anb()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(pageHost);
         }
 
         private async void ShowThirdNotice(object sender, RoutedEventArgs e)
         {
-            await new MessageDialog(Localizer.Get(Messages.anC()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(pageHost);
+            await new MessageDialog(Localizer.Translate(Messages.anC()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(pageHost);
         }
 
         private async void OnStopResumeClicked(object sender, RoutedEventArgs e)
@@ -142,7 +143,7 @@ namespace App.Views
                 }
                 else
                 {
-                    foreach (FolderItem item in viewModel.Folders())
+                    foreach (FolderItem item in viewModel.GetRecoveredFiles())
                     {
                         if (item.IsHidden())
                         {
@@ -154,7 +155,7 @@ namespace App.Views
                 // An empty selection warns and returns before the folder picker opens.
                 if (selectedItems.Count == 0)
                 {
-                    await new MessageDialog(Localizer.Get(Messages.anc()), AppSettings.BasePath, MessageDialog.DialogIconKind.Warning, MessageDialog.DialogButtons.Ok).ShowDialog(pageHost);
+                    await new MessageDialog(Localizer.Translate(Messages.anc()), AppSettings.BasePath, MessageDialog.DialogIconKind.Warning, MessageDialog.DialogButtons.Ok).ShowDialog(pageHost);
                     return;
                 }
             }
@@ -180,7 +181,7 @@ namespace App.Views
                 }
                 else
                 {
-                    foreach (FileItem item in viewModel.Files())
+                    foreach (FileItem item in viewModel.GetFolderItems())
                     {
                         if (item.IsHidden())
                         {
@@ -192,7 +193,7 @@ namespace App.Views
 
                 if (files.Count == 0)
                 {
-                    await new MessageDialog(Localizer.Get(Messages.anc()), AppSettings.BasePath, MessageDialog.DialogIconKind.Warning, MessageDialog.DialogButtons.Ok).ShowDialog(pageHost);
+                    await new MessageDialog(Localizer.Translate(Messages.anc()), AppSettings.BasePath, MessageDialog.DialogIconKind.Warning, MessageDialog.DialogButtons.Ok).ShowDialog(pageHost);
                     return;
                 }
 
@@ -207,7 +208,7 @@ namespace App.Views
                 Avalonia.Platform.Storage.IStorageProvider storageProvider = pageHost.StorageProvider;
                 Avalonia.Platform.Storage.FolderPickerOpenOptions options = new Avalonia.Platform.Storage.FolderPickerOpenOptions
                 {
-                    Title = Localizer.Get(Messages.anD()),
+                    Title = Localizer.Translate(Messages.anD()),
                     AllowMultiple = false
                 };
                 var folders = await storageProvider.OpenFolderPickerAsync(options);
@@ -233,7 +234,7 @@ namespace App.Views
 
             // Comparing with true means the warning appears only for a definite true. The export
             // continues past the warning only when the user answers Yes.
-            if (DiskReader.IsOnSameVolume(scanTarget, resultPath) == true && await new MessageDialog(Localizer.Get(Messages.ane()), AppSettings.BasePath, MessageDialog.DialogIconKind.Warning, MessageDialog.DialogButtons.YesNo).Prepare().ShowDialog<MessageDialog.DialogResult>(pageHost) != MessageDialog.DialogResult.Yes)
+            if (DiskReader.IsOnSameVolume(scanTarget, resultPath) == true && await new MessageDialog(Localizer.Translate(Messages.ane()), AppSettings.BasePath, MessageDialog.DialogIconKind.Warning, MessageDialog.DialogButtons.YesNo).ShowDialog<MessageDialog.DialogResult>(pageHost) != MessageDialog.DialogResult.Yes)
             {
                 return;
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
+using ApfsStructures;
 using App.Errors;
 using Avalonia;
 using Avalonia.Controls;
@@ -12,6 +13,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Compression;
+using DiskDigger;
 using DiskDigger.Collections;
 using FileFormats;
 using Framework;
@@ -274,7 +276,7 @@ namespace App.Views
 		{
 			foreach (VolumeBase volume in partitions)
 			{
-				EndianConverter.Log(Messages.VolumeLogPrefix() + volume.Description().ToString());
+				EndianConverter.Log(Messages.VolumeLogPrefix() + volume.GetPartitionType().ToString());
 				// A failure while logging volume properties is only logged; the volume is still
 				// scanned.
 				try
@@ -294,8 +296,7 @@ namespace App.Views
 
 				try
 				{
-					volume.Prepare();
-					volume.Scan();
+					volume.ScanVolume();
 					// Checked only after Scan returns, so unloading ends the loop between volumes.
 					if (isInitialized)
 					{
@@ -552,7 +553,7 @@ namespace App.Views
 
 		void IExportHost.ExportFinished()
 		{
-			Dispatcher.UIThread.InvokeAsync(InitializeAsync);
+			Dispatcher.UIThread.InvokeAsync(FinishScanAsync);
 		}
 
 		public int GetResultCount()
@@ -634,10 +635,10 @@ namespace App.Views
 			bytesScanned = scanner.CurrentPosition();
 			// Multiplying before dividing keeps integer precision, e.g. 50 GiB of 200 GiB gives
 			// 25. A zero TotalSize throws DivideByZeroException here.
-			pageHost.SetProgress((int)(bytesScanned * 100 / scanTarget.TotalSize()));
+			pageHost.SetProgress((int)(bytesScanned * 100 / scanTarget.GetLength()));
 			// The sector number is bytes over sector size, e.g. 1,048,576 / 512 = 2048.
 			pageHost.SetStatus(string.Format(Localizer.Translate(Messages.SectorProgressFormat()), bytesScanned / scanTarget.SectorSize())
-				+ Messages.CountOpen() + (bytesScanned * 100d / scanTarget.TotalSize()).ToString(Messages.PercentFormat()) + Messages.PercentSuffix());
+				+ Messages.CountOpen() + (bytesScanned * 100d / scanTarget.GetLength()).ToString(Messages.PercentFormat()) + Messages.PercentSuffix());
 		}
 
 		public void OnTabSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -685,7 +686,7 @@ namespace App.Views
 			}
 			else
 			{
-				viewModel.SetDeletedFiles(items);
+				viewModel.SetFolderItems(items);
 				SidePanel.LoadItems(viewModel.GetFolderItems());
 				ToolbarPanel.SetItems(viewModel.GetFolderItems());
 			}
@@ -716,8 +717,8 @@ namespace App.Views
 					break;
 			}
 
-			TertiaryPanel.Gallery.SetItemSize(size);
-			ToolbarPanel.ViewModel.SetItemSize(size);
+			TertiaryPanel.Gallery.SetResultSize(size);
+			ToolbarPanel.ViewModel.SetThumbnailSize(size);
 			// Cached thumbnails at the old size are dropped before the new size is set.
 			thumbnailLoader.Clear(true);
 			thumbnailLoader.SetSize(size);
