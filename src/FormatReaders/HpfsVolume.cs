@@ -8,6 +8,7 @@ using FileFormats;
 using Imaging;
 using ViewModels;
 using Messages = Framework.Messages;
+using Extent2 = Imaging.Extent2;
 
 namespace FormatReaders;
 
@@ -1421,7 +1422,7 @@ public class HpfsVolume : VolumeBase, IPartition
     {
     }
 
-    public List<FolderItem>? RecoverOrphans(IEnumerable<FileItem> items)
+    public List<FolderItem> RecoverEntries(IEnumerable<FileItem> items)
     {
         var list = new List<FolderItem>();
         // Returns results once per scan; ScanVolume resets the flag.

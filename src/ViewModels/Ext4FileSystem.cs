@@ -82,7 +82,7 @@ namespace ViewModels
 			}
 		}
 		// List the deleted files found on the volume; this runs only once.
-		public List<FolderItem> ScanDeletedFiles(IEnumerable<FileItem> items)
+		public List<FolderItem> RecoverEntries(IEnumerable<FileItem> items)
 		{
 			List<FolderItem> results = new List<FolderItem>();
 			// The scan runs only once; later calls get an empty list.
@@ -138,7 +138,7 @@ namespace ViewModels
 			resultCount = results.Count;
 			return results;
 		}
-		// The entries are listed after the carving pass has shown the sectors (ScanDeletedFiles):
+		// The entries are listed after the carving pass has shown the sectors (RecoverEntries):
 		// the file-system pass has nothing to list.
 		public override void ScanVolume()
 		{

@@ -80,7 +80,7 @@ public class FatVolume : VolumeBase, IPartition
         }
     }
 
-    public List<FolderItem> Recover(IEnumerable<FileItem> items)
+    public List<FolderItem> RecoverEntries(IEnumerable<FileItem> items)
     {
         var files = new List<FolderItem>();
         // Runs once; later calls return an empty list.
@@ -199,7 +199,7 @@ public class FatVolume : VolumeBase, IPartition
     }
 
     /// <summary>
-    /// The entries are listed after the carving pass has shown the sectors (Recover): the
+    /// The entries are listed after the carving pass has shown the sectors (RecoverEntries): the
     /// file-system pass has nothing to list.
     /// </summary>
     public override void ScanVolume()

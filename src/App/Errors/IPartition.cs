@@ -13,5 +13,12 @@ namespace App.Errors
         /// entries the volume leaves out of its results.
         /// </summary>
         void SetExclusions(ISet<long> known, ISet<long> excluded);
+
+        /// <summary>
+        /// Lists the entries rebuilt from the sectors the carving pass showed the volume; the
+        /// carved files are matched to entries whose data can't be placed. Runs once: later calls
+        /// return an empty list.
+        /// </summary>
+        List<ViewModels.FolderItem> RecoverEntries(IEnumerable<ViewModels.FileItem> carvedEntries);
     }
 }

@@ -316,9 +316,62 @@ namespace App.Views
             return items;
         }
 
-        /// <summary>The scan has ended: the view refreshes in full.</summary>
+        /// <summary>
+        /// The scan has ended: the carving volumes list the entries they rebuilt, leaving out
+        /// those whose data the file-system pass already listed, and the view refreshes in full.
+        /// </summary>
         public void Complete(List<VolumeBase> partitions)
         {
+            List<FileItem> carved = new List<FileItem>();
+            HashSet<long> known = new HashSet<long>();
+            HashSet<long> excluded = new HashSet<long>();
+            lock (this)
+            {
+                carved.AddRange(pendingFiles);
+                foreach (IList<FileItem> files in ItemsByFormat.Values)
+                {
+                    carved.AddRange(files);
+                }
+                foreach (FolderItem item in FolderItems.Values)
+                {
+                    if (item.Provider == null || item.Provider.IsReconstructed)
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        excluded.Add(item.Provider.GetEntryOffset(item));
+                    }
+                    catch (Exception ex)
+                    {
+                        EndianConverter.LogException(ex);
+                    }
+                }
+            }
+            foreach (FileItem item in carved)
+            {
+                known.Add(item.TotalBytes);
+            }
+            foreach (VolumeBase volume in partitions ?? new List<VolumeBase>())
+            {
+                if (volume is not IPartition partition)
+                {
+                    continue;
+                }
+                try
+                {
+                    partition.SetExclusions(known, excluded);
+                    List<FolderItem> entries = partition.RecoverEntries(carved);
+                    if (entries != null && entries.Count > 0)
+                    {
+                        AddFolderItems(entries);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    EndianConverter.LogException(ex);
+                }
+            }
             lock (this)
             {
                 changes |= ResultChangeFlags.Refresh;
