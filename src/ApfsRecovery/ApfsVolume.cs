@@ -10,6 +10,12 @@ using App.Views;
 using DiskDigger.FileSystem.Apfs;
 using Framework;
 using Imaging;
+using DiskDigger;
+using FileEntry2 = DiskDigger.FileSystem.Apfs.FileEntry2;
+using ViewModels;
+using BTreeNode2 = App.Views.BTreeNode2;
+using ContainerSuperblock2 = App.Views.ContainerSuperblock2;
+using VolumeSuperblock = App.Views.VolumeSuperblock;
 
 namespace ApfsRecovery
 {
@@ -35,7 +41,7 @@ namespace ApfsRecovery
 		private byte[] containerUuid;
 		private byte[] volumeUuid;
 
-		public override void AddItemsReadyHandler(CompletedHandler handler)
+		public override void AddCompletedHandler(CompletedHandler handler)
 		{
 			var current = itemsReady;
 			CompletedHandler previous;
@@ -114,10 +120,10 @@ namespace ApfsRecovery
 				try
 				{
 					var snapshot = new ApfsVolume(reader, offset, address, password, false);
-					snapshot.Title = (snapshot.Title == null || snapshot.Title == Messages.Empty() ? Messages.Empty() : snapshot.Title + Messages.Separator()) + Messages.SnapshotPrefix() + snapshot.Volume.LastModified.ToString() + Messages.TransactionPrefix() + snapshot.Volume.TransactionId.ToString();
+					snapshot.VolumeLabel = (snapshot.VolumeLabel == null || snapshot.VolumeLabel == Messages.Empty() ? Messages.Empty() : snapshot.VolumeLabel + Messages.Separator()) + Messages.SnapshotPrefix() + snapshot.Volume.LastModified.ToString() + Messages.TransactionPrefix() + snapshot.Volume.TransactionId.ToString();
 					if (current.Contains(address))
 					{
-						snapshot.Title += Messages.CurrentSnapshotSuffix();
+						snapshot.VolumeLabel += Messages.CurrentSnapshotSuffix();
 					}
 					volumes.Add(snapshot);
 				}
@@ -185,7 +191,7 @@ namespace ApfsRecovery
 			Container = new ContainerSuperblock2(0L, superblockBuffer, 0);
 			blockSize = Container.BlockSize >= 4096u && Container.BlockSize <= 65536u ? (int)Container.BlockSize : 4096;
 			superblockBuffer = new byte[blockSize];
-			base.SetBlockSize(blockSize);
+			base.SetClusterSize(blockSize);
 
 			VolumeSuperblock superblock;
 			if (superblockAddress >= 0L)
@@ -210,7 +216,7 @@ namespace ApfsRecovery
 			}
 			if (superblock == null)
 			{
-				Title = Messages.NoVolumeFound();
+				VolumeLabel = Messages.NoVolumeFound();
 				return;
 			}
 
@@ -224,14 +230,14 @@ namespace ApfsRecovery
 				TryUnlock();
 			}
 
-			Title = Volume.VolumeName;
+			VolumeLabel = Volume.VolumeName;
 			if (NeedsPassword())
 			{
-				Title += Messages.PasswordRequiredSuffix();
+				VolumeLabel += Messages.PasswordRequiredSuffix();
 			}
-			else if (Volume.Description())
+			else if (Volume.Description)
 			{
-				Title += Messages.SealedVolumeSuffix();
+				VolumeLabel += Messages.SealedVolumeSuffix();
 			}
 		}
 
@@ -289,7 +295,7 @@ namespace ApfsRecovery
 
 		private void LoadRootItems()
 		{
-			if ((IsEncrypted() && !IsUnlocked()) || rootItems.Count > 0 || (Volume?.Description() ?? false))
+			if ((IsEncrypted() && !IsUnlocked()) || rootItems.Count > 0 || (Volume?.Description ?? false))
 			{
 				return;
 			}
@@ -307,9 +313,9 @@ namespace ApfsRecovery
 			rootItems = this.CreateItems(rootDirectoryId, Messages.Empty());
 		}
 
-		public override long GetCapacity()
+		public override long GetVolumeSize()
 		{
-			return Container.BlockCount * GetBlockSize();
+			return Container.BlockCount * GetClusterSize();
 		}
 
 		public override void WriteProperties(PropertyWriter writer)
@@ -325,7 +331,7 @@ namespace ApfsRecovery
 			}
 		}
 
-		public override void CopyFileContent(FolderItem item, Stream output, ulong maxLength)
+		public override void ExtractEntry(FolderItem item, Stream output, ulong maxLength)
 		{
 			var entry = item as FileEntry2;
 			if (entry == null || IsDirectory(entry) || entry.Records == null)
@@ -532,14 +538,14 @@ namespace ApfsRecovery
 			return item.DefaultTitle;
 		}
 
-		public override long GetDataOffset(FolderItem item)
+		public override long GetEntryOffset(FolderItem item)
 		{
 			if (item is not FileEntry2 entry)
 			{
 				return 0L;
 			}
 			var block = entry.Records != null ? FirstPhysicalBlock(entry.Records) : -1L;
-			if ((entry.Node?.UsesResourceFork() ?? false) && resourceForks.TryGetValue(entry.Id, out var resourceFork) && resourceFork.Data == null)
+			if ((entry.Node?.UsesResourceFork ?? false) && resourceForks.TryGetValue(entry.Id, out var resourceFork) && resourceFork.Data == null)
 			{
 				var list = this.GetAttributeExtents(resourceFork);
 				if (list != null)
@@ -598,7 +604,7 @@ namespace ApfsRecovery
 			}
 		}
 
-		public override void LoadVolumeTree()
+		public override void ScanVolume()
 		{
 			progress.Invoke(Messages.Empty(), 0d, ProgressStage.Started);
 			try
@@ -608,18 +614,18 @@ namespace ApfsRecovery
 					progress.Invoke(string.IsNullOrEmpty(StatusMessage) ? Messages.VolumeLocked() : StatusMessage, 100d, ProgressStage.Finished);
 					return;
 				}
-				if (Volume?.Description() ?? false)
+				if (Volume?.Description ?? false)
 				{
 					EndianConverter.Log(Messages.UnsupportedVolumePrefix() + Volume.VolumeName + Messages.LogSuffix());
 					progress.Invoke(Messages.VolumeNotSupported(), 100d, ProgressStage.Finished);
 					return;
 				}
-				base.ClearItems();
+				base.ResetEntries();
 				if (LoadTree())
 				{
 					LoadRootItems();
 					this.LoadFolders(rootItems, Messages.Empty(), 0);
-					itemsReady.Invoke(base.GetItems());
+					itemsReady.Invoke(base.GetResults());
 				}
 			}
 			catch (Exception ex)
@@ -1827,7 +1833,7 @@ namespace ApfsRecovery
 				entry.DefaultTitle = path;
 				if (!IsDirectory(entry))
 				{
-					base.AddFile(entry);
+					base.AddEntry(entry);
 				}
 				else
 				{

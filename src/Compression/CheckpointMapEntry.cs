@@ -1,4 +1,5 @@
 using System;
+using ApfsFormat;
 using DiskDigger.FileSystem.Apfs;
 using Imaging;
 

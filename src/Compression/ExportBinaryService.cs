@@ -20,13 +20,13 @@ namespace Compression
         public static long? StartOffsetOverride;
 
         /// <summary>Files of a loaded state, that the next scan adds to its results, then clears.</summary>
-        public static List<FileItem> PendingItems = new List<FileItem>();
+        public static List<ViewModels.FileItem> PendingItems = new List<ViewModels.FileItem>();
 
         /// <summary>
         /// Writes the disk's identity, the length scanned so far, and the found files by format.
         /// The lists are read under the dictionary's lock, as the scan adds to them.
         /// </summary>
-        public static void A(string path, DiskReader disk, long length, ref Dictionary<FormatDescriptor, IList<FileItem>> items)
+        public static void A(string path, DiskReader disk, long length, ref Dictionary<FormatDescriptor, IList<ViewModels.FileItem>> items)
         {
             using FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write);
             using BinaryWriter writer = new BinaryWriter(stream);
@@ -39,11 +39,11 @@ namespace Compression
             lock (items)
             {
                 writer.Write(items.Count);
-                foreach (KeyValuePair<FormatDescriptor, IList<FileItem>> pair in items)
+                foreach (KeyValuePair<FormatDescriptor, IList<ViewModels.FileItem>> pair in items)
                 {
                     writer.Write(pair.Key.Name());
                     writer.Write(pair.Value.Count);
-                    foreach (FileItem item in pair.Value)
+                    foreach (ViewModels.FileItem item in pair.Value)
                     {
                         writer.Write(item.TotalBytes);
                         writer.Write(item.Size);
@@ -85,7 +85,7 @@ namespace Compression
                 }
             }
 
-            List<FileItem> found = new List<FileItem>();
+            List<ViewModels.FileItem> found = new List<ViewModels.FileItem>();
             int formatCount = reader.ReadInt32();
             for (int i = 0; i < formatCount; i++)
             {
@@ -101,7 +101,7 @@ namespace Compression
                     {
                         continue;
                     }
-                    FileItem item = new FileItem(format, offset);
+                    ViewModels.FileItem item = new ViewModels.FileItem(format, offset);
                     item.Size = size;
                     item.Caption = caption;
                     item.ModifiedTicks = ticks;

@@ -19,7 +19,7 @@ public partial class ExportProgressWindow : Window
 
 	private string _folderName;
 
-	private Dictionary<FormatDescriptor, List<FileItem>> _grouped;
+	private Dictionary<FormatDescriptor, List<ViewModels.FileItem>> _grouped;
 
 	private List<FolderItem> _items;
 
@@ -51,7 +51,7 @@ public partial class ExportProgressWindow : Window
 	public bool AppendSubfolder = true;
 
 	public ExportProgressWindow(string folderName, List<FolderItem> items,
-		Dictionary<FormatDescriptor, List<FileItem>> grouped, List<DiskViewModel>? snapshot,
+		Dictionary<FormatDescriptor, List<ViewModels.FileItem>> grouped, List<DiskViewModel>? snapshot,
 		DiskReader volume)
 	{
 		InitializeComponent();

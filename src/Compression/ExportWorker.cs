@@ -81,7 +81,7 @@ public class ExportWorker
 	}
 
 	/// <summary>The carved files, by format.</summary>
-	public void ExportGrouped(string folderName, Dictionary<FormatDescriptor, List<FileItem>> grouped)
+	public void ExportGrouped(string folderName, Dictionary<FormatDescriptor, List<ViewModels.FileItem>> grouped)
 	{
 		Directory.CreateDirectory(folderName);
 
@@ -103,9 +103,9 @@ public class ExportWorker
 		}
 	}
 
-	private void DumpToDisk(string folderName, List<FileItem> items)
+	private void DumpToDisk(string folderName, List<ViewModels.FileItem> items)
 	{
-		FileItem item = null;
+		ViewModels.FileItem item = null;
 
 		var retryIntertetMode = true;
 		for (var i = 0; i < items.Count; i++)

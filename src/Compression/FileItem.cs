@@ -49,7 +49,7 @@ namespace Compression
             get
             {
                 string resource = Messages.Nx();
-                return DiskDigger.App.A(resource);
+                return DiskDigger.App.LoadBitmap(resource);
             }
         }
     }

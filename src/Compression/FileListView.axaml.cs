@@ -15,7 +15,7 @@ namespace Compression
     {
         public interface IFileListHost
         {
-            void ItemSelected(FileItem file);
+            void ItemSelected(ViewModels.FileItem file);
             void Refresh();
         }
 
@@ -37,7 +37,7 @@ namespace Compression
             DataContext = ViewModel;
         }
 
-        public void LoadItems(SemiObservableCollectionWithThumbnail<FileItem> collection)
+        public void LoadItems(SemiObservableCollectionWithThumbnail<ViewModels.FileItem> collection)
         {
             ViewModel.SetThumbnailFiles(collection);
         }
@@ -47,12 +47,12 @@ namespace Compression
             fileGrid.SelectAll();
         }
 
-        public void CopySelected(List<FileItem> selectedItems)
+        public void CopySelected(List<ViewModels.FileItem> selectedItems)
         {
             // The caller's list is appended to and never cleared.
             foreach (var item in fileGrid.SelectedItems)
             {
-                selectedItems.Add((FileItem)item!);
+                selectedItems.Add((ViewModels.FileItem)item!);
             }
         }
 
@@ -60,7 +60,7 @@ namespace Compression
         {
             // Nothing is reported while the collection is changing. With several rows selected,
             // only SelectedItem goes to the host.
-            if (fileGrid.SelectedItem is FileItem file && !ViewModel.GetThumbnailFiles().IsChanging)
+            if (fileGrid.SelectedItem is ViewModels.FileItem file && !ViewModel.GetThumbnailFiles().IsChanging)
             {
                 Host?.ItemSelected(file);
             }
@@ -104,7 +104,7 @@ namespace Compression
         public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
         {
             // A found file's icon key is its format's.
-            if (value is FileItem file) value = file.IsExpanded();
+            if (value is ViewModels.FileItem file) value = file.IsExpanded();
             if (value is string extension)
             {
                 return GetIcon(extension);

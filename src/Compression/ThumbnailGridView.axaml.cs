@@ -16,7 +16,7 @@ namespace Compression;
 public partial class ThumbnailGridView : UserControl
 {
     private ISelectionHandler selectionHandler;
-    private FileItem anchorItem;
+    private ViewModels.FileItem anchorItem;
     private ThumbnailCache thumbnailCache;
 
     /// <summary>
@@ -53,7 +53,7 @@ public partial class ThumbnailGridView : UserControl
     /// Replaces the files shown in the grid.
     /// </summary>
     /// <param name="e"></param>
-    public void SetItems(SemiObservableCollectionWithThumbnail<FileItem> e)
+    public void SetItems(SemiObservableCollectionWithThumbnail<ViewModels.FileItem> e)
     {
         ViewModel.SetThumbnailItems(e);
         anchorItem = null;
@@ -61,7 +61,7 @@ public partial class ThumbnailGridView : UserControl
 
     public void SelectAll()
     {
-        foreach (FileItem item in ViewModel.GetThumbnailItems())
+        foreach (ViewModels.FileItem item in ViewModel.GetThumbnailItems())
         {
             item.SetHidden(true);
         }
@@ -73,7 +73,7 @@ public partial class ThumbnailGridView : UserControl
         // Elements are recycled, so the current index is stored on each one; clearing and tapping
         // read it back to find the item.
         e.Element.Tag = e.Index;
-        FileItem item = ViewModel.GetThumbnailItems()[e.Index];
+        ViewModels.FileItem item = ViewModel.GetThumbnailItems()[e.Index];
         // SetItemPresenter must have been called before cells appear.
         thumbnailCache.Enqueue(item);
     }
@@ -90,7 +90,7 @@ public partial class ThumbnailGridView : UserControl
         {
             return;
         }
-        FileItem item = ViewModel.GetThumbnailItems()[index];
+        ViewModels.FileItem item = ViewModel.GetThumbnailItems()[index];
         thumbnailCache.Cancel(item);
     }
 
@@ -112,7 +112,7 @@ public partial class ThumbnailGridView : UserControl
             return;
         }
 
-        FileItem item = items[index];
+        ViewModels.FileItem item = items[index];
         int anchorIndex = anchorItem?.SortOrder ?? -1;
         // The anchor's SortOrder is used as its position only while the item at that position is
         // still the anchor; otherwise Shift-click falls back to a Ctrl or plain click.
@@ -140,7 +140,7 @@ public partial class ThumbnailGridView : UserControl
         // normal click
         else
         {
-            foreach (FileItem other in items)
+            foreach (ViewModels.FileItem other in items)
             {
                 other.SetHidden(false);
             }
@@ -156,7 +156,7 @@ public partial class ThumbnailGridView : UserControl
 
     public interface ISelectionHandler
     {
-        void ItemSelected(FileItem item);
+        void ItemSelected(ViewModels.FileItem item);
     }
 }
 
@@ -177,7 +177,7 @@ public class ThumbnailImageConverter : IMultiValueConverter
             return folders.GetThumbnail(item)?.TheImage;
         }
 
-        if (values[0] is SemiObservableCollectionWithThumbnail<FileItem> files)
+        if (values[0] is SemiObservableCollectionWithThumbnail<ViewModels.FileItem> files)
         {
             return files.GetThumbnail(item)?.TheImage;
         }

@@ -12,11 +12,11 @@ namespace Compression {
         /// </summary>
         public ModifiedBy(byte[] data, int offset) {
             int pos = offset;
-            this.Name = Imaging.EndianConverter.d(System.Text.Encoding.ASCII.GetString(data, pos, 32)).Trim();
+            this.Name = Imaging.EndianConverter.CleanText(System.Text.Encoding.ASCII.GetString(data, pos, 32)).Trim();
             pos += 32;
-            this.Timestamp = (DateTime)ViewModels.ApfsVolume.ToDateTime(Imaging.EndianConverter.a((ulong)BitConverter.ToUInt64(data, pos)));
+            this.Timestamp = (DateTime)ApfsRecovery.ApfsVolume.ToDateTime(Imaging.EndianConverter.FromLittleEndian((ulong)BitConverter.ToUInt64(data, pos)));
             pos += 8;
-            this.LastTransactionId = Imaging.EndianConverter.a((ulong)BitConverter.ToUInt64(data, pos));
+            this.LastTransactionId = Imaging.EndianConverter.FromLittleEndian((ulong)BitConverter.ToUInt64(data, pos));
             pos += 8;
         }
 
@@ -25,9 +25,9 @@ namespace Compression {
         /// modified-by entry stay distinct in one view.
         /// </summary>
         public void WritePrefixed(string prefix, App.Errors.PropertyWriter writer) {
-            writer.A(prefix + Framework.Messages.jV(), Name);
-            writer.A(prefix + Framework.Messages.jv(), Timestamp.ToString());
-            writer.A(prefix + Framework.Messages.jW(), (long)LastTransactionId, true);
+            writer.Add(prefix + Framework.Messages.jV(), Name);
+            writer.Add(prefix + Framework.Messages.jv(), Timestamp.ToString());
+            writer.Add(prefix + Framework.Messages.jW(), (long)LastTransactionId, true);
         }
     }
 
@@ -45,17 +45,17 @@ namespace Compression {
         /// </summary>
         public WrappedCryptoState(byte[] data, int offset) {
             int pos = offset;
-            this.MajorVersion = Imaging.EndianConverter.a(BitConverter.ToUInt16(data, pos));
+            this.MajorVersion = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, pos));
             pos += 2;
-            this.MinorVersion = Imaging.EndianConverter.a(BitConverter.ToUInt16(data, pos));
+            this.MinorVersion = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, pos));
             pos += 2;
-            this.Flags = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, pos));
+            this.Flags = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, pos));
             pos += 4;
-            this.PersistentClass = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, pos));
+            this.PersistentClass = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, pos));
             pos += 4;
-            this.OsVersion = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, pos));
+            this.OsVersion = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, pos));
             pos += 4;
-            this.KeyRevision = Imaging.EndianConverter.a(BitConverter.ToUInt16(data, pos));
+            this.KeyRevision = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, pos));
             pos += 2;
         }
 
@@ -64,12 +64,12 @@ namespace Compression {
         /// several states.
         /// </summary>
         public void WritePrefixed(string prefix, App.Errors.PropertyWriter writer) {
-            writer.A(prefix + Framework.Messages.jw(), (long)MajorVersion, true);
-            writer.A(prefix + Framework.Messages.jX(), (long)MinorVersion, true);
-            writer.A(prefix + Framework.Messages.jx(), (long)Flags, true);
-            writer.A(prefix + Framework.Messages.jY(), (long)PersistentClass, true);
-            writer.A(prefix + Framework.Messages.jy(), (long)OsVersion, true);
-            writer.A(prefix + Framework.Messages.jZ(), (long)KeyRevision, true);
+            writer.Add(prefix + Framework.Messages.jw(), (long)MajorVersion, true);
+            writer.Add(prefix + Framework.Messages.jX(), (long)MinorVersion, true);
+            writer.Add(prefix + Framework.Messages.jx(), (long)Flags, true);
+            writer.Add(prefix + Framework.Messages.jY(), (long)PersistentClass, true);
+            writer.Add(prefix + Framework.Messages.jy(), (long)OsVersion, true);
+            writer.Add(prefix + Framework.Messages.jZ(), (long)KeyRevision, true);
         }
     }
 }

@@ -14,7 +14,7 @@ public class ExportTextService
     /// Creates or overwrites the file; entries are listed in key order because the dictionary is
     /// sorted.
     /// </summary>
-    public static void WriteReport(string fileName, DiskReader device, SortedDictionary<long, FolderItem> entries, Dictionary<FormatDescriptor, IList<FileItem>> recordsByFormat)
+    public static void WriteReport(string fileName, DiskReader device, SortedDictionary<long, FolderItem> entries, Dictionary<FormatDescriptor, IList<ViewModels.FileItem>> recordsByFormat)
     {
         string line;
         FileStream stream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
@@ -63,7 +63,7 @@ public class ExportTextService
                 writer.WriteLine(Messages.ReportCarvedColumns());
                 foreach (FormatDescriptor item2 in recordsByFormat.Keys)
                 {
-                    foreach (FileItem item3 in recordsByFormat[item2])
+                    foreach (ViewModels.FileItem item3 in recordsByFormat[item2])
                     {
                         // A record with no name gets an empty field, so every line keeps the
                         // same number of fields.

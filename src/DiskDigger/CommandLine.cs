@@ -8,6 +8,7 @@ using FileFormats;
 using Framework;
 using Imaging;
 using ViewModels;
+using FileItem = ViewModels.FileItem;
 
 namespace DiskDigger
 {

@@ -12,5 +12,13 @@ namespace Imaging
         {
             return new DateTime(1904, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds);
         }
+
+        /// <summary>
+        /// A GUID stored in big-endian byte order (an APFS UUID), 16 bytes at offset.
+        /// </summary>
+        public static Guid Swap(byte[] data, int offset)
+        {
+            return new Guid(data.AsSpan(offset, 16), true);
+        }
     }
 }

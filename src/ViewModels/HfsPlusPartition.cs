@@ -13,7 +13,7 @@ namespace ViewModels
 {
     /// <summary>
     /// Maps catalog leaf entries of an extended volume to disk offsets or to carved files.
-    /// CollectEntries does the work once, and the streaming overload A(FolderItem, Stream, ulong)
+    /// RecoverEntries does the work once, and the streaming overload ExtractEntry(FolderItem, Stream, ulong)
     /// reads back what it recorded.
     /// </summary>
     public class HfsPlusPartition : VolumeBase, IPartition
@@ -45,7 +45,7 @@ namespace ViewModels
         /// The compare-exchange loop retries whenever another thread swapped the field between the
         /// read and the exchange, so concurrent subscriptions are never lost.
         /// </summary>
-        public override void A(CompletedHandler value)
+        public override void AddCompletedHandler(CompletedHandler value)
         {
             CompletedHandler ennToExit = this.completedHandler;
             CompletedHandler ennToExit2;
@@ -58,7 +58,7 @@ namespace ViewModels
             while (ennToExit != ennToExit2);
         }
 
-        public override void A(ProgressHandler value)
+        public override void AddProgressHandler(ProgressHandler value)
         {
             ProgressHandler ndfToXyz = this.progressHandler;
             ProgressHandler ndfToXyz2;
@@ -73,7 +73,7 @@ namespace ViewModels
 
         public bool IsAvailable()
         {
-            return this.catalogTree.f();
+            return this.catalogTree.HasFiles;
         }
 
         public int GetLinkedCount()
@@ -110,16 +110,16 @@ namespace ViewModels
 
         public HfsPlusPartition(DiskReader disk, long osize, long size) : base(disk, osize)
         {
-            base.A(DiskDigger.PartitionType.HFSPlus);
-            base.A(true);
-            this.Bk = true;
+            SetPartitionType(DiskDigger.PartitionType.HFSPlus);
+            SetHasFileSystem(true);
+            this.IsReconstructed = true;
 
             this.partitionSize = size;
-            this.BJ = Messages.aEW();
+            this.VolumeLabel = Messages.aEW();
             this.catalogTree = new CatalogTree(this, osize, size);
         }
 
-        public void SetExcludedSectors(ISet<long> availableFiles, ISet<long> overWrittenFiles)
+        public void SetExclusions(ISet<long> availableFiles, ISet<long> overWrittenFiles)
         {
             this.overwrittenOffsets = overWrittenFiles;
         }
@@ -127,18 +127,18 @@ namespace ViewModels
         /// <summary>
         /// Any exception from the catalog tree is dropped here, so the caller never sees it.
         /// </summary>
-        public override void A(long destinationOfst, byte[] buffer, int len)
+        public override void ProcessRawSector(long destinationOfst, byte[] buffer, int len)
         {
             try
             {
-                this.catalogTree.A(destinationOfst, buffer, len);
+                this.catalogTree.ProcessSector(destinationOfst, buffer, len);
             }
             catch
             {
             }
         }
 
-        public List<FolderItem> CollectEntries(IEnumerable<FileItem> recoveredFiles)
+        public List<FolderItem> RecoverEntries(IEnumerable<FileItem> recoveredFiles)
         {
             var fileList = new List<FolderItem>();
             // A second call returns an empty list, and the counters keep their first-run values.
@@ -147,9 +147,9 @@ namespace ViewModels
 
             this.parsed = true;
 
-            this.catalogTree.g();
-            this.allocationStart = this.catalogTree.A();
-            this.blockSize = this.catalogTree.a();
+            this.catalogTree.SelectVolume();
+            this.allocationStart = this.catalogTree.VolumeOffset;
+            this.blockSize = this.catalogTree.BlockSize;
 
             // Build a map of Recovered File: Size => FileResultData
             Dictionary<long, List<FileItem>> dictSizeToFileResult = new Dictionary<long, List<FileItem>>();
@@ -157,7 +157,7 @@ namespace ViewModels
             {
                 // Only items with a filter for which c() holds and a positive size are indexed, so
                 // zero-length carved files can never be matched.
-                if (currFileResult.Filter != null && currFileResult.Filter.c() && currFileResult.Size > 0)
+                if (currFileResult.Filter != null && currFileResult.Filter.IsStreamable() && currFileResult.Size > 0)
                 {
                     List<FileItem> sizeBucket;
                     if (!dictSizeToFileResult.TryGetValue(currFileResult.Size, out sizeBucket))
@@ -172,17 +172,17 @@ namespace ViewModels
             // Records carved files already claimed, so one carved file backs at most one catalog
             // entry.
             var matchedFiles = new HashSet<FileItem>();
-            this.catalogTree.G();
+            this.catalogTree.ResolveLinks();
             // Records returned by a() for some leaf are collected first so that the loop below
             // skips them as standalone entries and does not list them twice.
             var indexNodeOffsets = new HashSet<IndexEntryRef>();
-            foreach (var _ln in this.catalogTree.H())
+            foreach (var _ln in this.catalogTree.Files)
             {
-                var _nxt = this.catalogTree.a(_ln.Target);
+                var _nxt = this.catalogTree.GetLinkTarget(_ln.Target);
                 if (_nxt != null) indexNodeOffsets.Add(_nxt);
             }
 
-            foreach (var leaf in this.catalogTree.H())
+            foreach (var leaf in this.catalogTree.Files)
             {
                 IndexAttribute catResult = leaf.Target;
 
@@ -192,7 +192,7 @@ namespace ViewModels
                 }
 
                 var orphanRecord = leaf;
-                var head = this.catalogTree.a(catResult);
+                var head = this.catalogTree.GetLinkTarget(catResult);
                 if (head != null)
                 {
                     // The entry keeps its own name but takes its data runs and timestamps from the
@@ -204,10 +204,10 @@ namespace ViewModels
                     catResult.AccessedOn = head.Target.AccessedOn;
                 }
 
-                catResult.DefaultTitle = this.catalogTree.A(leaf.Reference);
+                catResult.DefaultTitle = this.catalogTree.GetPath(leaf.Reference);
                 catResult.SetExpanded(true);
 
-                var extentData = this.catalogTree.A(orphanRecord.Target);
+                var extentData = this.catalogTree.GetAttributeData(orphanRecord.Target);
                 if (extentData != null)
                 {
                     // If the first 16 bytes parse as a compression header, the entry goes through
@@ -225,7 +225,7 @@ namespace ViewModels
                 // 4096 bytes give 32768.
                 if (fileSize <= 0)
                 {
-                    foreach (var blockRange in orphanRecord.Target.DataRuns.lq)
+                    foreach (var blockRange in orphanRecord.Target.DataRuns.Extents)
                     {
                         fileSize += (blockRange.BlockCount * this.blockSize);
                     }
@@ -235,12 +235,12 @@ namespace ViewModels
                 if (fileSize > 0)
                 {
                     catResult.Size = fileSize;
-                    if (this.allocationStart >= 0 && blockSize > 0 && orphanRecord.HasData() && orphanRecord.Target.DataRuns.lq[0].BlockCount > 0)
+                    if (this.allocationStart >= 0 && blockSize > 0 && orphanRecord.HasData && orphanRecord.Target.DataRuns.Extents[0].BlockCount > 0)
                     {
                         // The first run gives the start, e.g. allocationStart 1048576 plus
                         // StartBlock 10 times 4096 gives 1089536.
-                        long diskOffset = (this.allocationStart + (orphanRecord.Target.DataRuns.lq[0].StartBlock * blockSize));
-                        if (diskOffset >= this.f() && diskOffset < this.f() + this.partitionSize)
+                        long diskOffset = (this.allocationStart + (orphanRecord.Target.DataRuns.Extents[0].StartBlock * blockSize));
+                        if (diskOffset >= GetStartOffset() && diskOffset < GetStartOffset() + this.partitionSize)
                         {
                             // An entry whose first block lies in an overwritten area is dropped,
                             // not demoted to a size match.
@@ -249,7 +249,7 @@ namespace ViewModels
                             catResult.TotalBytes = diskOffset;
                             catResult.Filter = null; // No file signature
                             this.directHits.Add(catResult);
-                            catResult.Kind = EntryKind.ah;
+                            catResult.Kind = EntryKind.Mapped;
                             fileList.Add(catResult);
                             continue;
                         }
@@ -265,7 +265,7 @@ namespace ViewModels
                             matchedFiles.Add(latChk);
                             catResult.TotalBytes = latChk.TotalBytes;
                             catResult.Filter = latChk.Filter;
-                            catResult.Kind = EntryKind.ai;
+                            catResult.Kind = EntryKind.Matched;
                             fileList.Add(catResult);
                         }
                         continue;
@@ -275,7 +275,7 @@ namespace ViewModels
                     // gives -1, Id 41 gives -42); streaming writes nothing for negative offsets.
                     catResult.TotalBytes = -catResult.Id - 1;
                     catResult.Filter = null; // No file signature
-                    catResult.Kind = EntryKind.aJ;
+                    catResult.Kind = EntryKind.Missing;
                     fileList.Add(catResult);
                 }
             }
@@ -284,7 +284,7 @@ namespace ViewModels
             // first.
             foreach (FolderItem result in fileList)
             {
-                if (result.Kind == EntryKind.aJ)
+                if (result.Kind == EntryKind.Missing)
                     this.SetUnresolvedCount(this.GetUnresolvedCount() + 1);
                 else if (this.directHits.Contains(result) || this.compressedEntries.ContainsKey(result))
                     this.SetLinkedCount(this.GetLinkedCount() + 1);
@@ -306,18 +306,18 @@ namespace ViewModels
 
             long latCheck = -1;
             bool preferStream = rawExtents.Payload != null || (this.allocationStart >= 0 && this.blockSize > 0);
-            if (!fileContext.UsesResourceFork())
+            if (!fileContext.UsesResourceFork)
             {
                 latCheck = preferStream ? orphanRecord.Offset : -1;
             }
-            else if (preferStream && this.allocationStart >= 0 && this.blockSize > 0 && orphanRecord.Target.AllocationRuns.lq[0].BlockCount > 0)
+            else if (preferStream && this.allocationStart >= 0 && this.blockSize > 0 && orphanRecord.Target.AllocationRuns.Extents[0].BlockCount > 0)
             {
-                latCheck = (this.allocationStart + (orphanRecord.Target.AllocationRuns.lq[0].StartBlock * blockSize));
+                latCheck = (this.allocationStart + (orphanRecord.Target.AllocationRuns.Extents[0].StartBlock * blockSize));
             }
 
-            // The -1 left by the branches above falls into the else branch whenever f() is not
+            // The -1 left by the branches above falls into the else branch whenever GetStartOffset() is not
             // negative.
-            if (latCheck >= this.f() && latCheck < this.f() + this.partitionSize)
+            if (latCheck >= GetStartOffset() && latCheck < GetStartOffset() + this.partitionSize)
             {
                 // Unlike the unresolved case, an overwritten entry is not added to the list at
                 // all.
@@ -328,13 +328,13 @@ namespace ViewModels
                 // Keeps everything streaming needs to decompress later, keyed by the list entry
                 // itself.
                 this.compressedEntries[catResult] = (orphanRecord.Target, rawExtents, fileContext);
-                catResult.Kind = EntryKind.ah;
+                catResult.Kind = EntryKind.Mapped;
             }
             else
             {
                 catResult.TotalBytes = -catResult.Id - 1;
                 catResult.Filter = null; // No file signature
-                catResult.Kind = EntryKind.aJ;
+                catResult.Kind = EntryKind.Missing;
             }
 
             fileList.Add(catResult);
@@ -351,8 +351,8 @@ namespace ViewModels
         {
             if (extents.Payload != null || extents.Segment == null)
                 return extents.Payload ?? Array.Empty<byte>();
-            var buff = new byte[(int)Math.Min(extents.Segment.lo, (ulong)maxLen)];
-            int read = this.ReadExtents(extents.Segment.A(), buff.Length, 0, buff, buff.Length);
+            var buff = new byte[(int)Math.Min(extents.Segment.LogicalSize, (ulong)maxLen)];
+            int read = this.ReadExtents(extents.Segment.GetExtents(), buff.Length, 0, buff, buff.Length);
             return read == buff.Length ? buff : buff[..read];
         }
 
@@ -360,7 +360,7 @@ namespace ViewModels
         /// Treats the runs as one contiguous stream. Bytes falling outside the partition stay zero,
         /// and the clamped length is returned even when some chunks were skipped.
         /// </summary>
-        private int ReadExtents(List<Extent2> blocks, long filesize, long ofst, byte[] buffer, int len)
+        private int ReadExtents(List<App.Headers.Extent2> blocks, long filesize, long ofst, byte[] buffer, int len)
         {
             // Example: filesize 1000, ofst 900 and len 4096 give 100. An ofst past the end gives
             // 0.
@@ -370,9 +370,9 @@ namespace ViewModels
                 return 0;
 
             long ofstInBlocks = 0;
-            // The seek and read on G() are shared state, so the lock covers the whole loop to keep
+            // The seek and read on GetReader() are shared state, so the lock covers the whole loop to keep
             // other threads from interleaving.
-            lock (G())
+            lock (GetReader())
             foreach (var blockGroup in blocks)
             {
                 long extentSize = (blockGroup.BlockCount * blockSize);
@@ -383,10 +383,10 @@ namespace ViewModels
                 // Example: blockSize 4096, a run at StartBlock 50 with ofstInBlocks 8192, and ofst
                 // 10000 give allocationStart + 204800 + 1808.
                 long diskOffset = (this.allocationStart + (blockGroup.StartBlock * blockSize) + (overlapStart - ofstInBlocks));
-                if (overlapStart < overlapEnd && diskOffset >= f() && diskOffset + (overlapEnd - overlapStart) <= f() + partitionSize)
+                if (overlapStart < overlapEnd && diskOffset >= GetStartOffset() && diskOffset + (overlapEnd - overlapStart) <= GetStartOffset() + partitionSize)
                 {
-                    this.G().B(diskOffset);
-                    this.G().A(buffer, (int)(overlapStart - ofst), (int)(overlapEnd - overlapStart));
+                    GetReader().Seek(diskOffset);
+                    GetReader().Read(buffer, (int)(overlapStart - ofst), (int)(overlapEnd - overlapStart));
                 }
 
                 ofstInBlocks += extentSize;
@@ -410,7 +410,7 @@ namespace ViewModels
                 return false;
             foreach (var sizeMatch in sizeBucket)
             {
-                if (!fileList.Contains(sizeMatch) && sizeMatch.Filter.b().Contains(ext))
+                if (!fileList.Contains(sizeMatch) && sizeMatch.Filter.Extensions().Contains(ext))
                 {
                     match = sizeMatch;
                     return true;
@@ -419,27 +419,37 @@ namespace ViewModels
             return false;
         }
 
-        public override long a()
+        /// <summary>
+        /// The entries are listed after the carving pass has shown the sectors (RecoverEntries):
+        /// the file-system pass has nothing to list.
+        /// </summary>
+        public override void ScanVolume()
+        {
+            this.progressHandler?.Invoke(Messages.Empty(), 100.0, DiskDigger.ProgressStage.Finished);
+            this.completedHandler?.Invoke(GetResults());
+        }
+
+        public override long GetVolumeSize()
         {
             return this.partitionSize;
         }
 
-        public override long C(FolderItem result)
+        public override long GetEntryOffset(FolderItem result)
         {
             return result.TotalBytes;
         }
 
-        public override string A(FolderItem result)
+        public override string GetPath(FolderItem result)
         {
             return result.DefaultTitle;
         }
 
-        public override bool a(FolderItem result)
+        public override bool IsDirectory(FolderItem result)
         {
             return false;
         }
 
-        public override void A(FolderItem result, Stream output, ulong legacy)
+        public override void ExtractEntry(FolderItem result, Stream output, ulong legacy)
         {
             // A legacy value of 0 means no cap; otherwise the smaller of Size and legacy is used.
             long legacyLimit = legacy > 0 ? Math.Min(result.Size, (long)legacy) : result.Size;
@@ -448,10 +458,10 @@ namespace ViewModels
 
             if (this.compressedEntries.TryGetValue(result, out var decoded))
             {
-                var blocks = this.catalogTree.A(decoded.Entry, true);
+                var blocks = this.catalogTree.GetExtents(decoded.Entry, true);
                 // The compressed length comes from the allocation runs, because Size already holds
                 // the uncompressed length.
-                long filesize = (long)decoded.Entry.AllocationRuns.lo;
+                long filesize = (long)decoded.Entry.AllocationRuns.LogicalSize;
 
                 // The header bytes are capped at 16 MiB, and the rest is pulled on demand through
                 // ReadExtents over the same runs.
@@ -466,8 +476,8 @@ namespace ViewModels
                 {
                     // Uses the head record when one was linked, so the runs match the record the
                     // size came from.
-                    var blocks = catalogTree.A(catFile.NextIndex ?? catFile, false);
-                    lock (G())
+                    var blocks = catalogTree.GetExtents(catFile.NextIndex ?? catFile, false);
+                    lock (GetReader())
                     {
                         foreach (var blockGroup in blocks)
                         {
@@ -478,16 +488,16 @@ namespace ViewModels
                             // The last run is trimmed, e.g. 3 blocks of 4096 with 5000 bytes left
                             // copies 5000.
                             long copyLen = Math.Min(blockGroup.BlockCount * blockSize, legacyLimit);
-                            long partitionRemaining = f() + partitionSize - diskOffset;
+                            long partitionRemaining = GetStartOffset() + partitionSize - diskOffset;
 
                             // A run outside the partition ends the copy, leaving the output short
                             // rather than failing.
-                            if (diskOffset < f()) break;
+                            if (diskOffset < GetStartOffset()) break;
                             if (partitionRemaining <= 0) break;
 
                             long available = Math.Min(copyLen, partitionRemaining);
-                            G().B(diskOffset);
-                            G().A(output, available);
+                            GetReader().Seek(diskOffset);
+                            GetReader().CopyTo(output, available);
                             legacyLimit -= available;
                         }
                     }
@@ -497,10 +507,10 @@ namespace ViewModels
             }
 
             // Unresolved entries carry negative offsets and are written as nothing.
-            if (result.TotalBytes < 0 || result.TotalBytes >= this.f() + this.partitionSize)
+            if (result.TotalBytes < 0 || result.TotalBytes >= GetStartOffset() + this.partitionSize)
                 return;
 
-            long partitionRemaining2 = (this.f() + this.partitionSize) - result.TotalBytes;
+            long partitionRemaining2 = (GetStartOffset() + this.partitionSize) - result.TotalBytes;
             // Example: a partition end at 1000000 with TotalBytes 999000 limits the copy to 1000
             // bytes.
             if (legacyLimit > partitionRemaining2)
@@ -509,10 +519,10 @@ namespace ViewModels
             if (legacyLimit <= 0)
                 return;
 
-            lock (this.G())
+            lock (GetReader())
             {
-                this.G().B(result.TotalBytes);
-                this.G().A(output, legacyLimit);
+                GetReader().Seek(result.TotalBytes);
+                GetReader().CopyTo(output, legacyLimit);
             }
 
             output.Flush();

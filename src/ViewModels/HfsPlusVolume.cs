@@ -8,6 +8,7 @@ using App.Headers;
 using App.Views;
 using FormatReaders;
 using Imaging;
+using Extent2 = App.Headers.Extent2;
 
 namespace ViewModels
 {

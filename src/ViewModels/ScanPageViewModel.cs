@@ -37,10 +37,10 @@ namespace ViewModels
         public DiskDetailViewModel(App.Errors.DiskReader disk)
         {
             Disk = disk;
-            foreach (var c in Imaging.FormatRegistry.Handlers)
+            foreach (var c in Imaging.FormatRegistry.Handlers())
             {
 
-                foreach (var f in c.Descriptors)
+                foreach (var f in c.Descriptors())
                 {
                     FileTypes.Add(new FileTypeItem(f));
                 }
@@ -100,37 +100,37 @@ namespace ViewModels
         }
 
         /// <summary>
-        /// Shows bK divided by Disk.f(), dropping any remainder. For example, bK 1048576 with f()
-        /// 512 reads 2048. Setting multiplies back, and text that fails to parse sets bK to 0.
+        /// Shows ScanStartOffset divided by Disk.SectorSize(), dropping any remainder. For example, ScanStartOffset 1048576 with SectorSize()
+        /// 512 reads 2048. Setting multiplies back, and text that fails to parse sets ScanStartOffset to 0.
         /// </summary>
         public string SectorCount
         {
             get
             {
-                return (App.Errors.AppSettings.Store.bK / Disk.f()).ToString();
+                return (App.Errors.AppSettings.Store.ScanStartOffset / Disk.SectorSize()).ToString();
             }
             set
             {
                 long.TryParse(value, out var j);
-                App.Errors.AppSettings.Store.bK = j * Disk.f();
+                App.Errors.AppSettings.Store.ScanStartOffset = j * Disk.SectorSize();
                 OnPropertyChanged(Framework.Messages.agY());
             }
         }
 
         /// <summary>
-        /// Shows bK as a percentage of Disk.G(), rounded to two places. For example, bK 250 against
-        /// G() 1000 reads 25. Setting strips the agy text first, and unparsable input sets bK to 0.
+        /// Shows ScanStartOffset as a percentage of Disk.GetLength(), rounded to two places. For example, ScanStartOffset 250 against
+        /// GetLength() 1000 reads 25. Setting strips the agy text first, and unparsable input sets ScanStartOffset to 0.
         /// </summary>
         public string SectorsPercent
         {
             get
             {
-                return Math.Round((App.Errors.AppSettings.Store.bK * 100.0) / Disk.G(), 2).ToString();
+                return Math.Round((App.Errors.AppSettings.Store.ScanStartOffset * 100.0) / Disk.GetLength(), 2).ToString();
             }
             set
             {
                 double.TryParse(value.Replace(Framework.Messages.agy(), Framework.Messages.aC()), out var j);
-                App.Errors.AppSettings.Store.bK = (long)(Disk.G() * j / 100);
+                App.Errors.AppSettings.Store.ScanStartOffset = (long)(Disk.GetLength() * j / 100);
                 OnPropertyChanged(Framework.Messages.agZ());
             }
         }
@@ -141,7 +141,7 @@ namespace ViewModels
         public void LoadFiles()
         {
             Files.Clear();
-            foreach (var d in Disk.CC)
+            foreach (var d in Disk.Volumes)
             {
                 Files.Add(new Compression.FileItem(d));
             }
@@ -178,7 +178,7 @@ namespace ViewModels
         {
             get
             {
-                return fileType.Name.ToUpper() + Framework.Messages.Q() + fileType.OutputExtension;
+                return fileType.Name().ToUpper() + Framework.Messages.Q() + fileType.OutputExtension();
             }
         }
 
@@ -186,7 +186,7 @@ namespace ViewModels
         {
             get
             {
-                return Compression.ExtensionIconConverter.GetIcon(fileType.Description);
+                return Compression.ExtensionIconConverter.GetIcon(fileType.Description());
             }
         }
     }

@@ -10,6 +10,7 @@ using Avalonia.Headless.XUnit;
 using Compression;
 using Imaging;
 using ViewModels;
+using FileItem = ViewModels.FileItem;
 using Xunit;
 
 namespace Security.Tests

@@ -54,6 +54,12 @@ namespace App.Errors
             disk.Volumes.Clear();
             try
             {
+                if (PartitionScanner.HasExecutableSignature(disk))
+                {
+                    disk.Volumes.AddRange(PartitionScanner.ReadScanRecords(disk));
+                    return;
+                }
+
                 List<VolumeBase> atStart = Detect(disk, 0, flag);
                 if (atStart.Count > 0)
                 {
@@ -152,6 +158,10 @@ namespace App.Errors
             if (volumes.Count == 0)
             {
                 DetectUnix(disk, offset, volumes);
+            }
+            if (volumes.Count == 0)
+            {
+                DetectApple(disk, offset, volumes);
             }
             return volumes;
         }

@@ -44,7 +44,7 @@ namespace App.Views
         public override void WriteFields(PropertyWriter writer)
         {
             base.WriteFields(writer);
-            writer.Write(Framework.Messages.hp(), (long)Flags6, true);
+            writer.Add(Framework.Messages.hp(), (long)Flags6, true);
             if (Entries == null)
             {
                 return;
@@ -54,12 +54,12 @@ namespace App.Views
             // not written.
             for (int i = 0; i < Entries.Length; i++)
             {
-                writer.Write(Framework.Messages.anM() + i.ToString() + Framework.Messages.anm(), (long)Entries[i].ObjectId, true);
-                writer.Write(Framework.Messages.anM() + i.ToString() + Framework.Messages.anN(), (long)Entries[i].PhysicalAddress, true);
-                writer.Write(Framework.Messages.anM() + i.ToString() + Framework.Messages.ann(), (long)Entries[i].FileSystemObjectId, true);
-                writer.Write(Framework.Messages.anM() + i.ToString() + Framework.Messages.anO(), (long)Entries[i].Padding, true);
-                writer.Write(Framework.Messages.anM() + i.ToString() + Framework.Messages.ano(), Entries[i].Type.ToString());
-                writer.Write(Framework.Messages.anM() + i.ToString() + Framework.Messages.anP(), (long)Entries[i].Size, true);
+                writer.Add(Framework.Messages.anM() + i.ToString() + Framework.Messages.anm(), (long)Entries[i].ObjectId, true);
+                writer.Add(Framework.Messages.anM() + i.ToString() + Framework.Messages.anN(), (long)Entries[i].PhysicalAddress, true);
+                writer.Add(Framework.Messages.anM() + i.ToString() + Framework.Messages.ann(), (long)Entries[i].FileSystemObjectId, true);
+                writer.Add(Framework.Messages.anM() + i.ToString() + Framework.Messages.anO(), (long)Entries[i].Padding, true);
+                writer.Add(Framework.Messages.anM() + i.ToString() + Framework.Messages.ano(), Entries[i].Type.ToString());
+                writer.Add(Framework.Messages.anM() + i.ToString() + Framework.Messages.anP(), (long)Entries[i].Size, true);
             }
         }
     }

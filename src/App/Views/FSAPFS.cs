@@ -7,9 +7,9 @@ namespace App.Views {
         public ulong ObjectId;
         public ulong Checksum;
         public ulong TransactionId;
-        public DiskDigger.FileSystem.Apfs.BlockType ObjectType;
+        public ApfsFormat.BlockType ObjectType;
         public ushort Flags;
-        public DiskDigger.FileSystem.Apfs.BlockType ObjectSubtype;
+        public ApfsFormat.BlockType ObjectSubtype;
 
         /// <summary>
         /// Reads the header at data[offset]; off is only stored in Address. Fields are read in
@@ -20,17 +20,17 @@ namespace App.Views {
         public ObjectHeader(long off, byte[] data, int offset) {
             this.Address = off;
             int o = offset;
-            this.Checksum = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.Checksum = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.ObjectId = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.ObjectId = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.TransactionId = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.TransactionId = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            ObjectType = (DiskDigger.FileSystem.Apfs.BlockType)Imaging.EndianConverter.a(BitConverter.ToUInt16(data, o));
+            ObjectType = (ApfsFormat.BlockType)Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, o));
             o += 2;
-            Flags = Imaging.EndianConverter.a(BitConverter.ToUInt16(data, o));
+            Flags = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, o));
             o += 2;
-            this.ObjectSubtype = (DiskDigger.FileSystem.Apfs.BlockType)Imaging.EndianConverter.a(BitConverter.ToUInt16(data, o));
+            this.ObjectSubtype = (ApfsFormat.BlockType)Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt16(data, o));
             o += 2;
         }
 
@@ -52,7 +52,7 @@ namespace App.Views {
 
             // calculate over the data, except for the checksum field at the front
             for (int k = 8; k < length; k += 4) {
-                sum1 = (sum1 + Imaging.EndianConverter.a(BitConverter.ToUInt32(data, offset + k))) % uint.MaxValue;
+                sum1 = (sum1 + Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + k))) % uint.MaxValue;
                 sum2 = (sum2 + sum1) % uint.MaxValue;
             }
 
@@ -61,7 +61,7 @@ namespace App.Views {
                 // The two checksum words are added last, which drives both sums to exactly 0 for a
                 // valid block. For a 4096-byte block, the 1022 words at 8..4092 are summed first,
                 // then the words at 0 and 4.
-                sum1 = (sum1 + Imaging.EndianConverter.a(BitConverter.ToUInt32(data, offset + k))) % uint.MaxValue;
+                sum1 = (sum1 + Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + k))) % uint.MaxValue;
                 sum2 = (sum2 + sum1) % uint.MaxValue;
             }
 
@@ -74,11 +74,11 @@ namespace App.Views {
         /// come before their own.
         /// </summary>
         public virtual void WriteFields(App.Errors.PropertyWriter writer) {
-            writer.A(Framework.Messages.aNM(), (long)ObjectId, true);
-            writer.A(Framework.Messages.aNm(), (long)TransactionId, true);
-            writer.A(Framework.Messages.aNN(), ObjectType.ToString());
-            writer.A(Framework.Messages.aNn(), (long)Flags, true);
-            writer.A(Framework.Messages.aNO(), ObjectSubtype.ToString());
+            writer.Add(Framework.Messages.aNM(), (long)ObjectId, true);
+            writer.Add(Framework.Messages.aNm(), (long)TransactionId, true);
+            writer.Add(Framework.Messages.aNN(), ObjectType.ToString());
+            writer.Add(Framework.Messages.aNn(), (long)Flags, true);
+            writer.Add(Framework.Messages.aNO(), ObjectSubtype.ToString());
         }
     }
 
@@ -101,37 +101,37 @@ namespace App.Views {
         public SpaceManagerHeader(long off, byte[] data, int offset)
             : base(off, data, offset) {
             int o = offset + 32;
-            BlockSize = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            BlockSize = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            BlocksPerChunk = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            BlocksPerChunk = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            ChunksPerGroup = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            ChunksPerGroup = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            GroupsPerDevice = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            GroupsPerDevice = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            DeviceBlockCount = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            DeviceBlockCount = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            FreeBlockCount = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            FreeBlockCount = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            ChunkCount = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            ChunkCount = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            GroupCount = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            GroupCount = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            ReservedBlockCount = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            ReservedBlockCount = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
         }
 
         public override void WriteFields(App.Errors.PropertyWriter writer) {
             base.WriteFields(writer);
-            writer.A(Framework.Messages.aOJ(), (long)BlockSize, true);
-            writer.A(Framework.Messages.aOj(), (long)BlocksPerChunk, true);
-            writer.A(Framework.Messages.aOK(), (long)ChunksPerGroup, true);
-            writer.A(Framework.Messages.aOk(), (long)GroupsPerDevice, true);
-            writer.A(Framework.Messages.aOL(), (long)DeviceBlockCount, true);
-            writer.A(Framework.Messages.aOl(), (long)FreeBlockCount, true);
-            writer.A(Framework.Messages.aOM(), (long)ChunkCount, true);
-            writer.A(Framework.Messages.aOm(), (long)GroupCount, true);
-            writer.A(Framework.Messages.aON(), (long)ReservedBlockCount, true);
+            writer.Add(Framework.Messages.aOJ(), (long)BlockSize, true);
+            writer.Add(Framework.Messages.aOj(), (long)BlocksPerChunk, true);
+            writer.Add(Framework.Messages.aOK(), (long)ChunksPerGroup, true);
+            writer.Add(Framework.Messages.aOk(), (long)GroupsPerDevice, true);
+            writer.Add(Framework.Messages.aOL(), (long)DeviceBlockCount, true);
+            writer.Add(Framework.Messages.aOl(), (long)FreeBlockCount, true);
+            writer.Add(Framework.Messages.aOM(), (long)ChunkCount, true);
+            writer.Add(Framework.Messages.aOm(), (long)GroupCount, true);
+            writer.Add(Framework.Messages.aON(), (long)ReservedBlockCount, true);
         }
     }
 
@@ -197,99 +197,99 @@ namespace App.Views {
             // On a magic mismatch every later field keeps its default and the arrays stay null.
             if (!this.Magic.Equals(Framework.Messages.anp()))
                 return;
-            this.BlockSize = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            this.BlockSize = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            this.BlockCount = (long)Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.BlockCount = (long)Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.Features = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.Features = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.ReadonlyCompatibleFeatures = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.ReadonlyCompatibleFeatures = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.IncompatibleFeatures = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.IncompatibleFeatures = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.Uuid = Imaging.EndianConverter.B(data, o);
+            this.Uuid = Imaging.EndianConverter.Swap(data, o);
             o += 16;
-            this.NextObjectId = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.NextObjectId = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.NextTransactionId = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.NextTransactionId = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.CheckpointDescBlocks = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            this.CheckpointDescBlocks = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            this.CheckpointDataBlocks = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            this.CheckpointDataBlocks = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            this.CheckpointDescBase = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.CheckpointDescBase = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.CheckpointDataBase = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.CheckpointDataBase = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.CheckpointDescNext = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            this.CheckpointDescNext = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            this.CheckpointDataNext = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            this.CheckpointDataNext = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            this.CheckpointDescIndex = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            this.CheckpointDescIndex = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            this.CheckpointDescLength = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            this.CheckpointDescLength = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            this.CheckpointDataIndex = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            this.CheckpointDataIndex = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            this.CheckpointDataLength = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            this.CheckpointDataLength = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            this.SpaceManagerOid = (long)Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.SpaceManagerOid = (long)Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.ObjectMapOid = (long)Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.ObjectMapOid = (long)Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.ReaperOid = (long)Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.ReaperOid = (long)Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.TestType = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            this.TestType = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
-            this.MaxFileSystems = Imaging.EndianConverter.a(BitConverter.ToUInt32(data, o));
+            this.MaxFileSystems = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, o));
             o += 4;
             // Only 1..100 is accepted. A value of 0, or anything above the 100-slot table, leaves
             // the block unparsed after EndianConverter.D is called with a message.
             if (this.MaxFileSystems < 1 || this.MaxFileSystems > 100) {
-                Imaging.EndianConverter.D(Framework.Messages.anQ());
+                Imaging.EndianConverter.Log(Framework.Messages.anQ());
                 return;
             }
             // The table is always read as 100 slots (800 bytes), whatever MaxFileSystems says.
             // This keeps the following fields at a fixed relative offset of 984.
             this.FileSystemOids = new long[100];
             for (int i = 0; i < 100; i++)
-                this.FileSystemOids[i] = (long)Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o + i * 8));
+                this.FileSystemOids[i] = (long)Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o + i * 8));
             o += 800;
             // 32 counters of 8 bytes each, 256 bytes in all, ending at relative offset 1240.
             this.Counters = new long[32];
             for (int i = 0; i < 32; i++)
-                this.Counters[i] = (long)Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o + i * 8));
+                this.Counters[i] = (long)Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o + i * 8));
             o += 256;
-            this.BlockedOutStart = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.BlockedOutStart = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.BlockedOutCount = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.BlockedOutCount = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.EvictMappingTreeOid = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.EvictMappingTreeOid = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.Flags4 = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.Flags4 = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.EfiJumpstart = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.EfiJumpstart = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.FusionUuid = Imaging.EndianConverter.B(data, o);
+            this.FusionUuid = Imaging.EndianConverter.Swap(data, o);
             o += 16;
-            this.KeylockerStart = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.KeylockerStart = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.KeylockerCount = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.KeylockerCount = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
             // Four 8-byte entries, 32 bytes, starting at relative offset 1312.
             this.EphemeralInfo = new ulong[4];
             for (int i = 0; i < 4; i++)
-                this.EphemeralInfo[i] = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o + i * 8));
+                this.EphemeralInfo[i] = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o + i * 8));
             o += 32;
-            this.TestObjectId = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.TestObjectId = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.FusionSetOid = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.FusionSetOid = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.WritebackCacheOid = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.WritebackCacheOid = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.WritebackCacheSize = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.WritebackCacheSize = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
-            this.ReservedFlags = Imaging.EndianConverter.a(BitConverter.ToUInt64(data, o));
+            this.ReservedFlags = Imaging.EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, o));
             o += 8;
 
             // Set only after the last field, so true means the arrays and every field after
@@ -311,53 +311,53 @@ namespace App.Views {
         /// </summary>
         public override void WriteFields(App.Errors.PropertyWriter writer) {
             base.WriteFields(writer);
-            writer.A(Framework.Messages.HR(), Magic);
-            writer.A(Framework.Messages.aKp(), (long)BlockSize, true);
-            writer.A(Framework.Messages.anq(), BlockCount, true);
-            writer.A(Framework.Messages.anR(), (long)Features, true);
-            writer.A(Framework.Messages.anr(), (long)ReadonlyCompatibleFeatures, true);
-            writer.A(Framework.Messages.anS(), (long)IncompatibleFeatures, true);
-            writer.A(Framework.Messages.Pf(), Uuid.ToString());
-            writer.A(Framework.Messages.ans(), (long)NextObjectId, true);
-            writer.A(Framework.Messages.anT(), (long)NextTransactionId, true);
-            writer.A(Framework.Messages.ant(), (long)CheckpointDescBlocks, true);
-            writer.A(Framework.Messages.anU(), (long)CheckpointDataBlocks, true);
-            writer.A(Framework.Messages.anu(), (long)CheckpointDescBase, true);
-            writer.A(Framework.Messages.anV(), (long)CheckpointDataBase, true);
-            writer.A(Framework.Messages.anv(), (long)CheckpointDescNext, true);
-            writer.A(Framework.Messages.anW(), (long)CheckpointDataNext, true);
-            writer.A(Framework.Messages.anw(), (long)CheckpointDescIndex, true);
-            writer.A(Framework.Messages.anX(), (long)CheckpointDescLength, true);
-            writer.A(Framework.Messages.anx(), (long)CheckpointDataIndex, true);
-            writer.A(Framework.Messages.anY(), (long)CheckpointDataLength, true);
-            writer.A(Framework.Messages.any(), (long)SpaceManagerOid, true);
-            writer.A(Framework.Messages.anZ(), (long)ObjectMapOid, true);
-            writer.A(Framework.Messages.anz(), (long)ReaperOid, true);
-            writer.A(Framework.Messages.aOA(), (long)TestType, true);
-            writer.A(Framework.Messages.aOa(), (long)MaxFileSystems, true);
+            writer.Add(Framework.Messages.HR(), Magic);
+            writer.Add(Framework.Messages.aKp(), (long)BlockSize, true);
+            writer.Add(Framework.Messages.anq(), BlockCount, true);
+            writer.Add(Framework.Messages.anR(), (long)Features, true);
+            writer.Add(Framework.Messages.anr(), (long)ReadonlyCompatibleFeatures, true);
+            writer.Add(Framework.Messages.anS(), (long)IncompatibleFeatures, true);
+            writer.Add(Framework.Messages.Pf(), Uuid.ToString());
+            writer.Add(Framework.Messages.ans(), (long)NextObjectId, true);
+            writer.Add(Framework.Messages.anT(), (long)NextTransactionId, true);
+            writer.Add(Framework.Messages.ant(), (long)CheckpointDescBlocks, true);
+            writer.Add(Framework.Messages.anU(), (long)CheckpointDataBlocks, true);
+            writer.Add(Framework.Messages.anu(), (long)CheckpointDescBase, true);
+            writer.Add(Framework.Messages.anV(), (long)CheckpointDataBase, true);
+            writer.Add(Framework.Messages.anv(), (long)CheckpointDescNext, true);
+            writer.Add(Framework.Messages.anW(), (long)CheckpointDataNext, true);
+            writer.Add(Framework.Messages.anw(), (long)CheckpointDescIndex, true);
+            writer.Add(Framework.Messages.anX(), (long)CheckpointDescLength, true);
+            writer.Add(Framework.Messages.anx(), (long)CheckpointDataIndex, true);
+            writer.Add(Framework.Messages.anY(), (long)CheckpointDataLength, true);
+            writer.Add(Framework.Messages.any(), (long)SpaceManagerOid, true);
+            writer.Add(Framework.Messages.anZ(), (long)ObjectMapOid, true);
+            writer.Add(Framework.Messages.anz(), (long)ReaperOid, true);
+            writer.Add(Framework.Messages.aOA(), (long)TestType, true);
+            writer.Add(Framework.Messages.aOa(), (long)MaxFileSystems, true);
             // The arrays are null unless parsing finished, and this guard keeps the loops from
             // throwing. Each row label gets its slot index appended, e.g. 0 through 99 for the
             // file-system table.
             if (IsParsed) {
                 for (int xx = 0; xx < FileSystemOids.Length; xx++)
-                    writer.A(Framework.Messages.aOB() + xx.ToString(), (long)FileSystemOids[xx], true);
+                    writer.Add(Framework.Messages.aOB() + xx.ToString(), (long)FileSystemOids[xx], true);
                 for (int xx = 0; xx < Counters.Length; xx++)
-                    writer.A(Framework.Messages.aOb() + xx.ToString(), (long)Counters[xx], true);
-                writer.A(Framework.Messages.aOC(), (long)BlockedOutStart, true);
-                writer.A(Framework.Messages.aOc(), (long)BlockedOutCount, true);
-                writer.A(Framework.Messages.aOD(), (long)EvictMappingTreeOid, true);
-                writer.A(Framework.Messages.aOd(), (long)Flags4, true);
-                writer.A(Framework.Messages.aOE(), (long)EfiJumpstart, true);
-                writer.A(Framework.Messages.aOe(), FusionUuid.ToString());
-                writer.A(Framework.Messages.aOF(), (long)KeylockerStart, true);
-                writer.A(Framework.Messages.aOf(), (long)KeylockerCount, true);
+                    writer.Add(Framework.Messages.aOb() + xx.ToString(), (long)Counters[xx], true);
+                writer.Add(Framework.Messages.aOC(), (long)BlockedOutStart, true);
+                writer.Add(Framework.Messages.aOc(), (long)BlockedOutCount, true);
+                writer.Add(Framework.Messages.aOD(), (long)EvictMappingTreeOid, true);
+                writer.Add(Framework.Messages.aOd(), (long)Flags4, true);
+                writer.Add(Framework.Messages.aOE(), (long)EfiJumpstart, true);
+                writer.Add(Framework.Messages.aOe(), FusionUuid.ToString());
+                writer.Add(Framework.Messages.aOF(), (long)KeylockerStart, true);
+                writer.Add(Framework.Messages.aOf(), (long)KeylockerCount, true);
                 for (int xx = 0; xx < EphemeralInfo.Length; xx++)
-                    writer.A(Framework.Messages.aOG() + xx.ToString(), (long)EphemeralInfo[xx], true);
-                writer.A(Framework.Messages.aOg(), (long)TestObjectId, true);
-                writer.A(Framework.Messages.aOH(), (long)FusionSetOid, true);
-                writer.A(Framework.Messages.aOh(), (long)WritebackCacheOid, true);
-                writer.A(Framework.Messages.aOI(), (long)WritebackCacheSize, true);
-                writer.A(Framework.Messages.aOi(), (long)ReservedFlags, true);
+                    writer.Add(Framework.Messages.aOG() + xx.ToString(), (long)EphemeralInfo[xx], true);
+                writer.Add(Framework.Messages.aOg(), (long)TestObjectId, true);
+                writer.Add(Framework.Messages.aOH(), (long)FusionSetOid, true);
+                writer.Add(Framework.Messages.aOh(), (long)WritebackCacheOid, true);
+                writer.Add(Framework.Messages.aOI(), (long)WritebackCacheSize, true);
+                writer.Add(Framework.Messages.aOi(), (long)ReservedFlags, true);
             }
         }
     }

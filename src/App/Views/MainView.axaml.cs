@@ -14,6 +14,7 @@ using FileFormats;
 using Framework;
 using Imaging;
 using ViewModels;
+using FileItem = ViewModels.FileItem;
 
 namespace App.Views
 {

@@ -19,6 +19,7 @@ using FileFormats;
 using Framework;
 using Imaging;
 using ViewModels;
+using FileItem = ViewModels.FileItem;
 
 namespace App.Views
 {

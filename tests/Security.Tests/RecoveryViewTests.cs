@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using App.Errors;
+using Avalonia.Headless.XUnit;
+using Compression;
+using Imaging;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Page 2 (RecoveryView): its volume list, and where the format registry stops it.
+    /// </summary>
+    public class RecoveryViewTests
+    {
+        private const long FatStart = 2048, FatSectors = 32768;
+        private const long ExFatStart = 34816, ExFatSectors = 16384;
+        private const long NtfsStart = 51200, NtfsSectors = 16384;
+
+        private static void Run(string tool, string arguments, string input = null)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(tool, arguments)
+            {
+                RedirectStandardInput = input != null,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            using Process process = Process.Start(start);
+            if (input != null)
+            {
+                process.StandardInput.Write(input);
+                process.StandardInput.Close();
+            }
+            string error = process.StandardError.ReadToEnd();
+            process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.True(process.ExitCode == 0, tool + " " + arguments + ": " + error);
+        }
+
+        private static string MakeFile(long size)
+        {
+            string path = Path.GetTempFileName();
+            using (FileStream stream = new FileStream(path, FileMode.Create))
+            {
+                stream.SetLength(size);
+            }
+            return path;
+        }
+
+        /// <summary>Makes a file system in a file of its own and copies it into the disk image.</summary>
+        private static void Place(string image, long startSector, long sectors, string tool, string arguments)
+        {
+            string part = MakeFile(sectors * 512);
+            Run(tool, arguments + " " + part);
+            using (FileStream output = new FileStream(image, FileMode.Open))
+            {
+                output.Position = startSector * 512;
+                byte[] data = File.ReadAllBytes(part);
+                output.Write(data, 0, data.Length);
+            }
+            File.Delete(part);
+        }
+
+        /// <summary>An MBR with a FAT16, an exFAT and an NTFS partition.</summary>
+        private static string MakeThreePartitionImage()
+        {
+            string image = MakeFile((NtfsStart + NtfsSectors + 2048) * 512);
+            Run("sfdisk", "--no-reread --no-tell-kernel " + image,
+                "label: dos\n"
+                + "start=" + FatStart + ", size=" + FatSectors + ", type=6\n"
+                + "start=" + ExFatStart + ", size=" + ExFatSectors + ", type=7\n"
+                + "start=" + NtfsStart + ", size=" + NtfsSectors + ", type=7\n");
+            Run("mkfs.fat", "-F 16 --offset " + FatStart + " " + image + " " + (FatSectors / 2));
+            Place(image, ExFatStart, ExFatSectors, "mkfs.exfat", "-L EXVOL");
+            Place(image, NtfsStart, NtfsSectors, "mkntfs", "-F -f -q -p " + NtfsStart);
+            return image;
+        }
+
+        /// <summary>Page 2's rows for a disk: what ScanVolumes and LoadFiles make of it.</summary>
+        private static List<FileItem> ListVolumes(string image)
+        {
+            DiskReader disk = DiskReader.A(image, 512, true, false);
+            disk.N();
+            VolumeBase.A(disk, false);
+            List<FileItem> rows = disk.Volumes.Select(volume => new FileItem(volume)).ToList();
+            disk.Close();
+            return rows;
+        }
+
+        [Fact]
+        public void VolumeListShowsTheThreePartitionsWithTypesAndSizes()
+        {
+            string image = MakeThreePartitionImage();
+            try
+            {
+                List<FileItem> rows = ListVolumes(image);
+                Assert.Equal(3, rows.Count);
+                Assert.All(rows, row => Assert.True(row.IsSelected));
+                Assert.Equal(new[] { DiskDigger.PartitionType.Fat16, DiskDigger.PartitionType.exFAT, DiskDigger.PartitionType.NTFS },
+                    rows.Select(row => row.Source.GetPartitionType()));
+                Assert.Equal(new[] { FatStart * 512, ExFatStart * 512, NtfsStart * 512 },
+                    rows.Select(row => row.Source.GetStartOffset()));
+                // Each row's text names the type and the size.
+                foreach (FileItem row in rows)
+                {
+                    Assert.StartsWith(row.Source.GetPartitionType().ToString() + " " + EndianConverter.A(row.Source.GetVolumeSize()), row.Name);
+                }
+                Assert.Contains("EXVOL", rows[1].Name);
+            }
+            finally
+            {
+                File.Delete(image);
+            }
+        }
+
+        [Fact]
+        public void BlankImageHasNoVolumeRows()
+        {
+            string image = MakeFile(4L << 20);
+            try
+            {
+                Assert.Empty(ListVolumes(image));
+            }
+            finally
+            {
+                File.Delete(image);
+            }
+        }
+
+        /// <summary>
+        /// Page 2's view model lists every format's file types from FormatRegistry, whose static
+        /// initialiser throws on AsfFormat's placeholder GUIDs, before the volume scan starts.
+        /// </summary>
+        [AvaloniaFact]
+        public void PageStopsAtTheFormatRegistry()
+        {
+            string image = MakeThreePartitionImage();
+            try
+            {
+                DiskReader disk = DiskReader.A(image, 512, true, false);
+                disk.N();
+                Assert.Throws<TypeInitializationException>(() => new ViewModels.DiskDetailViewModel(disk));
+                Assert.Empty(disk.Volumes);
+                disk.Close();
+            }
+            finally
+            {
+                File.Delete(image);
+            }
+        }
+    }
+}
