@@ -7,25 +7,12 @@ using App.Errors;
 using DiskDigger;
 using ViewModels;
 using Xunit;
+using static Security.Tests.Tools;
 
 namespace Security.Tests
 {
     public class AppleVolumeTests
     {
-        private static void Run(string tool, string arguments)
-        {
-            ProcessStartInfo start = new ProcessStartInfo(tool, arguments)
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using Process process = Process.Start(start);
-            string error = process.StandardError.ReadToEnd();
-            process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, tool + " " + arguments + ": " + error);
-        }
-
         /// <summary>A 4 MiB HFS image (hfsutils) with hello.txt at the root and Sub:inner.txt.</summary>
         private static string MakeHfsImage()
         {

@@ -7,6 +7,7 @@ using App.Errors;
 using App.Headers;
 using ViewModels;
 using Xunit;
+using static Security.Tests.Tools;
 
 namespace Security.Tests
 {
@@ -17,20 +18,6 @@ namespace Security.Tests
     /// </summary>
     public class CarvingVolumeTests
     {
-        private static void Run(string tool, string arguments)
-        {
-            ProcessStartInfo start = new ProcessStartInfo(tool, arguments)
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using Process process = Process.Start(start);
-            string error = process.StandardError.ReadToEnd();
-            process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, tool + " " + arguments + ": " + error);
-        }
-
         private static string Output(string tool, string arguments)
         {
             ProcessStartInfo start = new ProcessStartInfo(tool, arguments)

@@ -4,26 +4,12 @@ using System.IO;
 using System.Linq;
 using DiskDigger;
 using Xunit;
+using static Security.Tests.Tools;
 
 namespace Security.Tests
 {
     public class CommandLineTests
     {
-        private static void Run(string tool, string arguments)
-        {
-            ProcessStartInfo start = new ProcessStartInfo(tool, arguments)
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            start.Environment["MTOOLS_SKIP_CHECK"] = "1";
-            using Process process = Process.Start(start);
-            string error = process.StandardError.ReadToEnd();
-            process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, tool + " " + arguments + ": " + error);
-        }
-
         /// <summary>Runs the mode with standard output and error caught.</summary>
         private static int RunMode(out string output, out string error, params string[] arguments)
         {

@@ -6,6 +6,7 @@ using System.Linq;
 using App.Errors;
 using ViewModels;
 using Xunit;
+using static Security.Tests.Tools;
 
 namespace Security.Tests
 {
@@ -16,20 +17,6 @@ namespace Security.Tests
     /// </summary>
     public class ExFatNtfsTests
     {
-        private static void Run(string tool, string arguments)
-        {
-            ProcessStartInfo start = new ProcessStartInfo(tool, arguments)
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using Process process = Process.Start(start);
-            string error = process.StandardError.ReadToEnd();
-            process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, tool + " " + arguments + ": " + error);
-        }
-
         private static string MakeImage(string mkfs, string mkfsArguments)
         {
             string image = Path.GetTempFileName();

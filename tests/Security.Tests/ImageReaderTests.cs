@@ -7,6 +7,7 @@ using System.Text;
 using App.Errors;
 using Framework;
 using Xunit;
+using static Security.Tests.Tools;
 
 namespace Security.Tests
 {
@@ -38,15 +39,6 @@ namespace Security.Tests
                 Run("qemu-img", "convert -f raw -O " + format + " " + options + " " + Raw + " " + image);
             }
             return image;
-        }
-
-        private static void Run(string program, string arguments)
-        {
-            var start = new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
-            using Process process = Process.Start(start);
-            string errors = process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, program + ": " + errors);
         }
 
         public void Dispose()

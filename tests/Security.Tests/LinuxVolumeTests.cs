@@ -8,6 +8,7 @@ using ApfsRecovery;
 using App.Errors;
 using ViewModels;
 using Xunit;
+using static Security.Tests.Tools;
 
 namespace Security.Tests
 {
@@ -20,20 +21,6 @@ namespace Security.Tests
     /// </summary>
     public class LinuxVolumeTests
     {
-        private static void Run(string tool, string arguments)
-        {
-            ProcessStartInfo start = new ProcessStartInfo(tool, arguments)
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using Process process = Process.Start(start);
-            string error = process.StandardError.ReadToEnd();
-            process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, tool + " " + arguments + ": " + error);
-        }
-
         private static string NewImage(long size)
         {
             string image = Path.GetTempFileName();

@@ -12,26 +12,12 @@ using Imaging;
 using ViewModels;
 using FileItem = ViewModels.FileItem;
 using Xunit;
+using static Security.Tests.Tools;
 
 namespace Security.Tests
 {
     public class SaveTests
     {
-        private static void Run(string tool, string arguments)
-        {
-            ProcessStartInfo start = new ProcessStartInfo(tool, arguments)
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            start.Environment["MTOOLS_SKIP_CHECK"] = "1";
-            using Process process = Process.Start(start);
-            string error = process.StandardError.ReadToEnd();
-            process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, tool + " " + arguments + ": " + error);
-        }
-
         /// <summary>A disk image of random bytes, opened; the bytes are returned too.</summary>
         private static DiskReader MakeDisk(int size, out byte[] bytes, out string image)
         {

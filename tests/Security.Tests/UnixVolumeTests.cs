@@ -7,6 +7,7 @@ using System.Text;
 using App.Errors;
 using ViewModels;
 using Xunit;
+using static Security.Tests.Tools;
 
 namespace Security.Tests
 {
@@ -173,20 +174,6 @@ namespace Security.Tests
             disk.Close();
             File.Delete(image);
         }
-        private static void Run(string tool, string arguments)
-        {
-            ProcessStartInfo start = new ProcessStartInfo(tool, arguments)
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using Process process = Process.Start(start);
-            string error = process.StandardError.ReadToEnd();
-            process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, tool + " " + arguments + ": " + error);
-        }
-
         /// <summary>A btrfs image of 128 MiB made by mkfs.btrfs from a folder.</summary>
         private static string MakeBtrfsImage(byte[] keep)
         {

@@ -6,33 +6,12 @@ using System.Linq;
 using App.Errors;
 using ViewModels;
 using Xunit;
+using static Security.Tests.Tools;
 
 namespace Security.Tests
 {
     public class VolumeTests
     {
-        /// <summary>Runs a tool; its standard input gets the text given, if any.</summary>
-        private static void Run(string tool, string arguments, string input = null)
-        {
-            ProcessStartInfo start = new ProcessStartInfo(tool, arguments)
-            {
-                RedirectStandardInput = input != null,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            start.Environment["MTOOLS_SKIP_CHECK"] = "1";
-            using Process process = Process.Start(start);
-            if (input != null)
-            {
-                process.StandardInput.Write(input);
-                process.StandardInput.Close();
-            }
-            string error = process.StandardError.ReadToEnd();
-            process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, tool + " " + arguments + ": " + error);
-        }
-
         private static string MakeImage(long size)
         {
             string image = Path.GetTempFileName();
