@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using App.Errors;
 using Avalonia.Controls;
 using Imaging;
@@ -28,19 +30,44 @@ namespace Compression
         /// <summary>The disk chosen on page 1, open for reading.</summary>
         public DiskReader Disk => disk;
 
-        /// <summary>Next: page 1 opens the chosen disk or image.</summary>
+        /// <summary>
+        /// Next: page 1 opens the chosen disk or image and shows its volumes on page 2; page 2
+        /// starts the scan of the volumes and carving passes it chose on page 3. A page that
+        /// can't be built is reported, and the window stays on the page it was on.
+        /// </summary>
         public async void bjr()
         {
-            if (pageHost.Content == diskPage)
+            try
             {
-                DiskReader reader = await diskPage.ScanAsync();
-                if (reader == null)
+                if (pageHost.Content == diskPage)
                 {
-                    return;
+                    DiskReader reader = await diskPage.ScanAsync();
+                    if (reader == null)
+                    {
+                        return;
+                    }
+                    disk = reader;
+                    statusText.Text = reader.h() + " " + EndianConverter.A(reader.GetLength());
+                    pageHost.Content = new RecoveryView(reader, this);
                 }
-                disk = reader;
-                statusText.Text = reader.h() + " " + EndianConverter.A(reader.GetLength());
+                else if (pageHost.Content is RecoveryView volumePage)
+                {
+                    List<VolumeBase> partitions = volumePage.GetRecoveryOptions();
+                    pageHost.Content = new App.Views.MainView(disk, partitions, this);
+                }
             }
+            catch (Exception ex)
+            {
+                EndianConverter.LogException(ex);
+                await new MessageDialog(ex.Message, AppSettings.BasePath,
+                    MessageDialog.DialogIconKind.Error, MessageDialog.DialogButtons.Ok).ShowDialog(this);
+            }
+        }
+
+        /// <summary>Swaps in the disk that page 2 reopened through an unlocked volume.</summary>
+        public void SetDisk(DiskReader reader)
+        {
+            disk = reader;
         }
 
         /// <summary>Back: the page ends its work, and the disk page shows again.</summary>
@@ -49,6 +76,10 @@ namespace Compression
             if (pageHost.Content is App.Views.MainView page)
             {
                 await page.ShutdownAsync();
+            }
+            else if (pageHost.Content is RecoveryView volumePage)
+            {
+                await volumePage.ShutdownAsync();
             }
             pageHost.Content = diskPage;
             SetScanning(false);

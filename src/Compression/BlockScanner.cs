@@ -1,11 +1,14 @@
 using System.Text;
 using App.Errors;
+using App.Headers;
 using App.Views;
 using ApfsFormat;
 using DiskDigger.FileSystem.Apfs;
 using Framework;
 using Imaging;
 using ViewModels;
+using ApfsRecovery;
+using BTreeNode2 = App.Views.BTreeNode2;
 
 namespace Compression;
 
@@ -84,7 +87,7 @@ internal class BlockScanner
     /// </summary>
     private byte[]? ReadFromDisk(long offset)
     {
-        try { var fresh = new byte[BlockSize]; lock(_stream) { _stream.Seek(offset); _stream.Read(fresh, 0, BlockSize); } ReadCount++; return ObjectHeader.VerifyChecksum(fresh,0,BlockSize)? fresh : null; } catch {}
+        try { var fresh = new byte[BlockSize]; lock(_stream) { _stream.Seek(offset); _stream.Read(fresh, 0, BlockSize); } ReadCount++; return App.Views.ObjectHeader.VerifyChecksum(fresh,0,BlockSize)? fresh : null; } catch {}
         return null;
     }
 

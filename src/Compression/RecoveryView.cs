@@ -21,6 +21,8 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using App.Errors;
 using ApfsFormat;
+using ApfsRecovery;
+using App.Headers;
 using DiskDigger.Formats;
 using FileFormats;
 using Framework;
@@ -78,10 +80,10 @@ public class RecoveryView : UserControl
         base.DataContext = viewModel;
         if (basedOnScanResults != null)
         {
-            if (!string.IsNullOrEmpty(basedOnScanResults.g()))
+            if (!string.IsNullOrEmpty(basedOnScanResults.FormatName()))
             {
                 OptionsPanel.IsVisible = true;
-                StatusText.Text = basedOnScanResults.g();
+                StatusText.Text = basedOnScanResults.FormatName();
             }
             else
             {
@@ -90,16 +92,16 @@ public class RecoveryView : UserControl
             // Brings the type checkboxes in line with the radio button that is checked by default.
             UpdateTypeCheckBoxes();
             appWindow = topLevelWrapper;
-            appWindow.A(Localizer.A(Messages.mu()));
+            appWindow.SetStatus(Localizer.Translate(Messages.mu()));
             // Start stays disabled and dimmed until OnScanCompleted restores it.
             StartButton.IsEnabled = false;
             StartButton.Opacity = 0.5;
-            appWindow.B(true);
-            appWindow.A(true);
+            appWindow.SetIndeterminate(true);
+            appWindow.SetScanning(true);
             // The task is kept so that ShutdownAsync and OnUnloaded can wait for the scan.
-            backgroundTask = EndianConverter.A((Action)ScanVolumes);
+            backgroundTask = EndianConverter.RunInBackground(ScanVolumes);
             appWindow.Cursor = waitCursor;
-            RootMenuItem.Header = Localizer.A(Messages.mV());
+            RootMenuItem.Header = Localizer.Translate(Messages.mV());
         }
     }
 
@@ -108,30 +110,30 @@ public class RecoveryView : UserControl
         base.OnLoaded(e);
         // The first column is a template column with no binding path to sort on. This comparer
         // orders it by Label(). It is the only column that sets CanUserSort.
-        FilesGrid.Columns[0].CustomSortComparer = Comparer<FileTypeItem>.Create((FileTypeItem left, FileTypeItem right) => left.Label().CompareTo(right.Label()));
+        FilesGrid.Columns[0].CustomSortComparer = Comparer<FileTypeItem>.Create((FileTypeItem left, FileTypeItem right) => left.Label.CompareTo(right.Label));
     }
 
     /// <summary>
     /// The flag is set before the task is checked, so it is raised even when no scan is running.
-    /// Disk.A() is only called for a scan that is still in progress. A scan exception is logged and
+    /// Disk.Cancel() is only called for a scan that is still in progress. A scan exception is logged and
     /// not rethrown, so shutdown always finishes.
     /// </summary>
     public async Task ShutdownAsync()
     {
-        VolumeBase.BN = true;
+        VolumeBase.IsAborted = true;
         Task task = backgroundTask;
         if (task == null || task.IsCompleted)
         {
             return;
         }
-        viewModel.Disk?.A();
+        viewModel.Disk?.Cancel();
         try
         {
             await task;
         }
         catch (Exception ex)
         {
-            EndianConverter.D(Messages.agb() + ex.Message);
+            EndianConverter.Log(Messages.agb() + ex.Message);
         }
     }
 
@@ -143,7 +145,7 @@ public class RecoveryView : UserControl
     protected override void OnUnloaded(RoutedEventArgs e)
     {
         base.OnUnloaded(e);
-        VolumeBase.BN = true;
+        VolumeBase.IsAborted = true;
         if (backgroundTask != null && !backgroundTask.IsCompleted)
         {
             backgroundTask.Wait();
@@ -164,12 +166,12 @@ public class RecoveryView : UserControl
 
     private void OnPrimaryClick(object sender, RoutedEventArgs e)
     {
-        GetAppWindow()?.D();
+        GetAppWindow()?.HandleAction();
     }
 
     private async void OnShowInfoClick(object sender, RoutedEventArgs e)
     {
-        await new MessageDialog(Localizer.A(Messages.aGw()), AppSettings.BasePath, MessageDialog.DialogIconKind.ahT, MessageDialog.DialogButtons.ahx).ShowDialog((Window)GetAppWindow());
+        await new MessageDialog(Localizer.Translate(Messages.aGw()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog((Window)GetAppWindow());
     }
 
     private void OnSecondaryMenuClick(object sender, RoutedEventArgs e)
@@ -203,29 +205,29 @@ public class RecoveryView : UserControl
     private async void RecoverFiles()
     {
         bool reopened = false;
-        foreach (FileItem item in viewModel.Files().ToImmutableList())
+        foreach (FileItem item in viewModel.Files.ToImmutableList())
         {
             // HashSet.Add returns false for an id already seen, so each BitLocker partition is
             // offered for unlocking at most once, across every rescan.
-            if (item.Source is BitLockerPartition && processedVolumeIds.Add(item.Source.f()))
+            if (item.Source is BitLockerPartition && processedVolumeIds.Add(item.Source.GetStartOffset()))
             {
                 // Each overlay wraps whatever viewModel.Disk is at that moment. With two reopened
                 // partitions, the second overlay is layered on top of the first.
-                DiskReader reader = await ResolveItemAsync(item.Source.f());
+                DiskReader reader = await ResolveItemAsync(item.Source.GetStartOffset());
                 if (reader != null)
                 {
                     viewModel.Disk = reader;
-                    GetAppWindow()?.A(reader);
+                    GetAppWindow()?.SetDisk(reader);
                     reopened = true;
                 }
             }
         }
         if (reopened)
         {
-            backgroundTask = EndianConverter.A((Action)ScanVolumes);
+            backgroundTask = EndianConverter.RunInBackground(ScanVolumes);
             return;
         }
-        foreach (FileItem item in viewModel.Files())
+        foreach (FileItem item in viewModel.Files)
         {
             ApfsVolume volume = item.Source as ApfsVolume;
             // Only volumes that are encrypted, still locked, and whose NeedsPassword() returns
@@ -235,17 +237,17 @@ public class RecoveryView : UserControl
                 continue;
             }
             bool done = false;
-            // Loops until the unlock works or the result is ahV or ahW. Any other result shows the
+            // Loops until the unlock works or the result is No or Cancel. Any other result shows the
             // dialog again.
             while (!done)
             {
-                Cw passwordDialog = new Cw(string.Concat(Messages.aGX(), volume.BJ, Messages.aGx()), AppSettings.BasePath);
+                Cw passwordDialog = new Cw(string.Concat(Messages.aGX(), volume.VolumeLabel, Messages.aGx()), AppSettings.BasePath);
                 MessageDialog.DialogResult result = await passwordDialog.ShowDialog<MessageDialog.DialogResult>((Window)GetAppWindow());
-                if (result == MessageDialog.DialogResult.ahv)
+                if (result == MessageDialog.DialogResult.Yes)
                 {
                     try
                     {
-                        volume.Unlock(passwordDialog.A());
+                        volume.Unlock(passwordDialog.GetPassword());
                         // An Unlock that returns normally but leaves the volume locked is turned
                         // into an exception carrying StatusMessage, so it follows the same error
                         // path as a throw.
@@ -253,16 +255,16 @@ public class RecoveryView : UserControl
                         {
                             throw new Exception(volume.StatusMessage);
                         }
-                        await new MessageDialog(Messages.aGY(), AppSettings.BasePath, MessageDialog.DialogIconKind.ahT, MessageDialog.DialogButtons.ahx).ShowDialog((Window)GetAppWindow());
+                        await new MessageDialog(Messages.aGY(), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog((Window)GetAppWindow());
                         done = true;
                     }
                     catch (Exception exception)
                     {
-                        EndianConverter.A(exception);
-                        await new MessageDialog(string.Concat(Messages.aGy(), exception.Message), AppSettings.BasePath, MessageDialog.DialogIconKind.ahU, MessageDialog.DialogButtons.ahx).ShowDialog((Window)GetAppWindow());
+                        EndianConverter.LogException(exception);
+                        await new MessageDialog(string.Concat(Messages.aGy(), exception.Message), AppSettings.BasePath, MessageDialog.DialogIconKind.Error, MessageDialog.DialogButtons.Ok).ShowDialog((Window)GetAppWindow());
                     }
                 }
-                else if (result == MessageDialog.DialogResult.ahV || result == MessageDialog.DialogResult.ahW)
+                else if (result == MessageDialog.DialogResult.No || result == MessageDialog.DialogResult.Cancel)
                 {
                     done = true;
                 }
@@ -280,7 +282,7 @@ public class RecoveryView : UserControl
     {
         if (AppSettings.Encrypted)
         {
-            if (await new MessageDialog(Messages.agC(), AppSettings.BasePath, MessageDialog.DialogIconKind.ahu, MessageDialog.DialogButtons.ahY).ShowDialog<MessageDialog.DialogResult>((Window)GetAppWindow()) != MessageDialog.DialogResult.ahv)
+            if (await new MessageDialog(Messages.agC(), AppSettings.BasePath, MessageDialog.DialogIconKind.Question, MessageDialog.DialogButtons.YesNo).ShowDialog<MessageDialog.DialogResult>((Window)GetAppWindow()) != MessageDialog.DialogResult.Yes)
             {
                 return null;
             }
@@ -290,32 +292,32 @@ public class RecoveryView : UserControl
             DiskReader reader = OpenDecryptedVolume(itemId, Messages.aC());
             if (AppSettings.Encrypted)
             {
-                await new MessageDialog(Messages.aGY(), AppSettings.BasePath, MessageDialog.DialogIconKind.ahT, MessageDialog.DialogButtons.ahx).ShowDialog((Window)GetAppWindow());
+                await new MessageDialog(Messages.aGY(), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog((Window)GetAppWindow());
             }
             return reader;
         }
         catch
         {
         }
-        // Repeats until a password opens the volume or the dialog returns anything other than ahv.
+        // Repeats until a password opens the volume or the dialog returns anything other than Yes.
         // Each failure is logged and shown before the dialog reappears.
         while (true)
         {
             Cw passwordDialog = new Cw(Messages.agc(), AppSettings.BasePath);
-            if (await passwordDialog.ShowDialog<MessageDialog.DialogResult>((Window)GetAppWindow()) != MessageDialog.DialogResult.ahv)
+            if (await passwordDialog.ShowDialog<MessageDialog.DialogResult>((Window)GetAppWindow()) != MessageDialog.DialogResult.Yes)
             {
                 return null;
             }
             try
             {
-                DiskReader reader = OpenDecryptedVolume(itemId, passwordDialog.A());
-                await new MessageDialog(Messages.aGY(), AppSettings.BasePath, MessageDialog.DialogIconKind.ahT, MessageDialog.DialogButtons.ahx).ShowDialog((Window)GetAppWindow());
+                DiskReader reader = OpenDecryptedVolume(itemId, passwordDialog.GetPassword());
+                await new MessageDialog(Messages.aGY(), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog((Window)GetAppWindow());
                 return reader;
             }
             catch (Exception exception)
             {
-                EndianConverter.A(exception);
-                await new MessageDialog(string.Concat(Messages.aGy(), exception.Message), AppSettings.BasePath, MessageDialog.DialogIconKind.ahU, MessageDialog.DialogButtons.ahx).ShowDialog((Window)GetAppWindow());
+                EndianConverter.LogException(exception);
+                await new MessageDialog(string.Concat(Messages.aGy(), exception.Message), AppSettings.BasePath, MessageDialog.DialogIconKind.Error, MessageDialog.DialogButtons.Ok).ShowDialog((Window)GetAppWindow());
             }
         }
     }
@@ -334,7 +336,7 @@ public class RecoveryView : UserControl
     }
 
     /// <summary>
-    /// Selected sources come first, in list order. Whole-disk scanners covering offset 0 to G()
+    /// Selected sources come first, in list order. Whole-disk scanners covering offset 0 to GetLength()
     /// follow. A filesystem-specific scanner is skipped when any listed item, selected or not,
     /// already has that volume type, unless Trace is on. HFS+ and ext4 are always added. With one
     /// ApfsVolume and nothing else selected, the result is six entries: that volume, db, FatVolume,
@@ -343,33 +345,33 @@ public class RecoveryView : UserControl
     public List<VolumeBase> GetRecoveryOptions()
     {
         List<VolumeBase> list = new List<VolumeBase>();
-        for (int i = 0; i < viewModel.Files().Count; i++)
+        for (int i = 0; i < viewModel.Files.Count; i++)
         {
-            if (viewModel.Files()[i].IsSelected())
+            if (viewModel.Files[i].IsSelected)
             {
-                list.Add(viewModel.Files()[i].Source);
+                list.Add(viewModel.Files[i].Source);
             }
         }
-        ImmutableList<FileItem> immutableList = viewModel.Files().ToImmutableList();
+        ImmutableList<FileItem> immutableList = viewModel.Files.ToImmutableList();
         bool trace = AppSettings.Trace;
         if (trace || !immutableList.Exists((FileItem z) => z.Source is FileSystemVolume volume && volume.IsIndexed()))
         {
-            list.Add(new db(viewModel.Disk, 0L, viewModel.Disk.G()));
+            list.Add(new db(viewModel.Disk, 0L, viewModel.Disk.GetLength()));
         }
         if (trace || !immutableList.Exists((FileItem z) => z.Source is FatVolume2))
         {
-            list.Add(new FatVolume(viewModel.Disk, 0L, viewModel.Disk.G()));
+            list.Add(new FatVolume(viewModel.Disk, 0L, viewModel.Disk.GetLength()));
         }
         if (trace || !immutableList.Exists((FileItem z) => z.Source is ExFatVolume))
         {
-            list.Add(new RecoveryVolume(viewModel.Disk, 0L, viewModel.Disk.G()));
+            list.Add(new RecoveryVolume(viewModel.Disk, 0L, viewModel.Disk.GetLength()));
         }
         if (trace || !immutableList.Exists((FileItem z) => z.Source is ApfsVolume))
         {
-            list.Add(new ApfsFileRecovery(viewModel.Disk, 0L, viewModel.Disk.G()));
+            list.Add(new ApfsFileRecovery(viewModel.Disk, 0L, viewModel.Disk.GetLength()));
         }
-        list.Add(new HfsPlusPartition(viewModel.Disk, 0L, viewModel.Disk.G()));
-        list.Add(new Ext4FileSystem(viewModel.Disk, 0L, viewModel.Disk.G()));
+        list.Add(new HfsPlusPartition(viewModel.Disk, 0L, viewModel.Disk.GetLength()));
+        list.Add(new Ext4FileSystem(viewModel.Disk, 0L, viewModel.Disk.GetLength()));
         return list;
     }
 
@@ -452,27 +454,27 @@ public class RecoveryView : UserControl
 
     public void OnSelectAllClick(object sender, RoutedEventArgs e)
     {
-        foreach (FileTypeItem item in viewModel.FileTypes())
+        foreach (FileTypeItem item in viewModel.FileTypes)
         {
-            item.IsChecked(true);
+            item.IsChecked = true;
         }
     }
 
     public void OnDeselectAllClick(object sender, RoutedEventArgs e)
     {
-        foreach (FileTypeItem item in viewModel.FileTypes())
+        foreach (FileTypeItem item in viewModel.FileTypes)
         {
-            item.IsChecked(false);
+            item.IsChecked = false;
         }
     }
 
     public void OnInvertSelectionClick(object sender, RoutedEventArgs e)
     {
-        foreach (FileTypeItem item in viewModel.FileTypes())
+        foreach (FileTypeItem item in viewModel.FileTypes)
         {
             // Each item is flipped from its own current state, so mixed selections stay mixed in
             // reverse.
-            item.IsChecked(!item.IsChecked());
+            item.IsChecked = !item.IsChecked;
         }
     }
 
@@ -497,17 +499,17 @@ public class RecoveryView : UserControl
             if (files.Count >= 1)
             {
                 ExportBinaryService.A(files[0].TryGetLocalPath(), viewModel.Disk);
-                await new MessageDialog(Localizer.A(Messages.aga()), AppSettings.BasePath, MessageDialog.DialogIconKind.ahT, MessageDialog.DialogButtons.ahx).ShowDialog((Window)GetAppWindow());
+                await new MessageDialog(Localizer.Translate(Messages.aga()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog((Window)GetAppWindow());
                 GetAppWindow()?.bjr();
             }
         }
-        catch (F)
+        catch (System.IO.InvalidDataException)
         {
-            await new MessageDialog(Localizer.A(Messages.agB()), AppSettings.BasePath, MessageDialog.DialogIconKind.ahU, MessageDialog.DialogButtons.ahx).ShowDialog((Window)GetAppWindow());
+            await new MessageDialog(Localizer.Translate(Messages.agB()), AppSettings.BasePath, MessageDialog.DialogIconKind.Error, MessageDialog.DialogButtons.Ok).ShowDialog((Window)GetAppWindow());
         }
         catch (Exception ex)
         {
-            await new MessageDialog(ex.Message, AppSettings.BasePath, MessageDialog.DialogIconKind.ahU, MessageDialog.DialogButtons.ahx).ShowDialog((Window)GetAppWindow());
+            await new MessageDialog(ex.Message, AppSettings.BasePath, MessageDialog.DialogIconKind.Error, MessageDialog.DialogButtons.Ok).ShowDialog((Window)GetAppWindow());
         }
     }
 
@@ -558,8 +560,8 @@ public class RecoveryView : UserControl
         if (viewModel.Disk != null)
         {
             viewModel.LoadFiles();
-            appWindow.C();
-            appWindow.A(false);
+            appWindow.ClearStatus();
+            appWindow.SetScanning(false);
             StartButton.IsEnabled = true;
             StartButton.Opacity = 1.0;
             appWindow.Cursor = Cursor.Default;
@@ -647,21 +649,21 @@ public class RecoveryView : UserControl
 
         StackPanel scanOptions = new StackPanel { Orientation = Orientation.Vertical, Margin = new Thickness(4.0, 0.0, 0.0, 0.0) };
         optionsTabPanel.Children.Add(scanOptions);
-        CheckBox autoSkipCheckBox = CreateOptionCheckBox(Messages.Ni(), "AutoSkipBadSectors");
+        CheckBox autoSkipCheckBox = CreateOptionCheckBox(Messages.Ni(), "IsScanning");
         RegisterElement(nameScope, autoSkipCheckBox, Messages.mw());
         scanOptions.Children.Add(autoSkipCheckBox);
-        scanOptions.Children.Add(CreateNumberRow(nameScope, Messages.mX(), 80.0, "StartingPercentage", Messages.NJ(), 2.0));
-        scanOptions.Children.Add(CreateNumberRow(nameScope, Messages.mx(), 120.0, "StartingSector", Messages.Nj(), 6.0));
+        scanOptions.Children.Add(CreateNumberRow(nameScope, Messages.mX(), 80.0, "SectorsPercent", Messages.NJ(), 2.0));
+        scanOptions.Children.Add(CreateNumberRow(nameScope, Messages.mx(), 120.0, "SectorCount", Messages.Nj(), 6.0));
 
         optionsTabPanel.Children.Add(CreateSeparator());
 
         StackPanel deepOptions = new StackPanel { Orientation = Orientation.Vertical, Margin = new Thickness(4.0, 0.0, 0.0, 0.0) };
         optionsTabPanel.Children.Add(deepOptions);
-        deepOptions.Children.Add(CreateOptionCheckBox(Messages.NK(), "ExtraDeepForensicRecovery"));
-        CheckBox contentsCheckBox = CreateOptionCheckBox(Messages.Nk(), "ScanWithinFileContents");
+        deepOptions.Children.Add(CreateOptionCheckBox(Messages.NK(), "AutoSelectFileTypes"));
+        CheckBox contentsCheckBox = CreateOptionCheckBox(Messages.Nk(), "IsDeepScan");
         RegisterElement(nameScope, contentsCheckBox, Messages.mY());
         deepOptions.Children.Add(contentsCheckBox);
-        CheckBox mp3CheckBox = CreateOptionCheckBox(Messages.NL(), "SearchMp3BareHeader");
+        CheckBox mp3CheckBox = CreateOptionCheckBox(Messages.NL(), "StopRequested");
         RegisterElement(nameScope, mp3CheckBox, Messages.my());
         deepOptions.Children.Add(mp3CheckBox);
 
@@ -760,12 +762,12 @@ public class RecoveryView : UserControl
         };
         DockPanel.SetDock(partitionsGrid, Dock.Top);
         RegisterElement(nameScope, partitionsGrid, Messages.Ne());
-        ConfigureGrid(partitionsGrid, "Partitions");
+        ConfigureGrid(partitionsGrid, "Files");
         partitionsGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = Messages.Nt(),
             Width = ParseLength(Messages.ku()),
-            CellTemplate = new FuncDataTemplate<object>((item, scope) => CreateItemCell("Selected"))
+            CellTemplate = new FuncDataTemplate<object>((item, scope) => CreateItemCell("IsSelected", "Name"))
         });
         advancedDock.Children.Add(partitionsGrid);
 
@@ -776,13 +778,13 @@ public class RecoveryView : UserControl
         DataGrid extensionsGrid = new DataGrid { Margin = new Thickness(0.0, 8.0, 0.0, 12.0) };
         RegisterElement(nameScope, extensionsGrid, Messages.NF());
         DockPanel.SetDock(extensionsGrid, Dock.Top);
-        ConfigureGrid(extensionsGrid, "Extensions");
+        ConfigureGrid(extensionsGrid, "FileTypes");
         extensionsGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = Messages.az(),
             CanUserSort = true,
             Width = ParseLength(Messages.Nu()),
-            CellTemplate = new FuncDataTemplate<object>((item, scope) => CreateItemCell("Enabled"))
+            CellTemplate = new FuncDataTemplate<object>((item, scope) => CreateItemCell("IsChecked", "Label"))
         });
         ContextMenu extensionsMenu = new ContextMenu();
         MenuItem selectAllItem = new MenuItem { Header = Messages.NV() };
@@ -821,9 +823,8 @@ public class RecoveryView : UserControl
 
     private static IImage LoadBitmap(string path)
     {
-        // Relative paths resolve against the avares base. A missing asset makes AssetLoader.Open
-        // throw while the toolbar is being built.
-        return new Bitmap(AssetLoader.Open(new Uri(path, UriKind.RelativeOrAbsolute), new Uri("avares://DiskDigger/")));
+        // The art is not shipped: a missing picture is the blank placeholder App.LoadBitmap gives.
+        return DiskDigger.App.LoadBitmap(path);
     }
 
     private static DataGridLength ParseLength(string value)
@@ -931,10 +932,10 @@ public class RecoveryView : UserControl
     }
 
     /// <summary>
-    /// The checkbox binds checkedPath, and the icon and text bind Icon and Description, all on the
+    /// The checkbox binds checkedPath, and the icon and text bind Icon and textPath, all on the
     /// row item.
     /// </summary>
-    private static Control CreateItemCell(string checkedPath)
+    private static Control CreateItemCell(string checkedPath, string textPath)
     {
         StackPanel row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left };
         CheckBox checkBox = new CheckBox { FontSize = 12.0, Margin = new Thickness(8.0, 0.0, 0.0, 0.0) };
@@ -956,7 +957,7 @@ public class RecoveryView : UserControl
             Margin = new Thickness(4.0, 0.0, 0.0, 0.0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
+        description.Bind(TextBlock.TextProperty, new Binding(textPath));
         content.Children.Add(description);
         return row;
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using ApfsFormat;
 using App.Errors;
+using App.Headers;
 using Compression;
 using FileFormats;
 using Imaging;
@@ -10,7 +11,7 @@ using Imaging;
 namespace ViewModels
 {
     /// <summary>
-    /// Maps scanned file records to readable data. Each entry returned by CollectRecords is either
+    /// Maps scanned file records to readable data. Each entry returned by RecoverEntries is either
     /// Mapped (read through extents or a compressed record), Matched (a same-size carved file with
     /// a fitting extension) or Missing (no data in this volume).
     /// </summary>
@@ -45,23 +46,33 @@ namespace ViewModels
         /// </summary>
         private readonly Dictionary<FolderItem, PendingRecord> pendingRecords = new Dictionary<FolderItem, PendingRecord>();
 
-        public override event CompletedHandler ScanCompleted;
+        private CompletedHandler completedHandlers;
 
-        public override event ProgressHandler ProgressChanged;
+        private ProgressHandler progressHandlers;
+
+        public override void AddCompletedHandler(CompletedHandler handler)
+        {
+            completedHandlers += handler;
+        }
+
+        public override void AddProgressHandler(ProgressHandler handler)
+        {
+            progressHandlers += handler;
+        }
 
         public ApfsFileRecovery(DiskReader reader, long startOffset, long length) : base(reader, startOffset)
         {
             base.SetPartitionType(DiskDigger.PartitionType.APFS);
-            base.SetReadOnly(true);
-            SupportsFolders = true;
+            base.SetHasFileSystem(true);
+            IsReconstructed = true;
             volumeLength = length;
-            Name = Framework.Messages.afo();
+            VolumeLabel = Framework.Messages.afo();
             scanner = new BlockScanner(reader, startOffset, length);
         }
 
         public bool IsCacheReady()
         {
-            return scanner.HasRecords();
+            return scanner.HasRecords;
         }
 
         public int GetMappedCount()
@@ -88,7 +99,7 @@ namespace ViewModels
         /// Any exception from the scanner is discarded here, so one unparsable block does not reach
         /// the caller, and the next block is still fed in.
         /// </summary>
-        public override void ScanBlock(long position, byte[] data, int length)
+        public override void ProcessRawSector(long position, byte[] data, int length)
         {
             try
             {
@@ -102,7 +113,7 @@ namespace ViewModels
         /// <summary>
         /// Runs only once. A second call returns an empty list and leaves the counters unchanged.
         /// </summary>
-        public List<FolderItem> CollectRecords(IEnumerable<FileItem> files)
+        public List<FolderItem> RecoverEntries(IEnumerable<FileItem> files)
         {
             List<FolderItem> result = new List<FolderItem>();
             if (collected)
@@ -114,14 +125,14 @@ namespace ViewModels
             // LastOffset is read only after SelectBestBlock. A negative value means no container
             // position is known, so no entry can be resolved through extents.
             scanner.SelectBestBlock();
-            long containerOffset = scanner.LastOffset();
+            long containerOffset = scanner.LastOffset;
             // Carved files are indexed by exact size. Only files with an enabled filter and a
             // positive size can be matched.
             Dictionary<long, List<FileItem>> filesBySize = new Dictionary<long, List<FileItem>>();
             HashSet<FileItem> usedFiles;
             foreach (FileItem file in files)
             {
-                if (file.Filter != null && file.Filter.IsEnabled() && file.Size > 0L)
+                if (file.Filter != null && file.Filter.IsEnabled && file.Size > 0L)
                 {
                     if (!filesBySize.TryGetValue(file.Size, out List<FileItem> sameSize))
                     {
@@ -135,9 +146,9 @@ namespace ViewModels
 
             // Ensures each carved file is claimed by at most one record.
             usedFiles = new HashSet<FileItem>();
-            foreach (InodeRecord2 inode in scanner.Inodes())
+            foreach (InodeRecord2 inode in scanner.Inodes)
             {
-                if (inode.IsDirectory() || inode.Id < 16ul)
+                if (inode.IsDirectory || inode.Id < 16ul)
                 {
                     continue;
                 }
@@ -285,7 +296,7 @@ namespace ViewModels
 
             foreach (FileItem candidate in candidates)
             {
-                if (!usedFiles.Contains(candidate) && candidate.Filter.GetExtensions().Contains(extension))
+                if (!usedFiles.Contains(candidate) && candidate.Filter.Extensions().Contains(extension))
                 {
                     match = candidate;
                     return true;
@@ -326,7 +337,7 @@ namespace ViewModels
             // If the decoder needs no resource fork, or that fork is inline, the inode's own block
             // offset is used. Otherwise the start of the first secondary extent is used. An offset
             // of -1 fails the range check below and the entry becomes Missing.
-            if (!record.Decoder.UsesResourceFork() || record.SecondaryExtent?.Data != null)
+            if (!record.Decoder.UsesResourceFork || record.SecondaryExtent?.Data != null)
             {
                 offset = readable ? inode.BlockOffset : -1L;
             }
@@ -373,7 +384,7 @@ namespace ViewModels
             // Zeroing first means gaps between runs, and runs outside the volume, come back as
             // zeros. The clamped count is returned even for those parts.
             Array.Clear(buffer, 0, count);
-            long containerOffset = scanner.LastOffset();
+            long containerOffset = scanner.LastOffset;
             if (containerOffset < 0L)
             {
                 return 0;
@@ -420,12 +431,22 @@ namespace ViewModels
             return buffer;
         }
 
-        public override long GetLength()
+        /// <summary>
+        /// The entries are listed after the carving pass has shown the sectors (RecoverEntries):
+        /// the file-system pass has nothing to list.
+        /// </summary>
+        public override void ScanVolume()
+        {
+            progressHandlers?.Invoke(Framework.Messages.Empty(), 100.0, DiskDigger.ProgressStage.Finished);
+            completedHandlers?.Invoke(GetResults());
+        }
+
+        public override long GetVolumeSize()
         {
             return volumeLength;
         }
 
-        public override long GetOffset(FolderItem item)
+        public override long GetEntryOffset(FolderItem item)
         {
             return item.TotalBytes;
         }
@@ -435,7 +456,7 @@ namespace ViewModels
             return item.DefaultTitle;
         }
 
-        public override bool IsFragmented(FolderItem item)
+        public override bool IsDirectory(FolderItem item)
         {
             return false;
         }
@@ -445,7 +466,7 @@ namespace ViewModels
         /// ones, and finally a single contiguous read from TotalBytes for matched files. Missing
         /// entries have a negative TotalBytes and produce nothing.
         /// </summary>
-        public override void ExtractTo(FolderItem item, Stream output, ulong maxBytes)
+        public override void ExtractEntry(FolderItem item, Stream output, ulong maxBytes)
         {
             long remaining = maxBytes > 0ul ? Math.Min(item.Size, (long)maxBytes) : item.Size;
             if (remaining <= 0L)
@@ -474,7 +495,7 @@ namespace ViewModels
 
             if (mappedExtents.TryGetValue(item, out List<ExtentRun> extents))
             {
-                long containerOffset = scanner.LastOffset();
+                long containerOffset = scanner.LastOffset;
                 lock (GetReader())
                 {
                     foreach (ExtentRun run in extents)

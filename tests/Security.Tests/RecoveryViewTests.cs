@@ -3,11 +3,15 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using App.Errors;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Compression;
 using Imaging;
 using Xunit;
+using static Security.Tests.Tools;
 
 namespace Security.Tests
 {
@@ -19,26 +23,6 @@ namespace Security.Tests
         private const long FatStart = 2048, FatSectors = 32768;
         private const long ExFatStart = 34816, ExFatSectors = 16384;
         private const long NtfsStart = 51200, NtfsSectors = 16384;
-
-        private static void Run(string tool, string arguments, string input = null)
-        {
-            ProcessStartInfo start = new ProcessStartInfo(tool, arguments)
-            {
-                RedirectStandardInput = input != null,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using Process process = Process.Start(start);
-            if (input != null)
-            {
-                process.StandardInput.Write(input);
-                process.StandardInput.Close();
-            }
-            string error = process.StandardError.ReadToEnd();
-            process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, tool + " " + arguments + ": " + error);
-        }
 
         private static string MakeFile(long size)
         {
@@ -145,6 +129,70 @@ namespace Security.Tests
                 Assert.Throws<TypeInitializationException>(() => new ViewModels.DiskDetailViewModel(disk));
                 Assert.Empty(disk.Volumes);
                 disk.Close();
+            }
+            finally
+            {
+                File.Delete(image);
+            }
+        }
+
+        /// <summary>
+        /// Page 2's layout parses a box shadow from a hidden string (Messages.ad()); the
+        /// placeholder is no shadow, so building the page throws there, before its view model.
+        /// </summary>
+        [AvaloniaFact]
+        public void PageLayoutStopsAtTheHiddenBoxShadow()
+        {
+            string image = MakeFile(1L << 20);
+            try
+            {
+                DiskReader disk = DiskReader.A(image, 512, true, false);
+                disk.N();
+                Assert.Throws<FormatException>(() => new RecoveryView(disk, new AppWindow()));
+                disk.Close();
+            }
+            finally
+            {
+                File.Delete(image);
+            }
+        }
+
+        /// <summary>
+        /// Next on page 1 with an image chosen: the image opens, page 2 can't be built (the stop
+        /// above), and the window reports it in an error dialog and stays on page 1.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task NextReportsThePageStopAndStaysOnPageOne()
+        {
+            string image = MakeFile(1L << 20);
+            AppWindow window = new AppWindow();
+            window.Show();
+            ContentControl host = window.FindControl<ContentControl>("pageHost");
+            MainWindow2 page = (MainWindow2)host.Content;
+            page.viewModel.StatusText = "512";
+            typeof(MainWindow2).GetField("selectedImagePath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, image);
+            try
+            {
+                window.bjr();
+                List<MessageDialog> dialogs = new List<MessageDialog>();
+                for (int i = 0; i < 200 && dialogs.Count == 0; i++)
+                {
+                    Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                    await Task.Delay(10);
+                    // Page 1 may show its own notice (no disks listed) beside it: only the error counts.
+                    dialogs = window.OwnedWindows.OfType<MessageDialog>()
+                        .Where(d => ((ViewModels.TemplateItem)d.DataContext).Template == d.Resources["Error"]).ToList();
+                }
+                MessageDialog dialog = Assert.Single(dialogs);
+                string expected = Assert.Throws<FormatException>(() => Avalonia.Media.BoxShadows.Parse(Framework.Messages.ad())).Message;
+                ViewModels.TemplateItem content = (ViewModels.TemplateItem)dialog.DataContext;
+                Assert.Equal(expected, content.Title);
+                Assert.Equal(AppSettings.BasePath, dialog.Title);
+                Assert.Same(page, host.Content);
+                Assert.Equal(1L << 20, window.Disk.GetLength());
+                window.OwnedWindows.OfType<MessageDialog>().ToList().ForEach(d => d.Close());
+                window.Disk.Close();
+                window.Close();
             }
             finally
             {

@@ -212,6 +212,17 @@ namespace App.Headers
         public long StartBlock;
         public long BlockCount;
 
+        // An APFS file extent (BlockScanner, ApfsFileRecovery): where in the file it starts, its
+        // first physical block, its length in bytes, and the transaction that wrote it.
+        public ulong LogicalOffset;
+        public long PhysicalBlock;
+        public long Length;
+        public ulong Xid;
+
+        public ExtentRun()
+        {
+        }
+
         public ExtentRun(byte[] buff, int ofst)
         {
             // The 16-bit fields are widened to long, so products with blockSize do not overflow.
