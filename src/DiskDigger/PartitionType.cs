@@ -27,6 +27,7 @@ namespace DiskDigger
         Joliet,
         RedSea,
         CommodoreD64,
-        BitLockerContainer
+        BitLockerContainer,
+        PickR83
     }
 }

@@ -6,6 +6,7 @@ using App.Views;
 using DiskDigger;
 using FileFormats;
 using Imaging;
+using FileEntry = App.Views.FileEntry;
 using ViewModels;
 using Messages = Framework.Messages;
 using Extent2 = Imaging.Extent2;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using App.Errors;
+using DiskDigger;
 using Imaging;
 using ViewModels;
 using Messages = Framework.Messages;
@@ -46,7 +47,7 @@ namespace FormatReaders
         private readonly Dictionary<long, ObjectRecord> objectCache = new Dictionary<long, ObjectRecord>();
         private readonly Dictionary<long, long> containerMap = new Dictionary<long, long>();
 
-        public override void AddCompleted ( CompletedHandler handler )
+        public override void AddCompletedHandler ( CompletedHandler handler )
         {
             CompletedHandler current = this.completed;
             CompletedHandler previous;
@@ -58,7 +59,7 @@ namespace FormatReaders
             } while ((object)current != (object)previous);
         }
 
-        public override void AddProgress ( ProgressHandler handler )
+        public override void AddProgressHandler ( ProgressHandler handler )
         {
             ProgressHandler current = this.progress;
             ProgressHandler previous;
@@ -72,45 +73,45 @@ namespace FormatReaders
 
         public ReFsVolume ( DiskReader reader , long offset ) : base( reader , offset )
         {
-            base.A( DiskDigger.PartitionType.ReFS );
-            this.buffer = new byte[ reader.f() ];
+            base.SetPartitionType( DiskDigger.PartitionType.ReFS );
+            this.buffer = new byte[ reader.SectorSize() ];
             int pos;
 
             lock (reader)
             {
-                reader.B( offset );
-                reader.A( this.buffer , 0 , reader.f() );
+                reader.Seek( offset );
+                reader.Read( this.buffer , 0 , reader.SectorSize() );
             }
 
             pos = 16;
             this.signature = Encoding.ASCII.GetString( this.buffer , pos , 4 );
             pos = 24;
-            this.sectorCount = (long)EndianConverter.a( BitConverter.ToUInt64( this.buffer , pos ) );
+            this.sectorCount = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( this.buffer , pos ) );
             pos += 8;
-            int bytesPerSector = (int)EndianConverter.a( BitConverter.ToUInt32( this.buffer , pos ) );
+            int bytesPerSector = (int)EndianConverter.FromLittleEndian( BitConverter.ToUInt32( this.buffer , pos ) );
             pos += 4;
-            int sectorsPerCluster = (int)EndianConverter.a( BitConverter.ToUInt32( this.buffer , pos ) );
+            int sectorsPerCluster = (int)EndianConverter.FromLittleEndian( BitConverter.ToUInt32( this.buffer , pos ) );
             pos += 4;
 
             if (bytesPerSector == 0)
             {
-                bytesPerSector = reader.f();
+                bytesPerSector = reader.SectorSize();
             }
 
-            this.a( sectorsPerCluster * bytesPerSector );
+            this.SetClusterSize( sectorsPerCluster * bytesPerSector );
             this.majorVersion = this.buffer[ pos++ ];
             this.minorVersion = this.buffer[ pos++ ];
 
             pos = 56;
-            this.serialNumber = (long)EndianConverter.a( BitConverter.ToUInt64( this.buffer , pos ) );
+            this.serialNumber = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( this.buffer , pos ) );
             pos += 8;
-            this.containerSize = (long)EndianConverter.a( BitConverter.ToUInt64( this.buffer , pos ) );
+            this.containerSize = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( this.buffer , pos ) );
 
             this.containerBlocks = 17592186044416L;
             this.containerMap[ 0L ] = 0L;
             this.containerMap[ 1L ] = 0L;
             this.containerMap[ 2L ] = 0L;
-            this.buffer = new byte[ this.A() ];
+            this.buffer = new byte[ this.GetClusterSize() ];
 
             for (int block = 1 ; block < 256 ; block++)
             {
@@ -139,7 +140,7 @@ namespace FormatReaders
                     {
                         if (entry.Key == 1296L)
                         {
-                            this.BJ = Encoding.Unicode.GetString( entry.Payload );
+                            this.VolumeLabel = Encoding.Unicode.GetString( entry.Payload );
                         }
                     }
                 }
@@ -154,23 +155,23 @@ namespace FormatReaders
             long blockInContainer = block % this.containerBlocks;
             long container = block / (this.containerBlocks * 2L);
             this.containerMap.TryGetValue( container , out long containerStart );
-            return this.f() + (blockInContainer + containerStart) * this.A();
+            return this.GetStartOffset() + (blockInContainer + containerStart) * this.GetClusterSize();
         }
 
         private void ReadBlock ( long block , byte[] target )
         {
-            lock (this.G())
+            lock (this.GetReader())
             {
-                this.G().B( this.TranslateAddress( block ) );
-                this.G().A( target , 0 , this.A() );
+                this.GetReader().Seek( this.TranslateAddress( block ) );
+                this.GetReader().Read( target , 0 , this.GetClusterSize() );
             }
         }
 
         private byte[] ReadBlocks ( long[] blocks )
         {
-            byte[] data = new byte[ blocks.Length * this.A() ];
+            byte[] data = new byte[ blocks.Length * this.GetClusterSize() ];
 
-            lock (this.G())
+            lock (this.GetReader())
             {
                 for (int i = 0 ; i < blocks.Length ; i++)
                 {
@@ -179,8 +180,8 @@ namespace FormatReaders
                         break;
                     }
 
-                    this.G().B( this.TranslateAddress( blocks[ i ] ) );
-                    this.G().A( data , i * this.A() , this.A() );
+                    this.GetReader().Seek( this.TranslateAddress( blocks[ i ] ) );
+                    this.GetReader().Read( data , i * this.GetClusterSize() , this.GetClusterSize() );
                 }
             }
 
@@ -205,22 +206,22 @@ namespace FormatReaders
 
                 foreach (AllocationRecord allocation in new RecordTable<AllocationRecord>( this , data , 80 , this.rootItems ).Records)
                 {
-                    if (allocation.BlockCount * this.A() != this.containerSize)
+                    if (allocation.BlockCount * this.GetClusterSize() != this.containerSize)
                     {
-                        EndianConverter.D( Messages.abq() );
-                        this.containerSize = allocation.BlockCount * this.A();
+                        EndianConverter.Log( Messages.abq() );
+                        this.containerSize = allocation.BlockCount * this.GetClusterSize();
                     }
 
                     this.containerMap[ allocation.LogicalBlock ] = allocation.PhysicalBlock;
                 }
 
-                this.containerBlocks = this.containerSize / this.A();
+                this.containerBlocks = this.containerSize / this.GetClusterSize();
                 data = this.ReadBlocks( node.Children[ 0 ].Blocks );
                 header = new BlockHeader( data , 0 );
 
                 if (header.Signature != Messages.abR())
                 {
-                    EndianConverter.D( Messages.abr() );
+                    EndianConverter.Log( Messages.abr() );
                     continue;
                 }
 
@@ -280,7 +281,7 @@ namespace FormatReaders
             byte[] data = this.ReadBlocks( pointer.Blocks );
             if (new BlockHeader( data , 0 ).Signature != Messages.abR())
             {
-                EndianConverter.D( Messages.abr() );
+                EndianConverter.Log( Messages.abr() );
                 return;
             }
 
@@ -288,7 +289,7 @@ namespace FormatReaders
             {
                 if (entry.Key == 1296L)
                 {
-                    this.BJ = Encoding.Unicode.GetString( entry.Payload );
+                    this.VolumeLabel = Encoding.Unicode.GetString( entry.Payload );
                 }
             }
         }
@@ -298,7 +299,7 @@ namespace FormatReaders
             byte[] data = this.ReadBlocks( pointer.Blocks );
             if (new BlockHeader( data , 0 ).Signature != Messages.abR())
             {
-                EndianConverter.D( Messages.abr() );
+                EndianConverter.Log( Messages.abr() );
                 return null;
             }
 
@@ -312,14 +313,14 @@ namespace FormatReaders
                 return -1L;
             }
 
-            int index = offset / this.A();
+            int index = offset / this.GetClusterSize();
 
             if (index >= blocks.Length || blocks[ index ] == 0L)
             {
                 return -1L;
             }
 
-            return this.TranslateAddress( blocks[ index ] ) + offset % this.A();
+            return this.TranslateAddress( blocks[ index ] ) + offset % this.GetClusterSize();
         }
 
         public override void LoadChildren ( FolderItem item )
@@ -344,34 +345,34 @@ namespace FormatReaders
             }
         }
 
-        public override long GetSize()
+        public override long GetVolumeSize()
         {
-            return this.sectorCount * this.G().f();
+            return this.sectorCount * this.GetReader().SectorSize();
         }
 
-        public override void WriteMetadata ( PropertyWriter writer )
+        public override void WriteProperties ( PropertyWriter writer )
         {
-            base.WriteMetadata( writer );
-            writer.A( Messages.HR() , this.signature );
-            writer.A( Messages.ar() , this.sectorCount , true );
-            writer.A( Messages.abS() , (long)this.A() , true );
-            writer.A( Messages.abs() , (long)this.majorVersion , true );
-            writer.A( Messages.abT() , (long)this.minorVersion , true );
-            writer.A( Messages.abt() , this.serialNumber , true );
-            writer.A( Messages.abU() , this.containerSize , true );
+            base.WriteProperties( writer );
+            writer.Add( Messages.HR() , this.signature );
+            writer.Add( Messages.ar() , this.sectorCount , true );
+            writer.Add( Messages.abS() , (long)this.GetClusterSize() , true );
+            writer.Add( Messages.abs() , (long)this.majorVersion , true );
+            writer.Add( Messages.abT() , (long)this.minorVersion , true );
+            writer.Add( Messages.abt() , this.serialNumber , true );
+            writer.Add( Messages.abU() , this.containerSize , true );
 
             if (this.blockMap != null)
             {
-                writer.A( Messages.abu() , this.blockMap.SlotIndex , true );
+                writer.Add( Messages.abu() , this.blockMap.SlotIndex , true );
 
                 for (int i = 0 ; i < this.blockMap.Offsets.Length ; i++)
                 {
-                    writer.A( Messages.abV() , this.blockMap.Offsets[ i ] , true );
+                    writer.Add( Messages.abV() , this.blockMap.Offsets[ i ] , true );
                 }
             }
         }
 
-        public override void WriteContent ( FolderItem item , Stream stream , ulong maxLength )
+        public override void ExtractEntry ( FolderItem item , Stream stream , ulong maxLength )
         {
             FileNode node = (FileNode)item;
             long remaining = 0L;
@@ -398,7 +399,7 @@ namespace FormatReaders
             {
                 if (node.Extents[ i ].BlockCount > 0L)
                 {
-                    remaining += node.Extents[ i ].BlockCount * this.A();
+                    remaining += node.Extents[ i ].BlockCount * this.GetClusterSize();
                 }
             }
 
@@ -412,11 +413,11 @@ namespace FormatReaders
                 remaining = (long)maxLength;
             }
 
-            lock (this.G())
+            lock (this.GetReader())
             {
                 for (int i = 0 ; i < node.Extents.Count ; i++)
                 {
-                    long chunk = node.Extents[ i ].BlockCount * this.A();
+                    long chunk = node.Extents[ i ].BlockCount * this.GetClusterSize();
 
                     if (chunk > remaining)
                     {
@@ -429,8 +430,8 @@ namespace FormatReaders
                     }
                     else
                     {
-                        this.G().B( this.TranslateAddress( node.Extents[ i ].BlockAddress ) );
-                        this.G().A( stream , chunk );
+                        this.GetReader().Seek( this.TranslateAddress( node.Extents[ i ].BlockAddress ) );
+                        this.GetReader().CopyTo( stream , chunk );
                     }
 
                     remaining -= chunk;
@@ -456,12 +457,12 @@ namespace FormatReaders
             }
         }
 
-        public override string GetName ( FolderItem item )
+        public override string GetPath ( FolderItem item )
         {
             return ((FileNode)item).DefaultTitle;
         }
 
-        public override long GetStartOffset ( FolderItem item )
+        public override long GetEntryOffset ( FolderItem item )
         {
             FileNode node = (FileNode)item;
             Extent2 extent = node.Extents?.Find( candidate => !candidate.IsSparse() );
@@ -479,7 +480,7 @@ namespace FormatReaders
             return 0L;
         }
 
-        public override bool HasMultipleExtents ( FolderItem item )
+        public override bool IsFragmented ( FolderItem item )
         {
             FileNode node = (FileNode)item;
             return node.Extents != null && node.Extents.Count > 1;
@@ -490,7 +491,7 @@ namespace FormatReaders
             return (((FileNode)item).Flags & 268435456) != 0;
         }
 
-        public override bool HasReparseFlag ( FolderItem item )
+        public override bool IsSymbolicLink ( FolderItem item )
         {
             return item != null && (((FileNode)item).Flags & 1024) != 0;
         }
@@ -500,23 +501,23 @@ namespace FormatReaders
             return ((FileNode)item).LinkTarget ?? Messages.aC();
         }
 
-        public override void Enumerate()
+        public override void ScanVolume()
         {
-            this.progress( Messages.aC() , 0.0 , ProgressStage.BO );
+            this.progress( Messages.aC() , 0.0 , ProgressStage.Started );
 
             try
             {
-                this.I();
+                this.ResetEntries();
                 this.EnumerateItems( this.rootItems , Messages.aC() , 0 , [ 1536L ] );
             }
             catch (Exception ex)
             {
-                EndianConverter.D( Messages.abX() + ex.Message );
-                EndianConverter.D( ex.StackTrace );
+                EndianConverter.Log( Messages.abX() + ex.Message );
+                EndianConverter.Log( ex.StackTrace );
             }
 
-            this.completed( this.i() );
-            this.progress( Messages.aC() , 100.0 , ProgressStage.Bp );
+            this.completed( this.GetResults() );
+            this.progress( Messages.aC() , 100.0 , ProgressStage.Finished );
         }
 
         private bool EnumerateItems ( List<FolderItem> items , string path , int depth , HashSet<long> visited )
@@ -534,11 +535,11 @@ namespace FormatReaders
             for (int i = 0 ; i < items.Count ; i++)
             {
                 FileNode node = (FileNode)items[ i ];
-                node.DefaultTitle = path + EndianConverter.cx;
+                node.DefaultTitle = path + EndianConverter.PathSeparator;
 
                 if (!this.IsDirectory( node ))
                 {
-                    this.F( node );
+                    this.AddEntry( node );
                     continue;
                 }
 
@@ -547,7 +548,7 @@ namespace FormatReaders
                     continue;
                 }
 
-                if (this.J() && !this.progress( Messages.aax() + node.Caption , (double)i * 100.0 / (double)items.Count , ProgressStage.Bo ))
+                if (this.IsReportingProgress() && !this.progress( Messages.aax() + node.Caption , (double)i * 100.0 / (double)items.Count , ProgressStage.Running ))
                 {
                     return false;
                 }
@@ -569,7 +570,7 @@ namespace FormatReaders
                         }
                         catch (Exception ex)
                         {
-                            EndianConverter.D( Messages.abx() + node.DefaultTitle + node.Caption + Messages.BQ() + ex.Message );
+                            EndianConverter.Log( Messages.abx() + node.DefaultTitle + node.Caption + Messages.BQ() + ex.Message );
                         }
                     }
                 }
@@ -617,13 +618,13 @@ namespace FormatReaders
                 pos += 16;
                 pos += 8;
                 pos += 8;
-                int offsetsStart = (int)EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                int offsetsStart = (int)EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                 pos += 4;
-                int count = (int)EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                int count = (int)EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                 pos += 4;
-                _ = EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                _ = EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                 pos += 4;
-                _ = EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                _ = EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                 pos += 4;
                 pos = offset + offsetsStart;
 
@@ -636,7 +637,7 @@ namespace FormatReaders
 
                 for (int i = 0 ; i < count ; i++)
                 {
-                    this.Offsets[ i ] = (long)EndianConverter.a( BitConverter.ToUInt64( data , pos ) );
+                    this.Offsets[ i ] = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( data , pos ) );
                     pos += 8;
                 }
             }
@@ -653,16 +654,16 @@ namespace FormatReaders
                 int pos = offset;
                 pos += 80;
                 pos += 4;
-                this.Type = EndianConverter.a( BitConverter.ToUInt16( data , pos ) );
+                this.Type = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( data , pos ) );
                 pos += 2;
-                this.Level = EndianConverter.a( BitConverter.ToUInt16( data , pos ) );
+                this.Level = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( data , pos ) );
                 pos += 2;
-                _ = EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                _ = EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                 pos += 4;
-                _ = EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                _ = EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                 pos += 4;
                 pos += 48;
-                int count = (int)EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                int count = (int)EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                 pos += 4;
 
                 if (count < 0 || count > data.Length / 4)
@@ -674,14 +675,14 @@ namespace FormatReaders
 
                 if (this.Type == 3 && this.Level >= 12)
                 {
-                    uint listOffset = EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                    uint listOffset = EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                     pos += 4;
                     pos = (int)listOffset;
                 }
 
                 for (int i = 0 ; i < count ; i++)
                 {
-                    int childOffset = (int)EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                    int childOffset = (int)EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                     pos += 4;
                     this.Children[ i ] = new BlockPointer( data , offset + childOffset );
                 }
@@ -711,14 +712,14 @@ namespace FormatReaders
 
                 if (recursionDepth >= 32)
                 {
-                    EndianConverter.D( Messages.ahY() );
+                    EndianConverter.Log( Messages.ahY() );
                     return;
                 }
 
                 using (new RecursionGuard())
                 {
                     int pos = offset;
-                    int tableStart = (int)EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                    int tableStart = (int)EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
 
                     if (tableStart < 4 || tableStart > 65536)
                     {
@@ -727,7 +728,7 @@ namespace FormatReaders
 
                     tableStart += pos;
                     pos += 4;
-                    int trailingOffset = EndianConverter.a( BitConverter.ToUInt16( data , pos ) );
+                    int trailingOffset = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( data , pos ) );
                     pos += 2;
 
                     if (trailingOffset > 0)
@@ -743,19 +744,19 @@ namespace FormatReaders
                     }
 
                     pos = tableStart;
-                    _ = EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                    _ = EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                     pos += 4;
-                    _ = EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                    _ = EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                     pos += 4;
                     pos += 4; // Skip over unknown data
                     _ = data[ pos++ ];
                     this.flags = data[ pos++ ];
                     pos += 2; // Skip over unknown data
-                    int entriesOffset = (int)EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                    int entriesOffset = (int)EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                     pos += 4;
-                    int entryCount = (int)EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                    int entryCount = (int)EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                     pos += 4;
-                    _ = EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                    _ = EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                     pos += 4;
                     pos += 4; // Skip over unknown data
 
@@ -769,7 +770,7 @@ namespace FormatReaders
                             break;
                         }
 
-                        int entryOffset = (int)EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                        int entryOffset = (int)EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                         pos += 4;
 
                         if (volume.majorVersion >= 3)
@@ -787,14 +788,14 @@ namespace FormatReaders
 
                                 if (!visitedBlocks.Add( pointer.Blocks[ 0 ] ))
                                 {
-                                    EndianConverter.D( Messages.ahy() + pointer.Blocks[ 0 ].ToString() + Messages.ahZ() );
+                                    EndianConverter.Log( Messages.ahy() + pointer.Blocks[ 0 ].ToString() + Messages.ahZ() );
                                     continue;
                                 }
 
                                 byte[] childData = volume.ReadBlocks( pointer.Blocks );
                                 if (new BlockHeader( childData , 0 ).Signature != Messages.abR())
                                 {
-                                    EndianConverter.D( Messages.ahy() + pointer.Blocks[ 0 ].ToString() + Messages.ahz() );
+                                    EndianConverter.Log( Messages.ahy() + pointer.Blocks[ 0 ].ToString() + Messages.ahz() );
                                     continue;
                                 }
 
@@ -850,7 +851,7 @@ namespace FormatReaders
 
                     if (failures > 0)
                     {
-                        EndianConverter.D( Messages.aIA() + failures.ToString() + Messages.aIa() );
+                        EndianConverter.Log( Messages.aIA() + failures.ToString() + Messages.aIa() );
                     }
                 }
             }
@@ -863,7 +864,7 @@ namespace FormatReaders
             public ContainerPointer ( byte[] data , int offset )
             {
                 int pos = offset;
-                this.ContainerId = (long)EndianConverter.a( BitConverter.ToUInt64( data , pos ) );
+                this.ContainerId = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( data , pos ) );
             }
         }
 
@@ -876,13 +877,13 @@ namespace FormatReaders
             public BlockHeader ( byte[] data , int offset )
             {
                 int pos = offset;
-                this.Signature = EndianConverter.d( Encoding.ASCII.GetString( data , pos , 4 ) );
+                this.Signature = EndianConverter.CleanText( Encoding.ASCII.GetString( data , pos , 4 ) );
                 pos += 4;
                 pos += 28;
 
                 for (int i = 0 ; i < this.Pointers.Length ; i++)
                 {
-                    this.Pointers[ i ] = (long)EndianConverter.a( BitConverter.ToUInt64( data , pos ) );
+                    this.Pointers[ i ] = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( data , pos ) );
                     pos += 8;
                 }
             }
@@ -898,7 +899,7 @@ namespace FormatReaders
 
                 for (int i = 0 ; i < this.Blocks.Length ; i++)
                 {
-                    this.Blocks[ i ] = (long)EndianConverter.a( BitConverter.ToUInt64( data , pos ) );
+                    this.Blocks[ i ] = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( data , pos ) );
                     pos += 8;
                 }
             }
@@ -926,17 +927,17 @@ namespace FormatReaders
             public RecordEntry ( ReFsVolume volume , byte[] data , int offset )
             {
                 int pos = offset;
-                _ = EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                _ = EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                 pos += 4;
-                this.KeyOffset = EndianConverter.a( BitConverter.ToUInt16( data , pos ) );
+                this.KeyOffset = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( data , pos ) );
                 pos += 2;
-                this.KeyLength = EndianConverter.a( BitConverter.ToUInt16( data , pos ) );
+                this.KeyLength = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( data , pos ) );
                 pos += 2;
-                this.Kind = EndianConverter.a( BitConverter.ToUInt16( data , pos ) );
+                this.Kind = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( data , pos ) );
                 pos += 2;
-                this.PayloadOffset = EndianConverter.a( BitConverter.ToUInt16( data , pos ) );
+                this.PayloadOffset = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( data , pos ) );
                 pos += 2;
-                this.PayloadLength = EndianConverter.a( BitConverter.ToUInt16( data , pos ) );
+                this.PayloadLength = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( data , pos ) );
                 pos += 2;
                 pos = offset + this.KeyOffset;
 
@@ -952,15 +953,15 @@ namespace FormatReaders
                 }
                 else if (this.KeyLength == 2)
                 {
-                    this.Key = EndianConverter.a( BitConverter.ToUInt16( this.KeyBytes , 0 ) );
+                    this.Key = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( this.KeyBytes , 0 ) );
                 }
                 else if (this.KeyLength == 4)
                 {
-                    this.Key = EndianConverter.a( BitConverter.ToUInt32( this.KeyBytes , 0 ) );
+                    this.Key = EndianConverter.FromLittleEndian( BitConverter.ToUInt32( this.KeyBytes , 0 ) );
                 }
                 else if (this.KeyLength == 8)
                 {
-                    this.Key = (long)EndianConverter.a( BitConverter.ToUInt64( this.KeyBytes , 0 ) );
+                    this.Key = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( this.KeyBytes , 0 ) );
                 }
 
                 pos = offset + this.PayloadOffset;
@@ -978,11 +979,11 @@ namespace FormatReaders
             public AllocationRecord ( ReFsVolume volume , byte[] data , int offset ) : base( volume , data , offset )
             {
                 int pos = 0;
-                this.LogicalBlock = (long)EndianConverter.a( BitConverter.ToUInt64( this.KeyBytes , pos ) );
+                this.LogicalBlock = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( this.KeyBytes , pos ) );
                 pos = this.Payload.Length - 16;
-                this.PhysicalBlock = (long)EndianConverter.a( BitConverter.ToUInt64( this.Payload , pos ) );
+                this.PhysicalBlock = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( this.Payload , pos ) );
                 pos += 8;
-                this.BlockCount = (long)EndianConverter.a( BitConverter.ToUInt64( this.Payload , pos ) );
+                this.BlockCount = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( this.Payload , pos ) );
             }
 
             public override string ToString()
@@ -1001,11 +1002,11 @@ namespace FormatReaders
 
                 if (this.KeyLength == 16)
                 {
-                    this.Key = (long)EndianConverter.a( BitConverter.ToUInt64( data , pos + 8 ) );
+                    this.Key = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( data , pos + 8 ) );
                 }
                 else
                 {
-                    EndianConverter.D( Messages.aNH() + this.KeyLength.ToString() );
+                    EndianConverter.Log( Messages.aNH() + this.KeyLength.ToString() );
                 }
 
                 this.Pointer = new BlockPointer( this.Payload , 32 );
@@ -1023,17 +1024,17 @@ namespace FormatReaders
 
                 if (this.KeyLength >= 12)
                 {
-                    this.recordKey = (long)EndianConverter.a( BitConverter.ToUInt64( data , pos ) );
+                    this.recordKey = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( data , pos ) );
                     pos += 8;
 
                     if (volume.majorVersion == 3 && volume.minorVersion < 7)
                     {
-                        this.AttributeType = EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                        this.AttributeType = EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
                         return;
                     }
 
                     pos += 4;
-                    this.AttributeType = EndianConverter.a( BitConverter.ToUInt16( data , pos ) );
+                    this.AttributeType = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( data , pos ) );
                 }
             }
         }
@@ -1054,7 +1055,7 @@ namespace FormatReaders
                 }
 
                 int pos = 0;
-                this.entryType = EndianConverter.a( BitConverter.ToUInt16( this.KeyBytes , pos ) );
+                this.entryType = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( this.KeyBytes , pos ) );
                 pos += 2;
 
                 if (this.entryType == 16)
@@ -1079,7 +1080,7 @@ namespace FormatReaders
 
                     if (this.Payload != null && this.Payload.Length > 11)
                     {
-                        int nameLength = EndianConverter.a( BitConverter.ToUInt16( this.Payload , 10 ) );
+                        int nameLength = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( this.Payload , 10 ) );
 
                         if (this.Payload.Length >= 12 + nameLength)
                         {
@@ -1089,7 +1090,7 @@ namespace FormatReaders
                 }
                 else if (this.entryType == 48)
                 {
-                    this.valueType = EndianConverter.a( BitConverter.ToUInt16( this.KeyBytes , pos ) );
+                    this.valueType = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( this.KeyBytes , pos ) );
                     pos += 2;
                     int nameLength = this.KeyLength - 4;
 
@@ -1114,27 +1115,27 @@ namespace FormatReaders
 
                             try
                             {
-                                long time = (long)EndianConverter.a( BitConverter.ToUInt64( attributes.TrailingData , pos ) );
+                                long time = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( attributes.TrailingData , pos ) );
                                 pos += 8;
-                                node.CreatedOn = EndianConverter.B( time );
-                                time = (long)EndianConverter.a( BitConverter.ToUInt64( attributes.TrailingData , pos ) );
+                                node.CreatedOn = EndianConverter.FromFileTime( time );
+                                time = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( attributes.TrailingData , pos ) );
                                 pos += 8;
-                                node.ModifiedOn = EndianConverter.B( time );
-                                time = (long)EndianConverter.a( BitConverter.ToUInt64( attributes.TrailingData , pos ) );
+                                node.ModifiedOn = EndianConverter.FromFileTime( time );
+                                time = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( attributes.TrailingData , pos ) );
                                 pos += 8;
-                                time = (long)EndianConverter.a( BitConverter.ToUInt64( attributes.TrailingData , pos ) );
+                                time = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( attributes.TrailingData , pos ) );
                                 pos += 8;
-                                node.AccessedOn = EndianConverter.B( time );
+                                node.AccessedOn = EndianConverter.FromFileTime( time );
                             }
                             catch
                             {
                             }
 
-                            node.Flags = (int)EndianConverter.a( BitConverter.ToUInt32( attributes.TrailingData , pos ) );
+                            node.Flags = (int)EndianConverter.FromLittleEndian( BitConverter.ToUInt32( attributes.TrailingData , pos ) );
                             pos += 4;
                             pos += 4; // Skip over unknown data
                             pos += 8; // Skip over unknown data
-                            node.Size = (long)EndianConverter.a( BitConverter.ToUInt64( attributes.TrailingData , pos ) );
+                            node.Size = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( attributes.TrailingData , pos ) );
                         }
 
                         node.Extents = [];
@@ -1156,7 +1157,7 @@ namespace FormatReaders
                             }
                             else if (attribute.AttributeType == 128L && (long)attribute.Payload.Length >= 60L + node.Size)
                             {
-                                uint dataLength = EndianConverter.a( BitConverter.ToUInt32( attribute.Payload , 32 ) );
+                                uint dataLength = EndianConverter.FromLittleEndian( BitConverter.ToUInt32( attribute.Payload , 32 ) );
                                 if ((long)dataLength == node.Size)
                                 {
                                     node.InlineData = new byte[ node.Size ];
@@ -1164,7 +1165,7 @@ namespace FormatReaders
                                 }
                                 else
                                 {
-                                    EndianConverter.D( Messages.aNh() + dataLength.ToString() + Messages.aNI() + node.Size.ToString() );
+                                    EndianConverter.Log( Messages.aNh() + dataLength.ToString() + Messages.aNI() + node.Size.ToString() );
                                 }
                             }
                             else if ((node.Flags & 1024) != 0 && attribute.AttributeType == 192L && attribute.Payload.Length > 33)
@@ -1178,31 +1179,31 @@ namespace FormatReaders
                     {
                         node.Children = [];
                         pos = 0;
-                        _ = EndianConverter.a( BitConverter.ToUInt64( this.Payload , pos ) );
+                        _ = EndianConverter.FromLittleEndian( BitConverter.ToUInt64( this.Payload , pos ) );
                         pos += 8;
-                        node.ObjectId = (long)EndianConverter.a( BitConverter.ToUInt64( this.Payload , pos ) );
+                        node.ObjectId = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( this.Payload , pos ) );
                         pos += 8;
 
                         try
                         {
-                            long time = (long)EndianConverter.a( BitConverter.ToUInt64( this.Payload , pos ) );
+                            long time = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( this.Payload , pos ) );
                             pos += 8;
-                            node.CreatedOn = EndianConverter.B( time );
-                            time = (long)EndianConverter.a( BitConverter.ToUInt64( this.Payload , pos ) );
+                            node.CreatedOn = EndianConverter.FromFileTime( time );
+                            time = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( this.Payload , pos ) );
                             pos += 8;
-                            node.ModifiedOn = EndianConverter.B( time );
-                            time = (long)EndianConverter.a( BitConverter.ToUInt64( this.Payload , pos ) );
+                            node.ModifiedOn = EndianConverter.FromFileTime( time );
+                            time = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( this.Payload , pos ) );
                             pos += 8;
-                            time = (long)EndianConverter.a( BitConverter.ToUInt64( this.Payload , pos ) );
+                            time = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( this.Payload , pos ) );
                             pos += 8;
-                            node.AccessedOn = EndianConverter.B( time );
+                            node.AccessedOn = EndianConverter.FromFileTime( time );
                         }
                         catch
                         {
                         }
 
                         pos += 16; // Skip over unknown data
-                        node.Flags = (int)EndianConverter.a( BitConverter.ToUInt32( this.Payload , pos ) );
+                        node.Flags = (int)EndianConverter.FromLittleEndian( BitConverter.ToUInt32( this.Payload , pos ) );
 
                         if ((node.Flags & 1024) != 0 && !resolvingLink)
                         {
@@ -1235,12 +1236,12 @@ namespace FormatReaders
                     }
                     else if (this.valueType != 0)
                     {
-                        EndianConverter.D( Messages.aNi() + this.valueType.ToString() );
+                        EndianConverter.Log( Messages.aNi() + this.valueType.ToString() );
                     }
                 }
                 else
                 {
-                    EndianConverter.D( Messages.aNJ() + this.entryType.ToString() );
+                    EndianConverter.Log( Messages.aNJ() + this.entryType.ToString() );
                 }
             }
 
@@ -1248,10 +1249,10 @@ namespace FormatReaders
             {
                 try
                 {
-                    int nameLength = EndianConverter.a( BitConverter.ToUInt16( data , offset + 20 ) );
-                    _ = EndianConverter.a( BitConverter.ToUInt16( data , offset + 22 ) );
-                    int nameOffset = EndianConverter.a( BitConverter.ToUInt16( data , offset + 24 ) );
-                    _ = EndianConverter.a( BitConverter.ToUInt16( data , offset + 26 ) );
+                    int nameLength = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( data , offset + 20 ) );
+                    _ = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( data , offset + 22 ) );
+                    int nameOffset = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( data , offset + 24 ) );
+                    _ = EndianConverter.FromLittleEndian( BitConverter.ToUInt16( data , offset + 26 ) );
                     return Encoding.Unicode.GetString( data , offset + 32 + nameOffset , nameLength );
                 }
                 catch
@@ -1290,12 +1291,12 @@ namespace FormatReaders
             public Extent2 ( byte[] data , int offset )
             {
                 int pos = offset;
-                this.BlockAddress = (long)EndianConverter.a( BitConverter.ToUInt64( data , pos ) );
+                this.BlockAddress = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( data , pos ) );
                 pos += 8;
-                this.LogicalOffset = (long)EndianConverter.a( BitConverter.ToUInt64( data , pos ) );
+                this.LogicalOffset = (long)EndianConverter.FromLittleEndian( BitConverter.ToUInt64( data , pos ) );
                 pos += 8;
                 pos += 4; // Skip over unknown data
-                this.BlockCount = EndianConverter.a( BitConverter.ToUInt32( data , pos ) );
+                this.BlockCount = EndianConverter.FromLittleEndian( BitConverter.ToUInt32( data , pos ) );
             }
         }
     }

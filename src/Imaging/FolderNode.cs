@@ -8,16 +8,17 @@ public class FolderNode
 	public readonly int Start;
 	public readonly int Count;
 	public readonly int Stride;
-	public readonly EntryKind Kind;
+	/// <summary>How deep the folder lies: 0 for the root.</summary>
+	public readonly int Depth;
 	public readonly FolderNode Parent;
 	public readonly FileEntry Entry;
-	public FolderNode(string name, int start, int count, int stride, EntryKind kind, FolderNode parent, FileEntry entry)
+	public FolderNode(string name, int start, int count, int stride, int depth, FolderNode parent, FileEntry entry)
 	{
 		Name = name;
 		Start = start;
 		Count = count;
 		Stride = stride;
-		Kind = kind;
+		Depth = depth;
 		Parent = parent;
 		Entry = entry;
 	}

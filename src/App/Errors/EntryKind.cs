@@ -22,6 +22,15 @@ namespace App.Errors
         Checking,
 
         /// <summary>The flat list's header check passed the entry by.</summary>
-        Skipped
+        Skipped,
+
+        /// <summary>A Pick R83 record found outside its group's live records (TreeItem).</summary>
+        Logical,
+
+        /// <summary>A live Pick R83 record (TreeItem).</summary>
+        Primary,
+
+        /// <summary>A Pick R83 group, a folder of records (TreeItem).</summary>
+        Group
     }
 }

@@ -37,10 +37,11 @@ namespace App.Errors
 
         /// <summary>
         /// The volumes whose boot sector Detect tries before FAT, exFAT and NTFS, since a BitLocker or
-        /// HPFS boot sector keeps fields those checks could take for their own: BitLocker
-        /// (its boot sector's OEM field "-FVE-FS-"), RedSea (the partition type 0x88 at byte 3 and
-        /// the boot signature), HPFS (the super block signature at 8192) and a Commodore 1541 disk
-        /// image (a whole image of its size whose header sector points at the directory).
+        /// HPFS boot sector keeps fields those checks could take for their own: BitLocker (its boot
+        /// sector's OEM field "-FVE-FS-"), ReFS (its OEM field "ReFS"), RedSea (the partition type
+        /// 0x88 at byte 3 and the boot signature), HPFS (the super block signature at 8192), a
+        /// Commodore 1541 disk image (a whole image of its size whose header sector points at the
+        /// directory), and a Pick R83 volume (the signature in its first sector).
         /// </summary>
         public static void DetectOther(DiskReader disk, long offset, byte[] bootSector, List<VolumeBase> volumes)
         {
@@ -49,6 +50,10 @@ namespace App.Errors
                 if (IsBitLockerBootSector(bootSector))
                 {
                     volumes.Add(new BitLockerPartition(disk, offset));
+                }
+                else if (IsReFsBootSector(bootSector))
+                {
+                    volumes.Add(new ReFsVolume(disk, offset));
                 }
                 else if (bootSector[3] == 0x88 && bootSector[510] == 0x55 && bootSector[511] == 0xAA)
                 {
@@ -62,11 +67,45 @@ namespace App.Errors
                 {
                     volumes.Add(new CommodoreVolume(disk, offset));
                 }
+                else if (OpenPick(disk, offset) is FormatReaders.FatVolume pick)
+                {
+                    volumes.Add(pick);
+                }
             }
             catch (Exception e)
             {
                 Imaging.EndianConverter.LogException(e);
             }
+        }
+
+        /// <summary>
+        /// A Pick R83 volume, or null: its constructor throws ApplicationException when the first
+        /// sector lacks the signature or the disk is too small for the layout.
+        /// </summary>
+        private static FormatReaders.FatVolume OpenPick(DiskReader disk, long offset)
+        {
+            try
+            {
+                return new FormatReaders.FatVolume(disk, offset);
+            }
+            catch (ApplicationException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>A ReFS boot sector's file system name: "ReFS" and four zero bytes at byte 3.</summary>
+        private static bool IsReFsBootSector(byte[] bootSector)
+        {
+            byte[] name = { 0x52, 0x65, 0x46, 0x53, 0, 0, 0, 0 };
+            for (int i = 0; i < name.Length; i++)
+            {
+                if (bootSector[3 + i] != name[i])
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         private static bool IsBitLockerBootSector(byte[] bootSector)

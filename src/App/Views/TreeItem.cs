@@ -8,10 +8,10 @@ namespace App.Views
 {
 	public class TreeItem : FolderItem
 	{
-		public FileEntry Entry;
+		public Imaging.FileEntry Entry;
 		public FolderNode Group;
 		public FolderNode Folder;
-		public TreeItem(FatVolume partition, FileEntry entry, FolderNode folder, FolderNode group) : base(partition)
+		public TreeItem(FormatReaders.FatVolume partition, Imaging.FileEntry entry, FolderNode folder, FolderNode group) : base(partition)
 		{
 			Entry = entry;
 			Folder = folder;
