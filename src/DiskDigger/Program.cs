@@ -25,14 +25,6 @@ class Program
             // command-line mode included.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-            // The helper service names and paths are assigned before the UI starts, and before
-            // the command-line mode, which lists the disks through the helper on macOS.
-            DaemonClient.SocketName = Messages.DaemonSocketName();
-            DaemonClient.PrimarySocketPath = Messages.DaemonPrimarySocketPath();
-            DaemonClient.FallbackSocketPath = Messages.DaemonFallbackSocketPath();
-            HelperInstaller.PlistName = Messages.HelperPlistName();
-            HelperInstaller.InstallerExecutableName = Messages.HelperInstallerExecutableName();
-
             // Command-line mode is recognized only as the first argument. It ends the process with
             // its own exit code before any window setup.
             if (e.Length >= 1 && e[0] == Messages.CommandLineModeArgument())
@@ -41,6 +33,12 @@ class Program
                 return;
             }
             
+            // The helper service names and paths are assigned before the UI starts.
+            DaemonClient.SocketName = Messages.DaemonSocketName();
+            DaemonClient.PrimarySocketPath = Messages.DaemonPrimarySocketPath();
+            DaemonClient.FallbackSocketPath = Messages.DaemonFallbackSocketPath();
+            HelperInstaller.PlistName = Messages.HelperPlistName();
+            HelperInstaller.InstallerExecutableName = Messages.HelperInstallerExecutableName();
             EndianConverter.Log($"{Messages.OsVersionLogPrefix()}{Environment.OSVersion.VersionString}");
 
             for (int f = 0; f < e.Length; f++)
