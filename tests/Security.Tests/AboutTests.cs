@@ -80,6 +80,33 @@ namespace Security.Tests
             Close(dialog, MessageDialog.DialogResult.Ok);
         }
 
+        [Fact]
+        public void AMalformedStoredKeyStaysUnregistered()
+        {
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            Func<bool> loadSerial = () => (bool)typeof(LicenseViewModel).GetMethod("LoadSerial", flags).Invoke(null, null);
+            if (!OperatingSystem.IsWindows())
+            {
+                // The code's own rule for other systems: there is no key store to read.
+                Assert.True(loadSerial());
+                return;
+            }
+            string keyName = (string)typeof(LicenseViewModel).GetMethod("GetRegistryKeyName", flags).Invoke(null, null);
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(keyName))
+            {
+                key.SetValue(Framework.Messages.Ce(), "not a key");
+            }
+            try
+            {
+                Assert.False(loadSerial());
+                Assert.False(LicenseViewModel.IsLicensed);
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(keyName, false);
+            }
+        }
+
         /// <summary>
         /// Presses About's Check for updates with the address pointed at a loopback server that
         /// answers the given body (none listens when it is null), and returns the dialog shown.
