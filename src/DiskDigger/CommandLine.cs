@@ -140,6 +140,9 @@ namespace DiskDigger
         private static int Recover(DiskReader disk, string output)
         {
             bool failed = false;
+            // With no window to ask, a block that can't be read is passed over (logged), as when
+            // the user turns the read-error messages off.
+            AppSettings.UseCache = true;
             Console.WriteLine(disk.h() + "  " + EndianConverter.A(disk.GetLength()));
 
             VolumeBase.A(disk, false);

@@ -233,11 +233,19 @@ namespace App.Errors
             long start = BufferStartFor(CF);
             start = sectorSize > 0 ? start / sectorSize * sectorSize : start;
             Ce = long.MaxValue;
-            int error = client == null ? 0 : client.Read(start, CH, CF);
-            if (error != 0)
+            int error;
+            while ((error = client == null ? 0 : client.Read(start, CH, CF)) != 0)
             {
                 EndianConverter.Log(Messages.CannotOpenDevice() + path + Messages.ErrorSeparator() + SystemInterop.GetLocalizedText(error));
-                Array.Clear(CH, 0, CF);
+                // The user chooses: Yes reads again, No passes over the block, which then reads
+                // as zeroes and is counted among the unreadable ranges.
+                if (!Compression.MessageDialog2.ShowMessage((Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow, this, error))
+                {
+                    Array.Clear(CH, 0, CF);
+                    errorRanges.Add(start, CF);
+                    System.Threading.Interlocked.Add(ref errorByteCount, CF);
+                    break;
+                }
             }
             Ce = start;
         }
