@@ -156,8 +156,11 @@ namespace Security.Tests
                 var runner = new ScanRunner(disk, new List<VolumeBase>(), 0, AllHandlers(), host);
                 int progress = 0;
                 runner.AddProgressHandler(() => Interlocked.Increment(ref progress));
+                // Page 2 sets the abort flag when it is left, before page 3 starts the pass.
+                VolumeBase.IsAborted = true;
                 runner.Resume();
                 Assert.True(host.Finished.Wait(TimeSpan.FromMinutes(2)));
+                VolumeBase.IsAborted = false;
                 Assert.False(runner.IsPaused());
                 Assert.Equal(disk.GetLength(), runner.CurrentPosition());
                 Assert.True(progress > 0);

@@ -117,9 +117,13 @@ namespace App.Errors
             return size > 0 ? size : 512;
         }
 
+        /// <summary>
+        /// VolumeBase.IsAborted is not asked: page 2 sets it when it is left, before this pass
+        /// starts, and a read error the user cancels ends the pass by its own exception.
+        /// </summary>
         private bool ShouldStop()
         {
-            return stopRequested || VolumeBase.IsAborted || reader.GetCancellationToken().IsCancellationRequested;
+            return stopRequested || reader.GetCancellationToken().IsCancellationRequested;
         }
 
         private void Run()
