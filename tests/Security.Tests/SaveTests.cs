@@ -191,6 +191,38 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void SavingOntoTheScannedImageIsToldApart()
+        {
+            string image = Path.GetTempFileName();
+            string mountPoint = Directory.CreateTempSubdirectory().FullName;
+            using (FileStream stream = new FileStream(image, FileMode.Create))
+            {
+                stream.SetLength(8 << 20);
+            }
+            Run("mke2fs", "-q -t ext4 " + image);
+            DiskReader disk = DiskReader.A(image, 512, true, false);
+            try
+            {
+                // A folder beside the image is on another file system than the image's own.
+                Assert.False(DiskReader.IsOnSameVolume(disk, mountPoint));
+                // The image's file system mounted (where this machine lets the test mount it).
+                using Process mount = Process.Start("mount", "-o loop " + image + " " + mountPoint);
+                mount.WaitForExit();
+                if (mount.ExitCode == 0)
+                {
+                    Assert.True(DiskReader.IsOnSameVolume(disk, Path.Combine(mountPoint, "lost+found")));
+                    Run("umount", mountPoint);
+                }
+            }
+            finally
+            {
+                disk.Close();
+                File.Delete(image);
+                Directory.Delete(mountPoint);
+            }
+        }
+
+        [Fact]
         public void ScanStateOfAnotherDiskOrNoStateIsRefused()
         {
             DiskReader disk = MakeDisk(1 << 20, out _, out string image);
