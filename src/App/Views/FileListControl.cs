@@ -80,15 +80,17 @@ namespace App.Views
         public void ShowItem(FolderItem item)
         {
             Context.GetFilterItems().Clear();
-            if (item == null || item.IsFolder() || item.Provider == null || item.Filter == null)
+            if (item == null || item.IsFolder() || item.Provider == null)
             {
                 Show(null, null);
                 return;
             }
             MemoryStream stream = new MemoryStream();
+            FormatHandler handler;
             try
             {
                 item.Provider.ExtractEntry(item, stream, (ulong)MaxPreviewBytes);
+                handler = item.Filter?.owner ?? Identify(stream);
             }
             catch (Exception ex)
             {
@@ -96,7 +98,30 @@ namespace App.Views
                 Show(null, null);
                 return;
             }
-            Decode(item.Filter.owner, stream);
+            if (handler == null)
+            {
+                Show(null, null);
+                return;
+            }
+            Decode(handler, stream);
+        }
+
+        /// <summary>
+        /// A listed file's format, told by its first sector as the thumbnails tell it: the first
+        /// handler that knows the header.
+        /// </summary>
+        private FormatHandler Identify(MemoryStream stream)
+        {
+            byte[] header = new byte[drive != null && drive.SectorSize() > 0 ? drive.SectorSize() : 512];
+            Array.Copy(stream.GetBuffer(), header, Math.Min(stream.Length, header.Length));
+            foreach (FormatHandler handler in FormatRegistry.Handlers())
+            {
+                if (handler.Identify(header, null, 0L) != null)
+                {
+                    return handler;
+                }
+            }
+            return null;
         }
 
         private void Decode(FormatHandler handler, MemoryStream stream)
