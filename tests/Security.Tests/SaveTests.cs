@@ -206,9 +206,18 @@ namespace Security.Tests
                 // A folder beside the image is on another file system than the image's own.
                 Assert.False(DiskReader.IsOnSameVolume(disk, mountPoint));
                 // The image's file system mounted (where this machine lets the test mount it).
-                using Process mount = Process.Start("mount", "-o loop " + image + " " + mountPoint);
-                mount.WaitForExit();
-                if (mount.ExitCode == 0)
+                bool mounted;
+                try
+                {
+                    using Process mount = Process.Start("mount", "-o loop " + image + " " + mountPoint);
+                    mount.WaitForExit();
+                    mounted = mount.ExitCode == 0;
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    mounted = false;
+                }
+                if (mounted)
                 {
                     Assert.True(DiskReader.IsOnSameVolume(disk, Path.Combine(mountPoint, "lost+found")));
                     Run("umount", mountPoint);
