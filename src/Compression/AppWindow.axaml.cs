@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using App.Errors;
 using Avalonia.Controls;
@@ -32,35 +31,25 @@ namespace Compression
 
         /// <summary>
         /// Next: page 1 opens the chosen disk or image and shows its volumes on page 2; page 2
-        /// starts the scan of the volumes and carving passes it chose on page 3. A page that
-        /// can't be built is reported, and the window stays on the page it was on.
+        /// starts the scan of the volumes and carving passes it chose on page 3.
         /// </summary>
         public async void bjr()
         {
-            try
+            if (pageHost.Content == diskPage)
             {
-                if (pageHost.Content == diskPage)
+                DiskReader reader = await diskPage.ScanAsync();
+                if (reader == null)
                 {
-                    DiskReader reader = await diskPage.ScanAsync();
-                    if (reader == null)
-                    {
-                        return;
-                    }
-                    disk = reader;
-                    statusText.Text = reader.h() + " " + EndianConverter.A(reader.GetLength());
-                    pageHost.Content = new RecoveryView(reader, this);
+                    return;
                 }
-                else if (pageHost.Content is RecoveryView volumePage)
-                {
-                    List<VolumeBase> partitions = volumePage.GetRecoveryOptions();
-                    pageHost.Content = new App.Views.MainView(disk, partitions, this);
-                }
+                disk = reader;
+                statusText.Text = reader.h() + " " + EndianConverter.A(reader.GetLength());
+                pageHost.Content = new RecoveryView(reader, this);
             }
-            catch (Exception ex)
+            else if (pageHost.Content is RecoveryView volumePage)
             {
-                EndianConverter.LogException(ex);
-                await new MessageDialog(ex.Message, AppSettings.BasePath,
-                    MessageDialog.DialogIconKind.Error, MessageDialog.DialogButtons.Ok).ShowDialog(this);
+                List<VolumeBase> partitions = volumePage.GetRecoveryOptions();
+                pageHost.Content = new App.Views.MainView(disk, partitions, this);
             }
         }
 

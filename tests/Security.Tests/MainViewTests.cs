@@ -107,23 +107,5 @@ namespace Security.Tests
             Assert.Equal(new[] { deleted, kept }, store.RecoveredItems());
             Assert.Equal(5, store.ResultCount());
         }
-
-        [AvaloniaFact]
-        public void MainViewStopsAtItsListsPlaceholderColumnWidths()
-        {
-            // The flat list in the layout takes its column widths from hidden getters, so building
-            // the page stops there, before the constructor asks FormatRegistry for the handlers
-            // (whose own stop is a TypeInitializationException).
-            string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, new byte[4096]);
-            try
-            {
-                Assert.Throws<FormatException>(() => new MainView(DiskReader.A(path, 512, true, false), new List<VolumeBase>(), null));
-            }
-            finally
-            {
-                File.Delete(path);
-            }
-        }
     }
 }

@@ -115,83 +115,47 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Page 2's view model lists every format's file types from FormatRegistry, whose static
-        /// initialiser throws on AsfFormat's placeholder GUIDs, before the volume scan starts.
+        /// Page 1 with the image chosen, then Next: the window shows page 2, whose volume scan
+        /// has ended (Start is enabled again).
         /// </summary>
-        [AvaloniaFact]
-        public void PageStopsAtTheFormatRegistry()
+        /// <summary>One of page 2's controls, which the page keeps in internal fields.</summary>
+        internal static T Field<T>(RecoveryView view, string name)
         {
-            string image = MakeThreePartitionImage();
-            try
-            {
-                DiskReader disk = DiskReader.A(image, 512, true, false);
-                disk.N();
-                Assert.Throws<TypeInitializationException>(() => new ViewModels.DiskDetailViewModel(disk));
-                Assert.Empty(disk.Volumes);
-                disk.Close();
-            }
-            finally
-            {
-                File.Delete(image);
-            }
+            return (T)typeof(RecoveryView).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
         }
 
-        /// <summary>
-        /// Page 2's layout parses a box shadow from a hidden string (Messages.ad()); the
-        /// placeholder is no shadow, so building the page throws there, before its view model.
-        /// </summary>
-        [AvaloniaFact]
-        public void PageLayoutStopsAtTheHiddenBoxShadow()
+        internal static async Task<RecoveryView> OpenPageTwo(AppWindow window, string image)
         {
-            string image = MakeFile(1L << 20);
-            try
-            {
-                DiskReader disk = DiskReader.A(image, 512, true, false);
-                disk.N();
-                Assert.Throws<FormatException>(() => new RecoveryView(disk, new AppWindow()));
-                disk.Close();
-            }
-            finally
-            {
-                File.Delete(image);
-            }
-        }
-
-        /// <summary>
-        /// Next on page 1 with an image chosen: the image opens, page 2 can't be built (the stop
-        /// above), and the window reports it in an error dialog and stays on page 1.
-        /// </summary>
-        [AvaloniaFact]
-        public async Task NextReportsThePageStopAndStaysOnPageOne()
-        {
-            string image = MakeFile(1L << 20);
-            AppWindow window = new AppWindow();
             window.Show();
             ContentControl host = window.FindControl<ContentControl>("pageHost");
             MainWindow2 page = (MainWindow2)host.Content;
             page.viewModel.StatusText = "512";
             typeof(MainWindow2).GetField("selectedImagePath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, image);
+            window.bjr();
+            for (int i = 0; i < 500 && !(host.Content is RecoveryView view && Field<Button>(view, "StartButton").IsEnabled); i++)
+            {
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                await Task.Delay(10);
+            }
+            return Assert.IsType<RecoveryView>(host.Content);
+        }
+
+        [AvaloniaFact]
+        public async Task NextShowsTheVolumesOnPageTwo()
+        {
+            string image = MakeThreePartitionImage();
+            AppWindow window = new AppWindow();
             try
             {
-                window.bjr();
-                List<MessageDialog> dialogs = new List<MessageDialog>();
-                for (int i = 0; i < 200 && dialogs.Count == 0; i++)
-                {
-                    Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-                    await Task.Delay(10);
-                    // Page 1 may show its own notice (no disks listed) beside it: only the error counts.
-                    dialogs = window.OwnedWindows.OfType<MessageDialog>()
-                        .Where(d => ((ViewModels.TemplateItem)d.DataContext).Template == d.Resources["Error"]).ToList();
-                }
-                MessageDialog dialog = Assert.Single(dialogs);
-                string expected = Assert.Throws<FormatException>(() => Avalonia.Media.BoxShadows.Parse(Framework.Messages.ad())).Message;
-                ViewModels.TemplateItem content = (ViewModels.TemplateItem)dialog.DataContext;
-                Assert.Equal(expected, content.Title);
-                Assert.Equal(AppSettings.BasePath, dialog.Title);
-                Assert.Same(page, host.Content);
-                Assert.Equal(1L << 20, window.Disk.GetLength());
-                window.OwnedWindows.OfType<MessageDialog>().ToList().ForEach(d => d.Close());
-                window.Disk.Close();
+                RecoveryView view = await OpenPageTwo(window, image);
+                var model = (ViewModels.DiskDetailViewModel)view.DataContext;
+                Assert.Equal(new[] { DiskDigger.PartitionType.Fat16, DiskDigger.PartitionType.exFAT, DiskDigger.PartitionType.NTFS },
+                    model.Files.Select(row => row.Source.GetPartitionType()));
+                Assert.Same(model.Files, Field<DataGrid>(view, "PreviewGrid").ItemsSource);
+                Assert.Contains("EXVOL", model.Files[1].Name);
+                // The file-type list comes from the registry.
+                Assert.Equal(FormatRegistry.Handlers().SelectMany(handler => handler.Descriptors()).Count(), model.FileTypes.Count);
+                window.HandleAction();
                 window.Close();
             }
             finally

@@ -33,11 +33,6 @@ namespace Security.Tests
         [AvaloniaFact]
         public void ResultListsShowTheirItems()
         {
-            // The flat list and the per-format tab take their column widths from hidden getters;
-            // the placeholders are no widths, so both stop there when they are built.
-            Assert.Throws<System.FormatException>(() => new ResultsGridView());
-            Assert.Throws<System.FormatException>(() => new FileListView());
-
             var tree = new CarouselItemOne();
             var window = new Window { Width = 1200, Height = 900, Content = tree };
             window.Show();

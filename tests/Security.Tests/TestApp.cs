@@ -8,9 +8,11 @@ using Avalonia.Headless;
 
 namespace Security.Tests
 {
+    /// <summary>The program's own renderer, Skia, draws in the tests as it does in the window.</summary>
     public static class TestApp
     {
         public static AppBuilder BuildAvaloniaApp() =>
-            AppBuilder.Configure<DiskDigger.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+            AppBuilder.Configure<DiskDigger.App>().UseSkia()
+                .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 }
