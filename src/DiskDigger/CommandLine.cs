@@ -280,7 +280,6 @@ namespace DiskDigger
         /// <summary>The pass page 3 runs, with every format of every handler enabled.</summary>
         private static void CarvingPass(DiskReader disk, List<VolumeBase> volumes, CarvedFiles carved)
         {
-            // FormatRegistry's initialiser fails in this build (placeholder GUIDs): this throws.
             List<FormatHandler> handlers = FormatRegistry.Handlers();
             foreach (FormatHandler handler in handlers)
             {

@@ -45,7 +45,7 @@ namespace Security.Tests
         /// the catalog in blocks 1-2 (a header node and one leaf), hello.txt's data in block 3,
         /// Sub:inner.txt's in block 4. Catalog keys are (parent id, UTF-16 name), in order.
         /// </summary>
-        private static byte[] MakeHfsPlusImage()
+        internal static byte[] MakeHfsPlusImage()
         {
             const int block = 4096;
             byte[] data = new byte[64 * block];
@@ -202,11 +202,12 @@ namespace Security.Tests
             File.Delete(image);
         }
 
-        [Fact]
-        public void FindsAnHfsPlusVolumeInAnApplePartitionMap()
+        /// <summary>
+        /// An Apple partition map written here: the map's own entry in sector 1, the HFS+
+        /// partition's in sector 2, the volume from sector 64.
+        /// </summary>
+        internal static byte[] MakeApplePartitionMap()
         {
-            // An Apple partition map written here: the map's own entry in sector 1, the HFS+
-            // partition's in sector 2, the volume from sector 64.
             byte[] volume = MakeHfsPlusImage();
             byte[] disk = new byte[64 * 512 + volume.Length];
             void Entry(int sector, uint start, uint count)
@@ -223,7 +224,13 @@ namespace Security.Tests
             Entry(1, 1, 63);
             Entry(2, 64, (uint)(volume.Length / 512));
             volume.CopyTo(disk, 64 * 512);
-            string image = WriteImage(disk);
+            return disk;
+        }
+
+        [Fact]
+        public void FindsAnHfsPlusVolumeInAnApplePartitionMap()
+        {
+            string image = WriteImage(MakeApplePartitionMap());
 
             DiskReader reader = DiskReader.A(image, 512, true, false);
             reader.N();

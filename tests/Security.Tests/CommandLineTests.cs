@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using DiskDigger;
+using ImageMagick;
 using Xunit;
 using static Security.Tests.Tools;
 
@@ -57,10 +59,7 @@ namespace Security.Tests
 
             int code = RunMode(out string printed, out string error, image, output);
 
-            // The carving pass stops at FormatRegistry in this build (placeholder GUIDs): it says
-            // so on standard error, and the exit code tells that a pass failed.
-            bool carvingStopped = error.Contains("carving pass");
-            Assert.Equal(carvingStopped ? CommandLine.PartlyDone : CommandLine.Success, code);
+            Assert.Equal(CommandLine.Success, code);
             Assert.Contains("1 volume(s)", printed);
             string[] saved = Directory.GetFiles(output, "*", SearchOption.AllDirectories);
             Assert.Equal(keep, File.ReadAllText(saved.Single(f => Path.GetFileName(f).Equals("keep.txt", StringComparison.OrdinalIgnoreCase))));
@@ -71,6 +70,36 @@ namespace Security.Tests
 
             File.Delete(image);
             Directory.Delete(folder, true);
+            Directory.Delete(output, true);
+        }
+
+        [Fact]
+        public void CarvesAJpegAPngAndAZipFromARawImage()
+        {
+            byte[] zip;
+            using (MemoryStream stream = new MemoryStream())
+            {
+                using (ZipArchive archive = new ZipArchive(stream, ZipArchiveMode.Create))
+                using (StreamWriter writer = new StreamWriter(archive.CreateEntry("inside.txt").Open()))
+                {
+                    writer.Write(new string('z', 3000));
+                }
+                zip = stream.ToArray();
+            }
+            byte[][] files = { PreviewTests.MakePicture(MagickFormat.Jpeg), PreviewTests.MakePicture(MagickFormat.Png), zip };
+            string image = PreviewTests.MakeDisk(files, out long[] offsets);
+            string output = Directory.CreateTempSubdirectory().FullName;
+
+            int code = RunMode(out string printed, out string error, image, output);
+
+            Assert.True(code == CommandLine.Success, printed + error);
+            string[] saved = Directory.GetFiles(output, "*", SearchOption.AllDirectories);
+            Assert.Equal(3, saved.Length);
+            foreach (byte[] file in files)
+            {
+                Assert.Contains(saved, path => File.ReadAllBytes(path).SequenceEqual(file));
+            }
+            File.Delete(image);
             Directory.Delete(output, true);
         }
 

@@ -221,8 +221,8 @@ namespace Security.Tests
             return length;
         }
 
-        [Fact]
-        public void ListsTheFilesOfAnHpfsVolume()
+        /// <summary>An HPFS volume of 200 sectors written here, with HELLO.TXT (600 bytes of 'h').</summary>
+        internal static byte[] MakeHpfsImage()
         {
             byte[] image = new byte[200 * 512];
             image[0] = 0xEB;
@@ -256,7 +256,13 @@ namespace Security.Tests
             // The file's fnode and its 600 bytes in two sectors from sector 40.
             HpfsFnode(image, 30, "HELLO.TXT", 20, false, 0, 2, 40);
             Encoding.ASCII.GetBytes(new string('h', 600)).CopyTo(image, 40 * 512);
-            string path = Write(image);
+            return image;
+        }
+
+        [Fact]
+        public void ListsTheFilesOfAnHpfsVolume()
+        {
+            string path = Write(MakeHpfsImage());
 
             List<FolderItem> found = Scan(path, out DiskReader disk, out VolumeBase volume);
             Assert.IsType<FormatReaders.HpfsVolume>(volume);

@@ -23,7 +23,7 @@ namespace Security.Tests
     public class PreviewTests
     {
         /// <summary>A 40x30 picture in the given format, written by Magick.NET.</summary>
-        private static byte[] MakePicture(MagickFormat format)
+        internal static byte[] MakePicture(MagickFormat format)
         {
             using MagickImage image = new MagickImage(MagickColors.SteelBlue, 40, 30);
             image.Format = format;
@@ -31,7 +31,7 @@ namespace Security.Tests
         }
 
         /// <summary>A disk image holding the files one after another, each at a 4096-byte step.</summary>
-        private static string MakeDisk(IList<byte[]> files, out long[] offsets)
+        internal static string MakeDisk(IList<byte[]> files, out long[] offsets)
         {
             offsets = new long[files.Count];
             long position = 4096;

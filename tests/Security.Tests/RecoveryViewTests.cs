@@ -163,5 +163,52 @@ namespace Security.Tests
                 File.Delete(image);
             }
         }
+
+        /// <summary>An image of the size given, made by a Debian tool.</summary>
+        private static string MakeWith(long size, string tool, string arguments)
+        {
+            string image = MakeFile(size);
+            Run(tool, arguments + " " + image);
+            return image;
+        }
+
+        [AvaloniaFact]
+        public async Task PageTwoShowsTheLinuxHpfsAndAppleVolumes()
+        {
+            string empty = Directory.CreateTempSubdirectory().FullName;
+            string apple = MakeFile(0), hpfs = MakeFile(0);
+            File.WriteAllBytes(apple, AppleVolumeTests.MakeApplePartitionMap());
+            File.WriteAllBytes(hpfs, OtherVolumeTests.MakeHpfsImage());
+            var images = new (string Image, DiskDigger.PartitionType Type)[]
+            {
+                (MakeWith(16L << 20, "mke2fs", "-q -t ext4 -F"), DiskDigger.PartitionType.ext4),
+                (MakeWith(128L << 20, "mkfs.btrfs", "-q -f --rootdir " + empty), DiskDigger.PartitionType.BTRFS),
+                (MakeWith(64L << 20, "mkfs.f2fs", "-q"), DiskDigger.PartitionType.F2FS),
+                (MakeWith(2L << 20, "mkfs.minix", ""), DiskDigger.PartitionType.Minix),
+                (hpfs, DiskDigger.PartitionType.HPFS),
+                (apple, DiskDigger.PartitionType.HFSPlus),
+            };
+            try
+            {
+                foreach (var (image, type) in images)
+                {
+                    AppWindow window = new AppWindow();
+                    RecoveryView view = await OpenPageTwo(window, image);
+                    FileItem row = Assert.Single(((ViewModels.DiskDetailViewModel)view.DataContext).Files);
+                    Assert.Equal(type, row.Source.GetPartitionType());
+                    Assert.StartsWith(type + " ", row.Name);
+                    window.HandleAction();
+                    window.Close();
+                }
+            }
+            finally
+            {
+                Directory.Delete(empty);
+                foreach (var (image, _) in images)
+                {
+                    File.Delete(image);
+                }
+            }
+        }
     }
 }

@@ -32,8 +32,6 @@ namespace Security.Tests
 
         private static FormatDescriptor StreamableFormat()
         {
-            // FormatRegistry can't be used in this build (AsfFormat's placeholder GUIDs stop its
-            // initialiser), so the handler is made here.
             return new FileFormats.BmpSignature().Descriptors()[0];
         }
 

@@ -119,31 +119,6 @@ namespace Security.Tests
             return (path, files);
         }
 
-        /// <summary>
-        /// Every format handler of the program, each made here: FormatRegistry can't be used in
-        /// this build, since AsfFormat's constructor throws on its placeholder GUID strings and
-        /// stops the registry's initialiser. A handler whose constructor throws is left out.
-        /// </summary>
-        private static List<FormatHandler> AllHandlers()
-        {
-            var handlers = new List<FormatHandler>();
-            foreach (Type type in typeof(FormatHandler).Assembly.GetTypes())
-            {
-                if (type.IsAbstract || !typeof(FormatHandler).IsAssignableFrom(type) || type.GetConstructor(Type.EmptyTypes) == null)
-                {
-                    continue;
-                }
-                try
-                {
-                    handlers.Add((FormatHandler)Activator.CreateInstance(type));
-                }
-                catch (Exception)
-                {
-                }
-            }
-            return handlers;
-        }
-
         [Fact]
         public void FindsEachFileAtItsOffsetWithItsSize()
         {
@@ -153,7 +128,7 @@ namespace Security.Tests
             try
             {
                 var host = new Host();
-                var runner = new ScanRunner(disk, new List<VolumeBase>(), 0, AllHandlers(), host);
+                var runner = new ScanRunner(disk, new List<VolumeBase>(), 0, FormatRegistry.Handlers(), host);
                 int progress = 0;
                 runner.AddProgressHandler(() => Interlocked.Increment(ref progress));
                 // Page 2 sets the abort flag when it is left, before page 3 starts the pass.
@@ -194,7 +169,7 @@ namespace Security.Tests
             {
                 var host = new Host();
                 // The start offset is past the BMP: it is not looked for.
-                var runner = new ScanRunner(disk, new List<VolumeBase>(), 128 * 1024 + 100, AllHandlers(), host);
+                var runner = new ScanRunner(disk, new List<VolumeBase>(), 128 * 1024 + 100, FormatRegistry.Handlers(), host);
                 Assert.Equal(128 * 1024, runner.CurrentPosition());
                 runner.Resume();
                 await runner.StopAsync();
