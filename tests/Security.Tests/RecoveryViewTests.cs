@@ -163,5 +163,69 @@ namespace Security.Tests
                 File.Delete(image);
             }
         }
+
+        /// <summary>Waits for the window's dialog of the given kind and returns it.</summary>
+        private static async Task<T> Dialog<T>(Window window) where T : Window
+        {
+            for (int i = 0; i < 500 && !window.OwnedWindows.OfType<T>().Any(); i++)
+            {
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                await Task.Delay(10);
+            }
+            return Assert.Single(window.OwnedWindows.OfType<T>());
+        }
+
+        /// <summary>
+        /// An MBR with a BitLocker partition and a FAT16 one: page 2 offers the BitLocker one for
+        /// unlocking; the stand-in decryptor can't unlock it, so a password gives the error and the
+        /// password is asked again; Cancel leaves the volumes listed, FAT selected.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task ABitLockerPartitionAsksForItsPasswordOnPageTwo()
+        {
+            string image = MakeFile((FatStart + FatSectors + 2048) * 512);
+            Run("sfdisk", "--no-reread --no-tell-kernel " + image,
+                "label: dos\nstart=64, size=1000, type=7\nstart=" + FatStart + ", size=" + FatSectors + ", type=6\n");
+            Run("mkfs.fat", "-F 16 --offset " + FatStart + " " + image + " " + (FatSectors / 2));
+            byte[] boot = new byte[512];
+            System.Text.Encoding.ASCII.GetBytes("-FVE-FS-").CopyTo(boot, 3);
+            boot[510] = 0x55;
+            boot[511] = 0xAA;
+            using (FileStream stream = new FileStream(image, FileMode.Open))
+            {
+                stream.Position = 64 * 512;
+                stream.Write(boot);
+            }
+            AppWindow window = new AppWindow();
+            try
+            {
+                RecoveryView view = await OpenPageTwo(window, image);
+                Cw password = await Dialog<Cw>(window);
+                var model = (ViewModels.DiskDetailViewModel)view.DataContext;
+                Assert.Equal(new[] { DiskDigger.PartitionType.BitLockerContainer, DiskDigger.PartitionType.Fat16 },
+                    model.Files.Select(row => row.Source.GetPartitionType()));
+                password.FindControl<TextBox>("passwordBox").Text = "secret";
+                password.Close(MessageDialog.DialogResult.Yes);
+                MessageDialog error = await Dialog<MessageDialog>(window);
+                Assert.Equal(Framework.Messages.aGy() + "BitLocker volumes can't be unlocked in this build.",
+                    ((ViewModels.TemplateItem)error.DataContext).Title);
+                error.Close(MessageDialog.DialogResult.Ok);
+                password = await Dialog<Cw>(window);
+                password.Close(MessageDialog.DialogResult.Cancel);
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                Assert.Empty(window.OwnedWindows);
+                Assert.Same(model, view.DataContext);
+                Assert.Equal(2, model.Files.Count);
+                Assert.True(model.Files[1].IsSelected);
+                Assert.Contains(model.Files[1].Source, view.GetRecoveryOptions());
+                Assert.True(Field<Button>(view, "StartButton").IsEnabled);
+                window.HandleAction();
+                window.Close();
+            }
+            finally
+            {
+                File.Delete(image);
+            }
+        }
     }
 }
