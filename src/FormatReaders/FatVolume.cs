@@ -42,7 +42,7 @@ public class FatVolume : VolumeBase
 
     private readonly string rootStatus;
 
-    private ScanIndex scanIndex;
+    private ScanState scanIndex;
 
     /// <summary>
     /// Lock-free add: this retries until no other thread has swapped the delegate in between.
@@ -182,9 +182,9 @@ public class FatVolume : VolumeBase
         return memoryStream.ToArray();
     }
 
-    public BlockResult LoadEntries(FolderNode directory, int block)
+    public DirectoryBlock LoadEntries(FolderNode directory, int block)
     {
-        BlockResult result = new BlockResult(block, directory.GetOffset(block));
+        DirectoryBlock result = new DirectoryBlock(block, directory.GetOffset(block));
         if (!IsValidCluster(result.Cluster))
         {
             result.Error = Messages.PickBlockOutsideVolume();
@@ -668,7 +668,7 @@ public class FatVolume : VolumeBase
             if (scanIndex != null)
             {
                 string prefix = Messages.PickRecoveredFolder() + EndianConverter.PathSeparator;
-                foreach (TreeItem item in scanIndex.Recovered)
+                foreach (TreeItem item in scanIndex.Items)
                 {
                     string suffix = ((item.Folder == null) ? (Messages.PickLooseFolder() + EndianConverter.PathSeparator) : BuildPath(item.Folder));
                     item.DefaultTitle = prefix + suffix;
@@ -689,14 +689,14 @@ public class FatVolume : VolumeBase
     /// Walks the folder tree from the root, then sweeps the sectors no folder claims for records
     /// left behind, which become recovered items.
     /// </summary>
-    public ScanIndex BuildIndex(Func<string, double, bool> progress = null, Action<FileEntry, FolderNode> onLiveItem = null)
+    public ScanState BuildIndex(Func<string, double, bool> progress = null, Action<FileEntry, FolderNode> onLiveItem = null)
     {
-        ScanIndex index = new ScanIndex(lastCluster + 1);
+        ScanState index = new ScanState(lastCluster + 1);
         // Frame clusters are marked up front so the sector sweep never treats them as orphan
         // data.
         for (int cluster = 0; cluster < firstRegionCount && cluster <= lastCluster; cluster++)
         {
-            index.Uses[cluster] = ClusterUse.Frame;
+            index.Marks[cluster] = BlockMark.Frame;
         }
         HashSet<ulong> liveHashes = new HashSet<ulong>();
         List<ClusterRun> orphans = new List<ClusterRun>();
@@ -721,13 +721,13 @@ public class FatVolume : VolumeBase
                 }
                 for (int block = 0; block < directory.Count; block++)
                 {
-                    BlockResult entries = LoadEntries(directory, block);
+                    DirectoryBlock entries = LoadEntries(directory, block);
                     visitedClusters += entries.Clusters.Count;
                     for (int i = 0; i < entries.Clusters.Count; i++)
                     {
                         // The first Stride clusters of a block are tagged differently from
                         // overflow clusters.
-                        index.Mark(entries.Clusters[i], directoryIndex, (i < directory.Stride) ? ClusterUse.Primary : ClusterUse.Overflow);
+                        index.Mark(entries.Clusters[i], directoryIndex, (i < directory.Stride) ? BlockMark.Primary : BlockMark.Overflow);
                     }
                     foreach (FileEntry entry in entries.Entries)
                     {
@@ -743,7 +743,7 @@ public class FatVolume : VolumeBase
                         {
                             for (int cluster = start; cluster < start + count; cluster++)
                             {
-                                index.Mark(cluster, directoryIndex, ClusterUse.Child);
+                                index.Mark(cluster, directoryIndex, BlockMark.Child);
                             }
                         }
                     }
@@ -834,7 +834,7 @@ public class FatVolume : VolumeBase
                 entry.Origin = (run.EntryIndex >= 0) ? run.Clusters[0] : entry.Sector;
                 entry.Start = run.Offset;
                 FolderNode parent = (run.ParentIndex >= 0) ? index.Folders[run.ParentIndex] : null;
-                index.Recovered.Add(new TreeItem(this, entry, parent, null));
+                index.Items.Add(new TreeItem(this, entry, parent, null));
             }
             catch (Exception ex)
             {
@@ -897,74 +897,6 @@ public class FatVolume : VolumeBase
     }
 
     private readonly record struct ClusterRun(ulong Hash, int ParentIndex, int EntryIndex, int Offset, int Size, int[] Clusters);
-
-    /// <summary>What a sector was found to hold by BuildIndex.</summary>
-    public enum ClusterUse
-    {
-        Unused,
-        Frame,
-        Primary,
-        Overflow,
-        Child
-    }
-
-    /// <summary>One block of a folder: its chain of sectors, their payload and the records in it.</summary>
-    public class BlockResult
-    {
-        public readonly int Block;
-
-        public readonly int Cluster;
-
-        public readonly List<int> Clusters = new List<int>();
-
-        public byte[] Data = Array.Empty<byte>();
-
-        public List<FileEntry> Entries = new List<FileEntry>();
-
-        /// <summary>Where the records end in Data: the slack after it is searched for old records.</summary>
-        public int End;
-
-        public string Error;
-
-        public BlockResult(int block, int cluster)
-        {
-            Block = block;
-            Cluster = cluster;
-        }
-    }
-
-    /// <summary>The folders BuildIndex walked, who owns each sector, and the recovered records.</summary>
-    public class ScanIndex
-    {
-        public readonly List<FolderNode> Folders = new List<FolderNode>();
-
-        /// <summary>The index in Folders of the folder that claims each sector, or -1.</summary>
-        public readonly int[] Owners;
-
-        public readonly ClusterUse[] Uses;
-
-        public readonly List<TreeItem> Recovered = new List<TreeItem>();
-
-        public int LiveCount;
-
-        public long FreeCount;
-
-        public ScanIndex(int clusters)
-        {
-            Owners = new int[clusters];
-            Array.Fill(Owners, -1);
-            Uses = new ClusterUse[clusters];
-        }
-
-        public void Mark(int cluster, int folder, ClusterUse use)
-        {
-            if (cluster >= 0 && cluster < Owners.Length)
-            {
-                Owners[cluster] = folder;
-                Uses[cluster] = use;
-            }
-        }
-    }
 
     public class EntryHeader
     {

@@ -3,22 +3,22 @@ using System.Collections.Generic;
 namespace Imaging
 {
     /// <summary>
-    /// Start and Length are fixed at construction. Data, Entries and Clusters start empty and are
+    /// Block and Cluster are fixed at construction. Data, Entries and Clusters start empty and are
     /// filled in afterwards.
     /// </summary>
     public class DirectoryBlock
 	{
-		public readonly int Start;
-		public readonly int Length;
+		public readonly int Block;
+		public readonly int Cluster;
 		public readonly List<int> Clusters;
 		public byte[] Data;
 		public List<FileEntry> Entries;
-		public int Position;
-		public string Name;
-		public DirectoryBlock(int start, int length)
+		public int End;
+		public string Error;
+		public DirectoryBlock(int block, int cluster)
 		{
-			Start = start;
-			Length = length;
+			Block = block;
+			Cluster = cluster;
 			Clusters = new List<int>();
 			Data = new byte[0];
 			Entries = new List<FileEntry>();

@@ -10,8 +10,8 @@ public class ScanState
 	/// </summary>
 	public readonly int[] Owners;
 	public readonly BlockMark[] Marks;
-	public long Processed;
-	public long Total;
+	public long LiveCount;
+	public long FreeCount;
 	public readonly List<FolderNode> Folders = new();
 	public readonly List<App.Views.TreeItem> Items = new();
 	public ScanState(int count)
