@@ -34,7 +34,9 @@ namespace Security.Tests
             {
                 Dispatcher.UIThread.RunJobs();
                 await Task.Delay(10);
-                dialog = window.OwnedWindows.OfType<MessageDialog>().FirstOrDefault();
+                // Page 1 may show its own notice (no disks listed) beside it: only the summary counts.
+                dialog = window.OwnedWindows.OfType<MessageDialog>()
+                    .FirstOrDefault(d => ((ViewModels.TemplateItem)d.DataContext).Title.StartsWith(Framework.Messages.anA()));
             }
             Assert.NotNull(dialog);
             return dialog;
