@@ -80,8 +80,8 @@ namespace Security.Tests
             ContentControl host = window.FindControl<ContentControl>("pageHost");
             try
             {
-                await RecoveryViewTests.OpenPageTwo(window, image);
-                window.bjr();
+                // Start, on page 2.
+                RecoveryViewTests.Field<Button>(await RecoveryViewTests.OpenPageTwo(window, image), "StartButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 MainView page = Assert.IsType<MainView>(host.Content);
 
                 // Pause: the pass stops short of the end; resume finishes it.
@@ -120,8 +120,8 @@ namespace Security.Tests
                     await Task.Delay(10);
                 }
                 Assert.IsType<MainWindow2>(host.Content);
-                await RecoveryViewTests.OpenPageTwo(window, image);
-                window.bjr();
+                // Start, on page 2.
+                RecoveryViewTests.Field<Button>(await RecoveryViewTests.OpenPageTwo(window, image), "StartButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 MainView second = Assert.IsType<MainView>(host.Content);
                 Assert.NotSame(page, second);
                 (await WaitForSummary(window)).Close();
