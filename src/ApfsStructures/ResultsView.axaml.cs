@@ -160,7 +160,7 @@ namespace ApfsStructures
             grid.Name = Messages.kT();
             nameScope.Register(Messages.kT(), grid);
             // The binding resolves against the view model set as DataContext in the constructor.
-            grid.Bind(DataGrid.ItemsSourceProperty, new Binding { Converter = Compression.MethodConverter.Instance, ConverterParameter = "GetResultItems" });
+            grid.Bind(DataGrid.ItemsSourceProperty, new Binding("RecoverableEntries"));
             grid.SelectionChanged += OnSelectionChanged;
             grid.Sorting += OnSorting;
             grid.AutoGenerateColumns = false;
@@ -221,7 +221,7 @@ namespace ApfsStructures
                 Height = 14,
                 Margin = new Thickness(4, 0, 4, 0)
             };
-            indicator.Bind(Shape.FillProperty, new Binding { Converter = Compression.MethodConverter.Instance, ConverterParameter = "TypeName" });
+            indicator.Bind(Shape.FillProperty, new Binding("DisplayStatusColor"));
             panel.Children.Add(indicator);
 
             var statusText = new TextBlock
@@ -232,7 +232,7 @@ namespace ApfsStructures
             };
             // The scope can be null, in which case the text block is not registered.
             scope?.Register(Messages.afy(), statusText);
-            statusText.Bind(TextBlock.TextProperty, new Binding { Converter = Compression.MethodConverter.Instance, ConverterParameter = "StatusText" });
+            statusText.Bind(TextBlock.TextProperty, new Binding("DisplayStatus"));
             panel.Children.Add(statusText);
 
             return panel;

@@ -258,6 +258,12 @@ public class DiskViewModel : IRefreshable, INotifyPropertyChanged
     }
 
     /// <summary>
+    /// The grids' cell colour, which changes as the item is picked: a binding reads it here, where
+    /// the item's change notification reaches it.
+    /// </summary>
+    public string SelectedBackgroundColor => GetStatusText();
+
+    /// <summary>
     /// Hidden items report the hidden text, and all others report the visible text.
     /// </summary>
     public string GetStatusText()

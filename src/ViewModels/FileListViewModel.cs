@@ -28,6 +28,8 @@ namespace ViewModels
             }
         }
 
+        public SemiObservableCollectionWithThumbnail<FolderItem> Entries => GetFileItems();
+
         public SemiObservableCollectionWithThumbnail<FolderItem> GetFileItems()
         {
             return fileItems;

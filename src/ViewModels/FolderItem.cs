@@ -142,6 +142,14 @@ namespace ViewModels
             return Imaging.EndianConverter.A(Size);
         }
 
+        /// <summary>
+        /// The status and its colour change when the rows' header check reads the entry; a binding
+        /// reads them here, where the entry's change notification reaches it.
+        /// </summary>
+        public string DisplayStatus => StatusText();
+
+        public string DisplayStatusColor => TypeName();
+
         public string StatusText()
         {
             if (IsDisabled())

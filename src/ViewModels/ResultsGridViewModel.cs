@@ -29,6 +29,12 @@ namespace ViewModels
             }
         }
 
+        public SemiObservableCollectionWithThumbnail<FolderItem> RecoverableEntries => GetResultList();
+
+        public int ThumbnailWidth => GetResultSize();
+
+        public int ThumbnailHeight => GetPreviewWidth();
+
         public SemiObservableCollectionWithThumbnail<FolderItem> GetResultList()
         {
             return resultList;

@@ -27,6 +27,8 @@ namespace ViewModels
             }
         }
 
+        public SemiObservableCollectionWithThumbnail<FolderItem> RecoverableEntries => GetResultItems();
+
         public SemiObservableCollectionWithThumbnail<FolderItem> GetResultItems()
         {
             return resultItems;

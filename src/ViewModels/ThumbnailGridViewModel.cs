@@ -29,6 +29,12 @@ namespace ViewModels
             }
         }
 
+        public SemiObservableCollectionWithThumbnail<FileItem> RecoverableEntries => GetThumbnailItems();
+
+        public int ThumbnailWidth => GetThumbnailSize();
+
+        public int ThumbnailHeight => GetGridWidth();
+
         public SemiObservableCollectionWithThumbnail<FileItem> GetThumbnailItems()
         {
             return thumbnailItems;

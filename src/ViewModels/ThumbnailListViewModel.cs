@@ -27,6 +27,8 @@ namespace ViewModels
             }
         }
 
+        public SemiObservableCollectionWithThumbnail<FileItem> RecoverableEntries => GetThumbnailFiles();
+
         public SemiObservableCollectionWithThumbnail<FileItem> GetThumbnailFiles()
         {
             return thumbnailFiles;

@@ -23,7 +23,7 @@ namespace Security.Tests
     public class PreviewTests
     {
         /// <summary>A 40x30 picture in the given format, written by Magick.NET.</summary>
-        private static byte[] MakePicture(MagickFormat format)
+        internal static byte[] MakePicture(MagickFormat format)
         {
             using MagickImage image = new MagickImage(MagickColors.SteelBlue, 40, 30);
             image.Format = format;

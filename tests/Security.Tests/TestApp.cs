@@ -8,11 +8,15 @@ using Avalonia.Headless;
 
 namespace Security.Tests
 {
-    /// <summary>The program's own renderer, Skia, draws in the tests as it does in the window.</summary>
+    /// <summary>
+    /// The program's own renderer, Skia, draws in the tests as it does in the window; the file
+    /// pickers are the tests' (ResultsPageTests.Picker).
+    /// </summary>
     public static class TestApp
     {
         public static AppBuilder BuildAvaloniaApp() =>
             AppBuilder.Configure<DiskDigger.App>().UseSkia()
-                .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+                .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+                .With<Avalonia.Controls.Platform.IStorageProviderFactory>(new ResultsPageTests.Picker());
     }
 }

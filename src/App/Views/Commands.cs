@@ -150,6 +150,7 @@ namespace App.Views
                     openFolders.Remove(tree[index + 1]);
                     tree.RemoveAt(index + 1);
                 }
+                NumberTree();
                 return;
             }
             if (item.Children == null)
@@ -165,6 +166,19 @@ namespace App.Views
             {
                 child.Depth = item.Depth + 1;
                 tree.Insert(++index, child);
+            }
+            NumberTree();
+        }
+
+        /// <summary>
+        /// A row's place in the tree (ViewMode), as a list row's is its SortOrder: the rows' header
+        /// check and the thumbnails report a changed row by it.
+        /// </summary>
+        private void NumberTree()
+        {
+            for (int i = 0; i < tree.Count; i++)
+            {
+                tree[i].ViewMode = i;
             }
         }
 
@@ -201,6 +215,10 @@ namespace App.Views
             {
                 files.Sort(descending ? (a, b) => order(b, a) : order);
             }
+            for (int i = 0; i < files.Count; i++)
+            {
+                files[i].SortOrder = i;
+            }
             list.Clear();
             list.AddRange(files);
 
@@ -209,6 +227,7 @@ namespace App.Views
                 openFolders.Clear();
                 tree.Clear();
                 tree.AddRange(top);
+                NumberTree();
             }
         }
 
@@ -244,6 +263,7 @@ namespace App.Views
                     files = new SemiObservableCollectionWithThumbnail<FileItem>();
                     ItemsByFormat[item.Filter] = files;
                 }
+                item.SortOrder = files.Count;
                 files.Add(item);
             }
             return taken;
@@ -275,7 +295,12 @@ namespace App.Views
                 case 4: order = (a, b) => a.ModifiedTicks.CompareTo(b.ModifiedTicks); break;
                 default: order = (a, b) => a.TotalBytes.CompareTo(b.TotalBytes); break;
             }
-            GetItems(selectedFormat).Sort(Comparer<FileItem>.Create(ascending ? order : (a, b) => order(b, a)));
+            SemiObservableCollectionWithThumbnail<FileItem> files = GetItems(selectedFormat);
+            files.Sort(Comparer<FileItem>.Create(ascending ? order : (a, b) => order(b, a)));
+            for (int i = 0; i < files.Count; i++)
+            {
+                files[i].SortOrder = i;
+            }
         }
 
         /// <summary>Forgets failed thumbnails, so they are asked for again.</summary>

@@ -66,7 +66,9 @@ namespace App.Views
             }
         }
 
-        /// <summary>An item's thumbnail is ready: its row is drawn again.</summary>
+        /// <summary>
+        /// An item's thumbnail is ready: its cell in the shown list (at its SortOrder) is drawn again.
+        /// </summary>
         private sealed class ItemUpdateState
         {
             public MainView owner;
@@ -74,7 +76,10 @@ namespace App.Views
 
             public void OnSelectionChanged()
             {
-                item.RaisePropertyChanged();
+                if (item is ViewModels.FolderItem folder)
+                    owner.viewModel.GetRecoveredFiles().NotifyUpdate(folder, folder.SortOrder);
+                else
+                    owner.viewModel.GetFolderItems().NotifyUpdate((ViewModels.FileItem)item, item.SortOrder);
             }
         }
     }
