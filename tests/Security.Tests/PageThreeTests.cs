@@ -93,7 +93,8 @@ namespace Security.Tests
                     await Task.Delay(10);
                 }
                 pause.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                for (int i = 0; i < 500 && scanner.IsRunning(); i++)
+                // The button turns on again once the pass has stopped and the page has shown it.
+                for (int i = 0; i < 500 && (scanner.IsRunning() || !pause.IsEnabled); i++)
                 {
                     Dispatcher.UIThread.RunJobs();
                     await Task.Delay(10);

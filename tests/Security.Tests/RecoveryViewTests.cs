@@ -211,15 +211,25 @@ namespace Security.Tests
             }
         }
 
+        /// <summary>
+        /// The window's dialogs of the given kind, less page 1's notice that no disks are listed
+        /// (the machine may list none).
+        /// </summary>
+        internal static IEnumerable<T> Opened<T>(Window window) where T : Window
+        {
+            return window.OwnedWindows.OfType<T>()
+                .Where(w => !(w.DataContext is ViewModels.TemplateItem item && item.Title == Framework.Messages.aGW()));
+        }
+
         /// <summary>Waits for the window's dialog of the given kind and returns it.</summary>
         private static async Task<T> Dialog<T>(Window window) where T : Window
         {
-            for (int i = 0; i < 500 && !window.OwnedWindows.OfType<T>().Any(); i++)
+            for (int i = 0; i < 500 && !Opened<T>(window).Any(); i++)
             {
                 Avalonia.Threading.Dispatcher.UIThread.RunJobs();
                 await Task.Delay(10);
             }
-            return Assert.Single(window.OwnedWindows.OfType<T>());
+            return Assert.Single(Opened<T>(window));
         }
 
         /// <summary>
@@ -260,7 +270,7 @@ namespace Security.Tests
                 password = await Dialog<Cw>(window);
                 password.Close(MessageDialog.DialogResult.Cancel);
                 Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-                Assert.Empty(window.OwnedWindows);
+                Assert.Empty(Opened<Window>(window));
                 Assert.Same(model, view.DataContext);
                 Assert.Equal(2, model.Files.Count);
                 Assert.True(model.Files[1].IsSelected);

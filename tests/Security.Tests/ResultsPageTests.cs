@@ -74,11 +74,18 @@ namespace Security.Tests
             Dispatcher.UIThread.RunJobs();
         }
 
-        /// <summary>Waits for a window of this kind that the owner opens.</summary>
+        /// <summary>Waits for a window of this kind that the owner opens, page 1's notice aside.</summary>
         private static async Task<T> Owned<T>(Window owner) where T : Window
         {
-            await Until(() => owner.OwnedWindows.OfType<T>().Any());
-            return owner.OwnedWindows.OfType<T>().First();
+            await Until(() => RecoveryViewTests.Opened<T>(owner).Any());
+            return RecoveryViewTests.Opened<T>(owner).First();
+        }
+
+        /// <summary>Waits for the owner's message with this text, and closes it.</summary>
+        private static async Task CloseMessage(Window owner, string text)
+        {
+            await Until(() => owner.OwnedWindows.Any(w => (w.DataContext as TemplateItem)?.Title == text));
+            owner.OwnedWindows.First(w => (w.DataContext as TemplateItem)?.Title == text).Close();
         }
 
         /// <summary>
@@ -137,7 +144,7 @@ namespace Security.Tests
                 window.bjr();
                 MainView page = Assert.IsType<MainView>(window.FindControl<ContentControl>("pageHost").Content);
                 // The scan's end: the summary, owned by the window.
-                (await Owned<MessageDialog>(window)).Close();
+                (await PageThreeTests.WaitForSummary(window)).Close();
                 MainViewModel model = (MainViewModel)page.DataContext;
 
                 // The flat list shows the deleted files (the volume is sound), all three on request.
@@ -218,7 +225,7 @@ namespace Security.Tests
                 flatGrid.SelectAll();
                 Picker.Answers.Enqueue(output);
                 page.FindControl<Button>("RefreshButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                await Until(() => Directory.GetFiles(output, "*", SearchOption.AllDirectories).Length > 0 && !window.OwnedWindows.Any());
+                await Until(() => Directory.GetFiles(output, "*", SearchOption.AllDirectories).Length > 0 && !RecoveryViewTests.Opened<Window>(window).Any());
                 string saved = Assert.Single(Directory.GetFiles(output, "*", SearchOption.AllDirectories));
                 Assert.Equal(PreviewTests.MakePicture(MagickFormat.Tiff), File.ReadAllBytes(saved));
                 Assert.Equal(1, asked);
@@ -226,19 +233,25 @@ namespace Security.Tests
                 string report = Path.Combine(output, "report.txt"), state = Path.Combine(output, "scan.state");
                 Picker.Answers.Enqueue(report);
                 page.FindControl<Button>("ApplyButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                (await Owned<MessageDialog>(window)).Close();
+                await CloseMessage(window, Framework.Messages.anI());
                 Assert.Contains(File.ReadAllLines(report), line => line.StartsWith("KEEP.TXT") && line.Contains("5000"));
                 Picker.Answers.Enqueue(state);
                 page.FindControl<Button>("OpenButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                (await Owned<MessageDialog>(window)).Close();
+                await CloseMessage(window, Framework.Messages.ank());
 
-                // The state loads back: the carved files, for the next scan of this disk.
-                DiskReader disk = DiskReader.A(image, 512, true, false);
-                disk.N();
-                ExportBinaryService.A(state, disk);
-                disk.Close();
-                Assert.Contains(ExportBinaryService.PendingItems, item => item.TotalBytes == jpegOffset && item.Size == jpeg.Length);
-                Assert.Equal(3, ExportBinaryService.PendingItems.Count);
+                // The state loads back on page 2, through the registry's formats: the next scan
+                // begins with its carved files.
+                window.HandleAction();
+                await Until(() => window.FindControl<ContentControl>("pageHost").Content is MainWindow2);
+                RecoveryView volumes = await RecoveryViewTests.OpenPageTwo(window, image);
+                Picker.Answers.Enqueue(state);
+                typeof(RecoveryView).GetMethod("OnPickFileClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(volumes, new object[] { null, null });
+                await CloseMessage(window, Framework.Messages.aga());
+                await Until(() => window.FindControl<ContentControl>("pageHost").Content is MainView);
+                MainView next = Assert.IsType<MainView>(window.FindControl<ContentControl>("pageHost").Content);
+                (await PageThreeTests.WaitForSummary(window)).Close();
+                FileItem loaded = PageThreeTests.Field<Commands>(next, "resultStore").ItemsByFormat.Values.SelectMany(items => items).Single(item => item.TotalBytes == jpegOffset);
+                Assert.Equal(jpeg.Length, loaded.Size);
             }
             finally
             {
