@@ -702,7 +702,7 @@ namespace ApfsFormat
             long position = clusterStart - 32;
             while (position > clusterStart - 608)
             {
-                if (records.TryGetValue(position, out var record) && position + record.Attributes >= clusterStart)
+                if (records.TryGetValue(position, out var record) && position + record.Attributes > clusterStart)
                 {
                     return true;
                 }
