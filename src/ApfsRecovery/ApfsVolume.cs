@@ -2576,7 +2576,8 @@ namespace ApfsRecovery
 			{
 				return false;
 			}
-			var blockCount = wrapped.Length / 8 - 1;
+			var blockCount = Math.Min(wrapped.Length / 8 - 1, keyBits / 64);
+			var aesKey = kek.Length > keyBits / 8 ? kek[..(keyBits / 8)] : kek;
 			var blocks = new ulong[blockCount];
 			var register = ReadUInt64BigEndian(wrapped, 0);
 			for (var i = 0; i < blockCount; i++)
@@ -2591,7 +2592,7 @@ namespace ApfsRecovery
 					var input = new byte[16];
 					WriteUInt64BigEndian(input, 0, register ^ counter);
 					WriteUInt64BigEndian(input, 8, blocks[index]);
-					var output = DecryptAesBlock(input, kek);
+					var output = DecryptAesBlock(input, aesKey);
 					register = ReadUInt64BigEndian(output, 0);
 					blocks[index] = ReadUInt64BigEndian(output, 8);
 					counter -= 1UL;
