@@ -248,8 +248,8 @@ public class CleanupViewModel : ObservableBase
                 // Disks without a device id, or whose lowercased id lacks the expected text, are
                 // skipped.
                 if (deviceId == null || !deviceId.ToLower().Contains(StringTable.GetString2837())) continue;
-                var model = (String) disk.GetPropertyValue(StringTable.GetString635());
-                var mediaType = (String) disk.GetPropertyValue(StringTable.GetString2334());
+                var model = (String) disk.GetPropertyValue(StringTable.GetString635()) ?? String.Empty;
+                var mediaType = (String) disk.GetPropertyValue(StringTable.GetString2334()) ?? String.Empty;
 
                 // The media type is appended only when present, and the separator only when the
                 // model is not empty, so neither value gets a stray separator.
