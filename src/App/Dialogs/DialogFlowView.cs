@@ -72,7 +72,7 @@ public partial class DialogFlowView : UserControl
             if (AppSettings.ShowVolumePrompts)
             {
                 DialogResult answer = await new MessageDialog(Strings.EncryptedVolumeQuestion(), AppSettings.AppTitle, DialogIcon.Question, DialogButtons.YesNo).ShowDialog<DialogResult>(GetMainWindow());
-                if (answer != DialogResult.Yes && answer == default(DialogResult))
+                if (answer != DialogResult.Yes)
                     continue;
             }
 
