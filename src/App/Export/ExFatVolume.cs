@@ -82,7 +82,7 @@ namespace App.Export
             numberOfFats = (int)bootSector[pos++];
             pos++;
             percentInUse = (int)bootSector[pos++];
-            bool invalidClusterCount = this.clusterCount < 0L || this.clusterCount > (long)(Array.MaxLength / 4);
+            bool invalidClusterCount = this.clusterCount < 0L || this.clusterCount > (long)(Array.MaxLength / 4) - 2L;
             bool invalidShift = bytesPerSectorShift < 9 || bytesPerSectorShift > 12 || sectorsPerClusterShift > 25 - bytesPerSectorShift;
             if (invalidClusterCount || invalidShift)
             {
@@ -122,15 +122,15 @@ namespace App.Export
             long fatStart = this.GetPartitionOffset() + fatOffset * (long)bytesPerSector;
             clusterHeapStart = this.GetPartitionOffset() + clusterHeapOffset * (long)bytesPerSector;
             base.SetClusterSize(sectorsPerCluster * bytesPerSector);
-            clusterBitmap = new AllocationBitmap(this.clusterCount);
-            fat = new uint[this.clusterCount];
-            byte[] fatBytes = new byte[(long)this.clusterCount * 4L];
+            clusterBitmap = new AllocationBitmap(this.clusterCount + 2L);
+            fat = new uint[this.clusterCount + 2L];
+            byte[] fatBytes = new byte[((long)this.clusterCount + 2L) * 4L];
             lock (device)
             {
                 device.Seek(fatStart);
                 device.Read(fatBytes, 0, fatBytes.Length);
             }
-            for (int i = 0; i < this.clusterCount; i++)
+            for (int i = 0; i < this.clusterCount + 2L; i++)
             {
                 fat[i] = Log.FromLittleEndian(BitConverter.ToUInt32(fatBytes, i * 4));
             }
@@ -329,7 +329,7 @@ namespace App.Export
                                     pos += 4;
                                     current.Size = (long)Log.FromLittleEndian(BitConverter.ToUInt64(record, pos));
                                     pos += 8;
-                                    bool valid = current.Size >= 0L && current.Size <= TotalSize() && current.Offset >= 0L && current.Offset < (long)this.clusterCount;
+                                    bool valid = current.Size >= 0L && current.Size <= TotalSize() && current.Offset >= 0L && current.Offset < (long)this.clusterCount + 2L;
                                     if (!valid)
                                     {
                                         remainingSecondary = 0;
@@ -466,7 +466,7 @@ namespace App.Export
 
         public override long GetFatEntry(long cluster)
         {
-            bool outOfRange = cluster < 0L || cluster >= (long)this.clusterCount;
+            bool outOfRange = cluster < 0L || cluster >= (long)this.clusterCount + 2L;
             long result;
             if (outOfRange)
             {
@@ -526,7 +526,7 @@ namespace App.Export
             {
                 cluster /= (long)GetClusterSize();
                 cluster += 2L;
-                bool outOfRange = cluster < 0L || cluster >= (long)this.clusterCount;
+                bool outOfRange = cluster < 0L || cluster >= (long)this.clusterCount + 2L;
                 if (!outOfRange)
                 {
                     bool looksLikeFileEntry = data[0] == 133 || data[0] == 5;
