@@ -96,8 +96,10 @@ namespace App.Export {
                 GetDevice().Read(table, 0, table.Length);
             }
             int index;
-            for (index = 0; index < table.Length / 9; index++) {
-                NatEntry natEntry = NatEntry.Parse(table, index * 9);
+            int natBlockSize = (int)superblock.BlockSize;
+            int entriesPerBlock = natBlockSize / 9;
+            for (index = 0; index < table.Length / natBlockSize * entriesPerBlock; index++) {
+                NatEntry natEntry = NatEntry.Parse(table, index / entriesPerBlock * natBlockSize + index % entriesPerBlock * 9);
                 if (natEntry.BlockAddress != 0) {
                     nodeAddresses[index] = natEntry.BlockAddress;
                 }
@@ -353,7 +355,10 @@ namespace App.Export {
                         break;
                     }
 
-                    LoadDirectory(child);
+                    if (child.Children == null || child.Children.Count == 0) {
+                        LoadDirectory(child);
+                    }
+
                     BuildPaths(child, depth + 1);
                 } else {
                     AddFile(child);
