@@ -147,11 +147,11 @@ namespace App.Export
                 this.rootEntry.Offset = this.fatOffset + this.fatCount * this.sectorsPerFat * this.bytesPerSector;
                 this.dataOffset = this.rootEntry.Offset + this.rootEntry.Length;
                 // If the root folder does not end on a sector boundary, the data area is pushed
-                // one sector further. For example, 100 entries give 3200 bytes, which is not a
-                // multiple of 512, so 512 bytes are added.
+                // up to the next sector boundary. For example, 100 entries give 3200 bytes, which
+                // is not a multiple of 512, so 384 bytes are added.
                 if ((long)(this.rootEntryCount * 32) % (long)this.bytesPerSector > 0L)
                 {
-                    this.dataOffset += (long)this.bytesPerSector;
+                    this.dataOffset += (long)this.bytesPerSector - (long)(this.rootEntryCount * 32) % (long)this.bytesPerSector;
                 }
             }
             else
@@ -532,7 +532,7 @@ namespace App.Export
                     {
                     }
                     ChunkInfo entry = null;
-                    byte[] nameBuffer = new byte[514];
+                    byte[] nameBuffer = new byte[520];
                     for (int index = 0; index < entries.Length; index++)
                     {
                         entry = entries[index];
@@ -560,7 +560,7 @@ namespace App.Export
                                 // characters.
                                 for (int previous = index - 1; previous >= 0; previous--)
                                 {
-                                    if (entries[previous].Codec != CodecKind.LongNameFragment || nameLength > 512)
+                                    if (entries[previous].Codec != CodecKind.LongNameFragment || nameLength + 26 > nameBuffer.Length)
                                     {
                                         break;
                                     }
