@@ -302,9 +302,9 @@ namespace App.Headers
                 // Type 16 is inline data with its byte count at +12, 32 is fork data, 48 an
                 // extents record. Any other type yields int.MaxValue, so the size check rejects
                 // the node.
-                int dataLength = ReadUInt32(node, dataOffset) switch
+                long dataLength = ReadUInt32(node, dataOffset) switch
                 {
-                    16u => 16 + (int)ReadUInt32(node, dataOffset + 12),
+                    16u => 16L + ReadUInt32(node, dataOffset + 12),
                     32u => 88,
                     48u => 72,
                     _ => int.MaxValue,
