@@ -105,12 +105,12 @@ namespace App.Headers
 				}
 				reader.Seek(offset);
 				reader.Read(recordBuffer, 0, length);
+				if (recordBuffer[0] != 73 || recordBuffer[1] != 78 || recordBuffer[2] != 68 || recordBuffer[3] != 88)
+				{
+					return;
+				}
+				ParseIndexRecord(recordBuffer, 0, length, offset);
 			}
-			if (recordBuffer[0] != 73 || recordBuffer[1] != 78 || recordBuffer[2] != 68 || recordBuffer[3] != 88)
-			{
-				return;
-			}
-			ParseIndexRecord(recordBuffer, 0, length, offset);
 		}
 
 		public void ScanFileRecordAt(long offset)
@@ -130,12 +130,12 @@ namespace App.Headers
 				}
 				reader.Seek(offset);
 				reader.Read(recordBuffer, 0, length);
+				if (recordBuffer[0] != 70 || recordBuffer[1] != 73 || recordBuffer[2] != 76 || recordBuffer[3] != 69)
+				{
+					return;
+				}
+				ParseFileRecord(recordBuffer, 0, length, offset);
 			}
-			if (recordBuffer[0] != 70 || recordBuffer[1] != 73 || recordBuffer[2] != 76 || recordBuffer[3] != 69)
-			{
-				return;
-			}
-			ParseFileRecord(recordBuffer, 0, length, offset);
 		}
 
 		private void ParseFileRecord(byte[] buffer, int offset, int size, long absoluteOffset)
@@ -404,31 +404,34 @@ namespace App.Headers
 
 		private void AddEntry(EntryMetadata entry, StreamChunk contents, List<MftRecord> fragments)
 		{
-			Entries.Add(entry);
-			EntryCount++;
-			// Entries and contents are keyed as record number | sequence << 48, so record 42 with
-			// sequence 3 gives 0x000300000000002A. Of several copies of one record, the one with
-			// the higher log sequence number (Budget) supplies the data. The entry itself is
-			// always added.
-			long key = entry.Size | ((long)(entry.Level & 0xFFFF) << 48);
-			if (contents == null)
+			lock (Entries)
 			{
-				return;
-			}
-			if (contents.Buffer == null && (contents.Blocks == null || contents.Blocks.Count <= 0) && fragments == null)
-			{
-				return;
-			}
-			if (!Contents.TryGetValue(key, out StreamChunk existing) || contents.Budget > existing.Budget)
-			{
-				Contents[key] = contents;
-				if (fragments != null)
+				Entries.Add(entry);
+				EntryCount++;
+				// Entries and contents are keyed as record number | sequence << 48, so record 42 with
+				// sequence 3 gives 0x000300000000002A. Of several copies of one record, the one with
+				// the higher log sequence number (Budget) supplies the data. The entry itself is
+				// always added.
+				long key = entry.Size | ((long)(entry.Level & 0xFFFF) << 48);
+				if (contents == null)
 				{
-					attributeListFragments[key] = fragments;
+					return;
 				}
-				else
+				if (contents.Buffer == null && (contents.Blocks == null || contents.Blocks.Count <= 0) && fragments == null)
 				{
-					attributeListFragments.Remove(key);
+					return;
+				}
+				if (!Contents.TryGetValue(key, out StreamChunk existing) || contents.Budget > existing.Budget)
+				{
+					Contents[key] = contents;
+					if (fragments != null)
+					{
+						attributeListFragments[key] = fragments;
+					}
+					else
+					{
+						attributeListFragments.Remove(key);
+					}
 				}
 			}
 		}
@@ -849,6 +852,7 @@ namespace App.Headers
 				usnBuffer = new byte[1048576];
 			}
 			int length;
+			int position;
 			lock (reader)
 			{
 				long remaining = partitionOffset + partitionLength - offset;
@@ -859,34 +863,34 @@ namespace App.Headers
 				length = (int)Math.Min(1048576L, remaining);
 				reader.Seek(offset);
 				reader.Read(usnBuffer, 0, length);
-			}
-			int start = -1;
-			for (int i = 0; i + 60 <= length; i += 8)
-			{
-				// Parsing starts only at three chained valid records, so a single chance match
-				// isn't taken as journal data. The walk then runs until the first record that
-				// fails to parse.
-				if (CountConsecutiveUsnRecords(usnBuffer, i, length) >= 3)
+				int start = -1;
+				for (int i = 0; i + 60 <= length; i += 8)
 				{
-					start = i;
-					break;
+					// Parsing starts only at three chained valid records, so a single chance match
+					// isn't taken as journal data. The walk then runs until the first record that
+					// fails to parse.
+					if (CountConsecutiveUsnRecords(usnBuffer, i, length) >= 3)
+					{
+						start = i;
+						break;
+					}
 				}
-			}
-			if (start < 0)
-			{
-				return;
-			}
-			int position = start;
-			int count = 0;
-			while (position + 60 <= length && count++ < 1000000)
-			{
-				if (!TryParseUsnRecordHeader(usnBuffer, position, length, out var recordLength, out var nameOffset))
+				if (start < 0)
 				{
-					break;
+					return;
 				}
-				int version = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(usnBuffer, position + 4));
-				ParseUsnRecord(usnBuffer, position, version, nameOffset, recordLength, offset + position);
-				position += recordLength;
+				position = start;
+				int count = 0;
+				while (position + 60 <= length && count++ < 1000000)
+				{
+					if (!TryParseUsnRecordHeader(usnBuffer, position, length, out var recordLength, out var nameOffset))
+					{
+						break;
+					}
+					int version = EndianConverter.FromLittleEndian(BitConverter.ToUInt16(usnBuffer, position + 4));
+					ParseUsnRecord(usnBuffer, position, version, nameOffset, recordLength, offset + position);
+					position += recordLength;
+				}
 			}
 			lock (usnEntries)
 			{
