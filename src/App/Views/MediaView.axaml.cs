@@ -56,6 +56,7 @@ public partial class PhotoGalleryView : UserControl
     public void SetItems(SemiObservableCollectionWithThumbnail<FileEntry> items)
     {
         ViewModel.Entries = items;
+        _lastSelectedIndex = -1;
     }
 
     /// <summary>
