@@ -493,7 +493,7 @@ namespace App.Views {
 			segments[^1] = new ZeroSource(name + ".REDO-COW");
 
 			var emptyName = GetValues(name, "Storage.emptyRelatedTo").Select(x => x.GetValue()).FirstOrDefault() ?? "";
-			var empty = emptyName.Length > 0 ? ResolveSource(emptyName, depth + 1) : PatternSource.Parse("zeroFilled.dat");
+			var empty = emptyName.Length > 0 ? ResolveSource(emptyName, depth + 1) : PatternSource.Parse("zeroFilled.dat") ?? CreateEmpty("zeroFilled.dat");
 
 			// Without a capacity, the length falls back to the end of the highest extent.
 			var length = GetNumber(name, 0, "vmfs.Capacity");
