@@ -86,7 +86,7 @@ public class Lz4Codec
         long consumed = 0;
         using MemoryStream output = new();
         byte[] buffer = new byte[4096];
-        while (consumed < compressedLength && reader.BaseStream.Position < reader.BaseStream.Length)
+        while (consumed < compressedLength && reader.BaseStream.Position < reader.BaseStream.Length && (maxLength <= 0 || output.Length < maxLength))
         {
             byte token = reader.ReadByte();
             consumed++;
@@ -105,7 +105,7 @@ public class Lz4Codec
             {
                 if (literalLength > buffer.Length) buffer = new byte[literalLength];
                 reader.Read(buffer, 0, literalLength);
-                output.Write(buffer, 0, literalLength);
+                output.Write(buffer, 0, maxLength > 0 ? (int)Math.Min(literalLength, maxLength - output.Length) : literalLength);
                 consumed += literalLength;
             }
             if (consumed >= compressedLength) break;
@@ -124,7 +124,7 @@ public class Lz4Codec
                 } while (extra == 255 && (matchLength > 0 && reader.BaseStream.Position < reader.BaseStream.Length));
             }
             matchLength += 4;
-            for (; matchLength > 0; matchLength--)
+            for (; matchLength > 0 && (maxLength <= 0 || output.Length < maxLength); matchLength--)
             {
                 long position = output.Position;
                 output.Seek(-matchOffset, SeekOrigin.Current);
