@@ -148,7 +148,14 @@ public class RecoveryView : UserControl
         VolumeBase.IsAborted = true;
         if (backgroundTask != null && !backgroundTask.IsCompleted)
         {
-            backgroundTask.Wait();
+            try
+            {
+                backgroundTask.Wait();
+            }
+            catch (AggregateException ex)
+            {
+                EndianConverter.Log(Messages.agb() + (ex.InnerException ?? ex).Message);
+            }
             backgroundTask = null;
         }
         viewModel.Disk = null;
