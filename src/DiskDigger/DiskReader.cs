@@ -611,6 +611,7 @@ namespace DiskDigger
 					// the size.
 					VirtualDiskHelper.GetVDOffset(null, accessHandle, ref virtualDiskOffset);
 					this.totalBytes -= (Int64)virtualDiskOffset;
+					this.bytesPerSector = _bytesPerSector;
 					this.totalSectors = (long)(this.totalBytes / _bytesPerSector);
 				}
 
@@ -994,6 +995,8 @@ namespace DiskDigger
 				// A registered OnDiskReadError handler decides what happens on a failure.
 				// Returning true reopens the handle on Windows and retries the seek and read.
 				// Returning false stops retrying. With no handler, the loop ends after one pass.
+				// Sectors given up on read as zeroes, not as what the cache held before.
+				Array.Clear(sectorCache, 0, sectorCache.Length);
 				while (true)
 				{
 					if (Functions.IsWindows)
@@ -1013,6 +1016,7 @@ namespace DiskDigger
 									break;
 								}
 							}
+							break;
 						}
 
 						bool readResult = ReadFile(accessHandle, sectorCache, bytesToRead, out bytesRead, IntPtr.Zero);
@@ -1048,6 +1052,7 @@ namespace DiskDigger
 									break;
 								}
 							}
+							break;
 						}
 						try
 						{
