@@ -449,7 +449,9 @@ namespace DiskDigger.Formats
                                         using (ms)
                                         {
                                             ms.Write(tempBytes, offset + 1, valueLength - offset - 1);
-                                            previewImage = new Bitmap(ms);
+                                            ms.Position = 0;
+                                            using (Bitmap art = new Bitmap(ms))
+                                                previewImage = new Bitmap(art);
                                         }
                                     }
                                     catch (Exception ex)
