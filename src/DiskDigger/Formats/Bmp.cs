@@ -53,6 +53,13 @@ namespace DiskDigger.Formats
                     // Rewinds the stream, since ReadBmp leaves the position at its end.
                     stream.Seek(0, SeekOrigin.Begin);
                     this.GetPreview(stream, ref imagePreview, ref textPreview, ref previewType, propertyList);
+                    // Copies the image so that it no longer depends on the memory stream.
+                    if (imagePreview != null)
+                    {
+                        Image streamImage = imagePreview;
+                        imagePreview = new Bitmap(streamImage);
+                        streamImage.Dispose();
+                    }
                 }
             }
             catch
