@@ -217,6 +217,9 @@ namespace DiskDigger.Formats
                     // Only the size of String, numeric and reference constants matters, so their
                     // bodies are skipped instead of read.
                     case 8://CONSTANT_String
+                    case 16://CONSTANT_MethodType
+                    case 19://CONSTANT_Module
+                    case 20://CONSTANT_Package
                         if (disk != null)
                         {
                             disk.SkipBytes(2);
@@ -233,6 +236,8 @@ namespace DiskDigger.Formats
                     case 10://CONSTANT_MethodRef
                     case 11://CONSTANT_InterfaceMethodRef
                     case 12://CONSTANT_NameAndType
+                    case 17://CONSTANT_Dynamic
+                    case 18://CONSTANT_InvokeDynamic
                         if (disk != null)
                         {
                             disk.SkipBytes(4);
@@ -257,6 +262,17 @@ namespace DiskDigger.Formats
                         // Long and Double take up two constant-pool slots, so the index jumps one
                         // more to keep the later ids in line.
                         i++;
+                        break;
+                    case 15://CONSTANT_MethodHandle
+                        if (disk != null)
+                        {
+                            disk.SkipBytes(3);
+                        }
+                        else
+                        {
+                            stream.Seek(3, SeekOrigin.Current);
+                        }
+                        fileSize += 3;
                         break;
                     default:
                         // An unknown tag means the length of the entry can't be known, so the walk
