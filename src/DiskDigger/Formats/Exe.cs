@@ -17,6 +17,8 @@ namespace DiskDigger.Formats
         static extern IntPtr CreateIconFromResourceEx(byte[] pbIconBits, uint cbIconBits, bool fIcon, uint dwVersion, int cxDesired, int cyDesired, uint uFlags);
         [DllImport("gdi32.dll")]
         static extern bool DeleteObject(IntPtr hObject);
+        [DllImport("user32.dll")]
+        static extern bool DestroyIcon(IntPtr hIcon);
 
         public Exe()
         {
@@ -379,7 +381,7 @@ namespace DiskDigger.Formats
                             // nasty hack
                             tempImage = (Image)retIcon.ToBitmap();
 
-                            DeleteObject(hIcon);
+                            DestroyIcon(hIcon);
 
                             // Keeps the icon with the greatest colour depth, and among equal
                             // depths the widest one.
@@ -510,6 +512,7 @@ namespace DiskDigger.Formats
                 {
                     // A zero type marks binary data, which is skipped by its declared length; 6
                     // bytes of its header have already been consumed.
+                    if (wFileInfoLength == 0) break;
                     cbLeft -= wFileInfoLength;
                     offset += wFileInfoLength - 6;
                     continue;
