@@ -253,12 +253,13 @@ namespace DiskDigger.Formats
 
                     if (wantImage)
                     {
-                        using (MemoryStream ms = new MemoryStream())
+                        MemoryStream ms = new MemoryStream();
                         {
                             // Everything from ptr to the end of the block is handed to Bitmap.
                             // Decode errors are only logged, and albumArt keeps its previous
                             // value.
                             ms.Write(tempBytes, ptr, length - ptr);
+                            ms.Position = 0;
                             try
                             {
                                 albumArt = new Bitmap(ms);
@@ -351,10 +352,10 @@ namespace DiskDigger.Formats
                     disk.ReadBytes(tempBytes, 0, len);
                     // A frame sync is FF F8 or FF F9. Only the first match of the first pattern
                     // found is used.
-                    int ptrInMP3Sync = Functions.SearchBytes(tempBytes, mp3sync1, 0, tempBytes.Length);
+                    int ptrInMP3Sync = Functions.SearchBytes(tempBytes, mp3sync1, 0, len);
                     if (ptrInMP3Sync == -1)
                     {
-                        ptrInMP3Sync = Functions.SearchBytes(tempBytes, mp3sync2, 0, tempBytes.Length);
+                        ptrInMP3Sync = Functions.SearchBytes(tempBytes, mp3sync2, 0, len);
                         if (ptrInMP3Sync == -1)
                         {
                             // If a whole window holds no sync, it is counted in the size and the
@@ -371,11 +372,11 @@ namespace DiskDigger.Formats
                     // Searches the whole window, not just the part from the sync on, for the start
                     // of a following FLAC file. If one is found, its offset becomes the end of
                     // this file.
-                    int flacPtr = Functions.SearchBytes(tempBytes, flacSignature, 0, tempBytes.Length);
+                    int flacPtr = Functions.SearchBytes(tempBytes, flacSignature, 0, len);
 
                     if (flacPtr >= 0)
                     {
-                        fileSize += flacPtr;
+                        fileSize += flacPtr - ptrInMP3Sync;
                         break;
                     }
                     else
