@@ -72,6 +72,7 @@ namespace DiskDigger.Formats
                 }
                 else
                 {
+                    stream.Position = 0;
                     imagePreview = new Bitmap(stream);
                 }
             }
