@@ -178,8 +178,8 @@ namespace DiskDigger.Formats
 
             int pos = 4;
             // The FORM size at bytes 4 to 7 is big-endian and leaves out the 8-byte FORM header
-            // itself, so the saved length stops 8 bytes short of the whole container.
-            fileSize = Functions.conv_endian(BitConverter.ToUInt32(tempBytes, pos));
+            // itself, so those 8 bytes are added to cover the whole container.
+            fileSize = Functions.conv_endian(BitConverter.ToUInt32(tempBytes, pos)) + 8L;
             pos += 4;
 
 
@@ -231,10 +231,10 @@ namespace DiskDigger.Formats
                     }
                 }
 
-                if (chunkType == "ANNO" ||
+                if (chunkSize < tempBytes.Length && (chunkType == "ANNO" ||
                     chunkType == "NAME" ||
                     chunkType == "AUTH" ||
-                    chunkType == "(c) ")
+                    chunkType == "(c) "))
                 {
                     // Text chunks are decoded as Windows-1252 and embedded NULs are turned into
                     // spaces so the text shows in one line.
