@@ -84,7 +84,7 @@ namespace DiskDigger.Formats
                 //we're scanning starts at 0x00
                 //so, here, we check whether the previous sector's timestamps lead up to this sector's first one,
                 //in which case this sector continues a stream rather than starting one
-                if (disk.prevSectorBytes[disk.bytesPerSector + startOfSector - 192 + 4] == 0x47 &&
+                if (disk != null && disk.prevSectorBytes[disk.bytesPerSector + startOfSector - 192 + 4] == 0x47 &&
                     disk.prevSectorBytes[disk.bytesPerSector + startOfSector - 192 + 4 - 192] == 0x47)
                 {
                     // These offsets look at the last two packets that would end in the previous
@@ -107,6 +107,10 @@ namespace DiskDigger.Formats
                 //next well check the next 8 KB to ensure that it is all MTS
                 //this filters out a LOT of false positives
                 int bytesToSearch = 8192;
+
+                // Without a disk the following sectors cannot be read, so nothing is reported.
+                if (disk == null)
+                    return retval;
 
                 // The check reads from the start of this sector again, so the 8 KB window starts
                 // where the stream does.
