@@ -32,7 +32,7 @@ namespace DiskDigger.Formats
             return DetectFormat(bytes, null, 0);
         }
 
-        public override void GetPreview(long sector, DiskReader disk, ref Image imagePreview, ref string textPreview, ref DiskDigger.PreviewType previewType, ListViewDblBuf propertyList)
+        public override void GetPreview(long sector, DiskReader disk, ref Image imagePreview, ref string textPreview, ref PreviewType previewType, ListViewDblBuf propertyList)
         {
             imagePreview = null;
             previewType = PreviewType.Image;
@@ -49,7 +49,7 @@ namespace DiskDigger.Formats
             Functions.AddPropertyListItem(propertyList, Localizer.GetLocalizedUIString("msg_FileSize"), fileSize.ToString());
         }
 
-        public override void GetPreview(Stream stream, ref Image imagePreview, ref string textPreview, ref DiskDigger.PreviewType previewType, ListViewDblBuf propertyList)
+        public override void GetPreview(Stream stream, ref Image imagePreview, ref string textPreview, ref PreviewType previewType, ListViewDblBuf propertyList)
         {
             imagePreview = null;
             previewType = PreviewType.Image;
