@@ -115,7 +115,7 @@ namespace DiskDigger.Formats
                     int searchPos = Functions.SearchBytes(this.previewBytes, "avih", 0, this.numPreviewBytes);
                     if (searchPos > 0)   // load the main header "avih"
                     {
-                        searchPos += 4;
+                        searchPos += 8;
 
                         // read avi main header
                         uint microSecPerFrame = BitConverter.ToUInt32(this.previewBytes, searchPos);
