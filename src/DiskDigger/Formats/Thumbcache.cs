@@ -123,7 +123,10 @@ namespace DiskDigger.Formats
                     uint dataLength = BitConverter.ToUInt32(tempBytes, 24);
 
                     if (dataLength == 0)
+                    {
+                        stream.Seek(nextEntryOffsetPtr - 28, SeekOrigin.Current);
                         continue;
+                    }
 
                     // The image data fills the end of the entry, so seeking from the end of the
                     // header by entry size minus data size minus 28 lands on its first byte.
