@@ -479,11 +479,13 @@ namespace DiskDigger.Formats
                     rdr += 2;
 
                     // Names over 1000 bytes are skipped. An offset past the table end stops
-                    // parsing altogether.
+                    // parsing altogether. A string running past the table end is skipped.
                     if (nameLength > 1000)
                         continue;
                     if (nameOffset > nameTableLength)
                         break;
+                    if (stringOffset + nameOffset + nameLength > nameTableLength)
+                        continue;
 
                     if (nameId < ttfNameId.Length)
                     {
