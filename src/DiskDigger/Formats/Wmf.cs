@@ -85,9 +85,10 @@ namespace DiskDigger.Formats
                     stream.Seek(0, System.IO.SeekOrigin.Begin);
 
                     stream.Position = 0;
-                    // The stream is disposed when the using block ends, while the bitmap still
-                    // refers to it.
-                    imagePreview = new System.Drawing.Bitmap(stream);
+                    // The stream is disposed when the using block ends, so the image is copied
+                    // into a bitmap that does not refer to it.
+                    using (System.Drawing.Bitmap loaded = new System.Drawing.Bitmap(stream))
+                        imagePreview = new System.Drawing.Bitmap(loaded);
                 }
             }
             catch { }
