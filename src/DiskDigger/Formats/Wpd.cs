@@ -42,8 +42,8 @@ namespace DiskDigger.Formats
                     // maxBytes of 0 is passed, but Save ignores it and uses the size from the
                     // header instead.
                     Save(sector, disk, memStream, 0, ref suggestedFileName);
-                    // The stream's position is left where Save stopped writing, so what
-                    // ParseAsciiText reads from it depends on that position.
+                    // The stream is rewound so ParseAsciiText reads from the start.
+                    memStream.Seek(0, SeekOrigin.Begin);
                     GetPreview(memStream, ref imagePreview, ref textPreview, ref previewType, propertyList);
                 }
             }
