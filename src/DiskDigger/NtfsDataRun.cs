@@ -158,7 +158,7 @@ namespace DiskDigger
 
           // Offsets are signed deltas from the previous run; e.g. one byte 0xF0 sign-extends to
           // -16.
-          if ((tmpOffset & (0x1 << ((offsetLen * 8) - 1))) != 0)
+          if (offsetLen < 8 && (tmpOffset & (1L << ((offsetLen * 8) - 1))) != 0)
           {
             tmpOffset = tmpOffset | (~((1L << (offsetLen * 8)) - 1L));
           }
