@@ -71,7 +71,7 @@ namespace DiskDigger
 
             BytesPerSector = 1 << blockSizeBits;
             SectorsPerCluster = 1 << blockPerClusterBits;
-            FatSector = StartSector + clusterStartBlock;
+            FatSector = StartSector + fatBlockNumber;
             DataStartSector = StartSector + clusterStartBlock;
 
             rootEntry = new ExFat_DirectoryEntry();
