@@ -375,9 +375,9 @@ namespace DiskDigger
                     }
                     FAT_DirectoryEntry dirEnt = null;
 
-                    // The buffer holds 20 pieces of 26 bytes (520) with room to spare, because the
-                    // loop stops once more than 512 bytes have been copied.
-                    byte[] lfnConcat = new byte[512 + 2];
+                    // The buffer holds exactly 20 pieces of 26 bytes (520), the most the loop
+                    // copies, because it stops once more than 512 bytes have been copied.
+                    byte[] lfnConcat = new byte[20 * 26];
                     int lfnLength;
                     for (int x = 0; x < list.Length; x++)
                     {
