@@ -119,7 +119,7 @@ namespace DiskDigger
                                 if (dlg.ShowDialog() == DialogResult.OK)
                                 {
                                     saveByteAmount = dlg.ByteAmount;
-                                    askSaveAmount = dlg.chkDoNotAsk.Checked;
+                                    askSaveAmount = !dlg.chkDoNotAsk.Checked;
                                 }
                             };
                         Invoke(updateDialogAction);
