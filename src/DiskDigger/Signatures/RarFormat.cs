@@ -59,7 +59,7 @@ namespace DiskDigger.Signatures
                     break;
                 }
 
-                if (entryType < 0x72 || entryType > 0x78) // sorry, wouldn't know how to recover here
+                if (entryType < 0x72 || entryType > 0x7a) // sorry, wouldn't know how to recover here
                 {
                     break;
                 }
