@@ -567,7 +567,7 @@ namespace FileFormats
 				{
 					high = middle - (long)sectorSize;
 				}
-				bool narrowed = high - low < (long)sectorSize;
+				bool narrowed = high - low < 0L;
 				if (narrowed)
 				{
 					// Returns the end of the last readable sector. For example, with 512-byte
