@@ -344,7 +344,11 @@ namespace FileFormats
                 // Each pass reads 32768 bytes and looks for a frame sync pattern, 0xFFF8 or
                 // 0xFFF9. With no sync in the window, the whole window is counted and the scan
                 // stops.
-                stream.ReadExactly(GetBuffer(), 0, readAheadSize);
+                readAheadSize = stream.ReadAtLeast(GetBuffer().AsSpan(0, readAheadSize), readAheadSize, false);
+                if (readAheadSize == 0)
+                {
+                    return;
+                }
                 int idx2 = EndianConverter.IndexOf(GetBuffer(), syncHeader, 0, readAheadSize);
                 if (idx2 == -1)
                 {
@@ -361,18 +365,22 @@ namespace FileFormats
                 // Moves back to the sync so the next read starts with the frame header.
                 stream.Seek(-(readAheadSize - idx2), SeekOrigin.Current);
                 // A new stream marker within the window ends the scan.
-                idx2 = EndianConverter.IndexOf(GetBuffer(), faHeader, 0, readAheadSize);
-                if (idx2 >= 0)
+                int idxMarker = EndianConverter.IndexOf(GetBuffer(), faHeader, 0, readAheadSize);
+                if (idxMarker >= 0)
                 {
                     // FLAC section UID found
-                    sizeOfAudioChunk += idx2;
+                    sizeOfAudioChunk += idxMarker - idx2;
                     break;
                 }
 
                 bool isBadFrameHeader = false;
-                stream.ReadExactly(GetBuffer(), 0, 4);
+                int headerRead = stream.ReadAtLeast(GetBuffer().AsSpan(0, 4), 4, false);
 
-                sizeOfAudioChunk += 4;
+                sizeOfAudioChunk += headerRead;
+                if (headerRead < 4)
+                {
+                    return;
+                }
 
                 // These checks follow the FLAC frame header rules. Block-size code 0 is reserved
                 // and sample-rate code 0xF is invalid. Channel codes above 10, sample-size code 7
