@@ -14,6 +14,10 @@ public class PeIconFormat : FormatHandler
     [DllImport("user32.dll", EntryPoint = "CreateIconFromResourceEx")]
     static extern IntPtr CreateIconFromResourceEx(byte[] bytes, uint dwResSize, bool bIcon, uint dwVer, int cxDesired, int cyDesired, uint Flags);
 
+    [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    static extern bool DestroyIcon(IntPtr hIcon);
+
     [DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
     [return: MarshalAs(UnmanagedType.Bool)]
     static extern bool DeleteObject(IntPtr hObject);
@@ -337,7 +341,7 @@ public class PeIconFormat : FormatHandler
                         }
                         finally
                         {
-                            DeleteObject(myPointer);
+                            DestroyIcon(myPointer);
                         }
 
                         // The first icon is kept, a higher bit depth replaces it, and at equal
