@@ -74,10 +74,7 @@ namespace FileFormats
 				{
 					length += 16L;
 					length += chunkLength;
-					if (dataLength > 0)
-					{
-						stream.Seek(chunkLength, SeekOrigin.Current);
-					}
+					stream.Seek(chunkLength, SeekOrigin.Current);
 					continue;
 				}
 				// Any unrecognized chunk type ends the file, so the length stops at the last known
