@@ -311,12 +311,12 @@ namespace FileFormats
                 fileSize = 0L;
                 // The length bytes are read from the first block, so ValueOffset + ValueSize must
                 // fit in BlockSize.
-                int i = definition.LittleEndian ? definition.ValueOffset : definition.ValueOffset + definition.ValueSize - 1;
+                int i = definition.LittleEndian ? definition.ValueOffset + definition.ValueSize - 1 : definition.ValueOffset;
                 for (int j = 0; j < definition.ValueSize; j++)
                 {
                     fileSize <<= 8;
                     fileSize += (long)GetBuffer()[i];
-                    if (definition.LittleEndian)
+                    if (!definition.LittleEndian)
                         i++;
                     else
                         i--;
