@@ -214,7 +214,10 @@ namespace FileSystems
                     {
                         break;
                     }
-                    LoadDirectory(child);
+                    if (child.Children == null || child.Children.Count == 0)
+                    {
+                        LoadDirectory(child);
+                    }
                     ScanDirectory(child, depth + 1);
                 }
                 else
