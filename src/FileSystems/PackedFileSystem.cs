@@ -61,7 +61,7 @@ namespace FileSystems
             // 70,000,000 bytes with offset 0 gives (70,000,000 - 66048 - 1024*2048) / 512 =
             // 132,483 blocks. A device too small for the fixed area makes this zero or negative,
             // and the search loop below then never runs.
-            catShift = (int)(phys.GetLength() - FirstBlockOffset() - catPos - gatSize * blockSize) / catSize;
+            catShift = (int)((phys.GetLength() - FirstBlockOffset() - catPos - gatSize * blockSize) / catSize);
 
             rootFolder = new FileEntry(this);
             rootFolder.name = StringTable.GetString2493();
@@ -114,7 +114,7 @@ namespace FileSystems
         {
             // Total bytes of both areas. read_cluster uses it as a hard cap on output length, so a
             // corrupt chain cannot grow without limit.
-            return gatSize * blockSize + catShift * catSize;
+            return (long)gatSize * blockSize + (long)catShift * catSize;
         }
 
         public override void WriteInfo(MetadataWriter writer)
@@ -193,9 +193,10 @@ namespace FileSystems
         public override void ExtractEntry(global::App.Cleanup.FileEntry n, Stream stream, ulong size)
         {
             FileEntry file = (FileEntry)n;
-            // size is converted into a block count limit. A size of 0, or one smaller than a
-            // sector, gives 0, which means the whole chain is read.
-            read_cluster(stream, file.Block, (long)size / GetDevice().SectorSize());
+            // size is converted into a block count limit, rounded up over the payload of each
+            // block. A size of 0 gives 0, which means the whole chain is read.
+            int payload = GetDevice().SectorSize() - 12;
+            read_cluster(stream, file.Block, (long)((size + (ulong)payload - 1) / (ulong)payload));
         }
 
         public override string GetEntryPath(global::App.Cleanup.FileEntry n)
