@@ -67,8 +67,8 @@ namespace FormatDetectors
 				if (i == 0)
 				{
 					// Dimensions come from the first chunk, which starts at the file's first byte.
-					pair.Width = Log.FromLittleEndian(BitConverter.ToUInt16(FileFormat.sharedBuffer, 13));
-					pair.Height = Log.FromLittleEndian(BitConverter.ToUInt16(FileFormat.sharedBuffer, 15));
+					pair.Width = Log.FromLittleEndian(BitConverter.ToUInt16(FileFormat.sharedBuffer, half + 13));
+					pair.Height = Log.FromLittleEndian(BitConverter.ToUInt16(FileFormat.sharedBuffer, half + 15));
 				}
 				// The search starts just before the new half so a marker that straddles the
 				// boundary is caught.
