@@ -569,7 +569,7 @@ namespace FormatReaders
 				uint chunkSize = EndianConverter.Swap(BitConverter.ToUInt32(FormatHandler.GetBuffer(), pos));
 				pos += 4;
 				length += chunkSize;
-				if (chunkId == Messages.VF())
+				if (chunkId == Messages.VF() && chunkSize >= 8)
 				{
 					// Chunks under 64 KiB are read whole into their own array and parsed. Any
 					// parse failure is swallowed because the stream is already past the chunk.
