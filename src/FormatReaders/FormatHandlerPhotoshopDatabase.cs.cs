@@ -179,6 +179,8 @@ namespace Imaging
 					}
 
 					uint sectionSize = BitConverter.ToUInt32(sectionHeaders, 4);
+					if (sectionSize < 8)
+						break;
 					s.Seek(sectionSize - 8, SeekOrigin.Current);
 					if (s.Position > DataLength)
 						DataLength = s.Position;
