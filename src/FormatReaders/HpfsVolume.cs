@@ -1356,7 +1356,7 @@ public class HpfsVolume : VolumeBase, IPartition
     private void ScanDirectoryBand()
     {
         long num = Superblock.LinkerOffset;
-        var num2 = Math.Min(Superblock.SymbolOffset + 1, totalSectors);
+        var num2 = Math.Min(Superblock.SymbolOffset + 1, readableSectors);
         if (!IsValidSector(num) || num2 <= num)
         {
             return;
