@@ -153,7 +153,7 @@ namespace FormatReaders
         private long TranslateAddress ( long block )
         {
             long blockInContainer = block % this.containerBlocks;
-            long container = block / (this.containerBlocks * 2L);
+            long container = block / this.containerBlocks;
             this.containerMap.TryGetValue( container , out long containerStart );
             return this.GetStartOffset() + (blockInContainer + containerStart) * this.GetClusterSize();
         }
