@@ -12,7 +12,7 @@ namespace FormatReaders
 	{
 		public VCardFormat()
 		{
-			this.Descriptors().Add (new FormatDescriptor(this, DiskDigger.Formats.FormatType.Other, true, "OpenType Font Collection", "*.otc"));
+			this.Descriptors().Add (new FormatDescriptor(this, DiskDigger.Formats.FormatType.Other, true, "vCard File", "*.vcf"));
 		}
 			
 		public override FormatDescriptor Identify(byte[] bytes, DiskReader diskReader, long curOffset)
