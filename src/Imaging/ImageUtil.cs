@@ -247,7 +247,8 @@ namespace Imaging
                     int height = iconInfo.Height;
                     var hIcon2 = SystemInterop.GetDC(IntPtr.Zero);
                     var dcHandle = SystemInterop.CreateCompatibleDC(hIcon2);
-                    var oldBmp = SystemInterop.SelectObject(dcHandle, info.MaskBitmap);
+                    var srcBitmap = info.ColorBitmap != IntPtr.Zero ? info.ColorBitmap : info.MaskBitmap;
+                    var oldBmp = SystemInterop.SelectObject(dcHandle, srcBitmap);
                     var bi = new SystemInterop.BitmapInfo();
                     bi.Header.HeaderSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(SystemInterop.BitmapInfoHeader));
                     bi.Header.Width = width;
@@ -258,7 +259,7 @@ namespace Imaging
                     bi.Header.Compression = 0;
                     // At 32 bits per pixel, a 32x32 icon needs 4096 bytes.
                     var data = new byte[width * height * 4];
-                    SystemInterop.GetDIBits(dcHandle, info.MaskBitmap, 0, (uint)height, data, ref bi, 0);
+                    SystemInterop.GetDIBits(dcHandle, srcBitmap, 0, (uint)height, data, ref bi, 0);
                     // The previous selection is restored before the DC is deleted.
                     SystemInterop.SelectObject(dcHandle, oldBmp);
                     SystemInterop.DeleteDC(dcHandle);
