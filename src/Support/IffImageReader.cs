@@ -56,6 +56,10 @@ namespace Support
 				{
 					stream.Seek(chunkSize, SeekOrigin.Current);
 				}
+				if ((chunkSize & 1) != 0)
+				{
+					stream.Seek(1, SeekOrigin.Current);
+				}
 				if (chunkId == StringTable.eV())
 				{
 					if (width <= 0)
