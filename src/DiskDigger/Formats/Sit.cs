@@ -31,7 +31,7 @@ namespace DiskDigger.Formats
             return DetectFormat(bytes, null, 0);
         }
 
-        public override void GetPreview(long sector, DiskReader disk, ref Image imagePreview, ref string textPreview, ref DiskDigger.PreviewType previewType, ListViewDblBuf propertyList)
+        public override void GetPreview(long sector, DiskReader disk, ref Image imagePreview, ref string textPreview, ref PreviewType previewType, ListViewDblBuf propertyList)
         {
             previewType = PreviewType.Image;
             try
@@ -50,7 +50,7 @@ namespace DiskDigger.Formats
         /// <summary>
         /// Reading from a stream gives no preview and no properties for this format.
         /// </summary>
-        public override void GetPreview(Stream stream, ref Image imagePreview, ref string textPreview, ref DiskDigger.PreviewType previewType, ListViewDblBuf propertyList)
+        public override void GetPreview(Stream stream, ref Image imagePreview, ref string textPreview, ref PreviewType previewType, ListViewDblBuf propertyList)
         {
         }
 
