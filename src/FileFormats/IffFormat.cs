@@ -205,7 +205,7 @@ public class IffFormat : FormatHandler
           return formType;
         stream.Seek((long) chunkSize, SeekOrigin.Current);
       }
-      if (chunkId == Messages.Rs() || chunkId == Messages.RX() || chunkId == Messages.Rw() || chunkId == Messages.Rz())
+      if ((long) chunkSize < (long) GetBuffer().Length && (chunkId == Messages.Rs() || chunkId == Messages.RX() || chunkId == Messages.Rw() || chunkId == Messages.Rz()))
       {
         string text = EndianConverter.Ascii.GetString(GetBuffer(), 0, (int) chunkSize).Replace(char.MinValue, ' ');
         propertyList?.Add(Messages.RB(), text);
