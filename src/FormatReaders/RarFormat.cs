@@ -80,14 +80,14 @@ namespace FormatReaders
                 size += headerSize;
 
                 // The end block test runs before the type range check, since 0x7B lies outside
-                // 0x72 to 0x78; its 7 bytes are counted.
+                // 0x72 to 0x7A; its 7 bytes are counted.
                 if (type == 0x7B && CRC == 0x3DC4)
                 {
                     item.Size += 7;
                     break;
                 } //0x7B is the type for the end block, 0x3DC4 is the end block signature
 
-                if (type < 0x72 || type > 0x78)
+                if (type < 0x72 || type > 0x7A)
                 {
                     break;
                 }
