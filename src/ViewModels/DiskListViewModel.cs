@@ -284,8 +284,8 @@ namespace ViewModels
                     if (!model.ToLower().Contains(Framework.Messages.agx()))
                         continue;
 
-                    var vol = (string)d.GetPropertyValue(Framework.Messages.hq());
-                    var driveNumber = (string)d.GetPropertyValue(Framework.Messages.aAR());
+                    var vol = (string)d.GetPropertyValue(Framework.Messages.hq()) ?? string.Empty;
+                    var driveNumber = (string)d.GetPropertyValue(Framework.Messages.aAR()) ?? string.Empty;
                     // The drive number follows the volume text, with the Q separator added only
                     // when both have length above zero.
                     if(driveNumber.Length > 0)
