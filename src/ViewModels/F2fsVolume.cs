@@ -500,7 +500,7 @@ namespace ViewModels
                         continue;
                     if (IsReportingProgress() && !progressHandlers(Messages.ScanningPrefix() + dentry.Caption, (double)i * 100 / parent.Children.Count, ProgressStage.Running))
                         return false;
-                    LoadDirectory(dentry);
+                    LoadChildren(dentry);
                     if (!Walk(dentry, depth + 1, visited))
                         return false;
                 }
