@@ -16,7 +16,7 @@ namespace FormatDetectors
 		/// </summary>
 		private readonly int[] frameSizes = new int[] { 12, 13, 15, 17, 19, 20, 26, 31, 5, 6, 5, 5, -1, -1, -1, 0 };
 
-		private readonly int[] wideBandFrameSizes = new int[] { 18, 23, 33, 37, 41, 47, 51, 59, 61, 6, -1, -1, -1, -1, 0, 0 };
+		private readonly int[] wideBandFrameSizes = new int[] { 17, 23, 32, 36, 40, 46, 50, 58, 60, 5, -1, -1, -1, -1, 0, 0 };
 
 		public AmrDetector()
 		{
