@@ -201,6 +201,8 @@ namespace Security.Tests
             FolderItem inSub = found.Single(i => i.Caption == "a.txt");
             Assert.Equal("hello\n", Encoding.ASCII.GetString(Extract(volume, inSub)));
             Assert.Equal(3000, found.Single(i => i.Caption == "gone.txt").Size);
+            // A second scan walks the folders it has already read without listing them again.
+            Assert.Single(Scan(volume), i => i.Caption == "a.txt");
             disk.Close();
             File.Delete(image);
         }
