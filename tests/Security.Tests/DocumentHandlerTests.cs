@@ -104,6 +104,21 @@ namespace Security.Tests
             Assert.Equal(afterAudio, SizeOf(handler, bytes[..(int)afterAudio]));
         }
 
+        [Fact]
+        public void Rar_SizesThroughTheEndBlockPastARecoveryRecord()
+        {
+            var rar = new MemoryStream();
+            rar.Write(new byte[] { 0x52, 0x61, 0x72, 0x21, 0x1A, 0x07, 0x00 });
+            rar.Write(new byte[] { 0, 0, 0x73, 0, 0, 13, 0, 0, 0, 0, 0, 0, 0 });
+            // A recovery record block (0x7A): a 32-byte header whose flag 0x8000 adds 100 bytes.
+            rar.Write(new byte[] { 0, 0, 0x7A, 0, 0x80, 32, 0, 100, 0, 0, 0 });
+            rar.Write(new byte[21 + 100]);
+            rar.Write(new byte[] { 0xC4, 0x3D, 0x7B, 0x00, 0x40, 0x07, 0x00 });
+            byte[] file = rar.ToArray();
+
+            Assert.Equal(file.Length, SizeOf(new FormatReaders.RarFormat(), file));
+        }
+
         private static void WriteBlock(Stream stream, string name, byte[] data)
         {
             stream.Write(Encoding.ASCII.GetBytes(name));

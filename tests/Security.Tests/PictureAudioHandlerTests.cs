@@ -255,5 +255,21 @@ namespace Security.Tests
             byte[] bare = Mp3(false, out _);
             Assert.Equal(bare.Length, Carve(new FormatReaders.Da(), bare).Size);
         }
+
+        [Fact]
+        public void AmrWideBandIsSizedByItsFrames()
+        {
+            // "#!AMR-WB\n", five frames of type 2 (a header byte and 32 bytes each), then a byte
+            // that is no frame header.
+            var amr = new MemoryStream();
+            amr.Write(Encoding.ASCII.GetBytes("#!AMR-WB\n"));
+            for (int i = 0; i < 5; i++)
+            {
+                amr.WriteByte(2 << 3 | 4);
+                amr.Write(new byte[32]);
+            }
+            amr.WriteByte(0x83);
+            Assert.Equal(9 + 5 * 33, Carve(new FileFormats.AmrFormat(), amr.ToArray()).Size);
+        }
     }
 }
