@@ -53,7 +53,7 @@ namespace Security.Tests
             string update = "2 0 obj\n<< /Title (x) >>\nendobj\nxref\n2 1\ntrailer\n<< /Prev 40 >>\nstartxref\n120\n%%EOF\r\n";
             byte[] file = Encoding.ASCII.GetBytes(first + update);
 
-            var handler = new FormatReaders.DE();
+            var handler = new FormatReaders.PdfFormat();
             Assert.Equal("PDF", Carve(handler, file, out long size).Name());
             Assert.Equal(file.Length, size);
 
@@ -96,7 +96,7 @@ namespace Security.Tests
             file.Write(tag);
             byte[] bytes = file.ToArray();
 
-            var handler = new FormatReaders.DC();
+            var handler = new FormatReaders.OptimFrogFormat();
             Assert.Equal("OFR", Carve(handler, bytes, out long size).Name());
             Assert.Equal(bytes.Length, size);
 

@@ -121,7 +121,7 @@ namespace Security.Tests
         public void PngIsFoundAndSizedByItsChunks()
         {
             byte[] png = Png(40, 30);
-            FileItem item = Carve(new FormatReaders.DF(), png);
+            FileItem item = Carve(new FormatReaders.PngFormat(), png);
             Assert.Equal(png.Length, item.Size);
             Assert.Equal(40, item.SortOrder2);
             Assert.Equal(30, item.IconIndex);
@@ -129,7 +129,7 @@ namespace Security.Tests
             // Without its end chunk the walk stops at the noise after IDAT, counting the 8 bytes
             // read as that chunk's length and type.
             byte[] cut = png[..^12];
-            Assert.Equal(cut.Length + 8, Carve(new FormatReaders.DF(), cut).Size);
+            Assert.Equal(cut.Length + 8, Carve(new FormatReaders.PngFormat(), cut).Size);
         }
 
         [Fact]
@@ -139,17 +139,17 @@ namespace Security.Tests
             byte[] ppm = new byte[header.Length + 7 * 5 * 3];
             new Random(5).NextBytes(ppm);
             header.CopyTo(ppm, 0);
-            FileItem item = Carve(new FormatReaders.Df(), ppm);
+            FileItem item = Carve(new FormatReaders.PnmFormat(), ppm);
             Assert.Equal(ppm.Length, item.Size);
             Assert.Equal(7, item.SortOrder2);
             Assert.Equal(5, item.IconIndex);
 
             // A raw raster's size is the header's, whatever follows the cut.
-            Assert.Equal(ppm.Length, Carve(new FormatReaders.Df(), ppm[..(header.Length + 40)]).Size);
+            Assert.Equal(ppm.Length, Carve(new FormatReaders.PnmFormat(), ppm[..(header.Length + 40)]).Size);
 
             // A plain raster ends after its last sample and line feed.
             byte[] plain = Encoding.ASCII.GetBytes("P3\n2 2\n255\n255 0 0  0 255 0\n0 0 255  9 9 9\n");
-            Assert.Equal(plain.Length, Carve(new FormatReaders.Df(), plain).Size);
+            Assert.Equal(plain.Length, Carve(new FormatReaders.PnmFormat(), plain).Size);
         }
 
         /// <summary>An 8-bit PCX of width x height with runs, and its 256-colour palette.</summary>
@@ -200,13 +200,13 @@ namespace Security.Tests
         public void PcxIsFoundAndSizedByItsRunsAndPalette()
         {
             byte[] pcx = Pcx(24, 12, out int rasterEnd);
-            FileItem item = Carve(new FormatReaders.Dd(), pcx);
+            FileItem item = Carve(new FormatReaders.PcxFormat(), pcx);
             Assert.Equal(pcx.Length, item.Size);
             Assert.Equal(24, item.SortOrder2);
             Assert.Equal(12, item.IconIndex);
 
             // Without the palette's marker after the raster, the palette is not counted.
-            Assert.Equal(rasterEnd, Carve(new FormatReaders.Dd(), pcx[..rasterEnd]).Size);
+            Assert.Equal(rasterEnd, Carve(new FormatReaders.PcxFormat(), pcx[..rasterEnd]).Size);
         }
 
         /// <summary>
@@ -246,14 +246,14 @@ namespace Security.Tests
         public void Mp3IsFoundAndSizedByItsFrames()
         {
             byte[] mp3 = Mp3(true, out List<int> frameEnds);
-            Assert.Equal(mp3.Length, Carve(new FormatReaders.Da(), mp3).Size);
+            Assert.Equal(mp3.Length, Carve(new FormatReaders.Mp3Format(), mp3).Size);
 
             // Cut inside the fourth frame: that frame is counted whole.
-            Assert.Equal(frameEnds[3], Carve(new FormatReaders.Da(), mp3[..(frameEnds[2] + 100)]).Size);
+            Assert.Equal(frameEnds[3], Carve(new FormatReaders.Mp3Format(), mp3[..(frameEnds[2] + 100)]).Size);
 
             // Without tags the frames themselves identify it.
             byte[] bare = Mp3(false, out _);
-            Assert.Equal(bare.Length, Carve(new FormatReaders.Da(), bare).Size);
+            Assert.Equal(bare.Length, Carve(new FormatReaders.Mp3Format(), bare).Size);
         }
 
         [Fact]

@@ -53,7 +53,7 @@ namespace Security.Tests
         [AvaloniaFact]
         public void PreviewPaneShowsEachPictureFormatAndSurvivesTruncatedOnes()
         {
-            FormatHandler[] handlers = { new JpegImageFormat(), new DF(), new GifHandler(), new TiffImageCarver(), new PhotoshopFormat() };
+            FormatHandler[] handlers = { new JpegImageFormat(), new PngFormat(), new GifHandler(), new TiffImageCarver(), new PhotoshopFormat() };
             MagickFormat[] formats = { MagickFormat.Jpeg, MagickFormat.Png, MagickFormat.Gif, MagickFormat.Tiff, MagickFormat.Psd };
             List<byte[]> files = formats.Select(MakePicture).ToList();
             // The same TIFF and PSD cut after their first 64 bytes.
@@ -112,7 +112,7 @@ namespace Security.Tests
             {
                 DiskReader reader = DiskReader.A(path, 512, true, false);
                 reader.N();
-                FileItem item = new FileItem(new DF().Descriptors()[0], offsets[0]) { Size = png.Length };
+                FileItem item = new FileItem(new PngFormat().Descriptors()[0], offsets[0]) { Size = png.Length };
                 SemiObservableCollectionWithThumbnail<FileItem> list = new SemiObservableCollectionWithThumbnail<FileItem>();
                 list.Add(item);
                 ThumbnailGridView grid = new ThumbnailGridView();

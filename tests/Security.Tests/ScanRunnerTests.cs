@@ -140,7 +140,7 @@ namespace Security.Tests
                 Assert.Equal(disk.GetLength(), runner.CurrentPosition());
                 Assert.True(progress > 0);
                 var found = host.Files.GroupBy(f => f.TotalBytes).ToDictionary(g => g.Key, g => g.First());
-                Type[] owners = { typeof(FileFormats.BmpSignature), typeof(FormatReaders.DF), typeof(FormatReaders.ZipSignatureScanner), typeof(FormatReaders.DE) };
+                Type[] owners = { typeof(FileFormats.BmpSignature), typeof(FormatReaders.PngFormat), typeof(FormatReaders.ZipSignatureScanner), typeof(FormatReaders.PdfFormat) };
                 int i = 0;
                 foreach (var (offset, length) in files)
                 {

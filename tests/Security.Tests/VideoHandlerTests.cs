@@ -31,7 +31,7 @@ namespace Security.Tests
             file.AddRange(Box("mdat", Noise(20000, 7)));
 
             // Cut inside mdat at the disk's end: the box is cut there.
-            var items = Carve(new FormatReaders.DA(), file.ToArray(), 15000, 15000);
+            var items = Carve(new FormatReaders.Mp4Format(), file.ToArray(), 15000, 15000);
             Assert.Equal("mp4", items[0].Filter.Name());
             Assert.Equal(new DateTime(2020, 1, 1).Ticks, items[0].ModifiedTicks);
         }
@@ -52,7 +52,7 @@ namespace Security.Tests
             file.AddRange(new byte[] { 0, 0, 1, 0xB7, 0, 0, 1, 0xB9 });
 
             // Cut before the end codes: no end in reach, so the size is unknown (0).
-            Carve(new FormatReaders.DB(), file.ToArray(), 10000, 0);
+            Carve(new FormatReaders.MpegPsFormat(), file.ToArray(), 10000, 0);
         }
 
         [Fact]
@@ -67,7 +67,7 @@ namespace Security.Tests
                 m2ts.AddRange(Noise(184, n));
             }
             // Cut 100 bytes into packet 51: that packet is kept up to the disk's end.
-            var items = Carve(new FormatReaders.Db(), m2ts.ToArray(), 50 * 192 + 100, 50 * 192 + 100);
+            var items = Carve(new FormatReaders.MpegTsFormat(), m2ts.ToArray(), 50 * 192 + 100, 50 * 192 + 100);
             Assert.Equal("m2ts", items[0].Filter.Name());
 
             // Bare 188-byte packets.
@@ -77,7 +77,7 @@ namespace Security.Tests
                 ts.AddRange(new byte[] { 0x47, 0x40, 0x00, 0x10 });
                 ts.AddRange(Noise(184, n));
             }
-            items = Carve(new FormatReaders.Db(), ts.ToArray(), 60 * 188, 60 * 188);
+            items = Carve(new FormatReaders.MpegTsFormat(), ts.ToArray(), 60 * 188, 60 * 188);
             Assert.Equal("ts", items[0].Filter.Name());
         }
 
@@ -97,7 +97,7 @@ namespace Security.Tests
             pageStarts.Add(file.Count);
 
             // Cut inside page 6: the file ends after the last whole page, page 5.
-            Carve(new FormatReaders.Dc(), file.ToArray(), pageStarts[6] + 1000, pageStarts[6]);
+            Carve(new FormatReaders.OggFormat(), file.ToArray(), pageStarts[6] + 1000, pageStarts[6]);
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace FormatReaders
     /// PNG and MNG pictures: told by their signature and sized by walking the chunk list up to the
     /// end chunk, a bad chunk or the size cap.
     /// </summary>
-    public class DF : FormatHandler
+    public class PngFormat : FormatHandler
     {
         /// <summary>
         /// The walk stops once this many bytes are counted and keeps that size.
@@ -26,7 +26,7 @@ namespace FormatReaders
         /// </summary>
         private const uint MaxChunkSize = 10000000;
 
-        public DF()
+        public PngFormat()
         {
             Descriptors().Add(new FormatDescriptor(this, FormatType.Pictures, true, Messages.Lf(), new List<string> { "png" }));
             Descriptors().Add(new FormatDescriptor(this, FormatType.Pictures, true, Messages.Lf(), new List<string> { "mng" }));

@@ -16,7 +16,7 @@ namespace FormatReaders
 	/// stream opens with a page flagged "beginning of stream" and closes with one flagged "end of
 	/// stream".
 	/// </summary>
-	public class Dc : FormatHandler
+	public class OggFormat : FormatHandler
 	{
 		private const int HeaderLength = 27;
 
@@ -27,7 +27,7 @@ namespace FormatReaders
 		/// <summary>The page CRC: polynomial 04C11DB7, not reflected, starting from 0.</summary>
 		private static readonly uint[] CrcTable = MakeCrcTable();
 
-		public Dc()
+		public OggFormat()
 		{
 			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Audio, true, Messages.LE(), new List<string> { "ogg", "oga", "ogv", "opus" }));
 		}

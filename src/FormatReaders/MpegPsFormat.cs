@@ -14,9 +14,9 @@ namespace FormatReaders
 	/// length: the file ends at a sequence end code (00 00 01 B7) or a program end code
 	/// (00 00 01 B9).
 	/// </summary>
-	public class DB : FormatHandler
+	public class MpegPsFormat : FormatHandler
 	{
-		public DB()
+		public MpegPsFormat()
 		{
 			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, false, Messages.LG(), new List<string> { "mpg", "mpeg" }));
 		}

@@ -15,7 +15,7 @@ namespace FormatReaders
     /// ZSoft PCX pictures: a 128-byte header, run-length encoded scan lines and, in version 5
     /// files of 8 bits and one plane, a 256-colour palette after the marker byte 0x0C.
     /// </summary>
-    public class Dd : FormatHandler
+    public class PcxFormat : FormatHandler
     {
         private const int HeaderSize = 128;
 
@@ -24,7 +24,7 @@ namespace FormatReaders
         /// </summary>
         private const int PaletteSize = 769;
 
-        public Dd()
+        public PcxFormat()
         {
             Descriptors().Add(new FormatDescriptor(this, FormatType.Pictures, true, Messages.Lf(), new List<string> { "pcx" }));
         }

@@ -14,7 +14,7 @@ namespace FormatReaders
     /// MPEG audio (MP3, and layers I and II): an optional ID3v2 tag, a run of frames that each
     /// begin with a 4-byte header giving the frame's length, and an optional 128-byte ID3v1 tag.
     /// </summary>
-    public class Da : FormatHandler
+    public class Mp3Format : FormatHandler
     {
         /// <summary>
         /// How many frames in a row must follow one another for a file without an ID3v2 tag to be
@@ -42,7 +42,7 @@ namespace FormatReaders
         /// </summary>
         private static readonly int[] SampleRates = { 44100, 48000, 32000 };
 
-        public Da()
+        public Mp3Format()
         {
             Descriptors().Add(new FormatDescriptor(this, FormatType.Audio, true, Messages.AudioGroup(), new List<string> { "mp3" }));
         }

@@ -14,7 +14,7 @@ namespace FormatReaders
 	/// a 32-bit big-endian size (1 = a 64-bit size follows the type, 0 = to the end of the file)
 	/// and a four-letter type.
 	/// </summary>
-	public class DA : FormatHandler
+	public class Mp4Format : FormatHandler
 	{
 		/// <summary>
 		/// The box types that may stand at the top level of a file. The walk stops at any other.
@@ -46,7 +46,7 @@ namespace FormatReaders
 		/// <summary>The "qt  " major brand, which marks a QuickTime file.</summary>
 		private const uint QuickTimeBrand = 0x71742020;
 
-		public DA()
+		public Mp4Format()
 		{
 			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, true, Messages.LG(), new List<string> { "mov", "qt" }));
 			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, true, Messages.LG(), new List<string> { "mp4", "m4v", "m4a", "3gp", "3g2" }));

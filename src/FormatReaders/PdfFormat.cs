@@ -14,14 +14,14 @@ namespace FormatReaders
     /// PDF documents: "%PDF-" and a version. The length runs through the "%%EOF" marker that
     /// ends the last section, incremental updates included.
     /// </summary>
-    public class DE : FormatHandler
+    public class PdfFormat : FormatHandler
     {
         /// <summary>How far from the start the end marker is looked for.</summary>
         private const long SearchLimit = 500000000L;
 
         private static readonly byte[] EndMarker = { 0x25, 0x25, 0x45, 0x4F, 0x46 };
 
-        public DE()
+        public PdfFormat()
         {
             Descriptors().Add(new FormatDescriptor(this, FormatType.Documents, true, Messages.kx(), new List<string> { "PDF" }));
         }

@@ -14,7 +14,7 @@ namespace FormatReaders
 	/// 4-byte big-endian timestamp, then a 188-byte transport packet that starts with the sync
 	/// byte 47. A plain TS file is a run of bare 188-byte packets.
 	/// </summary>
-	public class Db : FormatHandler
+	public class MpegTsFormat : FormatHandler
 	{
 		private const int TimestampedPacketSize = 192;
 
@@ -28,7 +28,7 @@ namespace FormatReaders
 		/// <summary>Neighbouring timestamps further apart than this are taken as unrelated data.</summary>
 		private const uint MaxTimestampStep = 0x100000;
 
-		public Db()
+		public MpegTsFormat()
 		{
 			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, true, Messages.LG(), new List<string> { "m2ts", "mts" }));
 			Descriptors().Add(new FormatDescriptor(this, DiskDigger.Formats.FormatType.Video, true, Messages.LG(), new List<string> { "ts" }));

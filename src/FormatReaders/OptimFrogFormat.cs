@@ -15,11 +15,11 @@ namespace FormatReaders
     /// OptimFROG audio (4.50 and later): a chain of blocks, each a four-letter name and a 32-bit
     /// little-endian size, starting with the "OFR " header block. An APEv2 tag may follow.
     /// </summary>
-    public class DC : FormatHandler
+    public class OptimFrogFormat : FormatHandler
     {
         private static readonly string[] BlockNames = { "OFR ", "OFRX", "COMP", "HEAD", "TAIL", "RECV", "APET", "MD5 " };
 
-        public DC()
+        public OptimFrogFormat()
             : base()
         {
             this.Descriptors().Add(new FormatDescriptor(this, FormatType.Audio, true, Messages.AudioGroup(), new List<string> { "OFR" }));

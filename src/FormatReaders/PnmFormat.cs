@@ -16,7 +16,7 @@ namespace FormatReaders
     /// header is the magic number, then width, height and (except for PBM) the maximum sample
     /// value as decimal numbers, separated by whitespace and '#' comments.
     /// </summary>
-    public class Df : FormatHandler
+    public class PnmFormat : FormatHandler
     {
         /// <summary>
         /// Width and height above this are not taken for a picture.
@@ -34,7 +34,7 @@ namespace FormatReaders
         /// </summary>
         private const int HeaderBytes = 4096;
 
-        public Df()
+        public PnmFormat()
         {
             Descriptors().Add(new FormatDescriptor(this, FormatType.Pictures, true, Messages.Lf(), new List<string> { "pnm", "pbm", "pgm", "ppm" }));
         }
