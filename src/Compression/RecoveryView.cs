@@ -346,7 +346,7 @@ public class RecoveryView : UserControl
     /// Selected sources come first, in list order. Whole-disk scanners covering offset 0 to GetLength()
     /// follow. A filesystem-specific scanner is skipped when any listed item, selected or not,
     /// already has that volume type, unless Trace is on. HFS+ and ext4 are always added. With one
-    /// ApfsVolume and nothing else selected, the result is six entries: that volume, db, FatVolume,
+    /// ApfsVolume and nothing else selected, the result is six entries: that volume, ReconstructedNtfsVolume, FatVolume,
     /// RecoveryVolume, HfsPlusPartition, Ext4FileSystem. Needs a non-null Disk.
     /// </summary>
     public List<VolumeBase> GetRecoveryOptions()
@@ -363,7 +363,7 @@ public class RecoveryView : UserControl
         bool trace = AppSettings.Trace;
         if (trace || !immutableList.Exists((FileItem z) => z.Source is FileSystemVolume volume && volume.IsIndexed()))
         {
-            list.Add(new db(viewModel.Disk, 0L, viewModel.Disk.GetLength()));
+            list.Add(new ReconstructedNtfsVolume(viewModel.Disk, 0L, viewModel.Disk.GetLength()));
         }
         if (trace || !immutableList.Exists((FileItem z) => z.Source is FatVolume2))
         {

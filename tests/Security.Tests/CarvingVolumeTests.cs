@@ -226,7 +226,7 @@ namespace Security.Tests
             Assert.True(records > 0);
             File.WriteAllBytes(image, bytes);
             DiskReader disk = Open(image);
-            db volume = new db(disk, 0L, disk.GetLength());
+            ReconstructedNtfsVolume volume = new ReconstructedNtfsVolume(disk, 0L, disk.GetLength());
             Feed(disk, volume);
 
             List<FolderItem> found = Complete(volume);

@@ -13,7 +13,7 @@ namespace App.Headers
     /// records that MftScanner finds in the sectors the carving pass shows it, rather than from a
     /// readable file system.
     /// </summary>
-    public class db : VolumeBase, IPartition
+    public class ReconstructedNtfsVolume : VolumeBase, IPartition
     {
         private CompletedHandler completedHandlers;
         private ProgressHandler progressHandlers;
@@ -24,7 +24,7 @@ namespace App.Headers
         /// <summary>The data of each listed entry, as its file record describes it.</summary>
         private readonly Dictionary<FolderItem, StreamChunk> contents = new Dictionary<FolderItem, StreamChunk>();
 
-        public db(DiskReader reader, long partitionOffset, long partitionSize)
+        public ReconstructedNtfsVolume(DiskReader reader, long partitionOffset, long partitionSize)
             : base(reader, partitionOffset)
         {
             SetPartitionType(DiskDigger.PartitionType.NTFS);
