@@ -16,7 +16,7 @@ internal class InodeRecord2
     public long BlockOffset;
     public DateTime CreatedTime;
     public DateTime ModifiedTime;
-    public DateTime ChangedTime;
+    public DateTime AccessedTime;
 
     /// <summary>
     /// Derived from Mode and never stored separately.

@@ -1630,8 +1630,8 @@ namespace ApfsRecovery
 				DataId = EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 8)),
 				CreatedAt = ToDateTime(EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 16))),
 				ModifiedAt = ToDateTime(EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 24))),
-				AccessedAt = ToDateTime(EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 32))),
-				ChangedAt = ToDateTime(EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 40))),
+				ChangedAt = ToDateTime(EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 32))),
+				AccessedAt = ToDateTime(EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 40))),
 				OwnerId = EndianConverter.FromLittleEndian(BitConverter.ToUInt64(data, offset + 48)),
 				Size = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 56)),
 				Flags = EndianConverter.FromLittleEndian(BitConverter.ToUInt32(data, offset + 60)),
@@ -1776,7 +1776,7 @@ namespace ApfsRecovery
 					Size = (inode != null) ? (long)inode.GroupId : 0L,
 					CreatedOn = (inode != null) ? inode.CreatedAt : ToDateTime(0UL),
 					ModifiedOn = (inode != null) ? inode.ModifiedAt : ToDateTime(0UL),
-					AccessedOn = (inode != null) ? inode.ChangedAt : ToDateTime(0UL),
+					AccessedOn = (inode != null) ? inode.AccessedAt : ToDateTime(0UL),
 					ParentId = (inode != null) ? inode.OwnerId : 0UL,
 					Offset = (inode != null && inode.ExtentId >= 0L) ? inode.ExtentId : record.Size
 				};

@@ -156,7 +156,7 @@ internal class BlockScanner
             OwnerId = ReadUInt64(data, valueOffset + 8),
             CreatedTime = ApfsVolume.ToDateTime(ReadUInt64(data, valueOffset + 16)),
             ModifiedTime = ApfsVolume.ToDateTime(ReadUInt64(data, valueOffset + 24)),
-            ChangedTime = ApfsVolume.ToDateTime(ReadUInt64(data, valueOffset + 40)),
+            AccessedTime = ApfsVolume.ToDateTime(ReadUInt64(data, valueOffset + 40)),
             Mode = ReadUInt16(data, valueOffset + 80),
             Flags = ReadUInt32(data, valueOffset + 68),
             Size = size,

@@ -205,7 +205,7 @@ namespace ViewModels
                     Size = size,
                     CreatedOn = inode.CreatedTime,
                     ModifiedOn = inode.ModifiedTime,
-                    AccessedOn = inode.ChangedTime
+                    AccessedOn = inode.AccessedTime
                 };
                 ((DiskViewModel)folder).SetExpanded(true);
                 folder.DefaultTitle = scanner.BuildPath(inode);
@@ -327,7 +327,7 @@ namespace ViewModels
                 Size = record.Decoder.UncompressedSize,
                 CreatedOn = inode.CreatedTime,
                 ModifiedOn = inode.ModifiedTime,
-                AccessedOn = inode.ChangedTime
+                AccessedOn = inode.AccessedTime
             };
             ((DiskViewModel)folder).SetExpanded(true);
             folder.DefaultTitle = scanner.BuildPath(inode);
