@@ -36,7 +36,7 @@ namespace ViewModels
         {
             if (this.overflowReader == null && !overflowReaderFailed)
             {
-                try { this.overflowReader = new ApfsFormat.CatalogReader(this, this.VolumeHeader.catalogExtents.GetNonEmptyExtents()); }
+                try { this.overflowReader = new ApfsFormat.CatalogReader(this, this.VolumeHeader.extentsOverflowExtents.GetNonEmptyExtents()); }
                 catch (System.Exception ex) { overflowReaderFailed = true; EndianConverter.Log(Messages.aij() + ex.Message); }
             }
             return this.overflowReader;
@@ -123,7 +123,7 @@ namespace ViewModels
 
         private List<ExtentRun> GetCatalogRuns()
         {
-            return this.GetExtents(this.VolumeHeader.extentsOverflowExtents, this.VolumeHeader.extentsFileSize, 4, 0);
+            return this.GetExtents(this.VolumeHeader.catalogExtents, this.VolumeHeader.catalogFileSize, 4, 0);
         }
 
         private List<ExtentRun> GetFileExtents(ExtendedEntry file)

@@ -20,9 +20,9 @@ namespace App.Headers
         public long nextAllocationBlock;
         public long clumpSizeCatalog;
         public long headerOffset;
-        public ExtentRecord catalogExtents;
-        public long extentsFileSize;
         public ExtentRecord extentsOverflowExtents;
+        public long catalogFileSize;
+        public ExtentRecord catalogExtents;
         private long freeBlockCount;
         private long nextCatalogId;
         private long writeCount;
@@ -124,12 +124,12 @@ namespace App.Headers
             this.overflowFileSize = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
             offset += 4;
             // An ExtentRecord takes 12 bytes: three runs of 4.
-            this.catalogExtents = new ExtentRecord(buff, offset);
+            this.extentsOverflowExtents = new ExtentRecord(buff, offset);
             offset += 12;
 
-            this.extentsFileSize = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
+            this.catalogFileSize = EndianConverter.Swap(BitConverter.ToUInt32(buff, offset));
             offset += 4;
-            this.extentsOverflowExtents = new ExtentRecord(buff, offset);
+            this.catalogExtents = new ExtentRecord(buff, offset);
             offset += 12;
         }
 
