@@ -51,9 +51,9 @@ namespace ApfsFormat
 		/// </summary>
 		private readonly Dictionary<long, long> relocations = new Dictionary<long, long>();
 		/// <summary>
-		/// Keyed by inode number and type, with the journal transaction sequence of the copy kept.
+		/// Keyed by inode number and generation, with the journal transaction sequence of the copy kept.
 		/// </summary>
-		private readonly Dictionary<(uint Number, uint Type), (Inode Content, uint Sequence)> recovered = new Dictionary<(uint Number, uint Type), (Inode Content, uint Sequence)>();
+		private readonly Dictionary<(uint Number, uint Generation), (Inode Content, uint Sequence)> recovered = new Dictionary<(uint Number, uint Generation), (Inode Content, uint Sequence)>();
 		public int GetFoundCount { get { return foundCount; } private set { foundCount = value; } }
 		/// <summary>
 		/// Sorted ascending; tableGroups gives the group of the start at the same index.
@@ -563,7 +563,7 @@ namespace ApfsFormat
 				}
 				if (content.Extents == null || content.Extents.Count == 0 || content.Size <= 0)
 					continue;
-				(uint Number, uint Type) key = (number, content.FileType());
+				(uint Number, uint Generation) key = (number, content.Generation());
 				// A signed difference keeps order across wraparound: known 0xFFFFFFFF and new 1
 				// differ by 2, so the new copy wins. An equal sequence also replaces.
 				if (!recovered.TryGetValue(key, out (Inode Content, uint Sequence) known) || (int)(sequence - known.Sequence) >= 0)
@@ -605,7 +605,7 @@ namespace ApfsFormat
 		{
 			get
 			{
-				foreach (KeyValuePair<(uint Number, uint Type), (Inode Content, uint Sequence)> entry in recovered)
+				foreach (KeyValuePair<(uint Number, uint Generation), (Inode Content, uint Sequence)> entry in recovered)
 					yield return (entry.Key.Number, entry.Value.Content);
 			}
 		}

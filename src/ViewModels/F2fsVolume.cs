@@ -416,7 +416,7 @@ namespace ViewModels
                 ReadBlockAt(addresses[i]).CopyTo(compressed, i * 4096);
 
             byte[] decompressed = new byte[node.BlockSize * 4096];
-            bool clusterValid = true;
+            bool clusterFailed = true;
 
             if (compressed.Length >= 24)
             {
@@ -426,19 +426,19 @@ namespace ViewModels
                 {
                     case 0:
                     case 3:
-                        SpanLzDecoder.Decompress(payload, decompressed, out clusterValid);
+                        SpanLzDecoder.Decompress(payload, decompressed, out clusterFailed);
                         break;
                     case 1:
-                        _ = Lz4Codec.DecodeLz4Block(payload, decompressed, out clusterValid);
+                        _ = Lz4Codec.DecodeLz4Block(payload, decompressed, out clusterFailed);
                         break;
                     case 2:
-                        ChecksummedDecompressor.Decompress(payload, decompressed, out clusterValid, false);
+                        ChecksummedDecompressor.Decompress(payload, decompressed, out clusterFailed, false);
                         break;
                 }
             }
 
             output.Write(decompressed, 0, contentLength);
-            return !clusterValid;
+            return !clusterFailed;
         }
 
         public override string GetPath(FolderItem dentry) => dentry.DefaultTitle;

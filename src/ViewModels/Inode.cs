@@ -15,7 +15,7 @@ namespace ViewModels {
     /// </summary>
     public class Inode : FileEntry2 {
 
-        public uint FileType() => (uint) generation;
+        public uint Generation() => (uint) generation;
 
         public DateTime CreatedAt;
         public DateTime ModifiedAt;
