@@ -33,7 +33,7 @@ namespace Compression
         /// Next: page 1 opens the chosen disk or image and shows its volumes on page 2; page 2
         /// starts the scan of the volumes and carving passes it chose on page 3.
         /// </summary>
-        public async void bjr()
+        public async void GoNext()
         {
             if (pageHost.Content == diskPage)
             {
@@ -43,7 +43,7 @@ namespace Compression
                     return;
                 }
                 disk = reader;
-                statusText.Text = reader.h() + " " + EndianConverter.A(reader.GetLength());
+                statusText.Text = reader.DevicePath() + " " + EndianConverter.FormatSize(reader.GetLength());
                 pageHost.Content = new RecoveryView(reader, this);
             }
             else if (pageHost.Content is RecoveryView volumePage)
@@ -136,7 +136,7 @@ namespace Compression
         }
 
         /// <summary>About.</summary>
-        public void e()
+        public void ShowAbout()
         {
             new MainWindow().ShowDialog(this);
         }

@@ -34,7 +34,7 @@ namespace Compression
                 {
                     return Framework.Messages.aC();
                 }
-                return Imaging.EndianConverter.A(Disk.GetLength());
+                return Imaging.EndianConverter.FormatSize(Disk.GetLength());
             }
         }
 
@@ -88,7 +88,7 @@ namespace Compression
                 }
                 else
                 {
-                    var os = Disk.E().ToLower();
+                    var os = Disk.MediaType().ToLower();
                     if (os.Contains(Framework.Messages.bN()))
                     {
                         i = Framework.Messages.Nx();

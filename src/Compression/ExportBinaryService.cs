@@ -32,7 +32,7 @@ namespace Compression
             using BinaryWriter writer = new BinaryWriter(stream);
             writer.Write(Signature);
             writer.Write(Version);
-            writer.Write(disk.h() ?? string.Empty);
+            writer.Write(disk.DevicePath() ?? string.Empty);
             writer.Write(disk.GetLength());
             writer.Write(disk.SectorSize());
             writer.Write(length);

@@ -145,14 +145,14 @@ namespace Compression
 
         private void OnFourthMenuItemClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
-            MainWindow()?.e();
+            MainWindow()?.ShowAbout();
         }
 
         private void CreateOptionsFile(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             // Clearing the image path makes ScanAsync use the grid selection.
             selectedImagePath = null;
-            MainWindow()?.bjr();
+            MainWindow()?.GoNext();
         }
 
         private void RefreshDrives(object sender, Avalonia.Interactivity.RoutedEventArgs e)
@@ -169,7 +169,7 @@ namespace Compression
                 if (element is Avalonia.Controls.DataGridColumnHeader)
                     return;
             }
-            MainWindow()?.bjr();
+            MainWindow()?.GoNext();
         }
 
         public void OnSelectionChanged(object sender, Avalonia.Controls.SelectionChangedEventArgs e)
@@ -179,7 +179,7 @@ namespace Compression
             if (selectedDrive != null)
             {
                 detailsBorder.IsVisible = selectedDrive.Disk != null
-                    && selectedDrive.Disk.M() && !selectedDrive.Disk.l();
+                    && selectedDrive.Disk.IsTrimEnabled() && !selectedDrive.Disk.HasSeekPenalty();
             }
         }
 
@@ -213,7 +213,7 @@ namespace Compression
 
                     if (!string.IsNullOrEmpty(sectorsToReadText))
                     {
-                        desiredSectorSize = (int)EndianConverter.C(sectorsToReadText);
+                        desiredSectorSize = (int)EndianConverter.ParseSize(sectorsToReadText);
 
                         if (desiredSectorSize <= 0)
                             throw new System.Exception(Messages.aGG());
@@ -243,7 +243,7 @@ namespace Compression
                 }
 
                 // Called inside the try so its failure is reported like any other.
-                recoveryOptionFile?.N();
+                recoveryOptionFile?.Open();
             }
             catch (System.Exception ex)
             {
@@ -312,7 +312,7 @@ namespace Compression
             }
 
             if (selectedImagePath != null)
-                MainWindow()?.bjr();
+                MainWindow()?.GoNext();
         }
     }
 }

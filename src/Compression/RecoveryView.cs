@@ -168,7 +168,7 @@ public class RecoveryView : UserControl
 
     private void OnStartClick(object sender, RoutedEventArgs e)
     {
-        GetAppWindow()?.bjr();
+        GetAppWindow()?.GoNext();
     }
 
     private void OnPrimaryClick(object sender, RoutedEventArgs e)
@@ -183,7 +183,7 @@ public class RecoveryView : UserControl
 
     private void OnSecondaryMenuClick(object sender, RoutedEventArgs e)
     {
-        GetAppWindow()?.e();
+        GetAppWindow()?.ShowAbout();
     }
 
     /// <summary>
@@ -336,9 +336,9 @@ public class RecoveryView : UserControl
     private DiskReader OpenDecryptedVolume(long volumeId, string password)
     {
         DiskReader decrypted = VolumeDecryptor.UnlockVolume(viewModel.Disk, volumeId, password);
-        decrypted.N();
+        decrypted.Open();
         OverlayStream overlay = new OverlayStream(viewModel.Disk, volumeId, decrypted);
-        overlay.N();
+        overlay.Open();
         return overlay;
     }
 
@@ -507,7 +507,7 @@ public class RecoveryView : UserControl
             {
                 ExportBinaryService.A(files[0].TryGetLocalPath(), viewModel.Disk);
                 await new MessageDialog(Localizer.Translate(Messages.aga()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog((Window)GetAppWindow());
-                GetAppWindow()?.bjr();
+                GetAppWindow()?.GoNext();
             }
         }
         catch (System.IO.InvalidDataException)

@@ -28,7 +28,7 @@ public class ExportTextService
 
             writer.WriteLine(Messages.ReportRule());
             writer.WriteLine(Messages.ReportDiskHeader());
-            writer.WriteLine(Messages.ReportDiskName() + device.h());
+            writer.WriteLine(Messages.ReportDiskName() + device.DevicePath());
             writer.WriteLine(Messages.ReportDiskSize() + device.GetLength().ToString());
             writer.WriteLine(Messages.ReportSectorSize() + device.SectorSize().ToString());
             writer.WriteLine(Messages.ReportRule());

@@ -97,7 +97,7 @@ namespace DiskDigger
             List<DiskReader> disks = ScanOptions.A();
             foreach (DiskReader disk in disks)
             {
-                Console.WriteLine("  " + disk.h() + "  " + EndianConverter.A(disk.GetLength()) + "  " + disk.FormatName());
+                Console.WriteLine("  " + disk.DevicePath() + "  " + EndianConverter.FormatSize(disk.GetLength()) + "  " + disk.FormatName());
                 disk.Close();
             }
             if (disks.Count == 0)
@@ -133,7 +133,7 @@ namespace DiskDigger
                 }
                 disk = DiskReader.A(path, sectorSize, true, false);
             }
-            disk.N();
+            disk.Open();
             return disk;
         }
 
@@ -143,7 +143,7 @@ namespace DiskDigger
             // With no window to ask, a block that can't be read is passed over (logged), as when
             // the user turns the read-error messages off.
             AppSettings.UseCache = true;
-            Console.WriteLine(disk.h() + "  " + EndianConverter.A(disk.GetLength()));
+            Console.WriteLine(disk.DevicePath() + "  " + EndianConverter.FormatSize(disk.GetLength()));
 
             VolumeBase.A(disk, false);
             List<VolumeBase> volumes = disk.Volumes;
@@ -152,7 +152,7 @@ namespace DiskDigger
             {
                 VolumeBase volume = volumes[i];
                 Console.WriteLine("  " + (i + 1) + ": " + volume.GetPartitionType() + "  at " + volume.GetStartOffset()
-                    + "  " + EndianConverter.A(volume.GetVolumeSize()) + (string.IsNullOrEmpty(volume.VolumeLabel) ? "" : "  " + volume.VolumeLabel));
+                    + "  " + EndianConverter.FormatSize(volume.GetVolumeSize()) + (string.IsNullOrEmpty(volume.VolumeLabel) ? "" : "  " + volume.VolumeLabel));
             }
 
             // The file-system pass of each volume.

@@ -18,7 +18,7 @@ namespace FileFormats {
 
 		public BufferedFileReader(string p, int q):base(p, q) {
 			path=p;
-			N();
+			Open();
 		}
 		~BufferedFileReader() { this.CloseStream(); }
 

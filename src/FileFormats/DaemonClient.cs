@@ -83,7 +83,7 @@ namespace FileFormats
 
             byte[] response = this.Transact(writer.ToBytes());
             WireReader reader = new WireReader(response);
-            int status = reader.C();
+            int status = reader.ReadStatus();
             if (status != 0)
             {
                 global::Imaging.EndianConverter.Log(Framework.Messages.nn() + status.ToString());
@@ -92,17 +92,17 @@ namespace FileFormats
 
             // The count comes from the daemon; a negative one makes the List constructor throw,
             // which FetchItems turns into an empty list.
-            int count = reader.a();
+            int count = reader.ReadCount();
             List<ItemInfo> items = new List<ItemInfo>(count);
             for (int i = 0; i < count; i++)
             {
                 ItemInfo item = new ItemInfo();
-                item.Cv = (long)reader.b();
-                item.CW = (int)reader.B();
+                item.Cv = (long)reader.ReadUInt64();
+                item.CW = (int)reader.ReadUInt32();
                 item.Cw = reader.A() != 0;
-                item.CV = reader.D();
-                item.CX = reader.D();
-                item.Cx = reader.D();
+                item.CV = reader.ReadString();
+                item.CX = reader.ReadString();
+                item.Cx = reader.ReadString();
                 items.Add(item);
             }
             return items;
@@ -176,12 +176,12 @@ namespace FileFormats
 
             WireReader reader = new WireReader(response);
             // Fields must be read in the daemon's reply order.
-            uint openedHandle = reader.B();
-            ulong size = reader.b();
-            uint blockSize = reader.B();
+            uint openedHandle = reader.ReadUInt32();
+            ulong size = reader.ReadUInt64();
+            uint blockSize = reader.ReadUInt32();
             byte flag = reader.A();
-            string first = reader.D();
-            string second = reader.D();
+            string first = reader.ReadString();
+            string second = reader.ReadString();
 
             // This handle is separate from the session handle, so an open session is left intact.
             // Close errors are swallowed and do not fail Stat.
@@ -225,7 +225,7 @@ namespace FileFormats
             }
 
             WireReader reader = new WireReader(response);
-            handle = reader.B();
+            handle = reader.ReadUInt32();
             openPath = path;
             this.LastStatus = 0;
             return true;
@@ -298,7 +298,7 @@ namespace FileFormats
                     byte[] response = this.ReceiveFrame();
 
                     WireReader reader = new WireReader(response);
-                    int status = reader.C();
+                    int status = reader.ReadStatus();
                     if (status != 0)
                     {
                         this.LastStatus = status;
@@ -307,7 +307,7 @@ namespace FileFormats
 
                     // Clamped to what is still wanted so a longer reply cannot overrun the buffer:
                     // count 4096, done 1024 and a reply of 4000 copies 3072.
-                    int received = (int)System.Math.Min(reader.B(), (uint)(count - done));
+                    int received = (int)System.Math.Min(reader.ReadUInt32(), (uint)(count - done));
                     reader.A(buffer, done, received);
                     if (received == 0)
                     {
@@ -379,7 +379,7 @@ namespace FileFormats
 
             byte[] response = this.Transact(writer.ToBytes());
             WireReader reader = new WireReader(response);
-            status = reader.C();
+            status = reader.ReadStatus();
             return reader.d();
         }
 

@@ -18,7 +18,7 @@ namespace FileFormats
         private readonly DiskReader overrideImage;
 
         public OverlayStream(DiskReader baseImage, long overrideStart, DiskReader overrideImage)
-            : base(new OverlayReader(baseImage, overrideStart, overrideImage), baseImage.h(), baseImage.SectorSize(), baseImage.GetLength())
+            : base(new OverlayReader(baseImage, overrideStart, overrideImage), baseImage.DevicePath(), baseImage.SectorSize(), baseImage.GetLength())
         {
             this.baseImage = baseImage;
             this.overrideImage = overrideImage;

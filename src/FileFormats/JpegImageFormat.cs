@@ -1055,7 +1055,7 @@ namespace FileFormats
             // jpegHeaderOffset plus the value from A() of a SubStream, and 0 for any other stream.
             // The search covers 512 bytes plus the signature length, so a match that starts at
             // byte 512 still fits in the window.
-            if (attachmentOffset < 0 || (((fileStream as SubStream)?.A() ?? 0) + jpegHeaderOffset) % 512 != 0)
+            if (attachmentOffset < 0 || (((fileStream as SubStream)?.OuterStart() ?? 0) + jpegHeaderOffset) % 512 != 0)
             {
                 return -1;
             }

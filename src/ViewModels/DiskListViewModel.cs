@@ -159,18 +159,18 @@ namespace ViewModels
                     try
                     {
                         var vols = Framework.Messages.aC();
-                        var name = Imaging.Localizer.Translate(d.E());
-                        if (driveInfos.ContainsKey(d.e()))
+                        var name = Imaging.Localizer.Translate(d.MediaType());
+                        if (driveInfos.ContainsKey(d.DeviceName()))
                         {
                             // All volumes mapped to this entry are joined into the name. Sizes are
                             // added only for volumes that have a key in driveSizes.
-                            name += Framework.Messages.q() + string.Join(Framework.Messages.bE(), driveInfos[d.e()]) + Framework.Messages.R();
-                            foreach (var v in driveInfos[d.e()])
+                            name += Framework.Messages.q() + string.Join(Framework.Messages.bE(), driveInfos[d.DeviceName()]) + Framework.Messages.R();
+                            foreach (var v in driveInfos[d.DeviceName()])
                             {
                                 if (driveSizes.ContainsKey(v))
                                 {
                                     if (vols.Length > 0) { vols += Framework.Messages.bE(); }
-                                    vols += Imaging.EndianConverter.A(driveSizes[v]);
+                                    vols += Imaging.EndianConverter.FormatSize(driveSizes[v]);
                                 }
                             }
                         }
@@ -180,7 +180,7 @@ namespace ViewModels
                         }
                         if (!Imaging.EndianConverter.IsWindows)
                         {
-                            name += Framework.Messages.Q() + d.h();
+                            name += Framework.Messages.Q() + d.DevicePath();
                         }
                         Disks.Add(new Compression.DiskItem(d, name, vols, false, false));
                         diskIds.Add(d.FormatName());
@@ -211,7 +211,7 @@ namespace ViewModels
                             foreach (var s in driveInfos.Keys)
                             {
                                 if (driveInfos[s].Contains(w)
-                                    && logicalDisks.Find(x => x.e() == s) != null)
+                                    && logicalDisks.Find(x => x.DeviceName() == s) != null)
                                 {
                                     driveFound = true;
                                     break;
@@ -235,7 +235,7 @@ namespace ViewModels
                             }
                             // The true isDriveEntry flag makes DiskItem.Icon pick the drive icon
                             // for these.
-                            Disks.Add(new Compression.DiskItem(d, name, driveSizes.ContainsKey(w) ? Imaging.EndianConverter.A(driveSizes[w])
+                            Disks.Add(new Compression.DiskItem(d, name, driveSizes.ContainsKey(w) ? Imaging.EndianConverter.FormatSize(driveSizes[w])
                                 : Framework.Messages.aC(), true, false));
                         }
                         catch (Exception e)

@@ -37,7 +37,7 @@ namespace ViewModels
                 return Framework.Messages.aC();
             }
 
-            return Imaging.EndianConverter.A(Size);
+            return Imaging.EndianConverter.FormatSize(Size);
         }
 
         public new string ModifiedDateText()

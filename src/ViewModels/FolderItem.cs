@@ -139,7 +139,7 @@ namespace ViewModels
                 return Imaging.Localizer.Translate(Framework.Messages.aHb());
             }
 
-            return Imaging.EndianConverter.A(Size);
+            return Imaging.EndianConverter.FormatSize(Size);
         }
 
         /// <summary>

@@ -250,9 +250,9 @@ public class LicenseViewModel : ViewModelBase
             R.Close();
             if (a == null) return false;
 
-            a = EndianConverter.c(a);
+            a = EndianConverter.Rot13(a);
             a = Encoding.UTF8.GetString(Convert.FromBase64String(a));
-            a = EndianConverter.c(a);
+            a = EndianConverter.Rot13(a);
             var s = a.Split('^', StringSplitOptions.RemoveEmptyEntries);
             if (s.Length < 4)
                 return false;

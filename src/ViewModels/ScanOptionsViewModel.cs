@@ -37,7 +37,7 @@ namespace ViewModels
             long size = 0;
             try
             {
-                size = EndianConverter.C(value);
+                size = EndianConverter.ParseSize(value);
             }
             catch
             {
@@ -58,7 +58,7 @@ namespace ViewModels
             long size = 0;
             try
             {
-                size = EndianConverter.C(value);
+                size = EndianConverter.ParseSize(value);
             }
             catch
             {

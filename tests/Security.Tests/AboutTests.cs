@@ -24,7 +24,7 @@ namespace Security.Tests
         {
             var window = new AppWindow();
             window.Show();
-            window.e();
+            window.ShowAbout();
             Dispatcher.UIThread.RunJobs();
 
             var about = window.OwnedWindows.OfType<MainWindow>().Single();

@@ -172,7 +172,7 @@ namespace Security.Tests
             // volume (README, hidden-string effects).
             string image = MakeHfsImage();
             DiskReader disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             Assert.Throws<ArgumentException>(() => new HfsPartition(disk, 0));
             VolumeBase.A(disk, false);
             Assert.Empty(disk.Volumes);
@@ -185,7 +185,7 @@ namespace Security.Tests
         {
             string image = WriteImage(MakeHfsPlusImage());
             DiskReader disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             VolumeBase.A(disk, false);
             HfsPlusVolume volume = Assert.IsType<HfsPlusVolume>(Assert.Single(disk.Volumes));
             List<FolderItem> all = Scan(volume);
@@ -233,7 +233,7 @@ namespace Security.Tests
             string image = WriteImage(MakeApplePartitionMap());
 
             DiskReader reader = DiskReader.A(image, 512, true, false);
-            reader.N();
+            reader.Open();
             VolumeBase.A(reader, false);
             VolumeBase found = Assert.Single(reader.Volumes);
             Assert.IsType<HfsPlusVolume>(found);
@@ -254,7 +254,7 @@ namespace Security.Tests
             string image = WriteImage(data);
 
             DiskReader disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             Assert.Throws<ApplicationException>(() => new HfsPlusVolume(disk, 0));
             VolumeBase.A(disk, false);
             Assert.Empty(disk.Volumes);
@@ -276,7 +276,7 @@ namespace Security.Tests
             }
             Run("mkapfs", "-L Test " + image);
             DiskReader disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             ApfsRecovery.ApfsVolume volume = new ApfsRecovery.ApfsVolume(disk, 0);
             Assert.Null(volume.Volume);
             Assert.Equal(Framework.Messages.NoVolumeFound(), volume.VolumeLabel);

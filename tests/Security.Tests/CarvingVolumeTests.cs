@@ -129,7 +129,7 @@ namespace Security.Tests
         private static DiskReader Open(string image)
         {
             DiskReader disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             return disk;
         }
 

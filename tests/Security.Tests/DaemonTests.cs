@@ -95,11 +95,11 @@ namespace Security.Tests
             StartDaemon();
             DiskReader disk = ListedDisk();
             byte[] expected = File.ReadAllBytes(image);
-            Assert.Equal(image, disk.h());
+            Assert.Equal(image, disk.DevicePath());
             Assert.Equal(expected.Length, disk.GetLength());
             Assert.Equal(512, disk.SectorSize());
 
-            disk.N();
+            disk.Open();
             byte[] read = new byte[expected.Length + 100];
             disk.Read(read, 0, read.Length);
             Assert.Equal(expected, read.AsSpan(0, expected.Length).ToArray());

@@ -18,7 +18,7 @@ namespace Security.Tests
             }
             File.WriteAllBytes(image, data);
             DiskReader disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             Assert.Equal(data.Length, disk.GetLength());
             Assert.Equal(512, disk.SectorSize());
 

@@ -148,7 +148,7 @@ namespace Security.Tests
             {
                 File.WriteAllBytes(path, image);
                 DiskReader reader = DiskReader.A(path, 512, true, false);
-                reader.N();
+                reader.Open();
                 FormatDescriptor found = null;
                 var hits = new List<long>();
                 for (int offset = 0; offset + 512 <= image.Length; offset += 512)

@@ -78,7 +78,7 @@ namespace Security.Tests
         private static List<FolderItem> Scan(string image, DiskDigger.PartitionType type, long size, out DiskReader disk, out VolumeBase volume)
         {
             disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             VolumeBase.A(disk, false);
             volume = Assert.Single(disk.Volumes);
             Assert.Equal(type, volume.GetPartitionType());

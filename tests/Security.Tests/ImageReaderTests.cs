@@ -63,7 +63,7 @@ namespace Security.Tests
         private DiskReader OpenAndCompare(string image, int sectorSize = 512)
         {
             DiskReader disk = DiskReader.A(image, sectorSize, true, false);
-            disk.N();
+            disk.Open();
             Assert.Equal(sectorSize, disk.SectorSize());
             Assert.True(disk.GetLength() >= images.Bytes.Length);
             byte[] buffer = new byte[512];

@@ -45,7 +45,7 @@ namespace Security.Tests
         private static List<VolumeBase> OpenVolumes(string image, out DiskReader disk)
         {
             disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             VolumeBase.A(disk, false);
             return disk.Volumes;
         }

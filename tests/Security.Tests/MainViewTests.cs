@@ -49,7 +49,7 @@ namespace Security.Tests
             try
             {
                 DiskReader reader = DiskReader.A(path, 512, true, false);
-                reader.N();
+                reader.Open();
                 FileListControl pane = new FileListControl(reader);
                 new Window { Content = pane }.Show();
                 Avalonia.Controls.Image picture = pane.GetLogicalDescendants().OfType<Avalonia.Controls.Image>().Single();

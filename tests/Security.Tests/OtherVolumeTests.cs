@@ -39,7 +39,7 @@ namespace Security.Tests
         private static List<FolderItem> Scan(string path, out DiskReader disk, out VolumeBase volume)
         {
             disk = DiskReader.A(path, 512, true, false);
-            disk.N();
+            disk.Open();
             VolumeBase.A(disk, false);
             volume = Assert.Single(disk.Volumes);
             List<FolderItem> found = null;
@@ -299,7 +299,7 @@ namespace Security.Tests
             record.CopyTo(image, block + 12);
             string path = Write(image);
             DiskReader disk = DiskReader.A(path, 512, true, false);
-            disk.N();
+            disk.Open();
 
             // The first sector must hold the signature Messages.PickSignature(), a hidden getter
             // whose placeholder no image holds: the volume doesn't open and Detect passes it by

@@ -32,7 +32,7 @@ namespace Security.Tests
             string path = Path.GetTempFileName();
             File.WriteAllBytes(path, image);
             DiskReader disk = DiskReader.A(path, 512, true, false);
-            disk.N();
+            disk.Open();
             try
             {
                 FormatDescriptor found = null;

@@ -63,7 +63,7 @@ namespace Security.Tests
             try
             {
                 DiskReader reader = DiskReader.A(path, 512, true, false);
-                reader.N();
+                reader.Open();
                 FileListControl pane = new FileListControl(reader);
                 new Window { Content = pane }.Show();
                 Avalonia.Controls.Image picture = pane.GetLogicalDescendants().OfType<Avalonia.Controls.Image>().Single();
@@ -111,7 +111,7 @@ namespace Security.Tests
             try
             {
                 DiskReader reader = DiskReader.A(path, 512, true, false);
-                reader.N();
+                reader.Open();
                 FileItem item = new FileItem(new PngFormat().Descriptors()[0], offsets[0]) { Size = png.Length };
                 SemiObservableCollectionWithThumbnail<FileItem> list = new SemiObservableCollectionWithThumbnail<FileItem>();
                 list.Add(item);

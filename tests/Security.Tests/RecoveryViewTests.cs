@@ -67,7 +67,7 @@ namespace Security.Tests
         private static List<FileItem> ListVolumes(string image)
         {
             DiskReader disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             VolumeBase.A(disk, false);
             List<FileItem> rows = disk.Volumes.Select(volume => new FileItem(volume)).ToList();
             disk.Close();
@@ -90,7 +90,7 @@ namespace Security.Tests
                 // Each row's text names the type and the size.
                 foreach (FileItem row in rows)
                 {
-                    Assert.StartsWith(row.Source.GetPartitionType().ToString() + " " + EndianConverter.A(row.Source.GetVolumeSize()), row.Name);
+                    Assert.StartsWith(row.Source.GetPartitionType().ToString() + " " + EndianConverter.FormatSize(row.Source.GetVolumeSize()), row.Name);
                 }
                 Assert.Contains("EXVOL", rows[1].Name);
             }
@@ -131,7 +131,7 @@ namespace Security.Tests
             MainWindow2 page = (MainWindow2)host.Content;
             page.viewModel.StatusText = "512";
             typeof(MainWindow2).GetField("selectedImagePath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, image);
-            window.bjr();
+            window.GoNext();
             for (int i = 0; i < 500 && !(host.Content is RecoveryView view && Field<Button>(view, "StartButton").IsEnabled); i++)
             {
                 Avalonia.Threading.Dispatcher.UIThread.RunJobs();

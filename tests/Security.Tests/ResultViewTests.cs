@@ -50,7 +50,7 @@ namespace Security.Tests
             for (int i = 0; i < folders.Length; i++)
             {
                 Assert.Contains(folders[i].Caption, rows[i]);
-                Assert.Contains(EndianConverter.A(folders[i].Size), rows[i]);
+                Assert.Contains(EndianConverter.FormatSize(folders[i].Size), rows[i]);
             }
             Assert.Contains("3 MB", rows[1]);
 

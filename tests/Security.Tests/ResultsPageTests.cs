@@ -141,7 +141,7 @@ namespace Security.Tests
             try
             {
                 await RecoveryViewTests.OpenPageTwo(window, image);
-                window.bjr();
+                window.GoNext();
                 MainView page = Assert.IsType<MainView>(window.FindControl<ContentControl>("pageHost").Content);
                 // The scan's end: the summary, owned by the window.
                 (await PageThreeTests.WaitForSummary(window)).Close();
@@ -204,7 +204,7 @@ namespace Security.Tests
                 }
                 tabs.SelectedItem = tabs.Items.Cast<TabStripItem>().Single(tab => tab.Tag == carved.Filter);
                 Assert.Equal(jpeg.Length, carved.Size);
-                Assert.Contains(Imaging.EndianConverter.A(jpeg.Length), Assert.Single(Rows(formatList)));
+                Assert.Contains(Imaging.EndianConverter.FormatSize(jpeg.Length), Assert.Single(Rows(formatList)));
                 formatList.GetVisualDescendants().OfType<DataGrid>().Single().SelectedItem = carved;
                 Assert.True(picture.IsVisible);
                 Assert.NotEmpty(preview.Context.GetFilterItems());

@@ -26,7 +26,7 @@ namespace Security.Tests
             image = Path.GetTempFileName();
             File.WriteAllBytes(image, bytes);
             DiskReader disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             return disk;
         }
 
@@ -127,7 +127,7 @@ namespace Security.Tests
             Directory.Delete(folder, true);
 
             disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             VolumeBase.A(disk, false);
             VolumeBase volume = Assert.Single(disk.Volumes);
             List<FolderItem> found = null;

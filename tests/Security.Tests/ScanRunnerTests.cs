@@ -124,7 +124,7 @@ namespace Security.Tests
         {
             var (path, files) = Image();
             DiskReader disk = DiskReader.A(path, 512, true, false);
-            disk.N();
+            disk.Open();
             try
             {
                 var host = new Host();
@@ -164,7 +164,7 @@ namespace Security.Tests
         {
             var (path, files) = Image();
             DiskReader disk = DiskReader.A(path, 512, true, false);
-            disk.N();
+            disk.Open();
             try
             {
                 var host = new Host();

@@ -93,7 +93,7 @@ namespace Security.Tests
             image = Path.GetTempFileName();
             File.WriteAllBytes(image, bytes);
             disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             VolumeBase.A(disk, false);
             return disk.Volumes;
         }

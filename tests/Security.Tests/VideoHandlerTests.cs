@@ -116,7 +116,7 @@ namespace Security.Tests
             {
                 File.WriteAllBytes(path, image);
                 DiskReader reader = DiskReader.A(path, 512, true, false);
-                reader.N();
+                reader.Open();
 
                 var found = new List<long>();
                 var items = new List<ViewModels.FileItem>();

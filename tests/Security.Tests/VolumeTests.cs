@@ -32,7 +32,7 @@ namespace Security.Tests
             Run("mkfs.fat", "-F 12 --offset 36864 " + image + " 2048");
 
             DiskReader disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             VolumeBase.A(disk, false);
             Assert.Equal(2, disk.Volumes.Count);
             Assert.Equal(2048L * 512, disk.Volumes[0].GetStartOffset());
@@ -46,7 +46,7 @@ namespace Security.Tests
             // A blank image has no volumes.
             File.WriteAllBytes(image, new byte[1 << 20]);
             disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             VolumeBase.A(disk, false);
             Assert.Empty(disk.Volumes);
             disk.Close();
@@ -71,7 +71,7 @@ namespace Security.Tests
             Run("mdel", "-i " + image + " ::/gone.txt");
 
             DiskReader disk = DiskReader.A(image, 512, true, false);
-            disk.N();
+            disk.Open();
             VolumeBase.A(disk, false);
             VolumeBase volume = Assert.Single(disk.Volumes);
             List<FolderItem> found = null;

@@ -27,7 +27,7 @@ namespace App.Errors
             if (OperatingSystem.IsWindows())
             {
                 // A volume opened by its letter (\\.\E:) holds the folders under E:\.
-                string path = disk.h();
+                string path = disk.DevicePath();
                 return path.Length == 6 && path.StartsWith(@"\\.\", StringComparison.Ordinal) && path[5] == ':'
                     ? string.Equals(Path.GetPathRoot(folderPath), path.Substring(4) + @"\", StringComparison.OrdinalIgnoreCase)
                     : null;
@@ -60,7 +60,7 @@ namespace App.Errors
             {
                 source = File.ReadAllText(backingFile).Trim();
             }
-            string diskPath = File.Exists(disk.h()) ? Path.GetFullPath(disk.h()) : disk.h();
+            string diskPath = File.Exists(disk.DevicePath()) ? Path.GetFullPath(disk.DevicePath()) : disk.DevicePath();
             // /dev/sdb holds /dev/sdb1, /dev/nvme0n1 holds /dev/nvme0n1p1.
             return source == diskPath || source.StartsWith(diskPath, StringComparison.Ordinal) && Regex.IsMatch(source.Substring(diskPath.Length), @"^p?\d+$");
         }

@@ -139,7 +139,7 @@ namespace App.Errors
         }
 
         /// <summary>Opens the disk for reading; throws with the system's reason when it can't.</summary>
-        public void N()
+        public void Open()
         {
             if (!OpenFile())
             {
@@ -302,30 +302,30 @@ namespace App.Errors
         }
 
         /// <summary>The kind of medium (fixed, removable, ...), a key for the localizer.</summary>
-        public string E()
+        public string MediaType()
         {
             return mediaType;
         }
 
         /// <summary>The system's name for the device, which matches it to its volumes.</summary>
-        public string e()
+        public string DeviceName()
         {
             return path;
         }
 
-        public string h()
+        public string DevicePath()
         {
             return path;
         }
 
         /// <summary>The device discards deleted blocks (TRIM).</summary>
-        public bool M()
+        public bool IsTrimEnabled()
         {
             return trimEnabled;
         }
 
         /// <summary>The device has a seek penalty, so it is not a solid-state disk.</summary>
-        public bool l()
+        public bool HasSeekPenalty()
         {
             return seekPenalty;
         }

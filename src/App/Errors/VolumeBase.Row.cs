@@ -7,7 +7,7 @@ namespace App.Errors
         /// </summary>
         public override string ToString()
         {
-            string text = GetPartitionType() + " " + Imaging.EndianConverter.A(GetVolumeSize());
+            string text = GetPartitionType() + " " + Imaging.EndianConverter.FormatSize(GetVolumeSize());
             return string.IsNullOrEmpty(VolumeLabel) ? text : text + " \"" + VolumeLabel + "\"";
         }
     }

@@ -39,29 +39,29 @@ namespace App.Errors
             return BitConverter.ToUInt16(data, Take(2));
         }
 
-        public uint B()
+        public uint ReadUInt32()
         {
             return BitConverter.ToUInt32(data, Take(4));
         }
 
-        public ulong b()
+        public ulong ReadUInt64()
         {
             return BitConverter.ToUInt64(data, Take(8));
         }
 
         /// <summary>A signed 32-bit status.</summary>
-        public int C()
+        public int ReadStatus()
         {
             return BitConverter.ToInt32(data, Take(4));
         }
 
         /// <summary>A signed 32-bit count.</summary>
-        public int a()
+        public int ReadCount()
         {
             return BitConverter.ToInt32(data, Take(4));
         }
 
-        public string D()
+        public string ReadString()
         {
             int length = ReadUInt16();
             return Encoding.UTF8.GetString(data, Take(length), length);

@@ -60,7 +60,7 @@ namespace App.Views
 			base.SetLength(lastRun.start + lastRun.GetSpan());
 			base.SetSectorCount(GetLength() / SectorSize());
 			((DiskReader)this).SetFormatName(Messages.alk());
-			SetDescription(Messages.alL() + GetBlockCount() + Messages.all() + RecordError() + Messages.alM() + EndianConverter.A(GetLength()) + Messages.alm());
+			SetDescription(Messages.alL() + GetBlockCount() + Messages.all() + RecordError() + Messages.alM() + EndianConverter.FormatSize(GetLength()) + Messages.alm());
 		}
 
 		private readonly byte[] cache;

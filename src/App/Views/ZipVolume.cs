@@ -643,7 +643,7 @@ namespace App.Views {
 				if (dataSize > 0) {
 					// Under 1 MiB the size is shown in whole KiB with a minimum of 1: 300 bytes
 					// gives 1kb and 524,288 gives 512kb.
-					var size = dataSize < 0x100000 ? (Math.Max(1L, dataSize / 0x400) + "kb") : EndianConverter.A(dataSize);
+					var size = dataSize < 0x100000 ? (Math.Max(1L, dataSize / 0x400) + "kb") : EndianConverter.FormatSize(dataSize);
 					text.Append(" With " + size + " of data " + FormatShare(dataSize) + " logical size.");
 				}
 
