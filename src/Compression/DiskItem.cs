@@ -76,7 +76,7 @@ namespace Compression
             {
                 string i;
                 // The checks run in a fixed order: no disk, then drive entry, then the lowercased
-                // Disk.E() text tested against bN, bO and bo in turn. The first match wins, and
+                // Disk.MediaType() text tested against bN, bO and bo in turn. The first match wins, and
                 // anything else gets the NZ icon.
                 if (Disk == null)
                 {

@@ -26,7 +26,7 @@ namespace Compression
         /// Writes the disk's identity, the length scanned so far, and the found files by format.
         /// The lists are read under the dictionary's lock, as the scan adds to them.
         /// </summary>
-        public static void A(string path, DiskReader disk, long length, ref Dictionary<FormatDescriptor, IList<ViewModels.FileItem>> items)
+        public static void SaveState(string path, DiskReader disk, long length, ref Dictionary<FormatDescriptor, IList<ViewModels.FileItem>> items)
         {
             using FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write);
             using BinaryWriter writer = new BinaryWriter(stream);
@@ -55,11 +55,11 @@ namespace Compression
         }
 
         /// <summary>
-        /// Reads a state written by A for this disk. A file that is not a state, or a state of a
+        /// Reads a state written by SaveState for this disk. A file that is not a state, or a state of a
         /// disk of another size or sector size, throws InvalidDataException and changes nothing.
         /// Files of a format no handler has any more are left out.
         /// </summary>
-        public static void A(string path, DiskReader disk)
+        public static void LoadState(string path, DiskReader disk)
         {
             using FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
             using BinaryReader reader = new BinaryReader(stream);

@@ -219,7 +219,7 @@ namespace Compression
                             throw new System.Exception(Messages.aGG());
                     }
                     // The last argument records whether the sector size was typed or inferred.
-                    recoveryOptionFile = DiskReader.A(outputFileType, desiredSectorSize, true,
+                    recoveryOptionFile = DiskReader.Create(outputFileType, desiredSectorSize, true,
                         !string.IsNullOrEmpty(sectorsToReadText));
                 }
                 else

@@ -192,7 +192,7 @@ public class RecoveryView : UserControl
     /// </summary>
     private void ScanVolumes()
     {
-        VolumeBase.A(viewModel.Disk, false);
+        VolumeBase.FindVolumes(viewModel.Disk, false);
         if (viewModel.Disk != null)
         {
             // Posted to the UI thread, because OnScanCompleted touches controls.
@@ -330,7 +330,7 @@ public class RecoveryView : UserControl
     }
 
     /// <summary>
-    /// N() is called on the decrypted reader before it is wrapped, and again on the overlay. Any
+    /// Open() is called on the decrypted reader before it is wrapped, and again on the overlay. Any
     /// exception propagates to ResolveItemAsync, which treats it as a wrong password.
     /// </summary>
     private DiskReader OpenDecryptedVolume(long volumeId, string password)
@@ -505,7 +505,7 @@ public class RecoveryView : UserControl
             });
             if (files.Count >= 1)
             {
-                ExportBinaryService.A(files[0].TryGetLocalPath(), viewModel.Disk);
+                ExportBinaryService.LoadState(files[0].TryGetLocalPath(), viewModel.Disk);
                 await new MessageDialog(Localizer.Translate(Messages.aga()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog((Window)GetAppWindow());
                 GetAppWindow()?.GoNext();
             }

@@ -94,7 +94,7 @@ namespace DiskDigger
         {
             Console.WriteLine();
             Console.WriteLine("Disks:");
-            List<DiskReader> disks = ScanOptions.A();
+            List<DiskReader> disks = ScanOptions.ListDisks();
             foreach (DiskReader disk in disks)
             {
                 Console.WriteLine("  " + disk.DevicePath() + "  " + EndianConverter.FormatSize(disk.GetLength()) + "  " + disk.FormatName());
@@ -131,7 +131,7 @@ namespace DiskDigger
                 {
                     sectorSize = 2048;
                 }
-                disk = DiskReader.A(path, sectorSize, true, false);
+                disk = DiskReader.Create(path, sectorSize, true, false);
             }
             disk.Open();
             return disk;
@@ -145,7 +145,7 @@ namespace DiskDigger
             AppSettings.UseCache = true;
             Console.WriteLine(disk.DevicePath() + "  " + EndianConverter.FormatSize(disk.GetLength()));
 
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             List<VolumeBase> volumes = disk.Volumes;
             Console.WriteLine(volumes.Count + " volume(s):");
             for (int i = 0; i < volumes.Count; i++)

@@ -99,7 +99,7 @@ namespace FileFormats
                 ItemInfo item = new ItemInfo();
                 item.Cv = (long)reader.ReadUInt64();
                 item.CW = (int)reader.ReadUInt32();
-                item.Cw = reader.A() != 0;
+                item.Cw = reader.ReadByte() != 0;
                 item.CV = reader.ReadString();
                 item.CX = reader.ReadString();
                 item.Cx = reader.ReadString();
@@ -179,7 +179,7 @@ namespace FileFormats
             uint openedHandle = reader.ReadUInt32();
             ulong size = reader.ReadUInt64();
             uint blockSize = reader.ReadUInt32();
-            byte flag = reader.A();
+            byte flag = reader.ReadByte();
             string first = reader.ReadString();
             string second = reader.ReadString();
 
@@ -308,7 +308,7 @@ namespace FileFormats
                     // Clamped to what is still wanted so a longer reply cannot overrun the buffer:
                     // count 4096, done 1024 and a reply of 4000 copies 3072.
                     int received = (int)System.Math.Min(reader.ReadUInt32(), (uint)(count - done));
-                    reader.A(buffer, done, received);
+                    reader.Read(buffer, done, received);
                     if (received == 0)
                     {
                         // nothing came back and that was not an error, so treat it

@@ -1052,7 +1052,7 @@ namespace FileFormats
             int attachmentOffset = header.AsSpan().IndexOf(JpegSignature);
             long jpegHeaderOffset = offset + attachmentOffset;
             // The candidate's position must be a multiple of 512. That position is
-            // jpegHeaderOffset plus the value from A() of a SubStream, and 0 for any other stream.
+            // jpegHeaderOffset plus the value from OuterStart() of a SubStream, and 0 for any other stream.
             // The search covers 512 bytes plus the signature length, so a match that starts at
             // byte 512 still fits in the window.
             if (attachmentOffset < 0 || (((fileStream as SubStream)?.OuterStart() ?? 0) + jpegHeaderOffset) % 512 != 0)

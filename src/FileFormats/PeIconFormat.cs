@@ -413,7 +413,7 @@ public class PeIconFormat : FormatHandler
         public string Value;
     }
     /// <summary>
-    /// Walks a version resource from the position EndianConverter.A returns and appends each key
+    /// Walks a version resource from the position EndianConverter.IndexOf returns and appends each key
     /// and value to Ss in file order. It returns with Ss unchanged when that position is negative.
     /// Reads past the end of MEMS throw and are left to the caller.
     /// </summary>

@@ -13,7 +13,7 @@ using System.Management;
 namespace ViewModels
 {
     /// <summary>
-    /// Builds the disk list in three passes: entries from ScanOptions.A() always, then DriveInfo
+    /// Builds the disk list in three passes: entries from ScanOptions.ListDisks() always, then DriveInfo
     /// drives and WMI entries only when EndianConverter.IsWindows is set.
     /// </summary>
     public class DiskListViewModel : FileFormats.ViewModelBase
@@ -139,7 +139,7 @@ namespace ViewModels
                 Disks.Clear();
                 diskIds.Clear();
 
-                var logicalDisks = App.Errors.ScanOptions.A();
+                var logicalDisks = App.Errors.ScanOptions.ListDisks();
 
                 // Stays empty when cW is false, so driveInfos and driveSizes are then built from
                 // an empty list.
@@ -150,8 +150,8 @@ namespace ViewModels
                     drives.AddRange(System.IO.DriveInfo.GetDrives());
                 }
 
-                var driveInfos = App.Errors.ScanOptions.A(drives);
-                var driveSizes = App.Errors.ScanOptions.a(drives);
+                var driveInfos = App.Errors.ScanOptions.DrivesByDisk(drives);
+                var driveSizes = App.Errors.ScanOptions.DriveSizes(drives);
 
                 foreach (var d in logicalDisks)
                 {

@@ -1558,7 +1558,7 @@ namespace ViewModels
                     using (MemoryStream memoryStream = new MemoryStream())
                     {
                         // The whole packed stream is buffered in memory before decoding. Failures
-                        // go to EndianConverter.A, and output keeps whatever was written.
+                        // go to EndianConverter.LogException, and output keeps whatever was written.
                         WriteChain(packed, memoryStream, packed.TotalLength);
                         memoryStream.Seek(0L, SeekOrigin.Begin);
                         using (BlockStreamReader reader = new BlockStreamReader(memoryStream, record.Size, (BlockStreamReader.WindowSize)record.Level))

@@ -171,10 +171,10 @@ namespace Security.Tests
             // placeholder is no encoding name, so the catalog can't be read and the disk lists no
             // volume (README, hidden-string effects).
             string image = MakeHfsImage();
-            DiskReader disk = DiskReader.A(image, 512, true, false);
+            DiskReader disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
             Assert.Throws<ArgumentException>(() => new HfsPartition(disk, 0));
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             Assert.Empty(disk.Volumes);
             disk.Close();
             File.Delete(image);
@@ -184,9 +184,9 @@ namespace Security.Tests
         public void ListsTheFilesOfAnHfsPlusVolume()
         {
             string image = WriteImage(MakeHfsPlusImage());
-            DiskReader disk = DiskReader.A(image, 512, true, false);
+            DiskReader disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             HfsPlusVolume volume = Assert.IsType<HfsPlusVolume>(Assert.Single(disk.Volumes));
             List<FolderItem> all = Scan(volume);
             FolderItem hello = all.Single(i => i.Caption == "hello.txt");
@@ -232,9 +232,9 @@ namespace Security.Tests
         {
             string image = WriteImage(MakeApplePartitionMap());
 
-            DiskReader reader = DiskReader.A(image, 512, true, false);
+            DiskReader reader = DiskReader.Create(image, 512, true, false);
             reader.Open();
-            VolumeBase.A(reader, false);
+            VolumeBase.FindVolumes(reader, false);
             VolumeBase found = Assert.Single(reader.Volumes);
             Assert.IsType<HfsPlusVolume>(found);
             Assert.Equal(64L * 512, found.GetStartOffset());
@@ -253,10 +253,10 @@ namespace Security.Tests
             data[4096 + 33] = 0;
             string image = WriteImage(data);
 
-            DiskReader disk = DiskReader.A(image, 512, true, false);
+            DiskReader disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
             Assert.Throws<ApplicationException>(() => new HfsPlusVolume(disk, 0));
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             Assert.Empty(disk.Volumes);
             disk.Close();
             File.Delete(image);
@@ -275,7 +275,7 @@ namespace Security.Tests
                 stream.SetLength(128L << 20);
             }
             Run("mkapfs", "-L Test " + image);
-            DiskReader disk = DiskReader.A(image, 512, true, false);
+            DiskReader disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
             ApfsRecovery.ApfsVolume volume = new ApfsRecovery.ApfsVolume(disk, 0);
             Assert.Null(volume.Volume);

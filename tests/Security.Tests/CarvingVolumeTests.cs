@@ -128,7 +128,7 @@ namespace Security.Tests
 
         private static DiskReader Open(string image)
         {
-            DiskReader disk = DiskReader.A(image, 512, true, false);
+            DiskReader disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
             return disk;
         }

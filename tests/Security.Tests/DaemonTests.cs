@@ -106,7 +106,7 @@ namespace Security.Tests
             Assert.Equal(new byte[100], read.AsSpan(expected.Length).ToArray());
 
             // The FAT volume on it lists its file through the daemon.
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             VolumeBase volume = Assert.Single(disk.Volumes);
             List<FolderItem> found = null;
             volume.AddCompletedHandler(items => found = items);

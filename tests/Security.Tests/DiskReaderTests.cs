@@ -17,7 +17,7 @@ namespace Security.Tests
                 data[i] = (byte)(i % 251);
             }
             File.WriteAllBytes(image, data);
-            DiskReader disk = DiskReader.A(image, 512, true, false);
+            DiskReader disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
             Assert.Equal(data.Length, disk.GetLength());
             Assert.Equal(512, disk.SectorSize());

@@ -147,7 +147,7 @@ namespace Security.Tests
             try
             {
                 File.WriteAllBytes(path, image);
-                DiskReader reader = DiskReader.A(path, 512, true, false);
+                DiskReader reader = DiskReader.Create(path, 512, true, false);
                 reader.Open();
                 FormatDescriptor found = null;
                 var hits = new List<long>();

@@ -77,9 +77,9 @@ namespace Security.Tests
 
         private static List<FolderItem> Scan(string image, DiskDigger.PartitionType type, long size, out DiskReader disk, out VolumeBase volume)
         {
-            disk = DiskReader.A(image, 512, true, false);
+            disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             volume = Assert.Single(disk.Volumes);
             Assert.Equal(type, volume.GetPartitionType());
             Assert.Equal(size, volume.GetVolumeSize());

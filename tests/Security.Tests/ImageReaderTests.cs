@@ -62,7 +62,7 @@ namespace Security.Tests
         /// </summary>
         private DiskReader OpenAndCompare(string image, int sectorSize = 512)
         {
-            DiskReader disk = DiskReader.A(image, sectorSize, true, false);
+            DiskReader disk = DiskReader.Create(image, sectorSize, true, false);
             disk.Open();
             Assert.Equal(sectorSize, disk.SectorSize());
             Assert.True(disk.GetLength() >= images.Bytes.Length);
@@ -94,7 +94,7 @@ namespace Security.Tests
             disk.Close();
 
             // The dynamic reader compares the footer with a hidden string, so the file opens raw.
-            disk = DiskReader.A(images.Convert("vpc", ".vhd"), 512, true, false);
+            disk = DiskReader.Create(images.Convert("vpc", ".vhd"), 512, true, false);
             Assert.Equal(Messages.Ol(), disk.FormatName());
             disk.Close();
         }
@@ -137,7 +137,7 @@ namespace Security.Tests
         [InlineData("vdi", ".vdi")]
         public void ReadersWithAHiddenSignatureRejectTheirImage(string format, string extension)
         {
-            Assert.ThrowsAny<Exception>(() => DiskReader.A(images.Convert(format, extension), 512, true, false));
+            Assert.ThrowsAny<Exception>(() => DiskReader.Create(images.Convert(format, extension), 512, true, false));
         }
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace Security.Tests
             new byte[] { 69, 86, 70, 9, 13, 10, 255, 0, 1, 1, 0, 0, 0 }.CopyTo(segment, 0);
             BitConverter.GetBytes((ulong)(76 + 1024)).CopyTo(segment, 13 + 24);
             File.WriteAllBytes(image, segment);
-            Assert.Equal(Messages.QV(), Assert.Throws<ApplicationException>(() => DiskReader.A(image, 512, true, false)).Message);
+            Assert.Equal(Messages.QV(), Assert.Throws<ApplicationException>(() => DiskReader.Create(image, 512, true, false)).Message);
         }
 
         /// <summary>
@@ -247,7 +247,7 @@ namespace Security.Tests
             }
             string image = Path.Combine(images.Folder, "fat.aff");
             Assert.True(File.Exists(image));
-            Assert.Equal(Messages.QV(), Assert.Throws<ApplicationException>(() => DiskReader.A(image, 512, true, false)).Message);
+            Assert.Equal(Messages.QV(), Assert.Throws<ApplicationException>(() => DiskReader.Create(image, 512, true, false)).Message);
         }
 
         /// <summary>
@@ -292,7 +292,7 @@ namespace Security.Tests
             {
                 WriteEntry(archive, "readme.txt", new byte[10]);
             }
-            Assert.Throws<ApplicationException>(() => DiskReader.A(other, 512, true, false));
+            Assert.Throws<ApplicationException>(() => DiskReader.Create(other, 512, true, false));
         }
 
         private static void WriteEntry(ZipArchive archive, string name, byte[] data)
@@ -306,8 +306,8 @@ namespace Security.Tests
         {
             string image = Path.Combine(images.Folder, "short.qcow2");
             File.WriteAllBytes(image, File.ReadAllBytes(images.Convert("qcow2", ".qcow2")).AsSpan(0, 3).ToArray());
-            Assert.Equal(Messages.QV(), Assert.Throws<ApplicationException>(() => DiskReader.A(image, 512, true, false)).Message);
-            Assert.Throws<FileNotFoundException>(() => DiskReader.A(image + ".missing.qcow2", 512, true, false));
+            Assert.Equal(Messages.QV(), Assert.Throws<ApplicationException>(() => DiskReader.Create(image, 512, true, false)).Message);
+            Assert.Throws<FileNotFoundException>(() => DiskReader.Create(image + ".missing.qcow2", 512, true, false));
         }
     }
 }

@@ -44,9 +44,9 @@ namespace Security.Tests
 
         private static List<VolumeBase> OpenVolumes(string image, out DiskReader disk)
         {
-            disk = DiskReader.A(image, 512, true, false);
+            disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             return disk.Volumes;
         }
 

@@ -48,7 +48,7 @@ namespace Security.Tests
             File.WriteAllBytes(path, disk);
             try
             {
-                DiskReader reader = DiskReader.A(path, 512, true, false);
+                DiskReader reader = DiskReader.Create(path, 512, true, false);
                 reader.Open();
                 FileListControl pane = new FileListControl(reader);
                 new Window { Content = pane }.Show();

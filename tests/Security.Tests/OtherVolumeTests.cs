@@ -38,9 +38,9 @@ namespace Security.Tests
 
         private static List<FolderItem> Scan(string path, out DiskReader disk, out VolumeBase volume)
         {
-            disk = DiskReader.A(path, 512, true, false);
+            disk = DiskReader.Create(path, 512, true, false);
             disk.Open();
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             volume = Assert.Single(disk.Volumes);
             List<FolderItem> found = null;
             volume.AddCompletedHandler(items => found = items);
@@ -298,7 +298,7 @@ namespace Security.Tests
             byte[] record = Encoding.Latin1.GetBytes("000FHELLO\u00feABC\u00fe\u00ff\u00ff");
             record.CopyTo(image, block + 12);
             string path = Write(image);
-            DiskReader disk = DiskReader.A(path, 512, true, false);
+            DiskReader disk = DiskReader.Create(path, 512, true, false);
             disk.Open();
 
             // The first sector must hold the signature Messages.PickSignature(), a hidden getter

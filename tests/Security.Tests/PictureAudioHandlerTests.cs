@@ -31,7 +31,7 @@ namespace Security.Tests
             file.CopyTo(image, Offset);
             string path = Path.GetTempFileName();
             File.WriteAllBytes(path, image);
-            DiskReader disk = DiskReader.A(path, 512, true, false);
+            DiskReader disk = DiskReader.Create(path, 512, true, false);
             disk.Open();
             try
             {

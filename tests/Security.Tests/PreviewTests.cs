@@ -62,7 +62,7 @@ namespace Security.Tests
             string path = MakeDisk(files, out long[] offsets);
             try
             {
-                DiskReader reader = DiskReader.A(path, 512, true, false);
+                DiskReader reader = DiskReader.Create(path, 512, true, false);
                 reader.Open();
                 FileListControl pane = new FileListControl(reader);
                 new Window { Content = pane }.Show();
@@ -110,7 +110,7 @@ namespace Security.Tests
             ThumbnailCache cache = null;
             try
             {
-                DiskReader reader = DiskReader.A(path, 512, true, false);
+                DiskReader reader = DiskReader.Create(path, 512, true, false);
                 reader.Open();
                 FileItem item = new FileItem(new PngFormat().Descriptors()[0], offsets[0]) { Size = png.Length };
                 SemiObservableCollectionWithThumbnail<FileItem> list = new SemiObservableCollectionWithThumbnail<FileItem>();

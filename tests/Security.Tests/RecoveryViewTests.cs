@@ -66,9 +66,9 @@ namespace Security.Tests
         /// <summary>Page 2's rows for a disk: what ScanVolumes and LoadFiles make of it.</summary>
         private static List<FileItem> ListVolumes(string image)
         {
-            DiskReader disk = DiskReader.A(image, 512, true, false);
+            DiskReader disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             List<FileItem> rows = disk.Volumes.Select(volume => new FileItem(volume)).ToList();
             disk.Close();
             return rows;

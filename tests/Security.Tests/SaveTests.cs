@@ -25,7 +25,7 @@ namespace Security.Tests
             new Random(11).NextBytes(bytes);
             image = Path.GetTempFileName();
             File.WriteAllBytes(image, bytes);
-            DiskReader disk = DiskReader.A(image, 512, true, false);
+            DiskReader disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
             return disk;
         }
@@ -126,9 +126,9 @@ namespace Security.Tests
             Run("mdel", "-i " + image + " ::/gone.txt");
             Directory.Delete(folder, true);
 
-            disk = DiskReader.A(image, 512, true, false);
+            disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             VolumeBase volume = Assert.Single(disk.Volumes);
             List<FolderItem> found = null;
             volume.AddCompletedHandler(items => found = items);
@@ -198,7 +198,7 @@ namespace Security.Tests
                 stream.SetLength(8 << 20);
             }
             Run("mke2fs", "-q -t ext4 " + image);
-            DiskReader disk = DiskReader.A(image, 512, true, false);
+            DiskReader disk = DiskReader.Create(image, 512, true, false);
             try
             {
                 // A folder beside the image is on another file system than the image's own.
@@ -236,13 +236,13 @@ namespace Security.Tests
             FormatDescriptor format = StreamableFormat();
             Dictionary<FormatDescriptor, IList<FileItem>> results = new Dictionary<FormatDescriptor, IList<FileItem>> { { format, new List<FileItem> { new FileItem(format, 65536) { Size = 4321 } } } };
             string state = Path.GetTempFileName();
-            ExportBinaryService.A(state, disk, 300000, ref results);
+            ExportBinaryService.SaveState(state, disk, 300000, ref results);
             Assert.True(new FileInfo(state).Length > 0);
 
             // A disk of another size, or a file that is no state, is refused and changes nothing.
             DiskReader other = MakeDisk(1 << 19, out _, out string otherImage);
-            Assert.Throws<InvalidDataException>(() => ExportBinaryService.A(state, other));
-            Assert.Throws<InvalidDataException>(() => ExportBinaryService.A(otherImage, disk));
+            Assert.Throws<InvalidDataException>(() => ExportBinaryService.LoadState(state, other));
+            Assert.Throws<InvalidDataException>(() => ExportBinaryService.LoadState(otherImage, disk));
             Assert.Null(ExportBinaryService.StartOffsetOverride);
             Assert.Empty(ExportBinaryService.PendingItems);
 

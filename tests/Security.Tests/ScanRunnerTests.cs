@@ -123,7 +123,7 @@ namespace Security.Tests
         public void FindsEachFileAtItsOffsetWithItsSize()
         {
             var (path, files) = Image();
-            DiskReader disk = DiskReader.A(path, 512, true, false);
+            DiskReader disk = DiskReader.Create(path, 512, true, false);
             disk.Open();
             try
             {
@@ -163,7 +163,7 @@ namespace Security.Tests
         public async Task StopPausesAndResumeGoesOnFromThere()
         {
             var (path, files) = Image();
-            DiskReader disk = DiskReader.A(path, 512, true, false);
+            DiskReader disk = DiskReader.Create(path, 512, true, false);
             disk.Open();
             try
             {

@@ -23,7 +23,7 @@ namespace Security.Tests
             Assert.NotNull(page);
             var grid = page.FindControl<DataGrid>("resultsGrid");
             Assert.Same(page.viewModel.Disks, grid.ItemsSource);
-            Assert.Equal(ScanOptions.A().Count, page.viewModel.Disks.Count);
+            Assert.Equal(ScanOptions.ListDisks().Count, page.viewModel.Disks.Count);
             window.Close();
         }
 

@@ -92,9 +92,9 @@ namespace Security.Tests
         {
             image = Path.GetTempFileName();
             File.WriteAllBytes(image, bytes);
-            disk = DiskReader.A(image, 512, true, false);
+            disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             return disk.Volumes;
         }
 

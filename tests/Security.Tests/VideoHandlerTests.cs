@@ -115,7 +115,7 @@ namespace Security.Tests
             try
             {
                 File.WriteAllBytes(path, image);
-                DiskReader reader = DiskReader.A(path, 512, true, false);
+                DiskReader reader = DiskReader.Create(path, 512, true, false);
                 reader.Open();
 
                 var found = new List<long>();

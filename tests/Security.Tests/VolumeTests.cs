@@ -31,9 +31,9 @@ namespace Security.Tests
             Run("mkfs.fat", "-F 16 --offset 2048 " + image + " 15360");
             Run("mkfs.fat", "-F 12 --offset 36864 " + image + " 2048");
 
-            DiskReader disk = DiskReader.A(image, 512, true, false);
+            DiskReader disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             Assert.Equal(2, disk.Volumes.Count);
             Assert.Equal(2048L * 512, disk.Volumes[0].GetStartOffset());
             Assert.Equal(30720L * 512, disk.Volumes[0].GetVolumeSize());
@@ -45,9 +45,9 @@ namespace Security.Tests
 
             // A blank image has no volumes.
             File.WriteAllBytes(image, new byte[1 << 20]);
-            disk = DiskReader.A(image, 512, true, false);
+            disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             Assert.Empty(disk.Volumes);
             disk.Close();
             File.Delete(image);
@@ -70,9 +70,9 @@ namespace Security.Tests
             Run("mcopy", "-i " + image + " " + Path.Combine(folder, "gone.txt") + " ::/gone.txt");
             Run("mdel", "-i " + image + " ::/gone.txt");
 
-            DiskReader disk = DiskReader.A(image, 512, true, false);
+            DiskReader disk = DiskReader.Create(image, 512, true, false);
             disk.Open();
-            VolumeBase.A(disk, false);
+            VolumeBase.FindVolumes(disk, false);
             VolumeBase volume = Assert.Single(disk.Volumes);
             List<FolderItem> found = null;
             volume.AddCompletedHandler(items => found = items);

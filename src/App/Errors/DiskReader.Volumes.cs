@@ -7,7 +7,7 @@ namespace App.Errors
 {
     public partial class DiskReader
     {
-        /// <summary>The volumes found on the disk, filled by VolumeBase.A.</summary>
+        /// <summary>The volumes found on the disk, filled by VolumeBase.FindVolumes.</summary>
         public List<VolumeBase> Volumes = new List<VolumeBase>();
 
         private readonly CancellationTokenSource cancellation = new CancellationTokenSource();

@@ -81,7 +81,7 @@ namespace App.Errors
         /// throws; any other file is a raw image, unless it is a zip container. A VHD that its
         /// reader rejects is a fixed one: raw sectors followed by a footer.
         /// </summary>
-        public static DiskReader A(string path, int sectorSize, bool fromUser, bool sectorSizeTyped)
+        public static DiskReader Create(string path, int sectorSize, bool fromUser, bool sectorSizeTyped)
         {
             string extension = Path.GetExtension(path).ToLowerInvariant();
             // Evidence segments are numbered: .E01, .E02, ... (.L01 for logical evidence).

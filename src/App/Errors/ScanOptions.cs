@@ -20,7 +20,7 @@ namespace App.Errors
         /// The machine's disks that can be opened; the others are skipped. On macOS they are the
         /// helper daemon's, each read through its own DaemonClient.
         /// </summary>
-        public static List<DiskReader> A()
+        public static List<DiskReader> ListDisks()
         {
             List<DiskReader> disks = new List<DiskReader>();
             bx = false;
@@ -99,7 +99,7 @@ namespace App.Errors
         }
 
         /// <summary>For each physical disk (by its device name), the drives on it (Windows).</summary>
-        public static Dictionary<string, List<string>> A(List<DriveInfo> drives)
+        public static Dictionary<string, List<string>> DrivesByDisk(List<DriveInfo> drives)
         {
             Dictionary<string, List<string>> result = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             foreach (DriveInfo drive in drives)
@@ -125,7 +125,7 @@ namespace App.Errors
         }
 
         /// <summary>The size of each drive that is ready, by drive name.</summary>
-        public static Dictionary<string, long> a(List<DriveInfo> drives)
+        public static Dictionary<string, long> DriveSizes(List<DriveInfo> drives)
         {
             Dictionary<string, long> result = new Dictionary<string, long>();
             foreach (DriveInfo drive in drives)

@@ -44,7 +44,7 @@ namespace App.Errors
         /// volume class opens is left out. Errors are logged, and the volumes found so far stay.
         /// Both callers pass false for the flag, whose use the code doesn't show.
         /// </summary>
-        public static void A(DiskReader disk, bool flag)
+        public static void FindVolumes(DiskReader disk, bool flag)
         {
             if (disk == null)
             {

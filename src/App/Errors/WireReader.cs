@@ -29,7 +29,7 @@ namespace App.Errors
             return start;
         }
 
-        public byte A()
+        public byte ReadByte()
         {
             return data[Take(1)];
         }
@@ -67,7 +67,7 @@ namespace App.Errors
             return Encoding.UTF8.GetString(data, Take(length), length);
         }
 
-        public void A(byte[] buffer, int offset, int count)
+        public void Read(byte[] buffer, int offset, int count)
         {
             Array.Copy(data, Take(count), buffer, offset, count);
         }

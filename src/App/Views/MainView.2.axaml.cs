@@ -90,7 +90,7 @@ public partial class MainView : UserControl, IExportHost, CarouselItemOne.ICarou
             long F = Math.Min(this.scanner.CurrentPosition(), this.scanTarget.GetLength());
             HandleStoreChange();
             // Passed by ref, so the service can replace the field itself.
-            ExportBinaryService.A(C, this.scanTarget, F, ref this.resultStore.ItemsByFormat);
+            ExportBinaryService.SaveState(C, this.scanTarget, F, ref this.resultStore.ItemsByFormat);
             await new MessageDialog(Localizer.Translate(Messages.ank()), AppSettings.BasePath, MessageDialog.DialogIconKind.Information, MessageDialog.DialogButtons.Ok).ShowDialog(this.pageHost);
         }
         catch (Exception G)
