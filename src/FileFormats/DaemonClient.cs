@@ -380,7 +380,7 @@ namespace FileFormats
             byte[] response = this.Transact(writer.ToBytes());
             WireReader reader = new WireReader(response);
             status = reader.ReadStatus();
-            return reader.d();
+            return reader.ReadRest();
         }
 
         private void SendClose(uint closingHandle)

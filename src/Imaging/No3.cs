@@ -217,14 +217,14 @@ namespace Imaging
             {
                 if (input[0] != 0x06)
                 {
-                    return BlockDecoder.A(input, output, 0, out _, out _);
+                    return LzvnDecoder.Decompress(input, output, 0, out _, out _);
                 }
             }
             else if (CompressionType is 11 or 12)
             {
                 if (input[0] == 0x62)
                 {
-                    return TypedBlockDecoder.A(input, output, out _);
+                    return LzfseDecoder.Decompress(input, output, out _);
                 }
             }
             // Raw copy drops the marker byte and truncates to the output size.

@@ -43,7 +43,7 @@ namespace Imaging
         {
             if (this.thread == null)
             {
-                this.thread = new Thread(this.B, EndianConverter.ThreadStackSize)
+                this.thread = new Thread(this.Run, EndianConverter.ThreadStackSize)
                 {
                     Priority = ThreadPriority.Lowest
                 };
@@ -53,7 +53,7 @@ namespace Imaging
 
         public void Stop()
         {
-            // This is set before waiting, so UI callbacks already queued by B(FolderItem) do
+            // This is set before waiting, so UI callbacks already queued by NotifyChanged do
             // nothing once stopping begins.
             this.disposed = true;
             if (this.thread != null)
@@ -76,7 +76,7 @@ namespace Imaging
             }
         }
 
-        private void B()
+        private void Run()
         {
             this.terminate = false;
             using var ms = new MemoryStream();
@@ -135,7 +135,7 @@ namespace Imaging
                     // Kind is written and the UI is notified even when the check threw; the item
                     // then keeps the status computed so far.
                     file.Kind = status;
-                    this.B(file);
+                    this.NotifyChanged(file);
                 }
             }
             catch (Exception e)
@@ -145,7 +145,7 @@ namespace Imaging
             this.terminated = true;
         }
 
-        private void B(FolderItem file)
+        private void NotifyChanged(FolderItem file)
         {
             // The observable collection is updated only on the UI thread.
             Dispatcher.UIThread.InvokeAsync(() =>

@@ -73,7 +73,7 @@ namespace App.Errors
         }
 
         /// <summary>The bytes not read yet.</summary>
-        public byte[] d()
+        public byte[] ReadRest()
         {
             int count = data.Length - position;
             byte[] rest = new byte[count];

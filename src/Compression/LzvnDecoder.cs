@@ -6,11 +6,11 @@ namespace Compression
     /// The LZVN decoder that HFS+ compressed files of types 7 and 8 need (Imaging.CompressedStreamHeader).
     /// Not written yet: a stand-in that reports it can't decode.
     /// </summary>
-    public static class BlockDecoder
+    public static class LzvnDecoder
     {
-        public static int A(ReadOnlySpan<byte> input, Span<byte> output, int start, out int consumed, out int produced)
+        public static int Decompress(ReadOnlySpan<byte> input, Span<byte> output, int start, out int consumed, out int produced)
         {
-            throw new NotSupportedException(nameof(BlockDecoder));
+            throw new NotSupportedException(nameof(LzvnDecoder));
         }
     }
 }
