@@ -84,7 +84,7 @@ namespace FileFormats
 			// up to lastSector. With f() at 2048, a start of 10 and a last sector of 1009 give an
 			// offset of 20,480 and a size of 2,045,952 bytes.
 			FileItem result = new FileItem(this.Descriptors()[1], item.TotalBytes + titleStartSector * reader.SectorSize());
-			result.Size = (lastSector - titleStartSector) * reader.SectorSize();
+			result.Size = ((long)lastSector - titleStartSector) * reader.SectorSize();
 			// A size of zero or less yields null.
 			if (result.Size > 0L)
 			{

@@ -37,7 +37,7 @@ namespace Imaging
 
         private readonly bool isStreamable;
 
-        private readonly int priority;
+        private readonly int headerOffset;
 
         public readonly FormatHandler owner;
 
@@ -78,13 +78,14 @@ namespace Imaging
             return this.isStreamable;
         }
 
-        public int Priority()
+        /// <summary>How far into the file its signature lies; the carving pass starts the item that far back.</summary>
+        public int HeaderOffset()
         {
-            return this.priority;
+            return this.headerOffset;
         }
 
         /// <summary>
-        /// Same as the full constructor with priority 0.
+        /// Same as the full constructor with header offset 0.
         /// </summary>
         public FormatDescriptor(FormatHandler handler, FormatType type, bool isHeaderLengthFixed, string defaultExtension, List<string> ext) :
             this(handler, type, isHeaderLengthFixed, defaultExtension, ext, 0)
@@ -105,7 +106,7 @@ namespace Imaging
         /// The third argument is stored as the streamable flag and the fourth as the description.
         /// ext must be non-null and hold at least one entry, or this throws.
         /// </summary>
-        public FormatDescriptor(FormatHandler handler, FormatType type, bool isHeaderLengthFixed, string defaultExtension, List<string> ext, int priority)
+        public FormatDescriptor(FormatHandler handler, FormatType type, bool isHeaderLengthFixed, string defaultExtension, List<string> ext, int headerOffset)
         {
             category = type;
             extensions = new List<string>();
@@ -118,7 +119,7 @@ namespace Imaging
             name = ext[0]; //the first item in the list is considered default
             description = defaultExtension;
             isStreamable = isHeaderLengthFixed;
-            this.priority = priority;
+            this.headerOffset = headerOffset;
             owner = handler;
         }
     }

@@ -197,5 +197,44 @@ namespace Security.Tests
                 File.Delete(path);
             }
         }
+
+        private static List<FileItem> Scan(byte[] image, FormatHandler handler)
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, image);
+            DiskReader disk = DiskReader.Create(path, 512, true, false);
+            disk.Open();
+            try
+            {
+                var host = new Host();
+                new ScanRunner(disk, new List<VolumeBase>(), 0, new List<FormatHandler> { handler }, host).Resume();
+                Assert.True(host.Finished.Wait(TimeSpan.FromMinutes(1)));
+                return host.Files.ToList();
+            }
+            finally
+            {
+                disk.Close();
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void StartsADiscImageAtItsStartNotAtItsVolumeDescriptor()
+        {
+            // The volume descriptor that identifies an ISO 9660 image lies 32 KiB into it.
+            byte[] image = new byte[1 << 20];
+            new byte[] { 1, (byte)'C', (byte)'D', (byte)'0', (byte)'0', (byte)'1' }.CopyTo(image, 256 * 1024 + 32768);
+            Assert.Equal(256 * 1024, Assert.Single(Scan(image, new FileFormats.Iso9660Format())).TotalBytes);
+        }
+
+        [Fact]
+        public void ADvdHeaderWhoseTitleStartsPastItsLastSectorGivesNoTitleItem()
+        {
+            byte[] image = new byte[256 * 1024];
+            Encoding.ASCII.GetBytes("DVDVIDEO-VTS").CopyTo(image, 64 * 1024);
+            image[64 * 1024 + 15] = 10;
+            image[64 * 1024 + 199] = 20;
+            Assert.Single(Scan(image, new FileFormats.DvdIfoFormat()));
+        }
     }
 }

@@ -220,11 +220,13 @@ namespace App.Errors
                         EndianConverter.LogException(ex);
                         descriptor = null;
                     }
-                    if (descriptor == null || !descriptor.IsEnabled)
+                    // A signature that lies HeaderOffset bytes into its file must be that far
+                    // from the disk's start.
+                    if (descriptor == null || !descriptor.IsEnabled || offset < descriptor.HeaderOffset())
                     {
                         continue;
                     }
-                    item = new FileItem(descriptor, offset);
+                    item = new FileItem(descriptor, offset - descriptor.HeaderOffset());
                     try
                     {
                         reader.Seek(offset);
