@@ -43,6 +43,11 @@ namespace Imaging
         {
             if (this.thread == null)
             {
+                // Reset before the worker starts, so a Stop that comes first is not lost and a
+                // scanner started again after Stop runs and notifies as before.
+                this.terminate = false;
+                this.terminated = false;
+                this.disposed = false;
                 this.thread = new Thread(this.Run, EndianConverter.ThreadStackSize)
                 {
                     Priority = ThreadPriority.Lowest
@@ -78,7 +83,6 @@ namespace Imaging
 
         private void Run()
         {
-            this.terminate = false;
             using var ms = new MemoryStream();
             try
             {

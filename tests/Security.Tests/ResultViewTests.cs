@@ -108,5 +108,22 @@ namespace Security.Tests
             Assert.Null(await none);
             owner.Close();
         }
+
+        [Fact]
+        public void TheHeaderCheckStopsWhenStoppedAtOnceAndWhenStartedAgain()
+        {
+            // The flat lists start their header check when they load and stop it when they unload.
+            var scanner = new SignatureScanner(new DiskDigger.Collections.SemiObservableCollection<FolderItem>(), false);
+            scanner.Start();
+            Assert.True(Task.Run(scanner.Stop).Wait(5000));
+            scanner.Start();
+            System.Threading.Thread.Sleep(300);
+            Assert.True(Task.Run(scanner.Stop).Wait(5000));
+            // Stopped, it checks nothing more.
+            var item = new FolderItem { Caption = "late.txt", Size = 10 };
+            scanner.Enqueue(item);
+            System.Threading.Thread.Sleep(600);
+            Assert.Equal(EntryKind.Mapped, item.Kind);
+        }
     }
 }
