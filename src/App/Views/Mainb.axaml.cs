@@ -33,7 +33,7 @@ namespace App.Views
 		private readonly MainViewModel viewModel;
 		private readonly AppWindow pageHost;
 		private readonly FileListControl fileList;
-		private bool isInitialized;
+		private volatile bool isInitialized;
 		private DiskReader scanTarget;
 		private List<VolumeBase> partitions;
 		private readonly ScanRunner scanner;
@@ -318,8 +318,16 @@ namespace App.Views
 						break;
 					}
 					// Blocks this thread until the error dialog closes, then goes on to the next
-					// volume.
-					Dispatcher.UIThread.Invoke(errorDialog.ShowErrorAsync).Wait();
+					// volume. The view may unload meanwhile: the wait then ends, and the dialog is
+					// not shown.
+					System.Threading.Tasks.Task shown = Dispatcher.UIThread.InvokeAsync(() => isInitialized ? System.Threading.Tasks.Task.CompletedTask : errorDialog.ShowErrorAsync());
+					while (!shown.Wait(100))
+					{
+						if (isInitialized)
+						{
+							return;
+						}
+					}
 				}
 			}
 
