@@ -61,7 +61,8 @@ namespace FileFormats
 				128,
 				103
 			}, 0, 256);
-			if (segmentPos == -1)
+			// A zero size byte has no marker bit, so no size can be read.
+			if (segmentPos == -1 || GetBuffer()[segmentPos + 4] == 0)
 			{
 				return;
 			}

@@ -181,7 +181,11 @@ public class RedSeaVolume : VolumeBase
 					using MemoryStream memoryStream = new MemoryStream();
 					GetReader().CopyTo(memoryStream, entry.Size);
 					byte[] bytes = memoryStream.ToArray();
-					new Decompressor().Decompress(bytes, bytes.Length, output);
+					// Decoded in memory first, so a failure partway leaves output untouched for the
+					// raw copy below.
+					using MemoryStream decoded = new MemoryStream();
+					new Decompressor().Decompress(bytes, bytes.Length, decoded);
+					decoded.WriteTo(output);
 					return;
 				}
 			}

@@ -521,14 +521,14 @@ namespace Imaging
 
             // Endianness of the block
             ByteOrder = (word & 0x8000000000000000) != 0 ? EndianConverter.Endianness.LittleEndian : EndianConverter.Endianness.BigEndian;
-            // Skips 24 bytes, from byte 56 to 80, so FillCount is read at byte 80 and BirthTxg at
+            // Skips 24 bytes, from byte 56 to 80, so BirthTxg is read at byte 80 and FillCount at
             // 88 of the 128-byte pointer.
             position += 24;
 
-            FillCount = EndianConverter.ReadUInt64(data, position, byteOrder);
+            BirthTxg = EndianConverter.ReadUInt64(data, position, byteOrder);
             position += 8;
 
-            BirthTxg = EndianConverter.ReadUInt64(data, position, byteOrder);
+            FillCount = EndianConverter.ReadUInt64(data, position, byteOrder);
 
             if (IsEmbedded && embeddedType == 0)
             {
