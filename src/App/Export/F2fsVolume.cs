@@ -297,10 +297,46 @@ namespace App.Export {
                             }
                         }
                     }
+
+                    // Past the direct pointers: two direct nodes, two indirect nodes and one
+                    // double-indirect node, each node holding 1018 entries.
+                    if (inode.IndirectPointers != null) {
+                        for (int level = 0; level < inode.IndirectPointers.Length && written < length; level++) {
+                            written = WriteNodeBlocks(inode.IndirectPointers[level], level < 2 ? 0 : level < 4 ? 1 : 2, buffer, output, written, length);
+                        }
+                    }
                 }
             } catch (Exception ex) {
                 Log.Write($"{StringTable.GetString2998()}{item.Name}{StringTable.GetString123()}{ex.Message}");
             }
+        }
+        private long WriteNodeBlocks(int nodeId, int depth, byte[] buffer, Stream output, long written, long length) {
+            if (nodeId == 0 || !nodeAddresses.TryGetValue(nodeId, out int blockAddress)) {
+                return written;
+            }
+
+            byte[] node = new byte[superblock.BlockSize];
+            lock (GetDevice()) {
+                GetDevice().Seek(GetStartOffset() + (long)blockAddress * superblock.BlockSize);
+                GetDevice().Read(node, 0, node.Length);
+            }
+
+            for (int index = 0; index < 1018 && written < length; index++) {
+                int pointer = (int)Log.ToNative(BitConverter.ToUInt32(node, index * 4));
+                if (depth > 0) {
+                    written = WriteNodeBlocks(pointer, depth - 1, buffer, output, written, length);
+                } else if (pointer != 0) {
+                    lock (GetDevice()) {
+                        GetDevice().Seek(GetStartOffset() + (long)pointer * superblock.BlockSize);
+                        int chunk = (int)Math.Min((long)superblock.BlockSize, length - written);
+                        GetDevice().Read(buffer, 0, chunk);
+                        output.Write(buffer, 0, chunk);
+                        written += chunk;
+                    }
+                }
+            }
+
+            return written;
         }
         public override string GetPath(App.Cleanup.FileEntry entry) {
             return entry.Path;

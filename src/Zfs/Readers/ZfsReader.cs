@@ -92,7 +92,7 @@ namespace Zfs.Readers
 
 		/// <summary>
 		/// Inode numbers start at 1, so inode n is record n-1, and each record is 64 bytes. Entries
-		/// are cached in inodes and read once.
+		/// are cached in inodes and read once. An inode past the loaded chunk descriptors gives null.
 		/// </summary>
 		private XenixInode readInode(int inode)
 		{
@@ -114,6 +114,7 @@ namespace Zfs.Readers
 				if (num1 >= chunks.Count)
 				{
 					Log.Write(StringTable.InodeTableOutOfRange());
+					return null;
 				}
 				pos = this.getOffset() + chunks[num1].start * this.getClusterSize() + num2 * 64;
 			}
@@ -180,6 +181,9 @@ namespace Zfs.Readers
 					if (name != StringTable.GetString278() && name != StringTable.GetString251())
 					{
 						var vxFile = (ZfsNode)this.CreateNode(inode);
+						// An entry whose inode lies outside the inode table is left out.
+						if (vxFile == null)
+							continue;
 						vxFile.name = name;
 						p.vertices.Add(vxFile);
 					}
@@ -210,15 +214,18 @@ namespace Zfs.Readers
 
 				this.readCluster(((XenixInode)p.getInode()).blocks[i], buf);
 				unp += readBytes;
+				m.Write(buf, 0, readBytes);
 				if (limit > 0 && (ulong)unp >= limit)
 					break;
-				m.Write(buf, 0, readBytes);
 			}
 		}
 
 		public override FileEntry CreateNode(long inode)
 		{
-			var r = new ZfsNode(this, this.readInode((int)inode));
+			var node = this.readInode((int)inode);
+			if (node == null)
+				return null;
+			var r = new ZfsNode(this, node);
 
 			r.dataLength = r.getInode().size;
 			r.atime = r.getInode().dataAccessTime;
