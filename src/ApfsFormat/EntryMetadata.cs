@@ -11,7 +11,7 @@ namespace ApfsFormat
         public string Name = Messages.Empty();
         public long Size;
         public int Attributes;
-        public bool IsReadOnly;
+        public bool IsDirectory;
         public bool IsDeleted;
         public long AllocatedSize;
         public long DataSize;

@@ -263,15 +263,14 @@ namespace ApfsFormat
                     return null;
                 }
                 // Fields are reused here. Size holds the set's absolute offset, Attributes its
-                // length in bytes, AllocatedSize the first data cluster, and IsReadOnly attribute
-                // bit 0x10, which this class treats as a directory. Each 32-bit timestamp is split
-                // into its high and low 16-bit halves.
+                // length in bytes, AllocatedSize the first data cluster, and IsDirectory attribute
+                // bit 0x10. Each 32-bit timestamp is split into its high and low 16-bit halves.
                 return new EntryMetadata
                 {
                     Size = absoluteRecordOffset,
                     Attributes = setLength,
                     Name = name,
-                    IsReadOnly = (attributes & 0x10u) != 0,
+                    IsDirectory = (attributes & 0x10u) != 0,
                     IsDeleted = wasDeleted,
                     AllocatedSize = startCluster,
                     DataSize = dataLength,
@@ -351,7 +350,7 @@ namespace ApfsFormat
             List<EntryMetadata> directories = new List<EntryMetadata>();
             foreach (EntryMetadata record in records.Values)
             {
-                if (record.IsReadOnly && record.AllocatedSize >= 2L)
+                if (record.IsDirectory && record.AllocatedSize >= 2L)
                 {
                     directories.Add(record);
                 }
@@ -459,7 +458,7 @@ namespace ApfsFormat
             int checkedCount = 0;
             foreach (EntryMetadata record in records.Values)
             {
-                if (record.IsReadOnly || record.AllocatedSize < 2 || record.DataSize <= 0)
+                if (record.IsDirectory || record.AllocatedSize < 2 || record.DataSize <= 0)
                 {
                     continue;
                 }
@@ -531,7 +530,7 @@ namespace ApfsFormat
             HashSet<long> directoryClusters = new HashSet<long>();
             foreach (EntryMetadata record in records.Values)
             {
-                if (record.IsReadOnly && record.AllocatedSize >= 2)
+                if (record.IsDirectory && record.AllocatedSize >= 2)
                 {
                     directoryClusters.Add(record.AllocatedSize);
                 }
@@ -541,7 +540,7 @@ namespace ApfsFormat
             // which would break enumeration of the dictionary.
             foreach (EntryMetadata directory in new List<EntryMetadata>(records.Values))
             {
-                if (!directory.IsReadOnly || directory.AllocatedSize < 2)
+                if (!directory.IsDirectory || directory.AllocatedSize < 2)
                 {
                     continue;
                 }
@@ -616,7 +615,7 @@ namespace ApfsFormat
             AssignImpliedByChainEntries(ranges);
             foreach (EntryMetadata record in records.Values)
             {
-                if (record.IsReadOnly && record.AllocatedSize >= 2)
+                if (record.IsDirectory && record.AllocatedSize >= 2)
                 {
                     // The parent is the owning directory, or the root when no owner was found.
                     // LinkNodes keeps the first parent given.

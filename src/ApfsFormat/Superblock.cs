@@ -270,9 +270,10 @@ namespace ApfsFormat {
 		}
 
 		/// <summary>
-		/// Tests incompat bit 0x10; the reader uses it to decide where descriptor blocks lie.
+		/// Tests incompat bit 0x10 (meta block groups); the reader uses it to decide where
+		/// descriptor blocks lie.
 		/// </summary>
-		public bool NeedsRecovery() {
+		public bool HasMetaBlockGroups() {
 			return (featuresIncompat & 16u) != 0;
 		}
 

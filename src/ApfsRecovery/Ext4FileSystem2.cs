@@ -256,7 +256,7 @@ namespace ApfsRecovery {
 
 			// Without incompat bit 0x10, or before FirstMetaBlockGroup, the table follows the
 			// primary superblock directly.
-			if (!MainSuperblock.NeedsRecovery() || blockNum < MainSuperblock.FirstMetaBlockGroup) {
+			if (!MainSuperblock.HasMetaBlockGroups() || blockNum < MainSuperblock.FirstMetaBlockGroup) {
 				return firstBlock + blockNum + 1;
 			}
 

@@ -6,7 +6,7 @@ namespace FileModel
 	public class CatalogRecord : FileSystems.FileSystemBase.SectionBaseType
 	{
 		public ushort Flags;
-		public uint BackupDate;
+		public uint AttributeModDate;
 
 		public Format.K Key;
 		public Format.ForkDescriptor BsdInfo;
@@ -38,15 +38,15 @@ namespace FileModel
 			this.apn = Log.c(Log.B(BitConverter.ToUInt32(buf, this.B)));
 			this.B += 4;
 
-			// Backup date/time
-			this.BackupDate = Log.B(BitConverter.ToUInt32(buf, this.B));
+			// Last attribute modification date
+			this.AttributeModDate = Log.B(BitConverter.ToUInt32(buf, this.B));
 			this.B += 4;
 
-			// Last attribute modification date
+			// Access date
 			this.apo = Log.c(Log.B(BitConverter.ToUInt32(buf, this.B)));
 			this.B += 4;
 
-			// Access date (time machine support)
+			// Backup date/time
 			this.bga = Log.B(BitConverter.ToUInt32(buf, this.B));
 			this.B += 4;
 

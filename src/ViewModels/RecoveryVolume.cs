@@ -116,7 +116,7 @@ namespace ViewModels
             foreach (EntryMetadata record in scanner.Records)
             {
                 // Directory records are not listed.
-                if (record.IsReadOnly)
+                if (record.IsDirectory)
                 {
                     continue;
                 }
