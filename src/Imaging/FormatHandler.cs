@@ -78,7 +78,10 @@ namespace Imaging
             return this.isStreamable;
         }
 
-        /// <summary>How far into the file its signature lies; the carving pass starts the item that far back.</summary>
+        /// <summary>
+        /// How far into the file its signature lies; the carving pass starts the item that far
+        /// back.
+        /// </summary>
         public int HeaderOffset()
         {
             return this.headerOffset;
