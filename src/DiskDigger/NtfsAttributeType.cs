@@ -22,6 +22,7 @@ namespace DiskDigger
 		EAInformation		= 0xD0,
 		EA					= 0xE0,
 		PropertySet			= 0xF0,
-		LoggedUtilityStream				= 0x100
+		LoggedUtilityStream				= 0x100,
+		End					= -1
 	}
 }
